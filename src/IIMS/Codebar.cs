@@ -1,0 +1,433 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using Microsoft.VisualBasic;
+using CalvaZa.Common;
+
+namespace CalvaZa.IIMS
+{
+	/// <summary>
+	/// 条码
+	/// </summary>
+	public sealed class Codebar	
+	{
+		/// <summary>
+		/// 文献状态: 在编 
+		/// </summary>
+		public const int BOOK_STATE_0 = 0;
+		/// <summary>
+		/// 文献状态: 送典中
+		/// </summary>
+		public const int BOOK_STATE_1 = 1;
+		/// <summary>
+		/// 文献状态: 验收完毕但尚未分配库位置
+		/// </summary>
+		public const int BOOK_STATE_2 = 2;
+		/// <summary>
+		/// 文献状态: 可流通 
+		/// </summary>
+		public const int BOOK_STATE_IN = 3;
+		/// <summary>
+		/// 文献状态: 借出 
+		/// </summary>
+		public const int BOOK_STATE_OUT = 4;
+		/// <summary>
+		/// 文献状态: 修补中
+		/// </summary>
+		public const int BOOK_STATE_5 = 5;
+		/// <summary>
+		/// 文献状态: 剔旧
+		/// </summary>
+		public const int BOOK_STATE_6 = 6;
+		/// <summary>
+		/// 文献状态: 遗失
+		/// </summary>
+		public const int BOOK_STATE_7 = 7;
+		/// <summary>
+		/// 文献状态: 收藏
+		/// </summary>
+		public const int BOOK_STATE_8 = 8;
+		/// <summary>
+		/// 文献状态: 可阅览（不流通）
+		/// </summary>
+		public const int BOOK_STATE_9 = 9;
+        /// <summary>
+		/// 添加条码
+		/// </summary>
+		/// <param name="item">新条码</param>
+		public static int Add(Literature item,ref string szErr)
+		{
+			int nResult;
+			try
+			{
+				// Any exception other than SqlException is not caught here and reaches the caller.
+				nResult = 1;
+				if (Verify(item.BookSN) == false) 
+				{
+					szErr = "条码号格式不正确";
+					return  3;
+				}
+
+				// CataID and DatabaseID are checked through ToString, so only a value that renders
+				// as an empty string is rejected.
+				if (item.CataID.ToString()=="")
+				{
+					szErr = "记录控制号不能为空";
+					return 4;
+				}
+				if (item.DatabaseID.ToString() == "")
+				{
+					szErr = "数据库编号不能为空";
+					return 5;
+				}
+
+				string szSQL="INSERT INTO Cir_Codebar (BookSn, CataID, DatabaseID, PositionID, State, RegTime) ";
+
+				szSQL += " VALUES(@BookSn, @CataID, @DatabaseID, @PositionID, @State, @RegTime)";
+
+				RunNonQuery(szSQL,
+					Param("@BookSn", item.BookSN),
+					Param("@CataID", item.CataID),
+					Param("@DatabaseID", item.DatabaseID),
+					Param("@PositionID", item.PositionID),
+					Param("@State", item.State),
+					Param("@RegTime", item.RegTime));
+				nResult = 0;
+			}
+			catch(System.Data.SqlClient.SqlException sqle)
+			{
+				// SQL Server error 2627 is a primary key or unique constraint violation, which is
+				// reported as return code 2 for a duplicate barcode.
+				if (sqle.Number == 2627)
+				{
+					szErr = "重复的条码记录号";
+					nResult = 2;
+				}
+				else 
+				{
+					// Err().Description comes from the Visual Basic error object and can differ
+					// from sqle.Message.
+					szErr = Microsoft.VisualBasic.Information.Err().Description;
+					Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
+					nResult = 1;
+				}
+			}
+			return nResult;
+		}
+
+		/// <summary>
+		/// 删除条码（需要判断当前状态，借出状态下不能删除）
+		/// </summary>
+		/// <param name="sn">条码</param>
+		public static int Delete(string sn, string dbid, string cataid, ref string szErr)
+		{
+			int iRet = 1;
+			try
+			{
+				string sql = "SELECT * FROM Cir_Codebar Where BookSn = @BookSn" +
+					" AND DatabaseID=@DatabaseID AND CataID=@CataID";
+				SqlDataReader r = RunReader(sql, Param("@BookSn", sn), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
+				if (r.Read())
+				{
+					// Only the loaned-out state (4) blocks the delete; every other state is
+					// allowed.
+					if ((int)r["State"] != Codebar.BOOK_STATE_OUT)
+					{
+						sql = "DELETE FROM Cir_Codebar Where BookSn = @BookSn" +
+							" AND DatabaseID=@DatabaseID AND CataID=@CataID";
+						// dbid and cataid are mapped from null to an empty string, so a null
+						// argument matches only rows with empty values, not rows with NULL.
+						RunNonQuery(sql, Param("@BookSn", sn), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
+						iRet = 0;
+					}
+					else
+					{
+						szErr = "该文献的状态是【" + Codebar.GetBookState(r["State"].ToString()) + "】,无法删除";
+						iRet = 3;
+					}
+				}
+				else
+				{
+					szErr = "条码库没有这个条码！";
+					iRet = 2;
+				}
+				r.Close();
+			}
+			catch(Exception ex)
+			{
+				// A failure leaves iRet at 1.
+				szErr = Microsoft.VisualBasic.Information.Err().Description;
+				Common.ErrorProcessor.sfWriteErrorLog(ex,"");
+			}
+			return iRet;
+		}
+		/// <summary>
+		/// 修改条码号码（需要判断当前状态，借出状态下不能修改）
+		/// </summary>
+		/// <param name="snold">原条码</param>
+		/// <param name="snnew">新条码</param>
+		public static int Change(string snold, string snnew, string dbid, string cataid, ref string szErr)
+		{
+			int iRet = 1;
+
+			try
+			{
+				//验证条码
+				if (Verify(snnew) == false) 
+				{
+					szErr = "条码号格式不正确";
+					iRet = 3;
+					return iRet;
+				}
+
+				string sql = "SELECT * FROM Cir_Codebar Where BookSn = @BookSn" +
+					" AND DatabaseID=@DatabaseID AND CataID=@CataID";
+				SqlDataReader r = RunReader(sql, Param("@BookSn", snold), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
+				if (r.Read())
+				{
+					if ((int)r["State"] != Codebar.BOOK_STATE_OUT)
+					{
+						// The update matches on BookSn alone, so every row with the old barcode is
+						// renamed, not only the row for this dbid and cataid.
+						sql = "UPDATE Cir_Codebar SET BookSn=@NewBookSn Where BookSn = @BookSn";
+						RunNonQuery(sql, Param("@NewBookSn", snnew), Param("@BookSn", snold));
+						iRet = 0;
+					}
+					else
+					{
+						szErr = "该文献的状态是【" + Codebar.GetBookState(r["State"].ToString()) + "】,无法修改";
+						iRet = 3;
+					}
+				}
+				else
+				{
+					szErr = "条码库没有这个条码！";
+					iRet = 2;
+				}
+				r.Close();
+			}
+			catch(System.Data.SqlClient.SqlException sqle)
+			{
+					// Only SqlException is caught here; other errors escape to the caller.
+					szErr = Microsoft.VisualBasic.Information.Err().Description;
+					Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
+			}
+			return iRet;
+		}
+		/// <summary>
+		/// 设置条码记录的状态（0：在编，1：送典中，2：验收完毕但尚未分配库位置，3：可流通，4：借出，5：修补中，6：剔旧，7：遗失）
+		/// </summary>
+		/// <param name="sn">条码</param>
+		/// <param name="i">状态</param>
+		public static int SetState(string sn, int i, ref string szErr)
+		{
+			int iRet = 1;
+
+			try
+			{
+				// Only states 0 to 7 are accepted, so 8 and 9 cannot be set here even though they
+				// are defined.
+				if (i < 0 || i > 7) 
+				{
+					szErr = "不是有效的状态值";
+					iRet = 2;
+					return iRet; 
+				}
+
+				string sql = "UPDATE Cir_Codebar SET State=@State Where BookSn = @BookSn";
+				// Setting the state of an unknown barcode affects no rows and still returns 0.
+				RunNonQuery(sql, Param("@State", i), Param("@BookSn", sn));
+				iRet = 0;
+			}
+			catch(System.Data.SqlClient.SqlException sqle)
+			{
+				szErr = Microsoft.VisualBasic.Information.Err().Description;
+				Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
+			}
+			return iRet;
+		}
+		/// <summary>
+		/// 获取条码记录的状态
+		/// </summary>
+		/// <param name="s">条码状态</param>
+		public static string GetBookState(string s)
+		{
+			// Any code outside 0 to 9, including null, maps to "已剔除".
+			string sResult = "已剔除";
+			try
+			{
+				switch (s)
+				{
+					case "0":
+						sResult = "在编";
+						break;
+					case "1":
+						sResult = "送典中";
+						break;
+					case "2":
+						sResult = "验收完毕但尚未分配库位置";
+						break;
+					case "3":
+						sResult = "可流通";
+						break;
+					case "4":
+						sResult = "借出";
+						break;
+					case "5":
+						sResult = "修补中";
+						break;
+					case "6":
+						sResult = "剔旧";
+						break;
+					case "7":
+						sResult = "遗失";
+						break;
+					case "8":
+						sResult = "收藏";
+						break;
+					case "9":
+						sResult = "可阅览（不流通）";
+						break;
+					default:
+						break;
+				}
+			}
+			catch(Exception ex)
+			{
+				Common.ErrorProcessor.sfWriteErrorLog(ex,"");
+			}
+			return sResult;
+		}
+
+		/// <summary>
+		/// 获取条码记录的位置
+		/// </summary>
+		/// <param name="s">条码</param>
+		public static string GetBookPos(string s)
+		{
+			string r;
+            try
+            {
+                r = "";
+                // If the barcode exists but its PositionID has no matching libcode, no row is
+                // returned and the unassigned text is shown.
+                string sql = "SELECT libname From Cir_Lib_Pos as a, Cir_Codebar as b Where a.libcode = b.PositionID AND BookSN = @BookSn";
+                SqlDataReader dr = RunReader(sql, Param("@BookSn", s));
+                if (dr.Read())
+                {
+                    r = StrHelper.sfGetFieldValue(dr, "libname");
+                }
+                else
+                {
+                    r = "(暂未分配馆藏位置)";
+                }
+                dr.Close();
+            }
+            catch (Exception ex)
+            {
+                // Errors come back as display text with a prefix rather than as an exception.
+                return "【馆藏错误】" + ex.Message;
+            }
+			return r;
+		}
+
+		private static SqlParameter Param(string name, object value)
+		{
+			SqlParameter p = new SqlParameter();
+			p.ParameterName = name;
+			// A null value is sent as DBNull, because a parameter whose Value is null is treated
+			// as not supplied.
+			p.Value = value ?? DBNull.Value;
+			return p;
+		}
+
+		private static void RunNonQuery(string sql, params SqlParameter[] parameters)
+		{
+			using (SqlConnection cn = new SqlConnection(Globals.SiteInfo.iimsConnectString))
+			using (SqlCommand cmd = new SqlCommand(sql, cn))
+			{
+				cmd.Parameters.AddRange(parameters);
+				cn.Open();
+				cmd.ExecuteNonQuery();
+			}
+		}
+
+		private static SqlDataReader RunReader(string sql, params SqlParameter[] parameters)
+		{
+			SqlConnection cn = new SqlConnection(Globals.SiteInfo.iimsConnectString);
+			try
+			{
+				SqlCommand cmd = new SqlCommand(sql, cn);
+				cmd.Parameters.AddRange(parameters);
+				cn.Open();
+				// CloseConnection ties the connection's lifetime to the reader, so callers must
+				// close the reader to release the connection.
+				return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				// The connection is closed only if opening or executing fails; on success it
+				// belongs to the returned reader.
+				cn.Close();
+				throw;
+			}
+		}
+
+		/// <summary>
+		/// 条码验证
+		/// </summary>
+		/// <param name="szStr">条码</param>
+		/// <returns>true：格式正确，false：格式不正确</returns>
+		public static bool Verify(string szStr)
+		{
+			// A null string or a non-digit character throws inside the try, which is logged and
+			// returns false.
+			bool bRet = false;
+			try
+			{
+				int iValue; 
+				// Only indices 1 to 11 are used.
+				int []iValues = new int[14];
+
+				if (szStr.Length!=12) 
+				{ return bRet; }
+
+				iValue = 0;
+				for (int i = 1; i <= 11; i++)
+				{ 
+					// Odd positions (1, 3, …, 11) are doubled and their digits summed, while even
+					// positions are added as they are. For example, 7 doubles to 14, which
+					// contributes 1+4=5.
+					if ((i % 2)==0)
+					{
+						iValues[i] = int.Parse(szStr.Substring(i-1, 1));
+					}
+					else
+					{
+						int iT = int.Parse(szStr.Substring(i-1, 1)) * 2;
+						if (iT >= 10)
+						{
+							iValues[i] = int.Parse( Strings.Left(iT.ToString(), 1)) + int.Parse(Strings.Right(iT.ToString(), 1));
+						}
+						else
+						{
+							iValues[i] = iT;
+						}
+					}
+					 iValue += iValues[i];
+				}
+		
+				// The check digit is (10 − last digit of the sum), keeping the last digit, so a
+				// sum of 40 gives 10 and the check digit is 0. For example, a sum of 37 needs a
+				// final digit of 3.
+				if (szStr.Substring(szStr.Length - 1, 1) == Strings.Right((10 - int.Parse(Strings.Right(iValue.ToString(), 1))).ToString(), 1))
+				{ bRet = true; }  
+			}
+			catch(Exception vfunce)
+			{
+				Common.ErrorProcessor.sfWriteErrorLog(vfunce,"");
+			}
+			return bRet;
+		}
+	}
+}

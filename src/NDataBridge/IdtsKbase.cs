@@ -1,0 +1,1417 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Microsoft.VisualBasic;
+using System.IO;
+using System.Security.Cryptography;
+using CoreEx.Entity;
+using DistributedFramework;
+using CalvaZa.Lingo;
+using CalvaZa.NGlobalDataType;
+using CalvaZa.NIdtsDataType;
+using CalvaZa.Common;
+using CalvaZa.NBasicDataType;
+using CalvaZa;
+
+namespace CalvaZa.NDataBridge
+{
+	public class IdtsKbase: DataBridge
+	{
+		private raiseErrorInfoEventHandler raiseErrorInfoEvent;
+		private finishTransOneEventHandler finishTransOneEvent;
+		private finishTransAllEventHandler finishTransAllEvent;
+		
+		public event raiseErrorInfoEventHandler raiseErrorInfo
+		{
+			add
+			{
+				raiseErrorInfoEvent += value;
+			}
+			remove
+			{
+				raiseErrorInfoEvent -= value;
+			}
+		}
+		
+		public event finishTransOneEventHandler finishTransOne
+		{
+			add
+			{
+				finishTransOneEvent += value;
+			}
+			remove
+			{
+				finishTransOneEvent -= value;
+			}
+		}
+		
+		public event finishTransAllEventHandler finishTransAll
+		{
+			add
+			{
+				finishTransAllEvent += value;
+			}
+			remove
+			{
+				finishTransAllEvent -= value;
+			}
+		}
+		
+		private string l_ViewTable = "";
+		
+		public IdtsKbase(DataBridge objIdts)
+		{
+			this.Source_DataType = VarType.eum_SourceDataType.dtKBASE;
+			
+			this.Target_ConnectionString = objIdts.Target_ConnectionString;
+			this.Target_DatabaseCode = objIdts.Target_DatabaseCode;
+			this.Target_TitleField = objIdts.Target_TitleField;
+			this.Source_HostDsnService = objIdts.Source_HostDsnService;
+			this.Source_IntegratedSecurity = objIdts.Source_IntegratedSecurity;
+			this.Source_Account = objIdts.Source_Account;
+			this.Source_Password = objIdts.Source_Password;
+			this.Source_ConnectionString = objIdts.Source_ConnectionString;
+			this.Source_Database = objIdts.Source_Database;
+			this.Source_RecordSet = objIdts.Source_RecordSet;
+			this.Source_QueryExp = objIdts.Source_QueryExp;
+			this.Source_objFile_FetchMode = objIdts.Source_objFile_FetchMode;
+			this.Source_objFileProfile = objIdts.Source_objFileProfile;
+			this.Source_objFileFlag = objIdts.Source_objFileFlag;
+			this.Source_TitleField = objIdts.Source_TitleField;
+			this.Source_IdField = objIdts.Source_IdField;
+			this.Source_SecurityField = objIdts.Source_SecurityField;
+			this.blnCheckRepeatByMD5 = objIdts.blnCheckRepeatByMD5;
+			this.blnCheckRepeatByFileName = objIdts.blnCheckRepeatByFileName;
+			this.blnIgnorePureXml = objIdts.blnIgnorePureXml;
+			this.blnSetRec2Audited = objIdts.blnSetRec2Audited;
+
+			this.FieldMapping = objIdts.FieldMapping;
+		}
+		
+		// 推导连接成功状态
+		public override string ValidConnection()
+		{
+			string strErrorInfo = "";
+			
+			try
+			{
+				TPI.Client kbase = new TPI.Client();
+
+				// Every connection in this class uses the same port, 4567.
+				if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
+				{
+					kbase.Close();
+				}
+				else
+				{
+					strErrorInfo = kbase.GetErrorMsg(kbase.LastErrorCode);
+				}
+					
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				strErrorInfo = Information.Err().Description;
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return strErrorInfo;
+		}
+		
+		//得到Kbase文档库列表
+		public override Collection GetRecordSetList()
+		{
+			Collection myColl = null;
+			
+			try
+			{
+				//和源数据库建立连接
+				TPI.Client kbase = new TPI.Client();
+				
+				if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
+				{			
+					Collection tmpColl = new Collection();
+					
+					//在源库里面执行Select语句
+					string myExec = "select * from SYS_HOTSTAR_SYSTEM where";
+
+					TPI.RecordSet tTable = kbase.OpenRecordSet(myExec);
+					
+					string tmpStr;
+					tTable.MoveFirst();
+					while (!tTable.IsEOF())
+					{
+						tmpStr = tTable.GetValue(0);
+						// Hides system tables: names starting with "SYS_", names containing "_CLS"
+						// or "_SYS_", and the one named table.
+						if(tmpStr is object && tmpStr.StartsWith("SYS_") == false)
+						{
+							if(tmpStr.IndexOf("_CLS") == -1 && tmpStr.IndexOf("_SYS_") == -1)
+							{
+								if(tmpStr.Trim() != "章节信息数据库")
+								{
+									tmpColl.Add(tmpStr, tmpStr, null, null);
+								}
+							}
+						}
+						tTable.MoveNext();
+					}
+					
+					tTable.Close();
+					kbase.Close();
+					
+					myColl = tmpColl;
+				}
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return myColl;
+		}
+		
+		//得到指定单号的记录集的字段列表
+		public override Collection GetFieldList()
+		{
+			Collection myColl = null;
+			
+			try
+			{
+				Collection tmpColl = new Collection();
+				TPI.Client kbase = new TPI.Client();
+
+				if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
+				{
+					//在源库里面执行Select语句
+					string myExec;
+					
+					if(this.Source_QueryExp == "")
+					{
+						myExec = "SELECT * FROM " + this.Source_RecordSet + " WHERE ";
+					}
+					else
+					{
+						myExec = this.Source_QueryExp;
+					}
+
+					TPI.RecordSet tTable = kbase.OpenRecordSet(myExec);
+					
+					// Resolves the real table name behind a custom query so the field catalogue
+					// can be looked up.
+					string strTable = tTable.GetRecordTableName();
+					
+					tTable.Close();
+					
+					myExec = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + strTable;
+
+					tTable = kbase.OpenRecordSet(myExec);
+					
+					int i = 0;
+					
+					tTable.MoveFirst();
+					while (!tTable.IsEOF())
+					{
+						tmpColl.Add(tTable.GetValue(1), i.ToString(), null, null);
+						i = i + 1;
+						tTable.MoveNext();
+					}
+
+					tTable.Close();
+					kbase.Close();
+
+					myColl = tmpColl;
+				}
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return myColl;
+		}
+		
+		//得到指定字段的信息
+		public override LingoFieldInfo GetFieldInfo(string fldName)
+		{
+			LingoFieldInfo tmpFieldInfo = null;
+			
+			try
+			{
+				LingoFieldInfo myFldInfo = new LingoFieldInfo();
+				
+				TPI.Client kbase = new TPI.Client();
+				
+				if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
+				{
+					
+					GetFieldList();
+					
+					string myExec;
+					
+					if(this.l_ViewTable != "")
+					{
+						myExec = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + this.l_ViewTable;
+					}
+					else
+					{
+						myExec = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + this.Source_RecordSet;
+					}
+
+					myExec = myExec + " AND COLUMN_NAME=" + fldName;
+					TPI.RecordSet tTable = kbase.OpenRecordSet(myExec);
+
+					tTable.MoveFirst();
+					if(!(tTable.IsEOF()))
+					{
+						myFldInfo.Length = int.Parse(tTable.GetValue("COLUMN_SIZE"));
+						
+						int KbaseFID = int.Parse(tTable.GetValue("FIELD_TYPE"));
+						
+						// The enum's order must match the server's FIELD_TYPE codes, because the
+						// cast depends on it.
+						switch ((KbaseDatatType)KbaseFID)
+						{
+							case KbaseDatatType.i_DATE :
+							case KbaseDatatType.i_TIME :
+							{
+								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtDate;
+								break;
+							}
+							case KbaseDatatType.i_INTEGER :
+							case KbaseDatatType.i_NUM :
+							case KbaseDatatType.i_AUTO :
+							{
+								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtNumber;
+								break;
+							}
+							case KbaseDatatType.i_CHAR :
+							case KbaseDatatType.i_VCHAR :
+							case KbaseDatatType.i_MVCHAR :
+							{
+								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtString;
+								break;
+							}
+							case KbaseDatatType.i_STRING :
+							case KbaseDatatType.i_TEXT :
+							case KbaseDatatType.i_STRCHAR :
+							case KbaseDatatType.i_TEXTCHAR :
+							case KbaseDatatType.i_LTEXT :
+							case KbaseDatatType.i_MTEXT :
+							case KbaseDatatType.i_MTEXTCHAR :
+							{
+								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtText;
+								break;
+							}
+
+						}
+					}
+					
+					tTable.Close();
+					kbase.Close();
+					
+					tmpFieldInfo = myFldInfo;
+				}
+					
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return tmpFieldInfo;
+		}
+		
+		//通过检查生成的SQL语句是否能够得到记录
+		public override int ValidSqlExp()
+		{
+			//规定返回值为-1（连接失败），0（未发现记录），1（成功）
+			int retVal = -1;
+			
+			try
+			{
+				if(this.ValidConnection() == "")
+				{
+					
+					TPI.Client kbase = new TPI.Client();
+
+					if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
+					{
+						string myExec;
+						
+						if(this.Source_QueryExp == "")
+						{
+							myExec = "SELECT * FROM " + this.Source_RecordSet + " WHERE";
+						}
+						else
+						{
+							myExec = this.Source_QueryExp;
+						}
+						
+						TPI.RecordSet reader = kbase.OpenRecordSet(myExec);
+						if(reader.GetCount() == 0)
+						{
+							retVal = 0;
+						}
+						else
+						{
+							retVal = 1;
+						}
+						
+						reader.Close();
+					}
+						
+					kbase.Close();
+					
+				}
+				
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return retVal;
+		}
+		
+		//预览该单号记录集的记录
+		public override DataTable ExecPreview()
+		{
+			DataTable retDataTable = null;
+			
+			try
+			{
+				
+				if(this.ValidConnection() == "")
+				{
+
+					TPI.Client kbase = new TPI.Client();
+
+					if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
+					{
+						
+						string myExec;
+						
+						if(this.Source_QueryExp == "")
+						{
+							myExec = "SELECT * FROM " + this.Source_RecordSet + " WHERE";
+						}
+						else
+						{
+							myExec = this.Source_QueryExp;
+						}
+						
+						TPI.RecordSet reader = kbase.OpenRecordSet(myExec);
+						
+						// Overwrites Source_RecordSet with the resolved table name so GetFieldList
+						// reads that table's fields.
+						this.Source_RecordSet = reader.GetRecordTableName();
+						
+						Collection columnInfo = GetFieldList();
+						
+						//把源数据的指定记录集插入到datatable0里
+						int i = 0;
+						
+						DataTable datatable0 = new DataTable();
+						
+						int j;
+						// Collection indexes start at 1, but DataRow columns start at 0, so the
+						// two loops are offset by one.
+						for(j = 1; j <= columnInfo.Count; j++)
+						{
+							datatable0.Columns.Add(new DataColumn(columnInfo[j].ToString(), System.Type.GetType("System.String")));
+						}
+						
+						//表数据
+						string fieldValue = "";
+						
+						reader.MoveFirst();
+						while(!reader.IsEOF())
+						{
+							DataRow row = datatable0.NewRow();
+							
+							for(int myJ = 0; myJ <= columnInfo.Count - 1; myJ++)
+							{
+								fieldValue = reader.GetValue(myJ);
+								
+								if(fieldValue == null)
+								{
+									fieldValue = "";
+								}
+								else
+								{
+									// Values over 100 characters are cut to their first 100
+									// characters plus "...", for preview only.
+									if(fieldValue.Length > 100)
+									{
+										fieldValue = fieldValue.Substring(0, 100) + "...";
+									}
+								}
+								
+								row[myJ] = fieldValue;
+							}
+							
+							datatable0.Rows.Add(row);
+							
+							i = i + 1;
+							
+							reader.MoveNext();
+						}
+						reader.Close();
+						
+						retDataTable = datatable0;
+					}
+					
+					kbase.Close();
+
+				}
+				
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return retDataTable;
+		}
+		
+		//开始导入数据
+		public void ExecIDts()
+		{
+			try
+			{
+				DataView myView = new DataView(this.FieldMapping);
+
+				//取到所有目标库中的多值字段
+				//Kbase中的多值字段需要分号标识而不是通常的滑线标识，所以特别处理
+				string sqlQuery = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''").Replace("]", "]]") + "].[dbo].[MDLS_Database_Structure] ";
+				// DataType=2 selects the target's multi-value fields. They are translated back to
+				// the source field names through FieldMapping.
+				sqlQuery = sqlQuery + "WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
+
+				SqlDataReader sqlRd = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sqlQuery);
+				// Starts with '#' so every name ends up enclosed, as in "#F1#F2#", which makes the
+				// lookup in ExecSingleIdts exact.
+				string multivalueFields = "#";
+				while(sqlRd.Read())
+				{
+					myView.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(sqlRd[0].ToString());
+
+					if(myView.Count > 0)
+					{
+						multivalueFields = multivalueFields + myView[0]["SourceField"] + "#";
+					}
+				}
+				sqlRd.Close();
+
+				//总数
+				int intTotal = 0;
+				//成功
+				int intSuccess = 0;
+				//失败
+				int intFailure = 0;
+
+				TPI.Client kbase = new TPI.Client();
+				if(kbase.Connect(this.Source_HostDsnService, 4567, this.Source_Account, this.Source_Password))
+				{
+					//获得待导入的文档库记录集
+					//在源库里面执行Select语句
+					string exESpl;
+					
+					if(this.Source_QueryExp == "")
+					{
+						exESpl = "SELECT * FROM " + this.Source_RecordSet + " WHERE ";
+					}
+					else
+					{
+						exESpl = this.Source_QueryExp;
+					}
+
+					TPI.RecordSet reader = kbase.OpenRecordSet(exESpl);
+					intTotal = reader.GetCount();
+					reader.MoveFirst();
+					while(!(reader.IsEOF()))
+					{
+						//检查必需的标题字段不能为空
+						if(SfReadKbaseDataReaderValue(reader, this.Source_TitleField) == "")
+						{
+							intFailure = intFailure + 1;
+
+							if(raiseErrorInfoEvent != null)
+							{
+								// The record's position is computed from the running counts, so it
+								// is 1-based.
+								raiseErrorInfoEvent("第" + (intSuccess + intFailure).ToString() + "条记录没有标题，程序拒绝导入！");
+							}
+						}
+						else
+						{
+							string strErrInfo = ExecSingleIdts(ref reader, multivalueFields);
+
+							if(strErrInfo == "")
+							{
+								intSuccess = intSuccess + 1;
+							}
+							else
+							{
+								intFailure = intFailure + 1;
+
+								if(raiseErrorInfoEvent != null)
+								{
+									raiseErrorInfoEvent("『" + SfReadKbaseDataReaderValue(reader,this.Source_TitleField) + "』\r\n" + strErrInfo);
+								}
+							}
+
+							if(finishTransOneEvent != null)
+							{
+								finishTransOneEvent(intTotal, intSuccess, intFailure, SfReadKbaseDataReaderValue(reader, this.Source_TitleField));
+							}
+
+						}
+						
+						reader.MoveNext();
+					}
+					
+					reader.Close();
+					
+					kbase.Close();
+				
+				}
+				
+				
+				if(finishTransAllEvent != null)
+				{
+					finishTransAllEvent("本次操作共处理记录" + (intSuccess + intFailure).ToString() + "条，其中成功" + intSuccess + "条，失败" + intFailure + "条，详细错误信息请查看执行日志。");
+				}
+				
+			}
+			catch(Exception er)
+			{
+				if(raiseErrorInfoEvent != null)
+				{
+					raiseErrorInfoEvent(er.StackTrace + "\r\n" + er.Message);
+				}
+				if(finishTransAllEvent != null)
+				{
+					finishTransAllEvent("本次操作被异常中止，详细错误信息请查看执行日志。");
+				}
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+		}
+		
+		//导入单条记录
+		private string ExecSingleIdts(ref TPI.RecordSet reader, string multivalueFields)
+		{
+			// Runs one source record inside its own transaction. A metadata row and any file row
+			// are committed together, or both are rolled back. Returns "" on success, otherwise
+			// the exception message.
+			string retStr = "";
+			
+			SqlConnection connection = new SqlConnection(this.Target_ConnectionString);
+			connection.Open();
+			connection.ChangeDatabase(this.Target_DatabaseCode);
+			
+			//执行开始
+			SqlCommand command = connection.CreateCommand();
+			SqlTransaction transaction = connection.BeginTransaction("SampleTransaction");
+
+			command.Connection = connection;
+			command.Transaction = transaction;
+			
+			command.CommandTimeout = 600;
+				
+			try
+			{
+				
+				//插入元数据表
+				string sqlQuery = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'","''") + ") VALUES(''); ";
+				// Issued in the same batch so the reader's first column is the new identity value.
+				sqlQuery = sqlQuery + "SELECT CAST(@@IDENTITY AS int)";
+				
+				command.CommandText = sqlQuery;
+				
+				SqlDataReader myReader = command.ExecuteReader();
+				myReader.Read();
+				int p_SYSID = (int)myReader[0];
+				
+				myReader.Close();
+				
+				DataTable metaDataTable = new DataTable();
+				// Reloads the placeholder row so SqlCommandBuilder can derive an UPDATE for the
+				// mapped columns.
+				command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + p_SYSID;
+				
+				//文档数据域集
+				SqlDataAdapter metaDataAdapter = new SqlDataAdapter(command);
+				// The builder generates the update command from the SELECT set above. The builder
+				// and the adapter must both exist before Update is called.
+				SqlCommandBuilder metaCommandBuilder = new SqlCommandBuilder(metaDataAdapter);
+				metaDataAdapter.Fill(metaDataTable);
+				DataRow metaRow = metaDataTable.Rows[0];
+				
+				string sourceValue;
+				
+				//这个循环里用来将不需要存储过程处理的字段定位并插入到元数据表中
+				char[] space = {' '};
+				
+				//for a matrix of metadata fields
+				foreach (DataRow rowX in FieldMapping.Rows)
+				{
+					try
+					{
+						// A source field that cannot be read comes back as "", so an unmapped or
+						// missing field blanks the target column instead of failing the record.
+						sourceValue = SfReadKbaseDataReaderValue(reader, rowX["SourceField"].ToString());
+						
+						sourceValue = sourceValue.Replace("#xD;", "\r");
+						sourceValue = sourceValue.Replace("#xA;", "\n");
+						
+						//剔除空字符
+						sourceValue = sourceValue.Replace("\0", "");
+
+						//特别处理关键词字段
+						if(multivalueFields.IndexOf("#" + rowX["SourceField"] + "#") >= 0)
+						{
+							//多值字段的源数据可能会包含一些特殊字符，解决这个问题
+							sourceValue = sourceValue.Replace("/", " ");
+							sourceValue = sourceValue.Replace("　", " ");
+							sourceValue = sourceValue.Replace("；", ";");
+							sourceValue = sourceValue.Replace("，", ";");
+							sourceValue = sourceValue.Replace(",", ";");
+							sourceValue = sourceValue.Replace("、", ";");
+							
+							// Space-only lists are split only when no ';' is present, so "a b  c"
+							// becomes "a;b;c" while "a b;c" keeps its inner space. A leading space
+							// alone does not count, because of the Trim and the "> 0" test.
+							if (sourceValue.Trim().IndexOf(" ") > 0 && sourceValue.IndexOf(";") < 0)
+							{
+								string[] arrMutilItem = sourceValue.Split(space, StringSplitOptions.RemoveEmptyEntries);
+								sourceValue = "";
+								foreach (string itemPart in arrMutilItem)
+								{
+									if (sourceValue == "")
+									{
+										sourceValue = itemPart;
+									}
+									else
+									{
+										sourceValue = sourceValue + ";" + itemPart;
+									}
+								}
+							}
+						}
+						
+						//在这里才写相应的值远以解决关键词中存在半角的空格的问题
+						metaRow[rowX["targetField"].ToString()] = sourceValue;
+						
+					}
+					catch(Exception er)
+					{
+						//把错误信息Log下来
+						ErrorProcessor.sfWriteErrorLog(er,"");
+					}
+				}
+				
+				//控制类字段也要强制写入
+				int lastSC = 0;
+				
+				// With no security field configured, or when reading it fails, the record is
+				// stored at level 0.
+				if(this.Source_SecurityField != "")
+				{
+					try
+					{
+						string SecurityNumber = reader.GetValue(this.Source_SecurityField).ToString();
+						lastSC = sfExecGetSecurityLevel(SecurityNumber);
+					}
+					catch(Exception er)
+					{
+						//把错误信息Log下来
+						ErrorProcessor.sfWriteErrorLog(er,"");
+					}
+				}
+				
+				metaRow["SYS_Security_Level"] = lastSC;
+				
+				if(this.blnSetRec2Audited)
+				{
+					metaRow["SYS_Check_State"] = 2;
+				}
+				
+				//插入到文档基础表中
+				metaDataAdapter.Update(metaDataTable);
+				
+				// After Update the row carries the server-side values, including SYS_MetaID. Those
+				// values are read back here.
+				int lastSysID = (int)(metaDataTable.Rows[0]["SYSID"]);
+				string lastMetaID = (string)(metaDataTable.Rows[0]["SYS_MetaID"]);
+				
+				//resolve the formatted profile
+				string formattedProfile = "";
+				if (this.Source_DataType != VarType.eum_SourceDataType.dtMSACCESS_97_MDB)
+				{
+					switch (this.Source_objFile_FetchMode)
+					{
+						case 1:
+						case 2:
+						case 3:
+						case 4:
+						{
+							//exec resolverFormattedProfile
+							formattedProfile = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
+							break;
+						}
+					}
+				}
+				
+				//inserting the Full-Content-File to the attachment table
+				
+				string fileInfo, fileSize, fileName, fileExt, fileLink;
+				int iReadOnline, fileStateCode;
+				
+				fileInfo = "T";
+				fileSize = "";
+				int fileSpaceSize = 0;
+				
+				iReadOnline = 0;
+				fileName = "";
+				fileExt = "";
+				fileStateCode = 0;
+				fileLink = "";
+				
+				// Modes 3 and 4 store only a link. Mode 3 also requires that the path exists on
+				// disk. Modes 1 and 2 store the file bytes below.
+				if(this.Source_objFile_FetchMode == 4 || this.Source_objFile_FetchMode == 3)
+				{
+					//外部链接方式：直接取得文件名（由 “种子” 功能拼接站点和文件夹信息形成）等同于保存到路径
+					if(formattedProfile != "")
+					{
+						bool isExists = true;
+						
+						//当模式为文件链接的时候，进行文件存在性验证
+						if(this.Source_objFile_FetchMode == 3)
+						{
+							isExists = File.Exists(formattedProfile);
+						}
+						
+						if(isExists)
+						{
+							fileStateCode = 1;
+							iReadOnline = 0;
+							
+							fileLink = formattedProfile.Replace("\\", "/");
+							
+							// With no '.' in the link, LastIndexOf gives -1, so the extension
+							// becomes the whole link.
+							fileExt = fileLink.Substring(fileLink.LastIndexOf(".") + 1);
+							
+							fileName = fileLink.Substring((fileLink.LastIndexOf("/") + 1));
+							
+							metaDataTable = new DataTable();
+							
+							// This INSERT has no trailing SELECT, so reading column 0 from its
+							// reader depends on the table's own behaviour on insert.
+							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + ")";
+							
+							command.CommandText = sqlQuery;
+							
+							SqlDataReader linkReader = command.ExecuteReader();
+							
+							linkReader.Read();
+							int linkID = (int)linkReader[0];
+							
+							linkReader.Close();
+							
+							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + linkID;
+							
+							//文档数据域集
+							metaDataAdapter.SelectCommand = command;
+							
+							SqlCommandBuilder linkBuilder = new SqlCommandBuilder(metaDataAdapter);
+							
+							metaDataAdapter.Fill(metaDataTable);
+							
+							//文档数据域集
+							metaDataAdapter = new SqlDataAdapter(command);
+							linkBuilder = new SqlCommandBuilder(metaDataAdapter);
+							metaDataAdapter.Fill(metaDataTable);
+							
+							metaRow = metaDataTable.Rows[0];
+							
+							metaRow["MetaID"] = p_SYSID;
+							metaRow["Type"] = fileInfo;
+							metaRow["Format"] = fileExt;
+							metaRow["SYS_FileName"] = fileName;
+							metaRow["SYS_FileSize"] = fileSpaceSize;
+							metaRow["SYS_MD5"] = fileSize;
+							metaRow["SYS_Content_Type"] = fileStateCode;
+							metaRow["SYS_FileLink"] = fileLink;
+							metaRow["SYS_ReadOnline"] = iReadOnline;
+							
+							//插入到全文数据表中
+							metaDataAdapter.Update(metaDataTable);
+						}
+						else if(this.blnIgnorePureXml)
+						{
+							// Err().Raise throws, so the catch below rolls back the metadata row
+							// as well. An ignored record therefore leaves nothing behind.
+							Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + formattedProfile + "]，按用户设置被忽略", null, null);
+						}
+					}
+				}
+				else
+				{
+					if(formattedProfile != "")
+					{
+						//* 文件下载方式：下载文件到本地 参考：保存文件到路径
+						//* 直接存储方式：直接读取文件列的二进制代码后，进行存储
+						if(this.Source_objFile_FetchMode == 4)
+						{
+							formattedProfile = sfExecDownloadRemoteFile(formattedProfile);
+						}
+						
+						if(File.Exists(formattedProfile))
+						{
+							FileInfo fileInit = new FileInfo(formattedProfile);
+							fileSpaceSize = (int)fileInit.Length;
+							fileName = fileInit.Name;
+							fileExt = fileInit.Extension;
+							
+							if(fileExt == "")
+							{
+								fileExt = "";
+							}
+							else
+							{
+								fileExt = fileExt.Replace(".", "").ToUpper();
+							}
+							
+							//获取文件内容并计算MD5
+							BinaryReader fileStrm = new BinaryReader(new StreamReader(formattedProfile).BaseStream);
+							
+							byte[] myBuf = fileStrm.ReadBytes((int)fileInit.Length);
+							
+							MD5CryptoServiceProvider myMD5 = new MD5CryptoServiceProvider();
+							
+							byte[] strResultMD5 = myMD5.ComputeHash(myBuf);
+							// Each byte becomes two lower-case hex digits, with a leading "0"
+							// added for single-digit values. This gives a 32-character digest; for
+							// example, byte 0x0A becomes "0a". The digest is kept in fileSize and
+							// stored in SYS_MD5.
+							foreach (byte tmpBuf in strResultMD5)
+							{
+								if(Conversion.Hex(tmpBuf).ToString().Length == 1)
+								{
+									fileSize = fileSize + "0" + Conversion.Hex(tmpBuf).ToString().ToLower();
+								}
+								else
+								{
+									fileSize = fileSize + Conversion.Hex(tmpBuf).ToString().ToLower();
+								}
+							}
+							
+							//md5查重判断
+							if(blnCheckRepeatByMD5)
+							{
+								if(blnCheckRepeatByFileName)
+								{
+									sqlQuery = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
+								}
+								else
+								{
+									sqlQuery = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize);
+								}
+								
+								command.CommandText = sqlQuery;
+								
+								SqlDataReader myDR = command.ExecuteReader();
+								bool tmpBln = myDR.Read();
+								myDR.Close();
+								
+								if(tmpBln)
+								{
+									Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "MD5查重", "MD5值(" + fileSize + ")相同的全文文件(" + formattedProfile + ")已经存在", null, null);
+								}
+							}
+
+							// Only the .mlf and .nh extensions are flagged for online reading. The
+							// comparison ignores case.
+							if((fileExt.ToLower() == "mlf") || (fileExt.ToLower() == "nh"))
+							{
+								iReadOnline = 1;
+							}
+							else
+							{
+								iReadOnline = 0;
+							}
+							
+							//插入到全文数据表中
+							metaDataTable = new DataTable();
+							
+							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + ")";
+							
+							command.CommandText = sqlQuery;
+							
+							SqlDataReader mdrReader = command.ExecuteReader();
+							
+							mdrReader.Read();
+							int myID = (int)mdrReader[0];
+							
+							mdrReader.Close();
+							
+							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + myID;
+							
+							//文档数据域集
+							metaDataAdapter.SelectCommand = command;
+							
+							SqlCommandBuilder commandBuilder = new SqlCommandBuilder(metaDataAdapter);
+							
+							metaDataAdapter.Fill(metaDataTable);
+							
+							//文档数据域集
+							metaDataAdapter = new SqlDataAdapter(command);
+							commandBuilder = new SqlCommandBuilder(metaDataAdapter);
+							metaDataAdapter.Fill(metaDataTable);
+							
+							metaRow = metaDataTable.Rows[0];
+							
+							metaRow["MetaID"] = p_SYSID;
+							metaRow["Type"] = fileInfo;
+							metaRow["Format"] = fileExt;
+							metaRow["SYS_FileName"] = fileName;
+							metaRow["SYS_FileSize"] = fileSpaceSize;
+							metaRow["SYS_MD5"] = fileSize;
+							metaRow["SYS_ReadOnline"] = iReadOnline;
+							metaRow["SYS_FileContent"] = myBuf;
+							
+							//插入到全文数据表中
+							metaDataAdapter.Update(metaDataTable);
+							
+							
+						}
+						else
+						{
+							if(this.blnIgnorePureXml)
+							{
+								// A missing file is only an error when blnIgnorePureXml is set.
+								// Otherwise the metadata row is committed with no attachment.
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + formattedProfile + "]，按用户设置被忽略", null, null);
+							}
+						}
+					}
+				}
+				
+				//提交事务
+				transaction.Commit();
+			}
+			catch(Exception er)
+			{
+				//执行失败
+				transaction.Rollback();
+				
+				retStr = er.Message;
+				
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+
+			connection.Close();
+			
+			return retStr;
+		}
+		
+		/// <summary>
+		/// Returns "". With fetch mode 4, the File.Exists test that follows then fails.
+		/// </summary>
+		private string sfExecDownloadRemoteFile(string downloadFilePath)
+		{
+			return "";
+		}
+
+
+		//根据密级字符串返回密级标示ID
+		private int sfExecGetSecurityLevel(string stringMJ)
+		{
+			int intRet = 0;
+			
+			switch (stringMJ.ToLower())
+			{
+				case "":
+				case "公开":
+				case "gk":
+					intRet = 0;
+					break;
+				case "内部":
+				case "军内":
+				case "nb":
+					intRet = 1;
+					break;
+				case "秘密":
+				case "mm":
+					intRet = 2;
+					break;
+				case "机密":
+				case "jm":
+					intRet = 3;
+					break;
+				case "绝密":
+				case "juem":
+					intRet = 4;
+					break;
+				default :
+					intRet = 0;
+					break;
+			}
+			
+			return intRet;
+		}
+		
+		/// <summary>
+		/// 读取数据流中特定文档库字段的值
+		/// </summary>
+		/// <param name="myDR">已打开的DataReader</param>
+		/// <param name="fieldName">字段名</param>
+		/// <returns>字段值</returns>
+		public string SfReadKbaseDataReaderValue(TPI.RecordSet myDR, string fieldName)
+		{
+			try
+			{
+				return myDR.GetValue(fieldName);
+			}
+			catch
+			{
+				return "";
+			}
+		}
+
+		//解析Kbase格式化字符串
+		public string ExecResolverFormattedProfile(ref TPI.RecordSet myDR, string formattedProfile)
+		{
+			string outStr = "";
+			
+			try
+			{
+				//首先替换掉中文的  +  为英文的 +
+				formattedProfile = formattedProfile.Replace("＋", "+");
+
+				//开始解析
+				string[] arrFormattedProfile = formattedProfile.Split('+');
+				
+				string curField = "";
+				
+				string curStrPart = "";
+				string outStrPart = "";
+				
+				int intFirstA = -1, intFirstB = -1;
+				int locCetaX = -1;
+				
+				int intF01, myKm;
+				
+				for(intF01 = arrFormattedProfile.GetLowerBound(0); intF01 <= arrFormattedProfile.GetUpperBound(0); intF01++)
+				{
+					curStrPart = (arrFormattedProfile[intF01]).Trim();
+					
+					// An empty part, such as one produced by "a++b", aborts the whole parse.
+					if(curStrPart == "")
+					{
+						Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
+					}
+					
+					//处理左截取函数
+					//示例：left({文档类型代},2)
+					{
+						//解析LEFT截取函数
+						if(curStrPart.IndexOf("left(") + 1 == 1)
+						{
+							//具体格式化字符串分析
+							
+							//得到指标KEY
+							intFirstA = curStrPart.IndexOf("{");
+							intFirstB = curStrPart.IndexOf("}");
+							
+							//括号括反了
+							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+							}
+
+							curField = curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1);
+
+							//得到函数参数
+							intFirstA = curStrPart.IndexOf(",");
+							intFirstB = curStrPart.IndexOf(")");
+
+							//括号括反了
+							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+							}
+
+							//得到KEY
+							myKm = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+							// The count must be positive. Non-numeric text makes int.Parse throw,
+							// and that is caught below.
+							if(myKm <= 0)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + myKm, null, null);
+							}
+
+							// An empty source value aborts the parse, so the whole profile yields
+							// "".
+							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
+							}
+							
+							
+							curStrPart = Strings.Left(SfReadKbaseDataReaderValue(myDR, curField), myKm);
+						}
+					}
+					
+					
+					//处理右截取函数
+					//示例：right({文档类型代},2)
+					{
+						//解析RIGHT截取函数
+						if(curStrPart.IndexOf("right(") + 1 == 1)
+						{
+							//具体格式化字符串分析
+							
+							//得到指标KEY
+							intFirstA = curStrPart.IndexOf("{");
+							intFirstB = curStrPart.IndexOf("}");
+							
+							//括号括反了
+							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+							}
+							
+							curField = curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1);
+							
+							//得到函数参数
+							intFirstA = curStrPart.IndexOf(",");
+							intFirstB = curStrPart.IndexOf(")");
+
+							//括号括反了
+							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+							}
+							
+
+							//得到KEY
+							myKm = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+							if(myKm <= 0)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "RIGHT函数参数错误：" + myKm, null, null);
+							}
+							
+							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
+							}
+							
+							
+							curStrPart = Strings.Right(SfReadKbaseDataReaderValue(myDR, curField), myKm);
+							
+						}
+					}
+					
+					//处理中间截取函数
+					//示例：mid({文档类型代},1,3)
+					{
+						//解析MID截取函数
+						if(curStrPart.IndexOf("mid(") + 1 == 1)
+						{
+							//具体格式化字符串分析
+							
+							//得到指标KEY
+							intFirstA = curStrPart.IndexOf("{");
+							intFirstB = curStrPart.IndexOf("}");
+							
+							//括号括反了
+							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+							}
+							
+							curField = curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1);
+
+							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
+							}
+
+							
+							//得到函数参数
+							intFirstA = curStrPart.LastIndexOf(",");
+							intFirstB = curStrPart.LastIndexOf(")");
+							
+							//括号括反了
+							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							{
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+							}
+							
+							//搜索第一个逗号
+							locCetaX = curStrPart.IndexOf(",");
+							if(intFirstA > locCetaX)
+							{
+								//长度
+								myKm = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+								
+								//开始位置
+								intFirstA = curStrPart.IndexOf(",");
+								intFirstB = curStrPart.LastIndexOf(",");
+								
+								intFirstA = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+
+								// Strings.Mid counts from 1, so a start of 0 or less is rejected.
+								if(intFirstA <= 0 || myKm < 0)
+								{
+									Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + myKm, null, null);
+								}
+								
+								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(myDR, curField), intFirstA, myKm);
+							}
+							else
+							{
+								//开始位置
+								intFirstA = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+								
+								// With one argument, Mid returns everything from the start
+								// position to the end.
+								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(myDR, curField), intFirstA);
+							}
+						}
+					}
+					
+					//从原资料库中装载域值
+					{
+						// A bare {F} is replaced by the field's value. Results from left, right
+						// and mid do not begin with '{', so they are left unchanged.
+						if(curStrPart.IndexOf("{") + 1 == 1)
+						{
+							//去掉大括号
+							curStrPart = curStrPart.Replace("{", "");
+							curStrPart = curStrPart.Replace("}", "");
+							
+							curStrPart = SfReadKbaseDataReaderValue(myDR, curStrPart);
+						}
+					}
+						
+					//去掉双引号
+					if(curStrPart.IndexOf("\"") + 1 == 1)
+					{
+						curStrPart = curStrPart.Replace("\"", "");
+					}
+					
+					//加进去
+					outStrPart = outStrPart + curStrPart;
+				}
+				
+				outStr = outStrPart;
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return outStr;
+		}
+
+        /// <summary>
+        /// The member order is significant because GetFieldInfo casts numeric FIELD_TYPE codes to
+        /// these values.
+        /// </summary>
+        public enum KbaseDatatType
+        {
+            i_CHAR,
+            i_VCHAR,
+            i_MVCHAR,
+            i_INTEGER,
+            i_DATE,
+            i_TIME,
+            i_NUM,
+            i_STRING,
+            i_TEXT,
+            i_SOB,
+            i_LOB,
+            i_AUTO,
+            i_STRCHAR,
+            i_TEXTCHAR,
+            i_LTEXT,
+            i_MTEXT,
+            i_MTEXTCHAR
+        }
+		
+		//记录Dispatcher的状态
+		public int pID;
+		
+		//index variables
+		//建立索引需要的属性
+		public Lingo.DistributedServer lingoServer;
+		public CoreEx.Entity.TableInfo lingoTable;
+		public Dictionary<string, LingoFieldInfo> fieldDictionary;
+		
+		//统计记录索引的总数
+		//跟踪自从程序启动以来索引的总记录数，但不是总的属性
+		public int intTotal;
+		
+		public string lastIndexInfo;
+		
+		public delegate void raiseErrorInfoEventHandler(string strErrorInfo);
+		public delegate void finishTransOneEventHandler(int intTotal, int intSuccess, int intFailure, string strRecTitle);
+		public delegate void finishTransAllEventHandler(string reportInfo);
+		
+		public delegate void beginIndexEventEventHandler();
+		public event beginIndexEventEventHandler beginIndexEvent;
+		public delegate void updateIndexEventEventHandler(int intTotal, int intSuccess, int intFailure);
+		public event updateIndexEventEventHandler updateIndexEvent;
+		public delegate void endIndexEventEventHandler(string reportInfo, string lastIndexInfo);
+		public event endIndexEventEventHandler endIndexEvent;
+		
+		//execute index the data
+		public void ExecIndexData()
+		{
+		}
+		
+		//定位数据到待判索引数据
+		public int ExecCalcUnIndex(string lastIndexInfo)
+		{
+			int retVal = 0;
+			
+			try
+			{
+				//远程资料库更新
+				this.ValidConnection();
+			}
+			catch(Exception er)
+			{
+				//把错误信息Log下来
+				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			
+			return retVal;
+		}
+		
+		//索引数据
+		private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, SqlDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
+		{
+			string errStr = "";
+			
+			return errStr;
+		}
+	}
+
+}

@@ -1,0 +1,1317 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Data;
+using System.IO;
+using System.Security.Cryptography;
+using System.Data.SqlClient;
+using CalvaZa.Common;
+using CalvaZa.Lingo;
+using DistributedFramework;
+
+namespace CalvaZa.NDataBridge
+{
+    public class IdtsMsSql : DataBridge
+    {
+		public enum SqlDataType
+		{
+			i_bigint = 0x7f,
+			i_binary = 0xad,
+			i_bit = 0x68,
+			i_char = 0xaf,
+			i_datetime = 0x3d,
+			i_decimal = 106,
+			i_float = 0x3e,
+			i_image = 0x22,
+			i_int = 0x38,
+			i_money = 60,
+			i_nchar = 0xef,
+			i_ntext = 0x63,
+			i_numeric = 0x6c,
+			i_nvarchar = 0xe7,
+			i_real = 0x3b,
+			i_smalldatetime = 0x3a,
+			i_smallint = 0x34,
+			i_smallmoney = 0x7a,
+			i_sql_variant = 0x62,
+			i_sysname = 0xe7,
+			i_text = 0x23,
+			i_timestamp = 0xbd,
+			i_tinyint = 0x30,
+			i_uniqueidentifier = 0x24,
+			i_varbinary = 0xa5,
+			i_varchar = 0xa7
+		}
+
+        private raiseErrorInfoEventHandler raiseErrorInfoEvent;
+
+        public event raiseErrorInfoEventHandler raiseErrorInfo
+        {
+            add { raiseErrorInfoEvent += value; }
+            remove { raiseErrorInfoEvent -= value; }
+        }
+
+        public delegate void raiseErrorInfoEventHandler(string strErrorInfo);
+
+        private finishTransOneEventHandler finishTransOneEvent;
+
+        public event finishTransOneEventHandler finishTransOne
+        {
+            add { finishTransOneEvent += value; }
+            remove { finishTransOneEvent -= value; }
+        }
+
+        public delegate void finishTransOneEventHandler(int intTotal, int intSuccess, int intFailure, string strRecTitle);
+
+        private finishTransAllEventHandler finishTransAllEvent;
+
+        public event finishTransAllEventHandler finishTransAll
+        {
+            add { finishTransAllEvent += value; }
+            remove { finishTransAllEvent -= value; }
+        }
+
+        public delegate void finishTransAllEventHandler(string reportInfo);
+
+
+
+
+        public IdtsMsSql(DataBridge objIdts)
+        {
+            this.Source_DataType = ExchangeDataType.DT_MDLSQLSERVER;
+            this.Target_ConnectionString = objIdts.Target_ConnectionString;
+            this.Target_DatabaseCode = objIdts.Target_DatabaseCode;
+            this.Target_TitleField = objIdts.Target_TitleField;
+
+            this.Source_HostDsnService = objIdts.Source_HostDsnService;
+            this.Source_IntegratedSecurity = objIdts.Source_IntegratedSecurity;
+            this.Source_Account = objIdts.Source_Account;
+            this.Source_Password = objIdts.Source_Password;
+            this.Source_ConnectionString = objIdts.Source_ConnectionString;
+
+            this.Source_Database = objIdts.Source_Database;
+            this.Source_RecordSet = objIdts.Source_RecordSet;
+            this.Source_QueryExp = objIdts.Source_QueryExp;
+
+
+            this.Source_objFile_FetchMode = objIdts.Source_objFile_FetchMode;
+            this.Source_objFileProfile = objIdts.Source_objFileProfile;
+            this.Source_objFileFlag = objIdts.Source_objFileFlag;
+
+            this.Source_TitleField = objIdts.Source_TitleField;
+            this.Source_IdField = objIdts.Source_IdField;
+            this.Source_SecurityField = objIdts.Source_SecurityField;
+
+            this.blnCheckRepeatByMD5 = objIdts.blnCheckRepeatByMD5;
+            this.blnCheckRepeatByFileName = objIdts.blnCheckRepeatByFileName;
+            this.blnIgnorePureXml = objIdts.blnIgnorePureXml;
+            this.blnSetRec2Audited = objIdts.blnSetRec2Audited;
+
+            this.FieldMapping = objIdts.FieldMapping;
+
+        }
+
+
+        /// <summary>
+        /// 验证与数据源是否可以连通
+        /// </summary>
+        /// <returns>错误信息，成功返回空串</returns>
+        public override string ValidConnection()
+        {
+            string result = "";
+
+            try
+            {
+                string strConnection = "Data Source=" + Source_HostDsnService + ";";
+                if (Source_IntegratedSecurity)
+                {
+                    strConnection += "Integrated Security=SSPI;";
+                }
+                else
+                {
+                    strConnection += "User ID=" + Source_Account + ";";
+
+                    if (Source_Password != "")
+                    {
+                        strConnection += "Password=" + Source_Password + ";";
+                    }
+                }
+                if (Source_Database != "")
+                {
+                    strConnection += "Initial Catalog=" + Source_Database + ";";
+                }
+                else
+                {
+                    strConnection += "Initial Catalog=master;"; 
+                }
+                strConnection += "Connect Timeout=0;"; 
+
+                System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(strConnection);
+                myconn.Open();
+                this.Source_ConnectionString = strConnection;
+                myconn.Close();
+
+            }
+            catch (Exception er)
+            {
+                result = er.Message;
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// 获取当前数据源中的数据库列表
+        /// </summary>
+        public override Microsoft.VisualBasic.Collection GetDatabaseList()
+        {
+            Microsoft.VisualBasic.Collection colList = null;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    string strSQL;
+                    strSQL = "SELECT * FROM master.dbo.sysdatabases WHERE dbid>4";
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
+                    while (myDR.Read())
+                    {
+                        retCol.Add(myDR["name"]);
+                    }
+                    myDR.Close();
+                    colList = retCol;
+                }
+            }
+            catch (Exception er)
+            {
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+            return colList;
+        }
+
+        /// <summary>
+        /// 获取当前数据源中的数据表/视图列表
+        /// </summary>
+        public override Microsoft.VisualBasic.Collection GetRecordSetList()
+        {
+            Microsoft.VisualBasic.Collection colList = null;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    string strSQL;
+                    strSQL = "SELECT * FROM sysobjects where (xtype='U' OR xtype='V') ORDER BY [name]";
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
+                    while (myDR.Read())
+                    {
+                        retCol.Add(myDR["name"]);
+                    }
+                    myDR.Close();
+                    colList = retCol;
+                }
+            }
+            catch (Exception er)
+            {
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+            return colList;
+
+        }
+
+        /// <summary>
+        /// 获取当前数据表/视图或SQL结果集的字段列表
+        /// </summary>
+        public override Microsoft.VisualBasic.Collection GetFieldList()
+        {
+            Microsoft.VisualBasic.Collection colList = null;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    string strSQL;
+                    if (Source_QueryExp == "")
+                    {
+                        strSQL = "SELECT * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
+                    }
+                    else
+                    {
+                        strSQL = Source_QueryExp;
+                    }
+                    if (strSQL.ToLower().IndexOf(" where ") > 0)
+                    {
+                        strSQL += " AND 1<>1";
+                    }
+                    else
+                    {
+                        strSQL += " WHERE 1<>1";
+                    }
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
+                    for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                    {
+                        retCol.Add(myDR.GetName(i));
+                    }
+                    myDR.Close();
+                    colList = retCol;
+                }
+            }
+            catch (Exception er)
+            {
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+            return colList;
+        }
+
+
+        /// <summary>
+        /// 获取指定字段的属性信息
+        /// </summary>
+        public override LingoFieldInfo GetFieldInfo(string fldName)
+        {
+            LingoFieldInfo fldInfo = null;
+            try
+            {
+                string strSQL;
+
+                LingoFieldInfo retFld = new LingoFieldInfo();
+
+                if (this.ValidConnection() == "")
+                {
+                    System.Data.SqlClient.SqlDataReader myDR = null;
+                    strSQL = "SELECT * FROM syscolumns WHERE [name]= " + StrHelper.sfGetSqlString(fldName) + " AND id=(SELECT id FROM sysobjects WHERE [name]=" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ")";
+                    myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+
+                    if (myDR.Read())
+                    {
+                        if ((myDR["xtype"].ToString() == "127") || (myDR["xtype"].ToString() == "106") || (myDR["xtype"].ToString() == "62") || (myDR["xtype"].ToString() == "56") || (myDR["xtype"].ToString() == "60") || (myDR["xtype"].ToString() == "108") || (myDR["xtype"].ToString() == "59") || (myDR["xtype"].ToString() == "52") || (myDR["xtype"].ToString() == "122") || (myDR["xtype"].ToString() == "48") || (myDR["xtype"].ToString() == "36"))
+                        {
+                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_NUMERIC;
+                        }
+                        else if ((myDR["xtype"].ToString() == "175") || (myDR["xtype"].ToString() == "239") || (myDR["xtype"].ToString() == "99") || (myDR["xtype"].ToString() == "231") || (myDR["xtype"].ToString() == "35") || (myDR["xtype"].ToString() == "167"))
+                        {
+                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_TEXT;
+                        }
+                        else if ((myDR["xtype"].ToString() == "104"))
+                        {
+                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_BOOLEAN;
+                        }
+                        else if ((myDR["xtype"].ToString() == "61") || (myDR["xtype"].ToString() == "58"))
+                        {
+                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_DATETIME;
+                        }
+                        else
+                        {
+                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_OTHER;
+                        }
+
+                        retFld.Length = (short)myDR["length"];
+
+
+                    }
+                    System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
+                    myconn.Open();
+                    string strVersion = myconn.ServerVersion;
+                    myconn.Close();
+
+                    if (strVersion.StartsWith("90"))
+                    {
+                        strSQL = "select * from sys.index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
+                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+
+                        if (myDR.Read())
+                        {
+                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
+                        }
+                        else
+                        {
+                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
+                        }
+                        myDR.Close();
+
+                        strSQL = "select * from sys.fulltext_index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
+                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+
+                        if (myDR.Read())
+                        {
+                            if (retFld.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
+                            {
+                                retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMALFULLTEXT;
+                            }
+                            else
+                            {
+                                retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
+                            }
+                        }
+                        myDR.Close();
+
+                    }
+                    else
+                    {
+                        strSQL = "SELECT * FROM sysindexkeys WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND colid=(SELECT colid FROM syscolumns WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
+                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+
+                        if (myDR.Read())
+                        {
+                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
+                        }
+                        else
+                        {
+                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
+                        }
+                        myDR.Close();
+
+                        try
+                        {
+                            strSQL = "sp_help_fulltext_columns " + StrHelper.sfGetSqlString(this.Source_RecordSet) + " , " + StrHelper.sfGetSqlString(fldName);
+                            myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+
+                            if (myDR.Read())
+                            {
+                                if (retFld.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
+                                {
+                                    retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMALFULLTEXT;
+                                }
+                                else
+                                {
+                                    retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
+                                }
+                            }
+                            myDR.Close();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    fldInfo = retFld;
+                }
+            }
+            catch (Exception er)
+            {
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+            return fldInfo;
+        }
+
+
+        /// <summary>
+        /// 测试使用SQL表达式可以检索到记录集
+        /// </summary>
+        /// <returns>返回-1表示无法连接数据源，返回0表示语法错误（没有记录返回），返回1表示SQL正确</returns>
+        public override int ValidSqlExp()
+        {
+            int result = -1;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    string strSQL = Source_QueryExp;
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    if (myDR.Read())
+                    {
+                        result = 1;
+                    }
+                    else
+                    {
+                        result = 0;
+                    }
+                    myDR.Close();
+
+                }
+            }
+            catch (Exception er)
+            {
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+            return result;
+        }
+
+
+        /// <summary>
+        /// 浏览源数据列表100条
+        /// </summary>
+        public override System.Data.DataTable ExecPreview()
+        {
+            System.Data.DataTable result = null;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
+                    myconn.Open();
+                    myconn.ChangeDatabase(Source_Database);
+                    try
+                    {
+                        string strSQLWithQuery;
+                        if (Source_QueryExp == "")
+                        {
+                            strSQLWithQuery = "SELECT TOP 100 * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
+                        }
+                        else
+                        {
+                            strSQLWithQuery = Source_QueryExp;
+                        }
+                        System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(strSQLWithQuery, myconn);
+                        System.Data.DataTable myDT = new System.Data.DataTable();
+                        myDA.Fill(myDT);
+                        result = myDT;
+                    }
+                    catch (Exception eri)
+                    {
+                        ErrorProcessor.sfWriteErrorLog(eri);
+                    }
+                    myconn.Close();
+                }
+            }
+            catch (Exception er)
+            {
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+            return result;
+        }
+
+
+        /// <summary>
+        /// 执行数据移植
+        /// </summary>
+        public void ExecIDts()
+        {
+            try
+            {
+                DataView myDV = new DataView(FieldMapping);
+                string strSQL;
+                strSQL = "SELECT Field FROM [" + Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
+                System.Data.SqlClient.SqlDataReader myDRMultValue = SqlHelper.ExecuteReader(this.Target_ConnectionString, System.Data.CommandType.Text, strSQL);
+                string multivalueFields = "#";
+                while (myDRMultValue.Read())
+                {
+                    myDV.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(myDRMultValue[0].ToString());
+                    if (myDV.Count > 0)
+                    {
+                        multivalueFields += myDV[0]["SourceField"] + "#";
+                    }
+                }
+                myDRMultValue.Close();
+
+                int intSuccessCount = 0;
+                int intFailCount = 0;
+                int intTotalCount = 0;
+
+                this.ValidConnection();
+                if (Source_QueryExp == "")
+                {
+                    strSQL = "SELECT * FROM " + Source_RecordSet;
+                }
+                else
+                {
+                    strSQL = Source_QueryExp;
+                }
+
+                //--计算数据集的数量
+                System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
+                myconn.Open();
+                System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(strSQL, myconn);
+                System.Data.DataTable myDT = new System.Data.DataTable();
+                myDA.Fill(myDT);
+                intTotalCount = myDT.Rows.Count;
+                myDT.Dispose();
+
+                System.Data.SqlClient.SqlCommand mycommand = new System.Data.SqlClient.SqlCommand(strSQL, myconn);
+                mycommand.CommandText = strSQL;
+                System.Data.SqlClient.SqlDataReader myDR = mycommand.ExecuteReader();
+                while (myDR.Read())
+                {
+                    if (SfReadSqlDataReaderValue(myDR, this.Source_TitleField) == "")
+                    {
+                        intFailCount += 1;
+                        if (raiseErrorInfoEvent != null)
+                            raiseErrorInfoEvent("第" + (intSuccessCount + intFailCount).ToString() + "条记录没有标题，程序拒绝导入！");
+                    }
+                    else
+                    {
+                        string reportInfo = this.ExecSingleIdts(ref myDR, multivalueFields);
+                        if (reportInfo == "")
+                        {
+                            intSuccessCount += 1;
+                        }
+                        else
+                        {
+                            intFailCount += 1;
+                            if (raiseErrorInfoEvent != null)
+                                raiseErrorInfoEvent("\u300e" + SfReadSqlDataReaderValue(myDR, this.Source_TitleField) + "\u300f\r\n" + reportInfo);
+                        }
+                        if (this.finishTransOneEvent != null)
+                            finishTransOneEvent(intTotalCount, intSuccessCount, intFailCount, SfReadSqlDataReaderValue(myDR, this.Source_TitleField));
+
+                    }
+                }
+                myDR.Close();
+                myconn.Close();
+                if (this.finishTransAllEvent != null)
+                    finishTransAllEvent("本次操作共处理记录" + (intSuccessCount + intFailCount).ToString() + "条，其中成功" + intSuccessCount + "条，失败" + intFailCount + "条，详细错误信息请查看执行日志。");
+
+            }
+            catch (Exception er)
+            {
+                if (raiseErrorInfoEvent != null)
+                    raiseErrorInfoEvent(er.StackTrace + "\r\n" + er.Message);
+                if (finishTransAllEvent != null)
+                    finishTransAllEvent("本次操作被异常中止，详细错误信息请查看执行日志。");
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+
+        }
+
+        /// <summary>
+        /// 执行单记录的转换
+        /// </summary>
+        private string ExecSingleIdts(ref System.Data.SqlClient.SqlDataReader reader, string multivalueFields)
+        {
+            string result = "";
+            System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Target_ConnectionString);
+            myconn.Open();
+            myconn.ChangeDatabase(this.Target_DatabaseCode);
+
+            System.Data.SqlClient.SqlCommand mycommand = myconn.CreateCommand();
+            System.Data.SqlClient.SqlTransaction myTrans;
+            // Start a local transaction
+            myTrans = myconn.BeginTransaction("SampleTransaction");
+            mycommand.Connection = myconn;
+            mycommand.Transaction = myTrans;
+            mycommand.CommandTimeout = 600;
+
+            int intTime2CreateMetaNode = 0;
+            int intTime2UpdateMetaNode = 0;
+            int intTime2CreateFileNode = 0;
+            int intTime2Trans = 0;
+
+            DateTime dtmTime0 = DateTime.Now;
+            try
+            {
+                string strSQL = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
+                mycommand.CommandText = strSQL;
+                System.Data.SqlClient.SqlDataReader myDR = mycommand.ExecuteReader();
+                myDR.Read();
+                int intMetaSysID = (int)myDR[0];
+                myDR.Close();
+
+                System.Data.DataTable myDT = new System.Data.DataTable();
+                mycommand.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + intMetaSysID;
+                System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(mycommand);
+                System.Data.SqlClient.SqlCommandBuilder myCB = new System.Data.SqlClient.SqlCommandBuilder(myDA);
+                myDA.Fill(myDT);
+                System.Data.DataRow myDRW = myDT.Rows[0];
+
+                char[] separator = { ' ' };
+                foreach (System.Data.DataRow rowMapping in this.FieldMapping.Rows)
+                {
+                    try
+                    {
+                        string newValue = SfReadSqlDataReaderValue(reader, rowMapping["SourceField"].ToString());
+                        newValue = newValue.Replace("#xD;", "\r");
+                        newValue = newValue.Replace("#xA;", "\n");
+                        newValue = newValue.Replace("\0", "");
+                        if (multivalueFields.IndexOf("#" + rowMapping["SourceField"] + "#") >= 0)
+                        {
+                            // 如果是多值字段，且空格作为分隔符，则替换为分号作为分隔符  
+                            newValue = newValue.Replace("/", " ");
+                            newValue = newValue.Replace("\u3000", " ");
+                            newValue = newValue.Replace("；", ";");
+                            newValue = newValue.Replace("，", ";");
+                            newValue = newValue.Replace(",", ";");
+                            newValue = newValue.Replace("、", ";");
+                            if (newValue.Trim().IndexOf(" ") > 0 && newValue.IndexOf(";") < 0)
+                            {
+                                string[] keywords = newValue.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                                newValue = "";
+                                foreach (string word in keywords)
+                                {
+                                    newValue = newValue == "" ? word : newValue + ";" + word;
+                                }
+                            }
+                        }
+                        myDRW[(string)rowMapping["targetField"]] = newValue;
+                    }
+                    catch (Exception ero)
+                    {
+                        ErrorProcessor.sfWriteErrorLog(ero);
+                    }
+                }
+
+                int enSecLevel = 0;
+                if (this.Source_SecurityField != "")
+                {
+                    try
+                    {
+                        string csecLevel = reader[this.Source_SecurityField].ToString();
+                        enSecLevel = this.sfExecGetSecurityLevel(csecLevel);
+                    }
+                    catch (Exception er)
+                    {
+                        ErrorProcessor.sfWriteErrorLog(er);
+                    }
+                }
+                myDRW["SYS_Security_Level"] = enSecLevel;
+
+
+                if (this.blnSetRec2Audited)
+                {
+                    myDRW["SYS_Check_State"] = 2;
+
+                }
+                //--写入属性表修改
+                myDA.Update(myDT);
+                intTime2CreateMetaNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+                int intMetaID = (int)myDT.Rows[0]["SYSID"];
+                string strMetaGUID = (string)myDT.Rows[0]["SYS_MetaID"];
+
+                string strFilePath = "";
+                if (this.Source_DataType != ExchangeDataType.DT_XML && this.Source_objFile_FetchMode >= 1 && this.Source_objFile_FetchMode <= 4)
+                {
+                    strFilePath = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
+                }
+                intTime2UpdateMetaNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+
+                if (this.Source_objFile_FetchMode == 4 || Source_objFile_FetchMode == 3)
+                {
+                    if (strFilePath != "")
+                    {//--如果存在全文数据，开始导出文件
+                        //--如果是从本地文件系统直接复制文件则检查文件存在性，如果是从字段中获取文件则不用检查是否存在
+                        bool blnFileExist = true;
+                        if (this.Source_objFile_FetchMode == 3)
+                        {
+                            blnFileExist = System.IO.File.Exists(strFilePath);
+                        }
+                        if (blnFileExist == true)
+                        {
+                            //--新结构，将MetaData和MetaFile联合起来
+                            //--直接操作在MDLS_Literature_File表插入标记后更新数据。
+                            int intContentType = 1;
+                            int intFileSize = 0;
+                            string strFileExtnd = "";
+                            string strFileName = strFilePath.Replace("\\", "/");
+                            strFileExtnd = strFileName.Substring(strFileName.LastIndexOf(".") + 1);
+                            strFileName = strFileName.Substring(strFileName.LastIndexOf("/") + 1);
+
+                            byte isReadOnline = 0;
+
+                            myDT = new System.Data.DataTable();
+                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
+                            mycommand.CommandText = strSQL;
+                            System.Data.SqlClient.SqlDataReader myDR1 = mycommand.ExecuteReader();
+                            myDR1.Read();
+                            int intFileSysID = (int)myDR1[0];
+                            myDR1.Close();
+
+                            mycommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
+                            myDA.SelectCommand = mycommand;
+                            System.Data.SqlClient.SqlCommandBuilder myCB1 = new System.Data.SqlClient.SqlCommandBuilder(myDA);
+                            myDA.Fill(myDT);
+                            myDA = new System.Data.SqlClient.SqlDataAdapter(mycommand);
+                            myCB = new System.Data.SqlClient.SqlCommandBuilder(myDA);
+                            myDA.Fill(myDT);
+                            myDRW = myDT.Rows[0];
+
+                            myDRW["MetaID"] = intMetaSysID;
+                            myDRW["Type"] = "T";
+                            myDRW["Format"] = strFileExtnd;
+                            myDRW["SYS_FileName"] = strFileName;
+                            myDRW["SYS_FileSize"] = intFileSize;
+                            myDRW["SYS_MD5"] = "";
+                            myDRW["SYS_Content_Type"] = intContentType;
+                            myDRW["SYS_FileLink"] = strFilePath.Replace("\\", "/");
+                            myDRW["SYS_ReadOnline"] = isReadOnline;
+                            myDA.Update(myDT);
+
+                        }
+                        else
+                        {
+                            if (this.blnIgnorePureXml == true)
+                            {
+                                Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略");
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    //--计算是否存在对象数据
+                    if (strFilePath != "")
+                    {//--如果存在全文数据，开始导出文件
+                        if (this.Source_objFile_FetchMode == 4)
+                        {//--获取远程文件
+                            strFilePath = sfExecDownloadRemoteFile(strFilePath);
+                        }
+                        if (System.IO.File.Exists(strFilePath))
+                        {
+                            System.IO.FileInfo fi = new System.IO.FileInfo(strFilePath);
+                            int intFileSize = (int)(fi.Length);
+                            string strFileName = fi.Name;
+                            string strFileExtnd = fi.Extension;
+                            string strFileExt1;
+                            if (strFileExtnd == "")
+                            {
+                                strFileExt1 = "";
+                            }
+                            else
+                            {
+                                strFileExt1 = strFileExtnd.Replace(".", "").ToUpper();
+                            }
+
+                            byte[] tmpContent;
+                            //--md5校验，加入重复性判断
+                            System.IO.BinaryReader br = new System.IO.BinaryReader(new System.IO.StreamReader(strFilePath).BaseStream);
+                            tmpContent = br.ReadBytes((int)fi.Length);
+                            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                            Byte[] tmpHash = md5.ComputeHash(tmpContent);
+                            string md5Val = "";
+                            foreach (byte i in tmpHash)
+                            {
+                                if (System.Convert.ToString(i, 16).Length == 1)
+                                {
+                                    md5Val = md5Val + "0" + Convert.ToString(Convert.ToInt32(i), 16).ToLower();
+                                }
+                                else
+                                {
+                                    md5Val += Convert.ToString(Convert.ToInt32(i), 16).ToLower();
+                                }
+                            }
+
+                            if (this.blnCheckRepeatByMD5)
+                            {//--启用md5查重
+                                if (this.blnCheckRepeatByFileName)
+                                {//--同时增加检查文件名，可以允许md5相同但是文件名不同的记录入库（解决某些材料，译文里包含原文件）
+                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(strFileName);
+                                }
+                                else
+                                {
+                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val);
+                                }
+                                mycommand.CommandText = strSQL;
+                                System.Data.SqlClient.SqlDataReader myDRCheck = mycommand.ExecuteReader();
+                                bool isFileExists = myDRCheck.Read();
+                                myDRCheck.Close();
+                                if (isFileExists)
+                                {
+                                    Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "MD5查重", "MD5值(" + md5Val + ")相同的全文文件(" + strFilePath + ")已经存在");
+                                }
+                            }
+                            //--设置是否在线阅读标记，目前MLF文件即为能够在线阅读
+                            byte isReadOnline = 0;
+                            if (strFileExt1.ToLower() == "mlf" || strFileExt1.ToLower() == "nh")
+                            {
+                                isReadOnline = 1;
+                            }
+                            else
+                            {
+                                isReadOnline = 0;
+                            }
+                            //--新结构，将MetaData和MetaFile联合起来
+                            myDT = new System.Data.DataTable();
+                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
+                            mycommand.CommandText = strSQL;
+                            System.Data.SqlClient.SqlDataReader myDR1 = mycommand.ExecuteReader();
+                            myDR1.Read();
+                            int intFileSysID = (int)myDR1[0];
+                            myDR1.Close();
+                            mycommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
+                            myDA.SelectCommand = mycommand;
+                            System.Data.SqlClient.SqlCommandBuilder myCB1 = new System.Data.SqlClient.SqlCommandBuilder(myDA);
+                            myDA.Fill(myDT);
+                            myDA = new System.Data.SqlClient.SqlDataAdapter(mycommand);
+                            myCB = new System.Data.SqlClient.SqlCommandBuilder(myDA);
+                            myDA.Fill(myDT);
+                            myDRW = myDT.Rows[0];
+
+                            myDRW["MetaID"] = intMetaSysID;
+                            myDRW["Type"] = "T";
+                            myDRW["Format"] = strFileExt1;
+                            myDRW["SYS_FileName"] = strFileName;
+                            myDRW["SYS_FileSize"] = intFileSize;
+                            myDRW["SYS_MD5"] = md5Val;
+                            myDRW["SYS_ReadOnline"] = isReadOnline;
+                            myDRW["SYS_FileContent"] = tmpContent;
+                            myDA.Update(myDT);
+                        }
+                        else
+                        {
+                            if (this.blnIgnorePureXml == true)
+                            {
+                                Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略");
+                            }
+                        }
+                    }
+                }
+
+
+                intTime2CreateFileNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+
+                myTrans.Commit();
+                intTime2Trans = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+            }
+            catch (Exception er)
+            {
+                // Attempt to roll back the transaction
+                myTrans.Rollback();
+                result = er.Message;
+                ErrorProcessor.sfWriteErrorLog(er);
+            }
+            myconn.Close();
+            return result;
+
+        }
+
+        /// <summary>
+        /// 执行流得下载
+        /// </summary>
+        private string sfExecDownloadRemoteFile(string sfRemoteFileName)
+        {
+            return "";
+        }
+
+        /// <summary>
+        /// 将标准代码密级转换为整型数值
+        /// </summary>
+        private int sfExecGetSecurityLevel(string stringMJ)
+        {
+            int enSecurityLevel = 0;
+            switch (stringMJ.ToLower())
+            {
+                case "":
+                case "公开":
+                case "gk":
+                    enSecurityLevel = 0;
+                    break;
+                case "内部":
+                case "军内":
+                case "nb":
+                    enSecurityLevel = 1;
+                    break;
+                case "秘密":
+                case "mm":
+                    enSecurityLevel = 2;
+                    break;
+                case "机密":
+                case "jm":
+                    enSecurityLevel = 3;
+                    break;
+                case "绝密":
+                case "juem":
+                    enSecurityLevel = 4;
+                    break;
+                default:
+                    enSecurityLevel = 0;
+                    break;
+            }
+            return enSecurityLevel;
+        }
+
+
+        public string SfReadSqlDataReaderValue(System.Data.SqlClient.SqlDataReader myDR, string strFieldName)
+        {
+            string result;
+            if (myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            {
+                result = "";
+            }
+            else
+            {
+                result = (string)myDR[strFieldName];
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 根据定义的格式配置获取文件路径
+        /// </summary>
+        public string ExecResolverFormattedProfile(ref System.Data.SqlClient.SqlDataReader myDR, string formattedProfile)
+        {
+            string result = "";
+            try
+            {
+                formattedProfile = formattedProfile.Replace("＋", "+");
+                string src = formattedProfile;
+
+                string[] values = src.Split('+');
+                string tmpVal;
+                string newValue = "";
+                string tmpFld;
+
+                for (int j = values.GetLowerBound(0); j <= values.GetUpperBound(0); j++)
+                {
+                    tmpVal = values[j].Trim();
+                    if (tmpVal == "")
+                    {
+                        Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + formattedProfile);
+                    }
+                    //--提取字符串左侧的N位字符
+                    if (tmpVal.IndexOf("left(") + 1 == 1)
+                    {
+                        int intStart = tmpVal.IndexOf("{");
+                        int intEnd = tmpVal.IndexOf("}");
+                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                        }
+                        tmpFld = tmpVal.Substring(intStart + 1, intEnd - intStart - 1);
+                        intStart = tmpVal.IndexOf(",");
+                        intEnd = tmpVal.IndexOf(")");
+                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                        }
+                        int intLength = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+                        if (intLength <= 0)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + intLength);
+                        }
+                        if (SfReadSqlDataReaderValue(myDR, tmpFld) == "")
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
+                        }
+                        tmpVal = Microsoft.VisualBasic.Strings.Left(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intLength);
+
+                    }
+                    //--提取字符串右侧的N位字符
+                    if (tmpVal.IndexOf("right(") + 1 == 1)
+                    {
+                        int intStart = tmpVal.IndexOf("{");
+                        int intEnd = tmpVal.IndexOf("}");
+                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                        }
+                        tmpFld = tmpVal.Substring(intStart + 1, intEnd - intStart - 1);
+                        intStart = tmpVal.IndexOf(",");
+                        intEnd = tmpVal.IndexOf(")");
+                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                        }
+                        int intLength = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+                        if (intLength <= 0)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLength);
+                        }
+                        if (SfReadSqlDataReaderValue(myDR, tmpFld) == "")
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
+                        }
+                        tmpVal = Microsoft.VisualBasic.Strings.Right(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intLength);
+
+                    }
+                    //--提取字符串中间的N位字符
+                    if (tmpVal.IndexOf("mid(") + 1 == 1)
+                    {
+                        int intStart = tmpVal.IndexOf("{");
+                        int intEnd = tmpVal.IndexOf("}");
+                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                        }
+                        tmpFld = tmpVal.Substring(intStart + 1, intEnd - intStart - 1);
+                        if (SfReadSqlDataReaderValue(myDR, tmpFld) == "")
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
+                        }
+
+                        intStart = tmpVal.LastIndexOf(",");
+                        intEnd = tmpVal.LastIndexOf(")");
+                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                        }
+                        if (intStart > tmpVal.IndexOf(","))
+                        {
+                            int intLength = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+
+                            intStart = tmpVal.IndexOf(",");
+                            intEnd = tmpVal.LastIndexOf(",");
+                            int intStartIndex = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+
+                            if (intStartIndex <= 0 || intLength < 0)
+                            {
+                                Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + intLength);
+                            }
+                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intStartIndex, (int)intLength);
+                        }
+                        else
+                        {
+                            int intStartIndex = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intStartIndex);
+
+                        }
+                    }
+
+                    if (tmpVal.IndexOf("{") + 1 == 1)
+                    {
+                        tmpVal = tmpVal.Replace("{", "");
+                        tmpVal = tmpVal.Replace("}", "");
+                        tmpVal = SfReadSqlDataReaderValue(myDR, tmpVal);
+                    }
+                    if (tmpVal.IndexOf("\"") + 1 == 1)
+                    {
+                        tmpVal = tmpVal.Replace("\"", "");
+                    }
+                    newValue += tmpVal;
+                }
+                result = newValue;
+            }
+            catch (Exception erf)
+            {
+                ErrorProcessor.sfWriteErrorLog(erf);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 根据web文件路径获取文件路径
+        /// </summary>
+        /// <param name="formattedProfile">配置字符串</param>
+        public string ExecResolverWebPathProfile(ref System.Data.SqlClient.SqlDataReader myDR, string formattedProfile, string odlValue, string newValue)
+        {
+            string result = "";
+            try
+            {
+
+                //--目前仅配置为解析web路径文件，MLF文件还没想好是否能够使用
+                string variFailePath = this.ExecResolverFormattedProfile(ref myDR, formattedProfile);
+                System.Net.WebClient m_webcli = new System.Net.WebClient();
+                string content = m_webcli.DownloadString(new System.Uri(variFailePath));
+
+                content = System.Text.RegularExpressions.Regex.Match(content, "(?<=\\>).*(?=\\<)").Value;
+                if (System.IO.File.Exists(content))
+                {
+                    result = content;
+                }
+            }
+            catch (Exception err)
+            {
+                ErrorProcessor.sfWriteErrorLog(err);
+            }
+            return result;
+        }
+
+		private beginIndexEventEventHandler beginIndexEventEvent;
+
+		public event beginIndexEventEventHandler beginIndexEvent
+		{
+			add { beginIndexEventEvent += value; }
+			remove { beginIndexEventEvent -= value; }
+		}
+
+		public delegate void beginIndexEventEventHandler();
+
+		private updateIndexEventEventHandler updateIndexEventEvent;
+
+		public event updateIndexEventEventHandler updateIndexEvent
+		{
+			add { updateIndexEventEvent += value; }
+			remove { updateIndexEventEvent -= value; }
+		}
+
+		public delegate void updateIndexEventEventHandler(int intTotal, int intSuccess, int intFailure);
+
+		private endIndexEventEventHandler endIndexEventEvent;
+
+		public event endIndexEventEventHandler endIndexEvent
+		{
+			add { endIndexEventEvent += value; }
+			remove { endIndexEventEvent -= value; }
+		}
+
+		public delegate void endIndexEventEventHandler(string reportInfo, string lastIndexInfo);
+
+		public Lingo.DistributedServer lingoServer;
+
+		public CoreEx.Entity.TableInfo lingoTable;
+
+		public int pID;
+
+		public Dictionary<string, LingoFieldInfo> fieldDictionary;
+
+		public int intTotal;
+
+		public string lastIndexInfo;
+
+		/// <summary>
+		/// 执行全文检索数据库的索引
+		/// </summary>
+		public void ExecIndexData()
+		{
+			try
+			{
+				if ((this.beginIndexEventEvent != null))
+				{
+					this.beginIndexEventEvent();
+				}
+
+				if ((this.ValidConnection() == ""))
+				{
+                    DistributedFramework.IComputeUnit lingDisp = this.lingoServer.GetDistributedServer();
+                    DistributedFramework.Records lingRs = new DistributedFramework.Records();
+					string[] Source_Fields = new string[(this.lingoTable.Fields.Count)];
+
+					int tmpi;
+					for (tmpi = 0; (tmpi <= (this.lingoTable.Fields.Count - 1)); tmpi++)
+					{
+						Source_Fields[tmpi] = this.lingoTable.Fields[tmpi].Name;
+					}
+
+					lingRs.FieldNames = Source_Fields;
+					string[][] tmpt9 = new string[1][];
+					string[] tmpt10 = new string[(this.lingoTable.Fields.Count)];
+					lingRs.Values = tmpt9;
+					lingRs.Values[0] = tmpt10;
+
+					Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
+					int num = 0;
+					foreach (CoreEx.Entity.FieldInfo f in this.lingoTable.Fields)
+					{
+						vFieldDictionary.Add(f.Name, num);
+						num++;
+					}
+
+					string strSQL;
+					if ((this.lastIndexInfo == ""))
+					{
+						strSQL = ("SELECT * FROM " + this.Source_RecordSet);
+					}
+					else
+					{
+						strSQL = ((("SELECT * FROM " + this.Source_RecordSet) + " WHERE ") + this.lastIndexInfo);
+					}
+
+					int intSuccessCount = 0;
+					int intFailCount = 0;
+					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+					while (myDR.Read())
+					{
+						string reportInfo = this.ExecIndexSingleData(lingDisp, lingRs, ref myDR, vFieldDictionary, this.lingoTable.Name);
+						if ((reportInfo != ""))
+						{
+							if ((this.raiseErrorInfoEvent != null))
+							{
+								this.raiseErrorInfoEvent(reportInfo);
+							}
+
+							intFailCount++;
+							if ((intFailCount == 10))
+							{
+								if ((this.endIndexEventEvent != null))
+									this.endIndexEventEvent("检测到连续错误，索引操作被自动终止。", this.lastIndexInfo);
+							}
+						}
+						else
+						{
+							intSuccessCount++;
+						}
+
+						if ((this.updateIndexEventEvent != null))
+							this.updateIndexEventEvent(this.intTotal, intSuccessCount, intFailCount);
+
+						this.lastIndexInfo = (this.Source_IdField + (">" + StrHelper.sfGetSqlString(myDR[this.Source_IdField].ToString())));
+					}
+
+					myDR.Close();
+
+					//--调用压缩操作，数据量较小时跳过压缩可以提高索引效率，如果不压缩则数据库占用空间很大，检索效率下降
+					lingDisp.Compact(this.lingoTable.Name);
+					if ((this.endIndexEventEvent != null))
+						this.endIndexEventEvent((((((("共索引数据" + this.intTotal) + "条，成功") + intSuccessCount) + "条，失败") + intFailCount) + "条。"), this.lastIndexInfo);
+				}
+				else
+				{
+					if ((this.endIndexEventEvent != null))
+						this.endIndexEventEvent("连接数据源失败，索引操作无法进行。", this.lastIndexInfo);
+				}
+			}
+			catch (Exception er)
+			{
+				if ((this.raiseErrorInfoEvent != null))
+				{
+					this.raiseErrorInfoEvent(er.Message);
+				}
+
+				if ((this.endIndexEventEvent != null))
+					this.endIndexEventEvent(("执行异常，错误描述：" + er.Message), this.lastIndexInfo);
+			}
+		}
+
+		private string ExecIndexSingleData(IComputeUnit dispatcher, Records lingRs, ref SqlDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
+		{
+			string result = "";
+			try
+			{
+				int numi;
+				for (numi = 1; (numi <= (lingRs.Values[0].Length - 1)); numi++)
+				{
+					lingRs.Values[0][numi] = "";
+				}
+
+				lingRs.Values[0][0] = this.pID.ToString();
+				int icolIndex = 0;
+				string value = "";
+				foreach (KeyValuePair<string, LingoFieldInfo> fieldKeyValue in this.fieldDictionary)
+				{
+					if ((fieldKeyValue.Value.VirtualField.Trim() != ""))
+					{
+						icolIndex = vFieldDictionary[fieldKeyValue.Value.VirtualField];
+						value = System.Text.RegularExpressions.Regex.Replace(StrHelper.sfGetFieldValue(reader, fieldKeyValue.Key).Trim(), "[&#]", "");
+						lingRs.Values[0][icolIndex] = (((lingRs.Values[0][icolIndex] == "")
+						? value
+						: (lingRs.Values[0][icolIndex] + (" " + value))));
+					}
+				}
+
+				dispatcher.Index(vTableName, lingRs);
+			}
+			catch (Exception erFu)
+			{
+				result = erFu.Message;
+				result = erFu.Message;
+			}
+
+			return result;
+		}
+
+		/// <summary>
+		/// 获取指定条件下的记录数量
+		/// </summary>
+		/// <returns>返回表中的记录数量值</returns>
+		public int ExecCalcUnIndex(string lastIndexInfo)
+		{
+			int result = 0;
+			try
+			{
+				if ((this.ValidConnection() == ""))
+				{
+					string strSQL;
+					if ((lastIndexInfo == ""))
+					{
+						strSQL = ("SELECT COUNT(*) FROM [" + (this.Source_RecordSet.Replace("'", "''") + "]"));
+					}
+					else
+					{
+						strSQL = ((("SELECT COUNT(*) FROM [" + (this.Source_RecordSet.Replace("'", "''") + "] WHERE ")) + lastIndexInfo));
+					}
+
+					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+					if (myDR.Read())
+					{
+						result = ((int)(myDR[0]));
+					}
+
+					myDR.Close();
+				}
+			}
+			catch (Exception erc)
+			{
+				ErrorProcessor.sfWriteErrorLog(erc);
+			}
+
+			return result;
+		}
+    }
+}

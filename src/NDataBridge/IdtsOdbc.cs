@@ -1,0 +1,1445 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data;
+using System.Data.Odbc;
+using System.Data.SqlClient;
+using System.IO;
+using Microsoft.VisualBasic;
+using System.Security.Cryptography;
+using System.Net;
+using System.Text.RegularExpressions;
+using CoreEx.Entity;
+using DistributedFramework;
+using CalvaZa.Common;
+using CalvaZa.Lingo;
+
+namespace CalvaZa.NDataBridge
+{
+    /// <summary>
+    /// Imports ODBC rows into the target database, one transaction per record, and reports progress
+    /// through the events below.
+    /// </summary>
+    public class IdtsOdbc : DataBridge
+    {
+         #region ODBC扩展用户定义数据类型
+        /// <summary>
+        /// These type names are declared in this class but not read in the code shown here.
+        /// </summary>
+        private const string ODBCType_ANSIString = "System.AnsiString";
+        private const string ODBCType_AnsiStringFixedLength = "System.AnsiStringFixedLength";
+        private const string ODBCType_Byte = "System.Byte";
+        private const string ODBCType_ByteArray = "System.Byte[]";
+        private const string ODBCType_Binary = "System.Binary";
+        private const string ODBCType_Boolean = "System.Boolean";
+        private const string ODBCType_Currency = "System.Currency";
+        private const string ODBCType_Decimal = "System.Decimal";
+        private const string ODBCType_Double = "System.Double";
+        private const string ODBCType_Date = "System.Date";
+        private const string ODBCType_DateTime = "System.DateTime";
+        private const string ODBCType_Guid = "System.Guid";
+        private const string ODBCType_Int64 = "System.Int64";
+        private const string ODBCType_Int32 = "System.Int32";
+        private const string ODBCType_Int16 = "System.Int16";
+        private const string ODBCType_Object = "System.Object";
+        private const string ODBCType_SByte = "System.SByte";
+        private const string ODBCType_Single = "System.Single";
+        private const string ODBCType_String = "System.String";
+        private const string ODBCType_StringFixedLength = "System.StringFixedLength";
+        private const string ODBCType_Time = "System.Time";
+        private const string ODBCType_UInt16 = "System.UInt16";
+        private const string ODBCType_UInt32 = "System.UInt32";
+        private const string ODBCType_UInt64 = "System.UInt64";
+        private const string ODBCType_VarNumeric = "System.VarNumeric";
+        #endregion
+
+        #region 定义Odbc事件类型
+        public delegate void raiseErrorInfoEventHandler(string strErrorInfo);
+        /// <summary>
+        /// 触发错误信息
+        /// </summary>
+        private raiseErrorInfoEventHandler raiseErrorInfoEvent;
+
+        /// <summary>
+        /// 触发错误信息
+        /// </summary>
+        public event raiseErrorInfoEventHandler raiseErrorInfo
+        {
+            add
+            {
+                // The delegate is combined by hand. Events are raised by testing this field for
+                // null and invoking it directly.
+                raiseErrorInfoEvent = (raiseErrorInfoEventHandler)System.Delegate.Combine(raiseErrorInfoEvent, value);
+            }
+            remove
+            {
+                raiseErrorInfoEvent = (raiseErrorInfoEventHandler)System.Delegate.Remove(raiseErrorInfoEvent, value);
+            }
+        }
+
+        public delegate void finishTransOneEventHandler(int intTotal, int intSuccess, int intFailure, string strRecTitle);
+        /// <summary>
+        /// 完成一条记录的转换
+        /// </summary>
+        private finishTransOneEventHandler finishTransOneEvent;
+
+        /// <summary>
+        /// 完成一条记录的转换
+        /// </summary>
+        public event finishTransOneEventHandler finishTransOne
+        {
+            add
+            {
+                finishTransOneEvent = (finishTransOneEventHandler)System.Delegate.Combine(finishTransOneEvent, value);
+            }
+            remove
+            {
+                finishTransOneEvent = (finishTransOneEventHandler)System.Delegate.Remove(finishTransOneEvent, value);
+            }
+        }
+
+        public delegate void finishTransAllEventHandler(string reportInfo);
+        /// <summary>
+        /// 完成整个任务
+        /// </summary>
+        private finishTransAllEventHandler finishTransAllEvent;
+
+        /// <summary>
+        /// 完成整个任务
+        /// </summary>
+        public event finishTransAllEventHandler finishTransAll
+        {
+            add
+            {
+                finishTransAllEvent = (finishTransAllEventHandler)System.Delegate.Combine(finishTransAllEvent, value);
+            }
+            remove
+            {
+                finishTransAllEvent = (finishTransAllEventHandler)System.Delegate.Remove(finishTransAllEvent, value);
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// 资源类，IdtsOdbc 类的默认构造方法
+        /// </summary>
+        public IdtsOdbc()
+        {
+        }
+
+        /// <summary>
+        /// 资源类，DataBridge 类用于复制的构造方法
+        /// </summary>
+        /// <param name="objIdts">DataBridge类型对象，将被复制使用</param>
+        public IdtsOdbc(DataBridge objIdts)
+        {
+            // The ODBC source type is fixed at 3. Every other setting is copied from the given
+            // bridge, and FieldMapping is shared, not cloned.
+            this.Source_DataType = 3; //源数据类型
+            this.Target_ConnectionString = objIdts.Target_ConnectionString;   //目标数据库连接字符串
+            this.Target_DatabaseCode = objIdts.Target_DatabaseCode;   //目标库名
+            this.Target_TitleField = objIdts.Target_TitleField;    //目标标题字段
+            this.Source_HostDsnService = objIdts.Source_HostDsnService;  //主机服务名(DSN)
+            this.Source_IntegratedSecurity = objIdts.Source_IntegratedSecurity; //是否集成数据库身份验证
+            this.Source_Account = objIdts.Source_Account; //用户名
+            this.Source_Password = objIdts.Source_Password;  //口令
+            this.Source_ConnectionString = objIdts.Source_ConnectionString;  //连接字符串
+            this.Source_Database = objIdts.Source_Database;  //源库
+            this.Source_RecordSet = objIdts.Source_RecordSet; //表
+            this.Source_QueryExp = objIdts.Source_QueryExp; //SQL过滤条件
+            this.Source_objFile_FetchMode = objIdts.Source_objFile_FetchMode; //采集对象文件的方式
+            this.Source_objFileProfile = objIdts.Source_objFileProfile; //对象文件路径
+            this.Source_objFileFlag = objIdts.Source_objFileFlag;//文件路径类型
+            this.Source_TitleField = objIdts.Source_TitleField;//标题字段
+            this.Source_IdField = objIdts.Source_IdField;//ID字段
+            this.Source_SecurityField = objIdts.Source_SecurityField;//密级字段
+            this.blnCheckRepeatByMD5 = objIdts.blnCheckRepeatByMD5; //MD5查重
+            this.blnCheckRepeatByFileName = objIdts.blnCheckRepeatByFileName;// 查重是否判断文件名
+            this.blnIgnorePureXml = objIdts.blnIgnorePureXml; //忽略无对象文件的记录导入
+            this.blnSetRec2Audited = objIdts.blnSetRec2Audited; //是否设置为已审核
+            // The mapping table needs SourceField and TargetField columns. Both the import and the
+            // split detection read them.
+            this.FieldMapping = objIdts.FieldMapping;  //源库 RecordSet 字段列表
+        }
+
+        #region 连接到源数据表
+        /// <summary>
+        /// 连接到指定的ODBC数据源
+        /// </summary>
+        /// <returns>错误信息，连接成功返回空字符串</returns>
+        public override string ValidConnection()
+        {
+            string strResult = "";
+            try
+            {
+                // The DSN form is rebuilt on every call. It is stored only after Open succeeds, so
+                // a failed attempt keeps the previous connection string.
+                string connectionString = "DSN=" + Source_HostDsnService + ";";
+
+                if (Source_IntegratedSecurity)
+                {
+                    connectionString = connectionString + "Trusted_Connection=yes;";
+                }
+                else
+                {
+                    // An empty account or password is left out rather than sent as an empty UID or
+                    // PWD.
+                    if (Source_Account != "")
+                    {
+                        connectionString = connectionString + "UID=" + Source_Account + ";";
+
+                    }
+                    if (Source_Password != "")
+                    {
+                        connectionString = connectionString + "PWD=" + Source_Password + ";";
+                    }
+                }
+                OdbcConnection cn = new OdbcConnection(connectionString);
+                cn.Open();
+                Source_ConnectionString = connectionString; //* 保存连接字符串
+                cn.Close();
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                strResult = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            // This returns "" on success. Callers test for "" before using
+            // Source_ConnectionString.
+            return strResult;
+        }
+        #endregion
+
+        /// <summary>
+        /// 资源类，获取数据库列表 GetDatabaseList
+        /// </summary>
+        /// <returns>Collection类型变量</returns>
+        public override Microsoft.VisualBasic.Collection GetDatabaseList()
+        {
+            Microsoft.VisualBasic.Collection cltResult = null;
+            try
+            {
+                //从注册表中读取数据源名称
+                Microsoft.VisualBasic.Collection cltDatabase = new Microsoft.VisualBasic.Collection();
+                string str;
+                Microsoft.Win32.RegistryKey reg;
+                string strRegKey;
+                string[] arrValue;
+
+                reg = Microsoft.Win32.Registry.LocalMachine;
+                // Machine and user DSNs are read in turn. The value names under this key are the
+                // DSN names. A name defined in both places is added twice.
+                strRegKey = "SOFTWARE\\\\ODBC\\\\ODBC.INI\\\\ODBC Data Sources";
+                Microsoft.Win32.RegistryKey regodbcds = reg.OpenSubKey(strRegKey);
+                // When a key is missing, OpenSubKey returns null and this call throws. The catch
+                // block then returns null, not a partial list.
+                arrValue = regodbcds.GetValueNames();
+                foreach (string tempLoopVar_str in arrValue)
+                {
+                    str = tempLoopVar_str;
+                    cltDatabase.Add(str);
+                }
+                //关闭目前已经打开的 KeyValue
+                regodbcds.Close();
+                reg.Close();
+
+                reg = Microsoft.Win32.Registry.CurrentUser;
+                strRegKey = "SOFTWARE\\\\ODBC\\\\ODBC.INI\\\\ODBC Data Sources";
+                Microsoft.Win32.RegistryKey regodbcds1 = reg.OpenSubKey(strRegKey);
+                arrValue = regodbcds1.GetValueNames();
+                foreach (string tempLoopVar_str in arrValue)
+                {
+                    str = tempLoopVar_str;
+                    cltDatabase.Add(str);
+                }
+                //关闭目前已经打开的 KeyValue
+                regodbcds1.Close();
+                reg.Close();
+
+                cltResult = cltDatabase;
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            return cltResult;
+        }
+
+        /// <summary>
+        /// 资源类，获取记录集列表 GetRecordSetList
+        /// </summary>
+        /// <returns>Collection类型变量</returns>
+        public override Microsoft.VisualBasic.Collection GetRecordSetList()
+        {
+            Microsoft.VisualBasic.Collection cltResult = null;
+            try
+            {
+                if (ValidConnection() == "")
+                {
+                    Microsoft.VisualBasic.Collection cltOdbcDataList = new Microsoft.VisualBasic.Collection();
+
+                    //连接到ODBC数据源
+                    OdbcConnection objConnection = new OdbcConnection(Source_ConnectionString);
+                    objConnection.Open();
+                    DataTable dta;
+                    // The schema filter depends on the ODBC driver DLL. SQL Server drivers list
+                    // only dbo views, the Access/Jet driver skips system tables, and the rest list
+                    // everything.
+                    switch (objConnection.Driver.ToLower())
+                    {
+                        case "sqlsrv32.dll":
+                        case "sqlncli.dll":
+                            dta = objConnection.GetSchema("Tables");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            dta = objConnection.GetSchema("Views");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                if (dr["TABLE_SCHEM"].ToString() == "dbo")
+                                {
+                                    cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                }
+                            }
+                            break;
+                        case "odbcjt32.dll":
+                            dta = objConnection.GetSchema("Tables");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                if (dr["TABLE_TYPE"].ToString() != "SYSTEM TABLE")
+                                {
+                                    cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                }
+                            }
+                            dta = objConnection.GetSchema("Views");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            break;
+                        case "vfpodbc.dll":
+                            dta = objConnection.GetSchema("Tables");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            dta = objConnection.GetSchema("Views");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            break;
+                        case "msorcl32.dll":
+                            dta = objConnection.GetSchema("Tables");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            dta = objConnection.GetSchema("Views");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            break;
+                        default:
+                            dta = objConnection.GetSchema("Tables");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            dta = objConnection.GetSchema("Views");
+                            foreach (DataRow dr in dta.Rows)
+                            {
+                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                            }
+                            break;
+                    }
+
+                    cltResult = cltOdbcDataList;
+
+                    objConnection.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            return cltResult;
+        }
+
+        /// <summary>
+        /// 资源类，获取字段列表 GetFieldList
+        /// </summary>
+        /// <returns>Collection类型变量</returns>
+        public override Microsoft.VisualBasic.Collection GetFieldList()
+        {
+            Microsoft.VisualBasic.Collection cltResult = null;
+            try
+            {
+                if (ValidConnection() == "")
+                {
+                    Microsoft.VisualBasic.Collection cltOdbcDataList = new Microsoft.VisualBasic.Collection();//*返回此集合
+
+                    //连接到ODBC数据源
+                    OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
+                    Conn.Open();
+
+                    string sqlQuery;
+                    if (Source_QueryExp == "")
+                    {
+                        sqlQuery = "SELECT * FROM " + Source_RecordSet; //*生成查询语句
+                    }
+                    else
+                    {
+                        sqlQuery = Source_QueryExp; //* 取SQL过滤条件的值
+                    }
+
+                    // Adding a false condition returns only the column metadata, with no rows. The
+                    // test looks for " where " after position 0, in lower case.
+                    if (sqlQuery.ToLower().IndexOf(" where ") > 0)
+                    {
+                        // A query whose WHERE ends in an OR clause without parentheses would still
+                        // return rows here, because AND binds tighter. Only the column names are
+                        // used.
+                        sqlQuery = sqlQuery + " AND 1<>1";
+                    }
+                    else
+                    {
+                        sqlQuery = sqlQuery + " WHERE 1<>1";
+                    }
+
+                    OdbcCommand Cmd = new OdbcCommand(sqlQuery, Conn);
+
+                    OdbcDataReader odr = Cmd.ExecuteReader();
+                    // FieldCount - 1 is the last ordinal, so every column is listed.
+                    for (int i = 0; i <= odr.FieldCount - 1; i++)
+                    {
+                        cltOdbcDataList.Add(odr.GetName(i));
+                    }
+                    odr.Close();
+                    Conn.Close();
+                    cltResult = cltOdbcDataList;
+                }
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            return cltResult;
+        }
+
+        /// <summary>
+        /// 资源类，获取指定字段的类型信息
+        /// </summary>
+        /// <param name="fldName">字段名</param>
+        /// <returns>LingoFieldInfo类型变量</returns>
+        public override LingoFieldInfo GetFieldInfo(string fldName)
+        {
+            LingoFieldInfo objResult = null;
+            return objResult;
+        }
+
+        /// <summary>
+        /// 资源类，验证 ODBC 指定的 SQL 语句有效性
+        /// </summary>
+        /// <returns>整型变量</returns>
+        /// <remarks>0 不存在 -1 出错 1 存在</remarks>
+        public override int ValidSqlExp()
+        {
+            // Returns -1 when the connection fails or the query throws, 1 when at least one row
+            // comes back, and 0 when none do.
+            int intResult = -1;
+            try
+            {
+                if (ValidConnection() == "")
+                {
+                    OdbcConnection Conn = new OdbcConnection(this.Source_ConnectionString);
+                    Conn.Open();
+
+                    //检查过滤条件SQL 有效性
+                    string strExecSql;
+                    if (this.Source_QueryExp == "")
+                    {
+                        strExecSql = "SELECT * FROM " + this.Source_RecordSet; //*生成查询语句
+                    }
+                    else
+                    {
+                        strExecSql = this.Source_QueryExp; //* 取SQL过滤条件的值
+                    }
+
+                    OdbcCommand Cmd = new OdbcCommand(strExecSql, Conn);
+                    OdbcDataReader odr = Cmd.ExecuteReader();
+
+                    if (odr.Read())
+                    {
+                        intResult = 1;
+                    }
+                    else
+                    {
+                        intResult = 0;
+                    }
+                    odr.Close();
+                    Conn.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+
+            return intResult;
+        }
+
+        /// <summary>
+        /// 执行预览
+        /// </summary>
+        /// <returns>取得数据源</returns>
+        public override DataTable ExecPreview()
+        {
+            DataTable objResult = null;
+            try
+            {
+                if (ValidConnection() == "")
+                {
+                    OdbcConnection Conn = new OdbcConnection(this.Source_ConnectionString);
+                    Conn.Open();
+
+                    string strQuerySql;
+                    if (this.Source_QueryExp == "")
+                    {
+                        strQuerySql = "SELECT * FROM " + this.Source_RecordSet; //*生成查询语句
+                    }
+                    else
+                    {
+                        strQuerySql = this.Source_QueryExp; //* 取SQL过滤条件的值
+                    }
+
+                    //执行预览
+                    DataTable objDataTable = new DataTable();
+                    OdbcDataAdapter odda = new OdbcDataAdapter(strQuerySql, Conn);
+                    // Fill loads every row that the query returns.
+                    odda.Fill(objDataTable);
+
+                    objResult = objDataTable;
+
+                    Conn.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            return objResult;
+        }
+
+        /// <summary>
+        /// 功能：执行导入
+        /// </summary>
+        public void ExecIDts()
+        {
+            try
+            {
+                //* RecordSet 全部字段列表
+                DataView dv = new DataView(FieldMapping);
+
+                //* 标记需要拆分的字段
+                //*视图需要拆分的字段
+                string sqlString = "SELECT Field FROM [" + Target_DatabaseCode.Replace("]", "]]") +
+                    "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
+                SqlDataReader dr = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sqlString);
+
+                // The list starts and ends with '#', so each source field can be matched as
+                // "#name#". For example, two split fields A and B give "#A#B#".
+                string multivalueFields = "#";
+                while (dr.Read())
+                {
+                    // Only target fields with DataType=2 and an empty or Chinese language value
+                    // are looked up. The first mapping row for each supplies the source field to
+                    // split.
+                    dv.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(dr.GetValue(0).ToString());
+                    if (dv.Count > 0)
+                    {
+                        multivalueFields = multivalueFields + dv[0]["SourceField"] + "#";
+                    }
+                }
+                dr.Close();
+
+
+                int intSucess = 0;
+                int intFailure = 0;
+                int recordCount = 0;
+
+                //* 连接数据源数据库
+                ValidConnection();
+                string strExecSql;
+                if (Source_QueryExp == "")
+                {
+                    strExecSql = "SELECT * FROM " + Source_RecordSet; //*生成查询语句
+                }
+                else
+                {
+                    strExecSql = Source_QueryExp; //* 取SQL过滤条件的值
+                }
+
+                OdbcConnection SCon = new OdbcConnection(this.Source_ConnectionString);
+                SCon.Open();
+                OdbcDataAdapter ODA = new OdbcDataAdapter(strExecSql, SCon);
+                //* 1 计算记录总数
+                DataTable ODBCDataTable = new DataTable();
+                ODA.Fill(ODBCDataTable);
+                // The query runs once to fill a table only for its count, then runs again for the
+                // import. Rows that change between the two runs make the total differ from the
+                // rows processed.
+                recordCount = ODBCDataTable.Rows.Count;
+                ODBCDataTable.Dispose();
+
+                //* 2 逐条导入记录
+                OdbcCommand SCmd = new OdbcCommand(strExecSql, SCon);
+                SCmd.CommandText = strExecSql;
+                OdbcDataReader SOdr = SCmd.ExecuteReader();
+                while (SOdr.Read())
+                {
+                    //* 取标题字段信息
+                    if (SfReadOdbcDataReaderValue(SOdr, Source_TitleField) == "")
+                    {
+                        intFailure = intFailure + 1;
+                        if (raiseErrorInfoEvent != null)
+                        {
+                            // The ordinal number counts the records read so far, including this
+                            // one.
+                            raiseErrorInfoEvent("第" + (intSucess + intFailure).ToString() + "条记录没有标题，程序拒绝导入！");
+                        }
+                    }
+                    else
+                    {
+                        #region /* 记录导入处理 */
+                        string strMsgInfo;
+                        // The reader is passed by ref, but only its current row is read. The loop
+                        // keeps control of Read.
+                        strMsgInfo = ExecSingleIdts(ref SOdr, multivalueFields);
+                        if (strMsgInfo == "")
+                        {
+                            intSucess = intSucess + 1;
+                        }
+                        else
+                        {
+                            intFailure = intFailure + 1;
+                            if (raiseErrorInfoEvent != null)
+                            {
+                                // The title is read again from the same row, so the message still
+                                // shows it after a failure.
+                                raiseErrorInfoEvent("『" + SfReadOdbcDataReaderValue(SOdr, Source_TitleField) + "』\r\n" + strMsgInfo);
+                            }
+                        }
+                        #endregion
+                        if (finishTransOneEvent != null)
+                        {
+                            // The reported total is the precounted row count, while success and
+                            // failure counts grow as records are read.
+                            finishTransOneEvent(recordCount, intSucess, intFailure, SfReadOdbcDataReaderValue(SOdr, Source_TitleField));
+                        }
+                    }
+                } //* End While
+                SOdr.Close();
+                SCon.Close();
+
+                //* 3 导入完毕，返回导入报告信息
+                if (finishTransAllEvent != null)
+                {
+                    finishTransAllEvent("本次操作共处理记录" + (intSucess + intFailure).ToString() + "条，其中成功" + intSucess +
+                        "条，失败" + intFailure + "条，详细错误信息请查看执行日志。");
+                }
+            }
+            catch (Exception ex)
+            {
+                if (raiseErrorInfoEvent != null)
+                {
+                    // Any exception outside a single record's import stops the whole run. The
+                    // counts so far are not reported.
+                    raiseErrorInfoEvent(ex.StackTrace + "\r\n" + ex.Message);
+                }
+
+                if (finishTransAllEvent != null)
+                {
+                    finishTransAllEvent("本次操作被异常中止，详细错误信息请查看执行日志。");
+                }
+                //* 写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+
+        }
+
+        /// <summary>
+        /// 单条记录导入
+        /// </summary>
+        /// <param name="reader">ODBC数据阅读器</param>
+        /// <param name="multivalueFields">拆分字段集合，用"#"分隔字符串</param>
+        /// <returns>返回导入信息，导入成功返回长度为0的字符串</returns>
+        private string ExecSingleIdts(ref OdbcDataReader reader, string multivalueFields)
+        {
+            // This returns "" on success. Otherwise it returns the message of the exception that
+            // rolled back the transaction.
+            string returnMsg = "";
+
+            //* 连接目标数据源（SQLServer 数据库及表）
+            SqlConnection Conn = new SqlConnection(Target_ConnectionString);
+            Conn.Open();
+            Conn.ChangeDatabase(Target_DatabaseCode);
+            SqlCommand Cmd = Conn.CreateCommand();
+            // All inserts for one source record share this transaction. Any exception below rolls
+            // back the main row and its file rows together, so no record is left half imported.
+            SqlTransaction trans = Conn.BeginTransaction("SampleTransaction");
+            Cmd.Connection = Conn;
+            Cmd.Transaction = trans;
+            // Ten minutes per command, since file contents are written to the target in a single
+            // update.
+            Cmd.CommandTimeout = 600;
+
+            int intPoint1 = 0;
+            int intPoint2 = 0;
+            int intPoint3 = 0;
+            int intPoint4 = 0;
+            DateTime dtStart = DateTime.Now;
+
+            try
+            {
+                #region 文献主表
+                //* 创建主表记录
+                string strSQL = "INSERT INTO MDLS_Literature_Metadata(" + Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
+                Cmd.CommandText = strSQL;
+                SqlDataReader drTemp = Cmd.ExecuteReader();
+                drTemp.Read();
+                // A cast from @@IDENTITY to int is needed because the reader would otherwise
+                // return a decimal, and the unboxing cast to int would throw.
+                int newRecId = (int)drTemp[0];
+                drTemp.Close();
+
+                //* 创建主表数据表对象
+                DataTable dataTable = new DataTable();
+                // Reading the new row back gives a one-row table. SqlCommandBuilder derives the
+                // UPDATE from this SELECT, so the table has to keep SYSID as its key.
+                Cmd.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + newRecId;
+                SqlDataAdapter SqlDA = new SqlDataAdapter(Cmd);
+                SqlCommandBuilder sb = new SqlCommandBuilder(SqlDA);
+                SqlDA.Fill(dataTable);
+
+                DataRow curRow = dataTable.Rows[0];
+                char[] splitChar = { ' ' };
+                //*根据字段对应表,填充目的字段值
+                foreach (DataRow drSatisMapping in FieldMapping.Rows)
+                {
+                    // An error in one mapped field is only logged. The record is still imported,
+                    // with that target column left empty.
+                    try
+                    {
+                        string strFldValue = SfReadOdbcDataReaderValue(reader, drSatisMapping["SourceField"].ToString());
+
+                        //* 特殊字符替换
+                        strFldValue = strFldValue.Replace("#xD;", "\r");
+                        strFldValue = strFldValue.Replace("#xA;", "\n");
+                        strFldValue = strFldValue.Replace("\0", "");
+
+                        // A field is split only when its source name appears between two '#' marks
+                        // in multivalueFields, so a name that is a substring of another name does
+                        // not match by accident.
+                        if (multivalueFields.IndexOf("#" + drSatisMapping["SourceField"].ToString() + "#") >= 0)
+                        {
+                            // The order matters: slashes and full-width spaces become plain
+                            // spaces, and the full-width and ASCII commas, the full-width
+                            // semicolon and the enumeration comma all become ';', before the space
+                            // test below.
+                            strFldValue = strFldValue.Replace("/", " ");
+                            strFldValue = strFldValue.Replace("　", " ");
+                            strFldValue = strFldValue.Replace("；", ";");
+                            strFldValue = strFldValue.Replace("，", ";");
+                            strFldValue = strFldValue.Replace(",", ";");
+                            strFldValue = strFldValue.Replace("、", ";");
+                            // Spaces become separators only when no ';' survives the replacements
+                            // above and the trimmed value has an inner space. For example "a b c"
+                            // becomes "a;b;c", while "a b;c" is left as it is.
+                            if (strFldValue.Trim().IndexOf(" ") > 0 && strFldValue.IndexOf(";") < 0)
+                            {
+                                string[] keywordArr = strFldValue.Split(splitChar, StringSplitOptions.RemoveEmptyEntries);
+                                strFldValue = "";
+                                foreach (string s in keywordArr)
+                                {
+                                    strFldValue = strFldValue == "" ? s : strFldValue + ";" + s;
+                                }
+                            }
+                        }
+                        // The mapping column is read here as "targetField", while the split lookup
+                        // filters on "TargetField". DataTable column names match
+                        // case-insensitively when only one column has that name.
+                        curRow[drSatisMapping["targetField"].ToString()] = strFldValue;
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorProcessor.sfWriteErrorLog(ex);
+                    }
+                }
+
+                //设置密级字段
+                int stringMJValue = 0;
+                if (Source_SecurityField != "")
+                {
+                    try
+                    {
+                        string strMJ = reader[Source_SecurityField].ToString();
+
+                        //*取得密级字串对应字段值
+                        stringMJValue = sfExecGetSecurityLevel(strMJ);
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorProcessor.sfWriteErrorLog(ex);
+                    }
+                }
+                // This level is always written, even when no security field is configured.
+                curRow["SYS_Security_Level"] = stringMJValue;
+                if (blnSetRec2Audited)
+                {
+                    // When the option is off, SYS_Check_State keeps whatever default the new row
+                    // got from the database.
+                    curRow["SYS_Check_State"] = 2;
+                }
+                SqlDA.Update(dataTable);
+
+                //* 记录点1
+                intPoint1 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+
+                //* 数据导入
+                //* 1 主表
+                int record_ID = (int)dataTable.Rows[0]["SYSID"];
+                string Record_ID = (string)dataTable.Rows[0]["SYS_MetaID"];
+                #endregion
+                #region 全文暂存
+                string strFullText = "";
+                // Fetch modes 1 to 4 resolve the object file path from the format profile. Any
+                // other mode leaves the path empty, so no file is attached.
+                if (Source_DataType != 4)
+                {
+                    switch (this.Source_objFile_FetchMode)
+                    {
+                        case 1:
+                        case 2:
+                        case 3:
+                        case 4:
+                            //* 取得对象文件路径
+                            strFullText = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
+                            break;
+                        default:
+                            break;
+                    }
+                }
+                //* 记录点2
+                intPoint2 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+                #endregion
+                #region 全文资料
+                //* 创建初始化变量
+                string FileType = "T";
+                string fileFormat = "";
+                string MD5 = "";
+                int FileTotalSize = 0;
+                int ReadOnline = 0;
+                int ContentType = 0;
+                string fileName = "";
+                // Modes 3 and 4 store only a link to the file. The other modes read the file and
+                // store its bytes.
+                if (this.Source_objFile_FetchMode == 4 || this.Source_objFile_FetchMode == 3)
+                {
+                    //*判断是否指定 URL 格式的对象文件路径
+                    if (strFullText != "")
+                    {
+                        // Mode 4 links to a URL without checking that it exists. Mode 3 links only
+                        // if the local file is present.
+                        bool blnIgnoreCheck = true;
+                        if (this.Source_objFile_FetchMode == 3)
+                        {
+                            blnIgnoreCheck = File.Exists(strFullText);
+                        }
+
+                        if (blnIgnoreCheck)
+                        {
+                            ContentType = 1;
+                            //* 生成附件文件的访问 URL
+                            string fileSrcPath = strFullText.Replace("\\", "/");  //替换下路径的，不然的话直接复制会被替换掉
+                            // With no '.' in the path, LastIndexOf returns -1 and the whole path
+                            // becomes the format.
+                            fileFormat = fileSrcPath.Substring(fileSrcPath.LastIndexOf(".") + 1);
+                            fileName = fileSrcPath.Substring(fileSrcPath.LastIndexOf("/") + 1);
+                            dataTable = new DataTable();
+                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
+                            Cmd.CommandText = strSQL;
+                            SqlDataReader dr = Cmd.ExecuteReader();
+                            dr.Read();
+                            int intNewRecFileId = (int)dr[0];
+                            dr.Close();
+                            Cmd.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
+                            SqlDA.SelectCommand = Cmd;
+                            sb = new SqlCommandBuilder(SqlDA);
+                            SqlDA.Fill(dataTable);
+                            SqlDA = new SqlDataAdapter(Cmd);
+                            sb = new SqlCommandBuilder(SqlDA);
+                            SqlDA.Fill(dataTable);
+                            curRow = dataTable.Rows[0];
+                            curRow["MetaID"] = newRecId;
+                            curRow["Type"] = FileType;  //表示附件的文件格式
+                            curRow["Format"] = fileFormat;  //表示附件的文件格式
+                            curRow["SYS_FileName"] = fileName;
+                            // Size and MD5 stay 0 and empty for linked files, because their
+                            // content is never read.
+                            curRow["SYS_FileSize"] = FileTotalSize;
+                            curRow["SYS_MD5"] = MD5;
+                            curRow["SYS_Content_Type"] = ContentType;
+                            curRow["SYS_FileLink"] = fileSrcPath;
+                            curRow["SYS_ReadOnline"] = 0;
+                            SqlDA.Update(dataTable);
+                        }
+                        else
+                        {
+                            // A missing file fails the record only when the ignore option is set.
+                            // Otherwise the record is committed without a file.
+                            if (blnIgnorePureXml)
+                            {
+                                // Err().Raise throws, so control passes to the catch block, which
+                                // rolls back and returns this message as the failure.
+                                Information.Err().Raise(Constants.vbObjectError + 514, "忽略无对象文件的记录", "记录没有对象文件[" + strFullText + "]，按用户设置被忽略", null, null);
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    //* 处理附件
+                    if (strFullText != "")
+                    {
+                        if (this.Source_objFile_FetchMode == 4)
+                        {
+                            //* 下载远程文件
+                            strFullText = sfExecDownloadRemoteFile(strFullText);
+                        }
+
+                        if (File.Exists(strFullText))
+                        {
+                            //* 创建文件信息项
+                            FileInfo objFileInfo = new FileInfo(strFullText);
+                            // The cast to int limits the stored size to files under 2 GB.
+                            // ReadBytes uses the same length.
+                            FileTotalSize = (int)objFileInfo.Length;
+                            fileName = objFileInfo.Name;
+                            string fileExt = objFileInfo.Extension;
+                            if (fileExt == "")
+                            {
+                                fileFormat = "";
+                            }
+                            else
+                            {
+                                fileFormat = fileExt.Replace(".", "").ToUpper();
+                            }
+
+                            //* 把附件读到一个字节变量中
+                            byte[] ImgContent;
+                            // The whole file is held in memory, because the same byte array feeds
+                            // both the MD5 hash and the SYS_FileContent column.
+                            BinaryReader br = new BinaryReader(new StreamReader(strFullText).BaseStream);
+                            ImgContent = br.ReadBytes((int)(objFileInfo.Length));
+
+                            //* 计算 MD5 值
+                            MD5CryptoServiceProvider MD5Provider = new MD5CryptoServiceProvider();
+                            byte[] buf = MD5Provider.ComputeHash(ImgContent);
+                            foreach (byte b in buf)
+                            {
+                                // Conversion.Hex drops leading zeros, so a single-digit byte is
+                                // padded. For example 0x0A gives "a", which is written as "0a".
+                                // The result is a 32-character lowercase hex string.
+                                if ((Conversion.Hex(b)).ToString().Length == 1)
+                                {
+                                    MD5 = MD5 + "0" + Conversion.Hex(b).ToString().ToLower();
+                                }
+                                else
+                                {
+                                    MD5 = MD5 + Conversion.Hex(b).ToString().ToLower();
+                                }
+                            }
+
+                            //* 判断附件重复性
+                            if (blnCheckRepeatByMD5)
+                            {
+                                // When file names are also checked, the same content under a
+                                // different name is accepted.
+                                if (blnCheckRepeatByFileName)
+                                {
+                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
+                                }
+                                else
+                                {
+                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5);
+                                }
+                                Cmd.CommandText = strSQL;
+                                SqlDataReader drS = Cmd.ExecuteReader();
+                                bool blnExists = drS.Read();
+                                drS.Close();
+                                if (blnExists)
+                                {
+                                    Information.Err().Raise(Constants.vbObjectError + 513, "MD5查重", "MD5值(" + MD5 + ")相同的全文文件(" + strFullText + ")已经存在", null, null);
+                                }
+                            }
+
+                            #region 只针对附件类型
+                            //* A 判断是否在线
+                            if (fileFormat.ToLower() == "mlf" || fileFormat.ToLower() == "nh")
+                            {
+                                ReadOnline = 1;
+                            }
+                            else
+                            {
+                                ReadOnline = 0;
+                            }
+                            #endregion
+
+                            #region 插入附件
+                            //* 生成附件文件的访问 URL
+                            dataTable = new DataTable();
+                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
+                            Cmd.CommandText = strSQL;
+                            SqlDataReader drR = Cmd.ExecuteReader();
+                            drR.Read();
+                            int intNewRecFileId = (int)drR[0];
+                            drR.Close();
+                            Cmd.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
+                            SqlDA.SelectCommand = Cmd;
+                            sb = new SqlCommandBuilder(SqlDA);
+                            SqlDA.Fill(dataTable);
+                            SqlDA = new SqlDataAdapter(Cmd);
+                            sb = new SqlCommandBuilder(SqlDA);
+                            SqlDA.Fill(dataTable);
+                            curRow = dataTable.Rows[0];
+                            curRow["MetaID"] = newRecId;
+                            curRow["Type"] = FileType;  //表示附件的文件格式
+                            curRow["Format"] = fileFormat;  //表示附件的文件格式
+                            curRow["SYS_FileName"] = fileName;
+                            curRow["SYS_FileSize"] = FileTotalSize;
+                            curRow["SYS_MD5"] = MD5;
+                            curRow["SYS_ReadOnline"] = ReadOnline;
+                            curRow["SYS_FileContent"] = ImgContent;
+                            SqlDA.Update(dataTable);
+                            #endregion
+                        }
+                        else
+                        {
+                            if (blnIgnorePureXml)
+                            {
+                                Information.Err().Raise(Constants.vbObjectError + 514, "忽略无对象文件的记录", "记录没有对象文件[" + strFullText + "]，按用户设置被忽略", null, null);
+                            }
+                        }
+                    }
+                }
+
+                //* 记录点3
+                intPoint3 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+
+                // The commit comes after every file step has succeeded. The time points recorded
+                // here are not returned.
+                trans.Commit();
+
+                //* 记录点4
+                intPoint4 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+                #endregion
+            }
+            catch (Exception ex)
+            {
+                // The message returned here makes the caller count the record as a failure.
+                trans.Rollback();
+                returnMsg = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+
+            // The connection is closed on both paths, because the catch block does not rethrow.
+            Conn.Close();
+
+            return returnMsg;
+        }
+
+        /// <summary>
+        /// 功能：下载远程文件到本地
+        /// </summary>
+        private string sfExecDownloadRemoteFile(string sfExecDownloadRemoteFile)
+        {
+            return "";
+        }
+
+        /// <summary>
+        /// 根据密级字符串，取得对应的密级值
+        /// </summary>
+        /// <param name="stringMJ">密级字符串</param>
+        /// <returns>返回密级值</returns>
+        private int sfExecGetSecurityLevel(string stringMJ)
+        {
+            int stringMJValue = 0;
+            // Matching ignores case for the pinyin codes. An empty or unknown value maps to 0, the
+            // lowest level, and the highest level is 4.
+            switch (stringMJ.ToLower())
+            {
+                case "":
+                case "公开":
+                case "gk":
+                    stringMJValue = 0;
+                    break;
+                case "内部":
+                case "军内":
+                case "nb":
+                    stringMJValue = 1;
+                    break;
+                case "秘密":
+                case "mm":
+                    stringMJValue = 2;
+                    break;
+                case "机密":
+                case "jm":
+                    stringMJValue = 3;
+                    break;
+                case "绝密":
+                case "juem":
+                    stringMJValue = 4;
+                    break;
+                default:
+                    stringMJValue = 0;
+                    break;
+            }
+
+            return stringMJValue;
+        }
+
+        /// <summary>
+        /// 根据字段名，获取数据记录指定字段值
+        /// </summary>
+        public string SfReadOdbcDataReaderValue(OdbcDataReader myDR, string strFieldName)
+        {
+            string returnValue;
+            // GetOrdinal throws when no column has this name, so a wrong field name fails instead
+            // of returning "".
+            if (myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            {
+                returnValue = "";
+            }
+            else
+            {
+                returnValue = Convert.ToString(myDR[strFieldName]);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// 根据记录和对象路径格式化字符串，取得对象路径
+        /// </summary>
+        /// <param name="myDR">数据记录</param>
+        /// <param name="formattedProfile">格式化字符串</param>
+        /// <returns>返回对象路径</returns>
+        public string ExecResolverFormattedProfile(ref OdbcDataReader myDR, string formattedProfile)
+        {
+            string returnValue = ""; //返回值
+
+            try
+            {
+                // Full-width plus signs are treated as separators, the same as ASCII '+'.
+                formattedProfile = formattedProfile.Replace("＋", "+");
+
+                //根据"＋"分割
+                string[] fomattedProfileValue = formattedProfile.Split('+');
+
+                string ProcessedField;
+                string processValue = "";
+                string str;
+                int startIndex, endIndex;
+                int intStart, intLen;
+
+                //遍历“＋”分割的字符
+                foreach (string fomattedProfileItem in fomattedProfileValue)
+                {
+                    //处理对象文件定义字段中的值
+                    str = fomattedProfileItem.Trim();
+                    // An empty part, such as one made by "++" or a trailing '+', raises a format
+                    // error. The catch block then returns "" for the whole profile.
+                    if (str == "")
+                    {
+                        Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
+                    }
+
+                    //取子字符串函数
+                    if (str.IndexOf("left(") + 1 == 1)
+                    {
+                        startIndex = str.IndexOf("{");
+                        endIndex = str.IndexOf("}");
+                        // The braces have to enclose at least one character. "{}" is rejected, and
+                        // so are braces in reverse order.
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                        }
+                        ProcessedField = str.Substring(startIndex + 1, endIndex - startIndex - 1);
+
+                        startIndex = str.IndexOf(",");
+                        endIndex = str.IndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                        }
+                        // The length sits between the first ',' and the first ')'. A non-numeric
+                        // length throws from int.Parse and ends the parse.
+                        intLen = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+
+                        if (intLen <= 0)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "LEFT函数参数错误：" + intLen, null, null);
+                        }
+
+                        if (SfReadOdbcDataReaderValue(myDR, ProcessedField) == "")
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
+                        }
+
+                        // Strings.Left returns the whole value when it is shorter than n.
+                        str = Strings.Left(SfReadOdbcDataReaderValue(myDR, ProcessedField), intLen);
+                    }
+                    if (str.IndexOf("right(") + 1 == 1)
+                    {
+                        startIndex = str.IndexOf("{");
+                        endIndex = str.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                        }
+                        ProcessedField = str.Substring(startIndex + 1, endIndex - startIndex - 1);
+
+                        startIndex = str.IndexOf(",");
+                        endIndex = str.IndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                        }
+                        intLen = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+
+                        if (intLen <= 0)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLen, null, null);
+                        }
+
+                        if (SfReadOdbcDataReaderValue(myDR, ProcessedField) == "")
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
+                        }
+
+                        str = Strings.Right(SfReadOdbcDataReaderValue(myDR, ProcessedField), intLen);
+                    }
+                    if (str.IndexOf("mid(") + 1 == 1)
+                    {
+                        //提取子字符串
+                        startIndex = str.IndexOf("{");
+                        endIndex = str.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                        }
+                        ProcessedField = str.Substring(startIndex + 1, endIndex - startIndex - 1);
+
+                        if (SfReadOdbcDataReaderValue(myDR, ProcessedField) == "")
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
+                        }
+
+                        // LastIndexOf tells the forms apart. When the last comma comes after the
+                        // first one, the part has both start and length.
+                        startIndex = str.LastIndexOf(",");
+                        endIndex = str.LastIndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
+                        {
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                        }
+                        if (startIndex > str.IndexOf(","))
+                        {
+                            intLen = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+                            startIndex = str.IndexOf(",");
+                            endIndex = str.LastIndexOf(",");
+                            intStart = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+                            // Start is 1-based, as for Strings.Mid. For example, mid({C},2,3) on
+                            // "abcdef" gives "bcd".
+                            if (intStart <= 0 || intLen < 0)
+                            {
+                                Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "ID函数参数错误" + intLen, null, null);
+                            }
+                            str = Strings.Mid(SfReadOdbcDataReaderValue(myDR, ProcessedField), intStart, intLen);
+                        }
+                        else
+                        {
+                            // With one argument, Mid takes everything from start to the end.
+                            intStart = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+                            str = Strings.Mid(SfReadOdbcDataReaderValue(myDR, ProcessedField), intStart);
+                        }
+                    }
+                    //提取字段值
+                    if (str.IndexOf("{") + 1 == 1)
+                    {
+                        str = str.Replace("{", "");
+                        str = str.Replace("}", "");
+                        str = SfReadOdbcDataReaderValue(myDR, str);
+                    }
+                    //提取字符
+                    if (str.IndexOf("\"") + 1 == 1)
+                    {
+                        // Every double quote is removed, so a literal can't contain one.
+                        str = str.Replace("\"", "");
+                    }
+                    //拼装字符串
+                    processValue = processValue + str;
+                }
+                returnValue = processValue;
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// 根据记录和对象路径格式化字符串，取得对象路径
+        /// </summary>
+        /// <param name="myDR">数据记录</param>
+        /// <param name="formattedProfile">格式化字符串</param>
+        /// <param name="odlValue">从XHTML文件里截取旧字符串的开始标识</param>
+        /// <param name="newValue">替换后的字符串</param>
+        /// <returns>返回对象路径</returns>
+        public string ExecResolverWebPathProfile(ref OdbcDataReader myDR, string formattedProfile, string odlValue, string newValue)
+        {
+            string returnValue = ""; //返回值
+
+            try
+            {
+                string vWebPath = ExecResolverFormattedProfile(ref myDR, formattedProfile);
+
+                WebClient wClient = new WebClient();
+                string webValue = wClient.DownloadString(new Uri(vWebPath));
+                // The first text between '>' and '<' on a single line of the response is taken as
+                // the file path. It is used only if it exists locally.
+                webValue = Regex.Match(webValue, "(?<=\\>).*(?=\\<)").Value;
+                if (File.Exists(webValue))
+                {
+                    returnValue = webValue;
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            // Returns "" when the path can't be resolved, downloaded or found.
+            return returnValue;
+        }
+        #region 文献增量索引服务
+        public delegate void beginIndexEventEventHandler();
+
+        /// <summary>
+        /// 执行索引事件
+        /// </summary>
+        private beginIndexEventEventHandler beginIndexEventEvent;
+
+        /// <summary>
+        /// 执行索引事件
+        /// </summary>
+        public event beginIndexEventEventHandler beginIndexEvent
+        {
+            add
+            {
+                beginIndexEventEvent = (beginIndexEventEventHandler)System.Delegate.Combine(beginIndexEventEvent, value);
+            }
+            remove
+            {
+                beginIndexEventEvent = (beginIndexEventEventHandler)System.Delegate.Remove(beginIndexEventEvent, value);
+            }
+        }
+
+        public delegate void updateIndexEventEventHandler(int intTotal, int intSuccess, int intFailure);
+
+        private updateIndexEventEventHandler updateIndexEventEvent;
+
+        public event updateIndexEventEventHandler updateIndexEvent
+        {
+            add
+            {
+                updateIndexEventEvent = (updateIndexEventEventHandler)System.Delegate.Combine(updateIndexEventEvent, value);
+            }
+            remove
+            {
+                updateIndexEventEvent = (updateIndexEventEventHandler)System.Delegate.Remove(updateIndexEventEvent, value);
+            }
+        }
+
+        public delegate void endIndexEventEventHandler(string reportInfo, string lastIndexInfo);
+
+        private endIndexEventEventHandler endIndexEventEvent;
+
+        public event endIndexEventEventHandler endIndexEvent
+        {
+            add
+            {
+                endIndexEventEvent = (endIndexEventEventHandler)System.Delegate.Combine(endIndexEventEvent, value);
+            }
+            remove
+            {
+                endIndexEventEvent = (endIndexEventEventHandler)System.Delegate.Remove(endIndexEventEvent, value);
+            }
+        }
+
+        public DistributedServer lingoServer;
+        public TableInfo lingoTable;
+        public int pID = 0;
+        public Dictionary<string, LingoFieldInfo> fieldDictionary;
+        public int intTotal = 0;
+
+        /// <summary>
+        /// 最后索引信息
+        /// </summary>
+        public string lastIndexInfo;
+
+        /// <summary>
+        /// 功能：执行非实时索引
+        /// </summary>
+        /// <returns>整型</returns>
+        public int ExecCalcUnIndex(string lastIndexInfo)
+        {
+            try
+            {
+                return 0;
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// 功能：记录索引
+        /// </summary>
+        public void ExecIndexData()
+        {
+        }
+
+        /// <summary>
+        /// Returns "" for every record.
+        /// </summary>
+        private string ExecIndexSingleData(IComputeUnit dispatcher, Records lingRs, SqlDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
+        {
+            string returnValue = "";
+
+            return returnValue;
+        }
+        #endregion
+    }
+}

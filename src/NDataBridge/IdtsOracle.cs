@@ -1,0 +1,1178 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using CalvaZa.Common;
+using CalvaZa.Lingo;
+using System.Data.OracleClient;
+using System.Security.Cryptography;
+
+
+namespace CalvaZa.NDataBridge
+{
+    public class IdtsOracle : DataBridge
+    {
+        private const string OracleType_CHAR = "CHAR";
+        private const string OracleType_VARCHAR2 = "VARCHAR2";
+        private const string OracleType_NCHAR = "NCHAR";
+        private const string OracleType_NVARCHAR2 = "NVARCHAR2";
+        private const string OracleType_NUMBER = "NUMBER";
+        private const string OracleType_DATE = "DATE";
+        private const string OracleType_LONG = "LONG";
+        private const string OracleType_RAW = "RAW";
+        private const string OracleType_LONGRAW = "LONGRAW";
+        private const string OracleType_ROWID = "ROWID";
+        private const string OracleType_BLOB = "BLOB";
+        private const string OracleType_CLOB = "CLOB";
+        private const string OracleType_NCLOB = "NCLOB";
+        private const string OracleType_BFILE = "BFILE";
+        private const string OracleType_UROWID = "UROWID";
+        private const string OracleType_FLOAT = "FLOAT";
+
+        /// <summary>
+        /// Error numbers are offset from vbObjectError so that they stay apart from system error
+        /// codes. 514 marks a record skipped for having no file.
+        /// </summary>
+        private const int ErrorCodeFailure = Microsoft.VisualBasic.Constants.vbObjectError + 513;
+        private const int ErrorCodeNoAttachment = Microsoft.VisualBasic.Constants.vbObjectError + 514;
+
+        public delegate void finishTransAllEventHandler(string reportInfo);
+        public delegate void finishTransOneEventHandler(int intTotal, int intSuccess, int intFailure, string strRecTitle);
+        public delegate void beginIndexEventEventHandler();
+        public delegate void updateIndexEventEventHandler(int intTotal, int intSuccess, int intFailure);
+        public delegate void endIndexEventEventHandler(string reportInfo, string lastIndexInfo);
+        public delegate void raiseErrorInfoEventHandler(string strErrorInfo);
+        
+        private raiseErrorInfoEventHandler raiseErrorInfoEvent;
+        private finishTransOneEventHandler finishTransOneEvent;
+        private finishTransAllEventHandler finishTransAllEvent;
+        private beginIndexEventEventHandler beginIndexEventEvent;
+        private updateIndexEventEventHandler updateIndexEventEvent;
+        private endIndexEventEventHandler endIndexEventEvent;
+
+        public DistributedServer lingoServer;
+        public CoreEx.Entity.TableInfo lingoTable;
+        public int pID;
+        public Dictionary<string, LingoFieldInfo> fieldDictionary;
+        public int intTotal = 0;
+        public string lastIndexInfo;
+
+        public event raiseErrorInfoEventHandler raiseErrorInfo
+        {
+            add { raiseErrorInfoEvent += value; }
+            remove { raiseErrorInfoEvent -= value; }
+        }
+
+        public event finishTransOneEventHandler finishTransOne
+        {
+            add { finishTransOneEvent += value; }
+            remove { finishTransOneEvent -= value; }
+        }
+
+        public event finishTransAllEventHandler finishTransAll
+        {
+            add { finishTransAllEvent += value; }
+            remove { finishTransAllEvent -= value; }
+        }
+
+        public IdtsOracle() { }
+
+        public IdtsOracle(DataBridge objIdts)
+        {
+            // Source type 2 marks this bridge as the Oracle source. Type 4 skips resolving the
+            // file path during import.
+            this.Source_DataType = 2;
+
+            this.Target_ConnectionString = objIdts.Target_ConnectionString;
+            this.Target_DatabaseCode = objIdts.Target_DatabaseCode;
+            this.Target_TitleField = objIdts.Target_TitleField;
+
+            this.Source_HostDsnService = objIdts.Source_HostDsnService;
+            this.Source_IntegratedSecurity = objIdts.Source_IntegratedSecurity;
+            this.Source_Account = objIdts.Source_Account;
+            this.Source_Password = objIdts.Source_Password;
+            this.Source_ConnectionString = objIdts.Source_ConnectionString;
+            this.Source_Database = objIdts.Source_Database;
+
+            this.Source_RecordSet = objIdts.Source_RecordSet;
+            this.Source_QueryExp = objIdts.Source_QueryExp;
+
+            this.Source_objFile_FetchMode = objIdts.Source_objFile_FetchMode;
+            this.Source_objFileProfile = objIdts.Source_objFileProfile;
+            this.Source_objFileFlag = objIdts.Source_objFileFlag;
+
+            this.Source_TitleField = objIdts.Source_TitleField;
+            this.Source_IdField = objIdts.Source_IdField;
+            this.Source_SecurityField = objIdts.Source_SecurityField;
+
+            this.blnCheckRepeatByMD5 = objIdts.blnCheckRepeatByMD5;
+            this.blnCheckRepeatByFileName = objIdts.blnCheckRepeatByFileName;
+            this.blnIgnorePureXml = objIdts.blnIgnorePureXml;
+            this.blnSetRec2Audited = objIdts.blnSetRec2Audited;
+
+            this.FieldMapping = objIdts.FieldMapping;
+        }
+
+        /// <summary>
+        /// Builds an ODBC-style string, opens it as a test and stores it in
+        /// Source_ConnectionString. Failures are only logged. The return value is always "", so
+        /// callers that check it for "" always go on.
+        /// </summary>
+        public override string ValidConnection()
+        {
+            string ValidConnection = "";
+            try
+            {
+                string strDBPath;
+                strDBPath = "Data Source=" + this.Source_HostDsnService + ";";
+
+                if (this.Source_IntegratedSecurity)
+                {
+                    strDBPath = strDBPath + "Integrated(Security = True);";
+                }
+                else
+                {
+                    strDBPath = strDBPath + "User ID=" + this.Source_Account + ";";
+
+                    // The password part is left out when the password is empty.
+                    if (this.Source_Password != "")
+                    {
+                        strDBPath = strDBPath + "Password=" + this.Source_Password + ";";
+                    }
+                }
+
+                strDBPath = strDBPath + "connection Lifetime=0;";
+
+                System.Data.Odbc.OdbcConnection myConnection = new System.Data.Odbc.OdbcConnection(strDBPath);
+                myConnection.Open();
+
+                //将获得的连接串传递出去
+                this.Source_ConnectionString = strDBPath;
+                myConnection.Close();
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
+            return ValidConnection;
+        }
+
+        public override Microsoft.VisualBasic.Collection GetDatabaseList()
+        {
+            Microsoft.VisualBasic.Collection GetDatabaseList = null;
+            return GetDatabaseList;
+        }
+
+        public override Microsoft.VisualBasic.Collection GetRecordSetList()
+        {
+            Microsoft.VisualBasic.Collection GetRecordSetList = null;
+            return GetRecordSetList;
+        }
+
+        public override Microsoft.VisualBasic.Collection GetFieldList()
+        {
+            Microsoft.VisualBasic.Collection GetFieldList = null;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                    myConnection.Open();
+
+                    string strSql;
+                    if (this.Source_QueryExp == "")
+                    {
+                        // Square brackets are SQL Server syntax. Oracle does not accept them as
+                        // identifier quotes.
+                        strSql = "SELECT * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
+                    }
+                    else
+                    {
+                        strSql = this.Source_QueryExp;
+                    }
+
+                    // Adding an always-false condition returns the columns but no rows. The check
+                    // looks only for " where " with spaces, so a WHERE next to a line break gets a
+                    // second WHERE.
+                    if (strSql.ToLower().IndexOf(" where ") > 0)
+                    {
+                        strSql = strSql + " AND 1<>1";
+                    }
+                    else
+                    {
+                        strSql = strSql + " WHERE 1<>1";
+                    }
+
+                    OracleDataReader myDR;
+                    OracleCommand myOC = new OracleCommand(strSql, myConnection);
+                    myDR = myOC.ExecuteReader();
+
+                    Microsoft.VisualBasic.Collection theCol = new Microsoft.VisualBasic.Collection();
+                    
+                    for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                    {
+                        theCol.Add(myDR.GetName(i));
+                    }
+                    myDR.Close();
+
+                    GetFieldList = theCol;
+                    myConnection.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
+            return GetFieldList;
+        }
+
+        public override CalvaZa.Lingo.LingoFieldInfo GetFieldInfo(string fldName)
+        {
+            CalvaZa.Lingo.LingoFieldInfo GetFieldInfo = null;
+            return GetFieldInfo;
+        }
+
+        /// <summary>
+        /// Returns 1 if the query returns a row, 0 if it returns none, and -1 if it fails.
+        /// </summary>
+        public override int ValidSqlExp()
+        {
+            int ValidSqlExp = -1;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                    myConnection.Open();
+
+                    string strSql = this.Source_QueryExp;
+
+                    OracleCommand myOC = new OracleCommand(strSql, myConnection);
+                    OracleDataReader myDR = myOC.ExecuteReader();
+
+                    if (myDR.Read())
+                    {
+                        ValidSqlExp = 1;
+                    }
+                    else
+                    {
+                        ValidSqlExp = 0;
+                    }
+                    myDR.Close();
+                    myConnection.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
+            return ValidSqlExp;
+        }
+
+        public override DataTable ExecPreview()
+        {
+            DataTable dTable = null;
+
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                    myConnection.Open();
+                    myConnection.ChangeDatabase(this.Source_Database);
+
+                    try
+                    {
+                        string strSql;
+                        if (this.Source_QueryExp == "")
+                        {
+                            // ROWNUM limits the preview to 100 rows only when no query is set. A
+                            // custom query is run as it is, without a limit.
+                            strSql = "SELECT * FROM " + this.Source_RecordSet.Replace("'", "''") + " WHERE ROWNUM <= 100";
+                        }
+                        else
+                        {
+                            strSql = this.Source_QueryExp;
+                        }
+
+                        OracleDataAdapter adapter = new OracleDataAdapter(strSql, myConnection);
+                        DataTable tempTable = new DataTable();
+                        adapter.Fill(tempTable);
+
+                        dTable =  tempTable;
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorProcessor.sfWriteErrorLog(ex, "");
+                    }
+
+                    myConnection.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
+            return dTable;
+        }
+
+        public void ExecIDts()
+        {
+            try
+            {
+                //生成定性字段汇总串
+                DataView vFieldMapping = new DataView(this.FieldMapping);
+
+                // Text fields (DataType=2) whose Lang is empty or Chinese count as multi-valued.
+                // Their mapped source names are collected as "#A#B#" for an exact lookup later.
+                string strSql = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
+                SqlDataReader myDRR = SqlHelper.ExecuteReader(this.Target_ConnectionString, CommandType.Text, strSql);
+
+                string strMultiValueFields = "#";
+
+                while (myDRR.Read())
+                {
+                    // Only the first mapping for each target field is used.
+                    vFieldMapping.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(myDRR[0].ToString());
+
+                    if (vFieldMapping.Count > 0)
+                    {
+                        strMultiValueFields = strMultiValueFields + vFieldMapping[0]["SourceField"] + "#";
+                    }
+                }
+                myDRR.Close();
+
+                int intSuccess = 0;
+                int intFailure = 0;
+                int intTotal = 0;
+
+                this.ValidConnection();
+
+                if (this.Source_QueryExp == "")
+                {
+                    strSql = "SELECT * FROM " + this.Source_RecordSet;
+                }
+                else
+                {
+                    strSql = this.Source_QueryExp;
+                }
+
+                OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                myConnection.Open();
+
+                OracleDataAdapter adapter = new OracleDataAdapter(strSql, myConnection);
+                DataTable tTable = new DataTable();
+                // The full query is run once just to count rows for the progress total, then run
+                // again for streaming. The source is read twice.
+                adapter.Fill(tTable);
+                intTotal = tTable.Rows.Count;
+                tTable.Dispose();
+
+                OracleCommand myCommand = new OracleCommand(strSql, myConnection);
+
+                myCommand.CommandText = strSql;
+                OracleDataReader myReader = myCommand.ExecuteReader();
+
+                while (myReader.Read())
+                {
+                    // A record without a title is counted as a failure and never inserted, and no
+                    // progress event is raised for it.
+                    if (SfReadOracleDataReaderValue(myReader, this.Source_TitleField) == "")
+                    {
+                        intFailure = intFailure + 1;
+
+                        if (raiseErrorInfoEvent != null)
+                        {
+                            // The position in this message counts both successes and failures, so
+                            // it matches the record's order in the source.
+                            raiseErrorInfoEvent("第" + (intSuccess + intFailure).ToString() + "条记录没有标题，程序拒绝导入！");
+                        }
+                    }
+                    else
+                    {
+                        string sfExecSingleIdtsReportInfo = ExecSingleIdts(ref myReader, strMultiValueFields);
+
+                        if (sfExecSingleIdtsReportInfo == "")
+                        {
+                            intSuccess = intSuccess + 1;
+                        }
+                        else
+                        {
+                            intFailure = intFailure + 1;
+
+                            if (raiseErrorInfoEvent != null)
+                            {
+                                raiseErrorInfoEvent("『" + SfReadOracleDataReaderValue(myReader, this.Source_TitleField) + "』\r\n" + sfExecSingleIdtsReportInfo);
+                            }
+
+                        }
+
+                        if (finishTransOneEvent != null)
+                        {
+                            finishTransOneEvent(intTotal, intSuccess, intFailure, SfReadOracleDataReaderValue(myReader, this.Source_TitleField));
+                        }
+                    }
+                }
+
+                myReader.Close();
+                myConnection.Close();
+
+                if (finishTransAllEvent != null)
+                {
+                    finishTransAllEvent("本次操作共处理记录" + (intSuccess + intFailure).ToString() + "条，其中成功" + intSuccess + "条，失败" + intFailure + "条，详细错误信息请查看执行日志。");
+                }
+
+            }
+            catch (Exception ex)
+            {
+                if (raiseErrorInfoEvent != null)
+                {
+                    raiseErrorInfoEvent(ex.StackTrace + "\r\n" + ex.Message);
+                }
+                if (finishTransAllEvent != null)
+                {
+                    finishTransAllEvent("本次操作被异常中止，详细错误信息请查看执行日志。");
+                }
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+        }
+
+        private string ExecSingleIdts(ref OracleDataReader reader, string multivalueFields)
+        {
+            string ExecSingleIdts = "";
+
+            SqlConnection myConnection = new SqlConnection(this.Target_ConnectionString);
+            myConnection.Open();
+            myConnection.ChangeDatabase(this.Target_DatabaseCode);
+
+            SqlCommand myCommand = myConnection.CreateCommand();
+            SqlTransaction myTrans;
+            myTrans = myConnection.BeginTransaction("SampleTransaction");
+            myCommand.Connection = myConnection;
+            myCommand.Transaction = myTrans;
+            myCommand.CommandTimeout = 600;
+
+            int durWriteField = 0;
+            int durWriteFile = 0;
+            int durSaveOnDisk = 0;
+            int durSubmitTrans = 0;
+            DateTime tmpStartTime = System.DateTime.Now;
+
+            try
+            {
+                // @@IDENTITY is read in the same batch as the insert on this connection, so the
+                // new SYSID is available before any mapped field is written.
+                string strSql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
+                myCommand.CommandText = strSql;
+                SqlDataReader tempDR = myCommand.ExecuteReader();
+                tempDR.Read();
+                int tempIdentity = (int)tempDR[0];
+                tempDR.Close();
+
+                DataTable newDTable = new DataTable();
+                myCommand.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + tempIdentity;
+                SqlDataAdapter newDAdapter = new SqlDataAdapter(myCommand);
+                SqlCommandBuilder newDCBuilder = new SqlCommandBuilder(newDAdapter);
+                newDAdapter.Fill(newDTable);
+
+                // Rows[0] is the row just inserted; the select filters on its own identity, so
+                // exactly one row is expected.
+                DataRow newDRow = newDTable.Rows[0];
+
+                // Only the ordinary space is a split key, because full-width spaces are turned
+                // into ordinary spaces first.
+                char[] splitKeys = { ' ' };
+
+                //按必填字段检索到的记录，写入原数据值字段，应用数据类型转换方案
+                foreach (DataRow aRow in this.FieldMapping.Rows)
+                {
+                    try
+                    {
+                        // Any failure for one mapping, such as an unknown source or target column
+                        // or a non-string value, is logged and skipped, so the record is still
+                        // imported without that field.
+                        string tempStr = SfReadOracleDataReaderValue(reader, aRow["SourceField"].ToString());
+                        
+                        // Encoded line breaks are restored and NUL characters are removed before
+                        // the value is written to the target.
+                        tempStr = tempStr.Replace("#xD;", "\r");
+                        tempStr = tempStr.Replace("#xA;", "\n");
+                        tempStr = tempStr.Replace("\0", ""); //除去结尾处的非法字符
+
+                        // The '#' delimiters make this an exact name match. "#A#" finds "A" but
+                        // not "AB" in "#AB#A#".
+                        if (multivalueFields.IndexOf("#" + aRow["SourceField"] + "#") >= 0)
+                        {
+                            // Slashes and full-width spaces become spaces, and Chinese and ASCII
+                            // commas and the enumeration mark become ';', so that every list uses
+                            // one separator.
+                            tempStr = tempStr.Replace("/", " ");
+                            tempStr = tempStr.Replace("　", " ");
+                            tempStr = tempStr.Replace("；", ";");
+                            tempStr = tempStr.Replace("，", ";");
+                            tempStr = tempStr.Replace(",", ";");
+                            tempStr = tempStr.Replace("、", ";");
+                            // A value with inner spaces and no ';' is treated as a space-separated
+                            // list. "a  b c" becomes "a;b;c", because empty entries are dropped. A
+                            // value that already contains ';' keeps its spaces.
+                            if (tempStr.Trim().IndexOf(" ") > 0 && tempStr.IndexOf(";") < 0)
+                            {
+                                string[] tempArray = tempStr.Split(splitKeys, StringSplitOptions.RemoveEmptyEntries);
+                                tempStr = "";
+                                foreach (string temp in tempArray)
+                                {
+                                    tempStr = tempStr == "" ? temp : tempStr + ";" + temp;
+                                }
+                            }
+                        }
+                        
+                        newDRow[aRow["targetField"].ToString()] = tempStr;
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorProcessor.sfWriteErrorLog(ex, "");
+                    }
+                }
+
+                // Without a security field, or when reading it fails, the level stays 0, the same
+                // as an unrecognised value.
+                int intSecurityLevel = 0;
+                {
+                    //取密级标识
+                    if (this.Source_SecurityField != "")
+                    {
+                        try
+                        {
+                            string strMJ = reader[this.Source_SecurityField].ToString();
+                            intSecurityLevel = sfExecGetSecurityLevel(strMJ);
+                        }
+                        catch (Exception ex)
+                        {
+                            ErrorProcessor.sfWriteErrorLog(ex, "");
+                        }
+                    }
+
+                    //确定编目关键字段的写入
+                    newDRow["SYS_Security_Level"] = intSecurityLevel;
+
+                    //启动已编目状态标识
+                    if (this.blnSetRec2Audited == true)
+                    {
+                        newDRow["SYS_Check_State"] = 2;
+                    }
+
+                    //提交整个修改至数据库
+                    newDAdapter.Update(newDTable);
+
+                    //检查点1，将书目记录写入数据库
+                    durWriteField = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+
+                    // SYSID and SYS_MetaID are read after Update, from values the database fills
+                    // in. The file row refers to intMetaID, the integer SYSID.
+                    int intMetaID = (int)newDTable.Rows[0]["SYSID"];
+                    string strMetaID = (string)newDTable.Rows[0]["SYS_MetaID"];
+
+                    string strFilePathName = "";
+
+                    if (this.Source_DataType == 4)
+                    {
+                        //不需要把文件写入原数据库的源数据表
+                    }
+                    else
+                    {
+                        switch (this.Source_objFile_FetchMode)
+                        {
+                            case 1: //地址型，路径表达式
+                            case 2: //地址型，URL路径表达式
+                            case 3: //全文型，MLF路径表达式
+                            case 4: //全文型，NH路径表达式
+                                strFilePathName = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
+                                break;
+                        }
+                    }
+
+                    //检查点2，将被整理的路径表达式内容返回
+                    durWriteFile = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+
+                    string tmpType = "T";
+                    string tmpFormat = "";
+                    string tmpMD5 = "";
+                    int tmpAuditedStatus = 0;
+                    int tmpFileSize = 0;
+                    string tmpFileName = "";
+                    int tmpfileContentType = 0;
+                    string tmpFileLink = "";
+
+                    //全文保存方式设置为存路径表达式的话，则只需一个DataSet加入
+                    if (this.Source_objFile_FetchMode == 4 || this.Source_objFile_FetchMode == 3)
+                    {
+                        if (strFilePathName != "")
+                        {
+                            //路径表达式方式下判断文件是否存在
+                            bool fileFound = true;
+                            // Only mode 3 checks the path on disk. A mode 4 expression is taken as
+                            // found without any check.
+                            if (this.Source_objFile_FetchMode == 3)
+                            {
+                                fileFound = File.Exists(strFilePathName);
+                            }
+
+                            if (fileFound)
+                            {
+                                // 全文保存级别为1，即按全文文件保存
+                                tmpfileContentType = 1;
+                                tmpAuditedStatus = 0;
+
+                                // Backslashes become '/', so that the name can be cut at the last
+                                // '/'. "d:\a\b.mlf" gives link "d:/a/b.mlf", format "mlf" and name
+                                // "b.mlf". A name without a dot gives the whole link as its
+                                // format.
+                                tmpFileLink = strFilePathName.Replace("\\", "/");
+                                tmpFormat = tmpFileLink.Substring(tmpFileLink.LastIndexOf(".") + 1);
+                                tmpFileName = tmpFileLink.Substring(tmpFileLink.LastIndexOf(@"/") + 1);
+
+                                newDTable = new DataTable();
+                                strSql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
+                                myCommand.CommandText = strSql;
+                                tempDR = myCommand.ExecuteReader();
+                                tempDR.Read();
+                                tempIdentity = (int)tempDR[0];
+                                tempDR.Close();
+
+                                myCommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
+                                newDAdapter.SelectCommand = myCommand;
+                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
+                                newDAdapter.Fill(newDTable);
+
+                                // The file table is filled a second time through a new adapter on
+                                // the same command, and Rows[0] below is read from that table.
+                                newDAdapter = new SqlDataAdapter(myCommand);
+                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
+                                newDAdapter.Fill(newDTable);
+
+                                newDRow = newDTable.Rows[0];
+
+                                newDRow["MetaID"] = intMetaID;
+                                newDRow["Type"] = tmpType;
+                                newDRow["Format"] = tmpFormat;
+                                newDRow["SYS_FileName"] = tmpFileName;
+                                newDRow["SYS_FileSize"] = tmpFileSize;
+                                newDRow["SYS_MD5"] = tmpMD5;
+                                newDRow["SYS_Content_Type"] = tmpfileContentType;
+                                newDRow["SYS_FileLink"] = tmpFileLink;
+                                newDRow["SYS_ReadOnline"] = tmpAuditedStatus;
+
+                                newDAdapter.Update(newDTable);
+                            }
+                            else if (blnIgnorePureXml == true)
+                            {
+                                // Raising here lets the outer catch roll back the metadata row, so
+                                // the record counts as a failure carrying this message.
+                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeNoAttachment, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePathName + "]，按用户设置被忽略", null, null);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        // This branch is taken for any fetch mode other than 3 and 4. With modes 1
+                        // and 2 the resolved path is used as a local file; with other modes the
+                        // path stays empty and no file row is written.
+                        if (strFilePathName != "")
+                        {
+                            if (this.Source_objFile_FetchMode == 4)
+                            {
+                                strFilePathName = sfExecDownloadRemoteFile(strFilePathName);
+                            }
+
+                            if (File.Exists(strFilePathName))
+                            {
+                                //存全文
+                                FileInfo Fi = new FileInfo(strFilePathName);
+                                // The size is cast to int, so files larger than int.MaxValue bytes
+                                // do not fit this column value.
+                                tmpFileSize = (int)Fi.Length;
+                                tmpFileName = Fi.Name;
+                                string tmpFE = Fi.Extension;
+                                if (tmpFE == "")
+                                {
+                                    tmpFormat = "";
+                                }
+                                else
+                                {
+                                    tmpFormat = tmpFE.Replace(".", "").ToUpper();
+                                }
+
+                                BinaryReader sr = new BinaryReader(new StreamReader(strFilePathName).BaseStream);
+                                byte[] fileContent = sr.ReadBytes((int)Fi.Length);
+                                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                                byte[] MD5Hash = md5.ComputeHash(fileContent);
+
+                                // The hash is built as lowercase hex, two characters per byte,
+                                // padded with a leading zero. A byte of 0x0A adds "0a", and the
+                                // full MD5 gives 32 characters.
+                                foreach (byte b in MD5Hash)
+                                {
+                                    if (Microsoft.VisualBasic.Conversion.Hex(b).ToString().Length == 1)
+                                    {
+                                        tmpMD5 = tmpMD5 + "0" + Microsoft.VisualBasic.Conversion.Hex(b).ToString().ToLower();
+                                    }
+                                    else
+                                    {
+                                        tmpMD5 = tmpMD5 + Microsoft.VisualBasic.Conversion.Hex(b).ToString().ToLower();
+                                    }
+                                }
+
+                                //将文件的MD5的值与库中值进行匹配，相同则不操作
+                                if (this.blnCheckRepeatByMD5 == true)
+                                {
+                                    if (this.blnCheckRepeatByFileName == true)
+                                    {
+                                        strSql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(tmpFileName);
+                                    }
+                                    else
+                                    {
+                                        strSql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5);
+                                    }
+
+                                    myCommand.CommandText = strSql;
+                                    SqlDataReader recordDR = myCommand.ExecuteReader();
+
+                                    bool duplicateMD5Exists = recordDR.Read();
+                                    recordDR.Close();
+
+                                    if (duplicateMD5Exists)
+                                    {
+                                        Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "MD5查重", "MD5值(" + tmpMD5 + ")相同的全文文件(" + strFilePathName + ")已经存在", null, null);
+                                    }
+                                }
+
+                                //根据文件扩展名设置全文的开放权限（只允许*.MLF和*.NH直接开放）
+                                if (tmpFormat.ToLower() == "mlf" || tmpFormat.ToLower() == "nh")
+                                {
+                                    tmpAuditedStatus = 1;
+                                }
+                                else
+                                {
+                                    tmpAuditedStatus = 0;
+                                }
+
+                                newDTable = new DataTable();
+                                strSql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
+                                myCommand.CommandText = strSql;
+                                tempDR = myCommand.ExecuteReader();
+                                tempDR.Read();
+                                tempIdentity = (int)tempDR[0];
+                                tempDR.Close();
+
+                                myCommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
+                                newDAdapter.SelectCommand = myCommand;
+                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
+                                newDAdapter.Fill(newDTable);
+
+                                newDAdapter = new SqlDataAdapter(myCommand);
+                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
+                                newDAdapter.Fill(newDTable);
+
+                                newDRow = newDTable.Rows[0];
+
+                                newDRow["MetaID"] = intMetaID;
+                                newDRow["Type"] = tmpType;
+                                newDRow["Format"] = tmpFormat;
+                                newDRow["SYS_FileName"] = tmpFileName;
+                                newDRow["SYS_FileSize"] = tmpFileSize;
+                                newDRow["SYS_MD5"] = tmpMD5;
+                                newDRow["SYS_ReadOnline"] = tmpAuditedStatus;
+                                newDRow["SYS_FileContent"] = fileContent;
+
+                                newDAdapter.Update(newDTable);
+                            }
+                            else if (blnIgnorePureXml == true)
+                            {
+                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeNoAttachment, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePathName + "]，按用户设置被忽略", null, null);
+                            }
+                        }
+                    }
+
+                    //检查点3，将文件保存到硬盘
+                    durSaveOnDisk = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+
+                    // Commit comes only after the metadata and file rows have both been written,
+                    // so the import is all or nothing for each record.
+                    myTrans.Commit();
+
+                    //检查点4，提交操作
+                    durSubmitTrans = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Rollback undoes the placeholder insert too, so a failed record leaves no empty
+                // metadata row behind.
+                myTrans.Rollback();
+                ExecSingleIdts = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
+            myConnection.Close();
+
+            return ExecSingleIdts;
+        }
+
+        private string sfExecDownloadRemoteFile(string sfExecDownloadRemoteFile)
+        {
+            return "";
+        }
+
+        /// <summary>
+        /// Maps Chinese classification names and their pinyin abbreviations to levels 0 to 4.
+        /// Matching ignores case but not surrounding spaces. Empty or unknown values give 0.
+        /// </summary>
+        private int sfExecGetSecurityLevel(string stringMJ)
+        {
+            int sfExecGetSecurityLevel = 0;
+
+            switch (stringMJ.ToLower())
+            {
+                case "":
+                    sfExecGetSecurityLevel = 0;
+                    break;
+                case "公开":
+                    sfExecGetSecurityLevel = 0;
+                    break;
+                case "gk":
+                    sfExecGetSecurityLevel = 0;
+                    break;
+                case "内部":
+                    sfExecGetSecurityLevel = 1;
+                    break;
+                case "军内":
+                    sfExecGetSecurityLevel = 1;
+                    break;
+                case "nb":
+                    sfExecGetSecurityLevel = 1;
+                    break;
+                case "秘密":
+                    sfExecGetSecurityLevel = 2;
+                    break;
+                case "mm":
+                    sfExecGetSecurityLevel = 2;
+                    break;
+                case "机密":
+                    sfExecGetSecurityLevel = 3;
+                    break;
+                case "jm":
+                    sfExecGetSecurityLevel = 3;
+                    break;
+                case "绝密":
+                    sfExecGetSecurityLevel = 4;
+                    break;
+                case "juem":
+                    sfExecGetSecurityLevel = 4;
+                    break;
+                default:
+                    sfExecGetSecurityLevel = 0;
+                    break;
+            }
+
+            return sfExecGetSecurityLevel;
+        }
+
+        /// <summary>
+        /// A DB null gives "". Any other value is cast to string, so non-string columns throw
+        /// InvalidCastException. An unknown field name throws from GetOrdinal.
+        /// </summary>
+        public string SfReadOracleDataReaderValue(OracleDataReader myDR, string strFieldName)
+        {
+            string SfReadOracleDataReaderValue;
+
+            if (myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            {
+                SfReadOracleDataReaderValue = "";
+            }
+            else
+            {
+                string tempStr = (string)myDR[strFieldName];
+                SfReadOracleDataReaderValue = tempStr;
+            }
+
+            return SfReadOracleDataReaderValue;
+        }
+
+        /// <summary>
+        /// Builds a path from terms joined by '+' (full-width '＋' is accepted). A term can be
+        /// left({F},n), right({F},n), mid({F},start[,len]), {F} for a field value, or a literal in
+        /// quotes. "\"d:/f/\"+{ID}+\".mlf\"" with ID "7" gives "d:/f/7.mlf". Any parse error is
+        /// logged and returns "".
+        /// </summary>
+        public string ExecResolverFormattedProfile(ref OracleDataReader myDR, string formattedProfile)
+        {
+
+            string ExecResolverFormattedProfile = "";
+
+            try
+            {
+                formattedProfile = formattedProfile.Replace("＋", "+");
+
+                string[] tempArray = formattedProfile.Split('+');
+
+                string tempStr = "";
+
+                for (int i = tempArray.GetLowerBound(0); i <= tempArray.GetUpperBound(0); i++)
+                {
+                    string worker = tempArray[i].Trim();
+
+                    // An empty term, for example from "a++b" or a trailing '+', is treated as a
+                    // format error.
+                    if (worker == "")
+                    {
+                        Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
+                    }
+
+                    // Function names are matched case-sensitively and only at the start of the
+                    // term, so "LEFT(" is not recognised as a function.
+                    if (worker.IndexOf("left(") + 1 == 1)
+                    {
+                        int tempPos1;
+                        int tempPos2;
+
+                        tempPos1 = worker.IndexOf("{");
+                        tempPos2 = worker.IndexOf("}");
+                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                        }
+                        string strS = worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1);
+
+                        tempPos1 = worker.IndexOf(",");
+                        tempPos2 = worker.IndexOf(")");
+                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                        }
+                        int tempInt = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+
+                        if (tempInt <= 0)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "LEFT函数参数错误：" + tempInt, null, null);
+                        }
+
+                        // A function on an empty or null field is an error, rather than returning
+                        // an empty part.
+                        if (SfReadOracleDataReaderValue(myDR, strS) == "")
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
+                        }
+
+                        // After the function is applied, the result goes through the '{' and quote
+                        // checks below as well. A result that starts with '{' or '"' is changed
+                        // again.
+                        worker = Microsoft.VisualBasic.Strings.Left(SfReadOracleDataReaderValue(myDR, strS), tempInt);
+                    }
+
+                    if (worker.IndexOf("right(") + 1 == 1)
+                    {
+                        int tempPos1;
+                        int tempPos2;
+
+                        tempPos1 = worker.IndexOf("{");
+                        tempPos2 = worker.IndexOf("}");
+                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                        }
+                        string strS = worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1);
+
+                        tempPos1 = worker.IndexOf(",");
+                        tempPos2 = worker.IndexOf(")");
+                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                        }
+                        int tempInt = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+
+                        if (tempInt <= 0)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "RIGHT函数参数错误：" + tempInt, null, null);
+                        }
+
+                        if (SfReadOracleDataReaderValue(myDR, strS) == "")
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
+                        }
+
+                        worker = Microsoft.VisualBasic.Strings.Right(SfReadOracleDataReaderValue(myDR, strS), tempInt);
+                    }
+
+                    if (worker.IndexOf("mid(") + 1 == 1)
+                    {
+                        int tempPos1;
+                        int tempPos2;
+
+                        tempPos1 = worker.IndexOf("{");
+                        tempPos2 = worker.IndexOf("}");
+                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                        }
+                        string strS = worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1);
+
+                        if (SfReadOracleDataReaderValue(myDR, strS) == "")
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
+                        }
+
+                        // mid uses the last comma and the last ')'. If the last comma comes after
+                        // the first, there are two number arguments, start and length.
+                        tempPos1 = worker.LastIndexOf(",");
+                        tempPos2 = worker.LastIndexOf(")");
+
+                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                        }
+
+                        if (tempPos1 > worker.IndexOf(","))
+                        {
+                            //含有长度参数的（前面两个参数）
+                            int tempInt2 = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+
+                            tempPos1 = worker.IndexOf(",");
+                            tempPos2 = worker.LastIndexOf(",");
+
+                            int tempInt1 = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+
+                            // Start is 1-based and must be positive, and the length may be 0.
+                            // mid({F},2,3) on "abcdef" gives "bcd".
+                            if (tempInt1 <= 0 || tempInt2 < 0)
+                            {
+                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "ID函数参数错误" + tempInt2, null, null);
+                            }
+
+                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(myDR, strS), tempInt1, tempInt2);
+                        }
+                        else
+                        {
+                            // 不含有长度参数的(后面一个参数)
+                            int tempInt2 = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+
+                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(myDR, strS), tempInt2);
+                        }
+                    }
+
+                    // A field term: all braces are removed and the remaining text is used as the
+                    // field name.
+                    if (worker.IndexOf("{") + 1 == 1)
+                    {
+                        worker = worker.Replace("{", "");
+                        worker = worker.Replace("}", "");
+                        worker = SfReadOracleDataReaderValue(myDR, worker);
+                    }
+
+                    // Every quote in a literal term is removed, including quotes inside it.
+                    if (worker.IndexOf("\"") + 1 == 1)
+                    {
+                        worker = worker.Replace("\"", "");
+                    }
+
+                    tempStr = tempStr + worker;
+
+                }
+                ExecResolverFormattedProfile = tempStr;
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
+            return ExecResolverFormattedProfile;
+        }
+
+        /// <summary>
+        /// Downloads the resolved URL and takes the text between the first '&gt;' and the last
+        /// '&lt;' as a local path. It returns that path only if the file exists, and otherwise "".
+        /// The last two parameters are not used.
+        /// </summary>
+        public string ExecResolverWebPathProfile(ref OracleDataReader myDR, string formattedProfile, string odlValue, string newValue)
+        {
+
+            string ExecResolverWebPathProfile = "";
+
+            try
+            {
+                string webUrl = ExecResolverFormattedProfile(ref myDR, formattedProfile);
+
+                System.Net.WebClient myWC = new System.Net.WebClient();
+
+                string webPath = myWC.DownloadString(new Uri(webUrl));
+
+                // The lookarounds match from just after the first '>' to just before the last '<'
+                // on a line. For "<p>d:/a.nh</p>" this gives "d:/a.nh".
+                webPath = System.Text.RegularExpressions.Regex.Match(webPath, @"(?<=\>).*(?=\<)").Value;
+
+                if (File.Exists(webPath))
+                {
+                    ExecResolverWebPathProfile = webPath;
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
+            return ExecResolverWebPathProfile;
+        }
+
+        public event beginIndexEventEventHandler beginIndexEvent
+        {
+            add { beginIndexEventEvent += value; }
+            remove { beginIndexEventEvent -= value; }
+        }
+
+        public event updateIndexEventEventHandler updateIndexEvent
+        {
+            add { updateIndexEventEvent += value; }
+            remove { updateIndexEventEvent -= value; }
+        }
+
+        public event endIndexEventEventHandler endIndexEvent
+        {
+            add { endIndexEventEvent += value; }
+            remove { endIndexEventEvent -= value; }
+        }
+
+        public void ExecIndexData()
+        {
+        }
+
+        private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, SqlDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
+        {
+            string ExecIndexSingleData = "";
+            return ExecIndexSingleData;
+        }
+
+        public int ExecCalcUnIndex(string lastIndexInfo)
+        {
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    return 0;
+                }
+                else
+                {
+                    return 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                return 0;
+            }
+        }
+    }
+}

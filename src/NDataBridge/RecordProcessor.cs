@@ -1,0 +1,1120 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Data;
+using System.Data.SqlClient;
+using CalvaZa.Common;
+using CalvaZa.Globals;
+using CalvaZa.Lingo;
+using CalvaZa.Kbase;
+using System.Collections.Specialized;
+using Microsoft.VisualBasic;
+using System.Data.Odbc;
+using System.Xml;
+using CalvaZa;
+using CalvaZa.NDataBridge;
+using TPI;
+using System.Data.OracleClient;
+
+namespace CalvaZa.NDataBridge
+{
+    public sealed class RecordProcessor
+    {
+        //主要属性
+	    private Int32 l_ProjectID;
+        private Int32 l_ProjectType;
+        private string l_IdField;
+        private string l_IdValue;
+        private string l_ChiefTitle;
+        private string l_FulltextLink;
+        private string l_SecretLevel;
+        private string l_DetailInfo;
+        private string l_DetailInfoInXml;
+        private string l_ErrorInfo;
+        LingoProject baseProject;
+
+	    private string DetailFields="";
+	    private string DetailFieldTitles= "";
+	    private string ChiefTitleField="";
+	    private string FulltextPath="";
+	    private string FulltextFlag="";
+        private string FunctionError = "";
+
+        //Property ChiefTitle
+        public string ChiefTitle
+        {
+            get
+            {
+                return l_ChiefTitle;
+            }
+        }
+        //Property FulltextLink
+        public string FulltextLink
+        {
+            get
+            {
+                return l_FulltextLink;
+            }
+        }
+        //Property ErrorInfo
+        public string ErrorInfo
+        {
+            get
+            {
+                return l_ErrorInfo;
+            }
+        }
+        //Property DetailInfo
+        public string DetailInfo
+        {
+            get
+            {
+                return l_DetailInfo;
+            }
+        }
+        //Property SecretLevel
+        public string SecretLevel
+        {
+            get
+            {
+                return l_SecretLevel;
+            }
+        }
+        //Property SecurityLevelCode
+        public int SecurityLevelCode
+        {
+            get
+            {
+                return mySecurity.GetSecurityLevelCode(l_SecretLevel);
+            }
+        }
+        //Property SecurityLevelName
+        public string SecurityLevelName
+        {
+            get
+            {
+                return mySecurity.GetSecurityLevelName(l_SecretLevel);
+            }
+        }
+        //Property DetailInfoInXml
+        public string DetailInfoInXml
+        {
+            get
+            {
+                return l_DetailInfoInXml;
+            }
+        }
+
+
+        //构造函数
+	    public RecordProcessor(Int32 iProjectID,Int32 iProjectType,string iIdField,string iIdValue)
+	    {
+            l_ProjectID = iProjectID;
+            l_ProjectType = iProjectType;
+            l_IdField = iIdField;
+            l_IdValue = iIdValue;
+            l_ChiefTitle = "";
+            l_FulltextLink = "";
+            l_SecretLevel = "";
+            l_ErrorInfo = "";
+            l_DetailInfo = "";
+            l_DetailInfoInXml = "";
+	    }
+
+        //最主要的执行过程，获取记录详细信息
+	    public void ExecFetchDetailInfo(bool blnWirteViewRecordLog)
+	    {
+		    try
+		    {
+                if (l_ProjectID > 0)
+                {
+                    baseProject = new LingoProject(l_ProjectID, SiteInfo.dbConnection);
+
+                    //获取显信息字段列表 
+                    if (this.ExecfetchDetailField())
+                    {
+                        //云库显示方式特殊
+                        if (l_ProjectType == 4)
+                        {
+                            return; //不再往下执行
+                        }
+                        SQLBuilder iBuilder = new SQLBuilder();
+
+                        //不需要经过logic处理的SQL语句
+                        string strSQL = "", strItem = "";
+
+                        //允许同时定位多条记录，记录间用双竖线区分
+                        string[] arrField = l_IdField.Split(new string[] { " || " }, StringSplitOptions.None);
+                        string[] arrValue = l_IdValue.Split(new string[] { " || " }, StringSplitOptions.None);
+
+                        LingoProject blnProject = new LingoProject(l_ProjectID, SiteInfo.dbConnection);
+                        for (int i = 0; i < arrField.Length; i++)
+                        {
+                            strItem = iBuilder.BuildSingleCondition(blnProject, arrField[i], arrValue[i], "完全匹配");
+                            if (strItem != "")
+                            {
+                                strSQL = (strSQL == "") ? strItem : strSQL + " AND " + strItem;
+                            }
+                        }
+                        if (strSQL == "")
+                        {
+                            l_ErrorInfo = "获取记录的详细信息失败";
+                            return;
+                        }
+                        //执行获取记录详细信息过程
+                        switch (l_ProjectType)
+                        {
+                            //sqlserver
+                            case 0:
+                                this.ExecFetchDetailInfoOfSQL(strSQL);
+                                break;
+                            //odbc
+                            case 1:
+                                this.ExecFetchDetailInfoOfODBC(strSQL);
+                                break;
+                            //oracle
+                            case 2:
+                                this.ExecFetchDetailInfoOfOracle(strSQL);
+                                break;
+                            //kbase
+                            case 3:
+                                this.ExecFetchDetailInfoOfKbase(strSQL);
+                                break;
+                        }
+                    }
+                    else
+                    {
+                        l_ErrorInfo = "获取记录的详细信息失败";
+                        return;
+                    }
+                }
+		    }
+            catch (Exception ex)
+		    {
+			    ErrorProcessor.sfWriteErrorLog(ex, "");
+		    }
+	    }
+
+        //获取SqlServer数据源中的记录的详细信息
+	    private void ExecFetchDetailInfoOfSQL(string Condition)
+	    {
+		    try
+		    {
+                IdtsMsSql dtsBase = new IdtsMsSql(baseProject);
+
+			    //验证数据库连接
+			    if (dtsBase.ValidConnection()=="")
+			    {
+				    string strSQL="SELECT * FROM ["+ dtsBase.Source_RecordSet +"] WHERE "+ Condition ;
+				    SqlDataReader myDR=SqlHelper.ExecuteReader(dtsBase.Source_ConnectionString,CommandType.Text,strSQL);
+
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
+                    XmlElement root = doc.DocumentElement;
+
+                    StringBuilder FieldContent = new StringBuilder();
+				    if (myDR.Read())
+				    {
+					    string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+					    string[] CaptionArr=this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+
+					    string FieldValue;
+					    for (int i=0;i<= FieldArr.Length-1;i++)
+					    {
+						    //取字段值,并将ASCII码为[0]的字符去掉
+						    FieldValue=ExecSqlNullToEmpty(myDR,FieldArr[i]);
+						    if (FieldValue.Trim()!="")
+						    {
+                                string strFieldType = "normal";
+                                //写入文献字段类型
+                                if (FieldArr[i] == dtsBase.Source_SecurityField)
+                                {
+                                    //识别为密级字段
+                                    l_SecretLevel = FieldValue;
+                                    strFieldType = "security";
+                                }
+
+							    if (FieldArr[i]==ChiefTitleField)
+							    {
+								    l_ChiefTitle = FieldValue;
+                                    strFieldType = "title";
+							    }
+							    else
+							    {
+                                    FieldContent.Append(FieldValue + " ");
+							    }
+							
+							    //生成详细信息Xml
+								XmlElement element = doc.CreateElement("Element");
+                                element.InnerText = FieldValue;
+								XmlAttribute att=doc.CreateAttribute("FieldType");
+								att.Value=strFieldType;
+								element.Attributes.Append(att);
+								att=doc.CreateAttribute("Caption");
+								att.Value=CaptionArr[i];
+								element.Attributes.Append(att);
+								root.AppendChild(element);
+						    }
+					    }
+					    l_DetailInfo = FieldContent.ToString().Trim();
+
+                        //从数据源链接文件处获取关联的全文路径
+                        FulltextFlag = dtsBase.Source_objFileFlag;
+                        FulltextPath = dtsBase.Source_objFileProfile;
+                        if (FulltextPath != "")
+                        {
+                            FulltextPath = this.ExecTranslateFormattedString(ref myDR, FulltextPath);
+                            if (FulltextPath == "")
+                            {
+                                l_ErrorInfo = "全文路径解析错误";
+                            }
+                            else
+                            {
+                                if (FulltextFlag == "")
+                                {
+                                    l_FulltextLink = FulltextPath;
+                                }
+                                else
+                                {
+                                    FulltextFlag = this.ExecTranslateFormattedString(ref myDR, FulltextFlag);
+                                    if (FulltextFlag != "")
+                                    {
+                                        l_FulltextLink = FulltextPath;
+                                    }
+                                }
+                            }
+                        }
+                        l_DetailInfoInXml = doc.OuterXml;
+				    }
+				    else
+				    {
+                        l_ErrorInfo = "获取记录的详细信息失败";
+				    }
+				    myDR.Close();
+			    }
+			    else
+			    {
+				    l_ErrorInfo = "无法打开到数据源的连接，获取文献详细信息失败！";
+			    }
+		    }
+		    catch (Exception ex)
+		    {
+                l_ErrorInfo = ex.Message;
+			    ErrorProcessor.sfWriteErrorLog(ex,"");
+		    }
+	    }
+
+        //获取Kbase数据源中的记录的详细信息
+        private void ExecFetchDetailInfoOfKbase(string Condition)
+	    {
+		    try
+		    {
+			    IdtsKbase dtsBase = new IdtsKbase(baseProject);
+
+                TPI.Client kbClient = new TPI.Client();
+                if (kbClient.Connect(dtsBase.Source_HostDsnService, 4567, dtsBase.Source_Account, dtsBase.Source_Password))
+                {
+                    try
+                    {
+                        string strSQL = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
+                        RecordSet rsKb = kbClient.OpenRecordSet(strSQL);
+
+                        XmlDocument doc = new XmlDocument();
+                        doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
+                        XmlElement root = doc.DocumentElement;
+
+                        if (rsKb.GetCount() > 0)
+                        {
+                            string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+
+                            string FieldValue;
+                            for (int i = 0; i <= FieldArr.Length - 1; i++)
+                            {
+                                //取字段值
+                                FieldValue = rsKb.GetValue(FieldArr[i]);
+                                if (FieldValue.Trim() != "")
+                                {
+                                    string strFieldType = "normal";
+                                    //写入文献字段类型
+                                    if (FieldArr[i] == dtsBase.Source_SecurityField)
+                                    {
+                                        //识别为密级字段
+                                        l_SecretLevel = FieldValue;
+                                        strFieldType = "security";
+                                    }
+
+                                    if (FieldArr[i] == ChiefTitleField)
+                                    {
+                                        l_ChiefTitle = FieldValue;
+                                        strFieldType = "title";
+                                    }
+                                    else
+                                    {
+                                        l_DetailInfo = (l_DetailInfo == "") ? FieldValue : l_DetailInfo + " " + FieldValue;
+                                    }
+
+                                    //生成详细信息Xml
+                                    System.Xml.XmlElement element = doc.CreateElement("Element");
+                                    element.InnerText = FieldValue;
+                                    XmlAttribute att = doc.CreateAttribute("FieldType");
+                                    att.Value = strFieldType;
+                                    element.Attributes.Append(att);
+                                    att = doc.CreateAttribute("Caption");
+                                    att.Value = CaptionArr[i];
+                                    element.Attributes.Append(att);
+                                    root.AppendChild(element);
+                                }
+                            }
+
+                            //生成详细页的全文路径
+                            FulltextFlag = dtsBase.Source_objFileFlag;
+                            FulltextPath = dtsBase.Source_objFileProfile;
+                            if (FulltextPath != "")
+                            {
+                                FulltextPath = this.ExecTranslateFormattedString(ref rsKb, FulltextPath);
+                                if (FulltextPath == "")
+                                {
+                                    l_ErrorInfo = "全文路径解析错误";
+                                }
+                                else
+                                {
+                                    if (FulltextFlag == "")
+                                    {
+                                        l_FulltextLink = FulltextPath;
+                                    }
+                                    else
+                                    {
+                                        FulltextFlag = this.ExecTranslateFormattedString(ref rsKb, FulltextFlag);
+                                        if (FulltextFlag != "")
+                                        {
+                                            l_FulltextLink = FulltextPath;
+                                        }
+                                    }
+                                }
+                            }
+                            l_DetailInfoInXml = doc.OuterXml;
+                            rsKb.Close();
+                        }
+                        else
+                        {
+                            l_ErrorInfo = "获取记录的详细信息失败";
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        l_ErrorInfo = Information.Err().Description;
+                    }
+                    kbClient.Close();
+                }
+                else
+                {
+                   l_ErrorInfo = "获取记录的详细信息失败";
+                }
+            }
+		    catch (Exception ex)
+		    {
+			    ErrorProcessor.sfWriteErrorLog(ex,"");
+		    }
+	    }
+
+        //获取Odbc数据源中的记录的详细信息
+        private void ExecFetchDetailInfoOfODBC(string Condition)
+	    {
+            try
+            {
+                IdtsOdbc dtsBase = new IdtsOdbc(baseProject);
+
+                //数据库连接有效则继续
+                if (dtsBase.ValidConnection() == "")
+                {
+                    string strSQL = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
+                    OdbcConnection myConn = new OdbcConnection(dtsBase.Source_ConnectionString);
+                    OdbcCommand myCmd = new OdbcCommand(strSQL, myConn);
+
+                    myConn.Open();
+                    try
+                    {
+                        OdbcDataReader myDR = myCmd.ExecuteReader();
+                        if (myDR.Read())
+                        {
+                            XmlDocument doc = new XmlDocument();
+                            doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
+                            XmlElement root = doc.DocumentElement;
+
+                            string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+
+                            string FieldValue;
+                            for (int i = 0; i <= FieldArr.Length - 1; i++)
+                            {
+                                //取字段值,并将ASCII码为[0]的字符去掉
+                                FieldValue = this.ExecSqlNullToEmpty(myDR, FieldArr[i]);
+                                if (FieldValue.Trim() != "")
+                                {
+                                    string strFieldType = "normal";
+                                    //写入文献字段类型
+                                    if (FieldArr[i] == dtsBase.Source_SecurityField)
+                                    {
+                                        //识别为密级字段
+                                        l_SecretLevel = FieldValue;
+                                        strFieldType = "security";
+                                    }
+
+                                    if (FieldArr[i] == ChiefTitleField)
+                                    {
+                                        l_ChiefTitle = FieldValue;
+                                        strFieldType = "title";
+                                    }
+                                    else
+                                    {
+                                        l_DetailInfo = (l_DetailInfo == "") ? FieldValue : l_DetailInfo + " " + FieldValue;
+                                    }
+
+                                    //生成详细信息Xml
+                                    System.Xml.XmlElement element = doc.CreateElement("Element");
+                                    element.InnerText = FieldValue;
+                                    XmlAttribute att = doc.CreateAttribute("FieldType");
+                                    att.Value = strFieldType;
+                                    element.Attributes.Append(att);
+                                    att = doc.CreateAttribute("Caption");
+                                    att.Value = CaptionArr[i];
+                                    element.Attributes.Append(att);
+                                    root.AppendChild(element);
+                                }
+                            }
+
+                            //从数据源链接文件处获取关联的全文路径
+                            FulltextFlag = dtsBase.Source_objFileFlag.Trim();
+                            FulltextPath = dtsBase.Source_objFileProfile.Trim();
+                            if (FulltextPath != "")
+                            {
+                                FulltextPath = this.ExecTranslateFormattedString(ref myDR, FulltextPath);
+                                if (FulltextPath == "")
+                                {
+                                    l_ErrorInfo = "全文路径解析错误";
+                                }
+                                else
+                                {
+                                    if (FulltextFlag == "")
+                                    {
+                                        l_FulltextLink = FulltextPath;
+                                    }
+                                    else
+                                    {
+                                        FulltextFlag = this.ExecTranslateFormattedString(ref myDR, FulltextFlag);
+                                        if (FulltextFlag != "")
+                                        {
+                                            l_FulltextLink = FulltextPath;
+                                        }
+                                    }
+                                }
+                            }
+                           
+                            l_DetailInfoInXml = doc.OuterXml;
+                        }
+                        else
+                        {
+                            l_ErrorInfo = "获取记录的详细信息失败";
+                        }
+                        myDR.Close();
+                    }
+                    catch (Exception)
+                    {
+                        l_ErrorInfo = "获取记录的详细信息失败";
+                    }
+                    myConn.Close();
+                }
+                else
+                {
+                    l_ErrorInfo = "无法打开到数据源的连接，获取文献详细信息失败！";
+                }
+            }
+            catch (Exception ex)
+            {
+                l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+        }
+
+        //获取Oracle数据源中的记录的详细信息
+        private void ExecFetchDetailInfoOfOracle(string Condition)
+        {
+            try
+            {
+                IdtsOracle dtsBase = new IdtsOracle(baseProject);
+
+                //数据库连接有效则继续
+                if (dtsBase.ValidConnection() == "")
+                {
+                    string strSQL = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
+                    OracleConnection myConn = new OracleConnection(dtsBase.Source_ConnectionString);
+                    OracleCommand myCmd = new OracleCommand(strSQL, myConn);
+
+                    myConn.Open();
+                    try
+                    {
+                        OracleDataReader myDR = myCmd.ExecuteReader();
+                        if (myDR.Read())
+                        {
+                            XmlDocument doc = new XmlDocument();
+                            doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
+                            XmlElement root = doc.DocumentElement;
+
+                            string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+
+                            string FieldValue;
+                            for (int i = 0; i <= FieldArr.Length - 1; i++)
+                            {
+                                //取字段值,并将ASCII码为[0]的字符去掉
+                                FieldValue = this.ExecSqlNullToEmpty(myDR, FieldArr[i]);
+                                if (FieldValue.Trim() != "")
+                                {
+                                    string strFieldType = "normal";
+                                    //写入文献字段类型
+                                    if (FieldArr[i] == dtsBase.Source_SecurityField)
+                                    {
+                                        //识别为密级字段
+                                        l_SecretLevel = FieldValue;
+                                        strFieldType = "security";
+                                    }
+
+                                    if (FieldArr[i] == ChiefTitleField)
+                                    {
+                                        l_ChiefTitle = FieldValue;
+                                        strFieldType = "title";
+                                    }
+                                    else
+                                    {
+                                        l_DetailInfo = (l_DetailInfo == "") ? FieldValue : l_DetailInfo + " " + FieldValue;
+                                    }
+
+                                    //生成详细信息Xml
+                                    System.Xml.XmlElement element = doc.CreateElement("Element");
+                                    element.InnerText = FieldValue;
+                                    XmlAttribute att = doc.CreateAttribute("FieldType");
+                                    att.Value = strFieldType;
+                                    element.Attributes.Append(att);
+                                    att = doc.CreateAttribute("Caption");
+                                    att.Value = CaptionArr[i];
+                                    element.Attributes.Append(att);
+                                    root.AppendChild(element);
+                                }
+                            }
+
+                            //从数据源链接文件处获取关联的全文全文路径,并在路径根据相应字段替换掉对应部分
+                            FulltextFlag = dtsBase.Source_objFileFlag.Trim();
+                            FulltextPath = dtsBase.Source_objFileProfile.Trim();
+                            if (FulltextPath != "")
+                            {
+                                FulltextPath = this.ExecTranslateFormattedString(ref myDR, FulltextPath);
+                                if (FulltextPath == "")
+                                {
+                                    l_ErrorInfo = "全文路径解析错误";
+                                }
+                                else
+                                {
+                                    if (FulltextFlag == "")
+                                    {
+                                        l_FulltextLink = FulltextPath;
+                                    }
+                                    else
+                                    {
+                                        FulltextFlag = this.ExecTranslateFormattedString(ref myDR, FulltextFlag);
+                                        if (FulltextFlag != "")
+                                        {
+                                            l_FulltextLink = FulltextPath;
+                                        }
+                                    }
+                                }
+                            }
+                            l_DetailInfoInXml = doc.OuterXml;
+                        }
+                        else
+                        {
+                            l_ErrorInfo = "获取记录的详细信息失败";
+                        }
+                        myDR.Close();
+                    }
+                    catch (Exception)
+                    {
+                        l_ErrorInfo = "获取记录的详细信息失败";
+                    }
+                    myConn.Close();
+                }
+                else
+                {
+                    l_ErrorInfo = "无法打开到数据源的连接，获取文献详细信息失败！";
+                }
+            }
+            catch (Exception ex)
+            {
+                l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+        }
+
+        //获取显示方式加工记录时所需执行的方法
+        private bool ExecfetchDetailField()
+	    {
+		    try
+		    {
+			    LingoFieldInfo DetailField;
+                ChiefTitleField = baseProject.Source_TitleField;
+
+			    //循环获取显示方式中指定的字段名、题名、密级字段及附属路径字段
+                foreach (KeyValuePair<string, LingoFieldInfo> item in baseProject.Source_FieldInfo)
+                {
+                    DetailField = item.Value;
+                    if (DetailField.IsShowInDetail || DetailField.IsSecurityField || DetailField.IsTitleField)
+                    {
+                        DetailFields = (DetailFields == "") ? DetailField.FieldName : DetailFields + " || " + DetailField.FieldName;
+                        DetailFieldTitles = (DetailFieldTitles == "") ? DetailField.FieldCaption : DetailFieldTitles + " || " + DetailField.FieldCaption;
+
+                    }
+                }
+			    if (ChiefTitleField != "")
+			    {
+				    return true;
+			    }
+			    else
+			    {
+				    return false;
+			    }
+		    }
+		    catch (Exception ex)
+		    {
+			    ErrorProcessor.sfWriteErrorLog(ex, "");
+			    return false;
+		    }
+	    }
+
+        //sqlserver数据库专用，将字段Null值以""形式返回
+        public string ExecSqlNullToEmpty(SqlDataReader myDR, string strFieldName)
+        {
+            if (!myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            {
+                //去除('\0')空格
+                return myDR[strFieldName].ToString().Replace("\0", "");
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        //odbc数据库专用，将字段Null值以""形式返回
+        public string ExecSqlNullToEmpty(OdbcDataReader myDR, string strFieldName)
+        {
+            if (!myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            {
+                //去除('\0')空格
+                return myDR[strFieldName].ToString().Replace("\0", "");
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        //Oracle数据库专用，将字段Null值以""形式返回
+        public string ExecSqlNullToEmpty(OracleDataReader myDR, string strFieldName)
+        {
+            if (!myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            {
+                //去除('\0')空格
+                return myDR[strFieldName].ToString().Replace("\0", "");
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        //字典类型(加工处理过后的记录）专用，将字段Null值以""形式返回
+        public string ExecSqlNullToEmpty(StringDictionary myDR, string strFieldName)
+        {
+            try
+            {
+                return (myDR.ContainsKey(strFieldName)) ? myDR[strFieldName].ToString().Trim() : "";
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                return "";
+            }
+        }
+
+        //Kbase专用，将字段Null值以""形式返回
+        public string ExecSqlNullToEmpty(RecordSet myDR, string strFieldName)
+        {
+            try
+            {
+                return myDR.GetValue(strFieldName).ToString();
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                return "";
+            }
+        }
+
+        //翻译格式化字符串,根据相应字段替换掉对应部分
+        public string ExecTranslateFormattedString(ref SqlDataReader myDR, string FulltextLink)
+        {
+            try
+            {
+                StringDictionary myObj = new StringDictionary();
+                for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                {
+                    myObj.Add(myDR.GetName(i), this.ExecSqlNullToEmpty(myDR, myDR.GetName(i)));
+                }
+                return this.ExecTranslateFormattedString(ref myObj, FulltextLink);
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                return "";
+            }
+        }
+
+        //翻译格式化字符串,根据相应字段替换掉对应部分
+        public string ExecTranslateFormattedString(ref OdbcDataReader myDR, string FulltextLink)
+        {
+            try
+            {
+                StringDictionary myObj = new StringDictionary();
+                for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                {
+                    myObj.Add(myDR.GetName(i), this.ExecSqlNullToEmpty(myDR, myDR.GetName(i)));
+                }
+                return this.ExecTranslateFormattedString(ref myObj, FulltextLink);
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                return "";
+            }
+        }
+
+        //翻译格式化字符串,根据相应字段替换掉对应部分
+        public string ExecTranslateFormattedString(ref OracleDataReader myDR, string FulltextLink)
+        {
+            try
+            {
+                StringDictionary myObj = new StringDictionary();
+                for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                {
+                    myObj.Add(myDR.GetName(i), this.ExecSqlNullToEmpty(myDR, myDR.GetName(i)));
+                }
+                return this.ExecTranslateFormattedString(ref myObj, FulltextLink);
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                return "";
+            }
+        }
+
+        //翻译格式化字符串,根据相应字段替换掉对应部分
+        public string ExecTranslateFormattedString(ref RecordSet myDR, string FulltextLink)
+        {
+            try
+            {
+                FunctionError = "";
+                string strItem, strChar;
+
+                //防止格式替换字符为全角字符
+                FulltextLink = FulltextLink.Replace("＋", "+");
+
+                //定义系统识别的替换字符，识别+号
+                string[] StrArr = FulltextLink.Split('+');
+                string TranStr="";
+                for (int i = StrArr.GetLowerBound(0); i <= StrArr.GetUpperBound(0); i++)
+                {
+                    strItem = StrArr[i].Trim();
+                    if (strItem == "")
+                    {
+                        return "";
+                    }
+
+                    //Left函数
+                    if (strItem.IndexOf("left(") + 1 == 1)
+                    {
+                        int iStart = strItem.IndexOf("{");
+                        int iEnd = strItem.IndexOf("}");
+
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            return "";
+                        }
+                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+
+                        iStart = strItem.IndexOf(",");
+                        iEnd = strItem.IndexOf(")");
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "LEFT函数参数错误";
+                            return "";
+                        }
+                        int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+                        if (Len <= 0)
+                        {
+                            this.FunctionError = "LEFT函数参数错误";
+                            return "";
+                        }
+
+                        strItem = Strings.Left(this.ExecSqlNullToEmpty(myDR, strChar), Len);
+                    }
+
+                    //Right函数
+                    if (strItem.IndexOf("right(") + 1 == 1)
+                    {
+                        int iStart = strItem.IndexOf("{");
+                        int iEnd = strItem.IndexOf("}");
+
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            return "";
+                        }
+                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+
+                        iStart = strItem.IndexOf(",");
+                        iEnd = strItem.IndexOf(")");
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "RIGHT函数参数错误";
+                            return "";
+                        }
+                        int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+                        if (Len <= 0)
+                        {
+                            this.FunctionError = "RIGHT函数参数错误";
+                            return "";
+                        }
+
+                        strItem = Strings.Right(this.ExecSqlNullToEmpty(myDR, strChar), Len);
+                    }
+
+                    //Mid函数
+                    if (strItem.IndexOf("mid(") + 1 == 1)
+                    {
+                        int iStart = strItem.IndexOf("{");
+                        int iEnd = strItem.IndexOf("}");
+
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "MID函数参数错误";
+                            return "";
+                        }
+                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+
+                        iStart = strItem.LastIndexOf(",");
+                        iEnd = strItem.LastIndexOf(")");
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "MID函数参数错误";
+                            return "";
+                        }
+
+                        //判断MID函数类型
+                        if (iStart > strItem.IndexOf(","))
+                        {
+                            int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+
+                            iStart = strItem.IndexOf(",");
+                            iEnd = strItem.LastIndexOf(",");
+                            int start = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+
+                            if (start <= 0 || Len < 0)
+                            {
+                                this.FunctionError = "MID函数参数错误";
+                                return "";
+                            }
+                            strItem = Strings.Mid(this.ExecSqlNullToEmpty(myDR, strChar), start, Len);
+                        }
+                        else
+                        {
+                            int start = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+                            strItem = Strings.Mid(this.ExecSqlNullToEmpty(myDR, strChar), start);
+                        }
+                    }
+
+                    //数据项换位
+                    if (strItem.IndexOf("{") + 1 == 1)
+                    {
+                        strItem = strItem.Replace("{", "");
+                        strItem = strItem.Replace("}", "");
+                        strItem = this.ExecSqlNullToEmpty(myDR, strItem);
+                        strItem = strItem.Trim();
+                    }
+
+                    // 字符换位
+                    if (strItem.IndexOf("\"") + 1 == 1)
+                    {
+                        strItem = strItem.Replace("\"", "");
+                    }
+                    TranStr += strItem;
+                }
+                return TranStr;
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                return "";
+            }
+        }
+
+        //翻译格式化字符串,根据相应字段替换掉对应部分
+        public string ExecTranslateFormattedString(ref StringDictionary myDR, string FulltextLink)
+        {
+            string retVal="";
+            try
+            {
+                FunctionError = "";
+                string strItem, strChar;
+
+                //防止格式替换字符为全角字符
+                FulltextLink = FulltextLink.Replace("＋", "+");
+
+                //定义系统识别的替换字符，识别+号
+                string[] StrArr = FulltextLink.Split('+');
+                string TranStr="";
+                for (int i = StrArr.GetLowerBound(0); i <= StrArr.GetUpperBound(0); i++)
+                {
+                    strItem = StrArr[i].Trim();
+                    if (strItem == "")
+                    {
+                        return retVal;
+                    }
+
+                    //Left函数
+                    if (strItem.IndexOf("left(") + 1 == 1)
+                    {
+                        int iStart = strItem.IndexOf("{");
+                        int iEnd = strItem.IndexOf("}");
+
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            return retVal;
+                        }
+                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+
+                        iStart = strItem.IndexOf(",");
+                        iEnd = strItem.IndexOf(")");
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "LEFT函数参数错误";
+                            return retVal;
+                        }
+                        int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+                        if (Len <= 0)
+                        {
+                            this.FunctionError = "LEFT函数参数错误";
+                            return retVal;
+                        }
+
+                        strItem = Strings.Left(ExecSqlNullToEmpty(myDR, strChar), Len);
+                    }
+
+                    //Right函数
+                    if (strItem.IndexOf("right(") + 1 == 1)
+                    {
+                        int iStart = strItem.IndexOf("{");
+                        int iEnd = strItem.IndexOf("}");
+
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            return retVal;
+                        }
+                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+
+                        iStart = strItem.IndexOf(",");
+                        iEnd = strItem.IndexOf(")");
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "RIGHT函数参数错误";
+                            return retVal;
+                        }
+                        int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+                        if (Len <= 0)
+                        {
+                            this.FunctionError = "RIGHT函数参数错误";
+                            return retVal;
+                        }
+
+                        strItem = Strings.Right(ExecSqlNullToEmpty(myDR, strChar), Len);
+                    }
+
+                    //Mid函数
+                    if (strItem.IndexOf("mid(") + 1 == 1)
+                    {
+                        int iStart = strItem.IndexOf("{");
+                        int iEnd = strItem.IndexOf("}");
+
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "MID函数参数错误";
+                            return retVal;
+                        }
+                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+
+                        iStart = strItem.LastIndexOf(",");
+                        iEnd = strItem.LastIndexOf(")");
+                        if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
+                        {
+                            this.FunctionError = "MID函数参数错误";
+                            return retVal;
+                        }
+
+                        //判断MID函数类型
+                        if (iStart > strItem.IndexOf(","))
+                        {
+                            int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+
+                            iStart = strItem.IndexOf(",");
+                            iEnd = strItem.LastIndexOf(",");
+                            int start = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+
+                            if (start <= 0 || Len < 0)
+                            {
+                                this.FunctionError = "MID函数参数错误";
+                                return retVal;
+                            }
+                            strItem = Strings.Mid(ExecSqlNullToEmpty(myDR, strChar), start, Len);
+                        }
+                        else
+                        {
+                            int start = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
+                            strItem = Strings.Mid(ExecSqlNullToEmpty(myDR, strChar), start);
+                        }
+                    }
+
+                    //数据项换位
+                    if (strItem.IndexOf("{") + 1 == 1)
+                    {
+                        strItem = strItem.Replace("{", "");
+                        strItem = strItem.Replace("}", "");
+                        strItem = ExecSqlNullToEmpty(myDR, strItem);
+                        strItem = strItem.Trim();
+                    }
+
+                    // 字符换位
+                    if (strItem.IndexOf("\"") + 1 == 1)
+                    {
+                        strItem = strItem.Replace("\"", "");
+                    }
+                    TranStr += strItem;
+                }
+                retVal = TranStr;
+            }
+            catch (Exception ex)
+            {
+                this.FunctionError = Information.Err().Description;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+            return retVal;
+        }
+    }
+}

@@ -1,0 +1,416 @@
+namespace CalvaZa.Search
+{
+    using CalvaZa;
+    using CalvaZa.Common;
+    using CalvaZa.Lingo;
+    using CalvaZa.NDataBridge;
+    using System;
+    using System.Data;
+    using System.Data.SqlClient;
+    using System.Runtime.CompilerServices;
+
+    public class SingleSearch
+    {
+        private string l_ErrorInfo;
+        private long l_GuestID;
+        private string l_IdentifierField;
+        private string l_ChiefField;
+        private string l_FetchFields;
+        private string l_Field;
+        private string l_LastCondition;
+        private string l_Operator;
+        private CalvaZa.Lingo.LingoProject l_Project;
+        private int l_RecCount;
+        private string l_Relation;
+        private System.Data.DataTable l_ResultTable;
+        private bool l_SecondSearch;
+        private string l_Word;
+        private string l_WordPool;
+        private bool l_DirectSearch;
+        private int l_PageIndex;
+        private int l_PageSize;
+
+        public SingleSearch(LingoProject iProject)
+        {
+            try
+            {
+                this.l_ErrorInfo = "";
+                this.l_GuestID = 0L;
+                this.l_Project = iProject;
+                this.l_IdentifierField = l_Project.Source_IdField;
+                this.l_ChiefField = l_Project.Source_TitleField;
+                this.l_FetchFields = l_Project.Source_FetchFields;
+                this.l_Field = "";
+                this.l_Operator = "";
+                this.l_Word = "";
+                this.l_WordPool = "";
+                this.l_Relation = "";
+                this.l_LastCondition = "";
+                this.PageIndex = 1;
+                this.PageSize = 10;
+                this.l_RecCount = 0;
+                this.l_SecondSearch = false;
+                this.DirectSearch = true;
+                this.l_ResultTable = null;
+            }
+            catch (Exception exception)
+            {
+                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                ErrorProcessor.sfWriteErrorLog(exception, "");
+            }
+        }
+
+        public bool ExecSingleSearch()
+        {
+            bool flag;
+            try
+            {
+                string str2;
+                this.l_ErrorInfo = "";
+                if (!this.DirectSearch)
+                {
+                    if (this.SecondSearch)
+                    {
+                        this.l_WordPool = this.l_WordPool + "##" + this.l_Word;
+                    }
+                    else
+                    {
+                        this.l_WordPool = this.l_Word;
+                    }
+                    SQLBuilder builder = new SQLBuilder();
+                    if (this.l_Word == "")
+                    {
+                        str2 = "";
+                    }
+                    else
+                    {
+                        str2 = builder.BuildComplexCondition(this.l_Project, this.l_Field, this.l_Word, this.l_Operator);
+                    }
+                    if (this.SecondSearch && (str2 != ""))
+                    {
+                        if ((this.Relation.Trim().ToUpper() == "AND NOT") && (this.l_Project.Source_DataType == 3))
+                        {
+                            this.l_Relation = " NOT ";
+                        }
+                        else
+                        {
+                            this.l_Relation = " " + this.l_Relation + " ";
+                        }
+                        str2 = "(" + this.l_LastCondition + ") " + this.l_Relation + str2;
+                    }
+                    this.l_LastCondition = str2;
+                }
+                switch (this.l_Project.Source_DataType)
+                {
+                    case 0:
+                        this.QueryForSQL();
+                        break;
+
+                    case 4:
+                        this.QueryForNotes();
+                        break;
+
+                    case 3:
+                        this.QueryForMDLS();
+                        break;
+
+                    case 1:
+                        this.QueryForODBC();
+                        break;
+
+                    case 2:
+                        this.QueryForOracle();
+                        break;
+
+                    case 7:
+                        this.QueryForCGRS();
+                        break;
+
+                    case 5:
+                        this.QueryForTRS();
+                        break;
+                }
+                flag = (this.l_ErrorInfo == "") || (this.l_ErrorInfo == "符合匹配条件的记录已全部检出");
+            }
+            catch (Exception exception)
+            {
+                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                ErrorProcessor.sfWriteErrorLog(exception, "");
+                flag = false;
+            }
+            return flag;
+        }
+
+        private void QueryForCGRS()
+        {
+        }
+
+        private void QueryForMDLS()
+        {
+        }
+
+        private void QueryForNotes()
+        {
+        }
+
+        private void QueryForODBC()
+        {
+        }
+
+        private void QueryForOracle()
+        {
+        }
+
+        private void QueryForSQL()
+        {
+            try
+            {
+                this.l_ErrorInfo = "";
+                this.l_ResultTable = null;
+                IdtsMsSql sqlservert = new IdtsMsSql(this.l_Project);
+                if (sqlservert.ValidConnection() == "")
+                {
+                    string cmdText;
+                    if (this.l_LastCondition == "")
+                    {
+                        cmdText = "SELECT rows FROM sysindexes WHERE id=object_id(" + StrHelper.sfGetSqlString(this.l_Project.Source_RecordSet) + ") AND indid IN (0,1)";
+                    }
+                    else
+                    {
+                        cmdText = "SELECT COUNT(*) FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition;
+                    }
+                    SqlDataReader reader = SqlHelper.ExecuteReader(sqlservert.Source_ConnectionString, CommandType.Text, cmdText);
+                    reader.Read();
+                    this.l_RecCount = (int) reader[0];
+                    reader.Close();
+                    int num2 = (this.PageIndex - 1) * this.PageSize;
+                    int num = (this.PageIndex * this.PageSize) - 1;
+                    if (this.l_LastCondition == "")
+                    {
+                        if (this.l_Project.SearchInBestMode)
+                        {
+                            cmdText = string.Concat(new object[] { 
+                                "SELECT TOP ", this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " WHERE ", this.l_IdentifierField, ">=(", num2, 
+                                "+(SELECT MIN(", this.l_IdentifierField, ") FROM ", this.l_Project.Source_RecordSet, " )) ORDER BY ", this.l_IdentifierField
+                             });
+                        }
+                        else
+                        {
+                          cmdText = string.Concat(new object[] { "SELECT TOP ", this.PageIndex * this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " ORDER BY ", this.l_IdentifierField });
+                        }
+                    }
+                    else
+                    {
+                        cmdText = "SELECT TOP " + (this.PageIndex * this.PageSize) + " " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition + "  ORDER BY " + this.l_IdentifierField;
+                    }
+                    DataSet set = SqlHelper.ExecuteDataset(sqlservert.Source_ConnectionString, CommandType.Text, cmdText);
+                    DataTable table = set.Tables[0];
+                    if (num2 >= table.Rows.Count)
+                    {
+                        num2 = 0;
+                        num = (num2 + this.PageSize) - 1;
+                    }
+                    if (num >= table.Rows.Count)
+                    {
+                        num = table.Rows.Count - 1;
+                    }
+                    this.l_ResultTable = new DataTable();
+                    for (int i = 0; i <= (table.Columns.Count - 1); i++)
+                    {
+                        DataColumn column = new DataColumn {
+                            ColumnName = table.Columns[i].ColumnName,
+                            DataType = table.Columns[i].DataType
+                        };
+                        this.l_ResultTable.Columns.Add(column);
+                    }
+                    if (this.l_Project.SearchInBestMode && (this.l_LastCondition == ""))
+                    {
+                        foreach (DataRow row in table.Rows)
+                        {
+                            DataRow row2 = this.l_ResultTable.NewRow();
+                            for (int k = 0; k <= (table.Columns.Count - 1); k++)
+                            {
+                                row2[k] = row[k];
+                            }
+                            this.l_ResultTable.Rows.Add(row2);
+                        }
+                    }
+                    else
+                    {
+                        for (int j = num2; j <= num; j++)
+                        {
+                            DataRow row3 = this.l_ResultTable.NewRow();
+                            for (int k = 0; k <= (table.Columns.Count - 1); k++)
+                            {
+                                row3[k] = table.Rows[j][k];
+                            }
+                            this.l_ResultTable.Rows.Add(row3);
+                        }
+                    }
+                    table = null;
+                    DataColumn column2 = new DataColumn("ProjectID", System.Type.GetType("System.Int32"));
+                    this.l_ResultTable.Columns.Add(column2);
+                    column2 = new DataColumn("IdentifierField", System.Type.GetType("System.String"));
+                    this.l_ResultTable.Columns.Add(column2);
+                    column2 = new DataColumn("IdentifierValue", System.Type.GetType("System.String"));
+                    this.l_ResultTable.Columns.Add(column2);
+                    column2 = new DataColumn("ChiefTitle_Col", System.Type.GetType("System.String"));
+                    this.l_ResultTable.Columns.Add(column2);
+                    column2 = new DataColumn("DetailInfo_Col", System.Type.GetType("System.String"));
+                    this.l_ResultTable.Columns.Add(column2);
+                    column2 = new DataColumn("FulltextLink_Col", System.Type.GetType("System.String"));
+                    this.l_ResultTable.Columns.Add(column2);
+                    if (this.l_ResultTable.Rows.Count <= 0)
+                    {
+                        this.l_ErrorInfo = "无符合匹配条件的记录";
+                    }
+                    else
+                    {
+                        string[] strArray = this.l_IdentifierField.Split(new char[] { " || ".ToCharArray()[0] });
+                        for (int j = 0; j <= (this.l_ResultTable.Rows.Count - 1); j++)
+                        {
+                            DataRow row4 = this.l_ResultTable.Rows[j];
+                            row4["ProjectID"] = this.l_Project.ID;
+                            row4["IdentifierField"] = this.l_IdentifierField;
+                            for (int k = 0; k <= (strArray.Length - 1); k++)
+                            {
+                                if (strArray[k] == this.l_ChiefField)
+                                {
+                                    row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4["ChiefTitle_Col"] : (row4["IdentifierValue"] + " || " + row4["ChiefTitle_Col"]);
+                                }
+                                else
+                                {
+                                    row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4[strArray[k]] : (row4["IdentifierValue"] + " || " + row4[strArray[k]]);
+                                }
+                            }
+                            RecordProcessor processor = new RecordProcessor(this.l_Project.ID, this.l_Project.Source_DataType, this.l_Project.Source_IdField, row4["IdentifierValue"].ToString());
+                            processor.ExecFetchDetailInfo(false);
+                            row4["ChiefTitle_Col"] = processor.ChiefTitle;
+                            row4["DetailInfo_Col"] = processor.DetailInfo;
+                            row4["FulltextLink_Col"] = processor.FulltextLink;
+                        }
+                    }
+                    return;
+                }
+                this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
+            }
+            catch (Exception exception)
+            {
+                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                ErrorProcessor.sfWriteErrorLog(exception, "");
+            }
+        }
+
+        private void QueryForTRS()
+        {
+        }
+
+        public bool DirectSearch
+        {
+            get => 
+                this.l_DirectSearch;
+            set => 
+                this.l_DirectSearch = value;
+        }
+
+        public string ErrorInfo =>
+            this.l_ErrorInfo;
+
+        public string FetchFields =>
+            this.l_FetchFields;
+
+        public string Field
+        {
+            get => 
+                this.l_Field;
+            set => 
+                this.l_Field = value;
+        }
+
+        public long GuestID
+        {
+            get => 
+                this.l_GuestID;
+            set => 
+                this.l_GuestID = value;
+        }
+
+        public string LastCondition
+        {
+            get => 
+                this.l_LastCondition;
+            set => 
+                this.l_LastCondition = value;
+        }
+
+        public string Operator
+        {
+            get => 
+                this.l_Operator;
+            set => 
+                this.l_Operator = value;
+        }
+
+        public int PageIndex
+        {
+            get => 
+                this.l_PageIndex;
+            set => 
+                this.l_PageIndex = value;
+        }
+
+        public int PageSize
+        {
+            get => 
+                this.l_PageSize;
+            set => 
+                this.l_PageSize = value;
+        }
+
+        public CalvaZa.Lingo.LingoProject Project
+        {
+            get => 
+                this.l_Project;
+            set => 
+                this.l_Project = value;
+        }
+
+        public int RecCount =>
+            this.l_RecCount;
+
+        public string Relation
+        {
+            get => 
+                this.l_Relation;
+            set => 
+                this.l_Relation = value;
+        }
+
+        public System.Data.DataTable ResultTable =>
+            this.l_ResultTable;
+
+        public bool SecondSearch
+        {
+            get => 
+                this.l_SecondSearch;
+            set => 
+                this.l_SecondSearch = value;
+        }
+
+        public string Word
+        {
+            get => 
+                this.l_Word;
+            set => 
+                this.l_Word = value;
+        }
+
+        public string WordPool
+        {
+            get => 
+                this.l_WordPool;
+            set => 
+                this.l_WordPool = value;
+        }
+    }
+}
