@@ -8,6 +8,17 @@ namespace CalvaZa.Lingo
 	public class LingoFieldInfo
 	{
         /// <summary>
+        /// 字段统一数据类型，取值与 SQLFieldDataType 一致
+        /// </summary>
+        public sealed class UNI_DATATYPE
+        {
+            public const int dtString = (int)NDataBridge.SQLFieldDataType.SQL_Char;
+            public const int dtNumber = (int)NDataBridge.SQLFieldDataType.SQL_Number;
+            public const int dtDate = (int)NDataBridge.SQLFieldDataType.SQL_Date;
+            public const int dtText = (int)NDataBridge.SQLFieldDataType.SQL_Text;
+        }
+
+        /// <summary>
         /// FieldName is the key in the project's field list and is written as the element text in
         /// the profile XML.
         /// </summary>

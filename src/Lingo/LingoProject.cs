@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Xml;
 using CoreEx;
-using CoreEx.CoreLib;
 using CoreEx.Entity;
-using CoreEx.Data;
 
 using CalvaZa.Common;
 

@@ -10,9 +10,7 @@ using CoreEx.Entity;
 using DistributedFramework;
 using CalvaZa.Lingo;
 using CalvaZa.NGlobalDataType;
-using CalvaZa.NIdtsDataType;
 using CalvaZa.Common;
-using CalvaZa.NBasicDataType;
 using CalvaZa;
 
 namespace CalvaZa.NDataBridge

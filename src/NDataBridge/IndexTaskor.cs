@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Data.OracleClient;
 using System.Data.Odbc;
 using System.ComponentModel;
-using CalvaZa.Base;
 using CalvaZa.Common;
 using CalvaZa.Lingo;
 

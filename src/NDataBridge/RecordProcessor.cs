@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using CalvaZa.Common;
 using CalvaZa.Globals;
 using CalvaZa.Lingo;
-using CalvaZa.Kbase;
 using System.Collections.Specialized;
 using Microsoft.VisualBasic;
 using System.Data.Odbc;

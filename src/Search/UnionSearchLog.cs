@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using CalvaZa.Base;
 using CalvaZa.Common;
 
 namespace CalvaZa.Search

@@ -1,0 +1,229 @@
+// Stand-in for the KBase full-text server and its client library (TPI), which cannot be had here:
+// the members that CalvaZa calls. Each KBase host is a SQLite file <host>.db in the folder that
+// the appSettings key KBaseDataFolder (or Client.DataFolder) names; the KBase-style SQL that the
+// bridges send is translated and run there. Not part of the product.
+using System;
+using System.Configuration;
+using System.Data;
+using System.IO;
+using System.Text.RegularExpressions;
+using Mono.Data.Sqlite;
+
+namespace TPI
+{
+    /// <summary>
+    /// A connection to one KBase host.
+    /// </summary>
+    public class Client
+    {
+        public const int ERR_NO_SERVER = -1;
+        public const int ERR_BAD_SQL = -2;
+
+        /// <summary>
+        /// The folder holding one SQLite file per KBase host.
+        /// </summary>
+        public static string DataFolder = ConfigurationManager.AppSettings["KBaseDataFolder"] ?? ".";
+
+        private SqliteConnection l_Connection;
+        private string l_LastError = "";
+
+        public int LastErrorCode;
+
+        public bool Connect(string host, int port, string user, string password)
+        {
+            string file = Path.Combine(DataFolder, host + ".db");
+            if (!File.Exists(file))
+            {
+                LastErrorCode = ERR_NO_SERVER;
+                l_LastError = "无法连接到KBase服务器 " + host + ":" + port;
+                return false;
+            }
+            l_Connection = new SqliteConnection("Data Source=" + file);
+            l_Connection.Open();
+            LastErrorCode = 0;
+            return true;
+        }
+
+        public string GetErrorMsg(int errorCode)
+        {
+            return errorCode == LastErrorCode ? l_LastError : "KBase错误 " + errorCode;
+        }
+
+        public void Close()
+        {
+            if (l_Connection != null)
+            {
+                l_Connection.Close();
+                l_Connection = null;
+            }
+        }
+
+        /// <summary>
+        /// Runs a KBase SELECT: SYS_HOTSTAR_SYSTEM lists the tables, HOTSTAR_SYS_FIELD the fields of
+        /// TABLE_NAME=t, any other table its records matching the KBase condition.
+        /// </summary>
+        public RecordSet OpenRecordSet(string sql)
+        {
+            Match m = Regex.Match(sql, @"^\s*select\s+\*\s+from\s+(?<t>[^\s]+)(\s+where\b(?<c>.*?))?(\s+order\s+by\s+(?<o>[^\s]+))?\s*$",
+                RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (!m.Success)
+            {
+                LastErrorCode = ERR_BAD_SQL;
+                l_LastError = "KBase SQL 语法错误：" + sql;
+                throw new InvalidOperationException(l_LastError);
+            }
+            string table = m.Groups["t"].Value;
+            string condition = m.Groups["c"].Value.Trim();
+            SqliteCommand cmd = l_Connection.CreateCommand();
+            if (table.ToUpper() == "SYS_HOTSTAR_SYSTEM")
+            {
+                cmd.CommandText = "SELECT name AS TABLE_NAME FROM sqlite_master WHERE type='table' ORDER BY name";
+            }
+            else if (table.ToUpper() == "HOTSTAR_SYS_FIELD")
+            {
+                cmd.CommandText = "SELECT @t AS TABLE_NAME, name AS COLUMN_NAME, type AS COLUMN_TYPE FROM pragma_table_info(@t)";
+                Match f = Regex.Match(condition, @"TABLE_NAME\s*=\s*(?<t>[^\s]+)(\s+AND\s+COLUMN_NAME\s*=\s*(?<f>[^\s]+))?", RegexOptions.IgnoreCase);
+                cmd.Parameters.AddWithValue("@t", f.Groups["t"].Value);
+                if (f.Groups["f"].Success)
+                {
+                    cmd.CommandText += " WHERE name=@f";
+                    cmd.Parameters.AddWithValue("@f", f.Groups["f"].Value);
+                }
+                return new RecordSet(table, sfAddFieldTypes(sfFill(cmd)));
+            }
+            else
+            {
+                cmd.CommandText = "SELECT * FROM [" + table + "]"
+                    + (condition == "" ? "" : " WHERE " + sfTranslateCondition(condition, table, cmd))
+                    + (m.Groups["o"].Success ? " ORDER BY [" + m.Groups["o"].Value + "]" : "");
+            }
+            return new RecordSet(table, sfFill(cmd));
+        }
+
+        private static DataTable sfFill(SqliteCommand cmd)
+        {
+            DataTable table = new DataTable();
+            using (SqliteDataReader reader = cmd.ExecuteReader())
+            {
+                table.Load(reader);
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// The declared SQLite type of a KBase table's column is its KBase type, such as CHAR(200),
+        /// MVCHAR or TEXT: from it come COLUMN_SIZE and the FIELD_TYPE code, which is the type's
+        /// position in KBase's type list.
+        /// </summary>
+        private static readonly string[] l_KbaseTypes = { "CHAR", "VCHAR", "MVCHAR", "INTEGER", "DATE", "TIME", "NUM", "STRING", "TEXT",
+            "SOB", "LOB", "AUTO", "STRCHAR", "TEXTCHAR", "LTEXT", "MTEXT", "MTEXTCHAR" };
+
+        private static DataTable sfAddFieldTypes(DataTable fields)
+        {
+            fields.Columns.Add("COLUMN_SIZE", typeof(string));
+            fields.Columns.Add("FIELD_TYPE", typeof(string));
+            foreach (DataRow row in fields.Rows)
+            {
+                Match t = Regex.Match(row["COLUMN_TYPE"].ToString(), @"^\s*(?<n>\w+)\s*(\(\s*(?<s>\d+)\s*\))?");
+                row["COLUMN_SIZE"] = t.Groups["s"].Success ? t.Groups["s"].Value : "0";
+                row["FIELD_TYPE"] = Math.Max(0, Array.IndexOf(l_KbaseTypes, t.Groups["n"].Value.ToUpper())).ToString();
+            }
+            return fields;
+        }
+
+        /// <summary>
+        /// KBase conditions: field=value (a trailing ? or * is a wildcard; on TEXT-like fields = finds
+        /// the value anywhere in the field), field&gt;value and the like, joined by AND, OR, NOT and
+        /// parentheses. Values are unquoted and are bound as parameters.
+        /// </summary>
+        private string sfTranslateCondition(string condition, string table, SqliteCommand cmd)
+        {
+            DataTable fields = sfAddFieldTypes(sfFill(new SqliteCommand("SELECT name AS COLUMN_NAME, type AS COLUMN_TYPE FROM pragma_table_info(@t)", l_Connection)
+            {
+                Parameters = { new SqliteParameter("@t", table) }
+            }));
+            string sql = Regex.Replace(condition, @"(?<f>[^\s()=<>]+)\s*(?<op>>=|<=|=|>|<)\s*(?<v>.*?)(?=\s+(AND|OR|NOT)\s|\s*\)|\s*$)", delegate (Match c)
+            {
+                string name = "@p" + cmd.Parameters.Count;
+                string field = "[" + c.Groups["f"].Value + "]";
+                string value = c.Groups["v"].Value.Trim().Trim('\'', '"');
+                string op = c.Groups["op"].Value;
+                DataRow[] type = fields.Select("COLUMN_NAME=" + "'" + c.Groups["f"].Value.Replace("'", "''") + "'");
+                bool isText = type.Length > 0 && int.Parse(type[0]["FIELD_TYPE"].ToString()) >= 7;
+                if (op == "=" && Regex.IsMatch(value, @"[?*]"))
+                {
+                    op = "LIKE";
+                    value = value.Replace('?', '%').Replace('*', '%');
+                }
+                else if (op == "=" && isText)
+                {
+                    op = "LIKE";
+                    value = "%" + value + "%";
+                }
+                double number;
+                cmd.Parameters.AddWithValue(name, !isText && op != "LIKE" && double.TryParse(value, out number) ? (object)number : value);
+                return field + " " + op + " " + name;
+            }, RegexOptions.IgnoreCase);
+            return Regex.Replace(sql, @"\)\s*NOT\s", ") AND NOT ", RegexOptions.IgnoreCase);
+        }
+    }
+
+    /// <summary>
+    /// The records a KBase query returned, read one at a time.
+    /// </summary>
+    public class RecordSet
+    {
+        private readonly string l_TableName;
+        private readonly DataTable l_Table;
+        private int l_Position;
+
+        public RecordSet(string tableName, DataTable table)
+        {
+            l_TableName = tableName;
+            l_Table = table;
+        }
+
+        public int GetCount()
+        {
+            return l_Table.Rows.Count;
+        }
+
+        public string GetRecordTableName()
+        {
+            return l_TableName;
+        }
+
+        public void MoveFirst()
+        {
+            l_Position = 0;
+        }
+
+        public void MoveNext()
+        {
+            l_Position++;
+        }
+
+        public bool IsEOF()
+        {
+            return l_Position >= l_Table.Rows.Count;
+        }
+
+        public string GetValue(int index)
+        {
+            return l_Table.Rows[l_Position][index].ToString();
+        }
+
+        /// <summary>
+        /// Throws for a field the record set does not have.
+        /// </summary>
+        public string GetValue(string fieldName)
+        {
+            return l_Table.Rows[l_Position][fieldName].ToString();
+        }
+
+        public void Close()
+        {
+            l_Table.Dispose();
+        }
+    }
+}
