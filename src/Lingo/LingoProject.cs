@@ -220,6 +220,7 @@ namespace CalvaZa.Lingo
                     this.Source_Account = XmlProcessor.ExecGetSubNodeValue(node,"Source_Account");
                     this.Source_Password = XmlProcessor.ExecGetSubNodeValue(node,"Source_Password");
                     this.Source_HostDsnService = XmlProcessor.ExecGetSubNodeValue(node,"Source_HostDsnService");
+                    this.Source_OdbcDriverProvidor = XmlProcessor.ExecGetSubNodeValue(node, "Source_OdbcDriverProvidor");
                     this.Source_Database = XmlProcessor.ExecGetSubNodeValue(node,"Source_Database");
                     this.Source_RecordSet = XmlProcessor.ExecGetSubNodeValue(node,"Source_RecordSet");
                     this.Source_objFileProfile = XmlProcessor.ExecGetSubNodeValue(node, "Source_objFileProfile");
@@ -380,6 +381,10 @@ namespace CalvaZa.Lingo
 
                 subelm = d1.CreateElement("Source_HostDsnService");
                 subelm.InnerText = this.Source_HostDsnService;
+                root.AppendChild(subelm);
+
+                subelm = d1.CreateElement("Source_OdbcDriverProvidor");
+                subelm.InnerText = this.Source_OdbcDriverProvidor;
                 root.AppendChild(subelm);
 
                 subelm = d1.CreateElement("Source_Database");

@@ -288,6 +288,7 @@ namespace CalvaZa.NDataBridge
             l_Source_IntegratedSecurity = false;
             l_Source_Account = "";
             l_Source_Password = "";
+            l_Source_OdbcDriverProvidor = "";
 
             l_Source_Database = "";
             l_Source_RecordSet = "";

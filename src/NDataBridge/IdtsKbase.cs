@@ -815,9 +815,7 @@ namespace CalvaZa.NDataBridge
 							
 							metaDataTable = new DataTable();
 							
-							// This INSERT has no trailing SELECT, so reading column 0 from its
-							// reader depends on the table's own behaviour on insert.
-							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + ")";
+							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
 							
 							command.CommandText = sqlQuery;
 							
@@ -954,7 +952,7 @@ namespace CalvaZa.NDataBridge
 							//插入到全文数据表中
 							metaDataTable = new DataTable();
 							
-							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + ")";
+							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
 							
 							command.CommandText = sqlQuery;
 							
@@ -1382,6 +1380,92 @@ namespace CalvaZa.NDataBridge
 		//execute index the data
 		public void ExecIndexData()
 		{
+			try
+			{
+				if(beginIndexEvent != null)
+				{
+					beginIndexEvent();
+				}
+				
+				if(this.ValidConnection() == "")
+				{
+					DistributedFramework.IComputeUnit lingDisp = this.lingoServer.GetDistributedServer();
+					
+					//每次索引一条记录，字段为索引表的全部字段
+					DistributedFramework.Records lingRs = new DistributedFramework.Records();
+					string[] Source_Fields = new string[this.lingoTable.Fields.Count];
+					Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
+					for(int i = 0; i <= this.lingoTable.Fields.Count - 1; i++)
+					{
+						Source_Fields[i] = this.lingoTable.Fields[i].Name;
+						vFieldDictionary.Add(this.lingoTable.Fields[i].Name, i);
+					}
+					lingRs.FieldNames = Source_Fields;
+					lingRs.Values = new string[][] { new string[this.lingoTable.Fields.Count] };
+					
+					int intSuccess = 0;
+					int intFailure = 0;
+					
+					TPI.Client kbase = new TPI.Client();
+					if(kbase.Connect(this.Source_HostDsnService, 4567, this.Source_Account, this.Source_Password))
+					{
+						//从上次索引的位置开始
+						TPI.RecordSet reader = kbase.OpenRecordSet("SELECT * FROM " + this.Source_RecordSet + " WHERE " + this.lastIndexInfo);
+						reader.MoveFirst();
+						while(!(reader.IsEOF()))
+						{
+							string strErrInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, this.lingoTable.Name);
+							if(strErrInfo != "")
+							{
+								if(raiseErrorInfoEvent != null)
+								{
+									raiseErrorInfoEvent(strErrInfo);
+								}
+								intFailure = intFailure + 1;
+								if(intFailure == 10 && endIndexEvent != null)
+								{
+									endIndexEvent("检测到连续错误，索引操作被自动终止。", this.lastIndexInfo);
+								}
+							}
+							else
+							{
+								intSuccess = intSuccess + 1;
+							}
+							
+							if(updateIndexEvent != null)
+							{
+								updateIndexEvent(this.intTotal, intSuccess, intFailure);
+							}
+							this.lastIndexInfo = this.Source_IdField + ">" + SfReadKbaseDataReaderValue(reader, this.Source_IdField);
+							reader.MoveNext();
+						}
+						reader.Close();
+						kbase.Close();
+					}
+					
+					//压缩索引
+					lingDisp.Compact(this.lingoTable.Name);
+					if(endIndexEvent != null)
+					{
+						endIndexEvent("共索引数据" + this.intTotal + "条，成功" + intSuccess + "条，失败" + intFailure + "条。", this.lastIndexInfo);
+					}
+				}
+				else if(endIndexEvent != null)
+				{
+					endIndexEvent("连接数据源失败，索引操作无法进行。", this.lastIndexInfo);
+				}
+			}
+			catch(Exception er)
+			{
+				if(raiseErrorInfoEvent != null)
+				{
+					raiseErrorInfoEvent(er.Message);
+				}
+				if(endIndexEvent != null)
+				{
+					endIndexEvent("执行异常，错误描述：" + er.Message, this.lastIndexInfo);
+				}
+			}
 		}
 		
 		//定位数据到待判索引数据
@@ -1392,7 +1476,17 @@ namespace CalvaZa.NDataBridge
 			try
 			{
 				//远程资料库更新
-				this.ValidConnection();
+				if(this.ValidConnection() == "")
+				{
+					TPI.Client kbase = new TPI.Client();
+					if(kbase.Connect(this.Source_HostDsnService, 4567, this.Source_Account, this.Source_Password))
+					{
+						TPI.RecordSet reader = kbase.OpenRecordSet("SELECT * FROM " + this.Source_RecordSet + " WHERE " + lastIndexInfo);
+						retVal = reader.GetCount();
+						reader.Close();
+						kbase.Close();
+					}
+				}
 			}
 			catch(Exception er)
 			{
@@ -1403,10 +1497,33 @@ namespace CalvaZa.NDataBridge
 			return retVal;
 		}
 		
-		//索引数据
-		private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, SqlDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
+		//索引数据：虚拟字段相同的源字段值以空格连接
+		private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, TPI.RecordSet reader, Dictionary<string, int> vFieldDictionary, string vTableName)
 		{
 			string errStr = "";
+			
+			try
+			{
+				for(int i = 1; i <= lingRs.Values[0].Length - 1; i++)
+				{
+					lingRs.Values[0][i] = "";
+				}
+				lingRs.Values[0][0] = this.pID.ToString();
+				foreach(KeyValuePair<string, LingoFieldInfo> fieldKeyValue in this.fieldDictionary)
+				{
+					if(fieldKeyValue.Value.VirtualField.Trim() != "")
+					{
+						int icolIndex = vFieldDictionary[fieldKeyValue.Value.VirtualField];
+						string value = System.Text.RegularExpressions.Regex.Replace(SfReadKbaseDataReaderValue(reader, fieldKeyValue.Key).Trim(), "[&#]", "");
+						lingRs.Values[0][icolIndex] = lingRs.Values[0][icolIndex] == "" ? value : lingRs.Values[0][icolIndex] + " " + value;
+					}
+				}
+				dispatcher.Index(vTableName, lingRs);
+			}
+			catch(Exception er)
+			{
+				errStr = er.Message;
+			}
 			
 			return errStr;
 		}

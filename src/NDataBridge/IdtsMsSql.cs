@@ -440,7 +440,10 @@ namespace CalvaZa.NDataBridge
                 {
                     System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
                     myconn.Open();
-                    myconn.ChangeDatabase(Source_Database);
+                    if (Source_Database != "")
+                    {
+                        myconn.ChangeDatabase(Source_Database);
+                    }
                     try
                     {
                         string strSQLWithQuery;
@@ -917,7 +920,7 @@ namespace CalvaZa.NDataBridge
             }
             else
             {
-                result = (string)myDR[strFieldName];
+                result = myDR[strFieldName].ToString();
             }
             return result;
         }

@@ -24,7 +24,7 @@ namespace CalvaZa.NDataBridge
     {
          #region ODBC扩展用户定义数据类型
         /// <summary>
-        /// These type names are declared in this class but not read in the code shown here.
+        /// The names of the .NET types of ODBC columns, as GetFieldInfo reads them.
         /// </summary>
         private const string ODBCType_ANSIString = "System.AnsiString";
         private const string ODBCType_AnsiStringFixedLength = "System.AnsiStringFixedLength";
@@ -441,6 +441,65 @@ namespace CalvaZa.NDataBridge
         public override LingoFieldInfo GetFieldInfo(string fldName)
         {
             LingoFieldInfo objResult = null;
+            try
+            {
+                if (ValidConnection() == "")
+                {
+                    LingoFieldInfo fldInfo = new LingoFieldInfo();
+
+                    //连接到ODBC数据源，按字段的结构信息（.NET 类型、长度、是否主键）确定字段属性
+                    OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
+                    Conn.Open();
+                    OdbcCommand Cmd = new OdbcCommand("SELECT " + fldName + " FROM " + Source_RecordSet + " WHERE 1<>1", Conn);
+                    OdbcDataReader odr = Cmd.ExecuteReader(CommandBehavior.KeyInfo);
+                    DataRow drSchema = odr.GetSchemaTable().Rows[0];
+                    switch (drSchema["DataType"].ToString())
+                    {
+                        case ODBCType_ANSIString:
+                        case ODBCType_AnsiStringFixedLength:
+                        case ODBCType_String:
+                        case ODBCType_StringFixedLength:
+                            fldInfo.UniDataType = UNIFIELDTYPE.UT_TEXT;
+                            break;
+                        case ODBCType_Byte:
+                        case ODBCType_Currency:
+                        case ODBCType_Decimal:
+                        case ODBCType_Double:
+                        case ODBCType_Int64:
+                        case ODBCType_Int32:
+                        case ODBCType_Int16:
+                        case ODBCType_SByte:
+                        case ODBCType_Single:
+                        case ODBCType_UInt16:
+                        case ODBCType_UInt32:
+                        case ODBCType_UInt64:
+                        case ODBCType_VarNumeric:
+                            fldInfo.UniDataType = UNIFIELDTYPE.UT_NUMERIC;
+                            break;
+                        case ODBCType_Boolean:
+                            fldInfo.UniDataType = UNIFIELDTYPE.UT_BOOLEAN;
+                            break;
+                        case ODBCType_Date:
+                        case ODBCType_DateTime:
+                        case ODBCType_Time:
+                            fldInfo.UniDataType = UNIFIELDTYPE.UT_DATETIME;
+                            break;
+                        default:
+                            fldInfo.UniDataType = UNIFIELDTYPE.UT_OTHER;
+                            break;
+                    }
+                    fldInfo.Length = (int)drSchema["ColumnSize"];
+                    fldInfo.UniIndexType = drSchema["IsKey"].Equals(true) ? UNIINDEXTYPE.UX_NORMAL : UNIINDEXTYPE.UX_NO;
+                    odr.Close();
+                    Conn.Close();
+                    objResult = fldInfo;
+                }
+            }
+            catch (Exception ex)
+            {
+                //写错误日志
+                ErrorProcessor.sfWriteErrorLog(ex);
+            }
             return objResult;
         }
 
@@ -1414,14 +1473,28 @@ namespace CalvaZa.NDataBridge
         /// <returns>整型</returns>
         public int ExecCalcUnIndex(string lastIndexInfo)
         {
+            int intResult = 0;
             try
             {
-                return 0;
+                if (ValidConnection() == "")
+                {
+                    //* 计算尚未索引的记录数
+                    string strExecSql = "SELECT COUNT(*) FROM " + Source_RecordSet;
+                    if (lastIndexInfo != "")
+                    {
+                        strExecSql = strExecSql + " WHERE " + lastIndexInfo;
+                    }
+                    OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
+                    Conn.Open();
+                    intResult = Convert.ToInt32(new OdbcCommand(strExecSql, Conn).ExecuteScalar());
+                    Conn.Close();
+                }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return 0;
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
+            return intResult;
         }
 
         /// <summary>
@@ -1429,15 +1502,122 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public void ExecIndexData()
         {
+            try
+            {
+                if (beginIndexEventEvent != null)
+                {
+                    beginIndexEventEvent();
+                }
+
+                if (ValidConnection() == "")
+                {
+                    IComputeUnit lingDisp = lingoServer.GetDistributedServer();
+                    //* 索引记录：字段为索引表的全部字段，每次只索引一条
+                    Records lingRs = new Records();
+                    string[] Source_Fields = new string[lingoTable.Fields.Count];
+                    Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
+                    for (int i = 0; i <= lingoTable.Fields.Count - 1; i++)
+                    {
+                        Source_Fields[i] = lingoTable.Fields[i].Name;
+                        vFieldDictionary.Add(lingoTable.Fields[i].Name, i);
+                    }
+                    lingRs.FieldNames = Source_Fields;
+                    lingRs.Values = new string[][] { new string[lingoTable.Fields.Count] };
+
+                    //* 从上次索引的位置开始
+                    string strExecSql = "SELECT * FROM " + Source_RecordSet;
+                    if (lastIndexInfo != "")
+                    {
+                        strExecSql = strExecSql + " WHERE " + lastIndexInfo;
+                    }
+
+                    int intSucess = 0;
+                    int intFailure = 0;
+                    OdbcConnection SCon = new OdbcConnection(Source_ConnectionString);
+                    SCon.Open();
+                    OdbcDataReader SOdr = new OdbcCommand(strExecSql, SCon).ExecuteReader();
+                    while (SOdr.Read())
+                    {
+                        string strMsgInfo = ExecIndexSingleData(lingDisp, lingRs, SOdr, vFieldDictionary, lingoTable.Name);
+                        if (strMsgInfo != "")
+                        {
+                            if (raiseErrorInfoEvent != null)
+                            {
+                                raiseErrorInfoEvent(strMsgInfo);
+                            }
+                            intFailure = intFailure + 1;
+                            if (intFailure == 10 && endIndexEventEvent != null)
+                            {
+                                endIndexEventEvent("检测到连续错误，索引操作被自动终止。", lastIndexInfo);
+                            }
+                        }
+                        else
+                        {
+                            intSucess = intSucess + 1;
+                        }
+
+                        if (updateIndexEventEvent != null)
+                        {
+                            updateIndexEventEvent(intTotal, intSucess, intFailure);
+                        }
+                        lastIndexInfo = Source_IdField + ">" + StrHelper.sfGetSqlString(SOdr[Source_IdField].ToString());
+                    }
+                    SOdr.Close();
+                    SCon.Close();
+
+                    //* 压缩索引
+                    lingDisp.Compact(lingoTable.Name);
+                    if (endIndexEventEvent != null)
+                    {
+                        endIndexEventEvent("共索引数据" + intTotal + "条，成功" + intSucess + "条，失败" + intFailure + "条。", lastIndexInfo);
+                    }
+                }
+                else if (endIndexEventEvent != null)
+                {
+                    endIndexEventEvent("连接数据源失败，索引操作无法进行。", lastIndexInfo);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (raiseErrorInfoEvent != null)
+                {
+                    raiseErrorInfoEvent(ex.Message);
+                }
+                if (endIndexEventEvent != null)
+                {
+                    endIndexEventEvent("执行异常，错误描述：" + ex.Message, lastIndexInfo);
+                }
+            }
         }
 
         /// <summary>
-        /// Returns "" for every record.
+        /// 功能：索引一条记录，虚拟字段相同的源字段值以空格连接；成功返回空字符串
         /// </summary>
-        private string ExecIndexSingleData(IComputeUnit dispatcher, Records lingRs, SqlDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
+        private string ExecIndexSingleData(IComputeUnit dispatcher, Records lingRs, OdbcDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
         {
             string returnValue = "";
-
+            try
+            {
+                for (int i = 1; i <= lingRs.Values[0].Length - 1; i++)
+                {
+                    lingRs.Values[0][i] = "";
+                }
+                lingRs.Values[0][0] = pID.ToString();
+                foreach (KeyValuePair<string, LingoFieldInfo> fieldKeyValue in fieldDictionary)
+                {
+                    if (fieldKeyValue.Value.VirtualField.Trim() != "")
+                    {
+                        int icolIndex = vFieldDictionary[fieldKeyValue.Value.VirtualField];
+                        string value = Regex.Replace(StrHelper.sfGetFieldValue(reader, fieldKeyValue.Key).Trim(), "[&#]", "");
+                        lingRs.Values[0][icolIndex] = lingRs.Values[0][icolIndex] == "" ? value : lingRs.Values[0][icolIndex] + " " + value;
+                    }
+                }
+                dispatcher.Index(vTableName, lingRs);
+            }
+            catch (Exception ex)
+            {
+                returnValue = ex.Message;
+            }
             return returnValue;
         }
         #endregion

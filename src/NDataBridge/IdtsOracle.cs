@@ -115,9 +115,8 @@ namespace CalvaZa.NDataBridge
         }
 
         /// <summary>
-        /// Builds an ODBC-style string, opens it as a test and stores it in
-        /// Source_ConnectionString. Failures are only logged. The return value is always "", so
-        /// callers that check it for "" always go on.
+        /// Builds an Oracle connection string, opens it as a test and stores it in
+        /// Source_ConnectionString. Returns "" on success, otherwise the error message.
         /// </summary>
         public override string ValidConnection()
         {
@@ -144,7 +143,7 @@ namespace CalvaZa.NDataBridge
 
                 strDBPath = strDBPath + "connection Lifetime=0;";
 
-                System.Data.Odbc.OdbcConnection myConnection = new System.Data.Odbc.OdbcConnection(strDBPath);
+                OracleConnection myConnection = new OracleConnection(strDBPath);
                 myConnection.Open();
 
                 //将获得的连接串传递出去
@@ -153,6 +152,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
+                ValidConnection = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
@@ -165,9 +165,38 @@ namespace CalvaZa.NDataBridge
             return GetDatabaseList;
         }
 
+        /// <summary>
+        /// The tables and views of the connected user.
+        /// </summary>
         public override Microsoft.VisualBasic.Collection GetRecordSetList()
         {
             Microsoft.VisualBasic.Collection GetRecordSetList = null;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                    myConnection.Open();
+
+                    OracleCommand myOC = new OracleCommand("SELECT TABLE_NAME FROM USER_TABLES UNION SELECT VIEW_NAME FROM USER_VIEWS ORDER BY 1", myConnection);
+                    OracleDataReader myDR = myOC.ExecuteReader();
+
+                    Microsoft.VisualBasic.Collection theCol = new Microsoft.VisualBasic.Collection();
+                    while (myDR.Read())
+                    {
+                        theCol.Add(myDR[0]);
+                    }
+                    myDR.Close();
+
+                    GetRecordSetList = theCol;
+                    myConnection.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
             return GetRecordSetList;
         }
 
@@ -184,9 +213,7 @@ namespace CalvaZa.NDataBridge
                     string strSql;
                     if (this.Source_QueryExp == "")
                     {
-                        // Square brackets are SQL Server syntax. Oracle does not accept them as
-                        // identifier quotes.
-                        strSql = "SELECT * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
+                        strSql = "SELECT * FROM " + this.Source_RecordSet;
                     }
                     else
                     {
@@ -229,9 +256,81 @@ namespace CalvaZa.NDataBridge
             return GetFieldList;
         }
 
+        /// <summary>
+        /// The field's type and length from USER_TAB_COLUMNS, and its index type from the indexes
+        /// on it (a DOMAIN index is an Oracle Text full-text index).
+        /// </summary>
         public override CalvaZa.Lingo.LingoFieldInfo GetFieldInfo(string fldName)
         {
             CalvaZa.Lingo.LingoFieldInfo GetFieldInfo = null;
+            try
+            {
+                if (this.ValidConnection() == "")
+                {
+                    CalvaZa.Lingo.LingoFieldInfo retFld = new CalvaZa.Lingo.LingoFieldInfo();
+
+                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                    myConnection.Open();
+
+                    OracleCommand myOC = new OracleCommand("SELECT DATA_TYPE, DATA_LENGTH FROM USER_TAB_COLUMNS WHERE TABLE_NAME=:t AND COLUMN_NAME=:c", myConnection);
+                    myOC.Parameters.AddWithValue("t", this.Source_RecordSet);
+                    myOC.Parameters.AddWithValue("c", fldName);
+                    OracleDataReader myDR = myOC.ExecuteReader();
+                    if (myDR.Read())
+                    {
+                        switch (myDR["DATA_TYPE"].ToString())
+                        {
+                            case OracleType_CHAR:
+                            case OracleType_VARCHAR2:
+                            case OracleType_NCHAR:
+                            case OracleType_NVARCHAR2:
+                            case OracleType_LONG:
+                            case OracleType_CLOB:
+                            case OracleType_NCLOB:
+                                retFld.UniDataType = UNIFIELDTYPE.UT_TEXT;
+                                break;
+                            case OracleType_NUMBER:
+                            case OracleType_FLOAT:
+                                retFld.UniDataType = UNIFIELDTYPE.UT_NUMERIC;
+                                break;
+                            case OracleType_DATE:
+                                retFld.UniDataType = UNIFIELDTYPE.UT_DATETIME;
+                                break;
+                            default:
+                                retFld.UniDataType = UNIFIELDTYPE.UT_OTHER;
+                                break;
+                        }
+                        retFld.Length = Convert.ToInt32(myDR["DATA_LENGTH"]);
+                    }
+                    myDR.Close();
+
+                    myOC.CommandText = "SELECT i.INDEX_TYPE FROM USER_IND_COLUMNS c, USER_INDEXES i WHERE c.INDEX_NAME=i.INDEX_NAME AND c.TABLE_NAME=:t AND c.COLUMN_NAME=:c";
+                    myDR = myOC.ExecuteReader();
+                    bool blnNormal = false;
+                    bool blnFulltext = false;
+                    while (myDR.Read())
+                    {
+                        if (myDR[0].ToString() == "DOMAIN")
+                        {
+                            blnFulltext = true;
+                        }
+                        else
+                        {
+                            blnNormal = true;
+                        }
+                    }
+                    myDR.Close();
+                    myConnection.Close();
+
+                    retFld.UniIndexType = blnNormal ? (blnFulltext ? UNIINDEXTYPE.UX_NORMALFULLTEXT : UNIINDEXTYPE.UX_NORMAL) : (blnFulltext ? UNIINDEXTYPE.UX_FULLTEXT : UNIINDEXTYPE.UX_NO);
+                    GetFieldInfo = retFld;
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+            }
+
             return GetFieldInfo;
         }
 
@@ -283,7 +382,6 @@ namespace CalvaZa.NDataBridge
                 {
                     OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
                     myConnection.Open();
-                    myConnection.ChangeDatabase(this.Source_Database);
 
                     try
                     {
@@ -493,9 +591,9 @@ namespace CalvaZa.NDataBridge
                 {
                     try
                     {
-                        // Any failure for one mapping, such as an unknown source or target column
-                        // or a non-string value, is logged and skipped, so the record is still
-                        // imported without that field.
+                        // Any failure for one mapping, such as an unknown source or target column,
+                        // is logged and skipped, so the record is still imported without that
+                        // field.
                         string tempStr = SfReadOracleDataReaderValue(reader, aRow["SourceField"].ToString());
                         
                         // Encoded line breaks are restored and NUL characters are removed before
@@ -883,8 +981,8 @@ namespace CalvaZa.NDataBridge
         }
 
         /// <summary>
-        /// A DB null gives "". Any other value is cast to string, so non-string columns throw
-        /// InvalidCastException. An unknown field name throws from GetOrdinal.
+        /// A DB null gives "". Any other value is given as text. An unknown field name throws from
+        /// GetOrdinal.
         /// </summary>
         public string SfReadOracleDataReaderValue(OracleDataReader myDR, string strFieldName)
         {
@@ -896,7 +994,7 @@ namespace CalvaZa.NDataBridge
             }
             else
             {
-                string tempStr = (string)myDR[strFieldName];
+                string tempStr = myDR[strFieldName].ToString();
                 SfReadOracleDataReaderValue = tempStr;
             }
 
@@ -1147,11 +1245,121 @@ namespace CalvaZa.NDataBridge
 
         public void ExecIndexData()
         {
+            try
+            {
+                if (beginIndexEventEvent != null)
+                {
+                    beginIndexEventEvent();
+                }
+
+                if (this.ValidConnection() == "")
+                {
+                    DistributedFramework.IComputeUnit lingDisp = this.lingoServer.GetDistributedServer();
+                    // One record is indexed at a time, with every field of the index table.
+                    DistributedFramework.Records lingRs = new DistributedFramework.Records();
+                    string[] Source_Fields = new string[this.lingoTable.Fields.Count];
+                    Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
+                    for (int i = 0; i <= this.lingoTable.Fields.Count - 1; i++)
+                    {
+                        Source_Fields[i] = this.lingoTable.Fields[i].Name;
+                        vFieldDictionary.Add(this.lingoTable.Fields[i].Name, i);
+                    }
+                    lingRs.FieldNames = Source_Fields;
+                    lingRs.Values = new string[][] { new string[this.lingoTable.Fields.Count] };
+
+                    string strSql = "SELECT * FROM " + this.Source_RecordSet;
+                    if (this.lastIndexInfo != "")
+                    {
+                        strSql = strSql + " WHERE " + this.lastIndexInfo;
+                    }
+
+                    int intSuccess = 0;
+                    int intFailure = 0;
+                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                    myConnection.Open();
+                    OracleDataReader myReader = new OracleCommand(strSql, myConnection).ExecuteReader();
+                    while (myReader.Read())
+                    {
+                        string reportInfo = ExecIndexSingleData(lingDisp, lingRs, myReader, vFieldDictionary, this.lingoTable.Name);
+                        if (reportInfo != "")
+                        {
+                            if (raiseErrorInfoEvent != null)
+                            {
+                                raiseErrorInfoEvent(reportInfo);
+                            }
+                            intFailure = intFailure + 1;
+                            if (intFailure == 10 && endIndexEventEvent != null)
+                            {
+                                endIndexEventEvent("检测到连续错误，索引操作被自动终止。", this.lastIndexInfo);
+                            }
+                        }
+                        else
+                        {
+                            intSuccess = intSuccess + 1;
+                        }
+
+                        if (updateIndexEventEvent != null)
+                        {
+                            updateIndexEventEvent(this.intTotal, intSuccess, intFailure);
+                        }
+                        this.lastIndexInfo = this.Source_IdField + ">" + StrHelper.sfGetSqlString(myReader[this.Source_IdField].ToString());
+                    }
+                    myReader.Close();
+                    myConnection.Close();
+
+                    lingDisp.Compact(this.lingoTable.Name);
+                    if (endIndexEventEvent != null)
+                    {
+                        endIndexEventEvent("共索引数据" + this.intTotal + "条，成功" + intSuccess + "条，失败" + intFailure + "条。", this.lastIndexInfo);
+                    }
+                }
+                else if (endIndexEventEvent != null)
+                {
+                    endIndexEventEvent("连接数据源失败，索引操作无法进行。", this.lastIndexInfo);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (raiseErrorInfoEvent != null)
+                {
+                    raiseErrorInfoEvent(ex.Message);
+                }
+                if (endIndexEventEvent != null)
+                {
+                    endIndexEventEvent("执行异常，错误描述：" + ex.Message, this.lastIndexInfo);
+                }
+            }
         }
 
-        private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, SqlDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
+        /// <summary>
+        /// Indexes one record; source fields with the same virtual field are joined by spaces.
+        /// Returns "" on success, otherwise the error message.
+        /// </summary>
+        private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, OracleDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
         {
             string ExecIndexSingleData = "";
+            try
+            {
+                for (int i = 1; i <= lingRs.Values[0].Length - 1; i++)
+                {
+                    lingRs.Values[0][i] = "";
+                }
+                lingRs.Values[0][0] = this.pID.ToString();
+                foreach (KeyValuePair<string, LingoFieldInfo> fieldKeyValue in this.fieldDictionary)
+                {
+                    if (fieldKeyValue.Value.VirtualField.Trim() != "")
+                    {
+                        int icolIndex = vFieldDictionary[fieldKeyValue.Value.VirtualField];
+                        string value = System.Text.RegularExpressions.Regex.Replace(StrHelper.sfGetFieldValue(reader, fieldKeyValue.Key).Trim(), "[&#]", "");
+                        lingRs.Values[0][icolIndex] = lingRs.Values[0][icolIndex] == "" ? value : lingRs.Values[0][icolIndex] + " " + value;
+                    }
+                }
+                dispatcher.Index(vTableName, lingRs);
+            }
+            catch (Exception ex)
+            {
+                ExecIndexSingleData = ex.Message;
+            }
             return ExecIndexSingleData;
         }
 
@@ -1161,7 +1369,16 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    return 0;
+                    string strSql = "SELECT COUNT(*) FROM " + this.Source_RecordSet;
+                    if (lastIndexInfo != "")
+                    {
+                        strSql = strSql + " WHERE " + lastIndexInfo;
+                    }
+                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
+                    myConnection.Open();
+                    int intCount = Convert.ToInt32(new OracleCommand(strSql, myConnection).ExecuteScalar());
+                    myConnection.Close();
+                    return intCount;
                 }
                 else
                 {

@@ -291,6 +291,9 @@ namespace CalvaZa.NDataBridge
         {
             try
             {
+                // The bridge's resume point goes back to the project, so the next run starts there.
+                pOnIndex.LastIndexInfo = lastIndexInfo;
+                pOnIndex.LastIndexed = DateTime.Now;
                 // unindexOnIndex is the count calculated before indexing began, not the number of
                 // rows actually indexed.
                 worker.ReportProgress(taskFinished * 100 / taskCount, ">>  " + System.DateTime.Now.ToShortTimeString() + "  " + pOnIndex.Title + "完成索引，索引数据" + unindexOnIndex + "条");

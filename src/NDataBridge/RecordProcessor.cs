@@ -215,7 +215,7 @@ namespace CalvaZa.NDataBridge
 				    if (myDR.Read())
 				    {
 					    string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
-					    string[] CaptionArr=this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+					    string[] CaptionArr=this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.None);
 
 					    string FieldValue;
 					    for (int i=0;i<= FieldArr.Length-1;i++)
@@ -325,7 +325,7 @@ namespace CalvaZa.NDataBridge
                         if (rsKb.GetCount() > 0)
                         {
                             string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
-                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.None);
 
                             string FieldValue;
                             for (int i = 0; i <= FieldArr.Length - 1; i++)
@@ -442,7 +442,7 @@ namespace CalvaZa.NDataBridge
                             XmlElement root = doc.DocumentElement;
 
                             string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
-                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.None);
 
                             string FieldValue;
                             for (int i = 0; i <= FieldArr.Length - 1; i++)
@@ -561,7 +561,7 @@ namespace CalvaZa.NDataBridge
                             XmlElement root = doc.DocumentElement;
 
                             string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
-                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] CaptionArr = this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.None);
 
                             string FieldValue;
                             for (int i = 0; i <= FieldArr.Length - 1; i++)
@@ -668,8 +668,8 @@ namespace CalvaZa.NDataBridge
                     DetailField = item.Value;
                     if (DetailField.IsShowInDetail || DetailField.IsSecurityField || DetailField.IsTitleField)
                     {
+                        DetailFieldTitles = (DetailFields == "") ? DetailField.FieldCaption : DetailFieldTitles + " || " + DetailField.FieldCaption;
                         DetailFields = (DetailFields == "") ? DetailField.FieldName : DetailFields + " || " + DetailField.FieldName;
-                        DetailFieldTitles = (DetailFieldTitles == "") ? DetailField.FieldCaption : DetailFieldTitles + " || " + DetailField.FieldCaption;
 
                     }
                 }

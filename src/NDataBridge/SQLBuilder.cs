@@ -85,14 +85,14 @@ namespace CalvaZa.NDataBridge
                         switch (project.Source_DataType)
                         {
                             case (int)DataBaseType.NotesDb:
-                                strCondition = BuildSingleCondition(project, FieldName, Word, Operator);
+                                strCondition = BuildSingleCondition(project, sItem, Word, Operator);
                                 bComplex = false;
                                 break;
                             case (int)DataBaseType.MsSqlServer:
-                                LingoFieldInfo fieldinfo = project.Source_FieldInfo[FieldName];
+                                LingoFieldInfo fieldinfo = project.Source_FieldInfo[sItem];
                                 if (fieldinfo.UniIndexType == (int)SQLIndexType.FullText)
                                 {
-                                    strCondition = BuildSingleCondition(project, FieldName, Word, Operator);
+                                    strCondition = BuildSingleCondition(project, sItem, Word, Operator);
                                     bComplex = false;
                                 }
                                 break;
@@ -166,7 +166,7 @@ namespace CalvaZa.NDataBridge
                                 }
                                 else
                                 {
-                                    strCondition = strCondition == "" ? BuildSingleCondition(project, FieldName, oStrCol[j], Operator) : strCondition + " " + BuildSingleCondition(project, FieldName, oStrCol[j], Operator);
+                                    strCondition = strCondition == "" ? BuildSingleCondition(project, sItem, oStrCol[j], Operator) : strCondition + " " + BuildSingleCondition(project, sItem, oStrCol[j], Operator);
                                 }
                             }
                         }

@@ -6,6 +6,9 @@ namespace CalvaZa.Search
     using CalvaZa.NDataBridge;
     using System;
     using System.Data;
+    using System.Data.Common;
+    using System.Data.Odbc;
+    using System.Data.OracleClient;
     using System.Data.SqlClient;
     using System.Runtime.CompilerServices;
 
@@ -147,6 +150,43 @@ namespace CalvaZa.Search
 
         private void QueryForMDLS()
         {
+            try
+            {
+                this.l_ErrorInfo = "";
+                this.l_ResultTable = null;
+                IdtsKbase kbase = new IdtsKbase(this.l_Project);
+                TPI.Client client = new TPI.Client();
+                if (kbase.ValidConnection() == "" && client.Connect(kbase.Source_HostDsnService, 4567, kbase.Source_Account, kbase.Source_Password))
+                {
+                    TPI.RecordSet recordSet = client.OpenRecordSet("SELECT * FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition + " ORDER BY " + this.l_IdentifierField);
+                    this.l_RecCount = recordSet.GetCount();
+                    DataTable table = new DataTable();
+                    string[] strArray = this.l_IdentifierField.Split(new string[] { " || " }, StringSplitOptions.None);
+                    foreach (string strField in strArray)
+                    {
+                        table.Columns.Add(strField);
+                    }
+                    for (recordSet.MoveFirst(); !recordSet.IsEOF(); recordSet.MoveNext())
+                    {
+                        DataRow row = table.NewRow();
+                        foreach (string strField in strArray)
+                        {
+                            row[strField] = recordSet.GetValue(strField);
+                        }
+                        table.Rows.Add(row);
+                    }
+                    recordSet.Close();
+                    client.Close();
+                    this.ExecFillResultTable(table, (this.PageIndex - 1) * this.PageSize, (this.PageIndex * this.PageSize) - 1, false);
+                    return;
+                }
+                this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
+            }
+            catch (Exception exception)
+            {
+                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                ErrorProcessor.sfWriteErrorLog(exception, "");
+            }
         }
 
         private void QueryForNotes()
@@ -155,10 +195,48 @@ namespace CalvaZa.Search
 
         private void QueryForODBC()
         {
+            try
+            {
+                this.l_ErrorInfo = "";
+                this.l_ResultTable = null;
+                IdtsOdbc odbc = new IdtsOdbc(this.l_Project);
+                if (odbc.ValidConnection() == "")
+                {
+                    string strWhere = (this.l_LastCondition == "") ? "" : " WHERE " + this.l_LastCondition;
+                    this.ExecQueryByConnection(new OdbcConnection(odbc.Source_ConnectionString), strWhere,
+                        "SELECT " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + strWhere + " ORDER BY " + this.l_IdentifierField);
+                    return;
+                }
+                this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
+            }
+            catch (Exception exception)
+            {
+                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                ErrorProcessor.sfWriteErrorLog(exception, "");
+            }
         }
 
         private void QueryForOracle()
         {
+            try
+            {
+                this.l_ErrorInfo = "";
+                this.l_ResultTable = null;
+                IdtsOracle oracle = new IdtsOracle(this.l_Project);
+                if (oracle.ValidConnection() == "")
+                {
+                    string strWhere = (this.l_LastCondition == "") ? "" : " WHERE " + this.l_LastCondition;
+                    this.ExecQueryByConnection(new OracleConnection(oracle.Source_ConnectionString), strWhere,
+                        "SELECT * FROM (SELECT " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + strWhere + " ORDER BY " + this.l_IdentifierField + ") WHERE ROWNUM <= " + (this.PageIndex * this.PageSize));
+                    return;
+                }
+                this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
+            }
+            catch (Exception exception)
+            {
+                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                ErrorProcessor.sfWriteErrorLog(exception, "");
+            }
         }
 
         private void QueryForSQL()
@@ -205,91 +283,7 @@ namespace CalvaZa.Search
                     }
                     DataSet set = SqlHelper.ExecuteDataset(sqlservert.Source_ConnectionString, CommandType.Text, cmdText);
                     DataTable table = set.Tables[0];
-                    if (num2 >= table.Rows.Count)
-                    {
-                        num2 = 0;
-                        num = (num2 + this.PageSize) - 1;
-                    }
-                    if (num >= table.Rows.Count)
-                    {
-                        num = table.Rows.Count - 1;
-                    }
-                    this.l_ResultTable = new DataTable();
-                    for (int i = 0; i <= (table.Columns.Count - 1); i++)
-                    {
-                        DataColumn column = new DataColumn {
-                            ColumnName = table.Columns[i].ColumnName,
-                            DataType = table.Columns[i].DataType
-                        };
-                        this.l_ResultTable.Columns.Add(column);
-                    }
-                    if (this.l_Project.SearchInBestMode && (this.l_LastCondition == ""))
-                    {
-                        foreach (DataRow row in table.Rows)
-                        {
-                            DataRow row2 = this.l_ResultTable.NewRow();
-                            for (int k = 0; k <= (table.Columns.Count - 1); k++)
-                            {
-                                row2[k] = row[k];
-                            }
-                            this.l_ResultTable.Rows.Add(row2);
-                        }
-                    }
-                    else
-                    {
-                        for (int j = num2; j <= num; j++)
-                        {
-                            DataRow row3 = this.l_ResultTable.NewRow();
-                            for (int k = 0; k <= (table.Columns.Count - 1); k++)
-                            {
-                                row3[k] = table.Rows[j][k];
-                            }
-                            this.l_ResultTable.Rows.Add(row3);
-                        }
-                    }
-                    table = null;
-                    DataColumn column2 = new DataColumn("ProjectID", System.Type.GetType("System.Int32"));
-                    this.l_ResultTable.Columns.Add(column2);
-                    column2 = new DataColumn("IdentifierField", System.Type.GetType("System.String"));
-                    this.l_ResultTable.Columns.Add(column2);
-                    column2 = new DataColumn("IdentifierValue", System.Type.GetType("System.String"));
-                    this.l_ResultTable.Columns.Add(column2);
-                    column2 = new DataColumn("ChiefTitle_Col", System.Type.GetType("System.String"));
-                    this.l_ResultTable.Columns.Add(column2);
-                    column2 = new DataColumn("DetailInfo_Col", System.Type.GetType("System.String"));
-                    this.l_ResultTable.Columns.Add(column2);
-                    column2 = new DataColumn("FulltextLink_Col", System.Type.GetType("System.String"));
-                    this.l_ResultTable.Columns.Add(column2);
-                    if (this.l_ResultTable.Rows.Count <= 0)
-                    {
-                        this.l_ErrorInfo = "无符合匹配条件的记录";
-                    }
-                    else
-                    {
-                        string[] strArray = this.l_IdentifierField.Split(new char[] { " || ".ToCharArray()[0] });
-                        for (int j = 0; j <= (this.l_ResultTable.Rows.Count - 1); j++)
-                        {
-                            DataRow row4 = this.l_ResultTable.Rows[j];
-                            row4["ProjectID"] = this.l_Project.ID;
-                            row4["IdentifierField"] = this.l_IdentifierField;
-                            for (int k = 0; k <= (strArray.Length - 1); k++)
-                            {
-                                if (strArray[k] == this.l_ChiefField)
-                                {
-                                    row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4["ChiefTitle_Col"] : (row4["IdentifierValue"] + " || " + row4["ChiefTitle_Col"]);
-                                }
-                                else
-                                {
-                                    row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4[strArray[k]] : (row4["IdentifierValue"] + " || " + row4[strArray[k]]);
-                                }
-                            }
-                            RecordProcessor processor = new RecordProcessor(this.l_Project.ID, this.l_Project.Source_DataType, this.l_Project.Source_IdField, row4["IdentifierValue"].ToString());
-                            processor.ExecFetchDetailInfo(false);
-                            row4["ChiefTitle_Col"] = processor.ChiefTitle;
-                            row4["DetailInfo_Col"] = processor.DetailInfo;
-                            row4["FulltextLink_Col"] = processor.FulltextLink;
-                        }
-                    }
+                    this.ExecFillResultTable(table, num2, num, this.l_Project.SearchInBestMode && (this.l_LastCondition == ""));
                     return;
                 }
                 this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
@@ -299,6 +293,115 @@ namespace CalvaZa.Search
                 this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
                 ErrorProcessor.sfWriteErrorLog(exception, "");
             }
+        }
+
+        /// <summary>
+        /// Fills ResultTable with page PageIndex of the identifiers in table (the whole table when
+        /// it already holds just that page) and each record's title, detail and full-text link.
+        /// </summary>
+        private void ExecFillResultTable(DataTable table, int num2, int num, bool blnWholeTable)
+        {
+            if (num2 >= table.Rows.Count)
+            {
+                num2 = 0;
+                num = (num2 + this.PageSize) - 1;
+            }
+            if (num >= table.Rows.Count)
+            {
+                num = table.Rows.Count - 1;
+            }
+            this.l_ResultTable = new DataTable();
+            for (int i = 0; i <= (table.Columns.Count - 1); i++)
+            {
+                DataColumn column = new DataColumn {
+                    ColumnName = table.Columns[i].ColumnName,
+                    DataType = table.Columns[i].DataType
+                };
+                this.l_ResultTable.Columns.Add(column);
+            }
+            if (blnWholeTable)
+            {
+                foreach (DataRow row in table.Rows)
+                {
+                    DataRow row2 = this.l_ResultTable.NewRow();
+                    for (int k = 0; k <= (table.Columns.Count - 1); k++)
+                    {
+                        row2[k] = row[k];
+                    }
+                    this.l_ResultTable.Rows.Add(row2);
+                }
+            }
+            else
+            {
+                for (int j = num2; j <= num; j++)
+                {
+                    DataRow row3 = this.l_ResultTable.NewRow();
+                    for (int k = 0; k <= (table.Columns.Count - 1); k++)
+                    {
+                        row3[k] = table.Rows[j][k];
+                    }
+                    this.l_ResultTable.Rows.Add(row3);
+                }
+            }
+            table = null;
+            DataColumn column2 = new DataColumn("ProjectID", System.Type.GetType("System.Int32"));
+            this.l_ResultTable.Columns.Add(column2);
+            column2 = new DataColumn("IdentifierField", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(column2);
+            column2 = new DataColumn("IdentifierValue", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(column2);
+            column2 = new DataColumn("ChiefTitle_Col", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(column2);
+            column2 = new DataColumn("DetailInfo_Col", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(column2);
+            column2 = new DataColumn("FulltextLink_Col", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(column2);
+            if (this.l_ResultTable.Rows.Count <= 0)
+            {
+                this.l_ErrorInfo = "无符合匹配条件的记录";
+            }
+            else
+            {
+                string[] strArray = this.l_IdentifierField.Split(new string[] { " || " }, StringSplitOptions.None);
+                for (int j = 0; j <= (this.l_ResultTable.Rows.Count - 1); j++)
+                {
+                    DataRow row4 = this.l_ResultTable.Rows[j];
+                    row4["ProjectID"] = this.l_Project.ID;
+                    row4["IdentifierField"] = this.l_IdentifierField;
+                    for (int k = 0; k <= (strArray.Length - 1); k++)
+                    {
+                        if (strArray[k] == this.l_ChiefField)
+                        {
+                            row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4["ChiefTitle_Col"] : (row4["IdentifierValue"] + " || " + row4["ChiefTitle_Col"]);
+                        }
+                        else
+                        {
+                            row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4[strArray[k]] : (row4["IdentifierValue"] + " || " + row4[strArray[k]]);
+                        }
+                    }
+                    RecordProcessor processor = new RecordProcessor(this.l_Project.ID, this.l_Project.Source_DataType, this.l_Project.Source_IdField, row4["IdentifierValue"].ToString());
+                    processor.ExecFetchDetailInfo(false);
+                    row4["ChiefTitle_Col"] = processor.ChiefTitle;
+                    row4["DetailInfo_Col"] = processor.DetailInfo;
+                    row4["FulltextLink_Col"] = processor.FulltextLink;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Counts the matches and fetches the identifiers through an ODBC or Oracle connection.
+        /// </summary>
+        private void ExecQueryByConnection(DbConnection connection, string strWhere, string strIdQuery)
+        {
+            connection.Open();
+            DbCommand command = connection.CreateCommand();
+            command.CommandText = "SELECT COUNT(*) FROM " + this.l_Project.Source_RecordSet + strWhere;
+            this.l_RecCount = Convert.ToInt32(command.ExecuteScalar());
+            command.CommandText = strIdQuery;
+            DataTable table = new DataTable();
+            table.Load(command.ExecuteReader());
+            connection.Close();
+            this.ExecFillResultTable(table, (this.PageIndex - 1) * this.PageSize, (this.PageIndex * this.PageSize) - 1, false);
         }
 
         private void QueryForTRS()
