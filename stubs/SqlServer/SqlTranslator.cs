@@ -1,0 +1,345 @@
+// Stand-in for SQL Server, used by the tests and the example program: not part of the product.
+// This file turns the T-SQL that the library sends into SQL that SQLite runs.
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace SqlServerStandIn
+{
+    /// <summary>Splits T-SQL batches into statements and rewrites them in SQLite's dialect.</summary>
+    internal static class SqlTranslator
+    {
+        private const RegexOptions l_Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+        private static readonly Regex l_Literal = new Regex("\u0001(\\d+)\u0002");
+        private static readonly Regex l_StatementStart = new Regex(
+            @"\G(SELECT|INSERT|UPDATE|DELETE|CREATE|DROP|ALTER|USE|SET|IF|DECLARE|EXEC)\b", RegexOptions.IgnoreCase);
+        private static readonly Regex l_BatchOption = new Regex(@"\GSET\s+(FMTONLY|NO_BROWSETABLE)\b", RegexOptions.IgnoreCase);
+        private static readonly Regex l_GoLine = new Regex(@"\G[ \t]*GO[ \t]*(\r?\n|$)", RegexOptions.IgnoreCase);
+        private static readonly Regex l_Catalog = new Regex(@"\b(sysobjects|syscolumns|sysindexes|sysindexkeys|sysdatabases)\b", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// Splits a batch into its statements: at ';', at GO lines, before the SET FMTONLY and
+        /// SET NO_BROWSETABLE that SqlCommand wraps around a command, and before a line that starts
+        /// a new statement (an IF statement takes the statement after it, so it runs to the end).
+        /// </summary>
+        public static List<string> Split(string batch)
+        {
+            string masked = Mask(batch);
+            var bounds = new List<int[]>();
+            int start = 0, depth = 0;
+            for (int i = 0; i < masked.Length; i++)
+            {
+                char c = masked[i];
+                depth += c == '(' ? 1 : c == ')' ? -1 : 0;
+                if (depth != 0)
+                {
+                    continue;
+                }
+                bool lineStart = i == 0 || masked[i - 1] == '\n';
+                Match go = lineStart ? l_GoLine.Match(masked, i) : Match.Empty;
+                if (c == ';' || go.Success)
+                {
+                    bounds.Add(new[] { start, i });
+                    start = i + (go.Success ? go.Length : 1);
+                    i = start - 1;
+                }
+                else if (i > start && StartsStatement(masked, start, i))
+                {
+                    bounds.Add(new[] { start, i });
+                    start = i;
+                }
+            }
+            bounds.Add(new[] { start, batch.Length });
+            // Pieces with nothing but comments and blanks are no statements.
+            return bounds.Where(b => masked.Substring(b[0], b[1] - b[0]).Trim().Length > 0)
+                .Select(b => batch.Substring(b[0], b[1] - b[0])).ToList();
+        }
+
+        /// <summary>Whether the catalogs (sysobjects and the others) are read by the statement.</summary>
+        public static bool UsesCatalog(string sql)
+        {
+            return l_Catalog.IsMatch(sql);
+        }
+
+        /// <summary>Rewrites one T-SQL statement in SQLite's dialect.</summary>
+        /// <param name="statement">the statement</param>
+        /// <param name="currentDatabase">the connection's database, which SQLite knows as main</param>
+        public static string Translate(string statement, string currentDatabase)
+        {
+            var literals = new List<string>();
+            string s = Protect(statement, literals);
+            if (Regex.IsMatch(s, @"^\s*CREATE\s+TABLE\b", l_Options))
+            {
+                s = CreateTable(s);
+            }
+            s = IfNotExistsInsert(s);
+            s = Regex.Replace(s, @"(?<![\w\]])N(?=\u0001)", "");
+            s = Regex.Replace(s, @"(\[[^\]]+\]|\b[A-Za-z_]\w*)\s*\.\s*(\[dbo\]|dbo)?\s*\.\s*(?=[\[A-Za-z_])", m =>
+            {
+                string database = m.Groups[1].Value.Trim('[', ']');
+                if (string.Equals(database, currentDatabase, System.StringComparison.OrdinalIgnoreCase))
+                {
+                    return "main.";
+                }
+                return string.Equals(database, "master", System.StringComparison.OrdinalIgnoreCase) ? "" : "[" + database + "].";
+            }, l_Options);
+            s = Regex.Replace(s, @"(?<![\w\].])(\[dbo\]|\bdbo)\s*\.\s*", "", l_Options);
+            Match top = Regex.Match(s, @"^(\s*SELECT\s+(DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?", l_Options);
+            if (top.Success)
+            {
+                s = top.Groups[1].Value + s.Substring(top.Length) + " LIMIT " + top.Groups[3].Value;
+            }
+            s = Regex.Replace(s, @"@@IDENTITY\b", "last_insert_rowid()", l_Options);
+            s = Regex.Replace(s, @"\blen\s*\(", "length(", l_Options);
+            s = Regex.Replace(s, @"\bisnull\s*\(", "ifnull(", l_Options);
+            s = Regex.Replace(s, @"\bobject_id\s*\(\s*\u0001(\d+)\u0002\s*\)", m =>
+            {
+                string name = literals[int.Parse(m.Groups[1].Value)].Replace("[", "").Replace("]", "");
+                name = Regex.Replace(name, @"^'(dbo\.)?", "'", l_Options);
+                literals.Add(name);
+                return "(SELECT id FROM sysobjects WHERE name=\u0001" + (literals.Count - 1) + "\u0002)";
+            }, l_Options);
+            s = ConvertToCast(s);
+            return l_Literal.Replace(s, m => literals[int.Parse(m.Groups[1].Value)]);
+        }
+
+        /// <summary>The name of the table that a CREATE TABLE statement creates, else null.</summary>
+        public static string CreatedTable(string sql)
+        {
+            Match m = Regex.Match(sql, @"^\s*CREATE\s+TABLE\s+((\[[^\]]+\]|\w+)\s*\.\s*)?(\[[^\]]+\]|\w+)", l_Options);
+            return m.Success ? m.Groups[3].Value.Trim('[', ']') : null;
+        }
+
+        // Blanks out string literals, quoted names and comments (keeping the length), so that the
+        // splitter sees only the code.
+        private static string Mask(string sql)
+        {
+            var masked = new StringBuilder(sql);
+            for (int i = 0; i < sql.Length; i++)
+            {
+                int end = EndOfQuoted(sql, i);
+                if (end == i && sql[i] == '-' && At(sql, i, "--"))
+                {
+                    end = sql.IndexOf('\n', i) < 0 ? sql.Length : sql.IndexOf('\n', i);
+                }
+                else if (end == i && At(sql, i, "/*"))
+                {
+                    end = sql.IndexOf("*/", i + 2) < 0 ? sql.Length : sql.IndexOf("*/", i + 2) + 2;
+                }
+                for (int j = i; j < end; j++)
+                {
+                    masked[j] = ' ';
+                }
+                i = System.Math.Max(i, end - 1);
+            }
+            return masked.ToString();
+        }
+
+        // The end (exclusive) of the quoted literal or name starting at i, or i when none starts there.
+        private static int EndOfQuoted(string sql, int i)
+        {
+            char open = sql[i];
+            if (open != '\'' && open != '"' && open != '[')
+            {
+                return i;
+            }
+            char close = open == '[' ? ']' : open;
+            for (int j = i + 1; j < sql.Length; j++)
+            {
+                if (sql[j] == close)
+                {
+                    if (j + 1 < sql.Length && sql[j + 1] == close)
+                    {
+                        j++;
+                        continue;
+                    }
+                    return j + 1;
+                }
+            }
+            return sql.Length;
+        }
+
+        // Whether a statement starts at i: SET FMTONLY / SET NO_BROWSETABLE anywhere, another
+        // statement keyword at the start of a line unless it continues the statement before.
+        private static bool StartsStatement(string masked, int start, int i)
+        {
+            if (!char.IsLetter(masked[i]) || IsWordChar(masked[i - 1]))
+            {
+                return false;
+            }
+            if (l_BatchOption.IsMatch(masked, i))
+            {
+                return true;
+            }
+            int lineStart = i;
+            while (lineStart > start && (masked[lineStart - 1] == ' ' || masked[lineStart - 1] == '\t'))
+            {
+                lineStart--;
+            }
+            Match keyword = l_StatementStart.Match(masked, i);
+            if (!keyword.Success || lineStart == start || masked[lineStart - 1] != '\n')
+            {
+                return false;
+            }
+            string before = masked.Substring(start, i - start);
+            string first = Regex.Match(before, @"^\s*(\w*)").Groups[1].Value.ToUpperInvariant();
+            string last = Regex.Match(before, @"(\w*)\s*$").Groups[1].Value.ToUpperInvariant();
+            string word = keyword.Value.ToUpperInvariant();
+            bool continues = first == "IF" || word == "SET" && first == "UPDATE"
+                || word == "SELECT" && (first == "INSERT" || new[] { "UNION", "ALL", "EXCEPT", "INTERSECT", "AS" }.Contains(last));
+            return !continues;
+        }
+
+        // Replaces string literals by \u0001n\u0002 (n indexes literals) and removes comments.
+        private static string Protect(string sql, List<string> literals)
+        {
+            var code = new StringBuilder();
+            for (int i = 0; i < sql.Length; i++)
+            {
+                if (sql[i] == '\'')
+                {
+                    int end = EndOfQuoted(sql, i);
+                    literals.Add(sql.Substring(i, end - i));
+                    code.Append('\u0001').Append(literals.Count - 1).Append('\u0002');
+                    i = end - 1;
+                }
+                else if (At(sql, i, "--"))
+                {
+                    i = sql.IndexOf('\n', i) < 0 ? sql.Length : sql.IndexOf('\n', i) - 1;
+                }
+                else if (At(sql, i, "/*"))
+                {
+                    i = sql.IndexOf("*/", i + 2) < 0 ? sql.Length : sql.IndexOf("*/", i + 2) + 1;
+                }
+                else if (sql[i] == '[')
+                {
+                    int end = EndOfQuoted(sql, i);
+                    code.Append(sql, i, end - i);
+                    i = end - 1;
+                }
+                else
+                {
+                    code.Append(sql[i]);
+                }
+            }
+            return code.ToString();
+        }
+
+        // IF NOT EXISTS (query) INSERT INTO t (columns) VALUES (values)
+        //   becomes INSERT INTO t (columns) SELECT values WHERE NOT EXISTS (query).
+        private static string IfNotExistsInsert(string s)
+        {
+            Match m = Regex.Match(s, @"^\s*IF\s+NOT\s+EXISTS\s*\(", l_Options);
+            if (!m.Success)
+            {
+                return s;
+            }
+            int close = MatchingParenthesis(s, m.Length - 1);
+            string query = s.Substring(m.Length, close - m.Length);
+            Match insert = Regex.Match(s.Substring(close + 1),
+                @"^\s*INSERT\s+INTO\s+(.+?)\s*\(([^()]*)\)\s*VALUES\s*\((.*)\)\s*$", l_Options);
+            if (!insert.Success)
+            {
+                return s;
+            }
+            return "INSERT INTO " + insert.Groups[1].Value + " (" + insert.Groups[2].Value + ") SELECT "
+                + insert.Groups[3].Value + " WHERE NOT EXISTS (" + query + ")";
+        }
+
+        // CONVERT(type, value[, style]) becomes CAST(value AS type).
+        private static string ConvertToCast(string s)
+        {
+            Match m;
+            while ((m = Regex.Match(s, @"\bCONVERT\s*\(", l_Options)).Success)
+            {
+                int close = MatchingParenthesis(s, m.Index + m.Length - 1);
+                List<string> arguments = SplitTopLevel(s.Substring(m.Index + m.Length, close - m.Index - m.Length));
+                s = s.Substring(0, m.Index) + "CAST(" + arguments[1].Trim() + " AS " + arguments[0].Trim() + ")" + s.Substring(close + 1);
+            }
+            return s;
+        }
+
+        // CREATE TABLE as SQL Server takes it, for SQLite: an IDENTITY column becomes the rowid
+        // (INTEGER PRIMARY KEY AUTOINCREMENT) with its declared type kept in a comment
+        // (/*identity bigint*/), another PRIMARY KEY then becomes UNIQUE; (max) lengths, bracketed
+        // type names, CLUSTERED, WITH (...) and ON [PRIMARY] go; text columns compare without case
+        // as under SQL Server's default collation.
+        private static string CreateTable(string s)
+        {
+            int open = s.IndexOf('(');
+            int close = MatchingParenthesis(s, open);
+            List<string> items = SplitTopLevel(s.Substring(open + 1, close - open - 1));
+            var identity = new Regex(@"^\s*(\[[^\]]+\]|\w+)\s+\[?(bigint|int|smallint|tinyint)\]?\s+IDENTITY\s*(\(\s*\d+\s*,\s*\d+\s*\))?", l_Options);
+            string identityColumn = items.Select(item => identity.Match(item)).Where(m => m.Success)
+                .Select(m => m.Groups[1].Value.Trim('[', ']')).FirstOrDefault();
+            var columns = new List<string>();
+            foreach (string column in items)
+            {
+                string item = Regex.Replace(column, @"\b(NON)?CLUSTERED\b|\bWITH\s*\([^)]*\)|\bON\s+\[PRIMARY\]|\bCOLLATE\s+\w+|\(\s*max\s*\)", "", l_Options);
+                item = Regex.Replace(item, @"^(\s*(\[[^\]]+\]|\w+)\s+)\[(\w+)\]", "$1$3", l_Options);
+                Match m = identity.Match(item);
+                if (m.Success)
+                {
+                    item = Regex.Match(item, @"^\s*").Value + m.Groups[1].Value + " INTEGER PRIMARY KEY AUTOINCREMENT"
+                        + Regex.Replace(item.Substring(m.Length), @"\bPRIMARY\s+KEY\b", "", l_Options)
+                        + " /*identity " + m.Groups[2].Value.ToLowerInvariant() + "*/";
+                }
+                else if (identityColumn != null)
+                {
+                    Match key = Regex.Match(item, @"^\s*(CONSTRAINT\s+\S+\s+)?PRIMARY\s+KEY\s*\(\s*\[?(\w+)\]?(\s+ASC)?\s*\)\s*$", l_Options);
+                    if (key.Success && key.Groups[2].Value.Equals(identityColumn, System.StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+                    item = Regex.Replace(item, @"\bPRIMARY\s+KEY\b", "UNIQUE", l_Options);
+                }
+                item = Regex.Replace(item, @"^(\s*(\[[^\]]+\]|\w+)\s+(n?varchar|n?char|n?text|sysname)\b(\s*\(\s*\d+\s*\))?)", "$1 COLLATE NOCASE", l_Options);
+                columns.Add(item);
+            }
+            return s.Substring(0, open + 1) + string.Join(",", columns) + ")";
+        }
+
+        private static int MatchingParenthesis(string s, int open)
+        {
+            int depth = 0;
+            for (int i = open; i < s.Length; i++)
+            {
+                depth += s[i] == '(' ? 1 : s[i] == ')' ? -1 : 0;
+                if (depth == 0)
+                {
+                    return i;
+                }
+            }
+            throw new System.FormatException("Incorrect syntax: missing ')'.");
+        }
+
+        // Splits at the commas outside parentheses (literals are protected already).
+        private static List<string> SplitTopLevel(string s)
+        {
+            var parts = new List<string>();
+            int depth = 0, start = 0;
+            for (int i = 0; i < s.Length; i++)
+            {
+                depth += s[i] == '(' ? 1 : s[i] == ')' ? -1 : 0;
+                if (depth == 0 && s[i] == ',')
+                {
+                    parts.Add(s.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            parts.Add(s.Substring(start));
+            return parts;
+        }
+
+        private static bool At(string s, int i, string text)
+        {
+            return string.CompareOrdinal(s, i, text, 0, text.Length) == 0;
+        }
+
+        private static bool IsWordChar(char c)
+        {
+            return char.IsLetterOrDigit(c) || c == '_' || c == '@' || c == '#' || c == '$';
+        }
+    }
+}
