@@ -1,4 +1,5 @@
 using System;
+using System.Data.Odbc;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
@@ -7,6 +8,8 @@ using System.Net;
 using System.Net.Sockets;
 using CalvaZa.Globals;
 using DistributedFramework;
+using Microsoft.Win32;
+using Mono.Data.Sqlite;
 using SqlServerStandIn;
 using Xunit;
 
@@ -15,7 +18,8 @@ namespace CalvaZa.Tests
     /// <summary>
     /// Starts the SQL Server stand-in on a free loopback port with the schema under sql/, and points
     /// SiteInfo's connection strings at it: iims, EasySite2 and MDLS. Publishes an index-server
-    /// stand-in as tcp://127.0.0.1:IndexServerPort/ComputeUnit.
+    /// stand-in as tcp://127.0.0.1:IndexServerPort/ComputeUnit. Keeps the KBase hosts of the TPI
+    /// stand-in, and the ODBC data sources (SQLite files in an odbc.ini of its own), in its folder.
     /// </summary>
     public class SqlServerFixture : IDisposable
     {
@@ -41,6 +45,48 @@ namespace CalvaZa.Tests
             IndexServerPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             IndexServer = ComputeUnit.Publish(IndexServerPort, "ComputeUnit");
+
+            TPI.Client.DataFolder = DataFolder;
+            Environment.SetEnvironmentVariable("ODBCINI", Path.Combine(DataFolder, "odbc.ini"));
+        }
+
+        /// <summary>
+        /// Adds an ODBC data source over a new SQLite file, listed where Mono's registry keeps the
+        /// DSN names, and runs the statements there.
+        /// </summary>
+        public void AddOdbcSource(string dsn, params string[] statements)
+        {
+            File.AppendAllText(Path.Combine(DataFolder, "odbc.ini"), "[" + dsn + "]\nDriver=SQLite3\nDatabase=" + Path.Combine(DataFolder, dsn + ".sqlite") + "\n");
+            foreach (RegistryKey root in new RegistryKey[] { Registry.LocalMachine, Registry.CurrentUser })
+            {
+                using (RegistryKey key = root.CreateSubKey("SOFTWARE\\ODBC\\ODBC.INI\\ODBC Data Sources"))
+                {
+                    key.SetValue(dsn, "SQLite3");
+                }
+            }
+            using (OdbcConnection connection = new OdbcConnection("DSN=" + dsn))
+            {
+                connection.Open();
+                foreach (string sql in statements)
+                {
+                    new OdbcCommand(sql, connection).ExecuteNonQuery();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs statements in a KBase host of the TPI stand-in, creating the host if needed.
+        /// </summary>
+        public void KbaseExec(string host, params string[] statements)
+        {
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + Path.Combine(DataFolder, host + ".db")))
+            {
+                connection.Open();
+                foreach (string sql in statements)
+                {
+                    new SqliteCommand(sql, connection).ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>

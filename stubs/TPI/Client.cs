@@ -81,15 +81,16 @@ namespace TPI
             }
             else if (table.ToUpper() == "HOTSTAR_SYS_FIELD")
             {
-                cmd.CommandText = "SELECT @t AS TABLE_NAME, name AS COLUMN_NAME, type AS COLUMN_TYPE FROM pragma_table_info(@t)";
                 Match f = Regex.Match(condition, @"TABLE_NAME\s*=\s*(?<t>[^\s]+)(\s+AND\s+COLUMN_NAME\s*=\s*(?<f>[^\s]+))?", RegexOptions.IgnoreCase);
-                cmd.Parameters.AddWithValue("@t", f.Groups["t"].Value);
-                if (f.Groups["f"].Success)
+                DataTable fields = sfFields(f.Groups["t"].Value);
+                for (int i = fields.Rows.Count - 1; f.Groups["f"].Success && i >= 0; i--)
                 {
-                    cmd.CommandText += " WHERE name=@f";
-                    cmd.Parameters.AddWithValue("@f", f.Groups["f"].Value);
+                    if (fields.Rows[i]["COLUMN_NAME"].ToString() != f.Groups["f"].Value)
+                    {
+                        fields.Rows.RemoveAt(i);
+                    }
                 }
-                return new RecordSet(table, sfAddFieldTypes(sfFill(cmd)));
+                return new RecordSet(table, fields);
             }
             else
             {
@@ -118,15 +119,25 @@ namespace TPI
         private static readonly string[] l_KbaseTypes = { "CHAR", "VCHAR", "MVCHAR", "INTEGER", "DATE", "TIME", "NUM", "STRING", "TEXT",
             "SOB", "LOB", "AUTO", "STRCHAR", "TEXTCHAR", "LTEXT", "MTEXT", "MTEXTCHAR" };
 
-        private static DataTable sfAddFieldTypes(DataTable fields)
+        /// <summary>
+        /// The fields of a table: TABLE_NAME, COLUMN_NAME, COLUMN_SIZE and FIELD_TYPE.
+        /// </summary>
+        private DataTable sfFields(string table)
         {
-            fields.Columns.Add("COLUMN_SIZE", typeof(string));
-            fields.Columns.Add("FIELD_TYPE", typeof(string));
-            foreach (DataRow row in fields.Rows)
+            DataTable fields = new DataTable();
+            foreach (string column in new string[] { "TABLE_NAME", "COLUMN_NAME", "COLUMN_SIZE", "FIELD_TYPE" })
             {
-                Match t = Regex.Match(row["COLUMN_TYPE"].ToString(), @"^\s*(?<n>\w+)\s*(\(\s*(?<s>\d+)\s*\))?");
-                row["COLUMN_SIZE"] = t.Groups["s"].Success ? t.Groups["s"].Value : "0";
-                row["FIELD_TYPE"] = Math.Max(0, Array.IndexOf(l_KbaseTypes, t.Groups["n"].Value.ToUpper())).ToString();
+                fields.Columns.Add(column, typeof(string));
+            }
+            SqliteCommand cmd = new SqliteCommand("PRAGMA table_info([" + table + "])", l_Connection);
+            using (SqliteDataReader reader = cmd.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    Match t = Regex.Match(reader["type"].ToString(), @"^\s*(?<n>\w+)\s*(\(\s*(?<s>\d+)\s*\))?");
+                    fields.Rows.Add(table, reader["name"].ToString(), t.Groups["s"].Success ? t.Groups["s"].Value : "0",
+                        Math.Max(0, Array.IndexOf(l_KbaseTypes, t.Groups["n"].Value.ToUpper())).ToString());
+                }
             }
             return fields;
         }
@@ -138,10 +149,7 @@ namespace TPI
         /// </summary>
         private string sfTranslateCondition(string condition, string table, SqliteCommand cmd)
         {
-            DataTable fields = sfAddFieldTypes(sfFill(new SqliteCommand("SELECT name AS COLUMN_NAME, type AS COLUMN_TYPE FROM pragma_table_info(@t)", l_Connection)
-            {
-                Parameters = { new SqliteParameter("@t", table) }
-            }));
+            DataTable fields = sfFields(table);
             string sql = Regex.Replace(condition, @"(?<f>[^\s()=<>]+)\s*(?<op>>=|<=|=|>|<)\s*(?<v>.*?)(?=\s+(AND|OR|NOT)\s|\s*\)|\s*$)", delegate (Match c)
             {
                 string name = "@p" + cmd.Parameters.Count;
