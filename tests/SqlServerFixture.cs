@@ -64,6 +64,11 @@ namespace CalvaZa.Tests
                     key.SetValue(dsn, "SQLite3");
                 }
             }
+            OdbcExec(dsn, statements);
+        }
+
+        public void OdbcExec(string dsn, params string[] statements)
+        {
             using (OdbcConnection connection = new OdbcConnection("DSN=" + dsn))
             {
                 connection.Open();
