@@ -157,7 +157,9 @@ namespace TPI
                 string value = c.Groups["v"].Value.Trim().Trim('\'', '"');
                 string op = c.Groups["op"].Value;
                 DataRow[] type = fields.Select("COLUMN_NAME=" + "'" + c.Groups["f"].Value.Replace("'", "''") + "'");
-                bool isText = type.Length > 0 && int.Parse(type[0]["FIELD_TYPE"].ToString()) >= 7;
+                string kbaseType = type.Length > 0 ? l_KbaseTypes[int.Parse(type[0]["FIELD_TYPE"].ToString())] : "";
+                bool isText = Array.IndexOf(l_KbaseTypes, kbaseType) >= Array.IndexOf(l_KbaseTypes, "STRING");
+                bool isNumber = kbaseType == "INTEGER" || kbaseType == "NUM" || kbaseType == "AUTO";
                 if (op == "=" && Regex.IsMatch(value, @"[?*]"))
                 {
                     op = "LIKE";
@@ -169,7 +171,7 @@ namespace TPI
                     value = "%" + value + "%";
                 }
                 double number;
-                cmd.Parameters.AddWithValue(name, !isText && op != "LIKE" && double.TryParse(value, out number) ? (object)number : value);
+                cmd.Parameters.AddWithValue(name, isNumber && op != "LIKE" && double.TryParse(value, out number) ? (object)number : value);
                 return field + " " + op + " " + name;
             }, RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"\)\s*NOT\s", ") AND NOT ", RegexOptions.IgnoreCase);
