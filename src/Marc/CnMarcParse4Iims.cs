@@ -150,9 +150,7 @@ namespace CalvaZa.Marc
                 }
                 else
                 {
-                    // The "+?" applies to the last character of fieldCode, so "120" also matches
-                    // tags such as "1200".
-                    FieldList = Regex.Matches(DataInXml, "(?<=<data-field tag='" + fieldCode + "+?>).+?(?=</data-field>)");
+                    FieldList = Regex.Matches(DataInXml, "(?<=<data-field tag='" + fieldCode + "'.+?>).+?(?=</data-field>)");
                 }
                 // The builder starts with a space so that each term can be found in the form "
                 // term ".
@@ -240,7 +238,7 @@ namespace CalvaZa.Marc
                             // out of the coded field. That code is then looked up in
                             // value-for-select, written as "x=label;y=label". For example, with
                             // code "b" and "a=text;b=map", the result is "map".
-                            tmp = sfGetComplexFieldValueFromDataInXml(ElementList[0].ToString(), int.Parse(ElementList[1]).ToString(), int.Parse(ElementList[2]).ToString(), 0, 0).Trim();
+                            tmp = sfGetComplexFieldValueFromDataInXml(ElementList[0].ToString(), "", "", int.Parse(ElementList[1]), int.Parse(ElementList[2])).Trim();
                             //================================================
                             //根据取得的固定字段值从value-for-select中选取对应的值
                             //================================================
@@ -383,8 +381,7 @@ namespace CalvaZa.Marc
                     Sc["fOrderNum"] = sfGetFieldValueFromDataInXml("092", "c");
                     Sc["Account"] = sfGetFieldValueFromDataInXml("911", "d");
                     Sc["Bank"] = sfGetFieldValueFromDataInXml("911", "e");
-                    // Account is written twice, so the value from 911$d is overwritten by 911$f.
-                    Sc["Account"] = sfGetFieldValueFromDataInXml("911", "f");
+                    Sc["Count"] = sfGetFieldValueFromDataInXml("911", "f");
                     // Takes the second character of 110$a. A value shorter than two characters
                     // throws, and the whole dictionary is then null.
                     Sc["Cycle"] = sfGetFieldValueFromDataInXml("110", "a").Substring(1, 1);
@@ -1329,13 +1326,10 @@ namespace CalvaZa.Marc
                         }
                         string fieldCodeToUpdate = fieldRelator[j].Substring(0, 3);
                         string subfieldCodeToUpdate = fieldRelator[j].Substring(4, 1);
-                        // The pattern only matches data fields whose indicator is two spaces;
-                        // fields with any other indicator, such as 101 with indicator '0 ', are
-                        // left unchanged. The greedy ".*" does not cross line breaks, so the field
-                        // tag and subfield must sit on the same line as in the skeleton built
-                        // above; otherwise no replacement happens.
+                        // The subfield is looked for up to the end of its field, whatever the
+                        // field's indicator, across the line breaks of the skeleton built above.
                         DataInXml = Regex.Replace(DataInXml,
-                            "(?<=<data-field tag='" + fieldCodeToUpdate + "' indicator='  '>.*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
+                            "(?<=<data-field tag='" + fieldCodeToUpdate + "' indicator='..'>(?:(?!</data-field>)[\\s\\S])*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
                             valueToUpdate);
                     }
                     myDataReader.Close();
@@ -1483,12 +1477,9 @@ namespace CalvaZa.Marc
                         valueToUpdate = myDataReader[i + 2].ToString();
                         fieldCodeToUpdate = fieldRelator[i].Substring(0, 3);
                         subfieldCodeToUpdate = fieldRelator[i].Substring(4, 1);
-                        // Only fields with indicator '  ' are filled. 100, 101 and 200 are built
-                        // with indicator '0 ' or '1 ', so 200$a and 200$f in a newly built
-                        // skeleton are not filled from the catalogue row.
                         DataInXml = Regex.Replace(DataInXml,
                              "(?<=<data-field tag='" + fieldCodeToUpdate +
-                             "' indicator='  '>.*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
+                             "' indicator='..'>(?:(?!</data-field>)[\\s\\S])*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
                               valueToUpdate);
                     }
                     myDataReader.Close();

@@ -410,13 +410,10 @@ namespace CalvaZa.Marc
                 // Fields in the 9xx block are taken out of the reference record and replaced by
                 // those from the current record. The closing tag is cut so that they can be
                 // appended before it is restored.
-                strReferenceInXml = Regex.Replace(strReferenceInXml, @"<data-field tag=""9.+?</data-field>", "");
+                strReferenceInXml = Regex.Replace(strReferenceInXml, @"<data-field tag='9.+?</data-field>", "");
                 strReferenceInXml = Regex.Replace(strReferenceInXml, STRING_MARC_TAIL, "");
                 string strDataInXml = sfPriDataInMarc2Xml(l_DataInMarc);
-                // The two leading spaces make this pattern match only text that carries them. The
-                // generated XML places a field directly after the newline, so this may select
-                // nothing.
-                foreach (Match mchOneField in Regex.Matches(strDataInXml, @"  <data-field tag=""9.+?</data-field>"))
+                foreach (Match mchOneField in Regex.Matches(strDataInXml, @"<data-field tag='9.+?</data-field>"))
                 {
                     strReferenceInXml += mchOneField.Value;
                 }
@@ -450,20 +447,18 @@ namespace CalvaZa.Marc
 
                 // This bracketed text is used as a regex character class. Any of these full-width
                 // or ASCII punctuation marks, and the space, is removed before comparing.
-                string strVerbiage = "～！·＃￥％……—＊（）－——＋＝`《》？，。／　~!@#$%^&*()_-+=<>,.?/ ]";
+                string strVerbiage = "[～！·＃￥％……—＊（）－——＋＝`《》？，。／　~!@#$%^&*()_\\-+=<>,.?/ ]";
                 ////比较题名
                 string strDBTZ = "";
                 string strCheckTitleTZ = "";
-                // This XPath uses a backslash, which is not valid path syntax. SelectSingleNode
-                // then throws, and the catch makes the method return false.
-                if (objDBElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""a""]") != null)
+                if (objDBElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""a""]") != null)
                 {
-                    strDBTZ = objDBElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""a""]").InnerText;
+                    strDBTZ = objDBElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""a""]").InnerText;
                     strDBTZ = Regex.Replace(strDBTZ, strVerbiage, "", RegexOptions.IgnoreCase).Trim().ToLower();
                 }
-                if (objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""a""]") != null)
+                if (objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""a""]") != null)
                 {
-                    strCheckTitleTZ = objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""a""]").InnerText;
+                    strCheckTitleTZ = objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""a""]").InnerText;
                     strCheckTitleTZ = Regex.Replace(strCheckTitleTZ, strVerbiage, "", RegexOptions.IgnoreCase).Trim().ToLower();
                 }
                 // Missing values compare as "". Two records with no title or no ISBN are therefore
@@ -476,14 +471,14 @@ namespace CalvaZa.Marc
                 //比较ISBN
                 string strDBISBN = "";
                 string strCheckTitleISBN = "";
-                if (objDBElement.SelectSingleNode(@"data-field[@tag=""010""]\subfield[@code=""a""]") != null)
+                if (objDBElement.SelectSingleNode(@"data-field[@tag=""010""]/subfield[@code=""a""]") != null)
                 {
-                    strDBISBN = objDBElement.SelectSingleNode(@"data-field[@tag=""010""]\subfield[@code=""a""]").InnerText;
+                    strDBISBN = objDBElement.SelectSingleNode(@"data-field[@tag=""010""]/subfield[@code=""a""]").InnerText;
                     strDBISBN = Regex.Replace(strDBISBN, "[-－]", "", RegexOptions.IgnoreCase).Trim().ToLower();
                 }
-                if (objCheckElement.SelectSingleNode(@"data-field[@tag=""010""]\subfield[@code=""a""]") != null)
+                if (objCheckElement.SelectSingleNode(@"data-field[@tag=""010""]/subfield[@code=""a""]") != null)
                 {
-                    strCheckTitleISBN = objCheckElement.SelectSingleNode(@"data-field[@tag=""010""]\subfield[@code=""a""]").InnerText;
+                    strCheckTitleISBN = objCheckElement.SelectSingleNode(@"data-field[@tag=""010""]/subfield[@code=""a""]").InnerText;
                     strCheckTitleISBN = Regex.Replace(strCheckTitleISBN, "[-－]", "", RegexOptions.IgnoreCase).Trim().ToLower();
                 }
                 if (strDBISBN != strCheckTitleISBN)
@@ -496,14 +491,14 @@ namespace CalvaZa.Marc
                 {
                     string strDBCreator = ""; ;
                     string strCheckTitleCreator = "";
-                    if (objDBElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""f""]") != null)
+                    if (objDBElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""f""]") != null)
                     {
-                        strDBCreator = objDBElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""f""]").InnerText;
+                        strDBCreator = objDBElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""f""]").InnerText;
                         strDBCreator = Regex.Replace(strDBCreator, strVerbiage, "", RegexOptions.IgnoreCase).Trim().ToLower();
                     }
-                    if (objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""f""]") != null)
+                    if (objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""f""]") != null)
                     {
-                        strCheckTitleCreator = objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]\subfield[@code=""f""]").InnerText;
+                        strCheckTitleCreator = objCheckElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""f""]").InnerText;
                         strCheckTitleCreator = Regex.Replace(strCheckTitleCreator, strVerbiage, "", RegexOptions.IgnoreCase).Trim().ToLower();
                     }
                     if (strDBCreator != strCheckTitleCreator)
@@ -521,14 +516,14 @@ namespace CalvaZa.Marc
                     // Example: "第2版" becomes "2".
                     string strVerbiageVersion = "[^\\d一二三四五六七八九十稿写抄影刻写增重修订递后汇活字朱蓝套铅石本]+";
                     //数字 稿 写 抄 影 刻 写增 重修 订递 后汇 活字 朱 蓝 套 铅石  
-                    if (objDBElement.SelectSingleNode(@"data-field[@tag=""205""]\subfield[@code=""a""]") != null)
+                    if (objDBElement.SelectSingleNode(@"data-field[@tag=""205""]/subfield[@code=""a""]") != null)
                     {
-                        strDBVersion = objDBElement.SelectSingleNode(@"data-field[@tag=""205""]\subfield[@code=""a""]").InnerText;
+                        strDBVersion = objDBElement.SelectSingleNode(@"data-field[@tag=""205""]/subfield[@code=""a""]").InnerText;
                         strDBVersion = Regex.Replace(strDBVersion, strVerbiageVersion, "", RegexOptions.IgnoreCase).Trim().ToLower();
                     }
-                    if (objCheckElement.SelectSingleNode(@"data-field[@tag=""205""]\subfield[@code=""a""]") != null)
+                    if (objCheckElement.SelectSingleNode(@"data-field[@tag=""205""]/subfield[@code=""a""]") != null)
                     {
-                        strCheckTitleVersion = objCheckElement.SelectSingleNode(@"data-field[@tag=""205""]\subfield[@code=""a""]").InnerText;
+                        strCheckTitleVersion = objCheckElement.SelectSingleNode(@"data-field[@tag=""205""]/subfield[@code=""a""]").InnerText;
                         strCheckTitleVersion = Regex.Replace(strCheckTitleVersion, strVerbiageVersion, "", RegexOptions.IgnoreCase).Trim().ToLower();
                     }
 
@@ -543,14 +538,14 @@ namespace CalvaZa.Marc
                 {
                     string strDBPublisher = "";
                     string strCheckTitlePublisher = "";
-                    if (objDBElement.SelectSingleNode(@"data-field[@tag=""210""]\subfield[@code=""c""]") != null)
+                    if (objDBElement.SelectSingleNode(@"data-field[@tag=""210""]/subfield[@code=""c""]") != null)
                     {
-                        strDBPublisher = objDBElement.SelectSingleNode(@"data-field[@tag=""210""]\subfield[@code=""c""]").InnerText;
+                        strDBPublisher = objDBElement.SelectSingleNode(@"data-field[@tag=""210""]/subfield[@code=""c""]").InnerText;
                         strDBPublisher = Regex.Replace(strDBPublisher, strVerbiage, "", RegexOptions.IgnoreCase).Trim().ToLower();
                     }
-                    if (objCheckElement.SelectSingleNode(@"data-field[@tag=""210""]\subfield[@code=""c""]") != null)
+                    if (objCheckElement.SelectSingleNode(@"data-field[@tag=""210""]/subfield[@code=""c""]") != null)
                     {
-                        strCheckTitlePublisher = objCheckElement.SelectSingleNode(@"data-field[@tag=""210""]\subfield[@code=""c""]").InnerText;
+                        strCheckTitlePublisher = objCheckElement.SelectSingleNode(@"data-field[@tag=""210""]/subfield[@code=""c""]").InnerText;
                         strCheckTitlePublisher = Regex.Replace(strCheckTitlePublisher, strVerbiage, "", RegexOptions.IgnoreCase).Trim().ToLower();
                     }
 
@@ -1282,15 +1277,13 @@ namespace CalvaZa.Marc
 
                 //字段重复替换词典
                 l_MarcRepeatDef = new Dictionary<string, bool>();
-                // Each item is "tag[ code]<tab>0|1". Note that bool.Parse only accepts "True" or
-                // "False", so a "0" or "1" throws. The dictionary is then left holding only the
-                // entries added before the failure.
+                // Each item is "tag[ code]<tab>0|1"; "1" is read as true.
                 string[] strMarcRepeatDef = CHAR_Marc_RepeatDef.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string strOneItem in strMarcRepeatDef)
                 {
                     string[] strKeyAndValue = strOneItem.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    l_MarcRepeatDef.Add(strKeyAndValue[0], bool.Parse(strKeyAndValue[1]));
+                    l_MarcRepeatDef.Add(strKeyAndValue[0], strKeyAndValue[1] == "1");
                 }
 
                 //字段必然替换词典
@@ -1301,7 +1294,7 @@ namespace CalvaZa.Marc
                 foreach (string strOneItem in strMarcNecessDef)
                 {
                     string[] strKeyAndValue = strOneItem.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    l_MarcNecessDef.Add(strKeyAndValue[0], bool.Parse(strKeyAndValue[1]));
+                    l_MarcNecessDef.Add(strKeyAndValue[0], strKeyAndValue[1] == "1");
                 }
 
                 //字段文件列表词典
@@ -1438,9 +1431,9 @@ namespace CalvaZa.Marc
 
             // The ampersand must be escaped first. Otherwise the "&" inside the entities added
             // afterwards would be escaped a second time.
-            strRslt = Strings.Replace(strRslt, ("&"), STRING_XML_AMP, 1, -1, CompareMethod.Binary);
-            strRslt = Strings.Replace(strRslt, ("<"), STRING_XML_LT, 1, -1, CompareMethod.Binary);
-            strRslt = Strings.Replace(strRslt, (">"), STRING_XML_GT, 1, -1, CompareMethod.Binary);
+            strRslt = strRslt.Replace(("&"), STRING_XML_AMP);
+            strRslt = strRslt.Replace(("<"), STRING_XML_LT);
+            strRslt = strRslt.Replace((">"), STRING_XML_GT);
             strRslt = strRslt.Replace(("'"), (STRING_XML_APOS));
             strRslt = strRslt.Replace(("\""), (STRING_XML_QUOT));
 
@@ -1536,7 +1529,7 @@ namespace CalvaZa.Marc
                         #region 当前字段存在重复
 
                         //当前字段存在重复
-                        if (l_MarcRepeatDef.ContainsKey(currentTagNo))
+                        if (l_MarcRepeatDef.ContainsKey(currentTagNo) && l_MarcRepeatDef[currentTagNo])
                         {
                             //可重复
                             ArrayList arrSubFieldLiterals = new ArrayList();
@@ -1633,12 +1626,12 @@ namespace CalvaZa.Marc
                 //拼接同代码的子字段
                 for (i = Strings.Asc("a"); i <= Strings.Asc("z"); i++)
                 {
-                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code='" + Strings.Chr(i) + "'>.+?</subfield>"))
+                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code=\"" + Strings.Chr(i) + "\">.+?</subfield>"))
                     {
                         strOutput += eachSubField.Value;
                     }
 
-                    foreach (Match eachSubField in Regex.Matches(iContent, @"<subfield code='" + Strings.Chr(i).ToString().ToUpper() + @"'>.+?</subfield>"))
+                    foreach (Match eachSubField in Regex.Matches(iContent, @"<subfield code=""" + Strings.Chr(i).ToString().ToUpper() + @""">.+?</subfield>"))
                     {
                         strOutput += eachSubField.Value;
                     }
@@ -1646,7 +1639,7 @@ namespace CalvaZa.Marc
 
                 for (i = 0; i <= 9; i++)
                 {
-                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code='" + i + "'>.+?</subfield>"))
+                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code=\"" + i + "\">.+?</subfield>"))
                     {
                         strOutput += eachSubField.Value;
                     }
