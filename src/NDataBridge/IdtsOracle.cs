@@ -273,8 +273,8 @@ namespace CalvaZa.NDataBridge
                     myConnection.Open();
 
                     OracleCommand myOC = new OracleCommand("SELECT DATA_TYPE, DATA_LENGTH FROM USER_TAB_COLUMNS WHERE TABLE_NAME=:t AND COLUMN_NAME=:c", myConnection);
-                    myOC.Parameters.AddWithValue("t", this.Source_RecordSet);
-                    myOC.Parameters.AddWithValue("c", fldName);
+                    myOC.Parameters.Add(new OracleParameter("t", this.Source_RecordSet));
+                    myOC.Parameters.Add(new OracleParameter("c", fldName));
                     OracleDataReader myDR = myOC.ExecuteReader();
                     if (myDR.Read())
                     {
