@@ -151,6 +151,7 @@ namespace CalvaZa.Tests
         public void Dispose()
         {
             l_Server.Stop();
+            Directory.Delete(DataFolder, true);
         }
     }
 
