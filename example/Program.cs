@@ -47,10 +47,12 @@ namespace CalvaZa.Example
 
             // 检索：一个 SQL Server 数据源上的检索项目，保存后检索
             string source = new SqlConnectionStringBuilder(SiteInfo.iimsConnectString).DataSource;
-            using (SqlConnection connection = new SqlConnection("Data Source=" + source + ";Initial Catalog=Src;User ID=sa;Password=sa;"))
+            using (SqlConnection connection = new SqlConnection("Data Source=" + source + ";Initial Catalog=master;User ID=sa;Password=sa;"))
             {
                 connection.Open();
                 foreach (string sql in new string[] {
+                    "CREATE DATABASE Src",
+                    "USE Src",
                     "CREATE TABLE Papers (ID int PRIMARY KEY, Title nvarchar(200), Author nvarchar(50))",
                     "INSERT INTO Papers VALUES(1, '数据仓库原理', '张三')",
                     "INSERT INTO Papers VALUES(2, '数据挖掘导论', '李四')",

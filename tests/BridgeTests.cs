@@ -97,9 +97,11 @@ namespace CalvaZa.Tests
             settings.Source_HostDsnService = l_Db.DataSource;
             settings.Source_Account = "sa";
             settings.Source_Password = "sa";
-            settings.Source_Database = "Src";
+            settings.Source_Database = "Srcx";
             IdtsMsSql bridge = new IdtsMsSql(settings);
+            Assert.NotEqual("", bridge.ValidConnection());
 
+            bridge.Source_Database = "Src";
             Assert.Equal("", bridge.ValidConnection());
             Assert.True(ContainsValue(bridge.GetDatabaseList(), "Src"));
             Assert.True(ContainsValue(bridge.GetRecordSetList(), "MsSqlPapers"));

@@ -44,11 +44,12 @@ namespace CalvaZa.Tests
             parser.DataInXml = "<marc header='00000nam0 2200000   45  '><control-field tag='001'>1</control-field>"
                 + "<data-field tag='200' indicator='1 '><subfield code='a'>数据仓库</subfield><subfield code='f'>张三著</subfield></data-field>"
                 + "<data-field tag='200' indicator='1 '><subfield code='a'>原理</subfield></data-field>"
+                + "<data-field tag='215' indicator='  '><subfield code='a'></subfield><subfield code='d'>26cm</subfield></data-field>"
                 + "<data-field tag='606' indicator='0 '><subfield code='a'>数据库</subfield></data-field>"
                 + "<data-field tag='606' indicator='0 '><subfield code='a'>数据处理</subfield></data-field></marc>";
             parser.sfDataInXml2Marc(true);
 
-            Assert.EndsWith("\u001e1 \u001fa数据仓库\u001fa原理\u001ff张三著\u001e0 \u001fa数据库\u001e0 \u001fa数据处理\u001e\u001d", parser.DataInMarc);
+            Assert.EndsWith("\u001e1 \u001fa数据仓库\u001fa原理\u001ff张三著\u001e  \u001fa\u001fd26cm\u001e0 \u001fa数据库\u001e0 \u001fa数据处理\u001e\u001d", parser.DataInMarc);
         }
 
         [Fact]

@@ -39,6 +39,8 @@ namespace CalvaZa.Tests
             SiteInfo.iimsConnectString = ConnectionString("iims");
             SiteInfo.dbConnection = ConnectionString("EasySite2");
             SiteInfo.jxConnection = ConnectionString("MDLS");
+            // The source databases of the bridge, index and search tests.
+            Scalar("master", "CREATE DATABASE Src");
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

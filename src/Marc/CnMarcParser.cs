@@ -1626,12 +1626,12 @@ namespace CalvaZa.Marc
                 //拼接同代码的子字段
                 for (i = Strings.Asc("a"); i <= Strings.Asc("z"); i++)
                 {
-                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code=\"" + Strings.Chr(i) + "\">.+?</subfield>"))
+                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code=\"" + Strings.Chr(i) + "\">.*?</subfield>"))
                     {
                         strOutput += eachSubField.Value;
                     }
 
-                    foreach (Match eachSubField in Regex.Matches(iContent, @"<subfield code=""" + Strings.Chr(i).ToString().ToUpper() + @""">.+?</subfield>"))
+                    foreach (Match eachSubField in Regex.Matches(iContent, @"<subfield code=""" + Strings.Chr(i).ToString().ToUpper() + @""">.*?</subfield>"))
                     {
                         strOutput += eachSubField.Value;
                     }
@@ -1639,7 +1639,7 @@ namespace CalvaZa.Marc
 
                 for (i = 0; i <= 9; i++)
                 {
-                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code=\"" + i + "\">.+?</subfield>"))
+                    foreach (Match eachSubField in Regex.Matches(iContent, "<subfield code=\"" + i + "\">.*?</subfield>"))
                     {
                         strOutput += eachSubField.Value;
                     }

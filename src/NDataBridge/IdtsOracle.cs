@@ -128,7 +128,7 @@ namespace CalvaZa.NDataBridge
 
                 if (this.Source_IntegratedSecurity)
                 {
-                    strDBPath = strDBPath + "Integrated(Security = True);";
+                    strDBPath = strDBPath + "Integrated Security=true;";
                 }
                 else
                 {

@@ -74,10 +74,10 @@ namespace SqlServerStandIn
 
         public bool InTransaction { get; private set; }
 
-        /// <summary>Makes the database current (creating it when it has no file yet).</summary>
+        /// <summary>Makes the database current (made from its schema when it has no file yet).</summary>
         public void Open(string database)
         {
-            string name = l_Server.EnsureDatabase(database);
+            string name = l_Server.EnsureDatabase(database, false);
             Dictionary<string, string> files = l_Server.DatabaseFiles();
             string fileList = string.Join("|", files.Keys);
             if (l_Connection != null && name == Database && fileList == l_Files)
@@ -428,7 +428,8 @@ namespace SqlServerStandIn
             short dbid = 5;
             foreach (string database in l_Server.DatabaseFiles().Keys)
             {
-                Query("INSERT INTO temp.sysdatabases VALUES (@p0, @p1)", database, dbid++);
+                // master is a system database (dbid 1), the others are user databases.
+                Query("INSERT INTO temp.sysdatabases VALUES (@p0, @p1)", database, database == "master" ? 1 : dbid++);
             }
         }
 

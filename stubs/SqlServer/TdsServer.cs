@@ -36,16 +36,17 @@ namespace SqlServerStandIn
         /// <summary>The port listened on.</summary>
         public int Port { get; private set; }
 
-        /// <summary>Creates the schema folder's missing databases and starts listening.</summary>
+        /// <summary>Creates master and the schema folder's missing databases and starts listening.</summary>
         /// <param name="port">the port, or 0 for a free one</param>
         /// <returns>the port listened on</returns>
         public int Start(int port)
         {
+            EnsureDatabase("master", true);
             if (l_SchemaFolder != null && Directory.Exists(l_SchemaFolder))
             {
                 foreach (string schema in Directory.GetFiles(l_SchemaFolder, "*.sql"))
                 {
-                    EnsureDatabase(Path.GetFileNameWithoutExtension(schema));
+                    EnsureDatabase(Path.GetFileNameWithoutExtension(schema), false);
                 }
             }
             l_Listener = new TcpListener(IPAddress.Loopback, port);
@@ -72,8 +73,11 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>The name of the database (names are case-insensitive), creating its file if missing.</summary>
-        internal string EnsureDatabase(string name)
+        /// <summary>
+        /// The name of the database (names are case-insensitive). A missing one is made from its
+        /// schema, or empty when create is set (CREATE DATABASE); else it does not exist.
+        /// </summary>
+        internal string EnsureDatabase(string name, bool create)
         {
             lock (l_DatabaseLock)
             {
@@ -88,6 +92,10 @@ namespace SqlServerStandIn
                 if (schema != null)
                 {
                     name = Path.GetFileNameWithoutExtension(schema);
+                }
+                else if (!create)
+                {
+                    throw new ArgumentException("Database '" + name + "' does not exist.");
                 }
                 // Built under another name, so that no connection attaches it half made.
                 string path = Path.Combine(l_DataFolder, name + ".db");
@@ -446,6 +454,7 @@ namespace SqlServerStandIn
             {
                 Match set = Regex.Match(statement, @"^\s*SET\s+(\w+)\s*(\w*)", RegexOptions.IgnoreCase);
                 Match use = Regex.Match(statement, @"^\s*USE\s+\[?([^\]\s;]+)\]?\s*$", RegexOptions.IgnoreCase);
+                Match create = Regex.Match(statement, @"^\s*CREATE\s+DATABASE\s+\[?([^\]\s;]+)\]?\s*$", RegexOptions.IgnoreCase);
                 if (set.Success)
                 {
                     // Browse mode (CommandBehavior.KeyInfo) and FMTONLY (SchemaOnly); other SET options change nothing here.
@@ -465,6 +474,11 @@ namespace SqlServerStandIn
                         string old = l_Sqlite.Database;
                         l_Sqlite.Open(use.Groups[1].Value);
                         WriteEnvChange(1, l_Sqlite.Database, old);
+                        WriteDone(doneToken, DoneMore, 0, 0);
+                    }
+                    else if (create.Success)
+                    {
+                        l_Server.EnsureDatabase(create.Groups[1].Value, true);
                         WriteDone(doneToken, DoneMore, 0, 0);
                     }
                     else if (!l_FormatOnly || Regex.IsMatch(statement, @"^\s*SELECT\b", RegexOptions.IgnoreCase))
