@@ -26,7 +26,7 @@ namespace CalvaZa
         {
             for (int i = 0; i < l_Levels.Length; i++)
             {
-                if (Array.IndexOf(l_Levels[i], (stringMJ ?? "").ToLower()) >= 0)
+                if (Array.IndexOf(l_Levels[i], stringMJ.ToLower()) >= 0)
                 {
                     return i;
                 }

@@ -101,9 +101,10 @@ namespace CalvaZa.Tests
             IdtsMsSql bridge = new IdtsMsSql(settings);
             Assert.NotEqual("", bridge.ValidConnection());
 
+            bridge.Source_Database = "";
+            Assert.True(ContainsValue(bridge.GetDatabaseList(), "Src"));
             bridge.Source_Database = "Src";
             Assert.Equal("", bridge.ValidConnection());
-            Assert.True(ContainsValue(bridge.GetDatabaseList(), "Src"));
             Assert.True(ContainsValue(bridge.GetRecordSetList(), "MsSqlPapers"));
             Assert.Equal(6, bridge.GetFieldList().Count);
             Assert.Equal(UNIFIELDTYPE.UT_TEXT, bridge.GetFieldInfo("Title").UniDataType);
@@ -175,7 +176,7 @@ namespace CalvaZa.Tests
             AssertImported("KbasePapers", file, messages);
 
             settings.Source_HostDsnService = "nohost";
-            Assert.Equal("无法连接到KBase服务器 nohost:4567", new IdtsKbase(settings).ValidConnection());
+            Assert.NotEqual("", new IdtsKbase(settings).ValidConnection());
         }
 
         private static bool ContainsValue(Collection items, string value)

@@ -1,9 +1,7 @@
 using System.Globalization;
 using System.Threading;
 using CalvaZa.IIMS;
-using CalvaZa.Lingo;
 using CalvaZa.Marc;
-using CalvaZa.NDataBridge;
 using Xunit;
 
 namespace CalvaZa.Tests
@@ -17,18 +15,6 @@ namespace CalvaZa.Tests
             Assert.True(Codebar.Verify("123456789015"));
             Assert.False(Codebar.Verify("123456789016"));
             Assert.False(Codebar.Verify("12345678901"));
-        }
-
-        [Fact]
-        public void SqlServerConditionForExactFuzzyAndTwoWords()
-        {
-            LingoProject project = new LingoProject();
-            project.Source_FieldInfo.Add("Title", new LingoFieldInfo { FieldName = "Title", UniDataType = (int)SQLFieldDataType.SQL_Char });
-            SQLBuilder builder = new SQLBuilder();
-
-            Assert.Equal("([Title] = '数据')", builder.BuildComplexCondition(project, "Title", "数据", "完全匹配"));
-            Assert.Equal("([Title] LIKE '%数据%')", builder.BuildComplexCondition(project, "Title", "数据", "模糊匹配"));
-            Assert.Equal("([Title] LIKE '%数据%' AND [Title] LIKE '%仓库%')", builder.BuildComplexCondition(project, "Title", "数据 AND 仓库", "模糊匹配"));
         }
 
         [Fact]

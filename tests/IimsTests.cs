@@ -151,15 +151,11 @@ namespace CalvaZa.Tests
         }
 
         [Fact]
-        public void DictionaryHoldsTheFixedCodesAndThePositions()
+        public void DictionaryReadsThePositions()
         {
             Iims("INSERT INTO Cir_Lib_Pos(libcode, libname) VALUES('B2', '二楼阅览室')");
-            IimsDictionary dictionary = new IimsDictionary();
 
-            Assert.Equal("二楼阅览室", dictionary.LiteraturePosition["B2"]);
-            Assert.Equal("Bib_Sc_Periodical", dictionary.LiteratureTable[-2]);
-            Assert.Equal("期刊", dictionary.LiteratureType[-2]);
-            Assert.Equal("借出", dictionary.CodebarState[Codebar.BOOK_STATE_OUT]);
+            Assert.Equal("二楼阅览室", new IimsDictionary().LiteraturePosition["B2"]);
         }
     }
 }

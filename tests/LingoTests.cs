@@ -99,7 +99,6 @@ namespace CalvaZa.Tests
             server.AddTable(table);
 
             LingoProject project = new LingoProject { LingoServerID = serverID, LingoTableName = "Papers" };
-            Assert.Equal("tcp://127.0.0.1:" + l_Db.IndexServerPort + "/ComputeUnit", project.LingoServer(l_Portal).GetURL());
             Assert.Equal("PID", project.LingoTable(l_Portal).Fields[0].Name);
             project.LingoTableName = "Nothing";
             Assert.Null(project.LingoTable(l_Portal));

@@ -9,8 +9,8 @@ namespace CalvaZa.Tests
 {
     public class MarcTests
     {
-        // data/marc/book.mrc: 001, 010, 101, 105, 200, 210, 215, 225, 330, 606 (twice), 690, 701, 905
-        internal static readonly string Book = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "marc", "book.mrc"));
+        // the example's book.mrc: 001, 010, 101, 105, 200, 210, 215, 225, 330, 606 (twice), 690, 701, 905
+        internal static readonly string Book = File.ReadAllText(Path.Combine(SqlServerFixture.RepositoryFolder(), "example", "book.mrc"));
 
         public MarcTests()
         {

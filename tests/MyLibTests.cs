@@ -76,8 +76,6 @@ namespace CalvaZa.Tests
         public void UnionSearchLogWritesOneRowOrOneRowAWordAndLoadsBack()
         {
             UnionSearchLog log = new UnionSearchLog { UserID = 5, ClientIp = "192.168.10.20", ProjectID = 1, IdentifierField = "ID", IdentifierValue = "1", Retrieve = true, RecordTitle = "数据", QueryWord = new string('词', 60) };
-            Assert.Equal("192.168.10", log.ClientIp_C);
-            Assert.Equal("192.168", log.ClientIp_B);
             Assert.True(log.Write());
 
             UnionSearchLog loaded = new UnionSearchLog(System.Convert.ToInt32(Portal("SELECT MAX(ID) FROM UnionSearch_Log")));

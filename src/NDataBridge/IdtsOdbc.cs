@@ -1473,7 +1473,6 @@ namespace CalvaZa.NDataBridge
         /// <returns>整型</returns>
         public int ExecCalcUnIndex(string lastIndexInfo)
         {
-            int intResult = 0;
             try
             {
                 if (ValidConnection() == "")
@@ -1486,15 +1485,16 @@ namespace CalvaZa.NDataBridge
                     }
                     OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
                     Conn.Open();
-                    intResult = Convert.ToInt32(new OdbcCommand(strExecSql, Conn).ExecuteScalar());
+                    int intCount = Convert.ToInt32(new OdbcCommand(strExecSql, Conn).ExecuteScalar());
                     Conn.Close();
+                    return intCount;
                 }
+                return 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ErrorProcessor.sfWriteErrorLog(ex);
+                return 0;
             }
-            return intResult;
         }
 
         /// <summary>

@@ -322,7 +322,25 @@ namespace CalvaZa.NDataBridge
                     myDR.Close();
                     myConnection.Close();
 
-                    retFld.UniIndexType = blnNormal ? (blnFulltext ? UNIINDEXTYPE.UX_NORMALFULLTEXT : UNIINDEXTYPE.UX_NORMAL) : (blnFulltext ? UNIINDEXTYPE.UX_FULLTEXT : UNIINDEXTYPE.UX_NO);
+                    if (blnNormal)
+                    {
+                        retFld.UniIndexType = UNIINDEXTYPE.UX_NORMAL;
+                    }
+                    else
+                    {
+                        retFld.UniIndexType = UNIINDEXTYPE.UX_NO;
+                    }
+                    if (blnFulltext)
+                    {
+                        if (retFld.UniIndexType == UNIINDEXTYPE.UX_NORMAL)
+                        {
+                            retFld.UniIndexType = UNIINDEXTYPE.UX_NORMALFULLTEXT;
+                        }
+                        else
+                        {
+                            retFld.UniIndexType = UNIINDEXTYPE.UX_FULLTEXT;
+                        }
+                    }
                     GetFieldInfo = retFld;
                 }
             }

@@ -156,7 +156,7 @@ namespace CalvaZa.Search
                 this.l_ResultTable = null;
                 IdtsKbase kbase = new IdtsKbase(this.l_Project);
                 TPI.Client client = new TPI.Client();
-                if (kbase.ValidConnection() == "" && client.Connect(kbase.Source_HostDsnService, 4567, kbase.Source_Account, kbase.Source_Password))
+                if (client.Connect(kbase.Source_HostDsnService, 4567, kbase.Source_Account, kbase.Source_Password))
                 {
                     TPI.RecordSet recordSet = client.OpenRecordSet("SELECT * FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition + " ORDER BY " + this.l_IdentifierField);
                     this.l_RecCount = recordSet.GetCount();
@@ -295,10 +295,6 @@ namespace CalvaZa.Search
             }
         }
 
-        /// <summary>
-        /// Fills ResultTable with page PageIndex of the identifiers in table (the whole table when
-        /// it already holds just that page) and each record's title, detail and full-text link.
-        /// </summary>
         private void ExecFillResultTable(DataTable table, int num2, int num, bool blnWholeTable)
         {
             if (num2 >= table.Rows.Count)
@@ -388,9 +384,6 @@ namespace CalvaZa.Search
             }
         }
 
-        /// <summary>
-        /// Counts the matches and fetches the identifiers through an ODBC or Oracle connection.
-        /// </summary>
         private void ExecQueryByConnection(DbConnection connection, string strWhere, string strIdQuery)
         {
             connection.Open();

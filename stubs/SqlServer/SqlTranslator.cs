@@ -12,16 +12,12 @@ namespace SqlServerStandIn
     {
         private const RegexOptions l_Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private static readonly Regex l_Literal = new Regex("\u0001(\\d+)\u0002");
-        private static readonly Regex l_StatementStart = new Regex(
-            @"\G(SELECT|INSERT|UPDATE|DELETE|CREATE|DROP|ALTER|USE|SET|IF|DECLARE|EXEC)\b", RegexOptions.IgnoreCase);
         private static readonly Regex l_BatchOption = new Regex(@"\GSET\s+(FMTONLY|NO_BROWSETABLE)\b", RegexOptions.IgnoreCase);
-        private static readonly Regex l_GoLine = new Regex(@"\G[ \t]*GO[ \t]*(\r?\n|$)", RegexOptions.IgnoreCase);
         private static readonly Regex l_Catalog = new Regex(@"\b(sysobjects|syscolumns|sysindexes|sysindexkeys|sysdatabases)\b", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// Splits a batch into its statements: at ';', at GO lines, before the SET FMTONLY and
-        /// SET NO_BROWSETABLE that SqlCommand wraps around a command, and before a line that starts
-        /// a new statement (an IF statement takes the statement after it, so it runs to the end).
+        /// Splits a batch into its statements: at ';' and before the SET FMTONLY and
+        /// SET NO_BROWSETABLE that SqlCommand wraps around a command.
         /// </summary>
         public static List<string> Split(string batch)
         {
@@ -36,15 +32,12 @@ namespace SqlServerStandIn
                 {
                     continue;
                 }
-                bool lineStart = i == 0 || masked[i - 1] == '\n';
-                Match go = lineStart ? l_GoLine.Match(masked, i) : Match.Empty;
-                if (c == ';' || go.Success)
+                if (c == ';')
                 {
                     bounds.Add(new[] { start, i });
-                    start = i + (go.Success ? go.Length : 1);
-                    i = start - 1;
+                    start = i + 1;
                 }
-                else if (i > start && StartsStatement(masked, start, i))
+                else if (i > start && char.IsLetter(c) && !IsWordChar(masked[i - 1]) && l_BatchOption.IsMatch(masked, i))
                 {
                     bounds.Add(new[] { start, i });
                     start = i;
@@ -74,25 +67,22 @@ namespace SqlServerStandIn
                 s = CreateTable(s);
             }
             s = IfNotExistsInsert(s);
-            s = Regex.Replace(s, @"(?<![\w\]])N(?=\u0001)", "");
             s = Regex.Replace(s, @"(\[[^\]]+\]|\b[A-Za-z_]\w*)\s*\.\s*(\[dbo\]|dbo)?\s*\.\s*(?=[\[A-Za-z_])", m =>
             {
+                // master's catalogs are the temporary tables (sysdatabases).
                 string database = m.Groups[1].Value.Trim('[', ']');
-                if (string.Equals(database, currentDatabase, System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(database, "master", System.StringComparison.OrdinalIgnoreCase))
                 {
-                    return "main.";
+                    return "";
                 }
-                return string.Equals(database, "master", System.StringComparison.OrdinalIgnoreCase) ? "" : "[" + database + "].";
+                return string.Equals(database, currentDatabase, System.StringComparison.OrdinalIgnoreCase) ? "main." : "[" + database + "].";
             }, l_Options);
-            s = Regex.Replace(s, @"(?<![\w\].])(\[dbo\]|\bdbo)\s*\.\s*", "", l_Options);
             Match top = Regex.Match(s, @"^(\s*SELECT\s+(DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?", l_Options);
             if (top.Success)
             {
                 s = top.Groups[1].Value + s.Substring(top.Length) + " LIMIT " + top.Groups[3].Value;
             }
             s = Regex.Replace(s, @"@@IDENTITY\b", "last_insert_rowid()", l_Options);
-            s = Regex.Replace(s, @"\blen\s*\(", "length(", l_Options);
-            s = Regex.Replace(s, @"\bisnull\s*\(", "ifnull(", l_Options);
             s = Regex.Replace(s, @"\bobject_id\s*\(\s*\u0001(\d+)\u0002\s*\)", m =>
             {
                 string name = literals[int.Parse(m.Groups[1].Value)].Replace("[", "").Replace("]", "");
@@ -122,10 +112,6 @@ namespace SqlServerStandIn
                 if (end == i && sql[i] == '-' && At(sql, i, "--"))
                 {
                     end = sql.IndexOf('\n', i) < 0 ? sql.Length : sql.IndexOf('\n', i);
-                }
-                else if (end == i && At(sql, i, "/*"))
-                {
-                    end = sql.IndexOf("*/", i + 2) < 0 ? sql.Length : sql.IndexOf("*/", i + 2) + 2;
                 }
                 for (int j = i; j < end; j++)
                 {
@@ -160,37 +146,6 @@ namespace SqlServerStandIn
             return sql.Length;
         }
 
-        // Whether a statement starts at i: SET FMTONLY / SET NO_BROWSETABLE anywhere, another
-        // statement keyword at the start of a line unless it continues the statement before.
-        private static bool StartsStatement(string masked, int start, int i)
-        {
-            if (!char.IsLetter(masked[i]) || IsWordChar(masked[i - 1]))
-            {
-                return false;
-            }
-            if (l_BatchOption.IsMatch(masked, i))
-            {
-                return true;
-            }
-            int lineStart = i;
-            while (lineStart > start && (masked[lineStart - 1] == ' ' || masked[lineStart - 1] == '\t'))
-            {
-                lineStart--;
-            }
-            Match keyword = l_StatementStart.Match(masked, i);
-            if (!keyword.Success || lineStart == start || masked[lineStart - 1] != '\n')
-            {
-                return false;
-            }
-            string before = masked.Substring(start, i - start);
-            string first = Regex.Match(before, @"^\s*(\w*)").Groups[1].Value.ToUpperInvariant();
-            string last = Regex.Match(before, @"(\w*)\s*$").Groups[1].Value.ToUpperInvariant();
-            string word = keyword.Value.ToUpperInvariant();
-            bool continues = first == "IF" || word == "SET" && first == "UPDATE"
-                || word == "SELECT" && (first == "INSERT" || new[] { "UNION", "ALL", "EXCEPT", "INTERSECT", "AS" }.Contains(last));
-            return !continues;
-        }
-
         // Replaces string literals by \u0001n\u0002 (n indexes literals) and removes comments.
         private static string Protect(string sql, List<string> literals)
         {
@@ -207,10 +162,6 @@ namespace SqlServerStandIn
                 else if (At(sql, i, "--"))
                 {
                     i = sql.IndexOf('\n', i) < 0 ? sql.Length : sql.IndexOf('\n', i) - 1;
-                }
-                else if (At(sql, i, "/*"))
-                {
-                    i = sql.IndexOf("*/", i + 2) < 0 ? sql.Length : sql.IndexOf("*/", i + 2) + 1;
                 }
                 else if (sql[i] == '[')
                 {
@@ -260,41 +211,26 @@ namespace SqlServerStandIn
             return s;
         }
 
-        // CREATE TABLE as SQL Server takes it, for SQLite: an IDENTITY column becomes the rowid
-        // (INTEGER PRIMARY KEY AUTOINCREMENT) with its declared type kept in a comment
-        // (/*identity bigint*/), another PRIMARY KEY then becomes UNIQUE; (max) lengths, bracketed
-        // type names, CLUSTERED, WITH (...) and ON [PRIMARY] go; text columns compare without case
+        // CREATE TABLE as the schema and the tests write it, for SQLite: an IDENTITY PRIMARY KEY
+        // column becomes the rowid (INTEGER PRIMARY KEY AUTOINCREMENT) with its declared type kept
+        // in a comment (/*identity bigint*/); (max) lengths go; text columns compare without case
         // as under SQL Server's default collation.
         private static string CreateTable(string s)
         {
             int open = s.IndexOf('(');
             int close = MatchingParenthesis(s, open);
-            List<string> items = SplitTopLevel(s.Substring(open + 1, close - open - 1));
-            var identity = new Regex(@"^\s*(\[[^\]]+\]|\w+)\s+\[?(bigint|int|smallint|tinyint)\]?\s+IDENTITY\s*(\(\s*\d+\s*,\s*\d+\s*\))?", l_Options);
-            string identityColumn = items.Select(item => identity.Match(item)).Where(m => m.Success)
-                .Select(m => m.Groups[1].Value.Trim('[', ']')).FirstOrDefault();
+            var identity = new Regex(@"^\s*(\w+)\s+(bigint|int)\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s*PRIMARY\s+KEY", l_Options);
             var columns = new List<string>();
-            foreach (string column in items)
+            foreach (string column in SplitTopLevel(s.Substring(open + 1, close - open - 1)))
             {
-                string item = Regex.Replace(column, @"\b(NON)?CLUSTERED\b|\bWITH\s*\([^)]*\)|\bON\s+\[PRIMARY\]|\bCOLLATE\s+\w+|\(\s*max\s*\)", "", l_Options);
-                item = Regex.Replace(item, @"^(\s*(\[[^\]]+\]|\w+)\s+)\[(\w+)\]", "$1$3", l_Options);
+                string item = Regex.Replace(column, @"\(\s*max\s*\)", "", l_Options);
                 Match m = identity.Match(item);
                 if (m.Success)
                 {
                     item = Regex.Match(item, @"^\s*").Value + m.Groups[1].Value + " INTEGER PRIMARY KEY AUTOINCREMENT"
-                        + Regex.Replace(item.Substring(m.Length), @"\bPRIMARY\s+KEY\b", "", l_Options)
-                        + " /*identity " + m.Groups[2].Value.ToLowerInvariant() + "*/";
+                        + item.Substring(m.Length) + " /*identity " + m.Groups[2].Value.ToLowerInvariant() + "*/";
                 }
-                else if (identityColumn != null)
-                {
-                    Match key = Regex.Match(item, @"^\s*(CONSTRAINT\s+\S+\s+)?PRIMARY\s+KEY\s*\(\s*\[?(\w+)\]?(\s+ASC)?\s*\)\s*$", l_Options);
-                    if (key.Success && key.Groups[2].Value.Equals(identityColumn, System.StringComparison.OrdinalIgnoreCase))
-                    {
-                        continue;
-                    }
-                    item = Regex.Replace(item, @"\bPRIMARY\s+KEY\b", "UNIQUE", l_Options);
-                }
-                item = Regex.Replace(item, @"^(\s*(\[[^\]]+\]|\w+)\s+(n?varchar|n?char|n?text|sysname)\b(\s*\(\s*\d+\s*\))?)", "$1 COLLATE NOCASE", l_Options);
+                item = Regex.Replace(item, @"^(\s*(\[[^\]]+\]|\w+)\s+(nvarchar|ntext)\b(\s*\(\s*\d+\s*\))?)", "$1 COLLATE NOCASE", l_Options);
                 columns.Add(item);
             }
             return s.Substring(0, open + 1) + string.Join(",", columns) + ")";

@@ -12,7 +12,7 @@ using Mono.Data.Sqlite;
 namespace SqlServerStandIn
 {
     /// <summary>The types that result columns are sent as.</summary>
-    internal enum WireType { TinyInt, SmallInt, Int, BigInt, Bit, Float, DateTime, UniqueIdentifier, NVarChar, VarBinary }
+    internal enum WireType { TinyInt, SmallInt, Int, BigInt, Bit, Float, DateTime, NVarChar, VarBinary }
 
     /// <summary>A result column: its type and, for a table's column, where it comes from.</summary>
     internal sealed class ResultColumn
@@ -44,13 +44,11 @@ namespace SqlServerStandIn
     /// </summary>
     internal sealed class SqliteSession : IDisposable
     {
+        // syscolumns.xtype of the column types that the schema and the tests use.
         private static readonly Dictionary<string, int> l_TypeCodes = new Dictionary<string, int>
         {
-            { "tinyint", 48 }, { "smallint", 52 }, { "int", 56 }, { "integer", 56 }, { "bigint", 127 }, { "bit", 104 },
-            { "float", 62 }, { "real", 59 }, { "money", 60 }, { "decimal", 106 }, { "numeric", 108 },
-            { "datetime", 61 }, { "smalldatetime", 58 }, { "uniqueidentifier", 36 }, { "nvarchar", 231 },
-            { "varchar", 167 }, { "nchar", 239 }, { "char", 175 }, { "ntext", 99 }, { "text", 35 },
-            { "varbinary", 165 }, { "binary", 173 }, { "image", 34 },
+            { "int", 56 }, { "bigint", 127 }, { "bit", 104 }, { "float", 62 }, { "datetime", 61 },
+            { "nvarchar", 231 }, { "ntext", 99 }, { "varbinary", 165 },
         };
 
         private readonly TdsServer l_Server;
@@ -213,7 +211,7 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>The type of a declared column type, or null when it says nothing.</summary>
+        /// <summary>The type of a declared column type (of the schema, the tests or the catalogs), or null when it says nothing.</summary>
         public static WireType? TypeOf(string declared)
         {
             string name = Regex.Match(declared ?? "", @"^\s*(\w*)").Groups[1].Value.ToLowerInvariant();
@@ -221,20 +219,13 @@ namespace SqlServerStandIn
             {
                 case "tinyint": return WireType.TinyInt;
                 case "smallint": return WireType.SmallInt;
-                case "int": case "integer": return WireType.Int;
+                case "int": return WireType.Int;
                 case "bigint": return WireType.BigInt;
                 case "bit": return WireType.Bit;
-                case "float": case "real": case "double": case "money": case "smallmoney": case "decimal": case "numeric": return WireType.Float;
-                case "datetime": case "smalldatetime": case "date": case "datetime2": return WireType.DateTime;
-                case "uniqueidentifier": return WireType.UniqueIdentifier;
-            }
-            if (name.Contains("char") || name.Contains("text") || name == "sysname")
-            {
-                return WireType.NVarChar;
-            }
-            if (name.Contains("binary") || name == "image" || name == "blob")
-            {
-                return WireType.VarBinary;
+                case "float": return WireType.Float;
+                case "datetime": return WireType.DateTime;
+                case "nvarchar": case "nchar": case "ntext": return WireType.NVarChar;
+                case "varbinary": return WireType.VarBinary;
             }
             return null;
         }
@@ -288,10 +279,6 @@ namespace SqlServerStandIn
             {
                 return WireType.NVarChar;
             }
-            if (values.Any(v => v is byte[]))
-            {
-                return WireType.VarBinary;
-            }
             if (values.Any(v => v is double))
             {
                 return WireType.Float;
@@ -299,62 +286,43 @@ namespace SqlServerStandIn
             return values.All(v => Convert.ToInt64(v) >= int.MinValue && Convert.ToInt64(v) <= int.MaxValue) ? WireType.Int : WireType.BigInt;
         }
 
-        /// <summary>A SQLite value as the column's type gives it (long, bool, double, DateTime, Guid, string or byte[]).</summary>
+        /// <summary>A SQLite value as the column's type gives it (long, bool, double, DateTime, string or byte[]).</summary>
         private static object Coerce(object value, WireType type)
         {
             if (value == null)
             {
                 return null;
             }
-            string text = value as string;
             switch (type)
             {
                 case WireType.TinyInt:
                 case WireType.SmallInt:
                 case WireType.Int:
                 case WireType.BigInt:
-                    long integer;
-                    return text == null ? Convert.ToInt64(value, CultureInfo.InvariantCulture) : long.TryParse(text, out integer) ? integer : 0L;
+                    return Convert.ToInt64(value, CultureInfo.InvariantCulture);
                 case WireType.Bit:
-                    return text == null ? Convert.ToDouble(value, CultureInfo.InvariantCulture) != 0 : text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase);
+                    return Convert.ToDouble(value, CultureInfo.InvariantCulture) != 0;
                 case WireType.Float:
-                    double real;
-                    return text == null ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out real) ? real : 0.0;
+                    return Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 case WireType.DateTime:
+                    // A datetime column holds SQL Server's text (see DateTimeFunction).
                     DateTime date;
-                    return value is DateTime ? value : text != null && SqlDates.TryParse(text, out date) ? (object)date : null;
-                case WireType.UniqueIdentifier:
-                    Guid guid;
-                    return value is Guid ? value : Guid.TryParse(text, out guid) ? (object)guid : null;
+                    return value is DateTime ? value : SqlDates.TryParse((string)value, out date) ? (object)date : null;
                 case WireType.VarBinary:
-                    return value as byte[] ?? System.Text.Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
+                    return value;
                 default:
-                    return value is DateTime ? SqlDates.Text((DateTime)value)
-                        : value is byte[] ? BitConverter.ToString((byte[])value).Replace("-", "")
-                        : Convert.ToString(value, CultureInfo.InvariantCulture);
+                    return Convert.ToString(value, CultureInfo.InvariantCulture);
             }
         }
 
         // A parameter's value as SQLite stores it: datetimes as SQL Server's text, bits as 0/1.
         private static object ToSqlite(object value)
         {
-            if (value == null || value is DBNull)
-            {
-                return DBNull.Value;
-            }
             if (value is DateTime)
             {
                 return SqlDates.Text((DateTime)value);
             }
-            if (value is bool)
-            {
-                return (bool)value ? 1L : 0L;
-            }
-            if (value is Guid)
-            {
-                return value.ToString().ToUpperInvariant();
-            }
-            return value is decimal ? (object)(double)(decimal)value : value;
+            return value is bool ? ((bool)value ? 1L : 0L) : value;
         }
 
         // SQL Server turns what is written to a datetime column into its own datetime: so do
@@ -433,26 +401,18 @@ namespace SqlServerStandIn
             }
         }
 
-        // syscolumns.length: bytes, -1 for (max) types, 16 for the text pointer of text types.
+        // syscolumns.length: bytes, -1 for (max) types, 16 for the text pointer of ntext.
         private static int Length(string declared)
         {
             string name = Regex.Match(declared, @"^\w*").Value.ToLowerInvariant();
             Match size = Regex.Match(declared, @"\(\s*(\d+)");
             switch (name)
             {
-                case "tinyint": case "bit": return 1;
-                case "smallint": return 2;
-                case "int": case "integer": case "real": case "smalldatetime": return 4;
-                case "ntext": case "text": case "image": case "uniqueidentifier": return 16;
-                case "decimal": case "numeric": return 17;
-            }
-            if (name.StartsWith("n") && name.Contains("char"))
-            {
-                return size.Success ? 2 * int.Parse(size.Groups[1].Value) : -1;
-            }
-            if (name.Contains("char") || name.Contains("binary"))
-            {
-                return size.Success ? int.Parse(size.Groups[1].Value) : -1;
+                case "bit": return 1;
+                case "int": return 4;
+                case "ntext": return 16;
+                case "nvarchar": return size.Success ? 2 * int.Parse(size.Groups[1].Value) : -1;
+                case "varbinary": return size.Success ? int.Parse(size.Groups[1].Value) : -1;
             }
             return 8;
         }
@@ -535,10 +495,6 @@ namespace SqlServerStandIn
             if (value is string && SqlDates.TryParse((string)value, out date))
             {
                 return SqlDates.Text(date);
-            }
-            if (value is long || value is double)
-            {
-                return SqlDates.Text(SqlDates.Epoch.AddDays(Convert.ToDouble(value)));
             }
             if (value is string)
             {

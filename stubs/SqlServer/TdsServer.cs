@@ -183,16 +183,16 @@ namespace SqlServerStandIn
     internal sealed class TdsConnection : IDisposable
     {
         // Packet types and tokens of MS-TDS.
-        private const byte SqlBatch = 0x01, Rpc = 0x03, Reply = 0x04, Attention = 0x06, Login7 = 0x10, TransactionManager = 0x0E, PreLogin = 0x12;
+        private const byte SqlBatch = 0x01, Rpc = 0x03, Reply = 0x04, Login7 = 0x10, TransactionManager = 0x0E, PreLogin = 0x12;
         private const byte ColMetadata = 0x81, TabName = 0xA4, ColInfo = 0xA5, Error = 0xAA, LoginAck = 0xAD, Row = 0xD1,
             ReturnStatus = 0x79, EnvChange = 0xE3, Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
-        private const int DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
+        private const int DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
         // Chinese_PRC_CI_AS, the collation of the library's databases.
         private static readonly byte[] l_Collation = { 0x04, 0x08, 0xD0, 0x00, 0x00 };
         // By WireType: the nullable and the fixed-length TDS type, and the size.
-        private static readonly int[] l_NullableTypes = { 0x26, 0x26, 0x26, 0x26, 0x68, 0x6D, 0x6F, 0x24 };
-        private static readonly byte[] l_FixedTypes = { 0x30, 0x34, 0x38, 0x7F, 0x32, 0x3E, 0x3D, 0x24 };
-        private static readonly int[] l_Sizes = { 1, 2, 4, 8, 1, 8, 8, 16 };
+        private static readonly int[] l_NullableTypes = { 0x26, 0x26, 0x26, 0x26, 0x68, 0x6D, 0x6F };
+        private static readonly byte[] l_FixedTypes = { 0x30, 0x34, 0x38, 0x7F, 0x32, 0x3E, 0x3D };
+        private static readonly int[] l_Sizes = { 1, 2, 4, 8, 1, 8, 8 };
         private static readonly KeyValuePair<string, object>[] l_NoParameters = new KeyValuePair<string, object>[0];
 
         private readonly TdsServer l_Server;
@@ -240,7 +240,6 @@ namespace SqlServerStandIn
                         case SqlBatch: AnswerBatch(message); break;
                         case Rpc: AnswerRpc(message); break;
                         case TransactionManager: AnswerTransaction(message); break;
-                        case Attention: WriteDone(Done, DoneAttention, 0, 0); break;
                         default: return;
                     }
                 }
@@ -377,34 +376,24 @@ namespace SqlServerStandIn
             }
         }
 
-        // An RPC: sp_executesql with the statement, the parameter declarations and the values.
+        // An RPC, which SqlClient sends for a command with parameters: sp_executesql with the
+        // statement, the parameter declarations and the values.
         private void AnswerRpc(byte[] message)
         {
-            // The procedure, by name or as 0xFFFF and its number (10 is sp_executesql); then 2 bytes of options.
+            // The procedure's name (or 0xFFFF and its number), then 2 bytes of options.
             int position = BitConverter.ToInt32(message, 0);
             int nameLength = BitConverter.ToUInt16(message, position);
-            int number = BitConverter.ToUInt16(message, position + 2);
-            string procedure = nameLength != 0xFFFF ? Encoding.Unicode.GetString(message, position + 2, 2 * nameLength)
-                : number == 10 ? "sp_executesql" : "procedure " + number;
             position += (nameLength == 0xFFFF ? 4 : 2 + 2 * nameLength) + 2;
             var parameters = new List<KeyValuePair<string, object>>();
             while (position < message.Length && message[position] != 0xFF && message[position] != 0xFE)
             {
                 parameters.Add(ReadParameter(message, ref position));
             }
-            bool succeeded = false;
-            if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-            {
-                WriteError(2812, "Could not find stored procedure '" + procedure + "'.");
-            }
-            else
-            {
-                // SET options given inside sp_executesql last until it ends.
-                bool browse = l_Browse, formatOnly = l_FormatOnly;
-                succeeded = RunStatements((string)parameters[0].Value, parameters.Skip(2).ToList(), DoneInProc);
-                l_Browse = browse;
-                l_FormatOnly = formatOnly;
-            }
+            // SET options given inside sp_executesql last until it ends.
+            bool browse = l_Browse, formatOnly = l_FormatOnly;
+            bool succeeded = RunStatements((string)parameters[0].Value, parameters.Skip(2).ToList(), DoneInProc);
+            l_Browse = browse;
+            l_FormatOnly = formatOnly;
             l_Out.WriteByte(ReturnStatus);
             WriteInt(0);
             WriteDone(DoneProc, succeeded ? 0 : DoneError, 0, 0);
@@ -567,7 +556,7 @@ namespace SqlServerStandIn
         }
 
         // TYPE_INFO: a fixed-length type (INT4, BIT, FLT8, DATETIME...) for a column without NULLs,
-        // else its nullable form (INTN, BITN, FLTN, DATETIMN); GUID; NVARCHAR(max), VARBINARY(max).
+        // else its nullable form (INTN, BITN, FLTN, DATETIMN); NVARCHAR(max), VARBINARY(max).
         private void WriteTypeInfo(WireType type, bool nullable)
         {
             if (type == WireType.NVarChar)
@@ -579,7 +568,7 @@ namespace SqlServerStandIn
             {
                 WriteBytes(0xA5, 0xFF, 0xFF);
             }
-            else if (nullable || type == WireType.UniqueIdentifier)
+            else if (nullable)
             {
                 WriteBytes(l_NullableTypes[(int)type], l_Sizes[(int)type]);
             }
@@ -621,14 +610,13 @@ namespace SqlServerStandIn
                 case WireType.BigInt: bytes = BitConverter.GetBytes((long)value); break;
                 case WireType.Bit: bytes = new[] { (byte)((bool)value ? 1 : 0) }; break;
                 case WireType.Float: bytes = BitConverter.GetBytes((double)value); break;
-                case WireType.UniqueIdentifier: bytes = ((Guid)value).ToByteArray(); break;
                 default:
                     int days, ticks;
                     SqlDates.Split((DateTime)value, out days, out ticks);
                     bytes = BitConverter.GetBytes(((long)ticks << 32) | (uint)days);
                     break;
             }
-            if (nullable || type == WireType.UniqueIdentifier)
+            if (nullable)
             {
                 l_Out.WriteByte((byte)bytes.Length);
             }
@@ -636,18 +624,17 @@ namespace SqlServerStandIn
         }
 
         // An RPC parameter: name, status, TYPE_INFO and value, read as a .NET value (DBNull for NULL).
+        // SqlClient sends this library's values as INTN, BITN, FLTN, DATETIMN, NVARCHAR or VARBINARY.
         private static KeyValuePair<string, object> ReadParameter(byte[] m, ref int p)
         {
             string name = Encoding.Unicode.GetString(m, p + 1, 2 * m[p]);
             p += 1 + 2 * m[p] + 1;
             byte type = m[p++];
             object value = DBNull.Value;
-            int length;
-            byte[] data;
             switch (type)
             {
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24: // INTN BITN FLTN DATETIMN MONEYN GUID: size; length
-                    length = m[p + 1];
+                case 0x26: case 0x68: case 0x6D: case 0x6F: // INTN BITN FLTN DATETIMN: size; length
+                    int length = m[p + 1];
                     p += 2;
                     if (length > 0)
                     {
@@ -655,42 +642,11 @@ namespace SqlServerStandIn
                     }
                     p += length;
                     break;
-                case 0x6A: case 0x6C: // DECIMALN NUMERICN: length, precision, scale; sign and magnitude
-                    byte scale = m[p + 2];
-                    length = m[p + 3];
-                    p += 4;
-                    if (length > 0)
-                    {
-                        value = new decimal(BitConverter.ToInt32(m, p + 1), length > 5 ? BitConverter.ToInt32(m, p + 5) : 0,
-                            length > 9 ? BitConverter.ToInt32(m, p + 9) : 0, m[p] == 0, scale);
-                    }
-                    p += length;
-                    break;
-                case 0x2A: case 0x28: // DATETIME2N (scale; time, then days since 0001-01-01), DATEN (days)
-                    int digits = type == 0x2A ? m[p++] : 0;
-                    length = m[p++];
-                    if (length > 0)
-                    {
-                        long time = 0;
-                        for (int i = length - 4; i >= 0; i--)
-                        {
-                            time = (time << 8) | m[p + i];
-                        }
-                        int day = m[p + length - 3] | (m[p + length - 2] << 8) | (m[p + length - 1] << 16);
-                        value = new DateTime(1, 1, 1).AddDays(day).AddTicks(time * (long)Math.Pow(10, 7 - digits));
-                    }
-                    p += length;
-                    break;
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD: // N/VARCHAR, N/CHAR, VARBINARY, BINARY
+                case 0xE7: case 0xA5: // NVARCHAR (max length, collation), VARBINARY (max length)
                     bool plp = BitConverter.ToUInt16(m, p) == 0xFFFF;
-                    p += type == 0xA5 || type == 0xAD ? 2 : 7;
-                    data = plp ? ReadPlp(m, ref p) : ReadBytes(m, ref p, BitConverter.ToUInt16(m, p), 2, 0xFFFF);
-                    value = data == null ? DBNull.Value : (object)Text(type, data) ?? data;
-                    break;
-                case 0x63: case 0x23: case 0x22: // NTEXT, TEXT, IMAGE
-                    p += type == 0x22 ? 4 : 9;
-                    data = ReadBytes(m, ref p, BitConverter.ToInt32(m, p), 4, -1);
-                    value = data == null ? DBNull.Value : (object)Text(type, data) ?? data;
+                    p += type == 0xA5 ? 2 : 7;
+                    byte[] data = plp ? ReadPlp(m, ref p) : ReadBytes(m, ref p);
+                    value = data == null ? DBNull.Value : type == 0xE7 ? Encoding.Unicode.GetString(data) : (object)data;
                     break;
                 default:
                     throw new NotSupportedException("Parameter " + name + " has the type 0x" + type.ToString("X2") + ", which the stand-in does not read.");
@@ -707,34 +663,18 @@ namespace SqlServerStandIn
                 case 0x68:
                     return m[p] != 0;
                 case 0x6D:
-                    return length == 4 ? BitConverter.ToSingle(m, p) : BitConverter.ToDouble(m, p);
-                case 0x6F:
-                    return length == 4 ? SqlDates.Epoch.AddDays(BitConverter.ToUInt16(m, p)).AddMinutes(BitConverter.ToUInt16(m, p + 2))
-                        : SqlDates.FromParts(BitConverter.ToInt32(m, p), BitConverter.ToUInt32(m, p + 4));
-                case 0x6E:
-                    return (length == 4 ? BitConverter.ToInt32(m, p) : ((long)BitConverter.ToInt32(m, p) << 32) | BitConverter.ToUInt32(m, p + 4)) / 10000m;
+                    return BitConverter.ToDouble(m, p);
                 default:
-                    var guid = new byte[16];
-                    Array.Copy(m, p, guid, 0, 16);
-                    return new Guid(guid);
+                    return SqlDates.FromParts(BitConverter.ToInt32(m, p), BitConverter.ToUInt32(m, p + 4));
             }
         }
 
-        // Character data as a string (NVARCHAR, NCHAR, NTEXT in UTF-16; VARCHAR, CHAR, TEXT in the collation's code page 936), else null.
-        private static string Text(byte type, byte[] data)
+        // A value after its 2-byte length; null when the length is 0xFFFF (NULL).
+        private static byte[] ReadBytes(byte[] m, ref int p)
         {
-            if (type == 0xE7 || type == 0xEF || type == 0x63)
-            {
-                return Encoding.Unicode.GetString(data);
-            }
-            return type == 0xA7 || type == 0xAF || type == 0x23 ? Encoding.GetEncoding(936).GetString(data) : null;
-        }
-
-        // A length-prefixed value; null when the length is the NULL marker.
-        private static byte[] ReadBytes(byte[] m, ref int p, int length, int prefix, int nullLength)
-        {
-            p += prefix;
-            if (length == nullLength)
+            int length = BitConverter.ToUInt16(m, p);
+            p += 2;
+            if (length == 0xFFFF)
             {
                 return null;
             }
@@ -766,8 +706,7 @@ namespace SqlServerStandIn
         private static int ErrorNumber(Exception e)
         {
             string message = e.Message;
-            return message.Contains("UNIQUE constraint failed") ? 2627 : message.Contains("NOT NULL constraint failed") ? 515
-                : message.Contains("no such table") ? 208 : message.Contains("no such column") ? 207 : 50000;
+            return message.Contains("UNIQUE constraint failed") ? 2627 : 50000;
         }
 
         private static string ErrorMessage(Exception e)
