@@ -1,4 +1,5 @@
 using System;
+using CalvaZa.Globals;
 using CalvaZa.IIMS;
 using Xunit;
 
@@ -124,6 +125,26 @@ namespace CalvaZa.Tests
             Assert.Equal(1, CReader.Verify("300000000046", ref err));
             Assert.Equal(0, Iims("SELECT COUNT(*) FROM Cir_Bespeak WHERE UserID='300000000046'"));
             Assert.Equal("注销", Iims("SELECT Action FROM Cir_Usr_Log WHERE UserID='300000000046'"));
+        }
+
+        [Fact]
+        public void ReaderDeleteGivesItsConnectionBack()
+        {
+            string err = "";
+            string iims = SiteInfo.iimsConnectString;
+            SiteInfo.iimsConnectString = iims + "Max Pool Size=2;Connect Timeout=2;";
+            try
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.Equal(0, CReader.Delete("300000000053", "管理员", ref err));
+                }
+                Assert.Equal("", err);
+            }
+            finally
+            {
+                SiteInfo.iimsConnectString = iims;
+            }
         }
 
         [Fact]

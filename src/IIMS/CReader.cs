@@ -63,7 +63,7 @@ namespace CalvaZa.IIMS
             }
             catch(Exception err)
             {
-                szErr = Microsoft.VisualBasic.Information.Err().Description;
+                szErr = err.Message;
                 ErrorProcessor.sfWriteErrorLog(err, "");
             }
 
@@ -148,8 +148,12 @@ namespace CalvaZa.IIMS
             catch(Exception err)
             {
                 tran.Rollback();
-                szErr = Microsoft.VisualBasic.Information.Err().Description;
+                szErr = err.Message;
                 ErrorProcessor.sfWriteErrorLog(err, "");
+            }
+            finally
+            {
+                conn.Close();
             }
                 
             return nRet;
@@ -166,6 +170,7 @@ namespace CalvaZa.IIMS
         public static int Fine(string uid, double fmoney, string Operator, string reason, ref string szErr)
         {
             int nRet = 1;
+            SqlDataReader reader = null;
 
             try 
             {
@@ -189,7 +194,7 @@ namespace CalvaZa.IIMS
                 
                     //检查此次罚款后读者是否有欠款--有欠款,只能查阅
                     strSQL = "SELECT * FROM Cir_Usr WHERE UserID=" + StrHelper.sfGetSqlString(uid);
-                    SqlDataReader reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
+                    reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
                         CommandType.Text, strSQL);
 
                     // Money above 0 counts as debt. With a balance of 3 and a fine of 2, the new
@@ -207,12 +212,15 @@ namespace CalvaZa.IIMS
                             nRet = 0;
                         }
                     }
-                    reader.Close();
                 }
             }
             catch (Exception err) 
             {
                 ErrorProcessor.sfWriteErrorLog(err, "");
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
             }
 
             return nRet;
@@ -230,6 +238,7 @@ namespace CalvaZa.IIMS
         public static int Payoff(string uid, double pmoney, string Operator, string reason, ref string szErr)
         {
             int nReturn = 1;
+            SqlDataReader reader = null;
 
             try 
             {
@@ -253,7 +262,7 @@ namespace CalvaZa.IIMS
                 
                     //检查此次交款后读者是否有欠款--有欠款,只能查阅
                     strSQL = "SELECT * From Cir_Usr Where UserID=" + StrHelper.sfGetSqlString(uid);
-                    SqlDataReader reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
+                    reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
                         CommandType.Text, strSQL);
 
                     if (reader.Read()) 
@@ -269,12 +278,15 @@ namespace CalvaZa.IIMS
                             nReturn = 0;
                         }
                     }
-                    reader.Close();
                 }
             }
             catch (Exception err) 
             {
                 ErrorProcessor.sfWriteErrorLog(err, "");
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
             }
 
             return nReturn;
@@ -372,7 +384,7 @@ namespace CalvaZa.IIMS
             }
             catch (Exception err)
             {
-				szErr = Microsoft.VisualBasic.Information.Err().Description;
+				szErr = err.Message;
 				ErrorProcessor.sfWriteErrorLog(err, "");
             }
 
@@ -413,7 +425,7 @@ namespace CalvaZa.IIMS
             }
             catch (Exception err)
             {
-                szErr = Microsoft.VisualBasic.Information.Err().Description;
+                szErr = err.Message;
                 ErrorProcessor.sfWriteErrorLog(err, "");
             }
             

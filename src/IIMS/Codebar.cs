@@ -105,9 +105,7 @@ namespace CalvaZa.IIMS
 				}
 				else 
 				{
-					// Err().Description comes from the Visual Basic error object and can differ
-					// from sqle.Message.
-					szErr = Microsoft.VisualBasic.Information.Err().Description;
+					szErr = sqle.Message;
 					Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
 					nResult = 1;
 				}
@@ -122,11 +120,12 @@ namespace CalvaZa.IIMS
 		public static int Delete(string sn, string dbid, string cataid, ref string szErr)
 		{
 			int iRet = 1;
+			SqlDataReader r = null;
 			try
 			{
 				string sql = "SELECT * FROM Cir_Codebar Where BookSn = @BookSn" +
 					" AND DatabaseID=@DatabaseID AND CataID=@CataID";
-				SqlDataReader r = RunReader(sql, Param("@BookSn", sn), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
+				r = RunReader(sql, Param("@BookSn", sn), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
 				if (r.Read())
 				{
 					// Only the loaned-out state (4) blocks the delete; every other state is
@@ -151,13 +150,16 @@ namespace CalvaZa.IIMS
 					szErr = "条码库没有这个条码！";
 					iRet = 2;
 				}
-				r.Close();
 			}
 			catch(Exception ex)
 			{
 				// A failure leaves iRet at 1.
-				szErr = Microsoft.VisualBasic.Information.Err().Description;
+				szErr = ex.Message;
 				Common.ErrorProcessor.sfWriteErrorLog(ex,"");
+			}
+			finally
+			{
+				if (r != null) r.Close();
 			}
 			return iRet;
 		}
@@ -169,6 +171,7 @@ namespace CalvaZa.IIMS
 		public static int Change(string snold, string snnew, string dbid, string cataid, ref string szErr)
 		{
 			int iRet = 1;
+			SqlDataReader r = null;
 
 			try
 			{
@@ -182,7 +185,7 @@ namespace CalvaZa.IIMS
 
 				string sql = "SELECT * FROM Cir_Codebar Where BookSn = @BookSn" +
 					" AND DatabaseID=@DatabaseID AND CataID=@CataID";
-				SqlDataReader r = RunReader(sql, Param("@BookSn", snold), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
+				r = RunReader(sql, Param("@BookSn", snold), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
 				if (r.Read())
 				{
 					if ((int)r["State"] != Codebar.BOOK_STATE_OUT)
@@ -204,13 +207,16 @@ namespace CalvaZa.IIMS
 					szErr = "条码库没有这个条码！";
 					iRet = 2;
 				}
-				r.Close();
 			}
 			catch(System.Data.SqlClient.SqlException sqle)
 			{
 					// Only SqlException is caught here; other errors escape to the caller.
-					szErr = Microsoft.VisualBasic.Information.Err().Description;
+					szErr = sqle.Message;
 					Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
+			}
+			finally
+			{
+				if (r != null) r.Close();
 			}
 			return iRet;
 		}
@@ -241,7 +247,7 @@ namespace CalvaZa.IIMS
 			}
 			catch(System.Data.SqlClient.SqlException sqle)
 			{
-				szErr = Microsoft.VisualBasic.Information.Err().Description;
+				szErr = sqle.Message;
 				Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
 			}
 			return iRet;

@@ -70,8 +70,7 @@ namespace CalvaZa.IIMS
           }
           catch (Exception exp)
           {
-              // The message comes from the VB Err object rather than from exp.
-              szErr =Information.Err().Description;
+              szErr =exp.Message;
               ErrorProcessor.sfWriteErrorLog(exp, "");
           }
           return nRet;

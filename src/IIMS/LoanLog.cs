@@ -68,7 +68,7 @@ namespace CalvaZa.IIMS
 			}
 			catch(Exception err)
 			{
-				szErr = Microsoft.VisualBasic.Information.Err().Description;
+				szErr = err.Message;
                 ErrorProcessor.sfWriteErrorLog(err,"");
 			}
 			

@@ -40,7 +40,7 @@ namespace CalvaZa.IIMS
             }
             catch (Exception exception)
             {
-                szErr = Microsoft.VisualBasic.Information.Err().Description;
+                szErr = exception.Message;
                 ErrorProcessor.sfWriteErrorLog(exception, "");
             }
             return num;
