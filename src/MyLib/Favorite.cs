@@ -19,14 +19,16 @@ namespace CalvaZa.MyLib
 
         public bool Delete()
         {
-            bool flag;
+            bool flag = true;
+            SqlDataReader reader = null;
+            SqlConnection connection = null;
             try
             {
                 string str = "SELECT * FROM MyLib_Favorite WHERE ID=" + this.l_ID;
-                SqlDataReader reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
                 if (reader.Read())
                 {
-                    SqlConnection connection = new SqlConnection(Globals.SiteInfo.dbConnection);
+                    connection = new SqlConnection(Globals.SiteInfo.dbConnection);
                     connection.Open();
                     SqlCommand command = connection.CreateCommand();
                     SqlTransaction transaction = connection.BeginTransaction();
@@ -47,19 +49,22 @@ namespace CalvaZa.MyLib
                     catch (Exception exception2)
                     {
                         transaction.Rollback();
-                        this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                        this.l_ErrorInfo = exception2.Message;
                         ErrorProcessor.sfWriteErrorLog(exception2, "");
+                        flag = false;
                     }
-                    connection.Close();
                 }
-                reader.Close();
-                flag = true;
             }
             catch (Exception exception1)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception1.Message;
                 ErrorProcessor.sfWriteErrorLog(exception1, "");
                 flag = false;
+            }
+            finally
+            {
+                if (connection != null) connection.Close();
+                if (reader != null) reader.Close();
             }
             return flag;
         }
@@ -78,10 +83,11 @@ namespace CalvaZa.MyLib
 
         public Favorite(int ID)
         {
+            SqlDataReader reader = null;
             try
             {
                 string str = "SELECT * FROM MyLib_Favorite WHERE ID=" + ID;
-                SqlDataReader reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
                 if (reader.Read())
                 {
                     this.l_ID = ID;
@@ -96,12 +102,15 @@ namespace CalvaZa.MyLib
                     reader2.Close();
                     this.l_ErrorInfo = "";
                 }
-                reader.Close();
             }
             catch (Exception exception1)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception1.Message;
                 ErrorProcessor.sfWriteErrorLog(exception1, "");
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
             }
         }
 
@@ -138,7 +147,7 @@ namespace CalvaZa.MyLib
             }
             catch (Exception exception1)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception1.Message;
                 ErrorProcessor.sfWriteErrorLog(exception1, "");
             }
             return flag;

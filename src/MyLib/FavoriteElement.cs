@@ -117,10 +117,11 @@ namespace CalvaZa.MyLib
         /// </summary>
         public FavoriteElement(int pID)
         {
+            SqlDataReader objDataReader = null;
             try
             {
                 string strSql = "SELECT * FROM MyLib_FavoriteElement WHERE ID=" + pID;
-                SqlDataReader objDataReader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, strSql);
+                objDataReader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, strSql);
 
                 if (objDataReader.Read())
                 {
@@ -142,13 +143,15 @@ namespace CalvaZa.MyLib
                     l_ElementTItle = "";
                     l_ErrorInfo = "读取元素收藏详细信息失败！";
                 }
-
-                objDataReader.Close();
             }
             catch (System.Exception e)
             {
                 l_ErrorInfo = e.Message;
                 ErrorProcessor.sfWriteErrorLog(e, "");
+            }
+            finally
+            {
+                if (objDataReader != null) objDataReader.Close();
             }
         }
 
@@ -158,10 +161,10 @@ namespace CalvaZa.MyLib
         /// </summary>
         public FavoriteElement(int pUserID, int pElementType, int pElementID)
         {
+            SqlDataReader objDataReader = null;
             try
             {
                 string strSql;
-                SqlDataReader objDataReader;
 
                 strSql = "SELECT * FROM MyLib_FavoriteElement WHERE UserID=" + pUserID + " AND ElementType=" + pElementType + " AND ElementID=" + pElementID;
 
@@ -185,13 +188,15 @@ namespace CalvaZa.MyLib
                     l_ElementTItle = "";
                     l_ErrorInfo = "读取元素收藏详细信息失败！";
                 }
-
-                objDataReader.Close();
             }
             catch (System.Exception e)
             {
                 l_ErrorInfo = e.Message;
                 ErrorProcessor.sfWriteErrorLog(e, "");
+            }
+            finally
+            {
+                if (objDataReader != null) objDataReader.Close();
             }
         }
 

@@ -54,6 +54,7 @@ namespace CalvaZa.MyLib
 
         public FavoriteLiteral(int pID)
         {
+            SqlDataReader reader = null;
             try
             {
                 this.l_ID = 0;
@@ -69,7 +70,7 @@ namespace CalvaZa.MyLib
                 if (pID > 0)
                 {
                     string str = "SELECT * FROM MyLib_FavoriteLiteral WHERE ID=" + pID;
-                    SqlDataReader reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                    reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
                     if (reader.Read())
                     {
                         this.l_ID = pID;
@@ -87,7 +88,6 @@ namespace CalvaZa.MyLib
                     {
                         this.l_ErrorInfo = "读取收藏文献详细信息失败！";
                     }
-                    reader.Close();
                 }
             }
             catch (Exception exception1)
@@ -95,14 +95,19 @@ namespace CalvaZa.MyLib
                 this.l_ErrorInfo = exception1.Message;
                 ErrorProcessor.sfWriteErrorLog(exception1, "");
             }
+            finally
+            {
+                if (reader != null) reader.Close();
+            }
         }
 
         public FavoriteLiteral(int pProjectID, string pIdentifierValue, int pUserID)
         {
+            SqlDataReader reader = null;
             try
             {
                 string str = string.Concat(new object[] { "SELECT * FROM MyLib_FavoriteLiteral WHERE ProjectID=", pProjectID, " AND IdentifierValue=", StrHelper.sfGetSqlString(pIdentifierValue), " AND UserID=", pUserID });
-                SqlDataReader reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
                 if (reader.Read())
                 {
                     this.l_ID = (int) reader["ID"];
@@ -129,12 +134,15 @@ namespace CalvaZa.MyLib
                     this.l_Content = "";
                     this.l_FulltextLink = "";
                 }
-                reader.Close();
             }
             catch (Exception exception1)
             {
                 this.l_ErrorInfo = exception1.Message;
                 ErrorProcessor.sfWriteErrorLog(exception1, "");
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
             }
         }
 
