@@ -163,12 +163,14 @@ namespace CalvaZa.Tests
         [InlineData(0, "ID", "3", "大于", "([ID] > 3)")]
         [InlineData(0, "ID", "三", "大于", "()")]
         [InlineData(0, "Title,Author", "数据", "模糊匹配", "([Title] LIKE '%数据%') OR ([Author] LIKE '%数据%')")]
+        [InlineData(0, "Title,Author", "\"数据 仓库\"", "模糊匹配", "([Title] LIKE '%数据 仓库%') OR ([Author] LIKE '%数据 仓库%')")]
         [InlineData(1, "Title", "数据", "模糊匹配", "(Title LIKE '%数据%')")]
         [InlineData(1, "ID", "3", "小于等于", "(ID <= 3)")]
         [InlineData(2, "Title", "Data", "完全匹配", "(LOWER(Title) = 'data')")]
         [InlineData(2, "ID", "3x", "等于", "()")]
         [InlineData(3, "Title", "数据", "前向匹配", "(Title = 数据?)")]
         [InlineData(3, "ID", "3", "不等于", "(ID > 3 OR ID < 3)")]
+        [InlineData(4, "ID", "3", "不等于", "(!([ID] = 3))")]
         public void ConditionsPerDialect(int type, string field, string word, string op, string expected)
         {
             LingoProject project = new LingoProject { Source_DataType = type };
@@ -176,6 +178,16 @@ namespace CalvaZa.Tests
             project.Source_FieldInfo.Add("Title", new LingoFieldInfo { FieldName = "Title", UniDataType = (int)SQLFieldDataType.SQL_Char });
             project.Source_FieldInfo.Add("Author", new LingoFieldInfo { FieldName = "Author", UniDataType = (int)SQLFieldDataType.SQL_Char });
             Assert.Equal(expected, new SQLBuilder().BuildComplexCondition(project, field, word, op));
+        }
+
+        [Fact]
+        public void AccessDateConditionTakesOnlyADate()
+        {
+            LingoProject project = new LingoProject { Source_DataType = 1, Source_OdbcDriverProvidor = "Access" };
+            project.Source_FieldInfo.Add("Pub", new LingoFieldInfo { FieldName = "Pub", UniDataType = (int)SQLFieldDataType.SQL_Date });
+            SQLBuilder builder = new SQLBuilder();
+            Assert.Equal("([Pub] >= #2020-01-31 00:00:00#)", builder.BuildComplexCondition(project, "Pub", "2020-1-31", "大于等于"));
+            Assert.Equal("()", builder.BuildComplexCondition(project, "Pub", "去年", "大于等于"));
         }
     }
 }

@@ -67,101 +67,108 @@ namespace CalvaZa.NDataBridge
                 // divide by zero.
                 foreach (KeyValuePair<int, LingoProject> dictionaryEntry in this.taskQueue)
                 {
-                    pOnIndex = (LingoProject)dictionaryEntry.Value;
-                    pIdOnIndex = pOnIndex.ID;
-                    object objDataBridge = null;
-                    // An unrecognised Source_DataType leaves objDataBridge null and matches no
-                    // case below, so that project is skipped but still counted as finished.
-                    switch (pOnIndex.Source_DataType)
+                    try
                     {
-                        case 0://SQLSERVER
-                            objDataBridge = new IdtsMsSql(new DataBridge(pOnIndex));
-                            break;
-                        case 1://ODBC
-                            objDataBridge = new IdtsOdbc(new DataBridge(pOnIndex));
-                            break;
-                        case 2://ORACLE
-                            objDataBridge = new IdtsOracle(new DataBridge(pOnIndex));
-                            break;
-                        case 3://KBASE
-                            objDataBridge = new IdtsKbase(new DataBridge(pOnIndex));
-                            break;
-                        default:
-                            break;
-                    }
+                        pOnIndex = (LingoProject)dictionaryEntry.Value;
+                        pIdOnIndex = pOnIndex.ID;
+                        object objDataBridge = null;
+                        // An unrecognised Source_DataType leaves objDataBridge null and matches no
+                        // case below, so that project is skipped but still counted as finished.
+                        switch (pOnIndex.Source_DataType)
+                        {
+                            case 0://SQLSERVER
+                                objDataBridge = new IdtsMsSql(new DataBridge(pOnIndex));
+                                break;
+                            case 1://ODBC
+                                objDataBridge = new IdtsOdbc(new DataBridge(pOnIndex));
+                                break;
+                            case 2://ORACLE
+                                objDataBridge = new IdtsOracle(new DataBridge(pOnIndex));
+                                break;
+                            case 3://KBASE
+                                objDataBridge = new IdtsKbase(new DataBridge(pOnIndex));
+                                break;
+                            default:
+                                break;
+                        }
 
-                    switch (pOnIndex.Source_DataType)
-                    {
-                        case 0:
-                            // The number of rows still to index is calculated before indexing
-                            // starts; it becomes intTotal for the bridge and the count shown when
-                            // indexing ends.
-                            unindexOnIndex = ((IdtsMsSql)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
-                            break;
-                        case 1:
-                            unindexOnIndex = ((IdtsOdbc)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
-                            break;
-                        case 2:
-                            unindexOnIndex = ((IdtsOracle)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
-                            break;
-                        case 3:
-                            unindexOnIndex = ((IdtsKbase)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
-                            break;
+                        switch (pOnIndex.Source_DataType)
+                        {
+                            case 0:
+                                // The number of rows still to index is calculated before indexing
+                                // starts; it becomes intTotal for the bridge and the count shown when
+                                // indexing ends.
+                                unindexOnIndex = ((IdtsMsSql)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
+                                break;
+                            case 1:
+                                unindexOnIndex = ((IdtsOdbc)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
+                                break;
+                            case 2:
+                                unindexOnIndex = ((IdtsOracle)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
+                                break;
+                            case 3:
+                                unindexOnIndex = ((IdtsKbase)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
+                                break;
+                        }
+                        //执行事件绑定到Handler
+                        ExecBindEvents2Handler(pOnIndex.Source_DataType, objDataBridge);
+                        //执行对objDataBridge执行索引操作
+                        switch (pOnIndex.Source_DataType)
+                        {
+                            // All fields are set before ExecIndexData, which runs synchronously, so
+                            // the next project is not started until this one returns.
+                            case 0://SQLSERVER
+                                ((IdtsMsSql)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
+                                ((IdtsMsSql)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
+                                ((IdtsMsSql)objDataBridge).pID = pOnIndex.ID;
+                                ((IdtsMsSql)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
+                                ((IdtsMsSql)objDataBridge).intTotal = unindexOnIndex;
+                                ((IdtsMsSql)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
+                                ((IdtsMsSql)objDataBridge).ExecIndexData();
+                                break;
+                            case 1:// ODBC
+                                ((IdtsOdbc)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
+                                ((IdtsOdbc)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
+                                ((IdtsOdbc)objDataBridge).pID = pOnIndex.ID;
+                                ((IdtsOdbc)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
+                                ((IdtsOdbc)objDataBridge).intTotal = unindexOnIndex;
+                                ((IdtsOdbc)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
+                                ((IdtsOdbc)objDataBridge).ExecIndexData();
+                                break;
+                            case 2://ORACLE
+                                ((IdtsOracle)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
+                                ((IdtsOracle)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
+                                ((IdtsOracle)objDataBridge).pID = pOnIndex.ID;
+                                ((IdtsOracle)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
+                                ((IdtsOracle)objDataBridge).intTotal = unindexOnIndex;
+                                ((IdtsOracle)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
+                                ((IdtsOracle)objDataBridge).ExecIndexData();
+                                break;
+                            case 3://KBASE
+                                ((IdtsKbase)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
+                                ((IdtsKbase)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
+                                ((IdtsKbase)objDataBridge).pID = pOnIndex.ID;
+                                ((IdtsKbase)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
+                                ((IdtsKbase)objDataBridge).intTotal = unindexOnIndex;
+                                ((IdtsKbase)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
+                                ((IdtsKbase)objDataBridge).ExecIndexData();
+                                break;
+                        }
+                        //解除事件与Handler的绑定
+                        ExecUnbindEventFromHandler(pOnIndex.Source_DataType, objDataBridge);
                     }
-                    //执行事件绑定到Handler
-                    ExecBindEvents2Handler(pOnIndex.Source_DataType, objDataBridge);
-                    //执行对objDataBridge执行索引操作
-                    switch (pOnIndex.Source_DataType)
+                    catch (Exception ex)
                     {
-                        // All fields are set before ExecIndexData, which runs synchronously, so
-                        // the next project is not started until this one returns.
-                        case 0://SQLSERVER
-                            ((IdtsMsSql)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
-                            ((IdtsMsSql)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
-                            ((IdtsMsSql)objDataBridge).pID = pOnIndex.ID;
-                            ((IdtsMsSql)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
-                            ((IdtsMsSql)objDataBridge).intTotal = unindexOnIndex;
-                            ((IdtsMsSql)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
-                            ((IdtsMsSql)objDataBridge).ExecIndexData();
-                            break;
-                        case 1:// ODBC
-                            ((IdtsOdbc)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
-                            ((IdtsOdbc)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
-                            ((IdtsOdbc)objDataBridge).pID = pOnIndex.ID;
-                            ((IdtsOdbc)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
-                            ((IdtsOdbc)objDataBridge).intTotal = unindexOnIndex;
-                            ((IdtsOdbc)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
-                            ((IdtsOdbc)objDataBridge).ExecIndexData();
-                            break;
-                        case 2://ORACLE
-                            ((IdtsOracle)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
-                            ((IdtsOracle)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
-                            ((IdtsOracle)objDataBridge).pID = pOnIndex.ID;
-                            ((IdtsOracle)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
-                            ((IdtsOracle)objDataBridge).intTotal = unindexOnIndex;
-                            ((IdtsOracle)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
-                            ((IdtsOracle)objDataBridge).ExecIndexData();
-                            break;
-                        case 3://KBASE
-                            ((IdtsKbase)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
-                            ((IdtsKbase)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
-                            ((IdtsKbase)objDataBridge).pID = pOnIndex.ID;
-                            ((IdtsKbase)objDataBridge).fieldDictionary = pOnIndex.Source_FieldInfo;
-                            ((IdtsKbase)objDataBridge).intTotal = unindexOnIndex;
-                            ((IdtsKbase)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
-                            ((IdtsKbase)objDataBridge).ExecIndexData();
-                            break;
+                        // A project that throws is reported, and the queue goes on with the next one.
+                        ErrorProcessor.sfWriteErrorLog(ex, "");
+                        writeExceptionHanlder(ex.Message);
                     }
-                    //解除事件与Handler的绑定
-                    ExecUnbindEventFromHandler(pOnIndex.Source_DataType, objDataBridge);
                     taskFinished++;
                 }
 
             }
             catch (Exception ex)
             {
-                // One exception stops the whole queue: the remaining projects are not indexed and
-                // only the log records why.
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }

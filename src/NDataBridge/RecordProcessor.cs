@@ -190,6 +190,7 @@ namespace CalvaZa.NDataBridge
 		    }
             catch (Exception ex)
 		    {
+                l_ErrorInfo = ex.Message;
 			    ErrorProcessor.sfWriteErrorLog(ex, "");
 		    }
 	    }
@@ -197,6 +198,7 @@ namespace CalvaZa.NDataBridge
         //获取SqlServer数据源中的记录的详细信息
 	    private void ExecFetchDetailInfoOfSQL(string Condition)
 	    {
+            SqlDataReader myDR = null;
 		    try
 		    {
                 IdtsMsSql dtsBase = new IdtsMsSql(baseProject);
@@ -205,7 +207,7 @@ namespace CalvaZa.NDataBridge
 			    if (dtsBase.ValidConnection()=="")
 			    {
 				    string strSQL="SELECT * FROM ["+ dtsBase.Source_RecordSet +"] WHERE "+ Condition ;
-				    SqlDataReader myDR=SqlHelper.ExecuteReader(dtsBase.Source_ConnectionString,CommandType.Text,strSQL);
+				    myDR=SqlHelper.ExecuteReader(dtsBase.Source_ConnectionString,CommandType.Text,strSQL);
 
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
@@ -289,7 +291,6 @@ namespace CalvaZa.NDataBridge
 				    {
                         l_ErrorInfo = "获取记录的详细信息失败";
 				    }
-				    myDR.Close();
 			    }
 			    else
 			    {
@@ -301,6 +302,10 @@ namespace CalvaZa.NDataBridge
                 l_ErrorInfo = ex.Message;
 			    ErrorProcessor.sfWriteErrorLog(ex,"");
 		    }
+            finally
+            {
+                if (myDR != null) myDR.Close();
+            }
 	    }
 
         //获取Kbase数据源中的记录的详细信息
@@ -400,9 +405,9 @@ namespace CalvaZa.NDataBridge
                             l_ErrorInfo = "获取记录的详细信息失败";
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        l_ErrorInfo = Information.Err().Description;
+                        l_ErrorInfo = ex.Message;
                     }
                     kbClient.Close();
                 }
@@ -1110,7 +1115,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                this.FunctionError = Information.Err().Description;
+                this.FunctionError = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return retVal;

@@ -26,6 +26,17 @@ namespace CalvaZa.NDataBridge
             return text;
         }
 
+        /// <summary>
+        /// 取日期型字段的查询词（必须是有效日期）
+        /// </summary>
+        private static string SqlDate(string Word)
+        {
+            DateTime value;
+            if (!DateTime.TryParse(Word == null ? "" : Word.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out value))
+                throw new FormatException("查询词不是有效的日期：" + Word);
+            return value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
         public string ErrorInfo
         {
             get
@@ -77,8 +88,10 @@ namespace CalvaZa.NDataBridge
                 else
                 {
                     String[] sField = FieldName.Split(new char[] { ',' });//处理多字段空
+                    string sWord = Word;
                     foreach (string sItem in sField)//多字段分开处理
                     {
+                        Word = sWord;//每个字段都从原查询词开始处理
                         string strCondition = "";
                         bool bComplex = true;       //标识是否需要支持复杂查询语句
                         //全文索引字段不支持过滤词
@@ -177,7 +190,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
@@ -272,7 +285,7 @@ namespace CalvaZa.NDataBridge
                             case (int)SQLFieldDataType.SQL_Number:
                             case (int)SQLFieldDataType.SQL_Double:
                             case (int)SQLFieldDataType.SQL_Date:
-                                strStatement = "!([" + FieldName + "] != " + Word + ")";
+                                strStatement = "!([" + FieldName + "] = " + Word + ")";
                                 break;
                         }
                         break;
@@ -323,7 +336,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
@@ -380,7 +393,7 @@ namespace CalvaZa.NDataBridge
                                 {
                                     case "ACCESS":
                                     case "EXCEL":
-                                        strStatement = "[" + FieldName + "] = #" + Word + "#";
+                                        strStatement = "[" + FieldName + "] = #" + SqlDate(Word) + "#";
                                         break;
                                     case "MICROSOFT SQL SERVER":
                                         strStatement = "[" + FieldName + "] = " + StrHelper.sfGetSqlString(Word);
@@ -462,7 +475,7 @@ namespace CalvaZa.NDataBridge
                                 {
                                     case "ACCESS":
                                     case "EXCEL":
-                                        strStatement = "[" + FieldName + "] = #" + Word + "#";
+                                        strStatement = "[" + FieldName + "] = #" + SqlDate(Word) + "#";
                                         break;
                                     case "MICROSOFT SQL SERVER":
                                         strStatement = "[" + FieldName + "] = " + StrHelper.sfGetSqlString(Word);
@@ -495,7 +508,7 @@ namespace CalvaZa.NDataBridge
                                 {
                                     case "ACCESS":
                                     case "EXCEL":
-                                        strStatement = "[" + FieldName + "] <> #" + Word + "#";
+                                        strStatement = "[" + FieldName + "] <> #" + SqlDate(Word) + "#";
                                         break;
                                     case "MICROSOFT SQL SERVER":
                                         strStatement = "[" + FieldName + "] <> " + StrHelper.sfGetSqlString(Word);
@@ -528,7 +541,7 @@ namespace CalvaZa.NDataBridge
                                 {
                                     case "ACCESS":
                                     case "EXCEL":
-                                        strStatement = "[" + FieldName + "] > #" + Word + "#";
+                                        strStatement = "[" + FieldName + "] > #" + SqlDate(Word) + "#";
                                         break;
                                     case "MICROSOFT SQL SERVER":
                                         strStatement = "[" + FieldName + "] > " + StrHelper.sfGetSqlString(Word);
@@ -561,7 +574,7 @@ namespace CalvaZa.NDataBridge
                                 {
                                     case "ACCESS":
                                     case "EXCEL":
-                                        strStatement = "[" + FieldName + "] >= #" + Word + "#";
+                                        strStatement = "[" + FieldName + "] >= #" + SqlDate(Word) + "#";
                                         break;
                                     case "MICROSOFT SQL SERVER":
                                         strStatement = "[" + FieldName + "] >= " + StrHelper.sfGetSqlString(Word);
@@ -594,7 +607,7 @@ namespace CalvaZa.NDataBridge
                                 {
                                     case "ACCESS":
                                     case "EXCEL":
-                                        strStatement = "[" + FieldName + "] < #" + Word + "#";
+                                        strStatement = "[" + FieldName + "] < #" + SqlDate(Word) + "#";
                                         break;
                                     case "MICROSOFT SQL SERVER":
                                         strStatement = "[" + FieldName + "] < " + StrHelper.sfGetSqlString(Word);
@@ -627,7 +640,7 @@ namespace CalvaZa.NDataBridge
                                 {
                                     case "ACCESS":
                                     case "EXCEL":
-                                        strStatement = "[" + FieldName + "] <= #" + Word + "#";
+                                        strStatement = "[" + FieldName + "] <= #" + SqlDate(Word) + "#";
                                         break;
                                     case "MICROSOFT SQL SERVER":
                                         strStatement = "[" + FieldName + "] <= " + StrHelper.sfGetSqlString(Word);
@@ -646,7 +659,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
@@ -808,7 +821,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
@@ -923,7 +936,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
@@ -947,7 +960,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
@@ -1083,7 +1096,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
@@ -1180,7 +1193,7 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                l_ErrorInfo = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return result;
