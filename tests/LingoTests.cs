@@ -34,6 +34,9 @@ namespace CalvaZa.Tests
             Assert.True(project.Save(l_Portal));
 
             int id = LastProjectID();
+            Assert.Equal(id, project.ID);
+            Assert.True(project.Save(l_Portal));
+            Assert.Equal(id, LastProjectID());
             LingoProject loaded = new LingoProject(id, l_Portal);
             Assert.Equal(id, loaded.ID);
             Assert.Equal("学位论文", loaded.Title);

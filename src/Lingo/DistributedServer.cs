@@ -93,11 +93,12 @@ namespace CalvaZa.Lingo
 		/// <param name="connectionString">连接字符串</param>
 		public DistributedServer(int ID, string connectionString)
 		{
+			SqlDataReader reader = null;
 			try
 			{
 				// ID is an int, so concatenating it into the SQL text cannot inject quotes.
 				string commandText = "SELECT * FROM EasySite2.dbo.Lingo_Servers WHERE ID=" + ID;
-				SqlDataReader reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, commandText);
+				reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, commandText);
 
 				// When no row matches, the fields fall back to ID 0, an empty machine and object
 				// name, and port 8000.
@@ -117,13 +118,18 @@ namespace CalvaZa.Lingo
 					l_ObName = "";
 					l_Tables = new Dictionary<string, TableInfo>();
 				}
-				reader.Close();
 			}
 			catch(Exception ex)
 			{
-				// On a query failure the exception is only logged and l_Tables stays null, so
-				// later AddTable and DeleteTable calls throw a NullReferenceException.
+				// On a query failure the exception is logged and, as when no row matches, the machine
+				// name is empty and the table set is empty.
 				CalvaZa.Common.ErrorProcessor.sfWriteErrorLog(ex,"");
+				l_MachineName = "";
+				l_Tables = new Dictionary<string, TableInfo>();
+			}
+			finally
+			{
+				if (reader != null) reader.Close();
 			}
 		}
 		/// <summary>

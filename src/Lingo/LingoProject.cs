@@ -182,10 +182,11 @@ namespace CalvaZa.Lingo
             // Any exception here only sets ErrorInfo and writes the error log. Fields read before
             // the failure keep their values, and the rest stay at their type defaults (null
             // strings, 0), so ErrorInfo is the only sign of a failed load.
+            SqlDataReader reader = null;
             try
             {
                 string strSQL = "SELECT * FROM [EasySite2].[dbo].[Lingo_Project] WHERE ID=" + pID;
-                SqlDataReader reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, strSQL);
+                reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, strSQL);
 
                 if (reader.Read())
                 {
@@ -294,13 +295,15 @@ namespace CalvaZa.Lingo
                     l_LingoEnable = true;
                     l_SearchInBestMode = false;
                 }
-
-                reader.Close();
             }
             catch (Exception err)
             {
                 ErrorInfo = err.Message;
                 ErrorProcessor.sfWriteErrorLog(err, "");
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
             }
         }
 
@@ -475,6 +478,12 @@ namespace CalvaZa.Lingo
                 if (this.ID == 0)
                 {
                     dbTable.Rows.Add(dr);
+                    // The new row's ID is read on the adapter's connection right after its INSERT,
+                    // so a later Save updates this row instead of inserting another.
+                    adapter.RowUpdated += delegate (object sender, SqlRowUpdatedEventArgs e)
+                    {
+                        if (e.Errors == null) l_ID = (int)new SqlCommand("SELECT CAST(@@IDENTITY AS int)", e.Command.Connection).ExecuteScalar();
+                    };
                 }
                 adapter.Update(dbTable);
 

@@ -113,15 +113,14 @@ namespace CalvaZa.Lingo
 
         public List<DistributedServer> LoadServers(string connectionString)
         {
+            SqlDataReader dr = null;
             try
             {
                 List<DistributedServer> servers = new List<DistributedServer>();
 
                 string sSql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers]";
 
-                // The reader is closed only on the success path; an exception inside the loop
-                // leaves it open.
-                SqlDataReader dr = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sSql);
+                dr = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sSql);
 
                 while (dr.Read())
                 {
@@ -129,8 +128,6 @@ namespace CalvaZa.Lingo
                     // from the row's other columns.
                     servers.Add(new DistributedServer((int)dr["ID"], connectionString));
                 }
-
-                dr.Close();
 
                 return servers;
 
@@ -141,19 +138,24 @@ namespace CalvaZa.Lingo
                 // Errors yield an empty list, which callers cannot tell apart from an empty table.
                 return new List<DistributedServer>();
             }
+            finally
+            {
+                if (dr != null) dr.Close();
+            }
 
         }
 
         //加载当前数据库中所有服务器的Tag
         public List<int> LoadServerTags(string connectionString)
         {
+            SqlDataReader dr = null;
             try
             {
                 List<int> ret = new List<int>();
 
                 string sSql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers]";
 
-                SqlDataReader dr = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sSql);
+                dr = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sSql);
 
                 while (dr.Read())
                 {
@@ -162,14 +164,16 @@ namespace CalvaZa.Lingo
                     ret.Add((int)dr["ServerTag"]);
                 }
 
-                dr.Close();
-
                 return ret;
             }
             catch (Exception exp)
             {
                 ErrorProcessor.sfWriteErrorLog(exp, "");
                 return new List<int>();
+            }
+            finally
+            {
+                if (dr != null) dr.Close();
             }
         }
     }
