@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using CalvaZa.Globals;
 using CalvaZa.Lingo;
 using CalvaZa.NDataBridge;
 using CalvaZa.Search;
@@ -111,6 +112,10 @@ namespace CalvaZa.Tests
             project.SearchInBestMode = true;
             SingleSearch search = new SingleSearch(project) { DirectSearch = false, Field = "Title", Word = "", PageSize = 2, PageIndex = 2 };
             Assert.Equal(new[] { "仓库管理", "数据仓库与挖掘" }, Titles(search));
+
+            search = new SingleSearch(project) { LastCondition = "NoSuchField = 1" };
+            Assert.False(search.ExecSingleSearch());
+            Assert.NotEqual("", search.ErrorInfo);
         }
 
         [Fact]
@@ -156,6 +161,26 @@ namespace CalvaZa.Tests
             Assert.Equal("/files/4.pdf", record.FulltextLink);
             Assert.Contains("<Element FieldType=\"security\" Caption=\"密级\">nb</Element>", record.DetailInfoInXml);
             Assert.Contains("<Element FieldType=\"normal\" Caption=\"\">赵六</Element>", record.DetailInfoInXml);
+        }
+
+        [Fact]
+        public void UnionSearchLogKeepsAViewFromAnIpv6AddressAndReturnsItsConnection()
+        {
+            string portal = SiteInfo.dbConnection;
+            SiteInfo.dbConnection = portal + "Max Pool Size=1;Connect Timeout=2;";
+            try
+            {
+                UnionSearchLog log = new UnionSearchLog { UserID = 9, ClientIp = "::1", ViewRecord = true, RecordTitle = "浏览", QueryWord = "" };
+                Assert.True(log.Write());
+                Assert.True(log.Write());
+                UnionSearchLog loaded = new UnionSearchLog(System.Convert.ToInt32(l_Db.Scalar("EasySite2", "SELECT MAX(ID) FROM UnionSearch_Log")));
+                Assert.True(loaded.ViewRecord);
+                Assert.Equal("::1", loaded.ClientIp_B);
+            }
+            finally
+            {
+                SiteInfo.dbConnection = portal;
+            }
         }
 
         [Theory]

@@ -137,7 +137,7 @@ namespace CalvaZa.Search
             }
             catch (Exception exception)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception.Message;
                 ErrorProcessor.sfWriteErrorLog(exception, "");
                 flag = false;
             }
@@ -184,7 +184,7 @@ namespace CalvaZa.Search
             }
             catch (Exception exception)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception.Message;
                 ErrorProcessor.sfWriteErrorLog(exception, "");
             }
         }
@@ -211,7 +211,7 @@ namespace CalvaZa.Search
             }
             catch (Exception exception)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception.Message;
                 ErrorProcessor.sfWriteErrorLog(exception, "");
             }
         }
@@ -234,7 +234,7 @@ namespace CalvaZa.Search
             }
             catch (Exception exception)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception.Message;
                 ErrorProcessor.sfWriteErrorLog(exception, "");
             }
         }
@@ -290,7 +290,7 @@ namespace CalvaZa.Search
             }
             catch (Exception exception)
             {
-                this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
+                this.l_ErrorInfo = exception.Message;
                 ErrorProcessor.sfWriteErrorLog(exception, "");
             }
         }
@@ -368,7 +368,7 @@ namespace CalvaZa.Search
                     {
                         if (strArray[k] == this.l_ChiefField)
                         {
-                            row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4["ChiefTitle_Col"] : (row4["IdentifierValue"] + " || " + row4["ChiefTitle_Col"]);
+                            row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4[strArray[k]] : (row4["IdentifierValue"] + " || " + row4[strArray[k]]);
                         }
                         else
                         {

@@ -37,9 +37,10 @@ namespace CalvaZa.Search
 		{
 			string strCmd = "SELECT * FROM UnionSearch_Log WHERE ID=" + pID;
 
+			SqlDataReader objDataReader = null;
 			try
 			{
-				SqlDataReader objDataReader = SqlHelper.ExecuteReader(CalvaZa.Globals.SiteInfo.dbConnection, System.Data.CommandType.Text, strCmd);
+				objDataReader = SqlHelper.ExecuteReader(CalvaZa.Globals.SiteInfo.dbConnection, System.Data.CommandType.Text, strCmd);
 				
 				// ID is matched by a single SELECT, so at most the first row is read; a missing ID
 				// falls to the else branch and gives an object with ID 0.
@@ -84,13 +85,16 @@ namespace CalvaZa.Search
 					l_QueryWord = "";
 					l_ExecuteTime = DateTime.Now;
 				}
-				objDataReader.Close ();
 			}
 			catch (Exception ex)
 			{
 				// Failures here are only logged, so a caller cannot tell a failed load from a
 				// missing row except by checking the fields.
 				ErrorProcessor.sfWriteErrorLog(ex, "");
+			}
+			finally
+			{
+				if (objDataReader != null) objDataReader.Close ();
 			}
 			
 			
@@ -102,10 +106,11 @@ namespace CalvaZa.Search
 		//Write function
 		public bool Write()
 		{
+			SqlConnection objConn = null;
 			try
 			{
 				//Open Connection
-				SqlConnection objConn = new SqlConnection (CalvaZa.Globals.SiteInfo.dbConnection);
+				objConn = new SqlConnection (CalvaZa.Globals.SiteInfo.dbConnection);
 				
 				objConn.Open();
 				//Get the table schema
@@ -135,7 +140,7 @@ namespace CalvaZa.Search
 					objDataRow["IdentifierField"] = l_IdentifierField;
 					objDataRow["IdentifierValue"] = l_IdentifierValue;
 					objDataRow["Retrieve"] = l_Retrieve;
-					// ViewRecord is never written, so that column takes its database default.
+					objDataRow["ViewRecord"] = l_ViewRecord;
 					objDataRow["Download"] = l_Download;
 					// RecordTitle is cut to 200 characters and QueryWord to 50 so the values fit
 					// their columns; a null RecordTitle or QueryWord throws here and Write returns
@@ -164,6 +169,7 @@ namespace CalvaZa.Search
 						objDataRow["IdentifierField"] = l_IdentifierField;
 						objDataRow["IdentifierValue"] = l_IdentifierValue;
 						objDataRow["Retrieve"] = l_Retrieve;
+						objDataRow["ViewRecord"] = l_ViewRecord;
 						objDataRow["Download"] = l_Download;
 						objDataRow["RecordTitle"] = l_RecordTitle.Length > 200 ? l_RecordTitle.Substring(0,200) : l_RecordTitle;   
 						objDataRow["QueryWord"] = QueryWord.Length > 50 ? QueryWord.Substring(0,50) : QueryWord;   
@@ -208,6 +214,10 @@ namespace CalvaZa.Search
 			{
 				ErrorProcessor.sfWriteErrorLog(ex, "");
 				return false;
+			}
+			finally
+			{
+				if (objConn != null) objConn.Close();
 			}
 		}
 
@@ -386,8 +396,9 @@ namespace CalvaZa.Search
 			set 
 			{
 				l_ClientIp = value;
-			    l_ClientIp_C = l_ClientIp.Substring(0, l_ClientIp.LastIndexOf("."));
-			    l_ClientIp_B = l_ClientIp_C.Substring(0, l_ClientIp_C.LastIndexOf("."));
+				// An address without a dot (IPv6, such as "::1") is kept whole as its C and B parts.
+			    l_ClientIp_C = l_ClientIp.LastIndexOf(".") < 0 ? l_ClientIp : l_ClientIp.Substring(0, l_ClientIp.LastIndexOf("."));
+			    l_ClientIp_B = l_ClientIp_C.LastIndexOf(".") < 0 ? l_ClientIp_C : l_ClientIp_C.Substring(0, l_ClientIp_C.LastIndexOf("."));
 			} 
 		}
 		/// <summary>
