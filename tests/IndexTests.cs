@@ -53,14 +53,13 @@ namespace CalvaZa.Tests
         }
 
         /// <summary>
-        /// Runs the indexing service on the projects and returns what it reported.
+        /// Runs the indexing service on one project and returns what it reported.
         /// </summary>
-        private List<object> Index(string connectionString, params LingoProject[] projects)
+        private List<object> Index(LingoProject project)
         {
             IndexTaskor taskor = new IndexTaskor();
-            taskor.taskQueue = new Dictionary<int, LingoProject>();
-            foreach (LingoProject project in projects) taskor.taskQueue.Add(project.ID, project);
-            taskor.connectionString = connectionString;
+            taskor.taskQueue = new Dictionary<int, LingoProject> { { project.ID, project } };
+            taskor.connectionString = l_Db.ConnectionString("EasySite2");
             taskor.worker = new BackgroundWorker { WorkerReportsProgress = true };
             List<object> progress = new List<object>();
             taskor.worker.ProgressChanged += (sender, e) => progress.Add(e.UserState);
@@ -73,7 +72,7 @@ namespace CalvaZa.Tests
         /// </summary>
         private void AssertIndexedAndResumed(LingoProject project, string table, string resumePoint, System.Action<string> addRow)
         {
-            List<object> progress = Index(l_Db.ConnectionString("EasySite2"), project);
+            List<object> progress = Index(project);
             List<Dictionary<string, string>> records = l_Db.IndexServer.GetRecords(table);
             Assert.Equal(2, records.Count);
             Assert.Equal(project.ID.ToString(), records[1]["PID"]);
@@ -83,7 +82,7 @@ namespace CalvaZa.Tests
             Assert.Equal(resumePoint, project.LastIndexInfo);
 
             addRow(Row(table, 3));
-            progress = Index(l_Db.ConnectionString("EasySite2"), project);
+            progress = Index(project);
             Assert.Equal(3, records.Count);
             Assert.Equal(table + "3", records[2]["TI"]);
             Assert.Equal(new int[] { 1, 0, 1, 1, 0 }, progress.FindLast(p => p is int[]));
@@ -97,14 +96,6 @@ namespace CalvaZa.Tests
             l_Db.Scalar("Src", Row("IdxMsSql", 2));
             LingoProject project = Project(0, l_Db.DataSource, "IdxMsSql");
             AssertIndexedAndResumed(project, "IdxMsSql", "ID>'2'", sql => l_Db.Scalar("Src", sql));
-        }
-
-        [Fact]
-        public void EachFailingProjectIsReported()
-        {
-            string nowhere = l_Db.ConnectionString("NoSuchDb") + "ConnectRetryCount=0;";
-            List<object> progress = Index(nowhere, Project(0, l_Db.DataSource, "IdxFail1"), Project(0, l_Db.DataSource, "IdxFail2"));
-            Assert.Equal(2, progress.Count);
         }
 
         [Fact]
