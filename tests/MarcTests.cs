@@ -38,6 +38,19 @@ namespace CalvaZa.Tests
         }
 
         [Fact]
+        public void LinkingFieldBackToMarc()
+        {
+            string marc = Marc("<data-field tag='410' indicator=' 0'><subfield code='1'>2001 </subfield><subfield code='a'>计算机丛书</subfield></data-field>");
+            CnMarcParser parser = new CnMarcParser();
+            parser.DataInMarc = marc;
+            parser.sfDataInMarc2Xml();
+            parser.sfDataInXml2Marc(false);
+            Assert.Equal(marc, parser.DataInMarc);
+            parser.sfDataInXml2Marc(true);
+            Assert.Equal(marc, parser.DataInMarc);
+        }
+
+        [Fact]
         public void OptimizeKeepsRepeatableFieldTwiceAndMergesNonRepeatable()
         {
             CnMarcParser parser = new CnMarcParser();
@@ -114,6 +127,17 @@ namespace CalvaZa.Tests
             Assert.Equal("TP311.13/5", sc["CLC"]);
             Assert.Equal("3", sc["Copies"]);
             Assert.Equal("数据库  中国  数据处理", parser.sfGetKeywordsFromMarcString("606"));
+        }
+
+        [Fact]
+        public void PeriodicalCatalogueWithout110()
+        {
+            CnMarcParse4Iims parser = new CnMarcParse4Iims("", "", "ZJU");
+            parser.DataInMarc = Book;
+            StringDictionary sc = parser.sfGenerateScDictionaryFromMarc(false);
+
+            Assert.Equal("数据仓库", sc["Title"]);
+            Assert.Equal("", sc["Cycle"]);
         }
     }
 
@@ -217,6 +241,17 @@ namespace CalvaZa.Tests
             Assert.Equal("0254-4164", Iims("SELECT ISSN FROM Bib_Sc_Periodical WHERE ItemID=" + marcId));
             Assert.Equal("m", Iims("SELECT Cycle FROM Bib_Sc_Periodical WHERE ItemID=" + marcId));
             Assert.Equal("12", Iims("SELECT Count FROM Bib_Sc_Periodical WHERE ItemID=" + marcId));
+        }
+
+        [Fact]
+        public void SynchPeriodicalWithEmptyColumnsToMarc()
+        {
+            int id = Insert("INSERT INTO Bib_Sc_Periodical(Title) VALUES(@p0)", "R&D管理");
+
+            Assert.Equal(1, l_Parser.sfExecSynchPeriodical(id.ToString(), false));
+            l_Parser.DataInMarc = (string)Iims("SELECT MarcData FROM Bib_Marc_Periodical WHERE ItemID=(SELECT MAX(ItemID) FROM Bib_Marc_Periodical)");
+            l_Parser.sfDataInMarc2Xml();
+            Assert.Contains("<subfield code='a'>R&amp;D管理</subfield>", l_Parser.DataInXml);
         }
     }
 }

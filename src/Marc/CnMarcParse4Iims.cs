@@ -382,9 +382,8 @@ namespace CalvaZa.Marc
                     Sc["Account"] = sfGetFieldValueFromDataInXml("911", "d");
                     Sc["Bank"] = sfGetFieldValueFromDataInXml("911", "e");
                     Sc["Count"] = sfGetFieldValueFromDataInXml("911", "f");
-                    // Takes the second character of 110$a. A value shorter than two characters
-                    // throws, and the whole dictionary is then null.
-                    Sc["Cycle"] = sfGetFieldValueFromDataInXml("110", "a").Substring(1, 1);
+                    // Takes the second character of 110$a; a missing or shorter 110$a gives "".
+                    Sc["Cycle"] = Strings.Mid(sfGetFieldValueFromDataInXml("110", "a"), 2, 1);
                 }
 				/**
                  * 生成图书册数
@@ -537,6 +536,7 @@ namespace CalvaZa.Marc
                         if (myTable.Rows.Count == 0)
                         {
                             tempDR = myTable.NewRow();
+                            tempDR["ItemID"] = int.Parse(strItemID);
                             // Every key produced for periodicals, including Copies and CLC, must
                             // be a column of Bib_Sc_Periodical, or the assignment throws and -5 is
                             // returned.
@@ -669,6 +669,7 @@ namespace CalvaZa.Marc
                         if (myTable.Rows.Count == 0)
                         {
                             DataRow myDR = myTable.NewRow();
+                            myDR["ItemID"] = intItemID;
                             foreach (DictionaryEntry tempDE in dictionaryScData)
                             {
                                 // Every key from sfGenerateScDictionaryFromMarc(true) must exist
@@ -681,9 +682,6 @@ namespace CalvaZa.Marc
                         else
                         {
                             DataRow myDR = myTable.Rows[0];
-                            // ItemID is assigned only on an existing row. A newly added row gets
-                            // only the dictionary keys, so any ItemID value on insert has to come
-                            // from the table itself.
                             myDR["ItemID"] = intItemID;
                             foreach (DictionaryEntry tempDE in dictionaryScData)
                             {
@@ -1307,8 +1305,7 @@ namespace CalvaZa.Marc
                 {
                     // Walks the 18 entries of fieldRelator in order; column j+1 of the
                     // Bib_Sc_Periodical row must hold the value for fieldRelator[j], so the column
-                    // order of that table and this array must stay in step. GetString throws on a
-                    // DBNull or non-string column, which ends the method with an empty result.
+                    // order of that table and this array must stay in step.
                     for( int j=0; j<=17; j++ )
                     {
                         string valueToUpdate;
@@ -1316,13 +1313,13 @@ namespace CalvaZa.Marc
                         {
                             // For index 9 (field 110$a) the stored single code is spliced between
                             // fixed padding, so a stored "b" becomes "abaaa  0ya0". This is the
-                            // inverse of the read side, which takes Substring(1, 1) of 110$a as
-                            // Cycle.
-                            valueToUpdate = "a" + myDataReader.GetString(j + 1) + "aaa  0ya0";
+                            // inverse of the read side, which takes the second character of 110$a
+                            // as Cycle.
+                            valueToUpdate = "a" + myDataReader[j + 1].ToString() + "aaa  0ya0";
                         }
                         else
                         {
-                            valueToUpdate = myDataReader.GetString(j+1);
+                            valueToUpdate = myDataReader[j + 1].ToString();
                         }
                         string fieldCodeToUpdate = fieldRelator[j].Substring(0, 3);
                         string subfieldCodeToUpdate = fieldRelator[j].Substring(4, 1);
@@ -1330,7 +1327,7 @@ namespace CalvaZa.Marc
                         // field's indicator, across the line breaks of the skeleton built above.
                         DataInXml = Regex.Replace(DataInXml,
                             "(?<=<data-field tag='" + fieldCodeToUpdate + "' indicator='..'>(?:(?!</data-field>)[\\s\\S])*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
-                            valueToUpdate);
+                            sfFormatXmlString(valueToUpdate));
                     }
                     myDataReader.Close();
 
@@ -1480,7 +1477,7 @@ namespace CalvaZa.Marc
                         DataInXml = Regex.Replace(DataInXml,
                              "(?<=<data-field tag='" + fieldCodeToUpdate +
                              "' indicator='..'>(?:(?!</data-field>)[\\s\\S])*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
-                              valueToUpdate);
+                              sfFormatXmlString(valueToUpdate));
                     }
                     myDataReader.Close();
                     sfDataInXml2Marc(false);

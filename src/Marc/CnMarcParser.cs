@@ -1227,6 +1227,12 @@ namespace CalvaZa.Marc
 
                         foreach (XmlNode objDataFieldNode in objChild.ChildNodes)
                         {
+                            if (objDataFieldNode.NodeType == XmlNodeType.Text)
+                            {
+                                // A 4xx linking field is kept as text, its subfield markers written as "$".
+                                strCurrentContent = strCurrentContent + objDataFieldNode.InnerText.Replace("$", CHAR_MARCSUBFIELD);
+                                continue;
+                            }
                             strCurrentSubType = sfGetNodeAttribute(objDataFieldNode, "code");
                             strCurrentSubTypeContent = objDataFieldNode.InnerText;
                             strCurrentContent = strCurrentContent + CHAR_MARCSUBFIELD + strCurrentSubType + strCurrentSubTypeContent;
@@ -1645,7 +1651,8 @@ namespace CalvaZa.Marc
                     }
                 }
 
-                strRslt = strOutput;
+                // Content without subfield elements (a 4xx linking field's text) is kept as it is.
+                strRslt = strOutput.Length > 0 ? strOutput : iContent;
             }
             catch (Exception)
             {
