@@ -68,7 +68,8 @@ CREATE TABLE Cir_Fine_Log (
     Operator nvarchar(50) NOT NULL
 );
 
--- cataloguing: MARC records, brief catalogues (read by column position: keep the order), index tables
+-- cataloguing: MARC records, brief catalogues (read by column position: keep the order; a brief
+-- catalogue row takes the ItemID of its MARC record), index tables
 
 CREATE TABLE Bib_Marc_Book (
     ItemID int IDENTITY(1,1) PRIMARY KEY,
@@ -91,7 +92,7 @@ CREATE TABLE Bib_Marc_Tpt_Periodical (
 );
 
 CREATE TABLE Bib_Sc_Book (
-    ItemID int IDENTITY(1,1) PRIMARY KEY,
+    ItemID int NOT NULL PRIMARY KEY,
     Identifier nvarchar(50) NULL,
     ISBN nvarchar(50) NULL,
     Title nvarchar(500) NULL,
@@ -108,7 +109,7 @@ CREATE TABLE Bib_Sc_Book (
 );
 
 CREATE TABLE Bib_Sc_Periodical (
-    ItemID int IDENTITY(1,1) PRIMARY KEY,
+    ItemID int NOT NULL PRIMARY KEY,
     Title nvarchar(500) NULL,
     Creator nvarchar(200) NULL,
     PubCity nvarchar(100) NULL,

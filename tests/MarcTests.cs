@@ -206,8 +206,8 @@ namespace CalvaZa.Tests
             int id = Insert("INSERT INTO Bib_Marc_Book(MarcData) VALUES(@p0)", MarcTests.Book);
 
             Assert.Equal(1, l_Parser.sfExecSynchBook(id, true));
-            Assert.Equal("TP311.13/5", Iims("SELECT CLC FROM Bib_Sc_Book WHERE Identifier='012005000001'"));
-            Assert.Equal(3, Iims("SELECT Copies FROM Bib_Sc_Book WHERE Identifier='012005000001'"));
+            Assert.Equal("TP311.13/5", Iims("SELECT CLC FROM Bib_Sc_Book WHERE ItemID=" + id));
+            Assert.Equal(3, Iims("SELECT Copies FROM Bib_Sc_Book WHERE ItemID=" + id));
             Assert.Equal("978-7-03-012345-6", Iims("SELECT TagText FROM Bib_ISBN WHERE BookID=" + id));
             Assert.Equal("数据库-中国", Iims("SELECT TagText FROM Bib_Subject WHERE BookID=" + id + " ORDER BY ID"));
         }
@@ -215,8 +215,9 @@ namespace CalvaZa.Tests
         [Fact]
         public void SynchBookFromCatalogueToMarc()
         {
-            int id = Insert("INSERT INTO Bib_Sc_Book(Identifier, ISBN, Title, Author, PubCity, Publisher, PubDate, CLC, Copies, Dimension, Edition, Pages, Price)"
-                + " VALUES('', @p0, @p1, '', @p2, @p3, '2006', @p4, 2, '24cm', '', '200页', 'CNY20.00')", "7-111-22222-3", "数据挖掘", "上海", "机械工业出版社", "TP274");
+            int id = 9001;
+            Iims("INSERT INTO Bib_Sc_Book(ItemID, Identifier, ISBN, Title, Author, PubCity, Publisher, PubDate, CLC, Copies, Dimension, Edition, Pages, Price)"
+                + " VALUES(9001, '', '7-111-22222-3', '数据挖掘', '', '上海', '机械工业出版社', '2006', 'TP274', 2, '24cm', '', '200页', 'CNY20.00')");
 
             Assert.Equal(1, l_Parser.sfExecSynchBook(id, false));
             l_Parser.DataInMarc = (string)Iims("SELECT MarcData FROM Bib_Marc_Book WHERE ItemID=(SELECT MAX(ItemID) FROM Bib_Marc_Book)");
@@ -230,9 +231,9 @@ namespace CalvaZa.Tests
         [Fact]
         public void SynchPeriodicalFromCatalogueToMarcAndBack()
         {
-            int id = Insert("INSERT INTO Bib_Sc_Periodical(Title, Creator, PubCity, Publisher, PubAddress, Nation, Editor, ISSN, CN, Cycle, Count, GetWay,"
-                + " Language, CLC, OrderNum, fOrderNum, Account, Bank) VALUES(@p0, '', '北京', @p1, '', 'CN', '', '0254-4164', '11-1826/TP', 'm', '12', '', 'chi', 'TP3', '2-833', '', '', '')",
-                "计算机学报", "科学出版社");
+            int id = 9002;
+            Iims("INSERT INTO Bib_Sc_Periodical(ItemID, Title, Creator, PubCity, Publisher, PubAddress, Nation, Editor, ISSN, CN, Cycle, Count, GetWay,"
+                + " Language, CLC, OrderNum, fOrderNum, Account, Bank) VALUES(9002, '计算机学报', '', '北京', '科学出版社', '', 'CN', '', '0254-4164', '11-1826/TP', 'm', '12', '', 'chi', 'TP3', '2-833', '', '', '')");
 
             Assert.Equal(1, l_Parser.sfExecSynchPeriodical(id.ToString(), false));
             int marcId = (int)Iims("SELECT MAX(ItemID) FROM Bib_Marc_Periodical");
@@ -246,9 +247,9 @@ namespace CalvaZa.Tests
         [Fact]
         public void SynchPeriodicalWithEmptyColumnsToMarc()
         {
-            int id = Insert("INSERT INTO Bib_Sc_Periodical(Title) VALUES(@p0)", "R&D管理");
+            Iims("INSERT INTO Bib_Sc_Periodical(ItemID, Title) VALUES(9003, 'R&D管理')");
 
-            Assert.Equal(1, l_Parser.sfExecSynchPeriodical(id.ToString(), false));
+            Assert.Equal(1, l_Parser.sfExecSynchPeriodical("9003", false));
             l_Parser.DataInMarc = (string)Iims("SELECT MarcData FROM Bib_Marc_Periodical WHERE ItemID=(SELECT MAX(ItemID) FROM Bib_Marc_Periodical)");
             l_Parser.sfDataInMarc2Xml();
             Assert.Contains("<subfield code='a'>R&amp;D管理</subfield>", l_Parser.DataInXml);
