@@ -6,6 +6,7 @@ using System.IO;
 using CalvaZa.Lingo;
 using CalvaZa.NDataBridge;
 using Microsoft.VisualBasic;
+using Microsoft.Win32;
 using Xunit;
 
 namespace CalvaZa.Tests
@@ -79,6 +80,22 @@ namespace CalvaZa.Tests
             Assert.Equal(Path.GetFileName(file), l_Db.Scalar("MDLS", "SELECT f.SYS_FileName FROM MDLS_Literature_File f, MDLS_Literature_Metadata m WHERE f.MetaID=m.SYSID AND m.Title='" + table + "数据仓库'"));
         }
 
+        /// <summary>
+        /// Imports again with a file profile that cannot be read, then with fetch mode 1, which
+        /// stores the file's content (the caller's finishTransOne handler opens the file alone).
+        /// </summary>
+        private static void ReimportWithProfile(DataBridge bridge, Action import, List<string> messages)
+        {
+            messages.Clear();
+            bridge.Source_objFileProfile = "{FilePath}+";
+            import();
+            Assert.Contains("本次操作共处理记录3条，其中成功0条，失败3条，详细错误信息请查看执行日志。", messages);
+            bridge.Source_objFileProfile = "{FilePath}";
+            bridge.Source_objFile_FetchMode = 1;
+            import();
+            Assert.Contains("本次操作共处理记录3条，其中成功2条，失败1条，详细错误信息请查看执行日志。", messages);
+        }
+
         private string FullText(string name)
         {
             string file = Path.Combine(l_Db.DataFolder, name + ".pdf");
@@ -116,6 +133,8 @@ namespace CalvaZa.Tests
             bridge.finishTransAll += messages.Add;
             bridge.ExecIDts();
             AssertImported("MsSqlPapers", file, messages);
+            bridge.finishTransOne += delegate { File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close(); };
+            ReimportWithProfile(bridge, bridge.ExecIDts, messages);
         }
 
         [Fact]
@@ -132,7 +151,14 @@ namespace CalvaZa.Tests
 
             Assert.Equal("", bridge.ValidConnection());
             Assert.True(ContainsValue(bridge.GetDatabaseList(), "CalvaZaOdbc"));
+            // Without user-level data sources the machine's are still listed.
+            Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\ODBC\\ODBC.INI\\ODBC Data Sources");
+            Assert.True(ContainsValue(bridge.GetDatabaseList(), "CalvaZaOdbc"));
             Assert.Equal(6, bridge.GetFieldList().Count);
+            // The false condition goes before a query's ORDER BY.
+            bridge.Source_QueryExp = "SELECT * FROM OdbcPapers ORDER BY ID";
+            Assert.Equal(6, bridge.GetFieldList().Count);
+            bridge.Source_QueryExp = "";
             Assert.Equal(UNIFIELDTYPE.UT_NUMERIC, bridge.GetFieldInfo("Year").UniDataType);
             Assert.Equal(UNIINDEXTYPE.UX_NORMAL, bridge.GetFieldInfo("ID").UniIndexType);
             Assert.Equal(1, bridge.ValidSqlExp());
@@ -143,6 +169,8 @@ namespace CalvaZa.Tests
             bridge.finishTransAll += messages.Add;
             bridge.ExecIDts();
             AssertImported("OdbcPapers", file, messages);
+            bridge.finishTransOne += delegate { File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close(); };
+            ReimportWithProfile(bridge, bridge.ExecIDts, messages);
 
             settings.Source_HostDsnService = "NoSuchDsn";
             Assert.Contains("IM002", new IdtsOdbc(settings).ValidConnection());
@@ -177,6 +205,14 @@ namespace CalvaZa.Tests
 
             settings.Source_HostDsnService = "nohost";
             Assert.NotEqual("", new IdtsKbase(settings).ValidConnection());
+            // A host file that is not a database makes the connect call throw; the SQL Server
+            // stand-in shares the folder, so the file goes at once.
+            string badHost = Path.Combine(l_Db.DataFolder, "badhost.db");
+            File.WriteAllText(badHost, "不是数据库");
+            settings.Source_HostDsnService = "badhost";
+            string error = new IdtsKbase(settings).ValidConnection();
+            File.Delete(badHost);
+            Assert.NotEqual("", error);
         }
 
         private static bool ContainsValue(Collection items, string value)

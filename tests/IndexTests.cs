@@ -91,11 +91,24 @@ namespace CalvaZa.Tests
         [Fact]
         public void SqlServerProjectIsIndexedAndResumesAfterItsLastRecord()
         {
+            // Added out of ID order: rows are indexed in ID order, so the resume point is the
+            // highest ID.
             l_Db.Scalar("Src", "CREATE TABLE IdxMsSql" + SourceTable);
-            l_Db.Scalar("Src", Row("IdxMsSql", 1));
             l_Db.Scalar("Src", Row("IdxMsSql", 2));
+            l_Db.Scalar("Src", Row("IdxMsSql", 1));
             LingoProject project = Project(0, l_Db.DataSource, "IdxMsSql");
             AssertIndexedAndResumed(project, "IdxMsSql", "ID>'2'", sql => l_Db.Scalar("Src", sql));
+        }
+
+        [Fact]
+        public void IndexingStopsAfterTenFailuresInARow()
+        {
+            l_Db.Scalar("Src", "CREATE TABLE IdxFail" + SourceTable);
+            for (int id = 1; id <= 11; id++) l_Db.Scalar("Src", Row("IdxFail", id));
+            LingoProject project = Project(0, l_Db.DataSource, "IdxFail");
+            // An index field that the index table lacks fails every record.
+            project.Source_FieldInfo.Add("XX", new LingoFieldInfo { FieldName = "XX", VirtualField = "XX" });
+            Assert.Equal(new int[] { 1, 0, 11, 0, 10 }, Index(project).FindLast(p => p is int[]));
         }
 
         [Fact]

@@ -111,7 +111,7 @@ namespace CalvaZa.NDataBridge
 			catch(Exception er)
 			{
 				//把错误信息Log下来
-				strErrorInfo = Information.Err().Description;
+				strErrorInfo = er.Message;
 				ErrorProcessor.sfWriteErrorLog(er,"");
 			}
 			
@@ -483,6 +483,8 @@ namespace CalvaZa.NDataBridge
 		//开始导入数据
 		public void ExecIDts()
 		{
+			TPI.Client kbase = null;
+			TPI.RecordSet reader = null;
 			try
 			{
 				DataView myView = new DataView(this.FieldMapping);
@@ -516,7 +518,7 @@ namespace CalvaZa.NDataBridge
 				//失败
 				int intFailure = 0;
 
-				TPI.Client kbase = new TPI.Client();
+				kbase = new TPI.Client();
 				if(kbase.Connect(this.Source_HostDsnService, 4567, this.Source_Account, this.Source_Password))
 				{
 					//获得待导入的文档库记录集
@@ -532,7 +534,7 @@ namespace CalvaZa.NDataBridge
 						exESpl = this.Source_QueryExp;
 					}
 
-					TPI.RecordSet reader = kbase.OpenRecordSet(exESpl);
+					reader = kbase.OpenRecordSet(exESpl);
 					intTotal = reader.GetCount();
 					reader.MoveFirst();
 					while(!(reader.IsEOF()))
@@ -602,6 +604,11 @@ namespace CalvaZa.NDataBridge
 				}
 				//把错误信息Log下来
 				ErrorProcessor.sfWriteErrorLog(er,"");
+			}
+			finally
+			{
+				if(reader != null) reader.Close();
+				if(kbase != null) kbase.Close();
 			}
 		}
 		
@@ -894,6 +901,7 @@ namespace CalvaZa.NDataBridge
 							BinaryReader fileStrm = new BinaryReader(new StreamReader(formattedProfile).BaseStream);
 							
 							byte[] myBuf = fileStrm.ReadBytes((int)fileInit.Length);
+							fileStrm.Close();
 							
 							MD5CryptoServiceProvider myMD5 = new MD5CryptoServiceProvider();
 							
@@ -1160,8 +1168,7 @@ namespace CalvaZa.NDataBridge
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + myKm, null, null);
 							}
 
-							// An empty source value aborts the parse, so the whole profile yields
-							// "".
+							// An empty source value aborts the parse, and the error is passed on.
 							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
 							{
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
@@ -1321,6 +1328,7 @@ namespace CalvaZa.NDataBridge
 			{
 				//把错误信息Log下来
 				ErrorProcessor.sfWriteErrorLog(er,"");
+				throw;
 			}
 			
 			return outStr;
@@ -1405,14 +1413,15 @@ namespace CalvaZa.NDataBridge
 					
 					int intSuccess = 0;
 					int intFailure = 0;
+					int intErrorCount = 0;
 					
 					TPI.Client kbase = new TPI.Client();
 					if(kbase.Connect(this.Source_HostDsnService, 4567, this.Source_Account, this.Source_Password))
 					{
-						//从上次索引的位置开始
-						TPI.RecordSet reader = kbase.OpenRecordSet("SELECT * FROM " + this.Source_RecordSet + " WHERE " + this.lastIndexInfo);
+						//从上次索引的位置开始，按ID顺序读取，最后读到的ID即为下次索引的起点
+						TPI.RecordSet reader = kbase.OpenRecordSet("SELECT * FROM " + this.Source_RecordSet + " WHERE " + this.lastIndexInfo + " ORDER BY " + this.Source_IdField);
 						reader.MoveFirst();
-						while(!(reader.IsEOF()))
+						while(intErrorCount < 10 && !(reader.IsEOF()))
 						{
 							string strErrInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, this.lingoTable.Name);
 							if(strErrInfo != "")
@@ -1422,7 +1431,8 @@ namespace CalvaZa.NDataBridge
 									raiseErrorInfoEvent(strErrInfo);
 								}
 								intFailure = intFailure + 1;
-								if(intFailure == 10 && endIndexEvent != null)
+								intErrorCount = intErrorCount + 1;
+								if(intErrorCount == 10 && endIndexEvent != null)
 								{
 									endIndexEvent("检测到连续错误，索引操作被自动终止。", this.lastIndexInfo);
 								}
@@ -1430,6 +1440,7 @@ namespace CalvaZa.NDataBridge
 							else
 							{
 								intSuccess = intSuccess + 1;
+								intErrorCount = 0;
 							}
 							
 							if(updateIndexEvent != null)

@@ -239,13 +239,15 @@ namespace CalvaZa.NDataBridge
                     {
                         strSQL = Source_QueryExp;
                     }
+                    //--条件加在GROUP BY或ORDER BY子句之前，没有则加在末尾
+                    int intClause = System.Text.RegularExpressions.Regex.Match(strSQL, @"\s(group|order)\s+by\s|$", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Index;
                     if (strSQL.ToLower().IndexOf(" where ") > 0)
                     {
-                        strSQL += " AND 1<>1";
+                        strSQL = strSQL.Insert(intClause, " AND 1<>1");
                     }
                     else
                     {
-                        strSQL += " WHERE 1<>1";
+                        strSQL = strSQL.Insert(intClause, " WHERE 1<>1");
                     }
                     System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
                     Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
@@ -766,6 +768,7 @@ namespace CalvaZa.NDataBridge
                             //--md5校验，加入重复性判断
                             System.IO.BinaryReader br = new System.IO.BinaryReader(new System.IO.StreamReader(strFilePath).BaseStream);
                             tmpContent = br.ReadBytes((int)fi.Length);
+                            br.Close();
                             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
                             Byte[] tmpHash = md5.ComputeHash(tmpContent);
                             string md5Val = "";
@@ -1064,6 +1067,7 @@ namespace CalvaZa.NDataBridge
             catch (Exception erf)
             {
                 ErrorProcessor.sfWriteErrorLog(erf);
+                throw;
             }
             return result;
         }
@@ -1186,10 +1190,14 @@ namespace CalvaZa.NDataBridge
 						strSQL = ((("SELECT * FROM " + this.Source_RecordSet) + " WHERE ") + this.lastIndexInfo);
 					}
 
+					//--按ID顺序读取，最后读到的ID即为下次索引的起点
+					strSQL += " ORDER BY " + this.Source_IdField;
+
 					int intSuccessCount = 0;
 					int intFailCount = 0;
+					int intErrorCount = 0;
 					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
-					while (myDR.Read())
+					while (intErrorCount < 10 && myDR.Read())
 					{
 						string reportInfo = this.ExecIndexSingleData(lingDisp, lingRs, ref myDR, vFieldDictionary, this.lingoTable.Name);
 						if ((reportInfo != ""))
@@ -1200,7 +1208,8 @@ namespace CalvaZa.NDataBridge
 							}
 
 							intFailCount++;
-							if ((intFailCount == 10))
+							intErrorCount++;
+							if ((intErrorCount == 10))
 							{
 								if ((this.endIndexEventEvent != null))
 									this.endIndexEventEvent("检测到连续错误，索引操作被自动终止。", this.lastIndexInfo);
@@ -1209,6 +1218,7 @@ namespace CalvaZa.NDataBridge
 						else
 						{
 							intSuccessCount++;
+							intErrorCount = 0;
 						}
 
 						if ((this.updateIndexEventEvent != null))

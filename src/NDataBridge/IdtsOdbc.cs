@@ -232,29 +232,34 @@ namespace CalvaZa.NDataBridge
                 // DSN names. A name defined in both places is added twice.
                 strRegKey = "SOFTWARE\\\\ODBC\\\\ODBC.INI\\\\ODBC Data Sources";
                 Microsoft.Win32.RegistryKey regodbcds = reg.OpenSubKey(strRegKey);
-                // When a key is missing, OpenSubKey returns null and this call throws. The catch
-                // block then returns null, not a partial list.
-                arrValue = regodbcds.GetValueNames();
-                foreach (string tempLoopVar_str in arrValue)
+                // When a key is missing, OpenSubKey returns null and that place adds no names.
+                if (regodbcds != null)
                 {
-                    str = tempLoopVar_str;
-                    cltDatabase.Add(str);
+                    arrValue = regodbcds.GetValueNames();
+                    foreach (string tempLoopVar_str in arrValue)
+                    {
+                        str = tempLoopVar_str;
+                        cltDatabase.Add(str);
+                    }
+                    //关闭目前已经打开的 KeyValue
+                    regodbcds.Close();
                 }
-                //关闭目前已经打开的 KeyValue
-                regodbcds.Close();
                 reg.Close();
 
                 reg = Microsoft.Win32.Registry.CurrentUser;
                 strRegKey = "SOFTWARE\\\\ODBC\\\\ODBC.INI\\\\ODBC Data Sources";
                 Microsoft.Win32.RegistryKey regodbcds1 = reg.OpenSubKey(strRegKey);
-                arrValue = regodbcds1.GetValueNames();
-                foreach (string tempLoopVar_str in arrValue)
+                if (regodbcds1 != null)
                 {
-                    str = tempLoopVar_str;
-                    cltDatabase.Add(str);
+                    arrValue = regodbcds1.GetValueNames();
+                    foreach (string tempLoopVar_str in arrValue)
+                    {
+                        str = tempLoopVar_str;
+                        cltDatabase.Add(str);
+                    }
+                    //关闭目前已经打开的 KeyValue
+                    regodbcds1.Close();
                 }
-                //关闭目前已经打开的 KeyValue
-                regodbcds1.Close();
                 reg.Close();
 
                 cltResult = cltDatabase;
@@ -378,6 +383,7 @@ namespace CalvaZa.NDataBridge
         public override Microsoft.VisualBasic.Collection GetFieldList()
         {
             Microsoft.VisualBasic.Collection cltResult = null;
+            OdbcConnection Conn = null;
             try
             {
                 if (ValidConnection() == "")
@@ -385,7 +391,7 @@ namespace CalvaZa.NDataBridge
                     Microsoft.VisualBasic.Collection cltOdbcDataList = new Microsoft.VisualBasic.Collection();//*返回此集合
 
                     //连接到ODBC数据源
-                    OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
+                    Conn = new OdbcConnection(Source_ConnectionString);
                     Conn.Open();
 
                     string sqlQuery;
@@ -399,17 +405,19 @@ namespace CalvaZa.NDataBridge
                     }
 
                     // Adding a false condition returns only the column metadata, with no rows. The
-                    // test looks for " where " after position 0, in lower case.
+                    // test looks for " where " after position 0, in lower case. The condition goes
+                    // before a GROUP BY or ORDER BY clause, or else at the end.
+                    int intClause = Regex.Match(sqlQuery, @"\s(group|order)\s+by\s|$", RegexOptions.IgnoreCase).Index;
                     if (sqlQuery.ToLower().IndexOf(" where ") > 0)
                     {
                         // A query whose WHERE ends in an OR clause without parentheses would still
                         // return rows here, because AND binds tighter. Only the column names are
                         // used.
-                        sqlQuery = sqlQuery + " AND 1<>1";
+                        sqlQuery = sqlQuery.Insert(intClause, " AND 1<>1");
                     }
                     else
                     {
-                        sqlQuery = sqlQuery + " WHERE 1<>1";
+                        sqlQuery = sqlQuery.Insert(intClause, " WHERE 1<>1");
                     }
 
                     OdbcCommand Cmd = new OdbcCommand(sqlQuery, Conn);
@@ -429,6 +437,10 @@ namespace CalvaZa.NDataBridge
             {
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            finally
+            {
+                if (Conn != null) Conn.Close();
             }
             return cltResult;
         }
@@ -513,11 +525,12 @@ namespace CalvaZa.NDataBridge
             // Returns -1 when the connection fails or the query throws, 1 when at least one row
             // comes back, and 0 when none do.
             int intResult = -1;
+            OdbcConnection Conn = null;
             try
             {
                 if (ValidConnection() == "")
                 {
-                    OdbcConnection Conn = new OdbcConnection(this.Source_ConnectionString);
+                    Conn = new OdbcConnection(this.Source_ConnectionString);
                     Conn.Open();
 
                     //检查过滤条件SQL 有效性
@@ -551,6 +564,10 @@ namespace CalvaZa.NDataBridge
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
+            finally
+            {
+                if (Conn != null) Conn.Close();
+            }
 
             return intResult;
         }
@@ -562,11 +579,12 @@ namespace CalvaZa.NDataBridge
         public override DataTable ExecPreview()
         {
             DataTable objResult = null;
+            OdbcConnection Conn = null;
             try
             {
                 if (ValidConnection() == "")
                 {
-                    OdbcConnection Conn = new OdbcConnection(this.Source_ConnectionString);
+                    Conn = new OdbcConnection(this.Source_ConnectionString);
                     Conn.Open();
 
                     string strQuerySql;
@@ -595,6 +613,10 @@ namespace CalvaZa.NDataBridge
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
+            finally
+            {
+                if (Conn != null) Conn.Close();
+            }
             return objResult;
         }
 
@@ -603,6 +625,8 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public void ExecIDts()
         {
+            SqlDataReader dr = null;
+            OdbcConnection SCon = null;
             try
             {
                 //* RecordSet 全部字段列表
@@ -612,7 +636,7 @@ namespace CalvaZa.NDataBridge
                 //*视图需要拆分的字段
                 string sqlString = "SELECT Field FROM [" + Target_DatabaseCode.Replace("]", "]]") +
                     "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
-                SqlDataReader dr = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sqlString);
+                dr = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sqlString);
 
                 // The list starts and ends with '#', so each source field can be matched as
                 // "#name#". For example, two split fields A and B give "#A#B#".
@@ -647,7 +671,7 @@ namespace CalvaZa.NDataBridge
                     strExecSql = Source_QueryExp; //* 取SQL过滤条件的值
                 }
 
-                OdbcConnection SCon = new OdbcConnection(this.Source_ConnectionString);
+                SCon = new OdbcConnection(this.Source_ConnectionString);
                 SCon.Open();
                 OdbcDataAdapter ODA = new OdbcDataAdapter(strExecSql, SCon);
                 //* 1 计算记录总数
@@ -731,6 +755,12 @@ namespace CalvaZa.NDataBridge
                 }
                 //* 写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
+            }
+            finally
+            {
+                // Closing the source connection also ends its reader.
+                if (dr != null) dr.Close();
+                if (SCon != null) SCon.Close();
             }
 
         }
@@ -1009,6 +1039,7 @@ namespace CalvaZa.NDataBridge
                             // both the MD5 hash and the SYS_FileContent column.
                             BinaryReader br = new BinaryReader(new StreamReader(strFullText).BaseStream);
                             ImgContent = br.ReadBytes((int)(objFileInfo.Length));
+                            br.Close();
 
                             //* 计算 MD5 值
                             MD5CryptoServiceProvider MD5Provider = new MD5CryptoServiceProvider();
@@ -1225,7 +1256,7 @@ namespace CalvaZa.NDataBridge
                     //处理对象文件定义字段中的值
                     str = fomattedProfileItem.Trim();
                     // An empty part, such as one made by "++" or a trailing '+', raises a format
-                    // error. The catch block then returns "" for the whole profile.
+                    // error. The catch block logs it and passes it on, so the record fails.
                     if (str == "")
                     {
                         Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
@@ -1364,6 +1395,7 @@ namespace CalvaZa.NDataBridge
             {
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
+                throw;
             }
             return returnValue;
         }
@@ -1530,13 +1562,16 @@ namespace CalvaZa.NDataBridge
                     {
                         strExecSql = strExecSql + " WHERE " + lastIndexInfo;
                     }
+                    //* 按ID顺序读取，最后读到的ID即为下次索引的起点
+                    strExecSql = strExecSql + " ORDER BY " + Source_IdField;
 
                     int intSucess = 0;
                     int intFailure = 0;
+                    int intErrorCount = 0;
                     OdbcConnection SCon = new OdbcConnection(Source_ConnectionString);
                     SCon.Open();
                     OdbcDataReader SOdr = new OdbcCommand(strExecSql, SCon).ExecuteReader();
-                    while (SOdr.Read())
+                    while (intErrorCount < 10 && SOdr.Read())
                     {
                         string strMsgInfo = ExecIndexSingleData(lingDisp, lingRs, SOdr, vFieldDictionary, lingoTable.Name);
                         if (strMsgInfo != "")
@@ -1546,7 +1581,8 @@ namespace CalvaZa.NDataBridge
                                 raiseErrorInfoEvent(strMsgInfo);
                             }
                             intFailure = intFailure + 1;
-                            if (intFailure == 10 && endIndexEventEvent != null)
+                            intErrorCount = intErrorCount + 1;
+                            if (intErrorCount == 10 && endIndexEventEvent != null)
                             {
                                 endIndexEventEvent("检测到连续错误，索引操作被自动终止。", lastIndexInfo);
                             }
@@ -1554,6 +1590,7 @@ namespace CalvaZa.NDataBridge
                         else
                         {
                             intSucess = intSucess + 1;
+                            intErrorCount = 0;
                         }
 
                         if (updateIndexEventEvent != null)

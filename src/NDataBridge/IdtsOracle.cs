@@ -222,14 +222,16 @@ namespace CalvaZa.NDataBridge
 
                     // Adding an always-false condition returns the columns but no rows. The check
                     // looks only for " where " with spaces, so a WHERE next to a line break gets a
-                    // second WHERE.
+                    // second WHERE. The condition goes before a GROUP BY or ORDER BY clause, or
+                    // else at the end.
+                    int intClause = System.Text.RegularExpressions.Regex.Match(strSql, @"\s(group|order)\s+by\s|$", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Index;
                     if (strSql.ToLower().IndexOf(" where ") > 0)
                     {
-                        strSql = strSql + " AND 1<>1";
+                        strSql = strSql.Insert(intClause, " AND 1<>1");
                     }
                     else
                     {
-                        strSql = strSql + " WHERE 1<>1";
+                        strSql = strSql.Insert(intClause, " WHERE 1<>1");
                     }
 
                     OracleDataReader myDR;
@@ -825,6 +827,7 @@ namespace CalvaZa.NDataBridge
 
                                 BinaryReader sr = new BinaryReader(new StreamReader(strFilePathName).BaseStream);
                                 byte[] fileContent = sr.ReadBytes((int)Fi.Length);
+                                sr.Close();
                                 MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
                                 byte[] MD5Hash = md5.ComputeHash(fileContent);
 
@@ -1023,7 +1026,7 @@ namespace CalvaZa.NDataBridge
         /// Builds a path from terms joined by '+' (full-width '＋' is accepted). A term can be
         /// left({F},n), right({F},n), mid({F},start[,len]), {F} for a field value, or a literal in
         /// quotes. "\"d:/f/\"+{ID}+\".mlf\"" with ID "7" gives "d:/f/7.mlf". Any parse error is
-        /// logged and returns "".
+        /// logged and passed on to the caller.
         /// </summary>
         public string ExecResolverFormattedProfile(ref OracleDataReader myDR, string formattedProfile)
         {
@@ -1203,6 +1206,7 @@ namespace CalvaZa.NDataBridge
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
+                throw;
             }
 
             return ExecResolverFormattedProfile;
@@ -1290,13 +1294,16 @@ namespace CalvaZa.NDataBridge
                     {
                         strSql = strSql + " WHERE " + this.lastIndexInfo;
                     }
+                    // Read in ID order, so the last ID read is where the next run starts.
+                    strSql = strSql + " ORDER BY " + this.Source_IdField;
 
                     int intSuccess = 0;
                     int intFailure = 0;
+                    int intErrorCount = 0;
                     OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
                     myConnection.Open();
                     OracleDataReader myReader = new OracleCommand(strSql, myConnection).ExecuteReader();
-                    while (myReader.Read())
+                    while (intErrorCount < 10 && myReader.Read())
                     {
                         string reportInfo = ExecIndexSingleData(lingDisp, lingRs, myReader, vFieldDictionary, this.lingoTable.Name);
                         if (reportInfo != "")
@@ -1306,7 +1313,8 @@ namespace CalvaZa.NDataBridge
                                 raiseErrorInfoEvent(reportInfo);
                             }
                             intFailure = intFailure + 1;
-                            if (intFailure == 10 && endIndexEventEvent != null)
+                            intErrorCount = intErrorCount + 1;
+                            if (intErrorCount == 10 && endIndexEventEvent != null)
                             {
                                 endIndexEventEvent("检测到连续错误，索引操作被自动终止。", this.lastIndexInfo);
                             }
@@ -1314,6 +1322,7 @@ namespace CalvaZa.NDataBridge
                         else
                         {
                             intSuccess = intSuccess + 1;
+                            intErrorCount = 0;
                         }
 
                         if (updateIndexEventEvent != null)
