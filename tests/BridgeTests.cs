@@ -81,12 +81,14 @@ namespace CalvaZa.Tests
         }
 
         /// <summary>
-        /// Imports again with a file profile that cannot be read, then with fetch mode 1, which
-        /// stores the file's content (the caller's finishTransOne handler opens the file alone).
+        /// Imports again, ignoring records without a file, with a file profile that cannot be
+        /// read, then with fetch mode 1, which stores the file's content (the caller's
+        /// finishTransOne handler opens the file alone).
         /// </summary>
         private static void ReimportWithProfile(DataBridge bridge, Action import, List<string> messages)
         {
             messages.Clear();
+            bridge.blnIgnorePureXml = true;
             bridge.Source_objFileProfile = "{FilePath}+";
             import();
             Assert.Contains("本次操作共处理记录3条，其中成功0条，失败3条，详细错误信息请查看执行日志。", messages);

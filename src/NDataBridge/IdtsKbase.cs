@@ -1168,7 +1168,8 @@ namespace CalvaZa.NDataBridge
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + myKm, null, null);
 							}
 
-							// An empty source value aborts the parse, and the error is passed on.
+							// An empty source value aborts the parse: the profile yields "", or the
+							// record fails when records without a file are ignored.
 							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
 							{
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
@@ -1328,7 +1329,8 @@ namespace CalvaZa.NDataBridge
 			{
 				//把错误信息Log下来
 				ErrorProcessor.sfWriteErrorLog(er,"");
-				throw;
+				// 忽略无对象文件的记录时，解析失败的记录不导入
+				if(this.blnIgnorePureXml) throw;
 			}
 			
 			return outStr;

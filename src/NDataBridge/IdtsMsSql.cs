@@ -1067,7 +1067,8 @@ namespace CalvaZa.NDataBridge
             catch (Exception erf)
             {
                 ErrorProcessor.sfWriteErrorLog(erf);
-                throw;
+                //--忽略无对象文件的记录时，解析失败的记录不导入
+                if (this.blnIgnorePureXml) throw;
             }
             return result;
         }

@@ -1256,7 +1256,8 @@ namespace CalvaZa.NDataBridge
                     //处理对象文件定义字段中的值
                     str = fomattedProfileItem.Trim();
                     // An empty part, such as one made by "++" or a trailing '+', raises a format
-                    // error. The catch block logs it and passes it on, so the record fails.
+                    // error. The catch block logs it and returns "" for the whole profile, or fails
+                    // the record when records without a file are ignored.
                     if (str == "")
                     {
                         Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
@@ -1395,7 +1396,8 @@ namespace CalvaZa.NDataBridge
             {
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
-                throw;
+                //* 忽略无对象文件的记录时，解析失败的记录不导入
+                if (blnIgnorePureXml) throw;
             }
             return returnValue;
         }

@@ -1026,7 +1026,7 @@ namespace CalvaZa.NDataBridge
         /// Builds a path from terms joined by '+' (full-width '＋' is accepted). A term can be
         /// left({F},n), right({F},n), mid({F},start[,len]), {F} for a field value, or a literal in
         /// quotes. "\"d:/f/\"+{ID}+\".mlf\"" with ID "7" gives "d:/f/7.mlf". Any parse error is
-        /// logged and passed on to the caller.
+        /// logged and returns "", or is passed on when records without a file are ignored.
         /// </summary>
         public string ExecResolverFormattedProfile(ref OracleDataReader myDR, string formattedProfile)
         {
@@ -1206,7 +1206,8 @@ namespace CalvaZa.NDataBridge
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
-                throw;
+                // Records without a file are to be ignored: one whose profile fails is not imported.
+                if (blnIgnorePureXml) throw;
             }
 
             return ExecResolverFormattedProfile;
