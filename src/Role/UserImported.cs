@@ -21,12 +21,12 @@ namespace CalvaZa.Role
         {
             userID = 0;
             deptName = "";
-            using (SqlConnection conn = new SqlConnection(Globals.SiteInfo.jxConnection))
-            using (SqlCommand cmd = new SqlCommand("SELECT UserID, DeptName FROM MDLS_UserImported WHERE UserID=@UserID", conn))
+            using (SqlConnection connection = new SqlConnection(Globals.SiteInfo.jxConnection))
+            using (SqlCommand command = new SqlCommand("SELECT UserID, DeptName FROM MDLS_UserImported WHERE UserID=@UserID", connection))
             {
-                cmd.Parameters.AddWithValue("@UserID", id);
-                conn.Open();
-                using (SqlDataReader reader = cmd.ExecuteReader())
+                command.Parameters.AddWithValue("@UserID", id);
+                connection.Open();
+                using (SqlDataReader reader = command.ExecuteReader())
                 {
                     if (reader.Read())
                     {
