@@ -142,7 +142,7 @@ namespace SqlServerStandIn
                 {
                     client = l_Listener.AcceptTcpClient();
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
                 {
                     return;
                 }
@@ -164,7 +164,7 @@ namespace SqlServerStandIn
                     connection.Run();
                 }
             }
-            catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
+            catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
             {
                 // The client went away.
             }
@@ -243,10 +243,10 @@ namespace SqlServerStandIn
                         default: return;
                     }
                 }
-                catch (Exception e) when (!(e is IOException))
+                catch (Exception ex) when (!(ex is IOException))
                 {
                     l_Out.SetLength(0);
-                    WriteError(50000, ErrorMessage(e));
+                    WriteError(50000, ErrorMessage(ex));
                     WriteDone(type == Rpc ? DoneProc : Done, DoneError, 0, 0);
                 }
                 Send();
@@ -341,9 +341,9 @@ namespace SqlServerStandIn
             {
                 l_Sqlite.Open(database.Length == 0 ? "master" : database);
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                WriteError(4060, "Cannot open database \"" + database + "\" requested by the login. " + e.Message);
+                WriteError(4060, "Cannot open database \"" + database + "\" requested by the login. " + ex.Message);
                 WriteDone(Done, DoneError, 0, 0);
                 return;
             }
@@ -426,9 +426,9 @@ namespace SqlServerStandIn
                 }
                 WriteDone(Done, 0, 0, 0);
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                WriteError(ErrorNumber(e), ErrorMessage(e));
+                WriteError(ErrorNumber(ex), ErrorMessage(ex));
                 WriteDone(Done, DoneError, 0, 0);
             }
         }
@@ -475,9 +475,9 @@ namespace SqlServerStandIn
                         WriteResult(l_Sqlite.Execute(statement, parameters, l_Browse), doneToken);
                     }
                 }
-                catch (Exception e)
+                catch (Exception ex)
                 {
-                    WriteError(ErrorNumber(e), ErrorMessage(e));
+                    WriteError(ErrorNumber(ex), ErrorMessage(ex));
                     WriteDone(doneToken, DoneMore | DoneError, 0, 0);
                     succeeded = false;
                 }
@@ -703,15 +703,15 @@ namespace SqlServerStandIn
             return data.ToArray();
         }
 
-        private static int ErrorNumber(Exception e)
+        private static int ErrorNumber(Exception ex)
         {
-            string message = e.Message;
+            string message = ex.Message;
             return message.Contains("UNIQUE constraint failed") ? 2627 : 50000;
         }
 
-        private static string ErrorMessage(Exception e)
+        private static string ErrorMessage(Exception ex)
         {
-            return string.Join(" ", e.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            return string.Join(" ", ex.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         private void WriteError(int number, string message)
