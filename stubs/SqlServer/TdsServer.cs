@@ -371,8 +371,7 @@ namespace SqlServerStandIn
             else
             {
                 // The batch's last DONE says that nothing more follows.
-                byte[] buffer = l_Out.GetBuffer();
-                buffer[l_LastDone] &= unchecked((byte)~DoneMore);
+                l_Out.GetBuffer()[l_LastDone] &= unchecked((byte)~DoneMore);
             }
         }
 
@@ -705,8 +704,7 @@ namespace SqlServerStandIn
 
         private static int ErrorNumber(Exception ex)
         {
-            string message = ex.Message;
-            return message.Contains("UNIQUE constraint failed") ? 2627 : 50000;
+            return ex.Message.Contains("UNIQUE constraint failed") ? 2627 : 50000;
         }
 
         private static string ErrorMessage(Exception ex)
