@@ -293,12 +293,12 @@ namespace SqlServerStandIn
             var buffer = new byte[count];
             for (int read = 0; read < count;)
             {
-                int n = l_Stream.Read(buffer, read, count - read);
-                if (n == 0)
+                int received = l_Stream.Read(buffer, read, count - read);
+                if (received == 0)
                 {
                     return null;
                 }
-                read += n;
+                read += received;
             }
             return buffer;
         }
@@ -624,27 +624,27 @@ namespace SqlServerStandIn
 
         // An RPC parameter: name, status, TYPE_INFO and value, read as a .NET value (DBNull for NULL).
         // SqlClient sends this library's values as INTN, BITN, FLTN, DATETIMN, NVARCHAR or VARBINARY.
-        private static KeyValuePair<string, object> ReadParameter(byte[] m, ref int p)
+        private static KeyValuePair<string, object> ReadParameter(byte[] message, ref int position)
         {
-            string name = Encoding.Unicode.GetString(m, p + 1, 2 * m[p]);
-            p += 1 + 2 * m[p] + 1;
-            byte type = m[p++];
+            string name = Encoding.Unicode.GetString(message, position + 1, 2 * message[position]);
+            position += 1 + 2 * message[position] + 1;
+            byte type = message[position++];
             object value = DBNull.Value;
             switch (type)
             {
                 case 0x26: case 0x68: case 0x6D: case 0x6F: // INTN BITN FLTN DATETIMN: size; length
-                    int length = m[p + 1];
-                    p += 2;
+                    int length = message[position + 1];
+                    position += 2;
                     if (length > 0)
                     {
-                        value = FixedValue(type, m, p, length);
+                        value = FixedValue(type, message, position, length);
                     }
-                    p += length;
+                    position += length;
                     break;
                 case 0xE7: case 0xA5: // NVARCHAR (max length, collation), VARBINARY (max length)
-                    bool plp = BitConverter.ToUInt16(m, p) == 0xFFFF;
-                    p += type == 0xA5 ? 2 : 7;
-                    byte[] data = plp ? ReadPlp(m, ref p) : ReadBytes(m, ref p);
+                    bool plp = BitConverter.ToUInt16(message, position) == 0xFFFF;
+                    position += type == 0xA5 ? 2 : 7;
+                    byte[] data = plp ? ReadPlp(message, ref position) : ReadBytes(message, ref position);
                     value = data == null ? DBNull.Value : type == 0xE7 ? Encoding.Unicode.GetString(data) : (object)data;
                     break;
                 default:
@@ -653,52 +653,52 @@ namespace SqlServerStandIn
             return new KeyValuePair<string, object>(name, value);
         }
 
-        private static object FixedValue(byte type, byte[] m, int p, int length)
+        private static object FixedValue(byte type, byte[] message, int position, int length)
         {
             switch (type)
             {
                 case 0x26:
-                    return length == 1 ? m[p] : length == 2 ? BitConverter.ToInt16(m, p) : length == 4 ? BitConverter.ToInt32(m, p) : BitConverter.ToInt64(m, p);
+                    return length == 1 ? message[position] : length == 2 ? BitConverter.ToInt16(message, position) : length == 4 ? BitConverter.ToInt32(message, position) : BitConverter.ToInt64(message, position);
                 case 0x68:
-                    return m[p] != 0;
+                    return message[position] != 0;
                 case 0x6D:
-                    return BitConverter.ToDouble(m, p);
+                    return BitConverter.ToDouble(message, position);
                 default:
-                    return SqlDates.FromParts(BitConverter.ToInt32(m, p), BitConverter.ToUInt32(m, p + 4));
+                    return SqlDates.FromParts(BitConverter.ToInt32(message, position), BitConverter.ToUInt32(message, position + 4));
             }
         }
 
         // A value after its 2-byte length; null when the length is 0xFFFF (NULL).
-        private static byte[] ReadBytes(byte[] m, ref int p)
+        private static byte[] ReadBytes(byte[] message, ref int position)
         {
-            int length = BitConverter.ToUInt16(m, p);
-            p += 2;
+            int length = BitConverter.ToUInt16(message, position);
+            position += 2;
             if (length == 0xFFFF)
             {
                 return null;
             }
             var data = new byte[length];
-            Array.Copy(m, p, data, 0, length);
-            p += length;
+            Array.Copy(message, position, data, 0, length);
+            position += length;
             return data;
         }
 
         // A PLP value: total length (all ones for NULL), then chunks up to a zero-length one.
-        private static byte[] ReadPlp(byte[] m, ref int p)
+        private static byte[] ReadPlp(byte[] message, ref int position)
         {
-            ulong total = BitConverter.ToUInt64(m, p);
-            p += 8;
+            ulong total = BitConverter.ToUInt64(message, position);
+            position += 8;
             if (total == ulong.MaxValue)
             {
                 return null;
             }
             var data = new MemoryStream();
-            for (int chunk; (chunk = BitConverter.ToInt32(m, p)) != 0; p += chunk)
+            for (int chunk; (chunk = BitConverter.ToInt32(message, position)) != 0; position += chunk)
             {
-                p += 4;
-                data.Write(m, p, chunk);
+                position += 4;
+                data.Write(message, position, chunk);
             }
-            p += 4;
+            position += 4;
             return data.ToArray();
         }
 
