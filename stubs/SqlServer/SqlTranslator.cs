@@ -61,13 +61,13 @@ namespace SqlServerStandIn
         public static string Translate(string statement, string currentDatabase)
         {
             var literals = new List<string>();
-            string s = Protect(statement, literals);
-            if (Regex.IsMatch(s, @"^\s*CREATE\s+TABLE\b", l_Options))
+            string sql = Protect(statement, literals);
+            if (Regex.IsMatch(sql, @"^\s*CREATE\s+TABLE\b", l_Options))
             {
-                s = CreateTable(s);
+                sql = CreateTable(sql);
             }
-            s = IfNotExistsInsert(s);
-            s = Regex.Replace(s, @"(\[[^\]]+\]|\b[A-Za-z_]\w*)\s*\.\s*(\[dbo\]|dbo)?\s*\.\s*(?=[\[A-Za-z_])", m =>
+            sql = IfNotExistsInsert(sql);
+            sql = Regex.Replace(sql, @"(\[[^\]]+\]|\b[A-Za-z_]\w*)\s*\.\s*(\[dbo\]|dbo)?\s*\.\s*(?=[\[A-Za-z_])", m =>
             {
                 // master's catalogs are the temporary tables (sysdatabases).
                 string database = m.Groups[1].Value.Trim('[', ']');
@@ -77,28 +77,28 @@ namespace SqlServerStandIn
                 }
                 return string.Equals(database, currentDatabase, System.StringComparison.OrdinalIgnoreCase) ? "main." : "[" + database + "].";
             }, l_Options);
-            Match top = Regex.Match(s, @"^(\s*SELECT\s+(DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?", l_Options);
+            Match top = Regex.Match(sql, @"^(\s*SELECT\s+(DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?", l_Options);
             if (top.Success)
             {
-                s = top.Groups[1].Value + s.Substring(top.Length) + " LIMIT " + top.Groups[3].Value;
+                sql = top.Groups[1].Value + sql.Substring(top.Length) + " LIMIT " + top.Groups[3].Value;
             }
-            s = Regex.Replace(s, @"@@IDENTITY\b", "last_insert_rowid()", l_Options);
-            s = Regex.Replace(s, @"\bobject_id\s*\(\s*\u0001(\d+)\u0002\s*\)", m =>
+            sql = Regex.Replace(sql, @"@@IDENTITY\b", "last_insert_rowid()", l_Options);
+            sql = Regex.Replace(sql, @"\bobject_id\s*\(\s*\u0001(\d+)\u0002\s*\)", m =>
             {
                 string name = literals[int.Parse(m.Groups[1].Value)].Replace("[", "").Replace("]", "");
                 name = Regex.Replace(name, @"^'(dbo\.)?", "'", l_Options);
                 literals.Add(name);
                 return "(SELECT id FROM sysobjects WHERE name=\u0001" + (literals.Count - 1) + "\u0002)";
             }, l_Options);
-            s = ConvertToCast(s);
-            return l_Literal.Replace(s, m => literals[int.Parse(m.Groups[1].Value)]);
+            sql = ConvertToCast(sql);
+            return l_Literal.Replace(sql, m => literals[int.Parse(m.Groups[1].Value)]);
         }
 
         /// <summary>The name of the table that a CREATE TABLE statement creates, else null.</summary>
         public static string CreatedTable(string sql)
         {
-            Match m = Regex.Match(sql, @"^\s*CREATE\s+TABLE\s+((\[[^\]]+\]|\w+)\s*\.\s*)?(\[[^\]]+\]|\w+)", l_Options);
-            return m.Success ? m.Groups[3].Value.Trim('[', ']') : null;
+            Match match = Regex.Match(sql, @"^\s*CREATE\s+TABLE\s+((\[[^\]]+\]|\w+)\s*\.\s*)?(\[[^\]]+\]|\w+)", l_Options);
+            return match.Success ? match.Groups[3].Value.Trim('[', ']') : null;
         }
 
         // Blanks out string literals, quoted names and comments (keeping the length), so that the
@@ -179,69 +179,69 @@ namespace SqlServerStandIn
 
         // IF NOT EXISTS (query) INSERT INTO t (columns) VALUES (values)
         //   becomes INSERT INTO t (columns) SELECT values WHERE NOT EXISTS (query).
-        private static string IfNotExistsInsert(string s)
+        private static string IfNotExistsInsert(string sql)
         {
-            Match m = Regex.Match(s, @"^\s*IF\s+NOT\s+EXISTS\s*\(", l_Options);
-            if (!m.Success)
+            Match match = Regex.Match(sql, @"^\s*IF\s+NOT\s+EXISTS\s*\(", l_Options);
+            if (!match.Success)
             {
-                return s;
+                return sql;
             }
-            int close = MatchingParenthesis(s, m.Length - 1);
-            string query = s.Substring(m.Length, close - m.Length);
-            Match insert = Regex.Match(s.Substring(close + 1),
+            int close = MatchingParenthesis(sql, match.Length - 1);
+            string query = sql.Substring(match.Length, close - match.Length);
+            Match insert = Regex.Match(sql.Substring(close + 1),
                 @"^\s*INSERT\s+INTO\s+(.+?)\s*\(([^()]*)\)\s*VALUES\s*\((.*)\)\s*$", l_Options);
             if (!insert.Success)
             {
-                return s;
+                return sql;
             }
             return "INSERT INTO " + insert.Groups[1].Value + " (" + insert.Groups[2].Value + ") SELECT "
                 + insert.Groups[3].Value + " WHERE NOT EXISTS (" + query + ")";
         }
 
         // CONVERT(type, value[, style]) becomes CAST(value AS type).
-        private static string ConvertToCast(string s)
+        private static string ConvertToCast(string sql)
         {
-            Match m;
-            while ((m = Regex.Match(s, @"\bCONVERT\s*\(", l_Options)).Success)
+            Match match;
+            while ((match = Regex.Match(sql, @"\bCONVERT\s*\(", l_Options)).Success)
             {
-                int close = MatchingParenthesis(s, m.Index + m.Length - 1);
-                List<string> arguments = SplitTopLevel(s.Substring(m.Index + m.Length, close - m.Index - m.Length));
-                s = s.Substring(0, m.Index) + "CAST(" + arguments[1].Trim() + " AS " + arguments[0].Trim() + ")" + s.Substring(close + 1);
+                int close = MatchingParenthesis(sql, match.Index + match.Length - 1);
+                List<string> arguments = SplitTopLevel(sql.Substring(match.Index + match.Length, close - match.Index - match.Length));
+                sql = sql.Substring(0, match.Index) + "CAST(" + arguments[1].Trim() + " AS " + arguments[0].Trim() + ")" + sql.Substring(close + 1);
             }
-            return s;
+            return sql;
         }
 
         // CREATE TABLE as the schema and the tests write it, for SQLite: an IDENTITY PRIMARY KEY
         // column becomes the rowid (INTEGER PRIMARY KEY AUTOINCREMENT) with its declared type kept
         // in a comment (/*identity bigint*/); (max) lengths go; text columns compare without case
         // as under SQL Server's default collation.
-        private static string CreateTable(string s)
+        private static string CreateTable(string sql)
         {
-            int open = s.IndexOf('(');
-            int close = MatchingParenthesis(s, open);
+            int open = sql.IndexOf('(');
+            int close = MatchingParenthesis(sql, open);
             var identity = new Regex(@"^\s*(\w+)\s+(bigint|int)\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s*PRIMARY\s+KEY", l_Options);
             var columns = new List<string>();
-            foreach (string column in SplitTopLevel(s.Substring(open + 1, close - open - 1)))
+            foreach (string column in SplitTopLevel(sql.Substring(open + 1, close - open - 1)))
             {
                 string item = Regex.Replace(column, @"\(\s*max\s*\)", "", l_Options);
-                Match m = identity.Match(item);
-                if (m.Success)
+                Match match = identity.Match(item);
+                if (match.Success)
                 {
-                    item = Regex.Match(item, @"^\s*").Value + m.Groups[1].Value + " INTEGER PRIMARY KEY AUTOINCREMENT"
-                        + item.Substring(m.Length) + " /*identity " + m.Groups[2].Value.ToLowerInvariant() + "*/";
+                    item = Regex.Match(item, @"^\s*").Value + match.Groups[1].Value + " INTEGER PRIMARY KEY AUTOINCREMENT"
+                        + item.Substring(match.Length) + " /*identity " + match.Groups[2].Value.ToLowerInvariant() + "*/";
                 }
                 item = Regex.Replace(item, @"^(\s*(\[[^\]]+\]|\w+)\s+(nvarchar|ntext)\b(\s*\(\s*\d+\s*\))?)", "$1 COLLATE NOCASE", l_Options);
                 columns.Add(item);
             }
-            return s.Substring(0, open + 1) + string.Join(",", columns) + ")";
+            return sql.Substring(0, open + 1) + string.Join(",", columns) + ")";
         }
 
-        private static int MatchingParenthesis(string s, int open)
+        private static int MatchingParenthesis(string sql, int open)
         {
             int depth = 0;
-            for (int i = open; i < s.Length; i++)
+            for (int i = open; i < sql.Length; i++)
             {
-                depth += s[i] == '(' ? 1 : s[i] == ')' ? -1 : 0;
+                depth += sql[i] == '(' ? 1 : sql[i] == ')' ? -1 : 0;
                 if (depth == 0)
                 {
                     return i;
@@ -251,26 +251,26 @@ namespace SqlServerStandIn
         }
 
         // Splits at the commas outside parentheses (literals are protected already).
-        private static List<string> SplitTopLevel(string s)
+        private static List<string> SplitTopLevel(string sql)
         {
             var parts = new List<string>();
             int depth = 0, start = 0;
-            for (int i = 0; i < s.Length; i++)
+            for (int i = 0; i < sql.Length; i++)
             {
-                depth += s[i] == '(' ? 1 : s[i] == ')' ? -1 : 0;
-                if (depth == 0 && s[i] == ',')
+                depth += sql[i] == '(' ? 1 : sql[i] == ')' ? -1 : 0;
+                if (depth == 0 && sql[i] == ',')
                 {
-                    parts.Add(s.Substring(start, i - start));
+                    parts.Add(sql.Substring(start, i - start));
                     start = i + 1;
                 }
             }
-            parts.Add(s.Substring(start));
+            parts.Add(sql.Substring(start));
             return parts;
         }
 
-        private static bool At(string s, int i, string text)
+        private static bool At(string sql, int i, string text)
         {
-            return string.CompareOrdinal(s, i, text, 0, text.Length) == 0;
+            return string.CompareOrdinal(sql, i, text, 0, text.Length) == 0;
         }
 
         private static bool IsWordChar(char c)

@@ -265,9 +265,9 @@ namespace SqlServerStandIn
             using (var command = new SqliteCommand("SELECT sql FROM [" + (catalog.Length == 0 ? "main" : catalog) + "].sqlite_master WHERE type='table' AND name=@name", l_Connection))
             {
                 command.Parameters.Add(new SqliteParameter("@name", table));
-                Match m = Regex.Match(command.ExecuteScalar() as string ?? "",
+                Match match = Regex.Match(command.ExecuteScalar() as string ?? "",
                     @"(^|[\s,(\[])" + Regex.Escape(column) + @"\]?\s+INTEGER PRIMARY KEY AUTOINCREMENT\b[^,]*/\*identity (\w+)\*/", RegexOptions.IgnoreCase);
-                return m.Success ? m.Groups[2].Value : null;
+                return match.Success ? match.Groups[2].Value : null;
             }
         }
 
