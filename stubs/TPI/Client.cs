@@ -64,28 +64,28 @@ namespace TPI
         /// </summary>
         public RecordSet OpenRecordSet(string sql)
         {
-            Match m = Regex.Match(sql, @"^\s*select\s+\*\s+from\s+(?<t>[^\s]+)(\s+where\b(?<c>.*?))?(\s+order\s+by\s+(?<o>[^\s]+))?\s*$",
+            Match match = Regex.Match(sql, @"^\s*select\s+\*\s+from\s+(?<t>[^\s]+)(\s+where\b(?<c>.*?))?(\s+order\s+by\s+(?<o>[^\s]+))?\s*$",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            if (!m.Success)
+            if (!match.Success)
             {
                 LastErrorCode = ERR_BAD_SQL;
                 l_LastError = "KBase SQL 语法错误：" + sql;
                 throw new InvalidOperationException(l_LastError);
             }
-            string table = m.Groups["t"].Value;
-            string condition = m.Groups["c"].Value.Trim();
-            SqliteCommand cmd = l_Connection.CreateCommand();
+            string table = match.Groups["t"].Value;
+            string condition = match.Groups["c"].Value.Trim();
+            SqliteCommand command = l_Connection.CreateCommand();
             if (table.ToUpper() == "SYS_HOTSTAR_SYSTEM")
             {
-                cmd.CommandText = "SELECT name AS TABLE_NAME FROM sqlite_master WHERE type='table' ORDER BY name";
+                command.CommandText = "SELECT name AS TABLE_NAME FROM sqlite_master WHERE type='table' ORDER BY name";
             }
             else if (table.ToUpper() == "HOTSTAR_SYS_FIELD")
             {
-                Match f = Regex.Match(condition, @"TABLE_NAME\s*=\s*(?<t>[^\s]+)(\s+AND\s+COLUMN_NAME\s*=\s*(?<f>[^\s]+))?", RegexOptions.IgnoreCase);
-                DataTable fields = sfFields(f.Groups["t"].Value);
-                for (int i = fields.Rows.Count - 1; f.Groups["f"].Success && i >= 0; i--)
+                Match fieldCondition = Regex.Match(condition, @"TABLE_NAME\s*=\s*(?<t>[^\s]+)(\s+AND\s+COLUMN_NAME\s*=\s*(?<f>[^\s]+))?", RegexOptions.IgnoreCase);
+                DataTable fields = sfFields(fieldCondition.Groups["t"].Value);
+                for (int i = fields.Rows.Count - 1; fieldCondition.Groups["f"].Success && i >= 0; i--)
                 {
-                    if (fields.Rows[i]["COLUMN_NAME"].ToString() != f.Groups["f"].Value)
+                    if (fields.Rows[i]["COLUMN_NAME"].ToString() != fieldCondition.Groups["f"].Value)
                     {
                         fields.Rows.RemoveAt(i);
                     }
@@ -94,17 +94,17 @@ namespace TPI
             }
             else
             {
-                cmd.CommandText = "SELECT * FROM [" + table + "]"
-                    + (condition == "" ? "" : " WHERE " + sfTranslateCondition(condition, table, cmd))
-                    + (m.Groups["o"].Success ? " ORDER BY [" + m.Groups["o"].Value + "]" : "");
+                command.CommandText = "SELECT * FROM [" + table + "]"
+                    + (condition == "" ? "" : " WHERE " + sfTranslateCondition(condition, table, command))
+                    + (match.Groups["o"].Success ? " ORDER BY [" + match.Groups["o"].Value + "]" : "");
             }
-            return new RecordSet(table, sfFill(cmd));
+            return new RecordSet(table, sfFill(command));
         }
 
-        private static DataTable sfFill(SqliteCommand cmd)
+        private static DataTable sfFill(SqliteCommand command)
         {
             DataTable table = new DataTable();
-            using (SqliteDataReader reader = cmd.ExecuteReader())
+            using (SqliteDataReader reader = command.ExecuteReader())
             {
                 table.Load(reader);
             }
@@ -129,14 +129,14 @@ namespace TPI
             {
                 fields.Columns.Add(column, typeof(string));
             }
-            SqliteCommand cmd = new SqliteCommand("PRAGMA table_info([" + table + "])", l_Connection);
-            using (SqliteDataReader reader = cmd.ExecuteReader())
+            SqliteCommand command = new SqliteCommand("PRAGMA table_info([" + table + "])", l_Connection);
+            using (SqliteDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
-                    Match t = Regex.Match(reader["type"].ToString(), @"^\s*(?<n>\w+)\s*(\(\s*(?<s>\d+)\s*\))?");
-                    fields.Rows.Add(table, reader["name"].ToString(), t.Groups["s"].Success ? t.Groups["s"].Value : "0",
-                        Math.Max(0, Array.IndexOf(l_KbaseTypes, t.Groups["n"].Value.ToUpper())).ToString());
+                    Match declaredType = Regex.Match(reader["type"].ToString(), @"^\s*(?<n>\w+)\s*(\(\s*(?<s>\d+)\s*\))?");
+                    fields.Rows.Add(table, reader["name"].ToString(), declaredType.Groups["s"].Success ? declaredType.Groups["s"].Value : "0",
+                        Math.Max(0, Array.IndexOf(l_KbaseTypes, declaredType.Groups["n"].Value.ToUpper())).ToString());
                 }
             }
             return fields;
@@ -147,17 +147,17 @@ namespace TPI
         /// the value anywhere in the field), field&gt;value and the like, joined by AND, OR, NOT and
         /// parentheses. Values are unquoted and are bound as parameters.
         /// </summary>
-        private string sfTranslateCondition(string condition, string table, SqliteCommand cmd)
+        private string sfTranslateCondition(string condition, string table, SqliteCommand command)
         {
             DataTable fields = sfFields(table);
-            string sql = Regex.Replace(condition, @"(?<f>[^\s()=<>]+)\s*(?<op>>=|<=|=|>|<)\s*(?<v>.*?)(?=\s+(AND|OR|NOT)\s|\s*\)|\s*$)", delegate (Match c)
+            string sql = Regex.Replace(condition, @"(?<f>[^\s()=<>]+)\s*(?<op>>=|<=|=|>|<)\s*(?<v>.*?)(?=\s+(AND|OR|NOT)\s|\s*\)|\s*$)", delegate (Match comparison)
             {
-                string name = "@p" + cmd.Parameters.Count;
-                string field = "[" + c.Groups["f"].Value + "]";
-                string value = c.Groups["v"].Value.Trim().Trim('\'', '"');
-                string op = c.Groups["op"].Value;
-                DataRow[] type = fields.Select("COLUMN_NAME=" + "'" + c.Groups["f"].Value.Replace("'", "''") + "'");
-                string kbaseType = type.Length > 0 ? l_KbaseTypes[int.Parse(type[0]["FIELD_TYPE"].ToString())] : "";
+                string parameterName = "@p" + command.Parameters.Count;
+                string field = "[" + comparison.Groups["f"].Value + "]";
+                string value = comparison.Groups["v"].Value.Trim().Trim('\'', '"');
+                string op = comparison.Groups["op"].Value;
+                DataRow[] fieldRows = fields.Select("COLUMN_NAME=" + "'" + comparison.Groups["f"].Value.Replace("'", "''") + "'");
+                string kbaseType = fieldRows.Length > 0 ? l_KbaseTypes[int.Parse(fieldRows[0]["FIELD_TYPE"].ToString())] : "";
                 bool isText = Array.IndexOf(l_KbaseTypes, kbaseType) >= Array.IndexOf(l_KbaseTypes, "STRING");
                 bool isNumber = kbaseType == "INTEGER" || kbaseType == "NUM" || kbaseType == "AUTO";
                 if (op == "=" && Regex.IsMatch(value, @"[?*]"))
@@ -171,8 +171,8 @@ namespace TPI
                     value = "%" + value + "%";
                 }
                 double number;
-                cmd.Parameters.AddWithValue(name, isNumber && op != "LIKE" && double.TryParse(value, out number) ? (object)number : value);
-                return field + " " + op + " " + name;
+                command.Parameters.AddWithValue(parameterName, isNumber && op != "LIKE" && double.TryParse(value, out number) ? (object)number : value);
+                return field + " " + op + " " + parameterName;
             }, RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"\)\s*NOT\s", ") AND NOT ", RegexOptions.IgnoreCase);
         }
