@@ -156,7 +156,7 @@ namespace TPI
                 string field = "[" + comparison.Groups["f"].Value + "]";
                 string value = comparison.Groups["v"].Value.Trim().Trim('\'', '"');
                 string op = comparison.Groups["op"].Value;
-                DataRow[] fieldRows = fields.Select("COLUMN_NAME=" + "'" + comparison.Groups["f"].Value.Replace("'", "''") + "'");
+                DataRow[] fieldRows = fields.Select("COLUMN_NAME='" + comparison.Groups["f"].Value.Replace("'", "''") + "'");
                 string kbaseType = fieldRows.Length > 0 ? l_KbaseTypes[int.Parse(fieldRows[0]["FIELD_TYPE"].ToString())] : "";
                 bool isText = Array.IndexOf(l_KbaseTypes, kbaseType) >= Array.IndexOf(l_KbaseTypes, "STRING");
                 bool isNumber = kbaseType == "INTEGER" || kbaseType == "NUM" || kbaseType == "AUTO";
