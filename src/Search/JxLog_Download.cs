@@ -94,8 +94,8 @@ namespace CalvaZa.Search
             try
             {
 
-                SqlConnection objConn = new SqlConnection(CalvaZa.Globals.SiteInfo.jxConnection);
-                objConn.Open();
+                SqlConnection connection = new SqlConnection(CalvaZa.Globals.SiteInfo.jxConnection);
+                connection.Open();
                 try
                 {
                     // Download_UserID must parse as an int; otherwise the exception is caught
@@ -108,8 +108,8 @@ namespace CalvaZa.Search
                         l_User_Unit = iUser.deptName;
                     }
                     //Get the table schema
-                    string strCmd = "SELECT * FROM MDLS_DownloadLog WHERE 1<>1";
-                    SqlCommand objCmd = new SqlCommand(strCmd, objConn);
+                    string sql = "SELECT * FROM MDLS_DownloadLog WHERE 1<>1";
+                    SqlCommand objCmd = new SqlCommand(sql, connection);
                     SqlDataAdapter objDataAdapter = new SqlDataAdapter(objCmd);
                     SqlCommandBuilder objBuilder = new SqlCommandBuilder(objDataAdapter);
 
@@ -140,7 +140,7 @@ namespace CalvaZa.Search
 
                 // The inner catch keeps insert errors from skipping Close; an error in Open goes
                 // to the outer catch, before any connection is open.
-                objConn.Close();
+                connection.Close();
             }
             catch (Exception ex)
             {

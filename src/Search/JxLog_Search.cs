@@ -95,8 +95,8 @@ namespace CalvaZa.Search
             {
                 // Both the outer and inner catch only log the error, so Write never throws and a
                 // failed insert leaves no sign to the caller.
-                SqlConnection cn = new SqlConnection(Globals.SiteInfo.jxConnection);
-                cn.Open();
+                SqlConnection connection = new SqlConnection(Globals.SiteInfo.jxConnection);
+                connection.Open();
 
                 //获取所属单位
                 try
@@ -112,8 +112,8 @@ namespace CalvaZa.Search
                     }
                     // The condition 1<>1 never matches, so Fill returns an empty table with the
                     // log table's columns, which SqlCommandBuilder needs to build the INSERT.
-                    string szSql = "SELECT * FROM MDLS_SearchLog WHERE 1<>1";
-                    SqlCommand myCommand = new SqlCommand(szSql, cn);
+                    string sql = "SELECT * FROM MDLS_SearchLog WHERE 1<>1";
+                    SqlCommand myCommand = new SqlCommand(sql, connection);
                     SqlDataAdapter myAdapter = new SqlDataAdapter(myCommand);
                     SqlCommandBuilder cmdBuilder = new SqlCommandBuilder(myAdapter);
                     DataTable myDataTable = new DataTable();
@@ -132,17 +132,17 @@ namespace CalvaZa.Search
                     myAdapter.Update(myDataTable);
                     //更新日志记录表
                 }
-                catch(Exception cateerr)
+                catch(Exception ex)
                 {
-                    Common.ErrorProcessor.sfWriteErrorLog(cateerr,"");
+                    Common.ErrorProcessor.sfWriteErrorLog(ex,"");
                 }
                 // The connection is closed only when nothing before this throws; an exception
                 // thrown by Open skips this close.
-                cn.Close();
+                connection.Close();
             }
-            catch(Exception errcreate)
+            catch(Exception ex)
             {
-                Common.ErrorProcessor.sfWriteErrorLog(errcreate,"");
+                Common.ErrorProcessor.sfWriteErrorLog(ex,"");
             }
         }
     }

@@ -56,19 +56,19 @@ namespace CalvaZa.Search
                 this.DirectSearch = true;
                 this.l_ResultTable = null;
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
                 this.l_ErrorInfo = Microsoft.VisualBasic.Information.Err().Description;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }
 
         public bool ExecSingleSearch()
         {
-            bool flag;
+            bool result;
             try
             {
-                string str2;
+                string condition;
                 this.l_ErrorInfo = "";
                 if (!this.DirectSearch)
                 {
@@ -83,13 +83,13 @@ namespace CalvaZa.Search
                     SQLBuilder builder = new SQLBuilder();
                     if (this.l_Word == "")
                     {
-                        str2 = "";
+                        condition = "";
                     }
                     else
                     {
-                        str2 = builder.BuildComplexCondition(this.l_Project, this.l_Field, this.l_Word, this.l_Operator);
+                        condition = builder.BuildComplexCondition(this.l_Project, this.l_Field, this.l_Word, this.l_Operator);
                     }
-                    if (this.SecondSearch && (str2 != ""))
+                    if (this.SecondSearch && (condition != ""))
                     {
                         if ((this.Relation.Trim().ToUpper() == "AND NOT") && (this.l_Project.Source_DataType == 3))
                         {
@@ -99,9 +99,9 @@ namespace CalvaZa.Search
                         {
                             this.l_Relation = " " + this.l_Relation + " ";
                         }
-                        str2 = "(" + this.l_LastCondition + ") " + this.l_Relation + str2;
+                        condition = "(" + this.l_LastCondition + ") " + this.l_Relation + condition;
                     }
-                    this.l_LastCondition = str2;
+                    this.l_LastCondition = condition;
                 }
                 switch (this.l_Project.Source_DataType)
                 {
@@ -133,15 +133,15 @@ namespace CalvaZa.Search
                         this.QueryForTRS();
                         break;
                 }
-                flag = (this.l_ErrorInfo == "") || (this.l_ErrorInfo == "符合匹配条件的记录已全部检出");
+                result = (this.l_ErrorInfo == "") || (this.l_ErrorInfo == "符合匹配条件的记录已全部检出");
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception.Message;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
-                flag = false;
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                result = false;
             }
-            return flag;
+            return result;
         }
 
         private void QueryForCGRS()
@@ -161,15 +161,15 @@ namespace CalvaZa.Search
                     TPI.RecordSet recordSet = client.OpenRecordSet("SELECT * FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition + " ORDER BY " + this.l_IdentifierField);
                     this.l_RecCount = recordSet.GetCount();
                     DataTable table = new DataTable();
-                    string[] strArray = this.l_IdentifierField.Split(new string[] { " || " }, StringSplitOptions.None);
-                    foreach (string strField in strArray)
+                    string[] idFields = this.l_IdentifierField.Split(new string[] { " || " }, StringSplitOptions.None);
+                    foreach (string strField in idFields)
                     {
                         table.Columns.Add(strField);
                     }
                     for (recordSet.MoveFirst(); !recordSet.IsEOF(); recordSet.MoveNext())
                     {
                         DataRow row = table.NewRow();
-                        foreach (string strField in strArray)
+                        foreach (string strField in idFields)
                         {
                             row[strField] = recordSet.GetValue(strField);
                         }
@@ -182,10 +182,10 @@ namespace CalvaZa.Search
                 }
                 this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception.Message;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }
 
@@ -209,10 +209,10 @@ namespace CalvaZa.Search
                 }
                 this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception.Message;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }
 
@@ -232,10 +232,10 @@ namespace CalvaZa.Search
                 }
                 this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception.Message;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }
 
@@ -245,66 +245,66 @@ namespace CalvaZa.Search
             {
                 this.l_ErrorInfo = "";
                 this.l_ResultTable = null;
-                IdtsMsSql sqlservert = new IdtsMsSql(this.l_Project);
-                if (sqlservert.ValidConnection() == "")
+                IdtsMsSql sqlServer = new IdtsMsSql(this.l_Project);
+                if (sqlServer.ValidConnection() == "")
                 {
-                    string cmdText;
+                    string sql;
                     if (this.l_LastCondition == "")
                     {
-                        cmdText = "SELECT rows FROM sysindexes WHERE id=object_id(" + StrHelper.sfGetSqlString(this.l_Project.Source_RecordSet) + ") AND indid IN (0,1)";
+                        sql = "SELECT rows FROM sysindexes WHERE id=object_id(" + StrHelper.sfGetSqlString(this.l_Project.Source_RecordSet) + ") AND indid IN (0,1)";
                     }
                     else
                     {
-                        cmdText = "SELECT COUNT(*) FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition;
+                        sql = "SELECT COUNT(*) FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition;
                     }
-                    SqlDataReader reader = SqlHelper.ExecuteReader(sqlservert.Source_ConnectionString, CommandType.Text, cmdText);
+                    SqlDataReader reader = SqlHelper.ExecuteReader(sqlServer.Source_ConnectionString, CommandType.Text, sql);
                     reader.Read();
                     this.l_RecCount = (int) reader[0];
                     reader.Close();
-                    int num2 = (this.PageIndex - 1) * this.PageSize;
-                    int num = (this.PageIndex * this.PageSize) - 1;
+                    int firstRow = (this.PageIndex - 1) * this.PageSize;
+                    int lastRow = (this.PageIndex * this.PageSize) - 1;
                     if (this.l_LastCondition == "")
                     {
                         if (this.l_Project.SearchInBestMode)
                         {
-                            cmdText = string.Concat(new object[] { 
-                                "SELECT TOP ", this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " WHERE ", this.l_IdentifierField, ">=(", num2, 
+                            sql = string.Concat(new object[] { 
+                                "SELECT TOP ", this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " WHERE ", this.l_IdentifierField, ">=(", firstRow, 
                                 "+(SELECT MIN(", this.l_IdentifierField, ") FROM ", this.l_Project.Source_RecordSet, " )) ORDER BY ", this.l_IdentifierField
                              });
                         }
                         else
                         {
-                          cmdText = string.Concat(new object[] { "SELECT TOP ", this.PageIndex * this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " ORDER BY ", this.l_IdentifierField });
+                          sql = string.Concat(new object[] { "SELECT TOP ", this.PageIndex * this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " ORDER BY ", this.l_IdentifierField });
                         }
                     }
                     else
                     {
-                        cmdText = "SELECT TOP " + (this.PageIndex * this.PageSize) + " " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition + "  ORDER BY " + this.l_IdentifierField;
+                        sql = "SELECT TOP " + (this.PageIndex * this.PageSize) + " " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition + "  ORDER BY " + this.l_IdentifierField;
                     }
-                    DataSet set = SqlHelper.ExecuteDataset(sqlservert.Source_ConnectionString, CommandType.Text, cmdText);
+                    DataSet set = SqlHelper.ExecuteDataset(sqlServer.Source_ConnectionString, CommandType.Text, sql);
                     DataTable table = set.Tables[0];
-                    this.ExecFillResultTable(table, num2, num, this.l_Project.SearchInBestMode && (this.l_LastCondition == ""));
+                    this.ExecFillResultTable(table, firstRow, lastRow, this.l_Project.SearchInBestMode && (this.l_LastCondition == ""));
                     return;
                 }
                 this.l_ErrorInfo = "连接数据源失败，无法执行查询！";
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception.Message;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }
 
-        private void ExecFillResultTable(DataTable table, int num2, int num, bool blnWholeTable)
+        private void ExecFillResultTable(DataTable table, int firstRow, int lastRow, bool blnWholeTable)
         {
-            if (num2 >= table.Rows.Count)
+            if (firstRow >= table.Rows.Count)
             {
-                num2 = 0;
-                num = (num2 + this.PageSize) - 1;
+                firstRow = 0;
+                lastRow = (firstRow + this.PageSize) - 1;
             }
-            if (num >= table.Rows.Count)
+            if (lastRow >= table.Rows.Count)
             {
-                num = table.Rows.Count - 1;
+                lastRow = table.Rows.Count - 1;
             }
             this.l_ResultTable = new DataTable();
             for (int i = 0; i <= (table.Columns.Count - 1); i++)
@@ -319,67 +319,67 @@ namespace CalvaZa.Search
             {
                 foreach (DataRow row in table.Rows)
                 {
-                    DataRow row2 = this.l_ResultTable.NewRow();
+                    DataRow newRow = this.l_ResultTable.NewRow();
                     for (int k = 0; k <= (table.Columns.Count - 1); k++)
                     {
-                        row2[k] = row[k];
+                        newRow[k] = row[k];
                     }
-                    this.l_ResultTable.Rows.Add(row2);
+                    this.l_ResultTable.Rows.Add(newRow);
                 }
             }
             else
             {
-                for (int j = num2; j <= num; j++)
+                for (int j = firstRow; j <= lastRow; j++)
                 {
-                    DataRow row3 = this.l_ResultTable.NewRow();
+                    DataRow newRow = this.l_ResultTable.NewRow();
                     for (int k = 0; k <= (table.Columns.Count - 1); k++)
                     {
-                        row3[k] = table.Rows[j][k];
+                        newRow[k] = table.Rows[j][k];
                     }
-                    this.l_ResultTable.Rows.Add(row3);
+                    this.l_ResultTable.Rows.Add(newRow);
                 }
             }
             table = null;
-            DataColumn column2 = new DataColumn("ProjectID", System.Type.GetType("System.Int32"));
-            this.l_ResultTable.Columns.Add(column2);
-            column2 = new DataColumn("IdentifierField", System.Type.GetType("System.String"));
-            this.l_ResultTable.Columns.Add(column2);
-            column2 = new DataColumn("IdentifierValue", System.Type.GetType("System.String"));
-            this.l_ResultTable.Columns.Add(column2);
-            column2 = new DataColumn("ChiefTitle_Col", System.Type.GetType("System.String"));
-            this.l_ResultTable.Columns.Add(column2);
-            column2 = new DataColumn("DetailInfo_Col", System.Type.GetType("System.String"));
-            this.l_ResultTable.Columns.Add(column2);
-            column2 = new DataColumn("FulltextLink_Col", System.Type.GetType("System.String"));
-            this.l_ResultTable.Columns.Add(column2);
+            DataColumn extraColumn = new DataColumn("ProjectID", System.Type.GetType("System.Int32"));
+            this.l_ResultTable.Columns.Add(extraColumn);
+            extraColumn = new DataColumn("IdentifierField", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(extraColumn);
+            extraColumn = new DataColumn("IdentifierValue", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(extraColumn);
+            extraColumn = new DataColumn("ChiefTitle_Col", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(extraColumn);
+            extraColumn = new DataColumn("DetailInfo_Col", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(extraColumn);
+            extraColumn = new DataColumn("FulltextLink_Col", System.Type.GetType("System.String"));
+            this.l_ResultTable.Columns.Add(extraColumn);
             if (this.l_ResultTable.Rows.Count <= 0)
             {
                 this.l_ErrorInfo = "无符合匹配条件的记录";
             }
             else
             {
-                string[] strArray = this.l_IdentifierField.Split(new string[] { " || " }, StringSplitOptions.None);
+                string[] idFields = this.l_IdentifierField.Split(new string[] { " || " }, StringSplitOptions.None);
                 for (int j = 0; j <= (this.l_ResultTable.Rows.Count - 1); j++)
                 {
-                    DataRow row4 = this.l_ResultTable.Rows[j];
-                    row4["ProjectID"] = this.l_Project.ID;
-                    row4["IdentifierField"] = this.l_IdentifierField;
-                    for (int k = 0; k <= (strArray.Length - 1); k++)
+                    DataRow resultRow = this.l_ResultTable.Rows[j];
+                    resultRow["ProjectID"] = this.l_Project.ID;
+                    resultRow["IdentifierField"] = this.l_IdentifierField;
+                    for (int k = 0; k <= (idFields.Length - 1); k++)
                     {
-                        if (strArray[k] == this.l_ChiefField)
+                        if (idFields[k] == this.l_ChiefField)
                         {
-                            row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4[strArray[k]] : (row4["IdentifierValue"] + " || " + row4[strArray[k]]);
+                            resultRow["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(resultRow["IdentifierValue"]) ? resultRow[idFields[k]] : (resultRow["IdentifierValue"] + " || " + resultRow[idFields[k]]);
                         }
                         else
                         {
-                            row4["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(row4["IdentifierValue"]) ? row4[strArray[k]] : (row4["IdentifierValue"] + " || " + row4[strArray[k]]);
+                            resultRow["IdentifierValue"] = Microsoft.VisualBasic.Information.IsDBNull(resultRow["IdentifierValue"]) ? resultRow[idFields[k]] : (resultRow["IdentifierValue"] + " || " + resultRow[idFields[k]]);
                         }
                     }
-                    RecordProcessor processor = new RecordProcessor(this.l_Project.ID, this.l_Project.Source_DataType, this.l_Project.Source_IdField, row4["IdentifierValue"].ToString());
+                    RecordProcessor processor = new RecordProcessor(this.l_Project.ID, this.l_Project.Source_DataType, this.l_Project.Source_IdField, resultRow["IdentifierValue"].ToString());
                     processor.ExecFetchDetailInfo(false);
-                    row4["ChiefTitle_Col"] = processor.ChiefTitle;
-                    row4["DetailInfo_Col"] = processor.DetailInfo;
-                    row4["FulltextLink_Col"] = processor.FulltextLink;
+                    resultRow["ChiefTitle_Col"] = processor.ChiefTitle;
+                    resultRow["DetailInfo_Col"] = processor.DetailInfo;
+                    resultRow["FulltextLink_Col"] = processor.FulltextLink;
                 }
             }
         }

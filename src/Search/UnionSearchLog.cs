@@ -35,33 +35,33 @@ namespace CalvaZa.Search
 		//Constructor
 		public UnionSearchLog(int pID)
 		{
-			string strCmd = "SELECT * FROM UnionSearch_Log WHERE ID=" + pID;
+			string sql = "SELECT * FROM UnionSearch_Log WHERE ID=" + pID;
 
-			SqlDataReader objDataReader = null;
+			SqlDataReader reader = null;
 			try
 			{
-				objDataReader = SqlHelper.ExecuteReader(CalvaZa.Globals.SiteInfo.dbConnection, System.Data.CommandType.Text, strCmd);
+				reader = SqlHelper.ExecuteReader(CalvaZa.Globals.SiteInfo.dbConnection, System.Data.CommandType.Text, sql);
 				
 				// ID is matched by a single SELECT, so at most the first row is read; a missing ID
 				// falls to the else branch and gives an object with ID 0.
-				if (objDataReader.Read() == true)
+				if (reader.Read() == true)
 				{
-					l_ID = (long)objDataReader["ID"];
+					l_ID = (long)reader["ID"];
 
-					l_UserID = (int)objDataReader["UserID"];
+					l_UserID = (int)reader["UserID"];
 					//Get the Client IP and put it into the variable
-					l_ClientIp = (string)objDataReader["ClientIp"];
-					l_ClientIp_B = (string)objDataReader["ClientIp_B"];
-					l_ClientIp_C = (string)objDataReader["ClientIp_C"];
-				    l_ProjectID = (int)objDataReader["ProjectID"];      
-					l_IdentifierField = (string)objDataReader["IdentifierField"];
-					l_IdentifierValue = (string)objDataReader["IdentifierValue"];
-					l_Retrieve = (bool)objDataReader["Retrieve"];
-					l_ViewRecord = (bool)objDataReader["ViewRecord"];
-					l_Download = (bool)objDataReader["Download"];
-					l_RecordTitle = (string)objDataReader["RecordTitle"];
-					l_QueryWord = (string)objDataReader["QueryWord"];	
-					l_ExecuteTime = (DateTime)objDataReader["ExecuteTime"];
+					l_ClientIp = (string)reader["ClientIp"];
+					l_ClientIp_B = (string)reader["ClientIp_B"];
+					l_ClientIp_C = (string)reader["ClientIp_C"];
+				    l_ProjectID = (int)reader["ProjectID"];      
+					l_IdentifierField = (string)reader["IdentifierField"];
+					l_IdentifierValue = (string)reader["IdentifierValue"];
+					l_Retrieve = (bool)reader["Retrieve"];
+					l_ViewRecord = (bool)reader["ViewRecord"];
+					l_Download = (bool)reader["Download"];
+					l_RecordTitle = (string)reader["RecordTitle"];
+					l_QueryWord = (string)reader["QueryWord"];	
+					l_ExecuteTime = (DateTime)reader["ExecuteTime"];
 					
 				}
 				else
@@ -94,7 +94,7 @@ namespace CalvaZa.Search
 			}
 			finally
 			{
-				if (objDataReader != null) objDataReader.Close ();
+				if (reader != null) reader.Close ();
 			}
 			
 			
@@ -106,16 +106,16 @@ namespace CalvaZa.Search
 		//Write function
 		public bool Write()
 		{
-			SqlConnection objConn = null;
+			SqlConnection connection = null;
 			try
 			{
 				//Open Connection
-				objConn = new SqlConnection (CalvaZa.Globals.SiteInfo.dbConnection);
+				connection = new SqlConnection (CalvaZa.Globals.SiteInfo.dbConnection);
 				
-				objConn.Open();
+				connection.Open();
 				//Get the table schema
-				string strCmd = "SELECT * FROM UnionSearch_Log WHERE 1<>1";
-				SqlCommand objCmd = new SqlCommand(strCmd, objConn);
+				string sql = "SELECT * FROM UnionSearch_Log WHERE 1<>1";
+				SqlCommand objCmd = new SqlCommand(sql, connection);
 				SqlDataAdapter objDataAdapter = new SqlDataAdapter (objCmd);
 				SqlCommandBuilder objBuilder = new SqlCommandBuilder (objDataAdapter);
 				
@@ -156,7 +156,7 @@ namespace CalvaZa.Search
 					objDataRow = objDataTable.NewRow();
 					// An empty list adds no rows, so Update inserts nothing, yet the advanced
 					// authentication log below is still written and true is returned.
-					foreach (string QueryWord in l_QueryWordList)
+					foreach (string queryWord in l_QueryWordList)
 					{
 						objDataRow = objDataTable.NewRow();
 						objDataRow["UserID"] = l_UserID;
@@ -172,7 +172,7 @@ namespace CalvaZa.Search
 						objDataRow["ViewRecord"] = l_ViewRecord;
 						objDataRow["Download"] = l_Download;
 						objDataRow["RecordTitle"] = l_RecordTitle.Length > 200 ? l_RecordTitle.Substring(0,200) : l_RecordTitle;   
-						objDataRow["QueryWord"] = QueryWord.Length > 50 ? QueryWord.Substring(0,50) : QueryWord;   
+						objDataRow["QueryWord"] = queryWord.Length > 50 ? queryWord.Substring(0,50) : queryWord;   
 						objDataRow["ExecuteTime"] = l_ExecuteTime;   
 				
 						objDataTable.Rows.Add (objDataRow); 
@@ -217,7 +217,7 @@ namespace CalvaZa.Search
 			}
 			finally
 			{
-				if (objConn != null) objConn.Close();
+				if (connection != null) connection.Close();
 			}
 		}
 
