@@ -91,7 +91,7 @@ namespace CalvaZa.Search
                     }
                     if (this.SecondSearch && (condition != ""))
                     {
-                        if ((this.Relation.Trim().ToUpper() == "AND NOT") && (this.l_Project.Source_DataType == 3))
+                        if ((this.Relation.Trim().ToUpper() == "AND NOT") && (this.l_Project.Source_DataType == (int)DataBaseType.Kbase))
                         {
                             this.l_Relation = " NOT ";
                         }
@@ -105,31 +105,31 @@ namespace CalvaZa.Search
                 }
                 switch (this.l_Project.Source_DataType)
                 {
-                    case 0:
+                    case (int)DataBaseType.MsSqlServer:
                         this.QueryForSQL();
                         break;
 
-                    case 4:
+                    case (int)DataBaseType.NotesDb:
                         this.QueryForNotes();
                         break;
 
-                    case 3:
+                    case (int)DataBaseType.Kbase:
                         this.QueryForMDLS();
                         break;
 
-                    case 1:
+                    case (int)DataBaseType.Odbc:
                         this.QueryForODBC();
                         break;
 
-                    case 2:
+                    case (int)DataBaseType.OracleDb:
                         this.QueryForOracle();
                         break;
 
-                    case 7:
+                    case (int)DataBaseType.CgrsDb:
                         this.QueryForCGRS();
                         break;
 
-                    case 5:
+                    case (int)DataBaseType.TrsWcm:
                         this.QueryForTRS();
                         break;
                 }
