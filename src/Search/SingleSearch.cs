@@ -10,7 +10,6 @@ namespace CalvaZa.Search
     using System.Data.Odbc;
     using System.Data.OracleClient;
     using System.Data.SqlClient;
-    using System.Runtime.CompilerServices;
 
     public class SingleSearch
     {
@@ -267,22 +266,19 @@ namespace CalvaZa.Search
                     {
                         if (this.l_Project.SearchInBestMode)
                         {
-                            sql = string.Concat(new object[] { 
-                                "SELECT TOP ", this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " WHERE ", this.l_IdentifierField, ">=(", firstRow, 
-                                "+(SELECT MIN(", this.l_IdentifierField, ") FROM ", this.l_Project.Source_RecordSet, " )) ORDER BY ", this.l_IdentifierField
-                             });
+                            sql = "SELECT TOP " + this.PageSize + " " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_IdentifierField + ">=(" + firstRow +
+                                "+(SELECT MIN(" + this.l_IdentifierField + ") FROM " + this.l_Project.Source_RecordSet + " )) ORDER BY " + this.l_IdentifierField;
                         }
                         else
                         {
-                          sql = string.Concat(new object[] { "SELECT TOP ", this.PageIndex * this.PageSize, " ", this.l_IdentifierField, " FROM ", this.l_Project.Source_RecordSet, " ORDER BY ", this.l_IdentifierField });
+                          sql = "SELECT TOP " + (this.PageIndex * this.PageSize) + " " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + " ORDER BY " + this.l_IdentifierField;
                         }
                     }
                     else
                     {
                         sql = "SELECT TOP " + (this.PageIndex * this.PageSize) + " " + this.l_IdentifierField + " FROM " + this.l_Project.Source_RecordSet + " WHERE " + this.l_LastCondition + "  ORDER BY " + this.l_IdentifierField;
                     }
-                    DataSet set = SqlHelper.ExecuteDataset(sqlServer.Source_ConnectionString, CommandType.Text, sql);
-                    DataTable table = set.Tables[0];
+                    DataTable table = SqlHelper.ExecuteDataset(sqlServer.Source_ConnectionString, CommandType.Text, sql).Tables[0];
                     this.ExecFillResultTable(table, firstRow, lastRow, this.l_Project.SearchInBestMode && (this.l_LastCondition == ""));
                     return;
                 }
