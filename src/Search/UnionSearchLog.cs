@@ -223,8 +223,6 @@ namespace CalvaZa.Search
 
 		#region get & set
 		//Use to get and Set the member value	
-		//Use to get and Set the member value	
-		//Use to get and Set the member value	
 	   /// <summary>
 	   ///ID_Model
 	   ///</summary>
