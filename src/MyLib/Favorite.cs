@@ -19,13 +19,13 @@ namespace CalvaZa.MyLib
 
         public bool Delete()
         {
-            bool flag = true;
+            bool result = true;
             SqlDataReader reader = null;
             SqlConnection connection = null;
             try
             {
-                string str = "SELECT * FROM MyLib_Favorite WHERE ID=" + this.l_ID;
-                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                string sql = "SELECT * FROM MyLib_Favorite WHERE ID=" + this.l_ID;
+                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
                 if (reader.Read())
                 {
                     connection = new SqlConnection(Globals.SiteInfo.dbConnection);
@@ -36,37 +36,37 @@ namespace CalvaZa.MyLib
                     command.Transaction = transaction;
                     try
                     {
-                        str = "DELETE FROM [MyLib_Favorite] WHERE ID=" + this.l_ID;
-                        command.CommandText = str;
+                        sql = "DELETE FROM [MyLib_Favorite] WHERE ID=" + this.l_ID;
+                        command.CommandText = sql;
                         command.ExecuteNonQuery();
-                        str = "DELETE FROM [MyLib_FavoriteLiteral] WHERE FavoriteID=" + this.l_ID;
-                        command.CommandText = str;
+                        sql = "DELETE FROM [MyLib_FavoriteLiteral] WHERE FavoriteID=" + this.l_ID;
+                        command.CommandText = sql;
                         command.ExecuteNonQuery();
-                        command.CommandText = str;
+                        command.CommandText = sql;
                         command.ExecuteNonQuery();
                         transaction.Commit();
                     }
-                    catch (Exception exception2)
+                    catch (Exception ex)
                     {
                         transaction.Rollback();
-                        this.l_ErrorInfo = exception2.Message;
-                        ErrorProcessor.sfWriteErrorLog(exception2, "");
-                        flag = false;
+                        this.l_ErrorInfo = ex.Message;
+                        ErrorProcessor.sfWriteErrorLog(ex, "");
+                        result = false;
                     }
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception1.Message;
-                ErrorProcessor.sfWriteErrorLog(exception1, "");
-                flag = false;
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                result = false;
             }
             finally
             {
                 if (connection != null) connection.Close();
                 if (reader != null) reader.Close();
             }
-            return flag;
+            return result;
         }
 
         public Favorite()
@@ -86,8 +86,8 @@ namespace CalvaZa.MyLib
             SqlDataReader reader = null;
             try
             {
-                string str = "SELECT * FROM MyLib_Favorite WHERE ID=" + ID;
-                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                string sql = "SELECT * FROM MyLib_Favorite WHERE ID=" + ID;
+                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
                 if (reader.Read())
                 {
                     this.l_ID = ID;
@@ -96,17 +96,17 @@ namespace CalvaZa.MyLib
                     this.l_UserID = (int) reader["UserID"];
                     this.l_Open = (bool) reader["Open"];
                     this.l_ParentID = (int) reader["ParentID"];
-                    str = "SELECT * FROM MyLib_Favorite WHERE ParentID=" + ID;
-                    SqlDataReader reader2 = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
-                    this.l_HasChild = reader2.Read();
-                    reader2.Close();
+                    sql = "SELECT * FROM MyLib_Favorite WHERE ParentID=" + ID;
+                    SqlDataReader childReader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
+                    this.l_HasChild = childReader.Read();
+                    childReader.Close();
                     this.l_ErrorInfo = "";
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception1.Message;
-                ErrorProcessor.sfWriteErrorLog(exception1, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
@@ -116,21 +116,21 @@ namespace CalvaZa.MyLib
 
         public bool Update()
         {
-            bool flag = false;
+            bool result = false;
             try
             {
-                string str;
+                string sql;
                 SqlDataReader reader;
                 if (this.l_ID == 0)
                 {
-                    str = "INSERT INTO MyLib_Favorite(Title) VALUES(" + StrHelper.sfGetSqlString(this.l_Title) + ");SELECT CAST(@@IDENTITY AS int) AS ID";
-                    reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                    sql = "INSERT INTO MyLib_Favorite(Title) VALUES(" + StrHelper.sfGetSqlString(this.l_Title) + ");SELECT CAST(@@IDENTITY AS int) AS ID";
+                    reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
                     reader.Read();
                     this.l_ID = (int) reader[0];
                     reader.Close();
                 }
-                str = "SELECT * FROM MyLib_Favorite WHERE ID=" + this.l_ID;
-                SqlDataAdapter adapter = new SqlDataAdapter(str, Globals.SiteInfo.dbConnection);
+                sql = "SELECT * FROM MyLib_Favorite WHERE ID=" + this.l_ID;
+                SqlDataAdapter adapter = new SqlDataAdapter(sql, Globals.SiteInfo.dbConnection);
                 SqlCommandBuilder builder = new SqlCommandBuilder(adapter) {
                     QuotePrefix = "[",
                     QuoteSuffix = "]"
@@ -143,14 +143,14 @@ namespace CalvaZa.MyLib
                 dataTable.Rows[0]["UserID"] = this.l_UserID;
                 dataTable.Rows[0]["ParentID"] = this.l_ParentID;
                 adapter.Update(dataTable);
-                flag = true;
+                result = true;
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception1.Message;
-                ErrorProcessor.sfWriteErrorLog(exception1, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return flag;
+            return result;
         }
 
         public string ErrorInfo =>

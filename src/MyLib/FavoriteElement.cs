@@ -25,7 +25,7 @@ namespace CalvaZa.MyLib
         private int l_UserID;
         private int l_ElementType;
         private int l_ElementID;
-        private string l_ElementTItle;
+        private string l_ElementTitle;
         /// <summary>
         /// Set only on failure and never cleared, so a value here can be left over from an earlier
         /// failed call on the same object.
@@ -45,11 +45,11 @@ namespace CalvaZa.MyLib
         {
             get
             {
-                return l_ElementTItle;
+                return l_ElementTitle;
             }
             set
             {
-                l_ElementTItle = value;
+                l_ElementTitle = value;
             }
         }
 
@@ -107,7 +107,7 @@ namespace CalvaZa.MyLib
             l_UserID = 0;
             l_ElementType = 0;
             l_ElementID = 0;
-            l_ElementTItle = "";
+            l_ElementTitle = "";
         }
 
         /// <summary>
@@ -117,22 +117,22 @@ namespace CalvaZa.MyLib
         /// </summary>
         public FavoriteElement(int pID)
         {
-            SqlDataReader objDataReader = null;
+            SqlDataReader reader = null;
             try
             {
-                string strSql = "SELECT * FROM MyLib_FavoriteElement WHERE ID=" + pID;
-                objDataReader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, strSql);
+                string sql = "SELECT * FROM MyLib_FavoriteElement WHERE ID=" + pID;
+                reader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, sql);
 
-                if (objDataReader.Read())
+                if (reader.Read())
                 {
                     //数据填充
                     l_ID = pID;
                     // The casts need non-null column values; a DBNull throws and lands in the
                     // catch block below.
-                    l_UserID = (int)objDataReader["UserID"];
-                    l_ElementType = (int)objDataReader["ElementType"];
-                    l_ElementID = (int)objDataReader["ElementID"];
-                    l_ElementTItle = (string)objDataReader["ElementTitle"];
+                    l_UserID = (int)reader["UserID"];
+                    l_ElementType = (int)reader["ElementType"];
+                    l_ElementID = (int)reader["ElementID"];
+                    l_ElementTitle = (string)reader["ElementTitle"];
                 }
                 else
                 {
@@ -140,18 +140,18 @@ namespace CalvaZa.MyLib
                     l_UserID = 0;
                     l_ElementType = 0;
                     l_ElementID = 0;
-                    l_ElementTItle = "";
+                    l_ElementTitle = "";
                     l_ErrorInfo = "读取元素收藏详细信息失败！";
                 }
             }
-            catch (System.Exception e)
+            catch (System.Exception ex)
             {
-                l_ErrorInfo = e.Message;
-                ErrorProcessor.sfWriteErrorLog(e, "");
+                l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
-                if (objDataReader != null) objDataReader.Close();
+                if (reader != null) reader.Close();
             }
         }
 
@@ -161,23 +161,23 @@ namespace CalvaZa.MyLib
         /// </summary>
         public FavoriteElement(int pUserID, int pElementType, int pElementID)
         {
-            SqlDataReader objDataReader = null;
+            SqlDataReader reader = null;
             try
             {
-                string strSql;
+                string sql;
 
-                strSql = "SELECT * FROM MyLib_FavoriteElement WHERE UserID=" + pUserID + " AND ElementType=" + pElementType + " AND ElementID=" + pElementID;
+                sql = "SELECT * FROM MyLib_FavoriteElement WHERE UserID=" + pUserID + " AND ElementType=" + pElementType + " AND ElementID=" + pElementID;
 
-                objDataReader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, strSql);
+                reader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, sql);
 
-                if (objDataReader.Read())
+                if (reader.Read())
                 {
                     //数据填充
-                    l_ID = (int)objDataReader["ID"];
-                    l_UserID = (int)objDataReader["UserID"];
-                    l_ElementType = (int)objDataReader["ElementType"];
-                    l_ElementID = (int)objDataReader["ElementID"];
-                    l_ElementTItle = (string)objDataReader["ElementTitle"];
+                    l_ID = (int)reader["ID"];
+                    l_UserID = (int)reader["UserID"];
+                    l_ElementType = (int)reader["ElementType"];
+                    l_ElementID = (int)reader["ElementID"];
+                    l_ElementTitle = (string)reader["ElementTitle"];
                 }
                 else
                 {
@@ -185,18 +185,18 @@ namespace CalvaZa.MyLib
                     l_UserID = 0;
                     l_ElementType = 0;
                     l_ElementID = 0;
-                    l_ElementTItle = "";
+                    l_ElementTitle = "";
                     l_ErrorInfo = "读取元素收藏详细信息失败！";
                 }
             }
-            catch (System.Exception e)
+            catch (System.Exception ex)
             {
-                l_ErrorInfo = e.Message;
-                ErrorProcessor.sfWriteErrorLog(e, "");
+                l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
-                if (objDataReader != null) objDataReader.Close();
+                if (reader != null) reader.Close();
             }
         }
 
@@ -206,29 +206,29 @@ namespace CalvaZa.MyLib
         public object Update()
         {
             // Boxed bool: true once the row is written, false if any step threw.
-            object blnResult = false;
+            object result = false;
             try
             {
-                string strSql;
+                string sql;
                 // A new object first gets a row holding only UserID, so that the adapter below
                 // always has a row to fill and edit.
                 if (l_ID == 0)
                 {
                     //添加
-                    strSql = "INSERT INTO MyLib_FavoriteElement(UserID) VALUES(" + l_UserID + "); SELECT CAST(@@IDENTITY AS int)";
-                    SqlDataReader objDataReader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, strSql);
+                    sql = "INSERT INTO MyLib_FavoriteElement(UserID) VALUES(" + l_UserID + "); SELECT CAST(@@IDENTITY AS int)";
+                    SqlDataReader reader = SqlHelper.ExecuteReader(SiteInfo.dbConnection, CommandType.Text, sql);
                     // The batch's SELECT returns the new identity as the single column of the
                     // first result row.
-                    objDataReader.Read();
-                    l_ID = (int)objDataReader[0];
-                    objDataReader.Close();
+                    reader.Read();
+                    l_ID = (int)reader[0];
+                    reader.Close();
                 }
 
                 //更新
-                strSql = "SELECT * FROM MyLib_FavoriteElement WHERE ID=" + l_ID;
+                sql = "SELECT * FROM MyLib_FavoriteElement WHERE ID=" + l_ID;
                 // The row is loaded back and written through the adapter for both new and existing
                 // objects, so one code path sets the remaining columns.
-                SqlDataAdapter objAdapter = new SqlDataAdapter(strSql, SiteInfo.dbConnection);
+                SqlDataAdapter objAdapter = new SqlDataAdapter(sql, SiteInfo.dbConnection);
                 SqlCommandBuilder objCommandBuilder = new SqlCommandBuilder(objAdapter);
                 // The brackets make the generated UPDATE quote column names, so names that clash
                 // with reserved words still work.
@@ -243,20 +243,20 @@ namespace CalvaZa.MyLib
                 objDataTable.Rows[0]["UserID"] = l_UserID;
                 objDataTable.Rows[0]["ElementID"] = l_ElementID;
                 objDataTable.Rows[0]["ElementType"] = l_ElementType;
-                objDataTable.Rows[0]["ElementTItle"] = l_ElementTItle;
+                objDataTable.Rows[0]["ElementTItle"] = l_ElementTitle;
                 // The command builder creates the UPDATE from the SELECT above, so that statement
                 // must return the table's key column.
                 objAdapter.Update(objDataTable);
 
-                blnResult = true;
+                result = true;
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                l_ErrorInfo = e.Message;
-                ErrorProcessor.sfWriteErrorLog(e, "");
+                l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return blnResult;
+            return result;
         }
 
         //*******************************************************
@@ -266,19 +266,19 @@ namespace CalvaZa.MyLib
         {
             // Returns true whenever the statement runs, even if no row matched l_ID. The object's
             // fields are not reset afterwards.
-            object blnResult = false;
+            object result = false;
             try
             {
-                string strSql = "DELETE FROM MyLib_FavoriteElement WHERE ID=" + l_ID;
-                SqlHelper.ExecuteNonQuery(SiteInfo.dbConnection, CommandType.Text, strSql);
-                blnResult = true;
+                string sql = "DELETE FROM MyLib_FavoriteElement WHERE ID=" + l_ID;
+                SqlHelper.ExecuteNonQuery(SiteInfo.dbConnection, CommandType.Text, sql);
+                result = true;
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                l_ErrorInfo = e.Message;
-                ErrorProcessor.sfWriteErrorLog(e, "");
+                l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return blnResult;
+            return result;
         }
     }
 }

@@ -22,20 +22,20 @@ namespace CalvaZa.MyLib
 
         public bool Delete()
         {
-            bool flag;
+            bool result;
             try
             {
-                string safeSql = "DELETE FROM MyLib_FavoriteLiteral WHERE ID=" + this.l_ID;
-                SqlHelper.ExecuteNonQuery(Globals.SiteInfo.dbConnection, CommandType.Text, safeSql);
-                flag = true;
+                string sql = "DELETE FROM MyLib_FavoriteLiteral WHERE ID=" + this.l_ID;
+                SqlHelper.ExecuteNonQuery(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
+                result = true;
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception.Message;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
-                flag = false;
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                result = false;
             }
-            return flag;
+            return result;
         }
 
         public FavoriteLiteral()
@@ -69,8 +69,8 @@ namespace CalvaZa.MyLib
                 this.l_FulltextLink = "";
                 if (pID > 0)
                 {
-                    string str = "SELECT * FROM MyLib_FavoriteLiteral WHERE ID=" + pID;
-                    reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                    string sql = "SELECT * FROM MyLib_FavoriteLiteral WHERE ID=" + pID;
+                    reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
                     if (reader.Read())
                     {
                         this.l_ID = pID;
@@ -90,10 +90,10 @@ namespace CalvaZa.MyLib
                     }
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception1.Message;
-                ErrorProcessor.sfWriteErrorLog(exception1, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
@@ -106,8 +106,8 @@ namespace CalvaZa.MyLib
             SqlDataReader reader = null;
             try
             {
-                string str = string.Concat(new object[] { "SELECT * FROM MyLib_FavoriteLiteral WHERE ProjectID=", pProjectID, " AND IdentifierValue=", StrHelper.sfGetSqlString(pIdentifierValue), " AND UserID=", pUserID });
-                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                string sql = string.Concat(new object[] { "SELECT * FROM MyLib_FavoriteLiteral WHERE ProjectID=", pProjectID, " AND IdentifierValue=", StrHelper.sfGetSqlString(pIdentifierValue), " AND UserID=", pUserID });
+                reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
                 if (reader.Read())
                 {
                     this.l_ID = (int) reader["ID"];
@@ -135,10 +135,10 @@ namespace CalvaZa.MyLib
                     this.l_FulltextLink = "";
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception1.Message;
-                ErrorProcessor.sfWriteErrorLog(exception1, "");
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
@@ -148,21 +148,21 @@ namespace CalvaZa.MyLib
 
         public bool Update()
         {
-            bool flag;
+            bool result;
             try
             {
-                string str;
+                string sql;
                 SqlDataReader reader;
                 if (this.l_ID == 0)
                 {
-                    str = "INSERT INTO MyLib_FavoriteLiteral(UserID) VALUES(1); SELECT CAST(@@IDENTITY AS int)";
-                    reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, str);
+                    sql = "INSERT INTO MyLib_FavoriteLiteral(UserID) VALUES(1); SELECT CAST(@@IDENTITY AS int)";
+                    reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
                     reader.Read();
                     this.l_ID = (int) reader[0];
                     reader.Close();
                 }
-                str = "SELECT * FROM MyLib_FavoriteLiteral WHERE ID=" + this.l_ID;
-                SqlDataAdapter adapter = new SqlDataAdapter(str, Globals.SiteInfo.dbConnection);
+                sql = "SELECT * FROM MyLib_FavoriteLiteral WHERE ID=" + this.l_ID;
+                SqlDataAdapter adapter = new SqlDataAdapter(sql, Globals.SiteInfo.dbConnection);
                 SqlCommandBuilder builder = new SqlCommandBuilder(adapter) {
                     QuotePrefix = "[",
                     QuoteSuffix = "]"
@@ -179,15 +179,15 @@ namespace CalvaZa.MyLib
                 dataTable.Rows[0]["Content"] = this.l_Content;
                 dataTable.Rows[0]["FulltextLink"] = this.l_FulltextLink;
                 adapter.Update(dataTable);
-                flag = true;
+                result = true;
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                this.l_ErrorInfo = exception1.Message;
-                ErrorProcessor.sfWriteErrorLog(exception1, "");
-                flag = false;
+                this.l_ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
+                result = false;
             }
-            return flag;
+            return result;
         }
 
         public string Content
