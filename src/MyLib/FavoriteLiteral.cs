@@ -106,7 +106,7 @@ namespace CalvaZa.MyLib
             SqlDataReader reader = null;
             try
             {
-                string sql = string.Concat(new object[] { "SELECT * FROM MyLib_FavoriteLiteral WHERE ProjectID=", pProjectID, " AND IdentifierValue=", StrHelper.sfGetSqlString(pIdentifierValue), " AND UserID=", pUserID });
+                string sql = "SELECT * FROM MyLib_FavoriteLiteral WHERE ProjectID=" + pProjectID + " AND IdentifierValue=" + StrHelper.sfGetSqlString(pIdentifierValue) + " AND UserID=" + pUserID;
                 reader = SqlHelper.ExecuteReader(Globals.SiteInfo.dbConnection, CommandType.Text, sql);
                 if (reader.Read())
                 {
