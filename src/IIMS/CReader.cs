@@ -27,7 +27,7 @@ namespace CalvaZa.IIMS
         {
             // The checks run in order, so a bad barcode is reported before a missing action or
             // operator. A null Action or Operator throws on ToString and ends in the catch with 1.
-            int nRet = 1;
+            int result = 1;
 
             try
             {
@@ -47,27 +47,27 @@ namespace CalvaZa.IIMS
                     return 5;
                 }
 
-                string strSQL = "INSERT INTO Cir_Usr_Log (UserID, Action, ActionTime, Operator) ";
-                strSQL += " VALUES(";
-                strSQL += StrHelper.sfGetSqlString(item.UserID) + ",";
-                strSQL += StrHelper.sfGetSqlString(item.Action) + ",";
+                string sql = "INSERT INTO Cir_Usr_Log (UserID, Action, ActionTime, Operator) ";
+                sql += " VALUES(";
+                sql += StrHelper.sfGetSqlString(item.UserID) + ",";
+                sql += StrHelper.sfGetSqlString(item.Action) + ",";
                 // The time is stored as text from DateTime.ToString, so its format follows the
                 // current culture.
-                strSQL += StrHelper.sfGetSqlString(item.ActionTime.ToString()) + ",";
-                strSQL += StrHelper.sfGetSqlString(item.Operator);
-                strSQL += ")";
+                sql += StrHelper.sfGetSqlString(item.ActionTime.ToString()) + ",";
+                sql += StrHelper.sfGetSqlString(item.Operator);
+                sql += ")";
 
-                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, strSQL);
+                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, sql);
                 
-                nRet = 0;
+                result = 0;
             }
-            catch(Exception err)
+            catch(Exception ex)
             {
-                szErr = err.Message;
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                szErr = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return nRet;
+            return result;
         }
 
         /// <summary>
@@ -77,16 +77,16 @@ namespace CalvaZa.IIMS
         {
             // Returns 0 when any Cir_Usr row matches and 1 otherwise, errors included. szErr is
             // set only when the reader is not found.
-            int nRet = 1;
+            int result = 1;
 
             try
             {
-                string strSQL="SELECT * FROM Cir_Usr WHERE UserID=" + StrHelper.sfGetSqlString(uid);
+                string sql="SELECT * FROM Cir_Usr WHERE UserID=" + StrHelper.sfGetSqlString(uid);
                 SqlDataReader reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
-                                CommandType.Text, strSQL);
+                                CommandType.Text, sql);
                 if (reader.Read()) 
                 {
-                    nRet = 0; 
+                    result = 0; 
                 }
                 else 
                 {
@@ -94,11 +94,11 @@ namespace CalvaZa.IIMS
                 }
                 reader.Close();
             }
-            catch(Exception err)
+            catch(Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return nRet;
+            return result;
         }
 
 
@@ -108,27 +108,27 @@ namespace CalvaZa.IIMS
         public static int Delete(string uid, string Operator, ref string szErr)
         {
             
-	        int nRet = 1;
+	        int result = 1;
             // The connection is opened outside the try, so a failure to open goes to the caller
             // instead of returning 1.
-            SqlConnection conn = new SqlConnection(SiteInfo.iimsConnectString);
+            SqlConnection connection = new SqlConnection(SiteInfo.iimsConnectString);
 
-            conn.Open();
-            SqlCommand cmd = conn.CreateCommand();
-            SqlTransaction tran = conn.BeginTransaction();
+            connection.Open();
+            SqlCommand cmd = connection.CreateCommand();
+            SqlTransaction tran = connection.BeginTransaction();
 
-            cmd.Connection = conn;
+            cmd.Connection = connection;
             cmd.Transaction = tran;
 
             try
             {
                 // Both deletes share one transaction: both commit or both roll back.
-                string strSQL = "DELETE FROM Cir_Bespeak WHERE UserID=" + StrHelper.sfGetSqlString(uid);
-                cmd.CommandText = strSQL;
+                string sql = "DELETE FROM Cir_Bespeak WHERE UserID=" + StrHelper.sfGetSqlString(uid);
+                cmd.CommandText = sql;
                 cmd.ExecuteNonQuery();
             
-                strSQL = "DELETE FROM Cir_Usr WHERE UserID=" + StrHelper.sfGetSqlString(uid);
-                cmd.CommandText = strSQL;
+                sql = "DELETE FROM Cir_Usr WHERE UserID=" + StrHelper.sfGetSqlString(uid);
+                cmd.CommandText = sql;
                 cmd.ExecuteNonQuery();
 
                 tran.Commit();
@@ -136,27 +136,27 @@ namespace CalvaZa.IIMS
                 // The log is written after the commit, so a failed log entry does not undo the
                 // deletion. Log's return value is ignored, but it can still set szErr while Delete
                 // returns 0.
-                ReaderLogItem items;
-                items.UserID = uid;
-                items.Action = "注销";
-                items.ActionTime = DateTime.Now;
-                items.Operator = Operator;
-                Log(items, ref szErr);      //操作写入日志数据库
+                ReaderLogItem item;
+                item.UserID = uid;
+                item.Action = "注销";
+                item.ActionTime = DateTime.Now;
+                item.Operator = Operator;
+                Log(item, ref szErr);      //操作写入日志数据库
     
-                nRet = 0;
+                result = 0;
             }
-            catch(Exception err)
+            catch(Exception ex)
             {
                 tran.Rollback();
-                szErr = err.Message;
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                szErr = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
-                conn.Close();
+                connection.Close();
             }
                 
-            return nRet;
+            return result;
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace CalvaZa.IIMS
         /// <param name="szErr">错误信息</param>
         public static int Fine(string uid, double fmoney, string Operator, string reason, ref string szErr)
         {
-            int nRet = 1;
+            int result = 1;
             SqlDataReader reader = null;
 
             try 
@@ -178,52 +178,52 @@ namespace CalvaZa.IIMS
                 // message in szErr.
                 if(Verify(uid, ref szErr) == 0) //检查读者信息
                 {
-                    string strSQL = "UPDATE Cir_Usr SET Money = Money + " + fmoney + 
+                    string sql = "UPDATE Cir_Usr SET Money = Money + " + fmoney + 
                                     " WHERE UserID=" + StrHelper.sfGetSqlString(uid);
                     // The balance is changed and the fine log written before the check below. A
                     // later failure still returns 1 even though the money has already changed.
-                    SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, strSQL);
+                    SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, sql);
 
-                    FineLogItem items;
-                    items.UserID = uid;
-                    items.FTime = DateTime.Now;     //罚款时间为当前时间
-                    items.Reason = reason;
-                    items.FMoney = fmoney;
-                    items.Operator = Operator;
-                    FineLog.Log(items, ref szErr);  //罚款写入日志数据库
+                    FineLogItem item;
+                    item.UserID = uid;
+                    item.FTime = DateTime.Now;     //罚款时间为当前时间
+                    item.Reason = reason;
+                    item.FMoney = fmoney;
+                    item.Operator = Operator;
+                    FineLog.Log(item, ref szErr);  //罚款写入日志数据库
                 
                     //检查此次罚款后读者是否有欠款--有欠款,只能查阅
-                    strSQL = "SELECT * FROM Cir_Usr WHERE UserID=" + StrHelper.sfGetSqlString(uid);
+                    sql = "SELECT * FROM Cir_Usr WHERE UserID=" + StrHelper.sfGetSqlString(uid);
                     reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
-                        CommandType.Text, strSQL);
+                        CommandType.Text, sql);
 
                     // Money above 0 counts as debt. With a balance of 3 and a fine of 2, the new
                     // balance is 5 and the method returns 2. A balance of 0 or less returns 0.
                     if (reader.Read()) 
                     {
-                        double oldMoney = double.Parse(StrHelper.sfGetFieldValue(reader, "money"));
-                        if (oldMoney > 0) 
+                        double balance = double.Parse(StrHelper.sfGetFieldValue(reader, "money"));
+                        if (balance > 0) 
                         {
-                            szErr = "该读者有欠款：" + oldMoney + " 元";
-                            nRet = 2;
+                            szErr = "该读者有欠款：" + balance + " 元";
+                            result = 2;
                         }
                         else
                         {
-                            nRet = 0;
+                            result = 0;
                         }
                     }
                 }
             }
-            catch (Exception err) 
+            catch (Exception ex) 
             {
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
                 if (reader != null) reader.Close();
             }
 
-            return nRet;
+            return result;
         }
 
 
@@ -237,7 +237,7 @@ namespace CalvaZa.IIMS
         /// <param name="szErr">错误信息</param>
         public static int Payoff(string uid, double pmoney, string Operator, string reason, ref string szErr)
         {
-            int nReturn = 1;
+            int result = 1;
             SqlDataReader reader = null;
 
             try 
@@ -246,50 +246,50 @@ namespace CalvaZa.IIMS
                 {
                     // Same steps as Fine with the amount subtracted. A reader owing 5 who pays 3
                     // still owes 2, so the method returns 2.
-                    string strSQL = "UPDATE Cir_Usr SET Money = Money - " + pmoney + " Where UserID=" +
+                    string sql = "UPDATE Cir_Usr SET Money = Money - " + pmoney + " Where UserID=" +
                                     StrHelper.sfGetSqlString(uid);
-                    SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, strSQL);
+                    SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, sql);
                     
-                    FineLogItem items;
-                    items.UserID = uid;
-                    items.FTime = DateTime.Now;     //罚款时间为当前时间
-                    items.Reason = reason;
+                    FineLogItem item;
+                    item.UserID = uid;
+                    item.FTime = DateTime.Now;     //罚款时间为当前时间
+                    item.Reason = reason;
                     // Payments are logged as negative amounts, so fines and payments share one log
                     // with opposite signs.
-                    items.FMoney = -pmoney;
-                    items.Operator = Operator;
-                    FineLog.Log(items, ref szErr);  //交款写入日志数据库
+                    item.FMoney = -pmoney;
+                    item.Operator = Operator;
+                    FineLog.Log(item, ref szErr);  //交款写入日志数据库
                 
                     //检查此次交款后读者是否有欠款--有欠款,只能查阅
-                    strSQL = "SELECT * From Cir_Usr Where UserID=" + StrHelper.sfGetSqlString(uid);
+                    sql = "SELECT * From Cir_Usr Where UserID=" + StrHelper.sfGetSqlString(uid);
                     reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
-                        CommandType.Text, strSQL);
+                        CommandType.Text, sql);
 
                     if (reader.Read()) 
                     {
-                        double oldMoney = double.Parse(StrHelper.sfGetFieldValue(reader, "money"));
-                        if (oldMoney > 0) 
+                        double balance = double.Parse(StrHelper.sfGetFieldValue(reader, "money"));
+                        if (balance > 0) 
                         {
-                            szErr = "该读者有欠款：" + oldMoney + " 元";
-                            nReturn = 2;
+                            szErr = "该读者有欠款：" + balance + " 元";
+                            result = 2;
                         }
                         else
                         {
-                            nReturn = 0;
+                            result = 0;
                         }
                     }
                 }
             }
-            catch (Exception err) 
+            catch (Exception ex) 
             {
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
                 if (reader != null) reader.Close();
             }
 
-            return nReturn;
+            return result;
         }
 
         /// <summary>
@@ -301,27 +301,27 @@ namespace CalvaZa.IIMS
         {
             // Errors also return 0, so a failed query looks the same as a reader with no loans.
             // COUNT(BookSn) skips rows whose BookSn is null.
-            int nReturn = 0;
+            int result = 0;
 
             try
             {
-                string strSQL = "SELECT COUNT(BookSn) AS CurrentBooks FROM Cir_Loan WHERE ";
-                strSQL = strSQL + "UserID = " + StrHelper.sfGetSqlString(UserID);
+                string sql = "SELECT COUNT(BookSn) AS CurrentBooks FROM Cir_Loan WHERE ";
+                sql = sql + "UserID = " + StrHelper.sfGetSqlString(UserID);
                 SqlDataReader reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString, 
-                    CommandType.Text, strSQL);
+                    CommandType.Text, sql);
 
                 if (reader.Read())
                 {
-                    nReturn = (int)reader["CurrentBooks"];
+                    result = (int)reader["CurrentBooks"];
                 }
 
                 reader.Close();
             }
-            catch (Exception err)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
 			}
-            return nReturn;
+            return result;
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace CalvaZa.IIMS
         /// <returns></returns>
         public static int FineMoney(string UserID, DateTime edate, double basemoney, int stepday, double stepmoney, string Operator, ref string szErr, bool bFine)
         {
-            int nReturn = 0;
+            int result = 0;
 
             try
             {
@@ -380,15 +380,15 @@ namespace CalvaZa.IIMS
                 }
                 // The return value drops the fraction, so 0.8 returns 0 while the full 0.8 is what
                 // gets fined. Items not overdue, and errors, also return 0.
-                nReturn = (int)fmoney;
+                result = (int)fmoney;
             }
-            catch (Exception err)
+            catch (Exception ex)
             {
-				szErr = err.Message;
-				ErrorProcessor.sfWriteErrorLog(err, "");
+				szErr = ex.Message;
+				ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return nReturn;
+            return result;
         }
 
         /// <summary>
@@ -402,34 +402,34 @@ namespace CalvaZa.IIMS
         {
             // -1 means the query failed, -2 means it returned no row, and 0 or more is the overdue
             // count.
-            int nReturn = -1;
+            int result = -1;
             try
             {
                 // Compares EndDate with the server's clock, time of day included. FineMoney
                 // instead counts whole days against the local clock.
-                string strSQL = "SELECT COUNT(BookSn) AS count FROM Cir_Loan WHERE UserID=" + 
+                string sql = "SELECT COUNT(BookSn) AS count FROM Cir_Loan WHERE UserID=" + 
                                 StrHelper.sfGetSqlString(UserID) + " AND EndDate < GetDate()";
 
                 SqlDataReader reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString,
-                    CommandType.Text, strSQL);
+                    CommandType.Text, sql);
                 if (reader.Read()) 
                 {
-                    nReturn = (int)reader[0]; 
+                    result = (int)reader[0]; 
                 }
                 else 
                 {
                     szErr = "【未知错误】";
-                    nReturn = -2;
+                    result = -2;
                 }
                 reader.Close();
             }
-            catch (Exception err)
+            catch (Exception ex)
             {
-                szErr = err.Message;
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                szErr = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             
-            return nReturn;
+            return result;
         }
 
 
@@ -444,15 +444,15 @@ namespace CalvaZa.IIMS
             {
                 // Only the State column changes. Nothing is logged, and true is returned even when
                 // no reader matches.
-                string strSQL = "UPDATE Cir_Usr SET State='挂失' WHERE UserID=" + 
+                string sql = "UPDATE Cir_Usr SET State='挂失' WHERE UserID=" + 
                                 StrHelper.sfGetSqlString(readerID);
-                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, strSQL);
+                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, sql);
                 
                 return true;
             }
-            catch(Exception err)
+            catch(Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
                 return false;
             }
         }
@@ -468,15 +468,15 @@ namespace CalvaZa.IIMS
             {
                 // Same as Lock with the other state value. It returns true even when no reader
                 // matches.
-                string strSQL = "UPDATE Cir_Usr SET State='正常' WHERE UserID=" + 
+                string sql = "UPDATE Cir_Usr SET State='正常' WHERE UserID=" + 
                                 StrHelper.sfGetSqlString(readerID);
-                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, strSQL);
+                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, sql);
 
                 return true;
             }
-            catch(Exception err)
+            catch(Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
                 return false;
             }
         }

@@ -57,11 +57,11 @@ namespace CalvaZa.IIMS
 		/// <param name="item">新条码</param>
 		public static int Add(Literature item,ref string szErr)
 		{
-			int nResult;
+			int result;
 			try
 			{
 				// Any exception other than SqlException is not caught here and reaches the caller.
-				nResult = 1;
+				result = 1;
 				if (Verify(item.BookSN) == false) 
 				{
 					szErr = "条码号格式不正确";
@@ -81,36 +81,36 @@ namespace CalvaZa.IIMS
 					return 5;
 				}
 
-				string szSQL="INSERT INTO Cir_Codebar (BookSn, CataID, DatabaseID, PositionID, State, RegTime) ";
+				string sql="INSERT INTO Cir_Codebar (BookSn, CataID, DatabaseID, PositionID, State, RegTime) ";
 
-				szSQL += " VALUES(@BookSn, @CataID, @DatabaseID, @PositionID, @State, @RegTime)";
+				sql += " VALUES(@BookSn, @CataID, @DatabaseID, @PositionID, @State, @RegTime)";
 
-				RunNonQuery(szSQL,
+				RunNonQuery(sql,
 					Param("@BookSn", item.BookSN),
 					Param("@CataID", item.CataID),
 					Param("@DatabaseID", item.DatabaseID),
 					Param("@PositionID", item.PositionID),
 					Param("@State", item.State),
 					Param("@RegTime", item.RegTime));
-				nResult = 0;
+				result = 0;
 			}
-			catch(System.Data.SqlClient.SqlException sqle)
+			catch(System.Data.SqlClient.SqlException ex)
 			{
 				// SQL Server error 2627 is a primary key or unique constraint violation, which is
 				// reported as return code 2 for a duplicate barcode.
-				if (sqle.Number == 2627)
+				if (ex.Number == 2627)
 				{
 					szErr = "重复的条码记录号";
-					nResult = 2;
+					result = 2;
 				}
 				else 
 				{
-					szErr = sqle.Message;
-					Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
-					nResult = 1;
+					szErr = ex.Message;
+					Common.ErrorProcessor.sfWriteErrorLog(ex,"");
+					result = 1;
 				}
 			}
-			return nResult;
+			return result;
 		}
 
 		/// <summary>
@@ -119,49 +119,49 @@ namespace CalvaZa.IIMS
 		/// <param name="sn">条码</param>
 		public static int Delete(string sn, string dbid, string cataid, ref string szErr)
 		{
-			int iRet = 1;
-			SqlDataReader r = null;
+			int result = 1;
+			SqlDataReader reader = null;
 			try
 			{
 				string sql = "SELECT * FROM Cir_Codebar Where BookSn = @BookSn" +
 					" AND DatabaseID=@DatabaseID AND CataID=@CataID";
-				r = RunReader(sql, Param("@BookSn", sn), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
-				if (r.Read())
+				reader = RunReader(sql, Param("@BookSn", sn), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
+				if (reader.Read())
 				{
 					// Only the loaned-out state (4) blocks the delete; every other state is
 					// allowed.
-					if ((int)r["State"] != Codebar.BOOK_STATE_OUT)
+					if ((int)reader["State"] != Codebar.BOOK_STATE_OUT)
 					{
 						sql = "DELETE FROM Cir_Codebar Where BookSn = @BookSn" +
 							" AND DatabaseID=@DatabaseID AND CataID=@CataID";
 						// dbid and cataid are mapped from null to an empty string, so a null
 						// argument matches only rows with empty values, not rows with NULL.
 						RunNonQuery(sql, Param("@BookSn", sn), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
-						iRet = 0;
+						result = 0;
 					}
 					else
 					{
-						szErr = "该文献的状态是【" + Codebar.GetBookState(r["State"].ToString()) + "】,无法删除";
-						iRet = 3;
+						szErr = "该文献的状态是【" + Codebar.GetBookState(reader["State"].ToString()) + "】,无法删除";
+						result = 3;
 					}
 				}
 				else
 				{
 					szErr = "条码库没有这个条码！";
-					iRet = 2;
+					result = 2;
 				}
 			}
 			catch(Exception ex)
 			{
-				// A failure leaves iRet at 1.
+				// A failure leaves result at 1.
 				szErr = ex.Message;
 				Common.ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			finally
 			{
-				if (r != null) r.Close();
+				if (reader != null) reader.Close();
 			}
-			return iRet;
+			return result;
 		}
 		/// <summary>
 		/// 修改条码号码（需要判断当前状态，借出状态下不能修改）
@@ -170,8 +170,8 @@ namespace CalvaZa.IIMS
 		/// <param name="snnew">新条码</param>
 		public static int Change(string snold, string snnew, string dbid, string cataid, ref string szErr)
 		{
-			int iRet = 1;
-			SqlDataReader r = null;
+			int result = 1;
+			SqlDataReader reader = null;
 
 			try
 			{
@@ -179,46 +179,46 @@ namespace CalvaZa.IIMS
 				if (Verify(snnew) == false) 
 				{
 					szErr = "条码号格式不正确";
-					iRet = 3;
-					return iRet;
+					result = 3;
+					return result;
 				}
 
 				string sql = "SELECT * FROM Cir_Codebar Where BookSn = @BookSn" +
 					" AND DatabaseID=@DatabaseID AND CataID=@CataID";
-				r = RunReader(sql, Param("@BookSn", snold), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
-				if (r.Read())
+				reader = RunReader(sql, Param("@BookSn", snold), Param("@DatabaseID", dbid ?? ""), Param("@CataID", cataid ?? ""));
+				if (reader.Read())
 				{
-					if ((int)r["State"] != Codebar.BOOK_STATE_OUT)
+					if ((int)reader["State"] != Codebar.BOOK_STATE_OUT)
 					{
 						// The update matches on BookSn alone, so every row with the old barcode is
 						// renamed, not only the row for this dbid and cataid.
 						sql = "UPDATE Cir_Codebar SET BookSn=@NewBookSn Where BookSn = @BookSn";
 						RunNonQuery(sql, Param("@NewBookSn", snnew), Param("@BookSn", snold));
-						iRet = 0;
+						result = 0;
 					}
 					else
 					{
-						szErr = "该文献的状态是【" + Codebar.GetBookState(r["State"].ToString()) + "】,无法修改";
-						iRet = 3;
+						szErr = "该文献的状态是【" + Codebar.GetBookState(reader["State"].ToString()) + "】,无法修改";
+						result = 3;
 					}
 				}
 				else
 				{
 					szErr = "条码库没有这个条码！";
-					iRet = 2;
+					result = 2;
 				}
 			}
-			catch(System.Data.SqlClient.SqlException sqle)
+			catch(System.Data.SqlClient.SqlException ex)
 			{
 					// Only SqlException is caught here; other errors escape to the caller.
-					szErr = sqle.Message;
-					Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
+					szErr = ex.Message;
+					Common.ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			finally
 			{
-				if (r != null) r.Close();
+				if (reader != null) reader.Close();
 			}
-			return iRet;
+			return result;
 		}
 		/// <summary>
 		/// 设置条码记录的状态（0：在编，1：送典中，2：验收完毕但尚未分配库位置，3：可流通，4：借出，5：修补中，6：剔旧，7：遗失）
@@ -227,7 +227,7 @@ namespace CalvaZa.IIMS
 		/// <param name="i">状态</param>
 		public static int SetState(string sn, int i, ref string szErr)
 		{
-			int iRet = 1;
+			int result = 1;
 
 			try
 			{
@@ -236,21 +236,21 @@ namespace CalvaZa.IIMS
 				if (i < 0 || i > 7) 
 				{
 					szErr = "不是有效的状态值";
-					iRet = 2;
-					return iRet; 
+					result = 2;
+					return result; 
 				}
 
 				string sql = "UPDATE Cir_Codebar SET State=@State Where BookSn = @BookSn";
 				// Setting the state of an unknown barcode affects no rows and still returns 0.
 				RunNonQuery(sql, Param("@State", i), Param("@BookSn", sn));
-				iRet = 0;
+				result = 0;
 			}
-			catch(System.Data.SqlClient.SqlException sqle)
+			catch(System.Data.SqlClient.SqlException ex)
 			{
-				szErr = sqle.Message;
-				Common.ErrorProcessor.sfWriteErrorLog(sqle,"");
+				szErr = ex.Message;
+				Common.ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
-			return iRet;
+			return result;
 		}
 		/// <summary>
 		/// 获取条码记录的状态
@@ -259,40 +259,40 @@ namespace CalvaZa.IIMS
 		public static string GetBookState(string s)
 		{
 			// Any code outside 0 to 9, including null, maps to "已剔除".
-			string sResult = "已剔除";
+			string result = "已剔除";
 			try
 			{
 				switch (s)
 				{
 					case "0":
-						sResult = "在编";
+						result = "在编";
 						break;
 					case "1":
-						sResult = "送典中";
+						result = "送典中";
 						break;
 					case "2":
-						sResult = "验收完毕但尚未分配库位置";
+						result = "验收完毕但尚未分配库位置";
 						break;
 					case "3":
-						sResult = "可流通";
+						result = "可流通";
 						break;
 					case "4":
-						sResult = "借出";
+						result = "借出";
 						break;
 					case "5":
-						sResult = "修补中";
+						result = "修补中";
 						break;
 					case "6":
-						sResult = "剔旧";
+						result = "剔旧";
 						break;
 					case "7":
-						sResult = "遗失";
+						result = "遗失";
 						break;
 					case "8":
-						sResult = "收藏";
+						result = "收藏";
 						break;
 					case "9":
-						sResult = "可阅览（不流通）";
+						result = "可阅览（不流通）";
 						break;
 					default:
 						break;
@@ -302,7 +302,7 @@ namespace CalvaZa.IIMS
 			{
 				Common.ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
-			return sResult;
+			return result;
 		}
 
 		/// <summary>
@@ -311,61 +311,61 @@ namespace CalvaZa.IIMS
 		/// <param name="s">条码</param>
 		public static string GetBookPos(string s)
 		{
-			string r;
+			string result;
             try
             {
-                r = "";
+                result = "";
                 // If the barcode exists but its PositionID has no matching libcode, no row is
                 // returned and the unassigned text is shown.
                 string sql = "SELECT libname From Cir_Lib_Pos as a, Cir_Codebar as b Where a.libcode = b.PositionID AND BookSN = @BookSn";
-                SqlDataReader dr = RunReader(sql, Param("@BookSn", s));
-                if (dr.Read())
+                SqlDataReader reader = RunReader(sql, Param("@BookSn", s));
+                if (reader.Read())
                 {
-                    r = StrHelper.sfGetFieldValue(dr, "libname");
+                    result = StrHelper.sfGetFieldValue(reader, "libname");
                 }
                 else
                 {
-                    r = "(暂未分配馆藏位置)";
+                    result = "(暂未分配馆藏位置)";
                 }
-                dr.Close();
+                reader.Close();
             }
             catch (Exception ex)
             {
                 // Errors come back as display text with a prefix rather than as an exception.
                 return "【馆藏错误】" + ex.Message;
             }
-			return r;
+			return result;
 		}
 
 		private static SqlParameter Param(string name, object value)
 		{
-			SqlParameter p = new SqlParameter();
-			p.ParameterName = name;
+			SqlParameter parameter = new SqlParameter();
+			parameter.ParameterName = name;
 			// A null value is sent as DBNull, because a parameter whose Value is null is treated
 			// as not supplied.
-			p.Value = value ?? DBNull.Value;
-			return p;
+			parameter.Value = value ?? DBNull.Value;
+			return parameter;
 		}
 
 		private static void RunNonQuery(string sql, params SqlParameter[] parameters)
 		{
-			using (SqlConnection cn = new SqlConnection(Globals.SiteInfo.iimsConnectString))
-			using (SqlCommand cmd = new SqlCommand(sql, cn))
+			using (SqlConnection connection = new SqlConnection(Globals.SiteInfo.iimsConnectString))
+			using (SqlCommand cmd = new SqlCommand(sql, connection))
 			{
 				cmd.Parameters.AddRange(parameters);
-				cn.Open();
+				connection.Open();
 				cmd.ExecuteNonQuery();
 			}
 		}
 
 		private static SqlDataReader RunReader(string sql, params SqlParameter[] parameters)
 		{
-			SqlConnection cn = new SqlConnection(Globals.SiteInfo.iimsConnectString);
+			SqlConnection connection = new SqlConnection(Globals.SiteInfo.iimsConnectString);
 			try
 			{
-				SqlCommand cmd = new SqlCommand(sql, cn);
+				SqlCommand cmd = new SqlCommand(sql, connection);
 				cmd.Parameters.AddRange(parameters);
-				cn.Open();
+				connection.Open();
 				// CloseConnection ties the connection's lifetime to the reader, so callers must
 				// close the reader to release the connection.
 				return cmd.ExecuteReader(CommandBehavior.CloseConnection);
@@ -374,7 +374,7 @@ namespace CalvaZa.IIMS
 			{
 				// The connection is closed only if opening or executing fails; on success it
 				// belongs to the returned reader.
-				cn.Close();
+				connection.Close();
 				throw;
 			}
 		}
@@ -388,17 +388,17 @@ namespace CalvaZa.IIMS
 		{
 			// A null string or a non-digit character throws inside the try, which is logged and
 			// returns false.
-			bool bRet = false;
+			bool result = false;
 			try
 			{
-				int iValue; 
+				int sum; 
 				// Only indices 1 to 11 are used.
-				int []iValues = new int[14];
+				int []values = new int[14];
 
 				if (szStr.Length!=12) 
-				{ return bRet; }
+				{ return result; }
 
-				iValue = 0;
+				sum = 0;
 				for (int i = 1; i <= 11; i++)
 				{ 
 					// Odd positions (1, 3, …, 11) are doubled and their digits summed, while even
@@ -406,34 +406,34 @@ namespace CalvaZa.IIMS
 					// contributes 1+4=5.
 					if ((i % 2)==0)
 					{
-						iValues[i] = int.Parse(szStr.Substring(i-1, 1));
+						values[i] = int.Parse(szStr.Substring(i-1, 1));
 					}
 					else
 					{
-						int iT = int.Parse(szStr.Substring(i-1, 1)) * 2;
-						if (iT >= 10)
+						int doubled = int.Parse(szStr.Substring(i-1, 1)) * 2;
+						if (doubled >= 10)
 						{
-							iValues[i] = int.Parse( Strings.Left(iT.ToString(), 1)) + int.Parse(Strings.Right(iT.ToString(), 1));
+							values[i] = int.Parse( Strings.Left(doubled.ToString(), 1)) + int.Parse(Strings.Right(doubled.ToString(), 1));
 						}
 						else
 						{
-							iValues[i] = iT;
+							values[i] = doubled;
 						}
 					}
-					 iValue += iValues[i];
+					 sum += values[i];
 				}
 		
 				// The check digit is (10 − last digit of the sum), keeping the last digit, so a
 				// sum of 40 gives 10 and the check digit is 0. For example, a sum of 37 needs a
 				// final digit of 3.
-				if (szStr.Substring(szStr.Length - 1, 1) == Strings.Right((10 - int.Parse(Strings.Right(iValue.ToString(), 1))).ToString(), 1))
-				{ bRet = true; }  
+				if (szStr.Substring(szStr.Length - 1, 1) == Strings.Right((10 - int.Parse(Strings.Right(sum.ToString(), 1))).ToString(), 1))
+				{ result = true; }  
 			}
-			catch(Exception vfunce)
+			catch(Exception ex)
 			{
-				Common.ErrorProcessor.sfWriteErrorLog(vfunce,"");
+				Common.ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
-			return bRet;
+			return result;
 		}
 	}
 }

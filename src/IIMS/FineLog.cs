@@ -15,7 +15,7 @@ namespace CalvaZa.IIMS
       /// </summary>
       public static int Log(FineLogItem item,ref string szErr)
       {
-          int nRet = 1;
+          int result = 1;
           try
           {
               if (!Codebar.Verify(item.UserID))
@@ -47,11 +47,11 @@ namespace CalvaZa.IIMS
                   return 5;
               }
 
-              string sqlCmd = "INSERT INTO Cir_Fine_Log ( UserID, Reason, FTime, FMoney, Operator) ";
-              sqlCmd += " VALUES(@UserID, @Reason, @FTime, @FMoney, @Operator)";
+              string sql = "INSERT INTO Cir_Fine_Log ( UserID, Reason, FTime, FMoney, Operator) ";
+              sql += " VALUES(@UserID, @Reason, @FTime, @FMoney, @Operator)";
 
-              using (SqlConnection conn = new SqlConnection(SiteInfo.iimsConnectString))
-              using (SqlCommand cmd = new SqlCommand(sqlCmd, conn))
+              using (SqlConnection connection = new SqlConnection(SiteInfo.iimsConnectString))
+              using (SqlCommand cmd = new SqlCommand(sql, connection))
               {
                   cmd.CommandType = CommandType.Text;
                   cmd.Parameters.AddWithValue("@UserID", (object)item.UserID ?? DBNull.Value);
@@ -61,19 +61,19 @@ namespace CalvaZa.IIMS
                   cmd.Parameters.AddWithValue("@FTime", item.FTime.ToString());
                   cmd.Parameters.AddWithValue("@FMoney", item.FMoney);
                   cmd.Parameters.AddWithValue("@Operator", (object)item.Operator ?? DBNull.Value);
-                  conn.Open();
+                  connection.Open();
                   cmd.ExecuteNonQuery();
               }
 
-              nRet = 0;
+              result = 0;
 
           }
-          catch (Exception exp)
+          catch (Exception ex)
           {
-              szErr =exp.Message;
-              ErrorProcessor.sfWriteErrorLog(exp, "");
+              szErr =ex.Message;
+              ErrorProcessor.sfWriteErrorLog(ex, "");
           }
-          return nRet;
+          return result;
       }
     }
 }

@@ -137,28 +137,28 @@ namespace CalvaZa.IIMS
         private void execBuildDic4LiteraturePostion()
         {
             l_LiteraturePosition = new Dictionary<string, string>();
-            string li_SqlCommand = "select * from Cir_Lib_Pos";
+            string sql = "select * from Cir_Lib_Pos";
            
             // Runs a database query inside the constructor, so creating an IimsDictionary needs
             // SiteInfo.iimsConnectString to reach the server; a failed query surfaces as an
             // exception from new IimsDictionary().
-            SqlDataReader li_dataReader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString,
+            SqlDataReader reader = SqlHelper.ExecuteReader(SiteInfo.iimsConnectString,
                                                        CommandType.Text, 
-                                                       li_SqlCommand);
+                                                       sql);
 
-            while (li_dataReader.Read())
+            while (reader.Read())
             {
                 // The first row read for a libcode wins; later rows with the same libcode are
                 // skipped, so duplicate codes never throw on Add.
-                if (!l_LiteraturePosition.ContainsKey(li_dataReader["libcode"].ToString()))
+                if (!l_LiteraturePosition.ContainsKey(reader["libcode"].ToString()))
                 {
-                    l_LiteraturePosition.Add(li_dataReader["libcode"].ToString(),
-                                             li_dataReader["libname"].ToString());
+                    l_LiteraturePosition.Add(reader["libcode"].ToString(),
+                                             reader["libname"].ToString());
                 }
             }
             // Close is only reached when every row reads without error; an exception inside the
             // loop leaves the reader open.
-            li_dataReader.Close();
+            reader.Close();
         }
     }
 }

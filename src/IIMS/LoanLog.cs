@@ -26,7 +26,7 @@ namespace CalvaZa.IIMS
 		{
 			// A bad book barcode and a bad reader barcode both return 3, and the book is checked
 			// first. A null Action or Operator, or a failed insert, returns 1.
-			int nRet = 1;
+			int result = 1;
 
 			try 
 			{
@@ -52,27 +52,27 @@ namespace CalvaZa.IIMS
 					return 5;
 				}
 
-				string strSQL = "INSERT INTO Cir_Loan_Log (BookSn, UserID, Action, ActionTime, Operator) ";
-				strSQL += " VALUES(";
-				strSQL += StrHelper.sfGetSqlString(item.BookSN) + ",";
-				strSQL += StrHelper.sfGetSqlString(item.UserID) + ",";
-				strSQL += StrHelper.sfGetSqlString(item.Action) + ",";
+				string sql = "INSERT INTO Cir_Loan_Log (BookSn, UserID, Action, ActionTime, Operator) ";
+				sql += " VALUES(";
+				sql += StrHelper.sfGetSqlString(item.BookSN) + ",";
+				sql += StrHelper.sfGetSqlString(item.UserID) + ",";
+				sql += StrHelper.sfGetSqlString(item.Action) + ",";
 				// ActionTime is stored as culture-formatted text, the same way as the reader log.
-				strSQL += StrHelper.sfGetSqlString(item.ActionTime.ToString()) + ",";
-				strSQL += StrHelper.sfGetSqlString(item.Operator);
-				strSQL += ")";
+				sql += StrHelper.sfGetSqlString(item.ActionTime.ToString()) + ",";
+				sql += StrHelper.sfGetSqlString(item.Operator);
+				sql += ")";
 
-                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, strSQL);
+                SqlHelper.ExecuteNonQuery(SiteInfo.iimsConnectString, CommandType.Text, sql);
 				
-				nRet = 0;
+				result = 0;
 			}
-			catch(Exception err)
+			catch(Exception ex)
 			{
-				szErr = err.Message;
-                ErrorProcessor.sfWriteErrorLog(err,"");
+				szErr = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return nRet;
+			return result;
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace CalvaZa.IIMS
     {
         public static int Log(StowLogItem item, ref string szErr)
         {
-            int num = 1;
+            int result = 1;
             try
             {
                 if (!Codebar.Verify(item.BookSN))
@@ -27,23 +27,23 @@ namespace CalvaZa.IIMS
                     szErr = "【日志】操作员不能为空";
                     return 5;
                 }
-                string str = "INSERT INTO Cir_Stow_Log (BookSn, Memo, Action, ActionTime, Operator) ";
-                str = str + " VALUES(";
-                str = str + StrHelper.sfGetSqlString(item.BookSN) + ",";
-                str = str + StrHelper.sfGetSqlString(item.Memo) + ",";
-                str = str + StrHelper.sfGetSqlString(item.Action) + ",";
-                str = str + StrHelper.sfGetSqlString(item.ActionTime) + ",";
-                str = str + StrHelper.sfGetSqlString(item.Operator);
-                str = str + ")";
-                SqlHelper.ExecuteNonQuery(Globals.SiteInfo.iimsConnectString, CommandType.Text, str);
-                num = 0;
+                string sql = "INSERT INTO Cir_Stow_Log (BookSn, Memo, Action, ActionTime, Operator) ";
+                sql = sql + " VALUES(";
+                sql = sql + StrHelper.sfGetSqlString(item.BookSN) + ",";
+                sql = sql + StrHelper.sfGetSqlString(item.Memo) + ",";
+                sql = sql + StrHelper.sfGetSqlString(item.Action) + ",";
+                sql = sql + StrHelper.sfGetSqlString(item.ActionTime) + ",";
+                sql = sql + StrHelper.sfGetSqlString(item.Operator);
+                sql = sql + ")";
+                SqlHelper.ExecuteNonQuery(Globals.SiteInfo.iimsConnectString, CommandType.Text, sql);
+                result = 0;
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                szErr = exception.Message;
-                ErrorProcessor.sfWriteErrorLog(exception, "");
+                szErr = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return num;
+            return result;
         }
     }
 }
