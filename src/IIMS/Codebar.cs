@@ -224,8 +224,8 @@ namespace CalvaZa.IIMS
 		/// 设置条码记录的状态（0：在编，1：送典中，2：验收完毕但尚未分配库位置，3：可流通，4：借出，5：修补中，6：剔旧，7：遗失）
 		/// </summary>
 		/// <param name="sn">条码</param>
-		/// <param name="i">状态</param>
-		public static int SetState(string sn, int i, ref string szErr)
+		/// <param name="state">状态</param>
+		public static int SetState(string sn, int state, ref string szErr)
 		{
 			int result = 1;
 
@@ -233,7 +233,7 @@ namespace CalvaZa.IIMS
 			{
 				// Only states 0 to 7 are accepted, so 8 and 9 cannot be set here even though they
 				// are defined.
-				if (i < 0 || i > 7) 
+				if (state < 0 || state > 7) 
 				{
 					szErr = "不是有效的状态值";
 					result = 2;
@@ -242,7 +242,7 @@ namespace CalvaZa.IIMS
 
 				string sql = "UPDATE Cir_Codebar SET State=@State Where BookSn = @BookSn";
 				// Setting the state of an unknown barcode affects no rows and still returns 0.
-				RunNonQuery(sql, Param("@State", i), Param("@BookSn", sn));
+				RunNonQuery(sql, Param("@State", state), Param("@BookSn", sn));
 				result = 0;
 			}
 			catch(System.Data.SqlClient.SqlException ex)
@@ -255,14 +255,14 @@ namespace CalvaZa.IIMS
 		/// <summary>
 		/// 获取条码记录的状态
 		/// </summary>
-		/// <param name="s">条码状态</param>
-		public static string GetBookState(string s)
+		/// <param name="state">条码状态</param>
+		public static string GetBookState(string state)
 		{
 			// Any code outside 0 to 9, including null, maps to "已剔除".
 			string result = "已剔除";
 			try
 			{
-				switch (s)
+				switch (state)
 				{
 					case "0":
 						result = "在编";
@@ -308,8 +308,8 @@ namespace CalvaZa.IIMS
 		/// <summary>
 		/// 获取条码记录的位置
 		/// </summary>
-		/// <param name="s">条码</param>
-		public static string GetBookPos(string s)
+		/// <param name="barcode">条码</param>
+		public static string GetBookPos(string barcode)
 		{
 			string result;
             try
@@ -318,7 +318,7 @@ namespace CalvaZa.IIMS
                 // If the barcode exists but its PositionID has no matching libcode, no row is
                 // returned and the unassigned text is shown.
                 string sql = "SELECT libname From Cir_Lib_Pos as a, Cir_Codebar as b Where a.libcode = b.PositionID AND BookSN = @BookSn";
-                SqlDataReader reader = RunReader(sql, Param("@BookSn", s));
+                SqlDataReader reader = RunReader(sql, Param("@BookSn", barcode));
                 if (reader.Read())
                 {
                     result = StrHelper.sfGetFieldValue(reader, "libname");
@@ -382,9 +382,9 @@ namespace CalvaZa.IIMS
 		/// <summary>
 		/// 条码验证
 		/// </summary>
-		/// <param name="szStr">条码</param>
+		/// <param name="barcode">条码</param>
 		/// <returns>true：格式正确，false：格式不正确</returns>
-		public static bool Verify(string szStr)
+		public static bool Verify(string barcode)
 		{
 			// A null string or a non-digit character throws inside the try, which is logged and
 			// returns false.
@@ -395,7 +395,7 @@ namespace CalvaZa.IIMS
 				// Only indices 1 to 11 are used.
 				int []values = new int[14];
 
-				if (szStr.Length!=12) 
+				if (barcode.Length!=12) 
 				{ return result; }
 
 				sum = 0;
@@ -406,11 +406,11 @@ namespace CalvaZa.IIMS
 					// contributes 1+4=5.
 					if ((i % 2)==0)
 					{
-						values[i] = int.Parse(szStr.Substring(i-1, 1));
+						values[i] = int.Parse(barcode.Substring(i-1, 1));
 					}
 					else
 					{
-						int doubled = int.Parse(szStr.Substring(i-1, 1)) * 2;
+						int doubled = int.Parse(barcode.Substring(i-1, 1)) * 2;
 						if (doubled >= 10)
 						{
 							values[i] = int.Parse( Strings.Left(doubled.ToString(), 1)) + int.Parse(Strings.Right(doubled.ToString(), 1));
@@ -426,7 +426,7 @@ namespace CalvaZa.IIMS
 				// The check digit is (10 − last digit of the sum), keeping the last digit, so a
 				// sum of 40 gives 10 and the check digit is 0. For example, a sum of 37 needs a
 				// final digit of 3.
-				if (szStr.Substring(szStr.Length - 1, 1) == Strings.Right((10 - int.Parse(Strings.Right(sum.ToString(), 1))).ToString(), 1))
+				if (barcode.Substring(barcode.Length - 1, 1) == Strings.Right((10 - int.Parse(Strings.Right(sum.ToString(), 1))).ToString(), 1))
 				{ result = true; }  
 			}
 			catch(Exception ex)
