@@ -3,7 +3,7 @@ using System;
 namespace CalvaZa.IIMS
 {
 	/// <summary>
-	/// Литература
+	/// 文献
 	/// </summary>
 	public struct Literature
 	{
