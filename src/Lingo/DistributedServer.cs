@@ -97,8 +97,8 @@ namespace CalvaZa.Lingo
 			try
 			{
 				// ID is an int, so concatenating it into the SQL text cannot inject quotes.
-				string commandText = "SELECT * FROM EasySite2.dbo.Lingo_Servers WHERE ID=" + ID;
-				reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, commandText);
+				string sql = "SELECT * FROM EasySite2.dbo.Lingo_Servers WHERE ID=" + ID;
+				reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sql);
 
 				// When no row matches, the fields fall back to ID 0, an empty machine and object
 				// name, and port 8000.
@@ -162,13 +162,13 @@ namespace CalvaZa.Lingo
 				if(tables != null)
 				{
 					l_Tables = new Dictionary<string, TableInfo>();
-					foreach(TableInfo t in tables)
+					foreach(TableInfo table in tables)
 					{
 						// When the server reports duplicate names, the first table with that name
 						// wins.
-						if(!l_Tables.ContainsKey(t.Name))
+						if(!l_Tables.ContainsKey(table.Name))
 						{
-							l_Tables.Add(t.Name, t);
+							l_Tables.Add(table.Name, table);
 						}
 					}
 				}

@@ -185,8 +185,8 @@ namespace CalvaZa.Lingo
             SqlDataReader reader = null;
             try
             {
-                string strSQL = "SELECT * FROM [EasySite2].[dbo].[Lingo_Project] WHERE ID=" + pID;
-                reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, strSQL);
+                string sql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Project] WHERE ID=" + pID;
+                reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sql);
 
                 if (reader.Read())
                 {
@@ -296,10 +296,10 @@ namespace CalvaZa.Lingo
                     l_SearchInBestMode = false;
                 }
             }
-            catch (Exception err)
+            catch (Exception ex)
             {
-                ErrorInfo = err.Message;
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             finally
             {
@@ -314,23 +314,23 @@ namespace CalvaZa.Lingo
         /// <returns>success(True), failed(False)</returns>
         public bool Save(string connectionString)
         {
-            bool bSucess = false;
+            bool result = false;
 
             try
             {
-                string strSQL;
+                string sql;
                 // WHERE 1<>1 returns no rows but does return the table schema, which the adapter
                 // needs to fill a new row and build its INSERT.
                 if (this.ID == 0)
                 {
-                    strSQL = "SELECT * FROM [EasySite2].[dbo].[Lingo_Project] WHERE 1<>1";
+                    sql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Project] WHERE 1<>1";
                 }
                 else
                 {
-                    strSQL = "SELECT * FROM [EasySite2].[dbo].[Lingo_Project] WHERE ID=" + this.ID;
+                    sql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Project] WHERE ID=" + this.ID;
                 }
 
-                SqlDataAdapter adapter = new SqlDataAdapter(strSQL, connectionString);
+                SqlDataAdapter adapter = new SqlDataAdapter(sql, connectionString);
                 // The builder derives the INSERT and UPDATE commands from the SELECT. Generating
                 // UPDATE needs the table to have a primary key or a unique column.
                 SqlCommandBuilder builder = new SqlCommandBuilder(adapter);
@@ -338,75 +338,75 @@ namespace CalvaZa.Lingo
 
                 adapter.Fill(dbTable);
 
-                DataRow dr;
+                DataRow row;
 
                 if (this.ID == 0)
                 {
-                    dr = dbTable.NewRow();
+                    row = dbTable.NewRow();
                 }
                 else
                 {
                     // If the row for a non-zero ID is gone, Rows[0] throws. The catch then makes
                     // Save return false.
-                    dr = dbTable.Rows[0];
+                    row = dbTable.Rows[0];
                 }
 
                 // The root name is never checked when loading, which reads DocumentElement
                 // whatever its name.
-                string s1 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + "<lingProject></lingProject>";
-                XmlDocument d1 = new XmlDocument();
-                d1.LoadXml(s1);
-                XmlElement root = d1.DocumentElement;
-                XmlElement subelm = d1.CreateElement("Description");
+                string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + "<lingProject></lingProject>";
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(xml);
+                XmlElement root = doc.DocumentElement;
+                XmlElement subelm = doc.CreateElement("Description");
                 subelm.InnerText = this.l_Description;
                 root.AppendChild(subelm);
                 
-                subelm = d1.CreateElement("ProjectLink");
+                subelm = doc.CreateElement("ProjectLink");
                 subelm.InnerText = this.l_ProjectLink;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("SearchInBestMode");
+                subelm = doc.CreateElement("SearchInBestMode");
                 // bool.ToString writes "True"/"False". The loader lowercases before it compares.
                 subelm.InnerText = this.l_SearchInBestMode.ToString();
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("LingoEnable");
+                subelm = doc.CreateElement("LingoEnable");
                 subelm.InnerText = this.l_LingoEnable.ToString();
                 root.AppendChild(subelm);
                 
-                subelm = d1.CreateElement("Source_Account");
+                subelm = doc.CreateElement("Source_Account");
                 subelm.InnerText = this.Source_Account;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_Password");
+                subelm = doc.CreateElement("Source_Password");
                 subelm.InnerText = this.Source_Password;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_HostDsnService");
+                subelm = doc.CreateElement("Source_HostDsnService");
                 subelm.InnerText = this.Source_HostDsnService;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_OdbcDriverProvidor");
+                subelm = doc.CreateElement("Source_OdbcDriverProvidor");
                 subelm.InnerText = this.Source_OdbcDriverProvidor;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_Database");
+                subelm = doc.CreateElement("Source_Database");
                 subelm.InnerText = this.Source_Database;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_RecordSet");
+                subelm = doc.CreateElement("Source_RecordSet");
                 subelm.InnerText = this.Source_RecordSet;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_objFileProfile");
+                subelm = doc.CreateElement("Source_objFileProfile");
                 subelm.InnerText = this.Source_objFileProfile;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_objFileFlag");
+                subelm = doc.CreateElement("Source_objFileFlag");
                 subelm.InnerText = this.Source_objFileFlag;
                 root.AppendChild(subelm);
 
-                subelm = d1.CreateElement("Source_IntegratedSecurity");
+                subelm = doc.CreateElement("Source_IntegratedSecurity");
                 subelm.InnerText = this.Source_IntegratedSecurity.ToString();
                 root.AppendChild(subelm);
 
@@ -417,47 +417,47 @@ namespace CalvaZa.Lingo
                 {
                     LingoFieldInfo fieldinfo = item.Value;
 
-                    subelm = d1.CreateElement("FieldInfo");
+                    subelm = doc.CreateElement("FieldInfo");
                     subelm.InnerText = fieldinfo.FieldName;
-                    XmlAttribute n2 = d1.CreateAttribute("FieldCaption");
-                    n2.Value = fieldinfo.FieldCaption;
-                    subelm.Attributes.Append(n2);
+                    XmlAttribute attribute = doc.CreateAttribute("FieldCaption");
+                    attribute.Value = fieldinfo.FieldCaption;
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("VirtualField");
-                    n2.Value = fieldinfo.VirtualField;
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("VirtualField");
+                    attribute.Value = fieldinfo.VirtualField;
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("IsIdentifier");
-                    n2.Value = fieldinfo.IsIdentifier.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("IsIdentifier");
+                    attribute.Value = fieldinfo.IsIdentifier.ToString();
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("IsTitleField");
-                    n2.Value = fieldinfo.IsTitleField.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("IsTitleField");
+                    attribute.Value = fieldinfo.IsTitleField.ToString();
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("IsFulltextField");
-                    n2.Value = fieldinfo.IsFulltextField.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("IsFulltextField");
+                    attribute.Value = fieldinfo.IsFulltextField.ToString();
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("IsSecurityField");
-                    n2.Value = fieldinfo.IsSecurityField.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("IsSecurityField");
+                    attribute.Value = fieldinfo.IsSecurityField.ToString();
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("IsRetrievable");
-                    n2.Value = fieldinfo.IsRetrievable.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("IsRetrievable");
+                    attribute.Value = fieldinfo.IsRetrievable.ToString();
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("IsShowInDetail");
-                    n2.Value = fieldinfo.IsShowInDetail.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("IsShowInDetail");
+                    attribute.Value = fieldinfo.IsShowInDetail.ToString();
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("UniDataType");
-                    n2.Value = fieldinfo.UniDataType.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("UniDataType");
+                    attribute.Value = fieldinfo.UniDataType.ToString();
+                    subelm.Attributes.Append(attribute);
 
-                    n2 = d1.CreateAttribute("UniIndexType");
-                    n2.Value = fieldinfo.UniIndexType.ToString();
-                    subelm.Attributes.Append(n2);
+                    attribute = doc.CreateAttribute("UniIndexType");
+                    attribute.Value = fieldinfo.UniIndexType.ToString();
+                    subelm.Attributes.Append(attribute);
 
                     root.AppendChild(subelm);
                 }
@@ -465,19 +465,19 @@ namespace CalvaZa.Lingo
             
 
                 // ID and Created are not written here.
-                dr["Title"] = l_Title;
-                dr["Type"] = this.Source_DataType;
-                dr["LastIndexed"] = l_LastIndexed;
-                dr["LastIndexInfo"] = l_LastIndexInfo;
-                dr["LingoServer"] = l_LingoServerID;
-                dr["LingoTable"] = l_LingoTableName;
-                dr["Profile"] = d1.OuterXml;
+                row["Title"] = l_Title;
+                row["Type"] = this.Source_DataType;
+                row["LastIndexed"] = l_LastIndexed;
+                row["LastIndexInfo"] = l_LastIndexInfo;
+                row["LingoServer"] = l_LingoServerID;
+                row["LingoTable"] = l_LingoTableName;
+                row["Profile"] = doc.OuterXml;
 
                 // Only a new row is added. An existing row was edited in place, so Update sends an
                 // UPDATE for it.
                 if (this.ID == 0)
                 {
-                    dbTable.Rows.Add(dr);
+                    dbTable.Rows.Add(row);
                     // The new row's ID is read on the adapter's connection right after its INSERT,
                     // so a later Save updates this row instead of inserting another.
                     adapter.RowUpdated += delegate (object sender, SqlRowUpdatedEventArgs e)
@@ -487,15 +487,15 @@ namespace CalvaZa.Lingo
                 }
                 adapter.Update(dbTable);
 
-                bSucess = true;
+                result = true;
             }
-            catch (Exception err)
+            catch (Exception ex)
             {
-                ErrorInfo = "保存检索项目失败，错误描述：" + err.Message;
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorInfo = "保存检索项目失败，错误描述：" + ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return bSucess;
+            return result;
         }
 
         /// <summary>
@@ -509,15 +509,15 @@ namespace CalvaZa.Lingo
             {
                 // With ID 0 this matches only a row whose ID is 0. It returns true whether or not
                 // any row was removed.
-                string strSQL = "DELETE FROM [EasySite2].[dbo].[Lingo_Project] WHERE ID=" + this.l_ID;
-                SqlHelper.ExecuteNonQuery(connectionString, CommandType.Text, strSQL);
+                string sql = "DELETE FROM [EasySite2].[dbo].[Lingo_Project] WHERE ID=" + this.l_ID;
+                SqlHelper.ExecuteNonQuery(connectionString, CommandType.Text, sql);
 
                 return true;
             }
-            catch (Exception err)
+            catch (Exception ex)
             {
-                ErrorInfo = "检索检索项目失败，错误描述：" + err.Message;
-                ErrorProcessor.sfWriteErrorLog(err, "");
+                ErrorInfo = "检索检索项目失败，错误描述：" + ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
 
                 return false;
             }

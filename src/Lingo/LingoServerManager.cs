@@ -14,15 +14,15 @@ namespace CalvaZa.Lingo
         /// </summary>
         public bool RemoveServer(DistributedServer s, string connectionString)
         {
-            bool ret = false;
+            bool result = false;
 
             try
             {
-                string sSql = "DELETE FROM [EasySite2].[dbo].[Lingo_Servers] WHERE ObName=@ObName"
+                string sql = "DELETE FROM [EasySite2].[dbo].[Lingo_Servers] WHERE ObName=@ObName"
                     + " AND MachineName=@MachineName AND Port=@Port";
 
-                using (SqlConnection conn = new SqlConnection(connectionString))
-                using (SqlCommand cmd = new SqlCommand(sSql, conn))
+                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlCommand cmd = new SqlCommand(sql, connection))
                 {
                     cmd.CommandType = CommandType.Text;
                     // A null name or machine binds as DBNull, and "=" against NULL never matches
@@ -30,44 +30,44 @@ namespace CalvaZa.Lingo
                     cmd.Parameters.AddWithValue("@ObName", (object)s.ObName ?? DBNull.Value);
                     cmd.Parameters.AddWithValue("@MachineName", (object)s.MachineName ?? DBNull.Value);
                     cmd.Parameters.AddWithValue("@Port", s.Port);
-                    conn.Open();
+                    connection.Open();
                     cmd.ExecuteNonQuery();
                 }
 
-                ret = true;
+                result = true;
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
                 // Failures are logged and swallowed; callers only see false.
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return ret;
+            return result;
         }
 
         public bool AddServer(CalvaZa.Lingo.DistributedServer s, ref string execInfo, string connectionString)
         {
-            bool ret = false;
+            bool result = false;
 
             try
             {
                 // Duplicate check on the same three-column key that RemoveServer deletes by.
-                string sSql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers] WHERE ObName=@ObName"
+                string sql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers] WHERE ObName=@ObName"
                    + " AND MachineName=@MachineName AND Port=@Port";
 
                 bool exists;
-                using (SqlConnection conn = new SqlConnection(connectionString))
-                using (SqlCommand cmd = new SqlCommand(sSql, conn))
+                using (SqlConnection connection = new SqlConnection(connectionString))
+                using (SqlCommand cmd = new SqlCommand(sql, connection))
                 {
                     cmd.CommandType = CommandType.Text;
                     cmd.Parameters.AddWithValue("@ObName", (object)s.ObName ?? DBNull.Value);
                     cmd.Parameters.AddWithValue("@MachineName", (object)s.MachineName ?? DBNull.Value);
                     cmd.Parameters.AddWithValue("@Port", s.Port);
-                    conn.Open();
-                    using (SqlDataReader dr = cmd.ExecuteReader())
+                    connection.Open();
+                    using (SqlDataReader reader = cmd.ExecuteReader())
                     {
                         // One row is enough to treat the server as already present.
-                        exists = dr.Read();
+                        exists = reader.Read();
                     }
                 }
 
@@ -79,68 +79,68 @@ namespace CalvaZa.Lingo
                 {
                     // "1<>1" returns no rows but loads the table schema, so NewRow gets every
                     // column and the command builder can generate the INSERT.
-                    sSql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers] WHERE 1<>1";
+                    sql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers] WHERE 1<>1";
 
-                    SqlDataAdapter da = new SqlDataAdapter(sSql, connectionString);
-                    SqlCommandBuilder mySqlComBuilder = new SqlCommandBuilder(da);
-                    DataTable dt = new DataTable();
-                    da.Fill(dt);
+                    SqlDataAdapter adapter = new SqlDataAdapter(sql, connectionString);
+                    SqlCommandBuilder builder = new SqlCommandBuilder(adapter);
+                    DataTable table = new DataTable();
+                    adapter.Fill(table);
 
-                    DataRow dr1 = dt.NewRow();
-                    dr1["ObName"] = s.ObName;
-                    dr1["MachineName"] = s.MachineName;
-                    dr1["Port"] = s.Port;
+                    DataRow row = table.NewRow();
+                    row["ObName"] = s.ObName;
+                    row["MachineName"] = s.MachineName;
+                    row["Port"] = s.Port;
 
-                    dt.Rows.Add(dr1);
+                    table.Rows.Add(row);
 
                     // The INSERT is built by SqlCommandBuilder from the adapter's SELECT; columns
                     // not set here are left to their database defaults.
-                    da.Update(dt);
+                    adapter.Update(table);
 
-                    ret = true;
+                    result = true;
 
                 }
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
                 // On failure the exception message replaces execInfo and the method returns false.
-                execInfo = exp.Message;
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                execInfo = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return ret;
+            return result;
         }
 
         public List<DistributedServer> LoadServers(string connectionString)
         {
-            SqlDataReader dr = null;
+            SqlDataReader reader = null;
             try
             {
                 List<DistributedServer> servers = new List<DistributedServer>();
 
-                string sSql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers]";
+                string sql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers]";
 
-                dr = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sSql);
+                reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sql);
 
-                while (dr.Read())
+                while (reader.Read())
                 {
                     // Each server is constructed from its ID and the connection string rather than
                     // from the row's other columns.
-                    servers.Add(new DistributedServer((int)dr["ID"], connectionString));
+                    servers.Add(new DistributedServer((int)reader["ID"], connectionString));
                 }
 
                 return servers;
 
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
                 // Errors yield an empty list, which callers cannot tell apart from an empty table.
                 return new List<DistributedServer>();
             }
             finally
             {
-                if (dr != null) dr.Close();
+                if (reader != null) reader.Close();
             }
 
         }
@@ -148,32 +148,32 @@ namespace CalvaZa.Lingo
         //加载当前数据库中所有服务器的Tag
         public List<int> LoadServerTags(string connectionString)
         {
-            SqlDataReader dr = null;
+            SqlDataReader reader = null;
             try
             {
-                List<int> ret = new List<int>();
+                List<int> result = new List<int>();
 
-                string sSql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers]";
+                string sql = "SELECT * FROM [EasySite2].[dbo].[Lingo_Servers]";
 
-                dr = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sSql);
+                reader = SqlHelper.ExecuteReader(connectionString, CommandType.Text, sql);
 
-                while (dr.Read())
+                while (reader.Read())
                 {
                     // A NULL ServerTag throws on the cast, and the catch then discards all tags
                     // read so far.
-                    ret.Add((int)dr["ServerTag"]);
+                    result.Add((int)reader["ServerTag"]);
                 }
 
-                return ret;
+                return result;
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
                 return new List<int>();
             }
             finally
             {
-                if (dr != null) dr.Close();
+                if (reader != null) reader.Close();
             }
         }
     }
