@@ -181,15 +181,15 @@ namespace CalvaZa.Lingo
 		/// <summary>
 		/// 增加表
 		/// </summary>
-		/// <param name="t">表信息</param>
-		public void AddTable(TableInfo t)
+		/// <param name="table">表信息</param>
+		public void AddTable(TableInfo table)
 		{
 			// The remote call runs first, so if it throws, the local dictionary is left unchanged.
 			IComputeUnit server = (IComputeUnit)Activator.GetObject(typeof(IComputeUnit), this.GetURL());
-			server.CreateTable(t);
-			if(!l_Tables.ContainsKey(t.Name))
+			server.CreateTable(table);
+			if(!l_Tables.ContainsKey(table.Name))
 			{
-				l_Tables.Add(t.Name, t);
+				l_Tables.Add(table.Name, table);
 			}
 		}
 		/// <summary>
@@ -203,16 +203,16 @@ namespace CalvaZa.Lingo
 		/// <summary>
 		/// 删除表
 		/// </summary>
-		/// <param name="t">表信息</param>
-		public void DeleteTable(TableInfo t)
+		/// <param name="table">表信息</param>
+		public void DeleteTable(TableInfo table)
 		{
 			// The table is dropped on the server before the local entry is removed, so a failed
 			// remote call keeps the local view intact.
 			IComputeUnit server = (IComputeUnit)Activator.GetObject(typeof(IComputeUnit), this.GetURL());
-			server.DropTable(t);
-			if(l_Tables.ContainsKey(t.Name))
+			server.DropTable(table);
+			if(l_Tables.ContainsKey(table.Name))
 			{
-				l_Tables.Remove(t.Name);
+				l_Tables.Remove(table.Name);
 			}
 		}
 		/// <summary>

@@ -12,7 +12,7 @@ namespace CalvaZa.Lingo
         /// Returns true once the DELETE runs without throwing, even when no row matched; the
         /// affected-row count is not checked.
         /// </summary>
-        public bool RemoveServer(DistributedServer s, string connectionString)
+        public bool RemoveServer(DistributedServer server, string connectionString)
         {
             bool result = false;
 
@@ -27,9 +27,9 @@ namespace CalvaZa.Lingo
                     cmd.CommandType = CommandType.Text;
                     // A null name or machine binds as DBNull, and "=" against NULL never matches
                     // in SQL, so such a server is never removed.
-                    cmd.Parameters.AddWithValue("@ObName", (object)s.ObName ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@MachineName", (object)s.MachineName ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Port", s.Port);
+                    cmd.Parameters.AddWithValue("@ObName", (object)server.ObName ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@MachineName", (object)server.MachineName ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@Port", server.Port);
                     connection.Open();
                     cmd.ExecuteNonQuery();
                 }
@@ -45,7 +45,7 @@ namespace CalvaZa.Lingo
             return result;
         }
 
-        public bool AddServer(CalvaZa.Lingo.DistributedServer s, ref string execInfo, string connectionString)
+        public bool AddServer(CalvaZa.Lingo.DistributedServer server, ref string execInfo, string connectionString)
         {
             bool result = false;
 
@@ -60,9 +60,9 @@ namespace CalvaZa.Lingo
                 using (SqlCommand cmd = new SqlCommand(sql, connection))
                 {
                     cmd.CommandType = CommandType.Text;
-                    cmd.Parameters.AddWithValue("@ObName", (object)s.ObName ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@MachineName", (object)s.MachineName ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Port", s.Port);
+                    cmd.Parameters.AddWithValue("@ObName", (object)server.ObName ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@MachineName", (object)server.MachineName ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@Port", server.Port);
                     connection.Open();
                     using (SqlDataReader reader = cmd.ExecuteReader())
                     {
@@ -87,9 +87,9 @@ namespace CalvaZa.Lingo
                     adapter.Fill(table);
 
                     DataRow row = table.NewRow();
-                    row["ObName"] = s.ObName;
-                    row["MachineName"] = s.MachineName;
-                    row["Port"] = s.Port;
+                    row["ObName"] = server.ObName;
+                    row["MachineName"] = server.MachineName;
+                    row["Port"] = server.Port;
 
                     table.Rows.Add(row);
 
