@@ -421,9 +421,9 @@ namespace CalvaZa.Marc
                 l_DataInXml = strReferenceInXml;
                 l_DataInMarc = sfPriDataInXml2Marc(strReferenceInXml, true);
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                l_ErrorInfo = exp.Message;
+                l_ErrorInfo = ex.Message;
             }
         }
 
@@ -557,9 +557,9 @@ namespace CalvaZa.Marc
 
                 blnFlag = true;
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                l_ErrorInfo = exp.Message;
+                l_ErrorInfo = ex.Message;
             }
             return blnFlag;
         }
@@ -769,9 +769,9 @@ namespace CalvaZa.Marc
                 }
 
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }
 
@@ -795,9 +795,9 @@ namespace CalvaZa.Marc
                 arrContainer.CopyTo(strUniqueValue);
                 strRslt = string.Join(connector, strUniqueValue);
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return strRslt;
         }
@@ -898,9 +898,9 @@ namespace CalvaZa.Marc
                 }
                 strRslt = sfRecoveryEncodingString(strOutPut);
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
             return strRslt;
@@ -1268,9 +1268,9 @@ namespace CalvaZa.Marc
 
                 strRslt = strHeader + strTagDir + strDataArea + CHAR_MARCRECORDSEPARATOR;
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                l_ErrorInfo = exp.Message;
+                l_ErrorInfo = ex.Message;
             }
             return strRslt;
         }
@@ -1318,9 +1318,9 @@ namespace CalvaZa.Marc
 
                 #endregion
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
         }
 
@@ -1420,9 +1420,9 @@ namespace CalvaZa.Marc
 
 
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
             return strRslt;
@@ -1615,9 +1615,9 @@ namespace CalvaZa.Marc
                 // error is logged and the original document is returned unchanged.
                 XmlMarcDoc.LoadXml(strXmlData);
             }
-            catch (Exception exp)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(exp, "");
+                ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return XmlMarcDoc;
         }

@@ -467,9 +467,9 @@ namespace CalvaZa.Marc
                     str = Strings.Chr(intCode).ToString();
                 }
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                Common.ErrorProcessor.sfWriteErrorLog(exception, "");
+                Common.ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return str;
         }
@@ -501,9 +501,9 @@ namespace CalvaZa.Marc
                     str = Strings.Trim(str);
                 }
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                Common.ErrorProcessor.sfWriteErrorLog(exception, "");
+                Common.ErrorProcessor.sfWriteErrorLog(ex, "");
             }
             return str;
         }
