@@ -84,7 +84,7 @@ namespace CalvaZa.Marc
         /// <returns></returns>
         public string sfReadMarcData(int intItemID, string tableName4Marc)
         {
-            string MarcData = "";
+            string result = "";
             try
             {
                 // ItemID is an int, but the table name is put straight into the SQL text, so
@@ -92,12 +92,12 @@ namespace CalvaZa.Marc
                 SqlDataReader MarcDataReader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, "SELECT MarcData FROM " + tableName4Marc + " WHERE ItemID=" + intItemID);
                 if (MarcDataReader.Read())
                 {
-                    MarcData = MarcDataReader[0].ToString();
+                    result = MarcDataReader[0].ToString();
                 }
                 MarcDataReader.Close();
             }
             catch { }
-            return MarcData;
+            return result;
         }
         /// <summary>
         /// 把编目工作者得地区代码插入到中间数据库中
@@ -108,7 +108,7 @@ namespace CalvaZa.Marc
         /// <returns>执行成功返回True,否则返回False</returns>
         public bool sfExecInsertWorkLog(int intItemID, int intBaseID, string strOperator)
         {
-            bool flagSucceed = false;
+            bool result = false;
             try
             {
                 // The log row is inserted only when no row exists for the ItemID and BaseID pair,
@@ -120,13 +120,13 @@ namespace CalvaZa.Marc
                     " Values(" + intItemID + "," + intBaseID + ",";
                 strSQLCmd += StrHelper.sfGetSqlString(strOperator) + ")";
                 SqlHelper.ExecuteNonQuery(l_SqlConnection, CommandType.Text, strSQLCmd);
-                flagSucceed = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return flagSucceed;
+            return result;
         }
         /// <summary>
         /// 解析XML形式的MARC串,从中获取关键词信息
@@ -135,7 +135,7 @@ namespace CalvaZa.Marc
         /// <returns></returns>
         public string sfGetKeywordsFromMarcString(string fieldCode)
         {
-            string KeywordsStr = "";
+            string result = "";
             try
             {
                 MatchCollection FieldList;
@@ -171,13 +171,13 @@ namespace CalvaZa.Marc
                         }
                     }
                 }
-                KeywordsStr = strMarcWordBuilder.Trim();
+                result = strMarcWordBuilder.Trim();
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return KeywordsStr;
+            return result;
         }
         /// <summary>
         /// 根据XML格式的MARC（init(string,int)装载)生成DC数据的字典
@@ -185,7 +185,7 @@ namespace CalvaZa.Marc
         /// <returns>返回一个StringDictionary类型的DC数据字典，所给数据无效或读源文件失败将返回Null</returns>
         public StringDictionary sfGenerateDcDictionaryFromMarc()
         {
-            StringDictionary DcDictionary = null;
+            StringDictionary result = null;
             try
             {
                 // Fills DataInXml from DataInMarc before the code pairs and field values are read.
@@ -289,7 +289,7 @@ namespace CalvaZa.Marc
                         }
                     }
                 }
-                DcDictionary =  Dc ;
+                result =  Dc ;
             }
             catch (System.InvalidCastException ex)//强制转化失败
             {
@@ -299,7 +299,7 @@ namespace CalvaZa.Marc
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return DcDictionary;
+            return result;
         }
         /// <summary>
         /// 根据XML格式的MARC（init(string,int)装载)生成SC数据，存放在一个StringDictionary类型对象中
@@ -308,7 +308,7 @@ namespace CalvaZa.Marc
         /// <returns>若转换数据成功则返回一个StringDictionary类型对象，若转换失败则返回NULL</returns>
         public StringDictionary sfGenerateScDictionaryFromMarc(bool blnBook)
         {
-            StringDictionary ScDictionary = null;
+            StringDictionary result = null;
             try
             {
                 // The MARC in DataInMarc is converted to XML first. Every field lookup below reads
@@ -402,7 +402,7 @@ namespace CalvaZa.Marc
                 {
                     Sc["Copies"] = int.Parse(strCopies).ToString();
                 }
-                ScDictionary = Sc ;
+                result = Sc ;
             }
             catch (System.Xml.XmlException ex)//XML 分析异常
             {
@@ -413,7 +413,7 @@ namespace CalvaZa.Marc
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return ScDictionary;
+            return result;
         }
         /// <summary>
         /// 根据传入的分类码获取该分类码下新的图书号
@@ -422,7 +422,7 @@ namespace CalvaZa.Marc
         /// <returns></returns>
         public int sfExecGetBookNumber(string classCode)
         {
-            int BookNumber = -1;
+            int result = -1;
             try
             {
 
@@ -435,7 +435,7 @@ namespace CalvaZa.Marc
                     // incremented. A read followed by a separate write runs outside any
                     // transaction, so two callers with the same class code can receive the same
                     // number.
-                    BookNumber = myDataReader.GetInt32(0) + 1;
+                    result = myDataReader.GetInt32(0) + 1;
                     //===========================
                     //若已有此分类码,则更新分类码所对应的图书号
                     //===========================
@@ -446,7 +446,7 @@ namespace CalvaZa.Marc
                 {
                     // The first number for a class code with no row is 1. The same row is inserted
                     // with BookNumber 1, so the next call returns 2.
-                    BookNumber = 1;
+                    result = 1;
                     //===========================
                     //若无此分类码,则插入新的分类码和新的图书号
                     //===========================
@@ -464,7 +464,7 @@ namespace CalvaZa.Marc
             }
             // Returns -1 when the query or the update throws. In that case the number may or may
             // not have been advanced in the table.
-            return BookNumber;
+            return result;
         }
         /// <summary>
         /// 转换并更新期刊简目数据，并把更新后的数据返回
@@ -476,7 +476,7 @@ namespace CalvaZa.Marc
         {
             // Unlike sfExecSynchBook, this runs without a transaction, so a failure after the
             // adapter update leaves that update in place.
-            int flagSucceed = -5;
+            int result = -5;
             try
             {
                 SqlConnection myConnection = new SqlConnection();
@@ -505,7 +505,7 @@ namespace CalvaZa.Marc
                         if (!MarcDataReader.Read())
                         {
                             MarcDataReader.Close();
-                            flagSucceed = -1;
+                            result = -1;
                             // Throws here so the outer catch logs the error and returns the -1
                             // already set.
                             Information.Err().Raise(-2147220991, null, "无可供转换的简目数据", null, null);
@@ -521,7 +521,7 @@ namespace CalvaZa.Marc
                         StringDictionary dictionaryCatalogue = sfGenerateScDictionaryFromMarc(false);
                         if (dictionaryCatalogue == null)
                         {
-                            flagSucceed = -2;
+                            result = -2;
                             Information.Err().Raise(-2147220991, null, Error_Fail2Translate, null, null);
                         }
                         //================================
@@ -562,7 +562,7 @@ namespace CalvaZa.Marc
                         DataInMarc = sfGenerateJournalMarcFromSc(strItemID);
                         if (DataInMarc.Length == 0)
                         {
-                            flagSucceed = -3;
+                            result = -3;
                             Information.Err().Raise(-2147220991, null, Error_Fail2Translate, null, null);
                         }
                         //===================
@@ -588,7 +588,7 @@ namespace CalvaZa.Marc
                         myAdapter.Update(myTable);
 
                     }
-                    flagSucceed = 1;
+                    result = 1;
                 }
                 catch (Exception ex)
                 {
@@ -601,7 +601,7 @@ namespace CalvaZa.Marc
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return flagSucceed;
+            return result;
         }
         /// <summary>
         /// 转换并更新图书简目数据或Marc数据，并写入书目信息表
@@ -611,7 +611,7 @@ namespace CalvaZa.Marc
         /// <returns>返回值: 1=更新成功; -1=无可供转换的已有数据; -2=数据分析转换失败; -3=Marc数据转换失败; -5=更新失败</returns>
         public int sfExecSynchBook(int intItemID, bool blnMarc2Sc)
         {
-            int flagSucceed = -5;//更新失败
+            int result = -5;//更新失败
             try
             {
                 SqlConnection myConnection = new SqlConnection();
@@ -638,7 +638,7 @@ namespace CalvaZa.Marc
                         if (!myDataReader.Read())
                         {
                             myDataReader.Close();
-                            flagSucceed = -1;
+                            result = -1;
                             // Err().Raise throws, so the code after the if block is not reached
                             // when no MARC row exists.
                             Information.Err().Raise(-2147220991, null, "无可供转换的简目数据", null, null);
@@ -654,7 +654,7 @@ namespace CalvaZa.Marc
                         StringDictionary dictionaryScData = sfGenerateScDictionaryFromMarc(true);
                         if (dictionaryScData == null)
                         {
-                            flagSucceed = -2;
+                            result = -2;
                             Information.Err().Raise(-2147220991, null, Error_Fail2Translate, null, null);
                         }
                         //================================
@@ -695,7 +695,7 @@ namespace CalvaZa.Marc
                         DataInMarc = sfGenerateBookMarcFromSc(intItemID.ToString());
                         if (DataInMarc.Length == 0)
                         {
-                            flagSucceed = -3;
+                            result = -3;
                             Information.Err().Raise(-2147220991, null, Error_Fail2Translate, null, null);
                         }
                         //===================
@@ -746,7 +746,7 @@ namespace CalvaZa.Marc
                     // leaves the status code set before the raise.
                     myTransaction.Commit();
                     
-                    flagSucceed = 1;
+                    result = 1;
                 }
                 catch (Exception ex)
                 {
@@ -761,7 +761,7 @@ namespace CalvaZa.Marc
 
             }
 
-            return flagSucceed;
+            return result;
         }
         private void ExecWriteBibInfo(string recID, string bibTable, string bibInfo, 
             SqlCommand myCommand)
@@ -870,7 +870,7 @@ namespace CalvaZa.Marc
         /// <returns>找到匹配则返回对应字段,否则返回空字符串</returns>
         protected string sfGetFieldValueFromDataInXml(string fieldCode, string subFieldCode)
         {
-            string s = "";
+            string result = "";
             try
             {
                 string tempMarc = "";
@@ -913,13 +913,13 @@ namespace CalvaZa.Marc
                 //==========================================        
                 //还原双字节字符，中文内码可还原,外文内码则无法还原
                 //==========================================
-                s = sfRecoveryEncodingString(tempMarc);
+                result = sfRecoveryEncodingString(tempMarc);
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return s;
+            return result;
         }
 
         /// <summary>
@@ -944,7 +944,7 @@ namespace CalvaZa.Marc
         /// <returns>String 型，修饰后的返回值</returns>
         protected string sfCorrectDcElement(string strElement)
         {
-            string str = strElement;
+            string result = strElement;
             try
             {
                 string[] strArray = new string[0];
@@ -1002,13 +1002,13 @@ namespace CalvaZa.Marc
                 }
                 str2 = str2.Replace("\x001f", "");
                 str2 = str2.Trim();
-                str = str2;
+                result = str2;
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return str;
+            return result;
         }
 
         /// <summary>
@@ -1018,16 +1018,16 @@ namespace CalvaZa.Marc
         /// <returns>去掉尖括号标记后的字符串</returns>
         protected string sfClearBracket(string strSource)
         {
-            string s = "";
+            string result = "";
             try
             {
-                s = Regex.Replace(strSource, "<.*?>", "");
+                result = Regex.Replace(strSource, "<.*?>", "");
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return s;
+            return result;
         }
 
         /// <summary>
@@ -1119,7 +1119,7 @@ namespace CalvaZa.Marc
         protected bool sfFiltrateElement(string strElementList, XmlNode objXmlDc2MarcNode)
         {
 
-            bool flagFilteroutSucceed = false;
+            bool result = false;
             try
             {
                 string nodeCode = objXmlDc2MarcNode.Attributes["code"].Value;
@@ -1133,11 +1133,11 @@ namespace CalvaZa.Marc
                     // in the list.
                     if ((strElementList.IndexOf(mainCode) + 1) > 0)
                     {
-                        flagFilteroutSucceed = true;
+                        result = true;
                     }
                     else
                     {
-                        flagFilteroutSucceed = false;
+                        result = false;
                     }
                 }
                 else
@@ -1147,12 +1147,12 @@ namespace CalvaZa.Marc
                     int k;
                     fieldCodeList = nodeCode.Substring(3);
                     fieldCodeArray = fieldCodeList.Split('+');
-                    flagFilteroutSucceed = false;
+                    result = false;
                     for (k = fieldCodeArray.GetLowerBound(0); k <= fieldCodeArray.GetUpperBound(0); k++)
                     {
                         if ((strElementList.IndexOf(mainCode + fieldCodeArray[k]) + 1) > 0)
                         {
-                            flagFilteroutSucceed = true;
+                            result = true;
                             break;
                         }
                     }
@@ -1165,7 +1165,7 @@ namespace CalvaZa.Marc
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return flagFilteroutSucceed;
+            return result;
         }
         /// <summary>
         /// 将数据库简目数据转换为期刊格式Marc
@@ -1174,7 +1174,7 @@ namespace CalvaZa.Marc
         /// <returns></returns>
         protected string sfGenerateJournalMarcFromSc(string strItemID)
         {
-            string MarcData = "";
+            string result = "";
             try
             {
                 /**
@@ -1332,7 +1332,7 @@ namespace CalvaZa.Marc
                     myDataReader.Close();
 
                     sfDataInXml2Marc(false);
-                    MarcData = DataInMarc;
+                    result = DataInMarc;
                 }
                 else
                 {
@@ -1348,7 +1348,7 @@ namespace CalvaZa.Marc
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return MarcData;
+            return result;
         }
         /// <summary>
         /// 将简目数据转换成入库Marc
@@ -1357,7 +1357,7 @@ namespace CalvaZa.Marc
         /// <returns></returns>
         protected string sfGenerateBookMarcFromSc(string strItemID)
         {
-            string MarcData = "";
+            string result = "";
             try
             {
                 /**
@@ -1481,7 +1481,7 @@ namespace CalvaZa.Marc
                     }
                     myDataReader.Close();
                     sfDataInXml2Marc(false);
-                    MarcData = DataInMarc;
+                    result = DataInMarc;
                 }
                 else
                 {
@@ -1495,7 +1495,7 @@ namespace CalvaZa.Marc
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return MarcData;
+            return result;
         }
         #endregion
     }

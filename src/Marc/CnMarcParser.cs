@@ -433,7 +433,7 @@ namespace CalvaZa.Marc
         /// <param name="marcData4Check">带查对的marc字符串</param>
         public bool sfCheckReduplicate(string marcData4Check, bool blnCompareCreator, bool blnComparePublisher, bool blnCompareVersion)
         {
-            bool blnFlag = false;
+            bool result = false;
             try
             {
                 string strDataInXml = sfPriDataInMarc2Xml(l_DataInMarc);
@@ -465,7 +465,7 @@ namespace CalvaZa.Marc
                 // treated as equal on that point.
                 if (strDBTZ != strCheckTitleTZ)
                 {
-                    return blnFlag;
+                    return result;
                 }
 
                 //比较ISBN
@@ -483,7 +483,7 @@ namespace CalvaZa.Marc
                 }
                 if (strDBISBN != strCheckTitleISBN)
                 {
-                    return blnFlag;
+                    return result;
                 }
 
                 //比较分编责任
@@ -503,7 +503,7 @@ namespace CalvaZa.Marc
                     }
                     if (strDBCreator != strCheckTitleCreator)
                     {
-                        return blnFlag;
+                        return result;
                     }
                 }
 
@@ -529,7 +529,7 @@ namespace CalvaZa.Marc
 
                     if (strDBVersion != strCheckTitleVersion)
                     {
-                        return blnFlag;
+                        return result;
                     }
                 }
 
@@ -551,17 +551,17 @@ namespace CalvaZa.Marc
 
                     if (strDBPublisher != strCheckTitlePublisher)
                     {
-                        return blnFlag;
+                        return result;
                     }
                 }
 
-                blnFlag = true;
+                result = true;
             }
             catch (Exception ex)
             {
                 l_ErrorInfo = ex.Message;
             }
-            return blnFlag;
+            return result;
         }
 
         /// <summary>
@@ -777,7 +777,7 @@ namespace CalvaZa.Marc
 
         protected string sfTidyMultiValue(string sourceString, string[] seprate, string connector)
         {
-            string strRslt = sourceString;
+            string result = sourceString;
             try
             {
                 ArrayList arrContainer = new ArrayList();
@@ -793,19 +793,19 @@ namespace CalvaZa.Marc
 
                 string[] strUniqueValue = new string[arrContainer.Count];
                 arrContainer.CopyTo(strUniqueValue);
-                strRslt = string.Join(connector, strUniqueValue);
+                result = string.Join(connector, strUniqueValue);
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return strRslt;
+            return result;
         }
 
         protected string sfGetComplexFieldValueFromDataInXml(string field_subField_Code, string fieldValue_Separator, string subFieldValue_Separator,
             int intAddress, int intLength)
         {
-            string strRslt = "";
+            string result = "";
             try
             {
                 string fieldID = field_subField_Code.Substring(0, 3);
@@ -896,14 +896,14 @@ namespace CalvaZa.Marc
                         }
                     }
                 }
-                strRslt = sfRecoveryEncodingString(strOutPut);
+                result = sfRecoveryEncodingString(strOutPut);
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return strRslt;
+            return result;
         }
 
         /// <summary>
@@ -912,7 +912,7 @@ namespace CalvaZa.Marc
         /// <param name="i_DataInMrc">机读目录数据</param>
         protected string sfPriDataInMarc2Xml(string i_DataInMrc)
         {
-            string strRslt = "";
+            string result = "";
             try
             {
                 //头标区
@@ -1116,7 +1116,7 @@ namespace CalvaZa.Marc
                 }
 
                 strHeader = "<marc header='" + strHeader + "'>";
-                strRslt = strXmlHeader + strHeader + "\r\n" + strFieldsInXml + STRING_MARC_TAIL;
+                result = strXmlHeader + strHeader + "\r\n" + strFieldsInXml + STRING_MARC_TAIL;
             }
             catch (Exception)
             {
@@ -1125,7 +1125,7 @@ namespace CalvaZa.Marc
                 l_ErrorInfo = Information.Err().Description;
             }
 
-            return strRslt;
+            return result;
         }
 
         /// <summary>
@@ -1135,7 +1135,7 @@ namespace CalvaZa.Marc
         /// <param name="blnOptimize">是否采用8xx重复的方式输出</param>
         protected string sfPriDataInXml2Marc(string i_DataInXml, bool blnOptimize)
         {
-            string strRslt = "";
+            string result = "";
             try
             {
                 XmlDocument objXmlDoc = new XmlDocument();
@@ -1266,13 +1266,13 @@ namespace CalvaZa.Marc
                 strHeader = strNDataLength + strType + strSubType + strPos7;
                 strHeader = strHeader + strPos8 + strBaseAddress + strSubFieldCodes + strOptional;
 
-                strRslt = strHeader + strTagDir + strDataArea + CHAR_MARCRECORDSEPARATOR;
+                result = strHeader + strTagDir + strDataArea + CHAR_MARCRECORDSEPARATOR;
             }
             catch (Exception ex)
             {
                 l_ErrorInfo = ex.Message;
             }
-            return strRslt;
+            return result;
         }
 
         protected void sfInitMarcDictionary()
@@ -1355,17 +1355,17 @@ namespace CalvaZa.Marc
 
         protected static string sfGetNodeAttribute(XmlNode XmlNode, string strAttributesName)
         {
-            string strRslt = "";
+            string result = "";
             try
             {
                 // A missing attribute throws on .Value. That is caught, and the method returns "".
-                strRslt = XmlNode.Attributes[strAttributesName].Value;
+                result = XmlNode.Attributes[strAttributesName].Value;
             }
             catch (Exception)
             {
             }
 
-            return strRslt;
+            return result;
         }
 
 
@@ -1374,7 +1374,7 @@ namespace CalvaZa.Marc
         /// </summary>
         protected string sfDivFieldToSubField(string strValue, string strFieldCode)
         {
-            string strRslt = "";
+            string result = "";
             try
             {
                 int iLoop = 0;
@@ -1384,8 +1384,8 @@ namespace CalvaZa.Marc
 
                 if (strFieldCode == "001" || strFieldCode == "005" || !Information.IsNumeric(strFieldCode))
                 {
-                    strRslt = sfFormatXmlString(strValue);
-                    return strRslt;
+                    result = sfFormatXmlString(strValue);
+                    return result;
                 }
 
 
@@ -1396,7 +1396,7 @@ namespace CalvaZa.Marc
                     strValue = strValue.Substring(2);
                     strValue = strValue.Replace(CHAR_MARCSUBFIELD, "$");
                     strValue = strValue.Replace("\x1C", "$");
-                    strRslt = sfFormatXmlString(strValue);
+                    result = sfFormatXmlString(strValue);
                 }
                 else
                 {
@@ -1414,7 +1414,7 @@ namespace CalvaZa.Marc
                         o_BeginMark = "<subfield code='" + strMark + "'>";
                         o_EndMark = "</subfield>";
                         i_Value = sfFormatXmlString(acSigns[iLoop].Substring(1));
-                        strRslt = strRslt + o_BeginMark + i_Value + o_EndMark;
+                        result = result + o_BeginMark + i_Value + o_EndMark;
                     }
                 }
 
@@ -1425,7 +1425,7 @@ namespace CalvaZa.Marc
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return strRslt;
+            return result;
         }
 
         /// <summary>
@@ -1433,22 +1433,22 @@ namespace CalvaZa.Marc
         /// </summary>
         protected string sfFormatXmlString(string strSourceString)
         {
-            string strRslt = strSourceString.Trim();
+            string result = strSourceString.Trim();
 
             // The ampersand must be escaped first. Otherwise the "&" inside the entities added
             // afterwards would be escaped a second time.
-            strRslt = strRslt.Replace(("&"), STRING_XML_AMP);
-            strRslt = strRslt.Replace(("<"), STRING_XML_LT);
-            strRslt = strRslt.Replace((">"), STRING_XML_GT);
-            strRslt = strRslt.Replace(("'"), (STRING_XML_APOS));
-            strRslt = strRslt.Replace(("\""), (STRING_XML_QUOT));
+            result = result.Replace(("&"), STRING_XML_AMP);
+            result = result.Replace(("<"), STRING_XML_LT);
+            result = result.Replace((">"), STRING_XML_GT);
+            result = result.Replace(("'"), (STRING_XML_APOS));
+            result = result.Replace(("\""), (STRING_XML_QUOT));
 
             
 
             // Control characters that XML 1.0 forbids are collapsed to one space. Tab, LF and CR
             // are kept. Example: "a\x01\x02b" becomes "a b".
-            strRslt = Regex.Replace(strRslt,@"[\x00-\x09\x0B\x0C\x0E-\x1F]+", @" ");
-            return strRslt;
+            result = Regex.Replace(result,@"[\x00-\x09\x0B\x0C\x0E-\x1F]+", @" ");
+            return result;
         }
 
         /// <summary>
@@ -1458,12 +1458,12 @@ namespace CalvaZa.Marc
         {
             // Entities are unescaped in the same order they were escaped. That means a literal
             // "&amp;lt;" would come back as "<", not "&lt;".
-            string strRslt = sourceString.Replace(STRING_XML_AMP, "&");
-            strRslt = strRslt.Replace(STRING_XML_LT, "<");
-            strRslt = strRslt.Replace(STRING_XML_GT, ">");
-            strRslt = strRslt.Replace(STRING_XML_APOS, "'");
-            strRslt = strRslt.Replace(STRING_XML_QUOT, "\"");
-            return strRslt;
+            string result = sourceString.Replace(STRING_XML_AMP, "&");
+            result = result.Replace(STRING_XML_LT, "<");
+            result = result.Replace(STRING_XML_GT, ">");
+            result = result.Replace(STRING_XML_APOS, "'");
+            result = result.Replace(STRING_XML_QUOT, "\"");
+            return result;
         }
 
         protected XmlDocument sfOptimizeMarcInXml(XmlDocument XmlMarcDoc)
@@ -1624,7 +1624,7 @@ namespace CalvaZa.Marc
 
         protected string sfSortSubFieldInOrder(string iContent)
         {
-            string strRslt;
+            string result;
             try
             {
                 int i = 0;
@@ -1652,13 +1652,13 @@ namespace CalvaZa.Marc
                 }
 
                 // Content without subfield elements (a 4xx linking field's text) is kept as it is.
-                strRslt = strOutput.Length > 0 ? strOutput : iContent;
+                result = strOutput.Length > 0 ? strOutput : iContent;
             }
             catch (Exception)
             {
-                strRslt = iContent;
+                result = iContent;
             }
-            return strRslt;
+            return result;
         }
 
     }

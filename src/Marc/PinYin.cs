@@ -429,15 +429,15 @@ namespace CalvaZa.Marc
         /// </summary>
         public static string ExecConvertHzToPy(SortedList dicPY, int intCode)
         {
-            string str = "";
+            string result = "";
             try
             {
                 // Zero is not in this branch; it falls through to the final else and comes back as
                 // a character.
                 if ((intCode > 0) && (intCode < 160))
                 {
-                    str = Strings.Chr(intCode).ToString();
-                    return str;
+                    result = Strings.Chr(intCode).ToString();
+                    return result;
                 }
                 // The upper bound lies past the last start code, -10254, so codes from -10254 up
                 // to -10247 all map to "zuo".
@@ -457,21 +457,21 @@ namespace CalvaZa.Marc
                     }
                     // found is at least 0 here, because the range check above guarantees that "a"
                     // (-20319) is at or below intCode.
-                    str = dicPY.GetKey(found).ToString();
+                    result = dicPY.GetKey(found).ToString();
                     // "zhuang" becomes "Zhuang": the first letter is upper-cased and the rest is
                     // kept as it is.
-                    str = Strings.Left(str, 1).ToUpper() + Strings.Mid(str, 2);
+                    result = Strings.Left(result, 1).ToUpper() + Strings.Mid(result, 2);
                 }
                 else
                 {
-                    str = Strings.Chr(intCode).ToString();
+                    result = Strings.Chr(intCode).ToString();
                 }
             }
             catch (Exception ex)
             {
                 Common.ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return str;
+            return result;
         }
 
         /// <summary>
@@ -481,7 +481,7 @@ namespace CalvaZa.Marc
         /// </summary>
         public static string ExecConvertStrToPy(string strSource)
         {
-            string str = "";
+            string result = "";
             try
             {
                 // The dictionary is rebuilt on every call; callers that convert many strings pay
@@ -494,18 +494,18 @@ namespace CalvaZa.Marc
                     for (int i = 1; i <= strSource.Length; i++)
                     {
                         string str2 = ExecConvertHzToPy(dicPY, Strings.Asc(strSource.Substring(i - 1, 1)));
-                        str = str + str2 + " ";
+                        result = result + str2 + " ";
                     }
                     // This removes the trailing separator, and also any leading or trailing spaces
                     // that came from spaces in the source.
-                    str = Strings.Trim(str);
+                    result = Strings.Trim(result);
                 }
             }
             catch (Exception ex)
             {
                 Common.ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return str;
+            return result;
         }
     }
 }
