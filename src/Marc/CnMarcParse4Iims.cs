@@ -89,12 +89,12 @@ namespace CalvaZa.Marc
             {
                 // ItemID is an int, but the table name is put straight into the SQL text, so
                 // callers must pass a fixed table name.
-                SqlDataReader MarcDataReader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, "SELECT MarcData FROM " + tableName4Marc + " WHERE ItemID=" + intItemID);
-                if (MarcDataReader.Read())
+                SqlDataReader reader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, "SELECT MarcData FROM " + tableName4Marc + " WHERE ItemID=" + intItemID);
+                if (reader.Read())
                 {
-                    result = MarcDataReader[0].ToString();
+                    result = reader[0].ToString();
                 }
-                MarcDataReader.Close();
+                reader.Close();
             }
             catch { }
             return result;
@@ -113,13 +113,13 @@ namespace CalvaZa.Marc
             {
                 // The log row is inserted only when no row exists for the ItemID and BaseID pair,
                 // so a repeated call keeps the first Operator.
-                string strSQLCmd = "If Not Exists(SELECT * FROM Bib_Work_Log WHERE" +
+                string sql = "If Not Exists(SELECT * FROM Bib_Work_Log WHERE" +
                     " ItemID=" + intItemID + " and" +
                     " BaseID=" + intBaseID + ")";
-                strSQLCmd += "\r\nINSERT INTO  Bib_Work_Log (ItemID,BaseID,Operator) " +
+                sql += "\r\nINSERT INTO  Bib_Work_Log (ItemID,BaseID,Operator) " +
                     " Values(" + intItemID + "," + intBaseID + ",";
-                strSQLCmd += StrHelper.sfGetSqlString(strOperator) + ")";
-                SqlHelper.ExecuteNonQuery(l_SqlConnection, CommandType.Text, strSQLCmd);
+                sql += StrHelper.sfGetSqlString(strOperator) + ")";
+                SqlHelper.ExecuteNonQuery(l_SqlConnection, CommandType.Text, sql);
                 result = true;
             }
             catch (Exception ex)
@@ -426,20 +426,20 @@ namespace CalvaZa.Marc
             try
             {
 
-                string sqlPhrase = "SELECT BookNumber FROM Bib_BookNumber WHERE ClassCode="
+                string sql = "SELECT BookNumber FROM Bib_BookNumber WHERE ClassCode="
                                         + StrHelper.sfGetSqlString(classCode);
-                SqlDataReader myDataReader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sqlPhrase);
-                if (myDataReader.Read())
+                SqlDataReader reader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sql);
+                if (reader.Read())
                 {
                     // The next number is the stored value plus one, and the row is then
                     // incremented. A read followed by a separate write runs outside any
                     // transaction, so two callers with the same class code can receive the same
                     // number.
-                    result = myDataReader.GetInt32(0) + 1;
+                    result = reader.GetInt32(0) + 1;
                     //===========================
                     //若已有此分类码,则更新分类码所对应的图书号
                     //===========================
-                    sqlPhrase = "Update Bib_BookNumber Set BookNumber=BookNumber+1 WHERE ClassCode="
+                    sql = "Update Bib_BookNumber Set BookNumber=BookNumber+1 WHERE ClassCode="
                         + StrHelper.sfGetSqlString(classCode);
                 }
                 else
@@ -450,13 +450,13 @@ namespace CalvaZa.Marc
                     //===========================
                     //若无此分类码,则插入新的分类码和新的图书号
                     //===========================
-                    sqlPhrase = "INSERT INTO Bib_BookNumber(ClassCode,BookNumber) Values(";
-                    sqlPhrase += StrHelper.sfGetSqlString(classCode) + ",1)";
+                    sql = "INSERT INTO Bib_BookNumber(ClassCode,BookNumber) Values(";
+                    sql += StrHelper.sfGetSqlString(classCode) + ",1)";
                 }
-                myDataReader.Close();
+                reader.Close();
                 // The reader is closed before the write, because the update needs the connection
                 // that SqlHelper opened for the reader.
-                SqlHelper.ExecuteNonQuery(l_SqlConnection, CommandType.Text, sqlPhrase);
+                SqlHelper.ExecuteNonQuery(l_SqlConnection, CommandType.Text, sql);
             }
             catch (Exception ex)
             {
@@ -479,32 +479,32 @@ namespace CalvaZa.Marc
             int result = -5;
             try
             {
-                SqlConnection myConnection = new SqlConnection();
-                SqlCommand myCommand = new SqlCommand();
-                myConnection.ConnectionString = l_SqlConnection;
-                myConnection.Open();
-                myCommand.Connection = myConnection;
+                SqlConnection connection = new SqlConnection();
+                SqlCommand command = new SqlCommand();
+                connection.ConnectionString = l_SqlConnection;
+                connection.Open();
+                command.Connection = connection;
 
                 try
                 {
-                    string sqlPhrase;
-                    SqlDataAdapter myAdapter;
-                    DataTable myTable;
-                    DataRow tempDR;
+                    string sql;
+                    SqlDataAdapter adapter;
+                    DataTable table;
+                    DataRow row;
                     if (blnMarc2Sc)  //根据Marc数据更新简目
                     {
                         //==================
                         //得到指定记录的XML格式的MARC,
                         //==================
-                        sqlPhrase = "SELECT MarcData FROM Bib_Marc_Periodical WHERE ItemID=" + int.Parse(strItemID);
-                        myCommand.CommandText = sqlPhrase;
-                        SqlDataReader MarcDataReader = myCommand.ExecuteReader();
+                        sql = "SELECT MarcData FROM Bib_Marc_Periodical WHERE ItemID=" + int.Parse(strItemID);
+                        command.CommandText = sql;
+                        SqlDataReader reader = command.ExecuteReader();
                         //===================
                         //判断当前数据库中是否存在对应记录,若无则抛出异常
                         //===================
-                        if (!MarcDataReader.Read())
+                        if (!reader.Read())
                         {
-                            MarcDataReader.Close();
+                            reader.Close();
                             result = -1;
                             // Throws here so the outer catch logs the error and returns the -1
                             // already set.
@@ -512,8 +512,8 @@ namespace CalvaZa.Marc
                         }
                         else
                         {
-                            DataInMarc = MarcDataReader["MarcData"].ToString();
-                            MarcDataReader.Close();
+                            DataInMarc = reader["MarcData"].ToString();
+                            reader.Close();
                         }
                         //===================
                         //转换数据并分析
@@ -527,35 +527,35 @@ namespace CalvaZa.Marc
                         //================================
                         //分析转换所得目录数据并插入目标表
                         //================================
-                        sqlPhrase = "SELECT * FROM Bib_Sc_Periodical WHERE ItemID=" + int.Parse(strItemID);
-                        myCommand.CommandText = sqlPhrase;
-                        myAdapter = new SqlDataAdapter(myCommand);
-                        SqlCommandBuilder myCB = new SqlCommandBuilder(myAdapter);
-                        myTable = new DataTable();
-                        myAdapter.Fill(myTable);
-                        if (myTable.Rows.Count == 0)
+                        sql = "SELECT * FROM Bib_Sc_Periodical WHERE ItemID=" + int.Parse(strItemID);
+                        command.CommandText = sql;
+                        adapter = new SqlDataAdapter(command);
+                        SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                        table = new DataTable();
+                        adapter.Fill(table);
+                        if (table.Rows.Count == 0)
                         {
-                            tempDR = myTable.NewRow();
-                            tempDR["ItemID"] = int.Parse(strItemID);
+                            row = table.NewRow();
+                            row["ItemID"] = int.Parse(strItemID);
                             // Every key produced for periodicals, including Copies and CLC, must
                             // be a column of Bib_Sc_Periodical, or the assignment throws and -5 is
                             // returned.
-                            foreach (DictionaryEntry tempDE in dictionaryCatalogue)
+                            foreach (DictionaryEntry entry in dictionaryCatalogue)
                             {
-                                tempDR[tempDE.Key.ToString()] = tempDE.Value;
+                                row[entry.Key.ToString()] = entry.Value;
                             }
-                            myTable.Rows.Add(tempDR);
+                            table.Rows.Add(row);
                         }
                         else
                         {
-                            tempDR = myTable.Rows[0];
-                            tempDR["ItemID"] = int.Parse(strItemID);
-                            foreach (DictionaryEntry tempDE in dictionaryCatalogue)
+                            row = table.Rows[0];
+                            row["ItemID"] = int.Parse(strItemID);
+                            foreach (DictionaryEntry entry in dictionaryCatalogue)
                             {
-                                tempDR[tempDE.Key.ToString()] = tempDE.Value;
+                                row[entry.Key.ToString()] = entry.Value;
                             }
                         }
-                        myAdapter.Update(myTable);
+                        adapter.Update(table);
                     }
                     else //根据简目数据更新Marc
                     {
@@ -568,24 +568,24 @@ namespace CalvaZa.Marc
                         //===================
                         //插入Marc数据或更新已有Marc数据
                         //===================
-                        sqlPhrase = "SELECT * FROM Bib_Marc_Periodical WHERE ItemID=" + int.Parse(strItemID);
-                        myCommand.CommandText = sqlPhrase;
-                        myAdapter = new SqlDataAdapter(myCommand);
-                        SqlCommandBuilder myCB = new SqlCommandBuilder(myAdapter);
-                        myTable = new DataTable();
-                        myAdapter.Fill(myTable);
-                        if (myTable.Rows.Count == 0)
+                        sql = "SELECT * FROM Bib_Marc_Periodical WHERE ItemID=" + int.Parse(strItemID);
+                        command.CommandText = sql;
+                        adapter = new SqlDataAdapter(command);
+                        SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                        table = new DataTable();
+                        adapter.Fill(table);
+                        if (table.Rows.Count == 0)
                         {
-                            tempDR = myTable.NewRow();
-                            tempDR["MarcData"] = DataInMarc;
-                            myTable.Rows.Add(tempDR);
+                            row = table.NewRow();
+                            row["MarcData"] = DataInMarc;
+                            table.Rows.Add(row);
                         }
                         else
                         {
-                            tempDR = myTable.Rows[0];
-                            tempDR["MarcData"] = DataInMarc;
+                            row = table.Rows[0];
+                            row["MarcData"] = DataInMarc;
                         }
-                        myAdapter.Update(myTable);
+                        adapter.Update(table);
 
                     }
                     result = 1;
@@ -594,7 +594,7 @@ namespace CalvaZa.Marc
                 {
                     ErrorProcessor.sfWriteErrorLog(ex, "");
                 }
-                myConnection.Close();
+                connection.Close();
             }
             catch (Exception ex)
             {
@@ -614,30 +614,30 @@ namespace CalvaZa.Marc
             int result = -5;//更新失败
             try
             {
-                SqlConnection myConnection = new SqlConnection();
-                SqlCommand myCommand = new SqlCommand();
-                SqlTransaction myTransaction;
+                SqlConnection connection = new SqlConnection();
+                SqlCommand command = new SqlCommand();
+                SqlTransaction transaction;
 
-                myConnection.ConnectionString = l_SqlConnection;
-                myConnection.Open();
-                myTransaction = myConnection.BeginTransaction();
-                myCommand.Connection = myConnection;
-                myCommand.Transaction = myTransaction;
+                connection.ConnectionString = l_SqlConnection;
+                connection.Open();
+                transaction = connection.BeginTransaction();
+                command.Connection = connection;
+                command.Transaction = transaction;
 
                 try
                 {
-                    string sqlPhrase;
+                    string sql;
                     if (blnMarc2Sc)  //根据Marc数据更新简目
                     {
 
-                        sqlPhrase = "SELECT MarcData FROM Bib_Marc_book WHERE ItemID=" + intItemID;
-                        myCommand.CommandText = sqlPhrase;
-                        SqlDataReader myDataReader = myCommand.ExecuteReader();
+                        sql = "SELECT MarcData FROM Bib_Marc_book WHERE ItemID=" + intItemID;
+                        command.CommandText = sql;
+                        SqlDataReader reader = command.ExecuteReader();
                         // The reader must be closed before the same connection runs another
                         // command, which is why it is closed in both branches.
-                        if (!myDataReader.Read())
+                        if (!reader.Read())
                         {
-                            myDataReader.Close();
+                            reader.Close();
                             result = -1;
                             // Err().Raise throws, so the code after the if block is not reached
                             // when no MARC row exists.
@@ -645,8 +645,8 @@ namespace CalvaZa.Marc
                         }
                         else
                         {
-                            DataInMarc = myDataReader["MarcData"].ToString();
-                            myDataReader.Close();
+                            DataInMarc = reader["MarcData"].ToString();
+                            reader.Close();
                         }
                         //===================
                         //转换数据并分析
@@ -660,35 +660,35 @@ namespace CalvaZa.Marc
                         //================================
                         //分析转换所得目录数据并插入目标表
                         //================================
-                        sqlPhrase = "SELECT * FROM Bib_Sc_Book WHERE ItemID=" + intItemID;
-                        myCommand.CommandText = sqlPhrase;
-                        DataTable myTable = new DataTable();
-                        SqlDataAdapter myAdapter = new SqlDataAdapter(myCommand);
-                        SqlCommandBuilder myCB = new SqlCommandBuilder(myAdapter);
-                        myAdapter.Fill(myTable);
-                        if (myTable.Rows.Count == 0)
+                        sql = "SELECT * FROM Bib_Sc_Book WHERE ItemID=" + intItemID;
+                        command.CommandText = sql;
+                        DataTable table = new DataTable();
+                        SqlDataAdapter adapter = new SqlDataAdapter(command);
+                        SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                        adapter.Fill(table);
+                        if (table.Rows.Count == 0)
                         {
-                            DataRow myDR = myTable.NewRow();
-                            myDR["ItemID"] = intItemID;
-                            foreach (DictionaryEntry tempDE in dictionaryScData)
+                            DataRow row = table.NewRow();
+                            row["ItemID"] = intItemID;
+                            foreach (DictionaryEntry entry in dictionaryScData)
                             {
                                 // Every key from sfGenerateScDictionaryFromMarc(true) must exist
                                 // as a column of Bib_Sc_Book. An unknown key throws and rolls back
                                 // the whole transaction.
-                                myDR[tempDE.Key.ToString()] = tempDE.Value;
+                                row[entry.Key.ToString()] = entry.Value;
                             }
-                            myTable.Rows.Add(myDR);
+                            table.Rows.Add(row);
                         }
                         else
                         {
-                            DataRow myDR = myTable.Rows[0];
-                            myDR["ItemID"] = intItemID;
-                            foreach (DictionaryEntry tempDE in dictionaryScData)
+                            DataRow row = table.Rows[0];
+                            row["ItemID"] = intItemID;
+                            foreach (DictionaryEntry entry in dictionaryScData)
                             {
-                                myDR[tempDE.Key.ToString()] = tempDE.Value;
+                                row[entry.Key.ToString()] = entry.Value;
                             }
                         }
-                        myAdapter.Update(myTable);
+                        adapter.Update(table);
                     }
                     else //根据简目数据更新Marc
                     {
@@ -701,24 +701,24 @@ namespace CalvaZa.Marc
                         //===================
                         //插入Marc数据或更新已有Marc数据
                         //===================
-                        sqlPhrase = "SELECT * FROM Bib_Marc_book WHERE ItemID=" + intItemID;
-                        myCommand.CommandText = sqlPhrase;
-                        SqlDataAdapter myAdapter = new SqlDataAdapter(myCommand);
-                        SqlCommandBuilder myCB = new SqlCommandBuilder(myAdapter);
-                        DataTable myTable = new DataTable();
-                        myAdapter.Fill(myTable);
-                        if (myTable.Rows.Count == 0)
+                        sql = "SELECT * FROM Bib_Marc_book WHERE ItemID=" + intItemID;
+                        command.CommandText = sql;
+                        SqlDataAdapter adapter = new SqlDataAdapter(command);
+                        SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                        DataTable table = new DataTable();
+                        adapter.Fill(table);
+                        if (table.Rows.Count == 0)
                         {
-                            DataRow myDR = myTable.NewRow();
-                            myDR["MarcData"] =DataInMarc;
-                            myTable.Rows.Add(myDR);
+                            DataRow row = table.NewRow();
+                            row["MarcData"] =DataInMarc;
+                            table.Rows.Add(row);
                         }
                         else
                         {
-                            DataRow myDR = myTable.Rows[0];
-                            myDR["MarcData"]= DataInMarc;
+                            DataRow row = table.Rows[0];
+                            row["MarcData"]= DataInMarc;
                         }
-                        myAdapter.Update(myTable);
+                        adapter.Update(table);
                     }
                     
                     // These separators must match the ones passed to sfExtrctBibInfos, because the
@@ -728,32 +728,32 @@ namespace CalvaZa.Marc
                     string DataInXml2_field_subfield_Sep = " $$ ";
                     string Connector = "-";  //TagText字段的描述信息推荐使用 "-" 连接各个字段
                     sfExtrctBibInfos(DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, Connector, "", false);
-                    // All the index writes share myCommand and its transaction, so they commit or
+                    // All the index writes share command and its transaction, so they commit or
                     // roll back together with the catalogue or MARC write above.
-                    ExecWriteBibInfo(intItemID.ToString(), "Bib_CODEN", this.Bib_Coden, myCommand);
-                    ExecWriteBibInfo(intItemID.ToString(), "Bib_ISBN", this.Bib_Isbn, myCommand);
-                    ExecWriteBibInfo(intItemID.ToString(), "Bib_ISSN", this.Bib_Issn, myCommand);
-                    ExecWriteBibInfo(intItemID.ToString(), "Bib_Title", this.Bib_Title, myCommand);
-                    ExecWriteBibInfo(intItemID.ToString(), "Bib_Publish", this.Bib_Publish, myCommand);
+                    ExecWriteBibInfo(intItemID.ToString(), "Bib_CODEN", this.Bib_Coden, command);
+                    ExecWriteBibInfo(intItemID.ToString(), "Bib_ISBN", this.Bib_Isbn, command);
+                    ExecWriteBibInfo(intItemID.ToString(), "Bib_ISSN", this.Bib_Issn, command);
+                    ExecWriteBibInfo(intItemID.ToString(), "Bib_Title", this.Bib_Title, command);
+                    ExecWriteBibInfo(intItemID.ToString(), "Bib_Publish", this.Bib_Publish, command);
 
-                    ExecWriteBibInfo(intItemID, "Bib_Class", this.Bib_Class, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, myCommand,"");
-                    ExecWriteBibInfo(intItemID, "Bib_Subject", this.Bib_Subject, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, myCommand, Connector);
-                    ExecWriteBibInfo(intItemID, "Bib_Contributor", this.Bib_Contributor, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, myCommand, "");
-                    ExecWriteBibInfo(intItemID, "Bib_Title_Extend", this.Bib_Title_Extend, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, myCommand, "");
+                    ExecWriteBibInfo(intItemID, "Bib_Class", this.Bib_Class, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, command,"");
+                    ExecWriteBibInfo(intItemID, "Bib_Subject", this.Bib_Subject, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, command, Connector);
+                    ExecWriteBibInfo(intItemID, "Bib_Contributor", this.Bib_Contributor, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, command, "");
+                    ExecWriteBibInfo(intItemID, "Bib_Title_Extend", this.Bib_Title_Extend, DataInXml2Bib_Fields, DataInXml2_field_subfield_Sep, command, "");
                     
                     // Commit comes only after every index table is written. Any exception raised
                     // earlier, including the Err().Raise calls, goes to the rollback below and
                     // leaves the status code set before the raise.
-                    myTransaction.Commit();
+                    transaction.Commit();
                     
                     result = 1;
                 }
                 catch (Exception ex)
                 {
-                    myTransaction.Rollback();
+                    transaction.Rollback();
                     ErrorProcessor.sfWriteErrorLog(ex, "");
                 }
-                myConnection.Close();
+                connection.Close();
             }
             catch (Exception ex)
             {
@@ -764,44 +764,44 @@ namespace CalvaZa.Marc
             return result;
         }
         private void ExecWriteBibInfo(string recID, string bibTable, string bibInfo, 
-            SqlCommand myCommand)
+            SqlCommand command)
         {
             // A blank value writes nothing, so an existing row for the record keeps its old text.
             if (bibInfo.Trim().Length > 0)
             {
-                string sqlPhrase = "SELECT * FROM " 
+                string sql = "SELECT * FROM " 
                     + bibTable 
                     + " WHERE BookID=" + recID;
-                myCommand.CommandText = sqlPhrase;
+                command.CommandText = sql;
 
-                DataTable myTable;
-                DataRow myDR;
-                SqlDataAdapter myAdapter = new SqlDataAdapter(myCommand);
-                SqlCommandBuilder myCB = new SqlCommandBuilder(myAdapter);
-                myTable = new DataTable();
-                myAdapter.Fill(myTable);
+                DataTable table;
+                DataRow row;
+                SqlDataAdapter adapter = new SqlDataAdapter(command);
+                SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                table = new DataTable();
+                adapter.Fill(table);
                 // Exactly one existing row is updated in place. Zero rows, or more than one, leads
                 // to a new row being added.
-                if (myTable.Rows.Count == 1)
+                if (table.Rows.Count == 1)
                 {
-                    myTable.Rows[0]["tagtext"] = bibInfo;
+                    table.Rows[0]["tagtext"] = bibInfo;
                 }
                 else
                 {
                     //===================================
                     //如果记录不存在，则加入一条新记录
                     //===================================
-                    myDR = myTable.NewRow();
-                    myDR["TagText"] = bibInfo;
-                    myDR["BookID"] = recID;
+                    row = table.NewRow();
+                    row["TagText"] = bibInfo;
+                    row["BookID"] = recID;
 
-                    myTable.Rows.Add(myDR);
+                    table.Rows.Add(row);
                 }
-                myAdapter.Update(myTable);
+                adapter.Update(table);
             }
         }
         private void ExecWriteBibInfo(int recID, string bibTable, SortedList bibInfo,
-            string fieldValue_Seprate, string subfieldValue_Seprate, SqlCommand myCommand, string value_Connector)
+            string fieldValue_Seprate, string subfieldValue_Seprate, SqlCommand command, string value_Connector)
         {
             if (bibInfo != null && bibInfo.Count > 0)
             {
@@ -809,24 +809,24 @@ namespace CalvaZa.Marc
                 //在入库前把表中同一条记录清空，以免多次生成重复数据
                 //否则导致修改记录时不能实时更新
                 //===================================================
-                string sqlPhrase = "DELETE FROM " + bibTable + " WHERE BookID=" + recID;
-                myCommand.CommandText = sqlPhrase;
-                myCommand.ExecuteNonQuery();
+                string sql = "DELETE FROM " + bibTable + " WHERE BookID=" + recID;
+                command.CommandText = sql;
+                command.ExecuteNonQuery();
 
-                DataTable myTable;
-                DataRow myDR;
-                sqlPhrase = "SELECT * FROM " + bibTable + " WHERE BookID=" + recID;
-                myCommand.CommandText = sqlPhrase;
-                SqlDataAdapter myAdapter = new SqlDataAdapter(myCommand);
-                SqlCommandBuilder myCB = new SqlCommandBuilder(myAdapter);
-                myTable = new DataTable();
-                myAdapter.Fill(myTable);
-                foreach (DictionaryEntry tempDE in bibInfo)
+                DataTable table;
+                DataRow row;
+                sql = "SELECT * FROM " + bibTable + " WHERE BookID=" + recID;
+                command.CommandText = sql;
+                SqlDataAdapter adapter = new SqlDataAdapter(command);
+                SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                table = new DataTable();
+                adapter.Fill(table);
+                foreach (DictionaryEntry entry in bibInfo)
                 {
                     // Each value in bibInfo holds several field occurrences joined by
                     // fieldValue_Seprate. Empty pieces are dropped, so repeated separators do not
                     // produce empty rows.
-                    string[] tmp_subject_array = tempDE.Value.ToString().Split(new string[] { fieldValue_Seprate }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] tmp_subject_array = entry.Value.ToString().Split(new string[] { fieldValue_Seprate }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string tmp in tmp_subject_array)
                     {
                         // With no connector, every subfield becomes its own row. With a connector,
@@ -837,27 +837,27 @@ namespace CalvaZa.Marc
                             string[] tmp_subfield_array = tmp.Split(new string[] { subfieldValue_Seprate }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string tmp1 in tmp_subfield_array)
                             {
-                                myDR = myTable.NewRow();
-                                myDR["BookID"] = recID;
-                                myDR["FieldCode"] = tempDE.Key;                                
-                                myDR["TagText"] = tmp1;
+                                row = table.NewRow();
+                                row["BookID"] = recID;
+                                row["FieldCode"] = entry.Key;                                
+                                row["TagText"] = tmp1;
 
-                                myTable.Rows.Add(myDR);
+                                table.Rows.Add(row);
                             }
                         }
                         else //用连接符替换子域分隔符
                         {
                             string tmp_subject = tmp.Replace(subfieldValue_Seprate, value_Connector);
-                            myDR = myTable.NewRow();
-                            myDR["BookID"] = recID;
-                            myDR["FieldCode"] = tempDE.Key;
-                            myDR["TagText"] = tmp_subject;
-                            myTable.Rows.Add(myDR);
+                            row = table.NewRow();
+                            row["BookID"] = recID;
+                            row["FieldCode"] = entry.Key;
+                            row["TagText"] = tmp_subject;
+                            table.Rows.Add(row);
                         }
 
                     }
                 }
-                myAdapter.Update(myTable);
+                adapter.Update(table);
             }
         }
         #region 类内部使用函数
@@ -1180,8 +1180,8 @@ namespace CalvaZa.Marc
                 /**
                  * 如果存储旧MRC则原样装载,不存在则从简编数据生成
                  */
-                string sqlPhrase;
-                SqlDataReader myDataReader;
+                string sql;
+                SqlDataReader reader;
                 string item_id, datelstmod;
                 bool blnMarcFound;
                 string[] fieldRelator = new string[ 18 ]{"200$a"//书名
@@ -1204,14 +1204,14 @@ namespace CalvaZa.Marc
                     ,"911$e"//Bank
                     };
 
-                sqlPhrase = "SELECT MarcData FROM Bib_Marc_Periodical WHERE ItemID=" + int.Parse(strItemID);
-                myDataReader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sqlPhrase);
-                blnMarcFound = myDataReader.Read();
+                sql = "SELECT MarcData FROM Bib_Marc_Periodical WHERE ItemID=" + int.Parse(strItemID);
+                reader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sql);
+                blnMarcFound = reader.Read();
                 if (blnMarcFound)
                 {
-                    DataInMarc = myDataReader.GetString(0);
+                    DataInMarc = reader.GetString(0);
                 }
-                myDataReader.Close();
+                reader.Close();
 
                 //===================
                 //判断Marc是否已经存在
@@ -1299,9 +1299,9 @@ namespace CalvaZa.Marc
                 /**
                  * 从简目数据生成数据流
                  */
-                sqlPhrase = "SELECT * FROM Bib_Sc_Periodical WHERE ItemID=" + int.Parse(strItemID);
-                myDataReader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sqlPhrase);
-                if (myDataReader.Read())
+                sql = "SELECT * FROM Bib_Sc_Periodical WHERE ItemID=" + int.Parse(strItemID);
+                reader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sql);
+                if (reader.Read())
                 {
                     // Walks the 18 entries of fieldRelator in order; column j+1 of the
                     // Bib_Sc_Periodical row must hold the value for fieldRelator[j], so the column
@@ -1315,11 +1315,11 @@ namespace CalvaZa.Marc
                             // fixed padding, so a stored "b" becomes "abaaa  0ya0". This is the
                             // inverse of the read side, which takes the second character of 110$a
                             // as Cycle.
-                            valueToUpdate = "a" + myDataReader[j + 1].ToString() + "aaa  0ya0";
+                            valueToUpdate = "a" + reader[j + 1].ToString() + "aaa  0ya0";
                         }
                         else
                         {
-                            valueToUpdate = myDataReader[j + 1].ToString();
+                            valueToUpdate = reader[j + 1].ToString();
                         }
                         string fieldCodeToUpdate = fieldRelator[j].Substring(0, 3);
                         string subfieldCodeToUpdate = fieldRelator[j].Substring(4, 1);
@@ -1329,14 +1329,14 @@ namespace CalvaZa.Marc
                             "(?<=<data-field tag='" + fieldCodeToUpdate + "' indicator='..'>(?:(?!</data-field>)[\\s\\S])*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
                             sfFormatXmlString(valueToUpdate));
                     }
-                    myDataReader.Close();
+                    reader.Close();
 
                     sfDataInXml2Marc(false);
                     result = DataInMarc;
                 }
                 else
                 {
-                    myDataReader.Close();
+                    reader.Close();
                     //=================
                     //记录错误信息
                     //=================
@@ -1363,8 +1363,8 @@ namespace CalvaZa.Marc
                 /**
                  * 如果存储旧MRC则原样装载,不存在则从简编数据生成
                  */
-                string sqlPhrase;
-                SqlDataReader myDataReader;
+                string sql;
+                SqlDataReader reader;
                 string item_id, datelstmod;
                 bool blnMarcFound;
                 string[] fieldRelator = new string[12]{"010$a"
@@ -1383,14 +1383,14 @@ namespace CalvaZa.Marc
                 /**
                  * 如果存储旧MRC则原样装载,不存在则从简目数据生成
                  */
-                sqlPhrase = "SELECT MarcData FROM Bib_Marc_book WHERE ItemID=" + int.Parse(strItemID);
-                myDataReader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sqlPhrase);
-                blnMarcFound = myDataReader.Read();
+                sql = "SELECT MarcData FROM Bib_Marc_book WHERE ItemID=" + int.Parse(strItemID);
+                reader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sql);
+                blnMarcFound = reader.Read();
                 if (blnMarcFound)
                 {
-                    DataInMarc = myDataReader["MarcData"].ToString();
+                    DataInMarc = reader["MarcData"].ToString();
                 }
-                myDataReader.Close();
+                reader.Close();
 
                 /**
                  * 判断Marc是否已经存在	
@@ -1463,15 +1463,15 @@ namespace CalvaZa.Marc
 
                     DataInXml = DataInXml + STRING_MARC_TAIL;
                 }
-                sqlPhrase = "SELECT * FROM Bib_Sc_Book WHERE ItemID=" + int.Parse(strItemID);
-                myDataReader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sqlPhrase);
-                if (myDataReader.Read())
+                sql = "SELECT * FROM Bib_Sc_Book WHERE ItemID=" + int.Parse(strItemID);
+                reader = SqlHelper.ExecuteReader(l_SqlConnection, CommandType.Text, sql);
+                if (reader.Read())
                 {
                     // Column i+2 of the Bib_Sc_Book row feeds fieldRelator[i], so the first two
                     // columns are skipped and the next twelve must follow the order of the array.
                     for (i = 0; i <= 11; i++)
                     {
-                        valueToUpdate = myDataReader[i + 2].ToString();
+                        valueToUpdate = reader[i + 2].ToString();
                         fieldCodeToUpdate = fieldRelator[i].Substring(0, 3);
                         subfieldCodeToUpdate = fieldRelator[i].Substring(4, 1);
                         DataInXml = Regex.Replace(DataInXml,
@@ -1479,13 +1479,13 @@ namespace CalvaZa.Marc
                              "' indicator='..'>(?:(?!</data-field>)[\\s\\S])*<subfield code='" + subfieldCodeToUpdate + "'>).*?(?=</subfield>)",
                               sfFormatXmlString(valueToUpdate));
                     }
-                    myDataReader.Close();
+                    reader.Close();
                     sfDataInXml2Marc(false);
                     result = DataInMarc;
                 }
                 else
                 {
-                    myDataReader.Close();
+                    reader.Close();
 
                     ErrorInfo = "无可供转换的简目数据";
                 }
