@@ -194,16 +194,16 @@ namespace CalvaZa.Marc
                 XmlElement ElementXML;
                 XmlNodeList tempNodeList;
                 string[] ElementList = new string[7];
-                string[] salArray, valueArray;
-                string tmp;
+                string[] dcElements, valueArray;
+                string value;
                 StringDictionary Dc = new StringDictionary();
                 //=======================================
                 //先生成Dublin Core的15个元素
                 //=======================================
-                salArray = STRING_DC_ELEMENT.Split(';');
-                for (int k = salArray.GetLowerBound(0); k <= salArray.GetUpperBound(0); k++)
+                dcElements = STRING_DC_ELEMENT.Split(';');
+                for (int k = dcElements.GetLowerBound(0); k <= dcElements.GetUpperBound(0); k++)
                 {
-                    Dc.Add(salArray[k], "");
+                    Dc.Add(dcElements[k], "");
                 }
                 //=======================================
                 //根据given元素表和CodePairs检查Marc-Dc表并筛选
@@ -238,15 +238,15 @@ namespace CalvaZa.Marc
                             // out of the coded field. That code is then looked up in
                             // value-for-select, written as "x=label;y=label". For example, with
                             // code "b" and "a=text;b=map", the result is "map".
-                            tmp = sfGetComplexFieldValueFromDataInXml(ElementList[0].ToString(), "", "", int.Parse(ElementList[1]), int.Parse(ElementList[2])).Trim();
+                            value = sfGetComplexFieldValueFromDataInXml(ElementList[0].ToString(), "", "", int.Parse(ElementList[1]), int.Parse(ElementList[2])).Trim();
                             //================================================
                             //根据取得的固定字段值从value-for-select中选取对应的值
                             //================================================
-                            tmp = Regex.Match(ElementList[6] + ";", "(?<=" + tmp + "=).+?(?=;)").Value;
+                            value = Regex.Match(ElementList[6] + ";", "(?<=" + value + "=).+?(?=;)").Value;
                         }
                         else
                         {
-                            tmp = sfGetComplexFieldValueFromDataInXml(ElementList[0], CHAR_DC_FIELD_SEPARATOR, CHAR_DC_SUBFIELD_SEPARATOR, 0, 0);
+                            value = sfGetComplexFieldValueFromDataInXml(ElementList[0], CHAR_DC_FIELD_SEPARATOR, CHAR_DC_SUBFIELD_SEPARATOR, 0, 0);
                         }
                         //=================================
                         //如果scheme属性值一栏不为空
@@ -255,8 +255,8 @@ namespace CalvaZa.Marc
                         {
                             // A scheme value is put in front in parentheses, giving
                             // "(scheme)value".
-                            tmp = "(" + sfClearDcData(
-                                sfGetComplexFieldValueFromDataInXml(ElementList[4], CHAR_DC_FIELD_SEPARATOR, CHAR_DC_SUBFIELD_SEPARATOR, 0, 0)) + ")" + tmp;
+                            value = "(" + sfClearDcData(
+                                sfGetComplexFieldValueFromDataInXml(ElementList[4], CHAR_DC_FIELD_SEPARATOR, CHAR_DC_SUBFIELD_SEPARATOR, 0, 0)) + ")" + value;
                         }
                         //================
                         //根据dc-element属性值赋给相应Dc元素一个值,值的首部为sub-element属性值
@@ -269,22 +269,22 @@ namespace CalvaZa.Marc
                                 // as "sub: value". Without one, new values are put before existing
                                 // values, so their order in the output is reversed relative to
                                 // their order in the file.
-                                Dc[ElementList[3]] = Dc[ElementList[3]].ToString() + CHAR_DC_FIELD_SEPARATOR + ElementList[5] + ": " + tmp;
+                                Dc[ElementList[3]] = Dc[ElementList[3]].ToString() + CHAR_DC_FIELD_SEPARATOR + ElementList[5] + ": " + value;
                             }
                             else
                             {
-                                Dc[ElementList[3]] = ElementList[5] + ": " + tmp;
+                                Dc[ElementList[3]] = ElementList[5] + ": " + value;
                             }
                         }
                         else
                         {
                             if (Dc[ElementList[3]].ToString().Length != 0)
                             {
-                                Dc[ElementList[3]] = tmp + CHAR_DC_FIELD_SEPARATOR + Dc[ElementList[3]].ToString();
+                                Dc[ElementList[3]] = value + CHAR_DC_FIELD_SEPARATOR + Dc[ElementList[3]].ToString();
                             }
                             else
                             {
-                                Dc[ElementList[3]] = tmp;
+                                Dc[ElementList[3]] = value;
                             }
                         }
                     }
@@ -826,32 +826,32 @@ namespace CalvaZa.Marc
                     // Each value in bibInfo holds several field occurrences joined by
                     // fieldValue_Seprate. Empty pieces are dropped, so repeated separators do not
                     // produce empty rows.
-                    string[] tmp_subject_array = entry.Value.ToString().Split(new string[] { fieldValue_Seprate }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string tmp in tmp_subject_array)
+                    string[] occurrences = entry.Value.ToString().Split(new string[] { fieldValue_Seprate }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (string occurrence in occurrences)
                     {
                         // With no connector, every subfield becomes its own row. With a connector,
                         // the subfields of one occurrence are joined into a single row, for
                         // example "a $$ b" becomes "a-b".
                         if (value_Connector == "")
                         {
-                            string[] tmp_subfield_array = tmp.Split(new string[] { subfieldValue_Seprate }, StringSplitOptions.RemoveEmptyEntries);
-                            foreach (string tmp1 in tmp_subfield_array)
+                            string[] subfieldValues = occurrence.Split(new string[] { subfieldValue_Seprate }, StringSplitOptions.RemoveEmptyEntries);
+                            foreach (string subfieldValue in subfieldValues)
                             {
                                 row = table.NewRow();
                                 row["BookID"] = recID;
                                 row["FieldCode"] = entry.Key;                                
-                                row["TagText"] = tmp1;
+                                row["TagText"] = subfieldValue;
 
                                 table.Rows.Add(row);
                             }
                         }
                         else //用连接符替换子域分隔符
                         {
-                            string tmp_subject = tmp.Replace(subfieldValue_Seprate, value_Connector);
+                            string tagText = occurrence.Replace(subfieldValue_Seprate, value_Connector);
                             row = table.NewRow();
                             row["BookID"] = recID;
                             row["FieldCode"] = entry.Key;
-                            row["TagText"] = tmp_subject;
+                            row["TagText"] = tagText;
                             table.Rows.Add(row);
                         }
 
@@ -873,7 +873,7 @@ namespace CalvaZa.Marc
             string result = "";
             try
             {
-                string tempMarc = "";
+                string value = "";
                 //=================
                 //获取匹配域的一个Match
                 //=================
@@ -883,29 +883,29 @@ namespace CalvaZa.Marc
                     // tag yields "".
                     if (Regex.Match(DataInXml, "(?<=tag='" + fieldCode + "'>).+?(?=</)") == null)
                     {
-                        tempMarc = "";
+                        value = "";
                     }
                     else
                     {
-                        tempMarc = Regex.Match(DataInXml, "(?<=tag='" + fieldCode + "'>).+?(?=</)").Value;
+                        value = Regex.Match(DataInXml, "(?<=tag='" + fieldCode + "'>).+?(?=</)").Value;
                     }
                 }
                 else
                 {
                     if (Regex.Match(DataInXml, "(?<=tag='" + fieldCode + "'>).+?(?=</)") == null)
                     {
-                        tempMarc = "";
+                        value = "";
                     }
                     else
                     {
                         //======================
                         //有可能出现多组域相同的情况,如果是多组域相同则取多组中给定的域和子域
                         //======================
-                        foreach (Match mat1 in Regex.Matches(DataInXml, "(?<=tag='" + fieldCode + "'.+?>).+?(?=</data-field)"))
+                        foreach (Match fieldMatch in Regex.Matches(DataInXml, "(?<=tag='" + fieldCode + "'.+?>).+?(?=</data-field)"))
                         {
-                            foreach (Match matInfo in Regex.Matches(mat1.Value, "(?<=<subfield code='" + subFieldCode + "'>).+?(?=</subfield>)"))
+                            foreach (Match subfieldMatch in Regex.Matches(fieldMatch.Value, "(?<=<subfield code='" + subFieldCode + "'>).+?(?=</subfield>)"))
                             {
-                                tempMarc = (tempMarc == "" ? matInfo.Value : tempMarc + CHAR_DC_SUBFIELD_SEPARATOR + matInfo.Value);
+                                value = (value == "" ? subfieldMatch.Value : value + CHAR_DC_SUBFIELD_SEPARATOR + subfieldMatch.Value);
                             }
                         }
                     }
@@ -913,7 +913,7 @@ namespace CalvaZa.Marc
                 //==========================================        
                 //还原双字节字符，中文内码可还原,外文内码则无法还原
                 //==========================================
-                result = sfRecoveryEncodingString(tempMarc);
+                result = sfRecoveryEncodingString(value);
             }
             catch (Exception ex)
             {
@@ -947,62 +947,62 @@ namespace CalvaZa.Marc
             string result = strElement;
             try
             {
-                string[] strArray = new string[0];
-                string str2 = strElement;
-                str2 = str2.Replace("\r\n", '\u001F'.ToString());
-                str2 = str2.Replace(' '.ToString() + '\u001F', '\u001F'.ToString());
-                strArray = str2.Split(new char[] { (char)0x1f });
-                if (strArray.GetUpperBound(0) >= 2)
+                string[] parts = new string[0];
+                string corrected = strElement;
+                corrected = corrected.Replace("\r\n", '\u001F'.ToString());
+                corrected = corrected.Replace(' '.ToString() + '\u001F', '\u001F'.ToString());
+                parts = corrected.Split(new char[] { (char)0x1f });
+                if (parts.GetUpperBound(0) >= 2)
                 {
-                    for (int i = 0; i <= (strArray.GetUpperBound(0) - 2); i++)
+                    for (int i = 0; i <= (parts.GetUpperBound(0) - 2); i++)
                     {
-                        if ((strArray[i].Length > 0) && (strArray[i + 1].Length > 0))
+                        if ((parts[i].Length > 0) && (parts[i + 1].Length > 0))
                         {
-                            for (int j = i + 2; j <= strArray.GetUpperBound(0); j++)
+                            for (int j = i + 2; j <= parts.GetUpperBound(0); j++)
                             {
-                                if (strArray[j] == (strArray[i] + strArray[i + 1]))
+                                if (parts[j] == (parts[i] + parts[i + 1]))
                                 {
-                                    strArray[j] = "";
+                                    parts[j] = "";
                                 }
                             }
                         }
                     }
-                    str2 = "";
-                    for (int k = 0; k <= strArray.GetUpperBound(0); k++)
+                    corrected = "";
+                    for (int k = 0; k <= parts.GetUpperBound(0); k++)
                     {
-                        if (strArray[k].Length > 0)
+                        if (parts[k].Length > 0)
                         {
-                            str2 = str2 + strArray[k] + " ";
+                            corrected = corrected + parts[k] + " ";
                         }
                     }
-                    str2 = str2.Trim();
+                    corrected = corrected.Trim();
                 }
-                string str3 = str2;
+                string str3 = corrected;
                 char[] separator = new char[] { ' ' };
-                strArray = str3.Split(separator);
-                str2 = "";
+                parts = str3.Split(separator);
+                corrected = "";
                 // Repeated words are blanked, keeping the first. The upper bound excludes the last
                 // word from the comparison, so a trailing duplicate survives.
-                for (int n = 0; n <= (strArray.GetUpperBound(0) - 1); n++)
+                for (int n = 0; n <= (parts.GetUpperBound(0) - 1); n++)
                 {
-                    for (int m = n + 1; m <= (strArray.GetUpperBound(0) - 1); m++)
+                    for (int m = n + 1; m <= (parts.GetUpperBound(0) - 1); m++)
                     {
-                        if (strArray[m] == strArray[n])
+                        if (parts[m] == parts[n])
                         {
-                            strArray[m] = "";
+                            parts[m] = "";
                         }
                     }
                 }
-                for (int num4 = 0; num4 <= strArray.GetUpperBound(0); num4++)
+                for (int k = 0; k <= parts.GetUpperBound(0); k++)
                 {
-                    if (strArray[num4].Length > 0)
+                    if (parts[k].Length > 0)
                     {
-                        str2 = str2 + strArray[num4] + ' ';
+                        corrected = corrected + parts[k] + ' ';
                     }
                 }
-                str2 = str2.Replace("\x001f", "");
-                str2 = str2.Trim();
-                result = str2;
+                corrected = corrected.Replace("\x001f", "");
+                corrected = corrected.Trim();
+                result = corrected;
             }
             catch (Exception ex)
             {
@@ -1182,7 +1182,7 @@ namespace CalvaZa.Marc
                  */
                 string sql;
                 SqlDataReader reader;
-                string item_id, datelstmod;
+                string recordIdentifier, versionIdentifier;
                 bool blnMarcFound;
                 string[] fieldRelator = new string[ 18 ]{"200$a"//书名
                     ,"911$a"//来源
@@ -1225,18 +1225,18 @@ namespace CalvaZa.Marc
                     //=============================
                     //获取生成的记录编号,以馆代码+年+6位记录号
                     //=============================
-                    item_id = sfGetRecordIdentifier(int.Parse(strItemID));
+                    recordIdentifier = sfGetRecordIdentifier(int.Parse(strItemID));
                     //====================
                     //获取生成的版本编号,以年+月+日+时+分+秒
                     //====================
-                    datelstmod = sfGetVersionIdentifier();
+                    versionIdentifier = sfGetVersionIdentifier();
                     DataInXml = "<?xml version='1.0' encoding='gb2312'?>\r\n";
                     DataInXml = DataInXml + "<marc header=''>\r\n";
                     //===========
                     // 001相当于生成的记录编号
                     //===========
-                    DataInXml = DataInXml + "<control-field tag='001'>" + item_id + "</control-field>\r\n";
-                    DataInXml = DataInXml + "<control-field tag='005'>" + datelstmod.ToString() + "</control-field>\r\n";
+                    DataInXml = DataInXml + "<control-field tag='001'>" + recordIdentifier + "</control-field>\r\n";
+                    DataInXml = DataInXml + "<control-field tag='005'>" + versionIdentifier.ToString() + "</control-field>\r\n";
                     //===========
                     // 011为ISSN
                     //===========
@@ -1365,7 +1365,7 @@ namespace CalvaZa.Marc
                  */
                 string sql;
                 SqlDataReader reader;
-                string item_id, datelstmod;
+                string recordIdentifier, versionIdentifier;
                 bool blnMarcFound;
                 string[] fieldRelator = new string[12]{"010$a"
                     ,"200$a"
@@ -1403,12 +1403,12 @@ namespace CalvaZa.Marc
                 }
                 else
                 {
-                    item_id = sfGetRecordIdentifier(int.Parse(strItemID));
-                    datelstmod = sfGetVersionIdentifier();
+                    recordIdentifier = sfGetRecordIdentifier(int.Parse(strItemID));
+                    versionIdentifier = sfGetVersionIdentifier();
                     DataInXml = "<?xml version='1.0' encoding='gb2312'?>\r\n";
                     DataInXml = DataInXml + "<marc header=''>\r\n";
-                    DataInXml = DataInXml + "<control-field tag='001'>" + item_id + "</control-field>\r\n";
-                    DataInXml = DataInXml + "<control-field tag='005'>" + datelstmod + "</control-field>\r\n";
+                    DataInXml = DataInXml + "<control-field tag='001'>" + recordIdentifier + "</control-field>\r\n";
+                    DataInXml = DataInXml + "<control-field tag='005'>" + versionIdentifier + "</control-field>\r\n";
 
                     DataInXml = DataInXml + "<data-field tag='010' indicator='  '>\r\n";
                     DataInXml = DataInXml + "<subfield code='a'></subfield>\r\n";
