@@ -194,7 +194,7 @@ namespace CalvaZa.Marc
                 XmlElement ElementXML;
                 XmlNodeList tempNodeList;
                 string[] ElementList = new string[7];
-                string[] dcElements, valueArray;
+                string[] dcElements;
                 string value;
                 StringDictionary Dc = new StringDictionary();
                 //=======================================
@@ -238,7 +238,7 @@ namespace CalvaZa.Marc
                             // out of the coded field. That code is then looked up in
                             // value-for-select, written as "x=label;y=label". For example, with
                             // code "b" and "a=text;b=map", the result is "map".
-                            value = sfGetComplexFieldValueFromDataInXml(ElementList[0].ToString(), "", "", int.Parse(ElementList[1]), int.Parse(ElementList[2])).Trim();
+                            value = sfGetComplexFieldValueFromDataInXml(ElementList[0], "", "", int.Parse(ElementList[1]), int.Parse(ElementList[2])).Trim();
                             //================================================
                             //根据取得的固定字段值从value-for-select中选取对应的值
                             //================================================
@@ -263,13 +263,13 @@ namespace CalvaZa.Marc
                         //================
                         if (ElementList[5] != "")
                         {
-                            if (Dc[ElementList[3]].ToString().Length != 0)
+                            if (Dc[ElementList[3]].Length != 0)
                             {
                                 // With a subelement, new values are appended after existing ones
                                 // as "sub: value". Without one, new values are put before existing
                                 // values, so their order in the output is reversed relative to
                                 // their order in the file.
-                                Dc[ElementList[3]] = Dc[ElementList[3]].ToString() + CHAR_DC_FIELD_SEPARATOR + ElementList[5] + ": " + value;
+                                Dc[ElementList[3]] = Dc[ElementList[3]] + CHAR_DC_FIELD_SEPARATOR + ElementList[5] + ": " + value;
                             }
                             else
                             {
@@ -278,9 +278,9 @@ namespace CalvaZa.Marc
                         }
                         else
                         {
-                            if (Dc[ElementList[3]].ToString().Length != 0)
+                            if (Dc[ElementList[3]].Length != 0)
                             {
-                                Dc[ElementList[3]] = value + CHAR_DC_FIELD_SEPARATOR + Dc[ElementList[3]].ToString();
+                                Dc[ElementList[3]] = value + CHAR_DC_FIELD_SEPARATOR + Dc[ElementList[3]];
                             }
                             else
                             {
@@ -933,8 +933,7 @@ namespace CalvaZa.Marc
             // Field and subfield separators become spaces, so the scheme text sits on one line.
             strSource = strSource.Replace(CHAR_DC_FIELD_SEPARATOR, " ");
             strSource = strSource.Replace(CHAR_DC_SUBFIELD_SEPARATOR, " ");
-            string str = strSource.Trim();
-            return str;
+            return strSource.Trim();
         }
 
         /// <summary>
@@ -949,9 +948,9 @@ namespace CalvaZa.Marc
             {
                 string[] parts = new string[0];
                 string corrected = strElement;
-                corrected = corrected.Replace("\r\n", '\u001F'.ToString());
-                corrected = corrected.Replace(' '.ToString() + '\u001F', '\u001F'.ToString());
-                parts = corrected.Split(new char[] { (char)0x1f });
+                corrected = corrected.Replace("\r\n", "\u001F");
+                corrected = corrected.Replace(" \u001F", "\u001F");
+                parts = corrected.Split(new char[] { '\u001F' });
                 if (parts.GetUpperBound(0) >= 2)
                 {
                     for (int i = 0; i <= (parts.GetUpperBound(0) - 2); i++)
@@ -977,9 +976,7 @@ namespace CalvaZa.Marc
                     }
                     corrected = corrected.Trim();
                 }
-                string str3 = corrected;
-                char[] separator = new char[] { ' ' };
-                parts = str3.Split(separator);
+                parts = corrected.Split(new char[] { ' ' });
                 corrected = "";
                 // Repeated words are blanked, keeping the first. The upper bound excludes the last
                 // word from the comparison, so a trailing duplicate survives.
@@ -1000,7 +997,7 @@ namespace CalvaZa.Marc
                         corrected = corrected + parts[k] + ' ';
                     }
                 }
-                corrected = corrected.Replace("\x001f", "");
+                corrected = corrected.Replace("\u001F", "");
                 corrected = corrected.Trim();
                 result = corrected;
             }
@@ -1236,7 +1233,7 @@ namespace CalvaZa.Marc
                     // 001相当于生成的记录编号
                     //===========
                     DataInXml = DataInXml + "<control-field tag='001'>" + recordIdentifier + "</control-field>\r\n";
-                    DataInXml = DataInXml + "<control-field tag='005'>" + versionIdentifier.ToString() + "</control-field>\r\n";
+                    DataInXml = DataInXml + "<control-field tag='005'>" + versionIdentifier + "</control-field>\r\n";
                     //===========
                     // 011为ISSN
                     //===========

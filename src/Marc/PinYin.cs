@@ -493,8 +493,7 @@ namespace CalvaZa.Marc
                     // uses i - 1 to convert back to zero-based.
                     for (int i = 1; i <= strSource.Length; i++)
                     {
-                        string str2 = ExecConvertHzToPy(dicPY, Strings.Asc(strSource.Substring(i - 1, 1)));
-                        result = result + str2 + " ";
+                        result = result + ExecConvertHzToPy(dicPY, Strings.Asc(strSource.Substring(i - 1, 1))) + " ";
                     }
                     // This removes the trailing separator, and also any leading or trailing spaces
                     // that came from spaces in the source.
