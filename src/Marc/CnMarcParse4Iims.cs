@@ -508,7 +508,7 @@ namespace CalvaZa.Marc
                             result = -1;
                             // Throws here so the outer catch logs the error and returns the -1
                             // already set.
-                            Information.Err().Raise(-2147220991, null, "无可供转换的简目数据", null, null);
+                            Information.Err().Raise(-2147220991, null, Error_NoMarcRecord4Trsnalate, null, null);
                         }
                         else
                         {
@@ -641,7 +641,7 @@ namespace CalvaZa.Marc
                             result = -1;
                             // Err().Raise throws, so the code after the if block is not reached
                             // when no MARC row exists.
-                            Information.Err().Raise(-2147220991, null, "无可供转换的简目数据", null, null);
+                            Information.Err().Raise(-2147220991, null, Error_NoMarcRecord4Trsnalate, null, null);
                         }
                         else
                         {
@@ -1337,7 +1337,7 @@ namespace CalvaZa.Marc
                     //=================
                     //记录错误信息
                     //=================
-                    ErrorInfo = "无可供转换的简目数据";
+                    ErrorInfo = Error_NoScRecord4Trsnalate;
                 }
             }
             catch (Exception ex)
@@ -1484,7 +1484,7 @@ namespace CalvaZa.Marc
                 {
                     reader.Close();
 
-                    ErrorInfo = "无可供转换的简目数据";
+                    ErrorInfo = Error_NoScRecord4Trsnalate;
                 }
 
             }

@@ -917,7 +917,7 @@ namespace CalvaZa.Marc
             {
                 //头标区
                 string strHeader = "";
-                string strXmlHeader = "<?xml version='1.0' encoding='gb2312'?> " + "\r\n";
+                string strXmlHeader = STRING_XML_HEADER + "\r\n";
                 //目次区-域
                 string strFieldArea = "";
                 //数据区-域
