@@ -489,7 +489,7 @@ namespace CalvaZa.Marc
                 //比较分编责任
                 if (blnCompareCreator)
                 {
-                    string strDBCreator = ""; ;
+                    string strDBCreator = "";
                     string strCheckTitleCreator = "";
                     if (objDBElement.SelectSingleNode(@"data-field[@tag=""200""]/subfield[@code=""f""]") != null)
                     {
@@ -935,7 +935,7 @@ namespace CalvaZa.Marc
                 string strDataInMarc = i_DataInMrc.Trim();
                 if (strDataInMarc.Length < 36)
                 {
-                    Information.Err().Raise(-2147220989, null, ("输入数据非合法的机读目录记录"), null, null);
+                    Information.Err().Raise(-2147220989, null, "输入数据非合法的机读目录记录", null, null);
                 }
 
                 strHeader = strDataInMarc.Substring(0, 24);
@@ -946,7 +946,7 @@ namespace CalvaZa.Marc
                     // A length that is not numeric is rebuilt from the trimmed input length using
                     // the 100000 offset. Example: 1234 gives "101234", which becomes "01234".
                     // Inputs of 100000 characters or more lose the leading digit.
-                    strDataLength_0_5 = (((strDataInMarc.Length) + 100000)).ToString().Substring(1, 5);
+                    strDataLength_0_5 = (strDataInMarc.Length + 100000).ToString().Substring(1, 5);
                 }
 
                 //=========5位，记录状态===========
@@ -1042,7 +1042,7 @@ namespace CalvaZa.Marc
                 // 0. That marks the record as unusable.
                 if (iDataBaseAddress == 0)
                 {
-                    Information.Err().Raise(-2147220989, null, ("输入数据非合法的机读目录记录，无法找到数据区基地址。"), null, null);
+                    Information.Err().Raise(-2147220989, null, "输入数据非合法的机读目录记录，无法找到数据区基地址。", null, null);
                 }
 
                 // The repaired base address is written back as five digits via the 100000 offset
@@ -1063,11 +1063,11 @@ namespace CalvaZa.Marc
                 acBlockInfo = new string[iBlockCount];
                 for (int iBlockinfo = 0; iBlockinfo <= iBlockCount - 1; iBlockinfo++)
                 {
-                    acBlockInfo[iBlockinfo] = strFieldArea.Substring(iBlockinfo * 12 + 1 - 1, 12);
+                    acBlockInfo[iBlockinfo] = strFieldArea.Substring(iBlockinfo * 12, 12);
                 }
 
                 //提取数据区内容
-                strDataArea = strDataInMarc.Substring(iDataBaseAddress + 1 - 1);
+                strDataArea = strDataInMarc.Substring(iDataBaseAddress);
                 // The last 2 characters are removed as the record terminator pair. This assumes
                 // the trimmed input still ends with it.
                 strDataArea = strDataArea.Substring(0, strDataArea.Length - 2);
@@ -1249,7 +1249,7 @@ namespace CalvaZa.Marc
                     // Each directory entry is 12 characters: the tag, a 4-digit width, and a
                     // 5-digit start offset relative to the data area. Example: tag 200, width 37,
                     // offset 58 gives "200003700058".
-                    strTagDir = strTagDir + strCurrentType + Strings.Mid(((iCurrentLength + 10000)).ToString(), 2) + Strings.Mid(((iDataLength + 100000)).ToString(), 2);
+                    strTagDir = strTagDir + strCurrentType + Strings.Mid((iCurrentLength + 10000).ToString(), 2) + Strings.Mid((iDataLength + 100000).ToString(), 2);
                     strDataArea = strDataArea + strCurrentContent;
                     iDataLength = iDataLength + iCurrentLength;
                 }
@@ -1437,11 +1437,11 @@ namespace CalvaZa.Marc
 
             // The ampersand must be escaped first. Otherwise the "&" inside the entities added
             // afterwards would be escaped a second time.
-            result = result.Replace(("&"), STRING_XML_AMP);
-            result = result.Replace(("<"), STRING_XML_LT);
-            result = result.Replace((">"), STRING_XML_GT);
-            result = result.Replace(("'"), (STRING_XML_APOS));
-            result = result.Replace(("\""), (STRING_XML_QUOT));
+            result = result.Replace("&", STRING_XML_AMP);
+            result = result.Replace("<", STRING_XML_LT);
+            result = result.Replace(">", STRING_XML_GT);
+            result = result.Replace("'", STRING_XML_APOS);
+            result = result.Replace("\"", STRING_XML_QUOT);
 
             
 
