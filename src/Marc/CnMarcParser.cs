@@ -1148,7 +1148,7 @@ namespace CalvaZa.Marc
                     objXmlDoc = sfOptimizeMarcInXml(objXmlDoc);
                 }
 
-                // . Get all child nodes
+                // Get all child nodes
                 XmlElement objRootElement;
                 string strHeader = "";
                 string strType = "";//------描述
@@ -1546,7 +1546,7 @@ namespace CalvaZa.Marc
                             foreach (XmlElement eachField in xmlAllFieldsOfCurrentTagNoList)
                             {
                                 subFieldLiterals = "";
-                                //·records all used subfield codes as current index
+                                //records all used subfield codes as current index
                                 foreach (Match eachSubField in Regex.Matches(eachField.InnerXml, @"(?<=subfield code\=\x22).(?=\x22\>)"))
                                 {
                                     subFieldLiterals += eachSubField.Value;
