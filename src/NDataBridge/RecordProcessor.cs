@@ -140,22 +140,22 @@ namespace CalvaZa.NDataBridge
                         SQLBuilder iBuilder = new SQLBuilder();
 
                         //不需要经过logic处理的SQL语句
-                        string strSQL = "", strItem = "";
+                        string condition = "", strItem = "";
 
                         //允许同时定位多条记录，记录间用双竖线区分
                         string[] arrField = l_IdField.Split(new string[] { " || " }, StringSplitOptions.None);
                         string[] arrValue = l_IdValue.Split(new string[] { " || " }, StringSplitOptions.None);
 
-                        LingoProject blnProject = new LingoProject(l_ProjectID, SiteInfo.dbConnection);
+                        LingoProject project = new LingoProject(l_ProjectID, SiteInfo.dbConnection);
                         for (int i = 0; i < arrField.Length; i++)
                         {
-                            strItem = iBuilder.BuildSingleCondition(blnProject, arrField[i], arrValue[i], "完全匹配");
+                            strItem = iBuilder.BuildSingleCondition(project, arrField[i], arrValue[i], "完全匹配");
                             if (strItem != "")
                             {
-                                strSQL = (strSQL == "") ? strItem : strSQL + " AND " + strItem;
+                                condition = (condition == "") ? strItem : condition + " AND " + strItem;
                             }
                         }
-                        if (strSQL == "")
+                        if (condition == "")
                         {
                             l_ErrorInfo = "获取记录的详细信息失败";
                             return;
@@ -165,19 +165,19 @@ namespace CalvaZa.NDataBridge
                         {
                             //sqlserver
                             case 0:
-                                this.ExecFetchDetailInfoOfSQL(strSQL);
+                                this.ExecFetchDetailInfoOfSQL(condition);
                                 break;
                             //odbc
                             case 1:
-                                this.ExecFetchDetailInfoOfODBC(strSQL);
+                                this.ExecFetchDetailInfoOfODBC(condition);
                                 break;
                             //oracle
                             case 2:
-                                this.ExecFetchDetailInfoOfOracle(strSQL);
+                                this.ExecFetchDetailInfoOfOracle(condition);
                                 break;
                             //kbase
                             case 3:
-                                this.ExecFetchDetailInfoOfKbase(strSQL);
+                                this.ExecFetchDetailInfoOfKbase(condition);
                                 break;
                         }
                     }
@@ -198,7 +198,7 @@ namespace CalvaZa.NDataBridge
         //获取SqlServer数据源中的记录的详细信息
 	    private void ExecFetchDetailInfoOfSQL(string Condition)
 	    {
-            SqlDataReader myDR = null;
+            SqlDataReader reader = null;
 		    try
 		    {
                 IdtsMsSql dtsBase = new IdtsMsSql(baseProject);
@@ -206,15 +206,15 @@ namespace CalvaZa.NDataBridge
 			    //验证数据库连接
 			    if (dtsBase.ValidConnection()=="")
 			    {
-				    string strSQL="SELECT * FROM ["+ dtsBase.Source_RecordSet +"] WHERE "+ Condition ;
-				    myDR=SqlHelper.ExecuteReader(dtsBase.Source_ConnectionString,CommandType.Text,strSQL);
+				    string sql="SELECT * FROM ["+ dtsBase.Source_RecordSet +"] WHERE "+ Condition ;
+				    reader=SqlHelper.ExecuteReader(dtsBase.Source_ConnectionString,CommandType.Text,sql);
 
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
                     XmlElement root = doc.DocumentElement;
 
                     StringBuilder FieldContent = new StringBuilder();
-				    if (myDR.Read())
+				    if (reader.Read())
 				    {
 					    string[] FieldArr = this.DetailFields.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
 					    string[] CaptionArr=this.DetailFieldTitles.Split(new string[] { " || " }, StringSplitOptions.None);
@@ -223,7 +223,7 @@ namespace CalvaZa.NDataBridge
 					    for (int i=0;i<= FieldArr.Length-1;i++)
 					    {
 						    //取字段值,并将ASCII码为[0]的字符去掉
-						    FieldValue=ExecSqlNullToEmpty(myDR,FieldArr[i]);
+						    FieldValue=ExecSqlNullToEmpty(reader,FieldArr[i]);
 						    if (FieldValue.Trim()!="")
 						    {
                                 string strFieldType = "normal";
@@ -264,7 +264,7 @@ namespace CalvaZa.NDataBridge
                         FulltextPath = dtsBase.Source_objFileProfile;
                         if (FulltextPath != "")
                         {
-                            FulltextPath = this.ExecTranslateFormattedString(ref myDR, FulltextPath);
+                            FulltextPath = this.ExecTranslateFormattedString(ref reader, FulltextPath);
                             if (FulltextPath == "")
                             {
                                 l_ErrorInfo = "全文路径解析错误";
@@ -277,7 +277,7 @@ namespace CalvaZa.NDataBridge
                                 }
                                 else
                                 {
-                                    FulltextFlag = this.ExecTranslateFormattedString(ref myDR, FulltextFlag);
+                                    FulltextFlag = this.ExecTranslateFormattedString(ref reader, FulltextFlag);
                                     if (FulltextFlag != "")
                                     {
                                         l_FulltextLink = FulltextPath;
@@ -304,7 +304,7 @@ namespace CalvaZa.NDataBridge
 		    }
             finally
             {
-                if (myDR != null) myDR.Close();
+                if (reader != null) reader.Close();
             }
 	    }
 
@@ -320,8 +320,8 @@ namespace CalvaZa.NDataBridge
                 {
                     try
                     {
-                        string strSQL = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
-                        RecordSet rsKb = kbClient.OpenRecordSet(strSQL);
+                        string sql = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
+                        RecordSet rsKb = kbClient.OpenRecordSet(sql);
 
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
@@ -432,15 +432,15 @@ namespace CalvaZa.NDataBridge
                 //数据库连接有效则继续
                 if (dtsBase.ValidConnection() == "")
                 {
-                    string strSQL = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
-                    OdbcConnection myConn = new OdbcConnection(dtsBase.Source_ConnectionString);
-                    OdbcCommand myCmd = new OdbcCommand(strSQL, myConn);
+                    string sql = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
+                    OdbcConnection connection = new OdbcConnection(dtsBase.Source_ConnectionString);
+                    OdbcCommand command = new OdbcCommand(sql, connection);
 
-                    myConn.Open();
+                    connection.Open();
                     try
                     {
-                        OdbcDataReader myDR = myCmd.ExecuteReader();
-                        if (myDR.Read())
+                        OdbcDataReader reader = command.ExecuteReader();
+                        if (reader.Read())
                         {
                             XmlDocument doc = new XmlDocument();
                             doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
@@ -453,7 +453,7 @@ namespace CalvaZa.NDataBridge
                             for (int i = 0; i <= FieldArr.Length - 1; i++)
                             {
                                 //取字段值,并将ASCII码为[0]的字符去掉
-                                FieldValue = this.ExecSqlNullToEmpty(myDR, FieldArr[i]);
+                                FieldValue = this.ExecSqlNullToEmpty(reader, FieldArr[i]);
                                 if (FieldValue.Trim() != "")
                                 {
                                     string strFieldType = "normal";
@@ -493,7 +493,7 @@ namespace CalvaZa.NDataBridge
                             FulltextPath = dtsBase.Source_objFileProfile.Trim();
                             if (FulltextPath != "")
                             {
-                                FulltextPath = this.ExecTranslateFormattedString(ref myDR, FulltextPath);
+                                FulltextPath = this.ExecTranslateFormattedString(ref reader, FulltextPath);
                                 if (FulltextPath == "")
                                 {
                                     l_ErrorInfo = "全文路径解析错误";
@@ -506,7 +506,7 @@ namespace CalvaZa.NDataBridge
                                     }
                                     else
                                     {
-                                        FulltextFlag = this.ExecTranslateFormattedString(ref myDR, FulltextFlag);
+                                        FulltextFlag = this.ExecTranslateFormattedString(ref reader, FulltextFlag);
                                         if (FulltextFlag != "")
                                         {
                                             l_FulltextLink = FulltextPath;
@@ -521,13 +521,13 @@ namespace CalvaZa.NDataBridge
                         {
                             l_ErrorInfo = "获取记录的详细信息失败";
                         }
-                        myDR.Close();
+                        reader.Close();
                     }
                     catch (Exception)
                     {
                         l_ErrorInfo = "获取记录的详细信息失败";
                     }
-                    myConn.Close();
+                    connection.Close();
                 }
                 else
                 {
@@ -551,15 +551,15 @@ namespace CalvaZa.NDataBridge
                 //数据库连接有效则继续
                 if (dtsBase.ValidConnection() == "")
                 {
-                    string strSQL = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
-                    OracleConnection myConn = new OracleConnection(dtsBase.Source_ConnectionString);
-                    OracleCommand myCmd = new OracleCommand(strSQL, myConn);
+                    string sql = "SELECT * FROM " + dtsBase.Source_RecordSet + " WHERE " + Condition;
+                    OracleConnection connection = new OracleConnection(dtsBase.Source_ConnectionString);
+                    OracleCommand command = new OracleCommand(sql, connection);
 
-                    myConn.Open();
+                    connection.Open();
                     try
                     {
-                        OracleDataReader myDR = myCmd.ExecuteReader();
-                        if (myDR.Read())
+                        OracleDataReader reader = command.ExecuteReader();
+                        if (reader.Read())
                         {
                             XmlDocument doc = new XmlDocument();
                             doc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><Record></Record>");
@@ -572,7 +572,7 @@ namespace CalvaZa.NDataBridge
                             for (int i = 0; i <= FieldArr.Length - 1; i++)
                             {
                                 //取字段值,并将ASCII码为[0]的字符去掉
-                                FieldValue = this.ExecSqlNullToEmpty(myDR, FieldArr[i]);
+                                FieldValue = this.ExecSqlNullToEmpty(reader, FieldArr[i]);
                                 if (FieldValue.Trim() != "")
                                 {
                                     string strFieldType = "normal";
@@ -612,7 +612,7 @@ namespace CalvaZa.NDataBridge
                             FulltextPath = dtsBase.Source_objFileProfile.Trim();
                             if (FulltextPath != "")
                             {
-                                FulltextPath = this.ExecTranslateFormattedString(ref myDR, FulltextPath);
+                                FulltextPath = this.ExecTranslateFormattedString(ref reader, FulltextPath);
                                 if (FulltextPath == "")
                                 {
                                     l_ErrorInfo = "全文路径解析错误";
@@ -625,7 +625,7 @@ namespace CalvaZa.NDataBridge
                                     }
                                     else
                                     {
-                                        FulltextFlag = this.ExecTranslateFormattedString(ref myDR, FulltextFlag);
+                                        FulltextFlag = this.ExecTranslateFormattedString(ref reader, FulltextFlag);
                                         if (FulltextFlag != "")
                                         {
                                             l_FulltextLink = FulltextPath;
@@ -639,13 +639,13 @@ namespace CalvaZa.NDataBridge
                         {
                             l_ErrorInfo = "获取记录的详细信息失败";
                         }
-                        myDR.Close();
+                        reader.Close();
                     }
                     catch (Exception)
                     {
                         l_ErrorInfo = "获取记录的详细信息失败";
                     }
-                    myConn.Close();
+                    connection.Close();
                 }
                 else
                 {
@@ -695,12 +695,12 @@ namespace CalvaZa.NDataBridge
 	    }
 
         //sqlserver数据库专用，将字段Null值以""形式返回
-        public string ExecSqlNullToEmpty(SqlDataReader myDR, string strFieldName)
+        public string ExecSqlNullToEmpty(SqlDataReader reader, string strFieldName)
         {
-            if (!myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            if (!reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
                 //去除('\0')空格
-                return myDR[strFieldName].ToString().Replace("\0", "");
+                return reader[strFieldName].ToString().Replace("\0", "");
             }
             else
             {
@@ -709,12 +709,12 @@ namespace CalvaZa.NDataBridge
         }
 
         //odbc数据库专用，将字段Null值以""形式返回
-        public string ExecSqlNullToEmpty(OdbcDataReader myDR, string strFieldName)
+        public string ExecSqlNullToEmpty(OdbcDataReader reader, string strFieldName)
         {
-            if (!myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            if (!reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
                 //去除('\0')空格
-                return myDR[strFieldName].ToString().Replace("\0", "");
+                return reader[strFieldName].ToString().Replace("\0", "");
             }
             else
             {
@@ -723,12 +723,12 @@ namespace CalvaZa.NDataBridge
         }
 
         //Oracle数据库专用，将字段Null值以""形式返回
-        public string ExecSqlNullToEmpty(OracleDataReader myDR, string strFieldName)
+        public string ExecSqlNullToEmpty(OracleDataReader reader, string strFieldName)
         {
-            if (!myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            if (!reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
                 //去除('\0')空格
-                return myDR[strFieldName].ToString().Replace("\0", "");
+                return reader[strFieldName].ToString().Replace("\0", "");
             }
             else
             {
@@ -737,11 +737,11 @@ namespace CalvaZa.NDataBridge
         }
 
         //字典类型(加工处理过后的记录）专用，将字段Null值以""形式返回
-        public string ExecSqlNullToEmpty(StringDictionary myDR, string strFieldName)
+        public string ExecSqlNullToEmpty(StringDictionary record, string strFieldName)
         {
             try
             {
-                return (myDR.ContainsKey(strFieldName)) ? myDR[strFieldName].ToString().Trim() : "";
+                return (record.ContainsKey(strFieldName)) ? record[strFieldName].ToString().Trim() : "";
             }
             catch (Exception ex)
             {
@@ -751,11 +751,11 @@ namespace CalvaZa.NDataBridge
         }
 
         //Kbase专用，将字段Null值以""形式返回
-        public string ExecSqlNullToEmpty(RecordSet myDR, string strFieldName)
+        public string ExecSqlNullToEmpty(RecordSet recordSet, string strFieldName)
         {
             try
             {
-                return myDR.GetValue(strFieldName).ToString();
+                return recordSet.GetValue(strFieldName).ToString();
             }
             catch (Exception ex)
             {
@@ -765,16 +765,16 @@ namespace CalvaZa.NDataBridge
         }
 
         //翻译格式化字符串,根据相应字段替换掉对应部分
-        public string ExecTranslateFormattedString(ref SqlDataReader myDR, string FulltextLink)
+        public string ExecTranslateFormattedString(ref SqlDataReader reader, string FulltextLink)
         {
             try
             {
-                StringDictionary myObj = new StringDictionary();
-                for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                StringDictionary record = new StringDictionary();
+                for (int i = 0; i <= reader.FieldCount - 1; i++)
                 {
-                    myObj.Add(myDR.GetName(i), this.ExecSqlNullToEmpty(myDR, myDR.GetName(i)));
+                    record.Add(reader.GetName(i), this.ExecSqlNullToEmpty(reader, reader.GetName(i)));
                 }
-                return this.ExecTranslateFormattedString(ref myObj, FulltextLink);
+                return this.ExecTranslateFormattedString(ref record, FulltextLink);
             }
             catch (Exception ex)
             {
@@ -784,16 +784,16 @@ namespace CalvaZa.NDataBridge
         }
 
         //翻译格式化字符串,根据相应字段替换掉对应部分
-        public string ExecTranslateFormattedString(ref OdbcDataReader myDR, string FulltextLink)
+        public string ExecTranslateFormattedString(ref OdbcDataReader reader, string FulltextLink)
         {
             try
             {
-                StringDictionary myObj = new StringDictionary();
-                for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                StringDictionary record = new StringDictionary();
+                for (int i = 0; i <= reader.FieldCount - 1; i++)
                 {
-                    myObj.Add(myDR.GetName(i), this.ExecSqlNullToEmpty(myDR, myDR.GetName(i)));
+                    record.Add(reader.GetName(i), this.ExecSqlNullToEmpty(reader, reader.GetName(i)));
                 }
-                return this.ExecTranslateFormattedString(ref myObj, FulltextLink);
+                return this.ExecTranslateFormattedString(ref record, FulltextLink);
             }
             catch (Exception ex)
             {
@@ -803,16 +803,16 @@ namespace CalvaZa.NDataBridge
         }
 
         //翻译格式化字符串,根据相应字段替换掉对应部分
-        public string ExecTranslateFormattedString(ref OracleDataReader myDR, string FulltextLink)
+        public string ExecTranslateFormattedString(ref OracleDataReader reader, string FulltextLink)
         {
             try
             {
-                StringDictionary myObj = new StringDictionary();
-                for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                StringDictionary record = new StringDictionary();
+                for (int i = 0; i <= reader.FieldCount - 1; i++)
                 {
-                    myObj.Add(myDR.GetName(i), this.ExecSqlNullToEmpty(myDR, myDR.GetName(i)));
+                    record.Add(reader.GetName(i), this.ExecSqlNullToEmpty(reader, reader.GetName(i)));
                 }
-                return this.ExecTranslateFormattedString(ref myObj, FulltextLink);
+                return this.ExecTranslateFormattedString(ref record, FulltextLink);
             }
             catch (Exception ex)
             {
@@ -822,12 +822,12 @@ namespace CalvaZa.NDataBridge
         }
 
         //翻译格式化字符串,根据相应字段替换掉对应部分
-        public string ExecTranslateFormattedString(ref RecordSet myDR, string FulltextLink)
+        public string ExecTranslateFormattedString(ref RecordSet recordSet, string FulltextLink)
         {
             try
             {
                 FunctionError = "";
-                string strItem, strChar;
+                string strItem, fieldName;
 
                 //防止格式替换字符为全角字符
                 FulltextLink = FulltextLink.Replace("＋", "+");
@@ -853,7 +853,7 @@ namespace CalvaZa.NDataBridge
                         {
                             return "";
                         }
-                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+                        fieldName = strItem.Substring(iStart + 1, iEnd - iStart - 1);
 
                         iStart = strItem.IndexOf(",");
                         iEnd = strItem.IndexOf(")");
@@ -869,7 +869,7 @@ namespace CalvaZa.NDataBridge
                             return "";
                         }
 
-                        strItem = Strings.Left(this.ExecSqlNullToEmpty(myDR, strChar), Len);
+                        strItem = Strings.Left(this.ExecSqlNullToEmpty(recordSet, fieldName), Len);
                     }
 
                     //Right函数
@@ -882,7 +882,7 @@ namespace CalvaZa.NDataBridge
                         {
                             return "";
                         }
-                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+                        fieldName = strItem.Substring(iStart + 1, iEnd - iStart - 1);
 
                         iStart = strItem.IndexOf(",");
                         iEnd = strItem.IndexOf(")");
@@ -898,7 +898,7 @@ namespace CalvaZa.NDataBridge
                             return "";
                         }
 
-                        strItem = Strings.Right(this.ExecSqlNullToEmpty(myDR, strChar), Len);
+                        strItem = Strings.Right(this.ExecSqlNullToEmpty(recordSet, fieldName), Len);
                     }
 
                     //Mid函数
@@ -912,7 +912,7 @@ namespace CalvaZa.NDataBridge
                             this.FunctionError = "MID函数参数错误";
                             return "";
                         }
-                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+                        fieldName = strItem.Substring(iStart + 1, iEnd - iStart - 1);
 
                         iStart = strItem.LastIndexOf(",");
                         iEnd = strItem.LastIndexOf(")");
@@ -936,12 +936,12 @@ namespace CalvaZa.NDataBridge
                                 this.FunctionError = "MID函数参数错误";
                                 return "";
                             }
-                            strItem = Strings.Mid(this.ExecSqlNullToEmpty(myDR, strChar), start, Len);
+                            strItem = Strings.Mid(this.ExecSqlNullToEmpty(recordSet, fieldName), start, Len);
                         }
                         else
                         {
                             int start = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
-                            strItem = Strings.Mid(this.ExecSqlNullToEmpty(myDR, strChar), start);
+                            strItem = Strings.Mid(this.ExecSqlNullToEmpty(recordSet, fieldName), start);
                         }
                     }
 
@@ -950,7 +950,7 @@ namespace CalvaZa.NDataBridge
                     {
                         strItem = strItem.Replace("{", "");
                         strItem = strItem.Replace("}", "");
-                        strItem = this.ExecSqlNullToEmpty(myDR, strItem);
+                        strItem = this.ExecSqlNullToEmpty(recordSet, strItem);
                         strItem = strItem.Trim();
                     }
 
@@ -971,13 +971,13 @@ namespace CalvaZa.NDataBridge
         }
 
         //翻译格式化字符串,根据相应字段替换掉对应部分
-        public string ExecTranslateFormattedString(ref StringDictionary myDR, string FulltextLink)
+        public string ExecTranslateFormattedString(ref StringDictionary record, string FulltextLink)
         {
-            string retVal="";
+            string result="";
             try
             {
                 FunctionError = "";
-                string strItem, strChar;
+                string strItem, fieldName;
 
                 //防止格式替换字符为全角字符
                 FulltextLink = FulltextLink.Replace("＋", "+");
@@ -990,7 +990,7 @@ namespace CalvaZa.NDataBridge
                     strItem = StrArr[i].Trim();
                     if (strItem == "")
                     {
-                        return retVal;
+                        return result;
                     }
 
                     //Left函数
@@ -1001,25 +1001,25 @@ namespace CalvaZa.NDataBridge
 
                         if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
                         {
-                            return retVal;
+                            return result;
                         }
-                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+                        fieldName = strItem.Substring(iStart + 1, iEnd - iStart - 1);
 
                         iStart = strItem.IndexOf(",");
                         iEnd = strItem.IndexOf(")");
                         if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
                         {
                             this.FunctionError = "LEFT函数参数错误";
-                            return retVal;
+                            return result;
                         }
                         int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
                         if (Len <= 0)
                         {
                             this.FunctionError = "LEFT函数参数错误";
-                            return retVal;
+                            return result;
                         }
 
-                        strItem = Strings.Left(ExecSqlNullToEmpty(myDR, strChar), Len);
+                        strItem = Strings.Left(ExecSqlNullToEmpty(record, fieldName), Len);
                     }
 
                     //Right函数
@@ -1030,25 +1030,25 @@ namespace CalvaZa.NDataBridge
 
                         if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
                         {
-                            return retVal;
+                            return result;
                         }
-                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+                        fieldName = strItem.Substring(iStart + 1, iEnd - iStart - 1);
 
                         iStart = strItem.IndexOf(",");
                         iEnd = strItem.IndexOf(")");
                         if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
                         {
                             this.FunctionError = "RIGHT函数参数错误";
-                            return retVal;
+                            return result;
                         }
                         int Len = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
                         if (Len <= 0)
                         {
                             this.FunctionError = "RIGHT函数参数错误";
-                            return retVal;
+                            return result;
                         }
 
-                        strItem = Strings.Right(ExecSqlNullToEmpty(myDR, strChar), Len);
+                        strItem = Strings.Right(ExecSqlNullToEmpty(record, fieldName), Len);
                     }
 
                     //Mid函数
@@ -1060,16 +1060,16 @@ namespace CalvaZa.NDataBridge
                         if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
                         {
                             this.FunctionError = "MID函数参数错误";
-                            return retVal;
+                            return result;
                         }
-                        strChar = strItem.Substring(iStart + 1, iEnd - iStart - 1);
+                        fieldName = strItem.Substring(iStart + 1, iEnd - iStart - 1);
 
                         iStart = strItem.LastIndexOf(",");
                         iEnd = strItem.LastIndexOf(")");
                         if (iStart == -1 || iEnd == -1 || iEnd < iStart || iEnd == iStart + 1)
                         {
                             this.FunctionError = "MID函数参数错误";
-                            return retVal;
+                            return result;
                         }
 
                         //判断MID函数类型
@@ -1084,14 +1084,14 @@ namespace CalvaZa.NDataBridge
                             if (start <= 0 || Len < 0)
                             {
                                 this.FunctionError = "MID函数参数错误";
-                                return retVal;
+                                return result;
                             }
-                            strItem = Strings.Mid(ExecSqlNullToEmpty(myDR, strChar), start, Len);
+                            strItem = Strings.Mid(ExecSqlNullToEmpty(record, fieldName), start, Len);
                         }
                         else
                         {
                             int start = int.Parse(strItem.Substring(iStart + 1, iEnd - iStart - 1));
-                            strItem = Strings.Mid(ExecSqlNullToEmpty(myDR, strChar), start);
+                            strItem = Strings.Mid(ExecSqlNullToEmpty(record, fieldName), start);
                         }
                     }
 
@@ -1100,7 +1100,7 @@ namespace CalvaZa.NDataBridge
                     {
                         strItem = strItem.Replace("{", "");
                         strItem = strItem.Replace("}", "");
-                        strItem = ExecSqlNullToEmpty(myDR, strItem);
+                        strItem = ExecSqlNullToEmpty(record, strItem);
                         strItem = strItem.Trim();
                     }
 
@@ -1111,14 +1111,14 @@ namespace CalvaZa.NDataBridge
                     }
                     TranStr += strItem;
                 }
-                retVal = TranStr;
+                result = TranStr;
             }
             catch (Exception ex)
             {
                 this.FunctionError = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
-            return retVal;
+            return result;
         }
     }
 }
