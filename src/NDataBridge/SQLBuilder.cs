@@ -18,12 +18,12 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         private static string SqlNumber(string Word)
         {
-            string text = Word == null ? "" : Word.Trim();
+            string number = Word == null ? "" : Word.Trim();
             double value;
-            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+            if (!double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
                 || double.IsNaN(value) || double.IsInfinity(value))
                 throw new FormatException("查询词不是有效的数值：" + Word);
-            return text;
+            return number;
         }
 
         /// <summary>
@@ -130,39 +130,39 @@ namespace CalvaZa.NDataBridge
                             }
                             else
                                 arrWord = Word.Split(' ');
-                            string strTemp;
-                            bool bFlag;
+                            string strPhrase;
+                            bool bInPhrase;
                             StringCollection oStrCol;
 
-                            strTemp = "";
-                            bFlag = false;
+                            strPhrase = "";
+                            bInPhrase = false;
                             oStrCol = new StringCollection();
                             for (int j = arrWord.GetLowerBound(0); j <= arrWord.GetUpperBound(0); j++)
                             {
                                 string strItem = arrWord[j].Trim();
                                 if (strItem.Length > 0)
                                 {
-                                    if (bFlag == false)
+                                    if (bInPhrase == false)
                                     {
                                         if (strItem.IndexOf("\"") == 0)
                                         {
-                                            bFlag = true;
-                                            strTemp = strItem;
-                                            if (strTemp.LastIndexOf("\"") == strTemp.Length - 1)
+                                            bInPhrase = true;
+                                            strPhrase = strItem;
+                                            if (strPhrase.LastIndexOf("\"") == strPhrase.Length - 1)
                                             {
-                                                bFlag = false;
-                                                oStrCol.Add(strTemp);
+                                                bInPhrase = false;
+                                                oStrCol.Add(strPhrase);
                                             }
                                         }
                                         else oStrCol.Add(strItem);
                                     }
                                     else
                                     {
-                                        strTemp = strTemp == "" ? strItem : strTemp + " " + strItem;
-                                        if (strTemp.LastIndexOf("\"") == strTemp.Length - 1)
+                                        strPhrase = strPhrase == "" ? strItem : strPhrase + " " + strItem;
+                                        if (strPhrase.LastIndexOf("\"") == strPhrase.Length - 1)
                                         {
-                                            bFlag = false;
-                                            oStrCol.Add(strTemp);
+                                            bInPhrase = false;
+                                            oStrCol.Add(strPhrase);
                                         }
                                     }
                                 }
