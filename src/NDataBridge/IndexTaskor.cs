@@ -69,7 +69,7 @@ namespace CalvaZa.NDataBridge
                 {
                     try
                     {
-                        pOnIndex = (LingoProject)dictionaryEntry.Value;
+                        pOnIndex = dictionaryEntry.Value;
                         pIdOnIndex = pOnIndex.ID;
                         object objDataBridge = null;
                         // An unrecognised Source_DataType leaves objDataBridge null and matches no
