@@ -76,16 +76,16 @@ namespace CalvaZa.NDataBridge
                         // case below, so that project is skipped but still counted as finished.
                         switch (pOnIndex.Source_DataType)
                         {
-                            case 0://SQLSERVER
+                            case (int)DataBaseType.MsSqlServer:
                                 objDataBridge = new IdtsMsSql(new DataBridge(pOnIndex));
                                 break;
-                            case 1://ODBC
+                            case (int)DataBaseType.Odbc:
                                 objDataBridge = new IdtsOdbc(new DataBridge(pOnIndex));
                                 break;
-                            case 2://ORACLE
+                            case (int)DataBaseType.OracleDb:
                                 objDataBridge = new IdtsOracle(new DataBridge(pOnIndex));
                                 break;
-                            case 3://KBASE
+                            case (int)DataBaseType.Kbase:
                                 objDataBridge = new IdtsKbase(new DataBridge(pOnIndex));
                                 break;
                             default:
@@ -94,19 +94,19 @@ namespace CalvaZa.NDataBridge
 
                         switch (pOnIndex.Source_DataType)
                         {
-                            case 0:
+                            case (int)DataBaseType.MsSqlServer:
                                 // The number of rows still to index is calculated before indexing
                                 // starts; it becomes intTotal for the bridge and the count shown when
                                 // indexing ends.
                                 unindexOnIndex = ((IdtsMsSql)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
                                 break;
-                            case 1:
+                            case (int)DataBaseType.Odbc:
                                 unindexOnIndex = ((IdtsOdbc)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
                                 break;
-                            case 2:
+                            case (int)DataBaseType.OracleDb:
                                 unindexOnIndex = ((IdtsOracle)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
                                 break;
-                            case 3:
+                            case (int)DataBaseType.Kbase:
                                 unindexOnIndex = ((IdtsKbase)objDataBridge).ExecCalcUnIndex(pOnIndex.LastIndexInfo);
                                 break;
                         }
@@ -117,7 +117,7 @@ namespace CalvaZa.NDataBridge
                         {
                             // All fields are set before ExecIndexData, which runs synchronously, so
                             // the next project is not started until this one returns.
-                            case 0://SQLSERVER
+                            case (int)DataBaseType.MsSqlServer:
                                 ((IdtsMsSql)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
                                 ((IdtsMsSql)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
                                 ((IdtsMsSql)objDataBridge).pID = pOnIndex.ID;
@@ -126,7 +126,7 @@ namespace CalvaZa.NDataBridge
                                 ((IdtsMsSql)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
                                 ((IdtsMsSql)objDataBridge).ExecIndexData();
                                 break;
-                            case 1:// ODBC
+                            case (int)DataBaseType.Odbc:
                                 ((IdtsOdbc)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
                                 ((IdtsOdbc)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
                                 ((IdtsOdbc)objDataBridge).pID = pOnIndex.ID;
@@ -135,7 +135,7 @@ namespace CalvaZa.NDataBridge
                                 ((IdtsOdbc)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
                                 ((IdtsOdbc)objDataBridge).ExecIndexData();
                                 break;
-                            case 2://ORACLE
+                            case (int)DataBaseType.OracleDb:
                                 ((IdtsOracle)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
                                 ((IdtsOracle)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
                                 ((IdtsOracle)objDataBridge).pID = pOnIndex.ID;
@@ -144,7 +144,7 @@ namespace CalvaZa.NDataBridge
                                 ((IdtsOracle)objDataBridge).lastIndexInfo = pOnIndex.LastIndexInfo;
                                 ((IdtsOracle)objDataBridge).ExecIndexData();
                                 break;
-                            case 3://KBASE
+                            case (int)DataBaseType.Kbase:
                                 ((IdtsKbase)objDataBridge).lingoServer = pOnIndex.LingoServer(connectionString);
                                 ((IdtsKbase)objDataBridge).lingoTable = pOnIndex.LingoTable(connectionString);
                                 ((IdtsKbase)objDataBridge).pID = pOnIndex.ID;
@@ -183,25 +183,25 @@ namespace CalvaZa.NDataBridge
             {
                 switch (IdtsType)
                 {
-                    case 0://SQLSERVER
+                    case (int)DataBaseType.MsSqlServer:
                         ((IdtsMsSql)objDataBridge).beginIndexEvent += new IdtsMsSql.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsMsSql)objDataBridge).updateIndexEvent += new IdtsMsSql.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsMsSql)objDataBridge).raiseErrorInfo += new IdtsMsSql.raiseErrorInfoEventHandler(writeExceptionHanlder);
                         ((IdtsMsSql)objDataBridge).endIndexEvent += new IdtsMsSql.endIndexEventEventHandler(endIndexHandler);
                         break;
-                    case 1://ODBC
+                    case (int)DataBaseType.Odbc:
                         ((IdtsOdbc)objDataBridge).beginIndexEvent += new IdtsOdbc.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsOdbc)objDataBridge).updateIndexEvent += new IdtsOdbc.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsOdbc)objDataBridge).raiseErrorInfo += new IdtsOdbc.raiseErrorInfoEventHandler(writeExceptionHanlder);
                         ((IdtsOdbc)objDataBridge).endIndexEvent += new IdtsOdbc.endIndexEventEventHandler(endIndexHandler);
                         break;
-                    case 2://ORACLE
+                    case (int)DataBaseType.OracleDb:
                         ((IdtsOracle)objDataBridge).beginIndexEvent += new IdtsOracle.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsOracle)objDataBridge).updateIndexEvent += new IdtsOracle.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsOracle)objDataBridge).raiseErrorInfo += new IdtsOracle.raiseErrorInfoEventHandler(writeExceptionHanlder);
                         ((IdtsOracle)objDataBridge).endIndexEvent += new IdtsOracle.endIndexEventEventHandler(endIndexHandler);
                         break;
-                    case 3://KBASE
+                    case (int)DataBaseType.Kbase:
                         ((IdtsKbase)objDataBridge).beginIndexEvent += new IdtsKbase.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsKbase)objDataBridge).updateIndexEvent += new IdtsKbase.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsKbase)objDataBridge).raiseErrorInfo += new IdtsKbase.raiseErrorInfoEventHandler(writeExceptionHanlder);
@@ -221,25 +221,25 @@ namespace CalvaZa.NDataBridge
             {
                 switch (IdtsType)
                 {
-                    case 0://SQLSERVER
+                    case (int)DataBaseType.MsSqlServer:
                         ((IdtsMsSql)objDataBridge).beginIndexEvent -= new IdtsMsSql.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsMsSql)objDataBridge).updateIndexEvent -= new IdtsMsSql.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsMsSql)objDataBridge).raiseErrorInfo -= new IdtsMsSql.raiseErrorInfoEventHandler(writeExceptionHanlder);
                         ((IdtsMsSql)objDataBridge).endIndexEvent -= new IdtsMsSql.endIndexEventEventHandler(endIndexHandler);
                         break;
-                    case 1://ODBC
+                    case (int)DataBaseType.Odbc:
                         ((IdtsOdbc)objDataBridge).beginIndexEvent -= new IdtsOdbc.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsOdbc)objDataBridge).updateIndexEvent -= new IdtsOdbc.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsOdbc)objDataBridge).raiseErrorInfo -= new IdtsOdbc.raiseErrorInfoEventHandler(writeExceptionHanlder);
                         ((IdtsOdbc)objDataBridge).endIndexEvent -= new IdtsOdbc.endIndexEventEventHandler(endIndexHandler);
                         break;
-                    case 2://ORACLE
+                    case (int)DataBaseType.OracleDb:
                         ((IdtsOracle)objDataBridge).beginIndexEvent -= new IdtsOracle.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsOracle)objDataBridge).updateIndexEvent -= new IdtsOracle.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsOracle)objDataBridge).raiseErrorInfo -= new IdtsOracle.raiseErrorInfoEventHandler(writeExceptionHanlder);
                         ((IdtsOracle)objDataBridge).endIndexEvent -= new IdtsOracle.endIndexEventEventHandler(endIndexHandler);
                         break;
-                    case 3://KBASE
+                    case (int)DataBaseType.Kbase:
                         ((IdtsKbase)objDataBridge).beginIndexEvent -= new IdtsKbase.beginIndexEventEventHandler(beginIndexHanlder);
                         ((IdtsKbase)objDataBridge).updateIndexEvent -= new IdtsKbase.updateIndexEventEventHandler(updateProgressHanlder);
                         ((IdtsKbase)objDataBridge).raiseErrorInfo -= new IdtsKbase.raiseErrorInfoEventHandler(writeExceptionHanlder);

@@ -164,19 +164,19 @@ namespace CalvaZa.NDataBridge
                         switch (l_ProjectType)
                         {
                             //sqlserver
-                            case 0:
+                            case (int)DataBaseType.MsSqlServer:
                                 this.ExecFetchDetailInfoOfSQL(condition);
                                 break;
                             //odbc
-                            case 1:
+                            case (int)DataBaseType.Odbc:
                                 this.ExecFetchDetailInfoOfODBC(condition);
                                 break;
                             //oracle
-                            case 2:
+                            case (int)DataBaseType.OracleDb:
                                 this.ExecFetchDetailInfoOfOracle(condition);
                                 break;
                             //kbase
-                            case 3:
+                            case (int)DataBaseType.Kbase:
                                 this.ExecFetchDetailInfoOfKbase(condition);
                                 break;
                         }
