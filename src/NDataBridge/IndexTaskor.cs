@@ -161,7 +161,7 @@ namespace CalvaZa.NDataBridge
                     {
                         // A project that throws is reported, and the queue goes on with the next one.
                         ErrorProcessor.sfWriteErrorLog(ex, "");
-                        writeExceptionHanlder(ex.Message);
+                        writeExceptionHandler(ex.Message);
                     }
                     taskFinished++;
                 }
@@ -184,27 +184,27 @@ namespace CalvaZa.NDataBridge
                 switch (IdtsType)
                 {
                     case (int)DataBaseType.MsSqlServer:
-                        ((IdtsMsSql)objDataBridge).beginIndexEvent += new IdtsMsSql.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsMsSql)objDataBridge).updateIndexEvent += new IdtsMsSql.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsMsSql)objDataBridge).raiseErrorInfo += new IdtsMsSql.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsMsSql)objDataBridge).beginIndexEvent += new IdtsMsSql.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsMsSql)objDataBridge).updateIndexEvent += new IdtsMsSql.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsMsSql)objDataBridge).raiseErrorInfo += new IdtsMsSql.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsMsSql)objDataBridge).endIndexEvent += new IdtsMsSql.endIndexEventEventHandler(endIndexHandler);
                         break;
                     case (int)DataBaseType.Odbc:
-                        ((IdtsOdbc)objDataBridge).beginIndexEvent += new IdtsOdbc.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsOdbc)objDataBridge).updateIndexEvent += new IdtsOdbc.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsOdbc)objDataBridge).raiseErrorInfo += new IdtsOdbc.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsOdbc)objDataBridge).beginIndexEvent += new IdtsOdbc.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsOdbc)objDataBridge).updateIndexEvent += new IdtsOdbc.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsOdbc)objDataBridge).raiseErrorInfo += new IdtsOdbc.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsOdbc)objDataBridge).endIndexEvent += new IdtsOdbc.endIndexEventEventHandler(endIndexHandler);
                         break;
                     case (int)DataBaseType.OracleDb:
-                        ((IdtsOracle)objDataBridge).beginIndexEvent += new IdtsOracle.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsOracle)objDataBridge).updateIndexEvent += new IdtsOracle.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsOracle)objDataBridge).raiseErrorInfo += new IdtsOracle.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsOracle)objDataBridge).beginIndexEvent += new IdtsOracle.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsOracle)objDataBridge).updateIndexEvent += new IdtsOracle.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsOracle)objDataBridge).raiseErrorInfo += new IdtsOracle.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsOracle)objDataBridge).endIndexEvent += new IdtsOracle.endIndexEventEventHandler(endIndexHandler);
                         break;
                     case (int)DataBaseType.Kbase:
-                        ((IdtsKbase)objDataBridge).beginIndexEvent += new IdtsKbase.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsKbase)objDataBridge).updateIndexEvent += new IdtsKbase.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsKbase)objDataBridge).raiseErrorInfo += new IdtsKbase.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsKbase)objDataBridge).beginIndexEvent += new IdtsKbase.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsKbase)objDataBridge).updateIndexEvent += new IdtsKbase.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsKbase)objDataBridge).raiseErrorInfo += new IdtsKbase.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsKbase)objDataBridge).endIndexEvent += new IdtsKbase.endIndexEventEventHandler(endIndexHandler);
                         break;
                 }
@@ -222,27 +222,27 @@ namespace CalvaZa.NDataBridge
                 switch (IdtsType)
                 {
                     case (int)DataBaseType.MsSqlServer:
-                        ((IdtsMsSql)objDataBridge).beginIndexEvent -= new IdtsMsSql.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsMsSql)objDataBridge).updateIndexEvent -= new IdtsMsSql.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsMsSql)objDataBridge).raiseErrorInfo -= new IdtsMsSql.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsMsSql)objDataBridge).beginIndexEvent -= new IdtsMsSql.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsMsSql)objDataBridge).updateIndexEvent -= new IdtsMsSql.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsMsSql)objDataBridge).raiseErrorInfo -= new IdtsMsSql.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsMsSql)objDataBridge).endIndexEvent -= new IdtsMsSql.endIndexEventEventHandler(endIndexHandler);
                         break;
                     case (int)DataBaseType.Odbc:
-                        ((IdtsOdbc)objDataBridge).beginIndexEvent -= new IdtsOdbc.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsOdbc)objDataBridge).updateIndexEvent -= new IdtsOdbc.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsOdbc)objDataBridge).raiseErrorInfo -= new IdtsOdbc.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsOdbc)objDataBridge).beginIndexEvent -= new IdtsOdbc.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsOdbc)objDataBridge).updateIndexEvent -= new IdtsOdbc.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsOdbc)objDataBridge).raiseErrorInfo -= new IdtsOdbc.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsOdbc)objDataBridge).endIndexEvent -= new IdtsOdbc.endIndexEventEventHandler(endIndexHandler);
                         break;
                     case (int)DataBaseType.OracleDb:
-                        ((IdtsOracle)objDataBridge).beginIndexEvent -= new IdtsOracle.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsOracle)objDataBridge).updateIndexEvent -= new IdtsOracle.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsOracle)objDataBridge).raiseErrorInfo -= new IdtsOracle.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsOracle)objDataBridge).beginIndexEvent -= new IdtsOracle.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsOracle)objDataBridge).updateIndexEvent -= new IdtsOracle.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsOracle)objDataBridge).raiseErrorInfo -= new IdtsOracle.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsOracle)objDataBridge).endIndexEvent -= new IdtsOracle.endIndexEventEventHandler(endIndexHandler);
                         break;
                     case (int)DataBaseType.Kbase:
-                        ((IdtsKbase)objDataBridge).beginIndexEvent -= new IdtsKbase.beginIndexEventEventHandler(beginIndexHanlder);
-                        ((IdtsKbase)objDataBridge).updateIndexEvent -= new IdtsKbase.updateIndexEventEventHandler(updateProgressHanlder);
-                        ((IdtsKbase)objDataBridge).raiseErrorInfo -= new IdtsKbase.raiseErrorInfoEventHandler(writeExceptionHanlder);
+                        ((IdtsKbase)objDataBridge).beginIndexEvent -= new IdtsKbase.beginIndexEventEventHandler(beginIndexHandler);
+                        ((IdtsKbase)objDataBridge).updateIndexEvent -= new IdtsKbase.updateIndexEventEventHandler(updateProgressHandler);
+                        ((IdtsKbase)objDataBridge).raiseErrorInfo -= new IdtsKbase.raiseErrorInfoEventHandler(writeExceptionHandler);
                         ((IdtsKbase)objDataBridge).endIndexEvent -= new IdtsKbase.endIndexEventEventHandler(endIndexHandler);
                         break;
                 }
@@ -254,7 +254,7 @@ namespace CalvaZa.NDataBridge
         }
 
         #region 索引事件的处理，通过worker把进度报告给主程序界面显示
-        private void beginIndexHanlder()
+        private void beginIndexHandler()
         {
             try
             {
@@ -268,7 +268,7 @@ namespace CalvaZa.NDataBridge
             }
         }
 
-        private void writeExceptionHanlder(string strErrorInfo)
+        private void writeExceptionHandler(string strErrorInfo)
         {
             try
             {
@@ -280,7 +280,7 @@ namespace CalvaZa.NDataBridge
             }
         }
 
-        private void updateProgressHanlder(int intTotal, int intSuccess, int intFailure)
+        private void updateProgressHandler(int intTotal, int intSuccess, int intFailure)
         {
             try
             {

@@ -130,7 +130,7 @@ namespace CalvaZa.NDataBridge
                     baseProject = new LingoProject(l_ProjectID, SiteInfo.dbConnection);
 
                     //获取显信息字段列表 
-                    if (this.ExecfetchDetailField())
+                    if (this.ExecFetchDetailField())
                     {
                         //云库显示方式特殊
                         if (l_ProjectType == 4)
@@ -660,7 +660,7 @@ namespace CalvaZa.NDataBridge
         }
 
         //获取显示方式加工记录时所需执行的方法
-        private bool ExecfetchDetailField()
+        private bool ExecFetchDetailField()
 	    {
 		    try
 		    {
