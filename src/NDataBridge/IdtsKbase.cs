@@ -108,11 +108,11 @@ namespace CalvaZa.NDataBridge
 				}
 					
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				strErrorInfo = er.Message;
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				strErrorInfo = ex.Message;
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
 			return strErrorInfo;
@@ -163,10 +163,10 @@ namespace CalvaZa.NDataBridge
 					myColl = tmpColl;
 				}
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
 			return myColl;
@@ -224,10 +224,10 @@ namespace CalvaZa.NDataBridge
 					myColl = tmpColl;
 				}
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
 			return myColl;
@@ -316,10 +316,10 @@ namespace CalvaZa.NDataBridge
 				}
 					
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
 			return tmpFieldInfo;
@@ -369,10 +369,10 @@ namespace CalvaZa.NDataBridge
 				}
 				
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
 			return retVal;
@@ -471,10 +471,10 @@ namespace CalvaZa.NDataBridge
 				}
 				
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
 			return retDataTable;
@@ -592,18 +592,18 @@ namespace CalvaZa.NDataBridge
 				}
 				
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				if(raiseErrorInfoEvent != null)
 				{
-					raiseErrorInfoEvent(er.StackTrace + "\r\n" + er.Message);
+					raiseErrorInfoEvent(ex.StackTrace + "\r\n" + ex.Message);
 				}
 				if(finishTransAllEvent != null)
 				{
 					finishTransAllEvent("本次操作被异常中止，详细错误信息请查看执行日志。");
 				}
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			finally
 			{
@@ -718,10 +718,10 @@ namespace CalvaZa.NDataBridge
 						metaRow[rowX["targetField"].ToString()] = sourceValue;
 						
 					}
-					catch(Exception er)
+					catch(Exception ex)
 					{
 						//把错误信息Log下来
-						ErrorProcessor.sfWriteErrorLog(er,"");
+						ErrorProcessor.sfWriteErrorLog(ex,"");
 					}
 				}
 				
@@ -737,10 +737,10 @@ namespace CalvaZa.NDataBridge
 						string SecurityNumber = reader.GetValue(this.Source_SecurityField).ToString();
 						lastSC = sfExecGetSecurityLevel(SecurityNumber);
 					}
-					catch(Exception er)
+					catch(Exception ex)
 					{
 						//把错误信息Log下来
-						ErrorProcessor.sfWriteErrorLog(er,"");
+						ErrorProcessor.sfWriteErrorLog(ex,"");
 					}
 				}
 				
@@ -1016,15 +1016,15 @@ namespace CalvaZa.NDataBridge
 				//提交事务
 				transaction.Commit();
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//执行失败
 				transaction.Rollback();
 				
-				retStr = er.Message;
+				retStr = ex.Message;
 				
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 
 			connection.Close();
@@ -1325,10 +1325,10 @@ namespace CalvaZa.NDataBridge
 				
 				outStr = outStrPart;
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 				// 忽略无对象文件的记录时，解析失败的记录不导入
 				if(this.blnIgnorePureXml) throw;
 			}
@@ -1468,15 +1468,15 @@ namespace CalvaZa.NDataBridge
 					endIndexEvent("连接数据源失败，索引操作无法进行。", this.lastIndexInfo);
 				}
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				if(raiseErrorInfoEvent != null)
 				{
-					raiseErrorInfoEvent(er.Message);
+					raiseErrorInfoEvent(ex.Message);
 				}
 				if(endIndexEvent != null)
 				{
-					endIndexEvent("执行异常，错误描述：" + er.Message, this.lastIndexInfo);
+					endIndexEvent("执行异常，错误描述：" + ex.Message, this.lastIndexInfo);
 				}
 			}
 		}
@@ -1501,10 +1501,10 @@ namespace CalvaZa.NDataBridge
 					}
 				}
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				ErrorProcessor.sfWriteErrorLog(er,"");
+				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
 			return retVal;
@@ -1533,9 +1533,9 @@ namespace CalvaZa.NDataBridge
 				}
 				dispatcher.Index(vTableName, lingRs);
 			}
-			catch(Exception er)
+			catch(Exception ex)
 			{
-				errStr = er.Message;
+				errStr = ex.Message;
 			}
 			
 			return errStr;

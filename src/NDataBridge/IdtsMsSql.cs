@@ -152,10 +152,10 @@ namespace CalvaZa.NDataBridge
                 myconn.Close();
 
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                result = er.Message;
-                ErrorProcessor.sfWriteErrorLog(er);
+                result = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
 
             return result;
@@ -183,9 +183,9 @@ namespace CalvaZa.NDataBridge
                     colList = retCol;
                 }
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(er);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             return colList;
         }
@@ -212,9 +212,9 @@ namespace CalvaZa.NDataBridge
                     colList = retCol;
                 }
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(er);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             return colList;
 
@@ -259,9 +259,9 @@ namespace CalvaZa.NDataBridge
                     colList = retCol;
                 }
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(er);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             return colList;
         }
@@ -389,9 +389,9 @@ namespace CalvaZa.NDataBridge
                     fldInfo = retFld;
                 }
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(er);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             return fldInfo;
         }
@@ -422,9 +422,9 @@ namespace CalvaZa.NDataBridge
 
                 }
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(er);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             return result;
         }
@@ -462,16 +462,16 @@ namespace CalvaZa.NDataBridge
                         myDA.Fill(myDT);
                         result = myDT;
                     }
-                    catch (Exception eri)
+                    catch (Exception ex)
                     {
-                        ErrorProcessor.sfWriteErrorLog(eri);
+                        ErrorProcessor.sfWriteErrorLog(ex);
                     }
                     myconn.Close();
                 }
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(er);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             return result;
         }
@@ -557,13 +557,13 @@ namespace CalvaZa.NDataBridge
                     finishTransAllEvent("本次操作共处理记录" + (intSuccessCount + intFailCount).ToString() + "条，其中成功" + intSuccessCount + "条，失败" + intFailCount + "条，详细错误信息请查看执行日志。");
 
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
                 if (raiseErrorInfoEvent != null)
-                    raiseErrorInfoEvent(er.StackTrace + "\r\n" + er.Message);
+                    raiseErrorInfoEvent(ex.StackTrace + "\r\n" + ex.Message);
                 if (finishTransAllEvent != null)
                     finishTransAllEvent("本次操作被异常中止，详细错误信息请查看执行日志。");
-                ErrorProcessor.sfWriteErrorLog(er);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
 
         }
@@ -638,9 +638,9 @@ namespace CalvaZa.NDataBridge
                         }
                         myDRW[(string)rowMapping["targetField"]] = newValue;
                     }
-                    catch (Exception ero)
+                    catch (Exception ex)
                     {
-                        ErrorProcessor.sfWriteErrorLog(ero);
+                        ErrorProcessor.sfWriteErrorLog(ex);
                     }
                 }
 
@@ -652,9 +652,9 @@ namespace CalvaZa.NDataBridge
                         string csecLevel = reader[this.Source_SecurityField].ToString();
                         enSecLevel = this.sfExecGetSecurityLevel(csecLevel);
                     }
-                    catch (Exception er)
+                    catch (Exception ex)
                     {
-                        ErrorProcessor.sfWriteErrorLog(er);
+                        ErrorProcessor.sfWriteErrorLog(ex);
                     }
                 }
                 myDRW["SYS_Security_Level"] = enSecLevel;
@@ -856,12 +856,12 @@ namespace CalvaZa.NDataBridge
                 myTrans.Commit();
                 intTime2Trans = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
                 // Attempt to roll back the transaction
                 myTrans.Rollback();
-                result = er.Message;
-                ErrorProcessor.sfWriteErrorLog(er);
+                result = ex.Message;
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             myconn.Close();
             return result;
@@ -1064,9 +1064,9 @@ namespace CalvaZa.NDataBridge
                 }
                 result = newValue;
             }
-            catch (Exception erf)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(erf);
+                ErrorProcessor.sfWriteErrorLog(ex);
                 //--忽略无对象文件的记录时，解析失败的记录不导入
                 if (this.blnIgnorePureXml) throw;
             }
@@ -1094,9 +1094,9 @@ namespace CalvaZa.NDataBridge
                     result = content;
                 }
             }
-            catch (Exception err)
+            catch (Exception ex)
             {
-                ErrorProcessor.sfWriteErrorLog(err);
+                ErrorProcessor.sfWriteErrorLog(ex);
             }
             return result;
         }
@@ -1241,15 +1241,15 @@ namespace CalvaZa.NDataBridge
 						this.endIndexEventEvent("连接数据源失败，索引操作无法进行。", this.lastIndexInfo);
 				}
 			}
-			catch (Exception er)
+			catch (Exception ex)
 			{
 				if ((this.raiseErrorInfoEvent != null))
 				{
-					this.raiseErrorInfoEvent(er.Message);
+					this.raiseErrorInfoEvent(ex.Message);
 				}
 
 				if ((this.endIndexEventEvent != null))
-					this.endIndexEventEvent(("执行异常，错误描述：" + er.Message), this.lastIndexInfo);
+					this.endIndexEventEvent(("执行异常，错误描述：" + ex.Message), this.lastIndexInfo);
 			}
 		}
 
@@ -1281,10 +1281,10 @@ namespace CalvaZa.NDataBridge
 
 				dispatcher.Index(vTableName, lingRs);
 			}
-			catch (Exception erFu)
+			catch (Exception ex)
 			{
-				result = erFu.Message;
-				result = erFu.Message;
+				result = ex.Message;
+				result = ex.Message;
 			}
 
 			return result;
@@ -1320,9 +1320,9 @@ namespace CalvaZa.NDataBridge
 					myDR.Close();
 				}
 			}
-			catch (Exception erc)
+			catch (Exception ex)
 			{
-				ErrorProcessor.sfWriteErrorLog(erc);
+				ErrorProcessor.sfWriteErrorLog(ex);
 			}
 
 			return result;
