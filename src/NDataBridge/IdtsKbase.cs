@@ -133,9 +133,9 @@ namespace CalvaZa.NDataBridge
 					Collection tmpColl = new Collection();
 					
 					//在源库里面执行Select语句
-					string myExec = "select * from SYS_HOTSTAR_SYSTEM where";
+					string sql = "select * from SYS_HOTSTAR_SYSTEM where";
 
-					TPI.RecordSet tTable = kbase.OpenRecordSet(myExec);
+					TPI.RecordSet tTable = kbase.OpenRecordSet(sql);
 					
 					string tmpStr;
 					tTable.MoveFirst();
@@ -185,18 +185,18 @@ namespace CalvaZa.NDataBridge
 				if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
 				{
 					//在源库里面执行Select语句
-					string myExec;
+					string sql;
 					
 					if(this.Source_QueryExp == "")
 					{
-						myExec = "SELECT * FROM " + this.Source_RecordSet + " WHERE ";
+						sql = "SELECT * FROM " + this.Source_RecordSet + " WHERE ";
 					}
 					else
 					{
-						myExec = this.Source_QueryExp;
+						sql = this.Source_QueryExp;
 					}
 
-					TPI.RecordSet tTable = kbase.OpenRecordSet(myExec);
+					TPI.RecordSet tTable = kbase.OpenRecordSet(sql);
 					
 					// Resolves the real table name behind a custom query so the field catalogue
 					// can be looked up.
@@ -204,9 +204,9 @@ namespace CalvaZa.NDataBridge
 					
 					tTable.Close();
 					
-					myExec = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + strTable;
+					sql = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + strTable;
 
-					tTable = kbase.OpenRecordSet(myExec);
+					tTable = kbase.OpenRecordSet(sql);
 					
 					int i = 0;
 					
@@ -249,19 +249,19 @@ namespace CalvaZa.NDataBridge
 					
 					GetFieldList();
 					
-					string myExec;
+					string sql;
 					
 					if(this.l_ViewTable != "")
 					{
-						myExec = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + this.l_ViewTable;
+						sql = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + this.l_ViewTable;
 					}
 					else
 					{
-						myExec = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + this.Source_RecordSet;
+						sql = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + this.Source_RecordSet;
 					}
 
-					myExec = myExec + " AND COLUMN_NAME=" + fldName;
-					TPI.RecordSet tTable = kbase.OpenRecordSet(myExec);
+					sql = sql + " AND COLUMN_NAME=" + fldName;
+					TPI.RecordSet tTable = kbase.OpenRecordSet(sql);
 
 					tTable.MoveFirst();
 					if(!(tTable.IsEOF()))
@@ -340,18 +340,18 @@ namespace CalvaZa.NDataBridge
 
 					if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
 					{
-						string myExec;
+						string sql;
 						
 						if(this.Source_QueryExp == "")
 						{
-							myExec = "SELECT * FROM " + this.Source_RecordSet + " WHERE";
+							sql = "SELECT * FROM " + this.Source_RecordSet + " WHERE";
 						}
 						else
 						{
-							myExec = this.Source_QueryExp;
+							sql = this.Source_QueryExp;
 						}
 						
-						TPI.RecordSet reader = kbase.OpenRecordSet(myExec);
+						TPI.RecordSet reader = kbase.OpenRecordSet(sql);
 						if(reader.GetCount() == 0)
 						{
 							retVal = 0;
@@ -394,18 +394,18 @@ namespace CalvaZa.NDataBridge
 					if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
 					{
 						
-						string myExec;
+						string sql;
 						
 						if(this.Source_QueryExp == "")
 						{
-							myExec = "SELECT * FROM " + this.Source_RecordSet + " WHERE";
+							sql = "SELECT * FROM " + this.Source_RecordSet + " WHERE";
 						}
 						else
 						{
-							myExec = this.Source_QueryExp;
+							sql = this.Source_QueryExp;
 						}
 						
-						TPI.RecordSet reader = kbase.OpenRecordSet(myExec);
+						TPI.RecordSet reader = kbase.OpenRecordSet(sql);
 						
 						// Overwrites Source_RecordSet with the resolved table name so GetFieldList
 						// reads that table's fields.
@@ -491,12 +491,12 @@ namespace CalvaZa.NDataBridge
 
 				//取到所有目标库中的多值字段
 				//Kbase中的多值字段需要分号标识而不是通常的滑线标识，所以特别处理
-				string sqlQuery = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''").Replace("]", "]]") + "].[dbo].[MDLS_Database_Structure] ";
+				string sql = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''").Replace("]", "]]") + "].[dbo].[MDLS_Database_Structure] ";
 				// DataType=2 selects the target's multi-value fields. They are translated back to
 				// the source field names through FieldMapping.
-				sqlQuery = sqlQuery + "WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
+				sql = sql + "WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
 
-				SqlDataReader sqlRd = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sqlQuery);
+				SqlDataReader sqlRd = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sql);
 				// Starts with '#' so every name ends up enclosed, as in "#F1#F2#", which makes the
 				// lookup in ExecSingleIdts exact.
 				string multivalueFields = "#";
@@ -523,18 +523,18 @@ namespace CalvaZa.NDataBridge
 				{
 					//获得待导入的文档库记录集
 					//在源库里面执行Select语句
-					string exESpl;
+					string sourceSql;
 					
 					if(this.Source_QueryExp == "")
 					{
-						exESpl = "SELECT * FROM " + this.Source_RecordSet + " WHERE ";
+						sourceSql = "SELECT * FROM " + this.Source_RecordSet + " WHERE ";
 					}
 					else
 					{
-						exESpl = this.Source_QueryExp;
+						sourceSql = this.Source_QueryExp;
 					}
 
-					reader = kbase.OpenRecordSet(exESpl);
+					reader = kbase.OpenRecordSet(sourceSql);
 					intTotal = reader.GetCount();
 					reader.MoveFirst();
 					while(!(reader.IsEOF()))
@@ -637,11 +637,11 @@ namespace CalvaZa.NDataBridge
 			{
 				
 				//插入元数据表
-				string sqlQuery = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'","''") + ") VALUES(''); ";
+				string sql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'","''") + ") VALUES(''); ";
 				// Issued in the same batch so the reader's first column is the new identity value.
-				sqlQuery = sqlQuery + "SELECT CAST(@@IDENTITY AS int)";
+				sql = sql + "SELECT CAST(@@IDENTITY AS int)";
 				
-				command.CommandText = sqlQuery;
+				command.CommandText = sql;
 				
 				SqlDataReader myReader = command.ExecuteReader();
 				myReader.Read();
@@ -822,9 +822,9 @@ namespace CalvaZa.NDataBridge
 							
 							metaDataTable = new DataTable();
 							
-							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
+							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
 							
-							command.CommandText = sqlQuery;
+							command.CommandText = sql;
 							
 							SqlDataReader linkReader = command.ExecuteReader();
 							
@@ -927,14 +927,14 @@ namespace CalvaZa.NDataBridge
 							{
 								if(blnCheckRepeatByFileName)
 								{
-									sqlQuery = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
+									sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
 								}
 								else
 								{
-									sqlQuery = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize);
+									sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize);
 								}
 								
-								command.CommandText = sqlQuery;
+								command.CommandText = sql;
 								
 								SqlDataReader myDR = command.ExecuteReader();
 								bool tmpBln = myDR.Read();
@@ -960,9 +960,9 @@ namespace CalvaZa.NDataBridge
 							//插入到全文数据表中
 							metaDataTable = new DataTable();
 							
-							sqlQuery = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
+							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
 							
-							command.CommandText = sqlQuery;
+							command.CommandText = sql;
 							
 							SqlDataReader mdrReader = command.ExecuteReader();
 							

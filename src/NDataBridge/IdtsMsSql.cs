@@ -171,9 +171,9 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    string strSQL;
-                    strSQL = "SELECT * FROM master.dbo.sysdatabases WHERE dbid>4";
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    string sql;
+                    sql = "SELECT * FROM master.dbo.sysdatabases WHERE dbid>4";
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
                     Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
                     while (myDR.Read())
                     {
@@ -200,9 +200,9 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    string strSQL;
-                    strSQL = "SELECT * FROM sysobjects where (xtype='U' OR xtype='V') ORDER BY [name]";
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    string sql;
+                    sql = "SELECT * FROM sysobjects where (xtype='U' OR xtype='V') ORDER BY [name]";
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
                     Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
                     while (myDR.Read())
                     {
@@ -230,26 +230,26 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    string strSQL;
+                    string sql;
                     if (Source_QueryExp == "")
                     {
-                        strSQL = "SELECT * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
+                        sql = "SELECT * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
                     }
                     else
                     {
-                        strSQL = Source_QueryExp;
+                        sql = Source_QueryExp;
                     }
                     //--条件加在GROUP BY或ORDER BY子句之前，没有则加在末尾
-                    int intClause = System.Text.RegularExpressions.Regex.Match(strSQL, @"\s(group|order)\s+by\s|$", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Index;
-                    if (strSQL.ToLower().IndexOf(" where ") > 0)
+                    int intClause = System.Text.RegularExpressions.Regex.Match(sql, @"\s(group|order)\s+by\s|$", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Index;
+                    if (sql.ToLower().IndexOf(" where ") > 0)
                     {
-                        strSQL = strSQL.Insert(intClause, " AND 1<>1");
+                        sql = sql.Insert(intClause, " AND 1<>1");
                     }
                     else
                     {
-                        strSQL = strSQL.Insert(intClause, " WHERE 1<>1");
+                        sql = sql.Insert(intClause, " WHERE 1<>1");
                     }
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
                     Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
                     for (int i = 0; i <= myDR.FieldCount - 1; i++)
                     {
@@ -275,15 +275,15 @@ namespace CalvaZa.NDataBridge
             LingoFieldInfo fldInfo = null;
             try
             {
-                string strSQL;
+                string sql;
 
                 LingoFieldInfo retFld = new LingoFieldInfo();
 
                 if (this.ValidConnection() == "")
                 {
                     System.Data.SqlClient.SqlDataReader myDR = null;
-                    strSQL = "SELECT * FROM syscolumns WHERE [name]= " + StrHelper.sfGetSqlString(fldName) + " AND id=(SELECT id FROM sysobjects WHERE [name]=" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ")";
-                    myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    sql = "SELECT * FROM syscolumns WHERE [name]= " + StrHelper.sfGetSqlString(fldName) + " AND id=(SELECT id FROM sysobjects WHERE [name]=" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ")";
+                    myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
                     if (myDR.Read())
                     {
@@ -319,8 +319,8 @@ namespace CalvaZa.NDataBridge
 
                     if (strVersion.StartsWith("90"))
                     {
-                        strSQL = "select * from sys.index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
-                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                        sql = "select * from sys.index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
+                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
                         if (myDR.Read())
                         {
@@ -332,8 +332,8 @@ namespace CalvaZa.NDataBridge
                         }
                         myDR.Close();
 
-                        strSQL = "select * from sys.fulltext_index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
-                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                        sql = "select * from sys.fulltext_index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
+                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
                         if (myDR.Read())
                         {
@@ -351,8 +351,8 @@ namespace CalvaZa.NDataBridge
                     }
                     else
                     {
-                        strSQL = "SELECT * FROM sysindexkeys WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND colid=(SELECT colid FROM syscolumns WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
-                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                        sql = "SELECT * FROM sysindexkeys WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND colid=(SELECT colid FROM syscolumns WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
+                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
                         if (myDR.Read())
                         {
@@ -366,8 +366,8 @@ namespace CalvaZa.NDataBridge
 
                         try
                         {
-                            strSQL = "sp_help_fulltext_columns " + StrHelper.sfGetSqlString(this.Source_RecordSet) + " , " + StrHelper.sfGetSqlString(fldName);
-                            myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                            sql = "sp_help_fulltext_columns " + StrHelper.sfGetSqlString(this.Source_RecordSet) + " , " + StrHelper.sfGetSqlString(fldName);
+                            myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
                             if (myDR.Read())
                             {
@@ -408,8 +408,8 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    string strSQL = Source_QueryExp;
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+                    string sql = Source_QueryExp;
+                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
                     if (myDR.Read())
                     {
                         result = 1;
@@ -448,16 +448,16 @@ namespace CalvaZa.NDataBridge
                     }
                     try
                     {
-                        string strSQLWithQuery;
+                        string sql;
                         if (Source_QueryExp == "")
                         {
-                            strSQLWithQuery = "SELECT TOP 100 * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
+                            sql = "SELECT TOP 100 * FROM [" + this.Source_RecordSet.Replace("'", "''") + "]";
                         }
                         else
                         {
-                            strSQLWithQuery = Source_QueryExp;
+                            sql = Source_QueryExp;
                         }
-                        System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(strSQLWithQuery, myconn);
+                        System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(sql, myconn);
                         System.Data.DataTable myDT = new System.Data.DataTable();
                         myDA.Fill(myDT);
                         result = myDT;
@@ -485,9 +485,9 @@ namespace CalvaZa.NDataBridge
             try
             {
                 DataView myDV = new DataView(FieldMapping);
-                string strSQL;
-                strSQL = "SELECT Field FROM [" + Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
-                System.Data.SqlClient.SqlDataReader myDRMultValue = SqlHelper.ExecuteReader(this.Target_ConnectionString, System.Data.CommandType.Text, strSQL);
+                string sql;
+                sql = "SELECT Field FROM [" + Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
+                System.Data.SqlClient.SqlDataReader myDRMultValue = SqlHelper.ExecuteReader(this.Target_ConnectionString, System.Data.CommandType.Text, sql);
                 string multivalueFields = "#";
                 while (myDRMultValue.Read())
                 {
@@ -506,24 +506,24 @@ namespace CalvaZa.NDataBridge
                 this.ValidConnection();
                 if (Source_QueryExp == "")
                 {
-                    strSQL = "SELECT * FROM " + Source_RecordSet;
+                    sql = "SELECT * FROM " + Source_RecordSet;
                 }
                 else
                 {
-                    strSQL = Source_QueryExp;
+                    sql = Source_QueryExp;
                 }
 
                 //--计算数据集的数量
                 System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
                 myconn.Open();
-                System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(strSQL, myconn);
+                System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(sql, myconn);
                 System.Data.DataTable myDT = new System.Data.DataTable();
                 myDA.Fill(myDT);
                 intTotalCount = myDT.Rows.Count;
                 myDT.Dispose();
 
-                System.Data.SqlClient.SqlCommand mycommand = new System.Data.SqlClient.SqlCommand(strSQL, myconn);
-                mycommand.CommandText = strSQL;
+                System.Data.SqlClient.SqlCommand mycommand = new System.Data.SqlClient.SqlCommand(sql, myconn);
+                mycommand.CommandText = sql;
                 System.Data.SqlClient.SqlDataReader myDR = mycommand.ExecuteReader();
                 while (myDR.Read())
                 {
@@ -594,8 +594,8 @@ namespace CalvaZa.NDataBridge
             DateTime dtmTime0 = DateTime.Now;
             try
             {
-                string strSQL = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
-                mycommand.CommandText = strSQL;
+                string sql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
+                mycommand.CommandText = sql;
                 System.Data.SqlClient.SqlDataReader myDR = mycommand.ExecuteReader();
                 myDR.Read();
                 int intMetaSysID = (int)myDR[0];
@@ -702,8 +702,8 @@ namespace CalvaZa.NDataBridge
                             byte isReadOnline = 0;
 
                             myDT = new System.Data.DataTable();
-                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
-                            mycommand.CommandText = strSQL;
+                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
+                            mycommand.CommandText = sql;
                             System.Data.SqlClient.SqlDataReader myDR1 = mycommand.ExecuteReader();
                             myDR1.Read();
                             int intFileSysID = (int)myDR1[0];
@@ -788,13 +788,13 @@ namespace CalvaZa.NDataBridge
                             {//--启用md5查重
                                 if (this.blnCheckRepeatByFileName)
                                 {//--同时增加检查文件名，可以允许md5相同但是文件名不同的记录入库（解决某些材料，译文里包含原文件）
-                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(strFileName);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(strFileName);
                                 }
                                 else
                                 {
-                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val);
                                 }
-                                mycommand.CommandText = strSQL;
+                                mycommand.CommandText = sql;
                                 System.Data.SqlClient.SqlDataReader myDRCheck = mycommand.ExecuteReader();
                                 bool isFileExists = myDRCheck.Read();
                                 myDRCheck.Close();
@@ -815,8 +815,8 @@ namespace CalvaZa.NDataBridge
                             }
                             //--新结构，将MetaData和MetaFile联合起来
                             myDT = new System.Data.DataTable();
-                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
-                            mycommand.CommandText = strSQL;
+                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
+                            mycommand.CommandText = sql;
                             System.Data.SqlClient.SqlDataReader myDR1 = mycommand.ExecuteReader();
                             myDR1.Read();
                             int intFileSysID = (int)myDR1[0];
@@ -1181,23 +1181,23 @@ namespace CalvaZa.NDataBridge
 						num++;
 					}
 
-					string strSQL;
+					string sql;
 					if ((this.lastIndexInfo == ""))
 					{
-						strSQL = ("SELECT * FROM " + this.Source_RecordSet);
+						sql = ("SELECT * FROM " + this.Source_RecordSet);
 					}
 					else
 					{
-						strSQL = ((("SELECT * FROM " + this.Source_RecordSet) + " WHERE ") + this.lastIndexInfo);
+						sql = ((("SELECT * FROM " + this.Source_RecordSet) + " WHERE ") + this.lastIndexInfo);
 					}
 
 					//--按ID顺序读取，最后读到的ID即为下次索引的起点
-					strSQL += " ORDER BY " + this.Source_IdField;
+					sql += " ORDER BY " + this.Source_IdField;
 
 					int intSuccessCount = 0;
 					int intFailCount = 0;
 					int intErrorCount = 0;
-					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 					while (intErrorCount < 10 && myDR.Read())
 					{
 						string reportInfo = this.ExecIndexSingleData(lingDisp, lingRs, ref myDR, vFieldDictionary, this.lingoTable.Name);
@@ -1301,17 +1301,17 @@ namespace CalvaZa.NDataBridge
 			{
 				if ((this.ValidConnection() == ""))
 				{
-					string strSQL;
+					string sql;
 					if ((lastIndexInfo == ""))
 					{
-						strSQL = ("SELECT COUNT(*) FROM [" + (this.Source_RecordSet.Replace("'", "''") + "]"));
+						sql = ("SELECT COUNT(*) FROM [" + (this.Source_RecordSet.Replace("'", "''") + "]"));
 					}
 					else
 					{
-						strSQL = ((("SELECT COUNT(*) FROM [" + (this.Source_RecordSet.Replace("'", "''") + "] WHERE ")) + lastIndexInfo));
+						sql = ((("SELECT COUNT(*) FROM [" + (this.Source_RecordSet.Replace("'", "''") + "] WHERE ")) + lastIndexInfo));
 					}
 
-					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, strSQL);
+					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 					if (myDR.Read())
 					{
 						result = ((int)(myDR[0]));

@@ -394,33 +394,33 @@ namespace CalvaZa.NDataBridge
                     Conn = new OdbcConnection(Source_ConnectionString);
                     Conn.Open();
 
-                    string sqlQuery;
+                    string sql;
                     if (Source_QueryExp == "")
                     {
-                        sqlQuery = "SELECT * FROM " + Source_RecordSet; //*生成查询语句
+                        sql = "SELECT * FROM " + Source_RecordSet; //*生成查询语句
                     }
                     else
                     {
-                        sqlQuery = Source_QueryExp; //* 取SQL过滤条件的值
+                        sql = Source_QueryExp; //* 取SQL过滤条件的值
                     }
 
                     // Adding a false condition returns only the column metadata, with no rows. The
                     // test looks for " where " after position 0, in lower case. The condition goes
                     // before a GROUP BY or ORDER BY clause, or else at the end.
-                    int intClause = Regex.Match(sqlQuery, @"\s(group|order)\s+by\s|$", RegexOptions.IgnoreCase).Index;
-                    if (sqlQuery.ToLower().IndexOf(" where ") > 0)
+                    int intClause = Regex.Match(sql, @"\s(group|order)\s+by\s|$", RegexOptions.IgnoreCase).Index;
+                    if (sql.ToLower().IndexOf(" where ") > 0)
                     {
                         // A query whose WHERE ends in an OR clause without parentheses would still
                         // return rows here, because AND binds tighter. Only the column names are
                         // used.
-                        sqlQuery = sqlQuery.Insert(intClause, " AND 1<>1");
+                        sql = sql.Insert(intClause, " AND 1<>1");
                     }
                     else
                     {
-                        sqlQuery = sqlQuery.Insert(intClause, " WHERE 1<>1");
+                        sql = sql.Insert(intClause, " WHERE 1<>1");
                     }
 
-                    OdbcCommand Cmd = new OdbcCommand(sqlQuery, Conn);
+                    OdbcCommand Cmd = new OdbcCommand(sql, Conn);
 
                     OdbcDataReader odr = Cmd.ExecuteReader();
                     // FieldCount - 1 is the last ordinal, so every column is listed.
@@ -534,17 +534,17 @@ namespace CalvaZa.NDataBridge
                     Conn.Open();
 
                     //检查过滤条件SQL 有效性
-                    string strExecSql;
+                    string sql;
                     if (this.Source_QueryExp == "")
                     {
-                        strExecSql = "SELECT * FROM " + this.Source_RecordSet; //*生成查询语句
+                        sql = "SELECT * FROM " + this.Source_RecordSet; //*生成查询语句
                     }
                     else
                     {
-                        strExecSql = this.Source_QueryExp; //* 取SQL过滤条件的值
+                        sql = this.Source_QueryExp; //* 取SQL过滤条件的值
                     }
 
-                    OdbcCommand Cmd = new OdbcCommand(strExecSql, Conn);
+                    OdbcCommand Cmd = new OdbcCommand(sql, Conn);
                     OdbcDataReader odr = Cmd.ExecuteReader();
 
                     if (odr.Read())
@@ -587,19 +587,19 @@ namespace CalvaZa.NDataBridge
                     Conn = new OdbcConnection(this.Source_ConnectionString);
                     Conn.Open();
 
-                    string strQuerySql;
+                    string sql;
                     if (this.Source_QueryExp == "")
                     {
-                        strQuerySql = "SELECT * FROM " + this.Source_RecordSet; //*生成查询语句
+                        sql = "SELECT * FROM " + this.Source_RecordSet; //*生成查询语句
                     }
                     else
                     {
-                        strQuerySql = this.Source_QueryExp; //* 取SQL过滤条件的值
+                        sql = this.Source_QueryExp; //* 取SQL过滤条件的值
                     }
 
                     //执行预览
                     DataTable objDataTable = new DataTable();
-                    OdbcDataAdapter odda = new OdbcDataAdapter(strQuerySql, Conn);
+                    OdbcDataAdapter odda = new OdbcDataAdapter(sql, Conn);
                     // Fill loads every row that the query returns.
                     odda.Fill(objDataTable);
 
@@ -634,9 +634,9 @@ namespace CalvaZa.NDataBridge
 
                 //* 标记需要拆分的字段
                 //*视图需要拆分的字段
-                string sqlString = "SELECT Field FROM [" + Target_DatabaseCode.Replace("]", "]]") +
+                string sql = "SELECT Field FROM [" + Target_DatabaseCode.Replace("]", "]]") +
                     "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
-                dr = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sqlString);
+                dr = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sql);
 
                 // The list starts and ends with '#', so each source field can be matched as
                 // "#name#". For example, two split fields A and B give "#A#B#".
@@ -661,19 +661,19 @@ namespace CalvaZa.NDataBridge
 
                 //* 连接数据源数据库
                 ValidConnection();
-                string strExecSql;
+                string sourceSql;
                 if (Source_QueryExp == "")
                 {
-                    strExecSql = "SELECT * FROM " + Source_RecordSet; //*生成查询语句
+                    sourceSql = "SELECT * FROM " + Source_RecordSet; //*生成查询语句
                 }
                 else
                 {
-                    strExecSql = Source_QueryExp; //* 取SQL过滤条件的值
+                    sourceSql = Source_QueryExp; //* 取SQL过滤条件的值
                 }
 
                 SCon = new OdbcConnection(this.Source_ConnectionString);
                 SCon.Open();
-                OdbcDataAdapter ODA = new OdbcDataAdapter(strExecSql, SCon);
+                OdbcDataAdapter ODA = new OdbcDataAdapter(sourceSql, SCon);
                 //* 1 计算记录总数
                 DataTable ODBCDataTable = new DataTable();
                 ODA.Fill(ODBCDataTable);
@@ -684,8 +684,8 @@ namespace CalvaZa.NDataBridge
                 ODBCDataTable.Dispose();
 
                 //* 2 逐条导入记录
-                OdbcCommand SCmd = new OdbcCommand(strExecSql, SCon);
-                SCmd.CommandText = strExecSql;
+                OdbcCommand SCmd = new OdbcCommand(sourceSql, SCon);
+                SCmd.CommandText = sourceSql;
                 OdbcDataReader SOdr = SCmd.ExecuteReader();
                 while (SOdr.Read())
                 {
@@ -801,8 +801,8 @@ namespace CalvaZa.NDataBridge
             {
                 #region 文献主表
                 //* 创建主表记录
-                string strSQL = "INSERT INTO MDLS_Literature_Metadata(" + Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
-                Cmd.CommandText = strSQL;
+                string sql = "INSERT INTO MDLS_Literature_Metadata(" + Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
+                Cmd.CommandText = sql;
                 SqlDataReader drTemp = Cmd.ExecuteReader();
                 drTemp.Read();
                 // A cast from @@IDENTITY to int is needed because the reader would otherwise
@@ -964,8 +964,8 @@ namespace CalvaZa.NDataBridge
                             fileFormat = fileSrcPath.Substring(fileSrcPath.LastIndexOf(".") + 1);
                             fileName = fileSrcPath.Substring(fileSrcPath.LastIndexOf("/") + 1);
                             dataTable = new DataTable();
-                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
-                            Cmd.CommandText = strSQL;
+                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
+                            Cmd.CommandText = sql;
                             SqlDataReader dr = Cmd.ExecuteReader();
                             dr.Read();
                             int intNewRecFileId = (int)dr[0];
@@ -1066,13 +1066,13 @@ namespace CalvaZa.NDataBridge
                                 // different name is accepted.
                                 if (blnCheckRepeatByFileName)
                                 {
-                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
                                 }
                                 else
                                 {
-                                    strSQL = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5);
                                 }
-                                Cmd.CommandText = strSQL;
+                                Cmd.CommandText = sql;
                                 SqlDataReader drS = Cmd.ExecuteReader();
                                 bool blnExists = drS.Read();
                                 drS.Close();
@@ -1097,8 +1097,8 @@ namespace CalvaZa.NDataBridge
                             #region 插入附件
                             //* 生成附件文件的访问 URL
                             dataTable = new DataTable();
-                            strSQL = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
-                            Cmd.CommandText = strSQL;
+                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
+                            Cmd.CommandText = sql;
                             SqlDataReader drR = Cmd.ExecuteReader();
                             drR.Read();
                             int intNewRecFileId = (int)drR[0];
@@ -1512,14 +1512,14 @@ namespace CalvaZa.NDataBridge
                 if (ValidConnection() == "")
                 {
                     //* 计算尚未索引的记录数
-                    string strExecSql = "SELECT COUNT(*) FROM " + Source_RecordSet;
+                    string sql = "SELECT COUNT(*) FROM " + Source_RecordSet;
                     if (lastIndexInfo != "")
                     {
-                        strExecSql = strExecSql + " WHERE " + lastIndexInfo;
+                        sql = sql + " WHERE " + lastIndexInfo;
                     }
                     OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
                     Conn.Open();
-                    int intCount = Convert.ToInt32(new OdbcCommand(strExecSql, Conn).ExecuteScalar());
+                    int intCount = Convert.ToInt32(new OdbcCommand(sql, Conn).ExecuteScalar());
                     Conn.Close();
                     return intCount;
                 }
@@ -1559,20 +1559,20 @@ namespace CalvaZa.NDataBridge
                     lingRs.Values = new string[][] { new string[lingoTable.Fields.Count] };
 
                     //* 从上次索引的位置开始
-                    string strExecSql = "SELECT * FROM " + Source_RecordSet;
+                    string sql = "SELECT * FROM " + Source_RecordSet;
                     if (lastIndexInfo != "")
                     {
-                        strExecSql = strExecSql + " WHERE " + lastIndexInfo;
+                        sql = sql + " WHERE " + lastIndexInfo;
                     }
                     //* 按ID顺序读取，最后读到的ID即为下次索引的起点
-                    strExecSql = strExecSql + " ORDER BY " + Source_IdField;
+                    sql = sql + " ORDER BY " + Source_IdField;
 
                     int intSucess = 0;
                     int intFailure = 0;
                     int intErrorCount = 0;
                     OdbcConnection SCon = new OdbcConnection(Source_ConnectionString);
                     SCon.Open();
-                    OdbcDataReader SOdr = new OdbcCommand(strExecSql, SCon).ExecuteReader();
+                    OdbcDataReader SOdr = new OdbcCommand(sql, SCon).ExecuteReader();
                     while (intErrorCount < 10 && SOdr.Read())
                     {
                         string strMsgInfo = ExecIndexSingleData(lingDisp, lingRs, SOdr, vFieldDictionary, lingoTable.Name);

@@ -210,32 +210,32 @@ namespace CalvaZa.NDataBridge
                     OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
                     myConnection.Open();
 
-                    string strSql;
+                    string sql;
                     if (this.Source_QueryExp == "")
                     {
-                        strSql = "SELECT * FROM " + this.Source_RecordSet;
+                        sql = "SELECT * FROM " + this.Source_RecordSet;
                     }
                     else
                     {
-                        strSql = this.Source_QueryExp;
+                        sql = this.Source_QueryExp;
                     }
 
                     // Adding an always-false condition returns the columns but no rows. The check
                     // looks only for " where " with spaces, so a WHERE next to a line break gets a
                     // second WHERE. The condition goes before a GROUP BY or ORDER BY clause, or
                     // else at the end.
-                    int intClause = System.Text.RegularExpressions.Regex.Match(strSql, @"\s(group|order)\s+by\s|$", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Index;
-                    if (strSql.ToLower().IndexOf(" where ") > 0)
+                    int intClause = System.Text.RegularExpressions.Regex.Match(sql, @"\s(group|order)\s+by\s|$", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Index;
+                    if (sql.ToLower().IndexOf(" where ") > 0)
                     {
-                        strSql = strSql.Insert(intClause, " AND 1<>1");
+                        sql = sql.Insert(intClause, " AND 1<>1");
                     }
                     else
                     {
-                        strSql = strSql.Insert(intClause, " WHERE 1<>1");
+                        sql = sql.Insert(intClause, " WHERE 1<>1");
                     }
 
                     OracleDataReader myDR;
-                    OracleCommand myOC = new OracleCommand(strSql, myConnection);
+                    OracleCommand myOC = new OracleCommand(sql, myConnection);
                     myDR = myOC.ExecuteReader();
 
                     Microsoft.VisualBasic.Collection theCol = new Microsoft.VisualBasic.Collection();
@@ -367,9 +367,9 @@ namespace CalvaZa.NDataBridge
                     OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
                     myConnection.Open();
 
-                    string strSql = this.Source_QueryExp;
+                    string sql = this.Source_QueryExp;
 
-                    OracleCommand myOC = new OracleCommand(strSql, myConnection);
+                    OracleCommand myOC = new OracleCommand(sql, myConnection);
                     OracleDataReader myDR = myOC.ExecuteReader();
 
                     if (myDR.Read())
@@ -405,19 +405,19 @@ namespace CalvaZa.NDataBridge
 
                     try
                     {
-                        string strSql;
+                        string sql;
                         if (this.Source_QueryExp == "")
                         {
                             // ROWNUM limits the preview to 100 rows only when no query is set. A
                             // custom query is run as it is, without a limit.
-                            strSql = "SELECT * FROM " + this.Source_RecordSet.Replace("'", "''") + " WHERE ROWNUM <= 100";
+                            sql = "SELECT * FROM " + this.Source_RecordSet.Replace("'", "''") + " WHERE ROWNUM <= 100";
                         }
                         else
                         {
-                            strSql = this.Source_QueryExp;
+                            sql = this.Source_QueryExp;
                         }
 
-                        OracleDataAdapter adapter = new OracleDataAdapter(strSql, myConnection);
+                        OracleDataAdapter adapter = new OracleDataAdapter(sql, myConnection);
                         DataTable tempTable = new DataTable();
                         adapter.Fill(tempTable);
 
@@ -448,8 +448,8 @@ namespace CalvaZa.NDataBridge
 
                 // Text fields (DataType=2) whose Lang is empty or Chinese count as multi-valued.
                 // Their mapped source names are collected as "#A#B#" for an exact lookup later.
-                string strSql = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
-                SqlDataReader myDRR = SqlHelper.ExecuteReader(this.Target_ConnectionString, CommandType.Text, strSql);
+                string sql = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
+                SqlDataReader myDRR = SqlHelper.ExecuteReader(this.Target_ConnectionString, CommandType.Text, sql);
 
                 string strMultiValueFields = "#";
 
@@ -473,17 +473,17 @@ namespace CalvaZa.NDataBridge
 
                 if (this.Source_QueryExp == "")
                 {
-                    strSql = "SELECT * FROM " + this.Source_RecordSet;
+                    sql = "SELECT * FROM " + this.Source_RecordSet;
                 }
                 else
                 {
-                    strSql = this.Source_QueryExp;
+                    sql = this.Source_QueryExp;
                 }
 
                 OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
                 myConnection.Open();
 
-                OracleDataAdapter adapter = new OracleDataAdapter(strSql, myConnection);
+                OracleDataAdapter adapter = new OracleDataAdapter(sql, myConnection);
                 DataTable tTable = new DataTable();
                 // The full query is run once just to count rows for the progress total, then run
                 // again for streaming. The source is read twice.
@@ -491,9 +491,9 @@ namespace CalvaZa.NDataBridge
                 intTotal = tTable.Rows.Count;
                 tTable.Dispose();
 
-                OracleCommand myCommand = new OracleCommand(strSql, myConnection);
+                OracleCommand myCommand = new OracleCommand(sql, myConnection);
 
-                myCommand.CommandText = strSql;
+                myCommand.CommandText = sql;
                 OracleDataReader myReader = myCommand.ExecuteReader();
 
                 while (myReader.Read())
@@ -585,8 +585,8 @@ namespace CalvaZa.NDataBridge
             {
                 // @@IDENTITY is read in the same batch as the insert on this connection, so the
                 // new SYSID is available before any mapped field is written.
-                string strSql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
-                myCommand.CommandText = strSql;
+                string sql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
+                myCommand.CommandText = sql;
                 SqlDataReader tempDR = myCommand.ExecuteReader();
                 tempDR.Read();
                 int tempIdentity = (int)tempDR[0];
@@ -755,8 +755,8 @@ namespace CalvaZa.NDataBridge
                                 tmpFileName = tmpFileLink.Substring(tmpFileLink.LastIndexOf(@"/") + 1);
 
                                 newDTable = new DataTable();
-                                strSql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
-                                myCommand.CommandText = strSql;
+                                sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
+                                myCommand.CommandText = sql;
                                 tempDR = myCommand.ExecuteReader();
                                 tempDR.Read();
                                 tempIdentity = (int)tempDR[0];
@@ -851,14 +851,14 @@ namespace CalvaZa.NDataBridge
                                 {
                                     if (this.blnCheckRepeatByFileName == true)
                                     {
-                                        strSql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(tmpFileName);
+                                        sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(tmpFileName);
                                     }
                                     else
                                     {
-                                        strSql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5);
+                                        sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5);
                                     }
 
-                                    myCommand.CommandText = strSql;
+                                    myCommand.CommandText = sql;
                                     SqlDataReader recordDR = myCommand.ExecuteReader();
 
                                     bool duplicateMD5Exists = recordDR.Read();
@@ -881,8 +881,8 @@ namespace CalvaZa.NDataBridge
                                 }
 
                                 newDTable = new DataTable();
-                                strSql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
-                                myCommand.CommandText = strSql;
+                                sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
+                                myCommand.CommandText = sql;
                                 tempDR = myCommand.ExecuteReader();
                                 tempDR.Read();
                                 tempIdentity = (int)tempDR[0];
@@ -1290,20 +1290,20 @@ namespace CalvaZa.NDataBridge
                     lingRs.FieldNames = Source_Fields;
                     lingRs.Values = new string[][] { new string[this.lingoTable.Fields.Count] };
 
-                    string strSql = "SELECT * FROM " + this.Source_RecordSet;
+                    string sql = "SELECT * FROM " + this.Source_RecordSet;
                     if (this.lastIndexInfo != "")
                     {
-                        strSql = strSql + " WHERE " + this.lastIndexInfo;
+                        sql = sql + " WHERE " + this.lastIndexInfo;
                     }
                     // Read in ID order, so the last ID read is where the next run starts.
-                    strSql = strSql + " ORDER BY " + this.Source_IdField;
+                    sql = sql + " ORDER BY " + this.Source_IdField;
 
                     int intSuccess = 0;
                     int intFailure = 0;
                     int intErrorCount = 0;
                     OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
                     myConnection.Open();
-                    OracleDataReader myReader = new OracleCommand(strSql, myConnection).ExecuteReader();
+                    OracleDataReader myReader = new OracleCommand(sql, myConnection).ExecuteReader();
                     while (intErrorCount < 10 && myReader.Read())
                     {
                         string reportInfo = ExecIndexSingleData(lingDisp, lingRs, myReader, vFieldDictionary, this.lingoTable.Name);
@@ -1397,14 +1397,14 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    string strSql = "SELECT COUNT(*) FROM " + this.Source_RecordSet;
+                    string sql = "SELECT COUNT(*) FROM " + this.Source_RecordSet;
                     if (lastIndexInfo != "")
                     {
-                        strSql = strSql + " WHERE " + lastIndexInfo;
+                        sql = sql + " WHERE " + lastIndexInfo;
                     }
                     OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
                     myConnection.Open();
-                    int intCount = Convert.ToInt32(new OracleCommand(strSql, myConnection).ExecuteScalar());
+                    int intCount = Convert.ToInt32(new OracleCommand(sql, myConnection).ExecuteScalar());
                     myConnection.Close();
                     return intCount;
                 }
