@@ -135,13 +135,13 @@ namespace CalvaZa.NDataBridge
 					//在源库里面执行Select语句
 					string sql = "select * from SYS_HOTSTAR_SYSTEM where";
 
-					TPI.RecordSet tTable = kbase.OpenRecordSet(sql);
+					TPI.RecordSet reader = kbase.OpenRecordSet(sql);
 					
 					string tmpStr;
-					tTable.MoveFirst();
-					while (!tTable.IsEOF())
+					reader.MoveFirst();
+					while (!reader.IsEOF())
 					{
-						tmpStr = tTable.GetValue(0);
+						tmpStr = reader.GetValue(0);
 						// Hides system tables: names starting with "SYS_", names containing "_CLS"
 						// or "_SYS_", and the one named table.
 						if(tmpStr is object && tmpStr.StartsWith("SYS_") == false)
@@ -154,10 +154,10 @@ namespace CalvaZa.NDataBridge
 								}
 							}
 						}
-						tTable.MoveNext();
+						reader.MoveNext();
 					}
 					
-					tTable.Close();
+					reader.Close();
 					kbase.Close();
 					
 					myColl = tmpColl;
@@ -196,29 +196,29 @@ namespace CalvaZa.NDataBridge
 						sql = this.Source_QueryExp;
 					}
 
-					TPI.RecordSet tTable = kbase.OpenRecordSet(sql);
+					TPI.RecordSet reader = kbase.OpenRecordSet(sql);
 					
 					// Resolves the real table name behind a custom query so the field catalogue
 					// can be looked up.
-					string strTable = tTable.GetRecordTableName();
+					string strTable = reader.GetRecordTableName();
 					
-					tTable.Close();
+					reader.Close();
 					
 					sql = "select * from HOTSTAR_SYS_FIELD where TABLE_NAME=" + strTable;
 
-					tTable = kbase.OpenRecordSet(sql);
+					reader = kbase.OpenRecordSet(sql);
 					
 					int i = 0;
 					
-					tTable.MoveFirst();
-					while (!tTable.IsEOF())
+					reader.MoveFirst();
+					while (!reader.IsEOF())
 					{
-						tmpColl.Add(tTable.GetValue(1), i.ToString(), null, null);
+						tmpColl.Add(reader.GetValue(1), i.ToString(), null, null);
 						i = i + 1;
-						tTable.MoveNext();
+						reader.MoveNext();
 					}
 
-					tTable.Close();
+					reader.Close();
 					kbase.Close();
 
 					myColl = tmpColl;
@@ -261,14 +261,14 @@ namespace CalvaZa.NDataBridge
 					}
 
 					sql = sql + " AND COLUMN_NAME=" + fldName;
-					TPI.RecordSet tTable = kbase.OpenRecordSet(sql);
+					TPI.RecordSet reader = kbase.OpenRecordSet(sql);
 
-					tTable.MoveFirst();
-					if(!(tTable.IsEOF()))
+					reader.MoveFirst();
+					if(!(reader.IsEOF()))
 					{
-						myFldInfo.Length = int.Parse(tTable.GetValue("COLUMN_SIZE"));
+						myFldInfo.Length = int.Parse(reader.GetValue("COLUMN_SIZE"));
 						
-						int KbaseFID = int.Parse(tTable.GetValue("FIELD_TYPE"));
+						int KbaseFID = int.Parse(reader.GetValue("FIELD_TYPE"));
 						
 						// The enum's order must match the server's FIELD_TYPE codes, because the
 						// cast depends on it.
@@ -309,7 +309,7 @@ namespace CalvaZa.NDataBridge
 						}
 					}
 					
-					tTable.Close();
+					reader.Close();
 					kbase.Close();
 					
 					tmpFieldInfo = myFldInfo;
@@ -487,7 +487,7 @@ namespace CalvaZa.NDataBridge
 			TPI.RecordSet reader = null;
 			try
 			{
-				DataView myView = new DataView(this.FieldMapping);
+				DataView mappingView = new DataView(this.FieldMapping);
 
 				//取到所有目标库中的多值字段
 				//Kbase中的多值字段需要分号标识而不是通常的滑线标识，所以特别处理
@@ -496,20 +496,20 @@ namespace CalvaZa.NDataBridge
 				// the source field names through FieldMapping.
 				sql = sql + "WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
 
-				SqlDataReader sqlRd = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sql);
+				SqlDataReader structureReader = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sql);
 				// Starts with '#' so every name ends up enclosed, as in "#F1#F2#", which makes the
 				// lookup in ExecSingleIdts exact.
 				string multivalueFields = "#";
-				while(sqlRd.Read())
+				while(structureReader.Read())
 				{
-					myView.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(sqlRd[0].ToString());
+					mappingView.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(structureReader[0].ToString());
 
-					if(myView.Count > 0)
+					if(mappingView.Count > 0)
 					{
-						multivalueFields = multivalueFields + myView[0]["SourceField"] + "#";
+						multivalueFields = multivalueFields + mappingView[0]["SourceField"] + "#";
 					}
 				}
-				sqlRd.Close();
+				structureReader.Close();
 
 				//总数
 				int intTotal = 0;
@@ -643,24 +643,24 @@ namespace CalvaZa.NDataBridge
 				
 				command.CommandText = sql;
 				
-				SqlDataReader myReader = command.ExecuteReader();
-				myReader.Read();
-				int p_SYSID = (int)myReader[0];
+				SqlDataReader identityReader = command.ExecuteReader();
+				identityReader.Read();
+				int p_SYSID = (int)identityReader[0];
 				
-				myReader.Close();
+				identityReader.Close();
 				
-				DataTable metaDataTable = new DataTable();
+				DataTable table = new DataTable();
 				// Reloads the placeholder row so SqlCommandBuilder can derive an UPDATE for the
 				// mapped columns.
 				command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + p_SYSID;
 				
 				//文档数据域集
-				SqlDataAdapter metaDataAdapter = new SqlDataAdapter(command);
+				SqlDataAdapter adapter = new SqlDataAdapter(command);
 				// The builder generates the update command from the SELECT set above. The builder
 				// and the adapter must both exist before Update is called.
-				SqlCommandBuilder metaCommandBuilder = new SqlCommandBuilder(metaDataAdapter);
-				metaDataAdapter.Fill(metaDataTable);
-				DataRow metaRow = metaDataTable.Rows[0];
+				SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+				adapter.Fill(table);
+				DataRow row = table.Rows[0];
 				
 				string sourceValue;
 				
@@ -715,7 +715,7 @@ namespace CalvaZa.NDataBridge
 						}
 						
 						//在这里才写相应的值远以解决关键词中存在半角的空格的问题
-						metaRow[rowX["targetField"].ToString()] = sourceValue;
+						row[rowX["targetField"].ToString()] = sourceValue;
 						
 					}
 					catch(Exception ex)
@@ -744,20 +744,20 @@ namespace CalvaZa.NDataBridge
 					}
 				}
 				
-				metaRow["SYS_Security_Level"] = lastSC;
+				row["SYS_Security_Level"] = lastSC;
 				
 				if(this.blnSetRec2Audited)
 				{
-					metaRow["SYS_Check_State"] = 2;
+					row["SYS_Check_State"] = 2;
 				}
 				
 				//插入到文档基础表中
-				metaDataAdapter.Update(metaDataTable);
+				adapter.Update(table);
 				
 				// After Update the row carries the server-side values, including SYS_MetaID. Those
 				// values are read back here.
-				int lastSysID = (int)(metaDataTable.Rows[0]["SYSID"]);
-				string lastMetaID = (string)(metaDataTable.Rows[0]["SYS_MetaID"]);
+				int lastSysID = (int)(table.Rows[0]["SYSID"]);
+				string lastMetaID = (string)(table.Rows[0]["SYS_MetaID"]);
 				
 				//resolve the formatted profile
 				string formattedProfile = "";
@@ -820,47 +820,47 @@ namespace CalvaZa.NDataBridge
 							
 							fileName = fileLink.Substring((fileLink.LastIndexOf("/") + 1));
 							
-							metaDataTable = new DataTable();
+							table = new DataTable();
 							
 							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
 							
 							command.CommandText = sql;
 							
-							SqlDataReader linkReader = command.ExecuteReader();
+							SqlDataReader fileIdReader = command.ExecuteReader();
 							
-							linkReader.Read();
-							int linkID = (int)linkReader[0];
+							fileIdReader.Read();
+							int linkID = (int)fileIdReader[0];
 							
-							linkReader.Close();
+							fileIdReader.Close();
 							
 							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + linkID;
 							
 							//文档数据域集
-							metaDataAdapter.SelectCommand = command;
+							adapter.SelectCommand = command;
 							
-							SqlCommandBuilder linkBuilder = new SqlCommandBuilder(metaDataAdapter);
+							SqlCommandBuilder fileCommandBuilder = new SqlCommandBuilder(adapter);
 							
-							metaDataAdapter.Fill(metaDataTable);
+							adapter.Fill(table);
 							
 							//文档数据域集
-							metaDataAdapter = new SqlDataAdapter(command);
-							linkBuilder = new SqlCommandBuilder(metaDataAdapter);
-							metaDataAdapter.Fill(metaDataTable);
+							adapter = new SqlDataAdapter(command);
+							fileCommandBuilder = new SqlCommandBuilder(adapter);
+							adapter.Fill(table);
 							
-							metaRow = metaDataTable.Rows[0];
+							row = table.Rows[0];
 							
-							metaRow["MetaID"] = p_SYSID;
-							metaRow["Type"] = fileInfo;
-							metaRow["Format"] = fileExt;
-							metaRow["SYS_FileName"] = fileName;
-							metaRow["SYS_FileSize"] = fileSpaceSize;
-							metaRow["SYS_MD5"] = fileSize;
-							metaRow["SYS_Content_Type"] = fileStateCode;
-							metaRow["SYS_FileLink"] = fileLink;
-							metaRow["SYS_ReadOnline"] = iReadOnline;
+							row["MetaID"] = p_SYSID;
+							row["Type"] = fileInfo;
+							row["Format"] = fileExt;
+							row["SYS_FileName"] = fileName;
+							row["SYS_FileSize"] = fileSpaceSize;
+							row["SYS_MD5"] = fileSize;
+							row["SYS_Content_Type"] = fileStateCode;
+							row["SYS_FileLink"] = fileLink;
+							row["SYS_ReadOnline"] = iReadOnline;
 							
 							//插入到全文数据表中
-							metaDataAdapter.Update(metaDataTable);
+							adapter.Update(table);
 						}
 						else if(this.blnIgnorePureXml)
 						{
@@ -936,9 +936,9 @@ namespace CalvaZa.NDataBridge
 								
 								command.CommandText = sql;
 								
-								SqlDataReader myDR = command.ExecuteReader();
-								bool tmpBln = myDR.Read();
-								myDR.Close();
+								SqlDataReader duplicateReader = command.ExecuteReader();
+								bool tmpBln = duplicateReader.Read();
+								duplicateReader.Close();
 								
 								if(tmpBln)
 								{
@@ -958,46 +958,46 @@ namespace CalvaZa.NDataBridge
 							}
 							
 							//插入到全文数据表中
-							metaDataTable = new DataTable();
+							table = new DataTable();
 							
 							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
 							
 							command.CommandText = sql;
 							
-							SqlDataReader mdrReader = command.ExecuteReader();
+							SqlDataReader fileIdReader = command.ExecuteReader();
 							
-							mdrReader.Read();
-							int myID = (int)mdrReader[0];
+							fileIdReader.Read();
+							int myID = (int)fileIdReader[0];
 							
-							mdrReader.Close();
+							fileIdReader.Close();
 							
 							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + myID;
 							
 							//文档数据域集
-							metaDataAdapter.SelectCommand = command;
+							adapter.SelectCommand = command;
 							
-							SqlCommandBuilder commandBuilder = new SqlCommandBuilder(metaDataAdapter);
+							SqlCommandBuilder fileCommandBuilder = new SqlCommandBuilder(adapter);
 							
-							metaDataAdapter.Fill(metaDataTable);
+							adapter.Fill(table);
 							
 							//文档数据域集
-							metaDataAdapter = new SqlDataAdapter(command);
-							commandBuilder = new SqlCommandBuilder(metaDataAdapter);
-							metaDataAdapter.Fill(metaDataTable);
+							adapter = new SqlDataAdapter(command);
+							fileCommandBuilder = new SqlCommandBuilder(adapter);
+							adapter.Fill(table);
 							
-							metaRow = metaDataTable.Rows[0];
+							row = table.Rows[0];
 							
-							metaRow["MetaID"] = p_SYSID;
-							metaRow["Type"] = fileInfo;
-							metaRow["Format"] = fileExt;
-							metaRow["SYS_FileName"] = fileName;
-							metaRow["SYS_FileSize"] = fileSpaceSize;
-							metaRow["SYS_MD5"] = fileSize;
-							metaRow["SYS_ReadOnline"] = iReadOnline;
-							metaRow["SYS_FileContent"] = myBuf;
+							row["MetaID"] = p_SYSID;
+							row["Type"] = fileInfo;
+							row["Format"] = fileExt;
+							row["SYS_FileName"] = fileName;
+							row["SYS_FileSize"] = fileSpaceSize;
+							row["SYS_MD5"] = fileSize;
+							row["SYS_ReadOnline"] = iReadOnline;
+							row["SYS_FileContent"] = myBuf;
 							
 							//插入到全文数据表中
-							metaDataAdapter.Update(metaDataTable);
+							adapter.Update(table);
 							
 							
 						}
@@ -1081,14 +1081,14 @@ namespace CalvaZa.NDataBridge
 		/// <summary>
 		/// 读取数据流中特定文档库字段的值
 		/// </summary>
-		/// <param name="myDR">已打开的DataReader</param>
+		/// <param name="reader">已打开的DataReader</param>
 		/// <param name="fieldName">字段名</param>
 		/// <returns>字段值</returns>
-		public string SfReadKbaseDataReaderValue(TPI.RecordSet myDR, string fieldName)
+		public string SfReadKbaseDataReaderValue(TPI.RecordSet reader, string fieldName)
 		{
 			try
 			{
-				return myDR.GetValue(fieldName);
+				return reader.GetValue(fieldName);
 			}
 			catch
 			{
@@ -1097,7 +1097,7 @@ namespace CalvaZa.NDataBridge
 		}
 
 		//解析Kbase格式化字符串
-		public string ExecResolverFormattedProfile(ref TPI.RecordSet myDR, string formattedProfile)
+		public string ExecResolverFormattedProfile(ref TPI.RecordSet reader, string formattedProfile)
 		{
 			string outStr = "";
 			
@@ -1170,13 +1170,13 @@ namespace CalvaZa.NDataBridge
 
 							// An empty source value aborts the parse: the profile yields "", or the
 							// record fails when records without a file are ignored.
-							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
+							if(SfReadKbaseDataReaderValue(reader, curField) == "")
 							{
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
 							}
 							
 							
-							curStrPart = Strings.Left(SfReadKbaseDataReaderValue(myDR, curField), myKm);
+							curStrPart = Strings.Left(SfReadKbaseDataReaderValue(reader, curField), myKm);
 						}
 					}
 					
@@ -1219,13 +1219,13 @@ namespace CalvaZa.NDataBridge
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "RIGHT函数参数错误：" + myKm, null, null);
 							}
 							
-							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
+							if(SfReadKbaseDataReaderValue(reader, curField) == "")
 							{
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
 							}
 							
 							
-							curStrPart = Strings.Right(SfReadKbaseDataReaderValue(myDR, curField), myKm);
+							curStrPart = Strings.Right(SfReadKbaseDataReaderValue(reader, curField), myKm);
 							
 						}
 					}
@@ -1250,7 +1250,7 @@ namespace CalvaZa.NDataBridge
 							
 							curField = curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1);
 
-							if(SfReadKbaseDataReaderValue(myDR, curField) == "")
+							if(SfReadKbaseDataReaderValue(reader, curField) == "")
 							{
 								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
 							}
@@ -1285,7 +1285,7 @@ namespace CalvaZa.NDataBridge
 									Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + myKm, null, null);
 								}
 								
-								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(myDR, curField), intFirstA, myKm);
+								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(reader, curField), intFirstA, myKm);
 							}
 							else
 							{
@@ -1294,7 +1294,7 @@ namespace CalvaZa.NDataBridge
 								
 								// With one argument, Mid returns everything from the start
 								// position to the end.
-								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(myDR, curField), intFirstA);
+								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(reader, curField), intFirstA);
 							}
 						}
 					}
@@ -1309,7 +1309,7 @@ namespace CalvaZa.NDataBridge
 							curStrPart = curStrPart.Replace("{", "");
 							curStrPart = curStrPart.Replace("}", "");
 							
-							curStrPart = SfReadKbaseDataReaderValue(myDR, curStrPart);
+							curStrPart = SfReadKbaseDataReaderValue(reader, curStrPart);
 						}
 					}
 						

@@ -122,34 +122,34 @@ namespace CalvaZa.NDataBridge
 
             try
             {
-                string strConnection = "Data Source=" + Source_HostDsnService + ";";
+                string connectionString = "Data Source=" + Source_HostDsnService + ";";
                 if (Source_IntegratedSecurity)
                 {
-                    strConnection += "Integrated Security=SSPI;";
+                    connectionString += "Integrated Security=SSPI;";
                 }
                 else
                 {
-                    strConnection += "User ID=" + Source_Account + ";";
+                    connectionString += "User ID=" + Source_Account + ";";
 
                     if (Source_Password != "")
                     {
-                        strConnection += "Password=" + Source_Password + ";";
+                        connectionString += "Password=" + Source_Password + ";";
                     }
                 }
                 if (Source_Database != "")
                 {
-                    strConnection += "Initial Catalog=" + Source_Database + ";";
+                    connectionString += "Initial Catalog=" + Source_Database + ";";
                 }
                 else
                 {
-                    strConnection += "Initial Catalog=master;"; 
+                    connectionString += "Initial Catalog=master;"; 
                 }
-                strConnection += "Connect Timeout=0;"; 
+                connectionString += "Connect Timeout=0;"; 
 
-                System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(strConnection);
-                myconn.Open();
-                this.Source_ConnectionString = strConnection;
-                myconn.Close();
+                System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(connectionString);
+                connection.Open();
+                this.Source_ConnectionString = connectionString;
+                connection.Close();
 
             }
             catch (Exception ex)
@@ -173,13 +173,13 @@ namespace CalvaZa.NDataBridge
                 {
                     string sql;
                     sql = "SELECT * FROM master.dbo.sysdatabases WHERE dbid>4";
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                    System.Data.SqlClient.SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
                     Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
-                    while (myDR.Read())
+                    while (reader.Read())
                     {
-                        retCol.Add(myDR["name"]);
+                        retCol.Add(reader["name"]);
                     }
-                    myDR.Close();
+                    reader.Close();
                     colList = retCol;
                 }
             }
@@ -202,13 +202,13 @@ namespace CalvaZa.NDataBridge
                 {
                     string sql;
                     sql = "SELECT * FROM sysobjects where (xtype='U' OR xtype='V') ORDER BY [name]";
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                    System.Data.SqlClient.SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
                     Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
-                    while (myDR.Read())
+                    while (reader.Read())
                     {
-                        retCol.Add(myDR["name"]);
+                        retCol.Add(reader["name"]);
                     }
-                    myDR.Close();
+                    reader.Close();
                     colList = retCol;
                 }
             }
@@ -249,13 +249,13 @@ namespace CalvaZa.NDataBridge
                     {
                         sql = sql.Insert(intClause, " WHERE 1<>1");
                     }
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                    System.Data.SqlClient.SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
                     Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
-                    for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                    for (int i = 0; i <= reader.FieldCount - 1; i++)
                     {
-                        retCol.Add(myDR.GetName(i));
+                        retCol.Add(reader.GetName(i));
                     }
-                    myDR.Close();
+                    reader.Close();
                     colList = retCol;
                 }
             }
@@ -281,25 +281,25 @@ namespace CalvaZa.NDataBridge
 
                 if (this.ValidConnection() == "")
                 {
-                    System.Data.SqlClient.SqlDataReader myDR = null;
+                    System.Data.SqlClient.SqlDataReader reader = null;
                     sql = "SELECT * FROM syscolumns WHERE [name]= " + StrHelper.sfGetSqlString(fldName) + " AND id=(SELECT id FROM sysobjects WHERE [name]=" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ")";
-                    myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                    reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
-                    if (myDR.Read())
+                    if (reader.Read())
                     {
-                        if ((myDR["xtype"].ToString() == "127") || (myDR["xtype"].ToString() == "106") || (myDR["xtype"].ToString() == "62") || (myDR["xtype"].ToString() == "56") || (myDR["xtype"].ToString() == "60") || (myDR["xtype"].ToString() == "108") || (myDR["xtype"].ToString() == "59") || (myDR["xtype"].ToString() == "52") || (myDR["xtype"].ToString() == "122") || (myDR["xtype"].ToString() == "48") || (myDR["xtype"].ToString() == "36"))
+                        if ((reader["xtype"].ToString() == "127") || (reader["xtype"].ToString() == "106") || (reader["xtype"].ToString() == "62") || (reader["xtype"].ToString() == "56") || (reader["xtype"].ToString() == "60") || (reader["xtype"].ToString() == "108") || (reader["xtype"].ToString() == "59") || (reader["xtype"].ToString() == "52") || (reader["xtype"].ToString() == "122") || (reader["xtype"].ToString() == "48") || (reader["xtype"].ToString() == "36"))
                         {
                             retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_NUMERIC;
                         }
-                        else if ((myDR["xtype"].ToString() == "175") || (myDR["xtype"].ToString() == "239") || (myDR["xtype"].ToString() == "99") || (myDR["xtype"].ToString() == "231") || (myDR["xtype"].ToString() == "35") || (myDR["xtype"].ToString() == "167"))
+                        else if ((reader["xtype"].ToString() == "175") || (reader["xtype"].ToString() == "239") || (reader["xtype"].ToString() == "99") || (reader["xtype"].ToString() == "231") || (reader["xtype"].ToString() == "35") || (reader["xtype"].ToString() == "167"))
                         {
                             retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_TEXT;
                         }
-                        else if ((myDR["xtype"].ToString() == "104"))
+                        else if ((reader["xtype"].ToString() == "104"))
                         {
                             retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_BOOLEAN;
                         }
-                        else if ((myDR["xtype"].ToString() == "61") || (myDR["xtype"].ToString() == "58"))
+                        else if ((reader["xtype"].ToString() == "61") || (reader["xtype"].ToString() == "58"))
                         {
                             retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_DATETIME;
                         }
@@ -308,21 +308,21 @@ namespace CalvaZa.NDataBridge
                             retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_OTHER;
                         }
 
-                        retFld.Length = (short)myDR["length"];
+                        retFld.Length = (short)reader["length"];
 
 
                     }
-                    System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
-                    myconn.Open();
-                    string strVersion = myconn.ServerVersion;
-                    myconn.Close();
+                    System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
+                    connection.Open();
+                    string strVersion = connection.ServerVersion;
+                    connection.Close();
 
                     if (strVersion.StartsWith("90"))
                     {
                         sql = "select * from sys.index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
-                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                        reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
-                        if (myDR.Read())
+                        if (reader.Read())
                         {
                             retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
                         }
@@ -330,12 +330,12 @@ namespace CalvaZa.NDataBridge
                         {
                             retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
                         }
-                        myDR.Close();
+                        reader.Close();
 
                         sql = "select * from sys.fulltext_index_columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") and column_id=(select column_id from sys.columns WHERE object_id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
-                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                        reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
-                        if (myDR.Read())
+                        if (reader.Read())
                         {
                             if (retFld.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
                             {
@@ -346,15 +346,15 @@ namespace CalvaZa.NDataBridge
                                 retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
                             }
                         }
-                        myDR.Close();
+                        reader.Close();
 
                     }
                     else
                     {
                         sql = "SELECT * FROM sysindexkeys WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND colid=(SELECT colid FROM syscolumns WHERE id=object_id(" + StrHelper.sfGetSqlString(this.Source_RecordSet) + ") AND name=" + StrHelper.sfGetSqlString(fldName) + ")";
-                        myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                        reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
-                        if (myDR.Read())
+                        if (reader.Read())
                         {
                             retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
                         }
@@ -362,14 +362,14 @@ namespace CalvaZa.NDataBridge
                         {
                             retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
                         }
-                        myDR.Close();
+                        reader.Close();
 
                         try
                         {
                             sql = "sp_help_fulltext_columns " + StrHelper.sfGetSqlString(this.Source_RecordSet) + " , " + StrHelper.sfGetSqlString(fldName);
-                            myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                            reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 
-                            if (myDR.Read())
+                            if (reader.Read())
                             {
                                 if (retFld.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
                                 {
@@ -380,7 +380,7 @@ namespace CalvaZa.NDataBridge
                                     retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
                                 }
                             }
-                            myDR.Close();
+                            reader.Close();
                         }
                         catch (Exception)
                         {
@@ -409,8 +409,8 @@ namespace CalvaZa.NDataBridge
                 if (this.ValidConnection() == "")
                 {
                     string sql = Source_QueryExp;
-                    System.Data.SqlClient.SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
-                    if (myDR.Read())
+                    System.Data.SqlClient.SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+                    if (reader.Read())
                     {
                         result = 1;
                     }
@@ -418,7 +418,7 @@ namespace CalvaZa.NDataBridge
                     {
                         result = 0;
                     }
-                    myDR.Close();
+                    reader.Close();
 
                 }
             }
@@ -440,11 +440,11 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
-                    myconn.Open();
+                    System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
+                    connection.Open();
                     if (Source_Database != "")
                     {
-                        myconn.ChangeDatabase(Source_Database);
+                        connection.ChangeDatabase(Source_Database);
                     }
                     try
                     {
@@ -457,16 +457,16 @@ namespace CalvaZa.NDataBridge
                         {
                             sql = Source_QueryExp;
                         }
-                        System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(sql, myconn);
-                        System.Data.DataTable myDT = new System.Data.DataTable();
-                        myDA.Fill(myDT);
-                        result = myDT;
+                        System.Data.SqlClient.SqlDataAdapter adapter = new System.Data.SqlClient.SqlDataAdapter(sql, connection);
+                        System.Data.DataTable table = new System.Data.DataTable();
+                        adapter.Fill(table);
+                        result = table;
                     }
                     catch (Exception ex)
                     {
                         ErrorProcessor.sfWriteErrorLog(ex);
                     }
-                    myconn.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -484,20 +484,20 @@ namespace CalvaZa.NDataBridge
         {
             try
             {
-                DataView myDV = new DataView(FieldMapping);
+                DataView mappingView = new DataView(FieldMapping);
                 string sql;
                 sql = "SELECT Field FROM [" + Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
-                System.Data.SqlClient.SqlDataReader myDRMultValue = SqlHelper.ExecuteReader(this.Target_ConnectionString, System.Data.CommandType.Text, sql);
+                System.Data.SqlClient.SqlDataReader structureReader = SqlHelper.ExecuteReader(this.Target_ConnectionString, System.Data.CommandType.Text, sql);
                 string multivalueFields = "#";
-                while (myDRMultValue.Read())
+                while (structureReader.Read())
                 {
-                    myDV.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(myDRMultValue[0].ToString());
-                    if (myDV.Count > 0)
+                    mappingView.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(structureReader[0].ToString());
+                    if (mappingView.Count > 0)
                     {
-                        multivalueFields += myDV[0]["SourceField"] + "#";
+                        multivalueFields += mappingView[0]["SourceField"] + "#";
                     }
                 }
-                myDRMultValue.Close();
+                structureReader.Close();
 
                 int intSuccessCount = 0;
                 int intFailCount = 0;
@@ -514,20 +514,20 @@ namespace CalvaZa.NDataBridge
                 }
 
                 //--计算数据集的数量
-                System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
-                myconn.Open();
-                System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(sql, myconn);
-                System.Data.DataTable myDT = new System.Data.DataTable();
-                myDA.Fill(myDT);
-                intTotalCount = myDT.Rows.Count;
-                myDT.Dispose();
+                System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(this.Source_ConnectionString);
+                connection.Open();
+                System.Data.SqlClient.SqlDataAdapter adapter = new System.Data.SqlClient.SqlDataAdapter(sql, connection);
+                System.Data.DataTable table = new System.Data.DataTable();
+                adapter.Fill(table);
+                intTotalCount = table.Rows.Count;
+                table.Dispose();
 
-                System.Data.SqlClient.SqlCommand mycommand = new System.Data.SqlClient.SqlCommand(sql, myconn);
-                mycommand.CommandText = sql;
-                System.Data.SqlClient.SqlDataReader myDR = mycommand.ExecuteReader();
-                while (myDR.Read())
+                System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(sql, connection);
+                command.CommandText = sql;
+                System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
+                while (reader.Read())
                 {
-                    if (SfReadSqlDataReaderValue(myDR, this.Source_TitleField) == "")
+                    if (SfReadSqlDataReaderValue(reader, this.Source_TitleField) == "")
                     {
                         intFailCount += 1;
                         if (raiseErrorInfoEvent != null)
@@ -535,7 +535,7 @@ namespace CalvaZa.NDataBridge
                     }
                     else
                     {
-                        string reportInfo = this.ExecSingleIdts(ref myDR, multivalueFields);
+                        string reportInfo = this.ExecSingleIdts(ref reader, multivalueFields);
                         if (reportInfo == "")
                         {
                             intSuccessCount += 1;
@@ -544,15 +544,15 @@ namespace CalvaZa.NDataBridge
                         {
                             intFailCount += 1;
                             if (raiseErrorInfoEvent != null)
-                                raiseErrorInfoEvent("\u300e" + SfReadSqlDataReaderValue(myDR, this.Source_TitleField) + "\u300f\r\n" + reportInfo);
+                                raiseErrorInfoEvent("\u300e" + SfReadSqlDataReaderValue(reader, this.Source_TitleField) + "\u300f\r\n" + reportInfo);
                         }
                         if (this.finishTransOneEvent != null)
-                            finishTransOneEvent(intTotalCount, intSuccessCount, intFailCount, SfReadSqlDataReaderValue(myDR, this.Source_TitleField));
+                            finishTransOneEvent(intTotalCount, intSuccessCount, intFailCount, SfReadSqlDataReaderValue(reader, this.Source_TitleField));
 
                     }
                 }
-                myDR.Close();
-                myconn.Close();
+                reader.Close();
+                connection.Close();
                 if (this.finishTransAllEvent != null)
                     finishTransAllEvent("本次操作共处理记录" + (intSuccessCount + intFailCount).ToString() + "条，其中成功" + intSuccessCount + "条，失败" + intFailCount + "条，详细错误信息请查看执行日志。");
 
@@ -574,17 +574,17 @@ namespace CalvaZa.NDataBridge
         private string ExecSingleIdts(ref System.Data.SqlClient.SqlDataReader reader, string multivalueFields)
         {
             string result = "";
-            System.Data.SqlClient.SqlConnection myconn = new System.Data.SqlClient.SqlConnection(this.Target_ConnectionString);
-            myconn.Open();
-            myconn.ChangeDatabase(this.Target_DatabaseCode);
+            System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(this.Target_ConnectionString);
+            connection.Open();
+            connection.ChangeDatabase(this.Target_DatabaseCode);
 
-            System.Data.SqlClient.SqlCommand mycommand = myconn.CreateCommand();
-            System.Data.SqlClient.SqlTransaction myTrans;
+            System.Data.SqlClient.SqlCommand command = connection.CreateCommand();
+            System.Data.SqlClient.SqlTransaction transaction;
             // Start a local transaction
-            myTrans = myconn.BeginTransaction("SampleTransaction");
-            mycommand.Connection = myconn;
-            mycommand.Transaction = myTrans;
-            mycommand.CommandTimeout = 600;
+            transaction = connection.BeginTransaction("SampleTransaction");
+            command.Connection = connection;
+            command.Transaction = transaction;
+            command.CommandTimeout = 600;
 
             int intTime2CreateMetaNode = 0;
             int intTime2UpdateMetaNode = 0;
@@ -595,18 +595,18 @@ namespace CalvaZa.NDataBridge
             try
             {
                 string sql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
-                mycommand.CommandText = sql;
-                System.Data.SqlClient.SqlDataReader myDR = mycommand.ExecuteReader();
-                myDR.Read();
-                int intMetaSysID = (int)myDR[0];
-                myDR.Close();
+                command.CommandText = sql;
+                System.Data.SqlClient.SqlDataReader identityReader = command.ExecuteReader();
+                identityReader.Read();
+                int intMetaSysID = (int)identityReader[0];
+                identityReader.Close();
 
-                System.Data.DataTable myDT = new System.Data.DataTable();
-                mycommand.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + intMetaSysID;
-                System.Data.SqlClient.SqlDataAdapter myDA = new System.Data.SqlClient.SqlDataAdapter(mycommand);
-                System.Data.SqlClient.SqlCommandBuilder myCB = new System.Data.SqlClient.SqlCommandBuilder(myDA);
-                myDA.Fill(myDT);
-                System.Data.DataRow myDRW = myDT.Rows[0];
+                System.Data.DataTable table = new System.Data.DataTable();
+                command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + intMetaSysID;
+                System.Data.SqlClient.SqlDataAdapter adapter = new System.Data.SqlClient.SqlDataAdapter(command);
+                System.Data.SqlClient.SqlCommandBuilder commandBuilder = new System.Data.SqlClient.SqlCommandBuilder(adapter);
+                adapter.Fill(table);
+                System.Data.DataRow row = table.Rows[0];
 
                 char[] separator = { ' ' };
                 foreach (System.Data.DataRow rowMapping in this.FieldMapping.Rows)
@@ -636,7 +636,7 @@ namespace CalvaZa.NDataBridge
                                 }
                             }
                         }
-                        myDRW[(string)rowMapping["targetField"]] = newValue;
+                        row[(string)rowMapping["targetField"]] = newValue;
                     }
                     catch (Exception ex)
                     {
@@ -657,19 +657,19 @@ namespace CalvaZa.NDataBridge
                         ErrorProcessor.sfWriteErrorLog(ex);
                     }
                 }
-                myDRW["SYS_Security_Level"] = enSecLevel;
+                row["SYS_Security_Level"] = enSecLevel;
 
 
                 if (this.blnSetRec2Audited)
                 {
-                    myDRW["SYS_Check_State"] = 2;
+                    row["SYS_Check_State"] = 2;
 
                 }
                 //--写入属性表修改
-                myDA.Update(myDT);
+                adapter.Update(table);
                 intTime2CreateMetaNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
-                int intMetaID = (int)myDT.Rows[0]["SYSID"];
-                string strMetaGUID = (string)myDT.Rows[0]["SYS_MetaID"];
+                int intMetaID = (int)table.Rows[0]["SYSID"];
+                string strMetaGUID = (string)table.Rows[0]["SYS_MetaID"];
 
                 string strFilePath = "";
                 if (this.Source_DataType != ExchangeDataType.DT_XML && this.Source_objFile_FetchMode >= 1 && this.Source_objFile_FetchMode <= 4)
@@ -701,33 +701,33 @@ namespace CalvaZa.NDataBridge
 
                             byte isReadOnline = 0;
 
-                            myDT = new System.Data.DataTable();
+                            table = new System.Data.DataTable();
                             sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
-                            mycommand.CommandText = sql;
-                            System.Data.SqlClient.SqlDataReader myDR1 = mycommand.ExecuteReader();
-                            myDR1.Read();
-                            int intFileSysID = (int)myDR1[0];
-                            myDR1.Close();
+                            command.CommandText = sql;
+                            System.Data.SqlClient.SqlDataReader fileIdReader = command.ExecuteReader();
+                            fileIdReader.Read();
+                            int intFileSysID = (int)fileIdReader[0];
+                            fileIdReader.Close();
 
-                            mycommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
-                            myDA.SelectCommand = mycommand;
-                            System.Data.SqlClient.SqlCommandBuilder myCB1 = new System.Data.SqlClient.SqlCommandBuilder(myDA);
-                            myDA.Fill(myDT);
-                            myDA = new System.Data.SqlClient.SqlDataAdapter(mycommand);
-                            myCB = new System.Data.SqlClient.SqlCommandBuilder(myDA);
-                            myDA.Fill(myDT);
-                            myDRW = myDT.Rows[0];
+                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
+                            adapter.SelectCommand = command;
+                            System.Data.SqlClient.SqlCommandBuilder fileCommandBuilder = new System.Data.SqlClient.SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            adapter = new System.Data.SqlClient.SqlDataAdapter(command);
+                            commandBuilder = new System.Data.SqlClient.SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            row = table.Rows[0];
 
-                            myDRW["MetaID"] = intMetaSysID;
-                            myDRW["Type"] = "T";
-                            myDRW["Format"] = strFileExtnd;
-                            myDRW["SYS_FileName"] = strFileName;
-                            myDRW["SYS_FileSize"] = intFileSize;
-                            myDRW["SYS_MD5"] = "";
-                            myDRW["SYS_Content_Type"] = intContentType;
-                            myDRW["SYS_FileLink"] = strFilePath.Replace("\\", "/");
-                            myDRW["SYS_ReadOnline"] = isReadOnline;
-                            myDA.Update(myDT);
+                            row["MetaID"] = intMetaSysID;
+                            row["Type"] = "T";
+                            row["Format"] = strFileExtnd;
+                            row["SYS_FileName"] = strFileName;
+                            row["SYS_FileSize"] = intFileSize;
+                            row["SYS_MD5"] = "";
+                            row["SYS_Content_Type"] = intContentType;
+                            row["SYS_FileLink"] = strFilePath.Replace("\\", "/");
+                            row["SYS_ReadOnline"] = isReadOnline;
+                            adapter.Update(table);
 
                         }
                         else
@@ -794,10 +794,10 @@ namespace CalvaZa.NDataBridge
                                 {
                                     sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val);
                                 }
-                                mycommand.CommandText = sql;
-                                System.Data.SqlClient.SqlDataReader myDRCheck = mycommand.ExecuteReader();
-                                bool isFileExists = myDRCheck.Read();
-                                myDRCheck.Close();
+                                command.CommandText = sql;
+                                System.Data.SqlClient.SqlDataReader duplicateReader = command.ExecuteReader();
+                                bool isFileExists = duplicateReader.Read();
+                                duplicateReader.Close();
                                 if (isFileExists)
                                 {
                                     Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "MD5查重", "MD5值(" + md5Val + ")相同的全文文件(" + strFilePath + ")已经存在");
@@ -814,31 +814,31 @@ namespace CalvaZa.NDataBridge
                                 isReadOnline = 0;
                             }
                             //--新结构，将MetaData和MetaFile联合起来
-                            myDT = new System.Data.DataTable();
+                            table = new System.Data.DataTable();
                             sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
-                            mycommand.CommandText = sql;
-                            System.Data.SqlClient.SqlDataReader myDR1 = mycommand.ExecuteReader();
-                            myDR1.Read();
-                            int intFileSysID = (int)myDR1[0];
-                            myDR1.Close();
-                            mycommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
-                            myDA.SelectCommand = mycommand;
-                            System.Data.SqlClient.SqlCommandBuilder myCB1 = new System.Data.SqlClient.SqlCommandBuilder(myDA);
-                            myDA.Fill(myDT);
-                            myDA = new System.Data.SqlClient.SqlDataAdapter(mycommand);
-                            myCB = new System.Data.SqlClient.SqlCommandBuilder(myDA);
-                            myDA.Fill(myDT);
-                            myDRW = myDT.Rows[0];
+                            command.CommandText = sql;
+                            System.Data.SqlClient.SqlDataReader fileIdReader = command.ExecuteReader();
+                            fileIdReader.Read();
+                            int intFileSysID = (int)fileIdReader[0];
+                            fileIdReader.Close();
+                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
+                            adapter.SelectCommand = command;
+                            System.Data.SqlClient.SqlCommandBuilder fileCommandBuilder = new System.Data.SqlClient.SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            adapter = new System.Data.SqlClient.SqlDataAdapter(command);
+                            commandBuilder = new System.Data.SqlClient.SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            row = table.Rows[0];
 
-                            myDRW["MetaID"] = intMetaSysID;
-                            myDRW["Type"] = "T";
-                            myDRW["Format"] = strFileExt1;
-                            myDRW["SYS_FileName"] = strFileName;
-                            myDRW["SYS_FileSize"] = intFileSize;
-                            myDRW["SYS_MD5"] = md5Val;
-                            myDRW["SYS_ReadOnline"] = isReadOnline;
-                            myDRW["SYS_FileContent"] = tmpContent;
-                            myDA.Update(myDT);
+                            row["MetaID"] = intMetaSysID;
+                            row["Type"] = "T";
+                            row["Format"] = strFileExt1;
+                            row["SYS_FileName"] = strFileName;
+                            row["SYS_FileSize"] = intFileSize;
+                            row["SYS_MD5"] = md5Val;
+                            row["SYS_ReadOnline"] = isReadOnline;
+                            row["SYS_FileContent"] = tmpContent;
+                            adapter.Update(table);
                         }
                         else
                         {
@@ -853,17 +853,17 @@ namespace CalvaZa.NDataBridge
 
                 intTime2CreateFileNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
 
-                myTrans.Commit();
+                transaction.Commit();
                 intTime2Trans = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
             }
             catch (Exception ex)
             {
                 // Attempt to roll back the transaction
-                myTrans.Rollback();
+                transaction.Rollback();
                 result = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            myconn.Close();
+            connection.Close();
             return result;
 
         }
@@ -914,16 +914,16 @@ namespace CalvaZa.NDataBridge
         }
 
 
-        public string SfReadSqlDataReaderValue(System.Data.SqlClient.SqlDataReader myDR, string strFieldName)
+        public string SfReadSqlDataReaderValue(System.Data.SqlClient.SqlDataReader reader, string strFieldName)
         {
             string result;
-            if (myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            if (reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
                 result = "";
             }
             else
             {
-                result = myDR[strFieldName].ToString();
+                result = reader[strFieldName].ToString();
             }
             return result;
         }
@@ -931,7 +931,7 @@ namespace CalvaZa.NDataBridge
         /// <summary>
         /// 根据定义的格式配置获取文件路径
         /// </summary>
-        public string ExecResolverFormattedProfile(ref System.Data.SqlClient.SqlDataReader myDR, string formattedProfile)
+        public string ExecResolverFormattedProfile(ref System.Data.SqlClient.SqlDataReader reader, string formattedProfile)
         {
             string result = "";
             try
@@ -972,11 +972,11 @@ namespace CalvaZa.NDataBridge
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + intLength);
                         }
-                        if (SfReadSqlDataReaderValue(myDR, tmpFld) == "")
+                        if (SfReadSqlDataReaderValue(reader, tmpFld) == "")
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
                         }
-                        tmpVal = Microsoft.VisualBasic.Strings.Left(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intLength);
+                        tmpVal = Microsoft.VisualBasic.Strings.Left(SfReadSqlDataReaderValue(reader, tmpFld), (int)intLength);
 
                     }
                     //--提取字符串右侧的N位字符
@@ -1000,11 +1000,11 @@ namespace CalvaZa.NDataBridge
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLength);
                         }
-                        if (SfReadSqlDataReaderValue(myDR, tmpFld) == "")
+                        if (SfReadSqlDataReaderValue(reader, tmpFld) == "")
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
                         }
-                        tmpVal = Microsoft.VisualBasic.Strings.Right(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intLength);
+                        tmpVal = Microsoft.VisualBasic.Strings.Right(SfReadSqlDataReaderValue(reader, tmpFld), (int)intLength);
 
                     }
                     //--提取字符串中间的N位字符
@@ -1017,7 +1017,7 @@ namespace CalvaZa.NDataBridge
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
                         }
                         tmpFld = tmpVal.Substring(intStart + 1, intEnd - intStart - 1);
-                        if (SfReadSqlDataReaderValue(myDR, tmpFld) == "")
+                        if (SfReadSqlDataReaderValue(reader, tmpFld) == "")
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
                         }
@@ -1040,12 +1040,12 @@ namespace CalvaZa.NDataBridge
                             {
                                 Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + intLength);
                             }
-                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intStartIndex, (int)intLength);
+                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, tmpFld), (int)intStartIndex, (int)intLength);
                         }
                         else
                         {
                             int intStartIndex = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
-                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(myDR, tmpFld), (int)intStartIndex);
+                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, tmpFld), (int)intStartIndex);
 
                         }
                     }
@@ -1054,7 +1054,7 @@ namespace CalvaZa.NDataBridge
                     {
                         tmpVal = tmpVal.Replace("{", "");
                         tmpVal = tmpVal.Replace("}", "");
-                        tmpVal = SfReadSqlDataReaderValue(myDR, tmpVal);
+                        tmpVal = SfReadSqlDataReaderValue(reader, tmpVal);
                     }
                     if (tmpVal.IndexOf("\"") + 1 == 1)
                     {
@@ -1077,14 +1077,14 @@ namespace CalvaZa.NDataBridge
         /// 根据web文件路径获取文件路径
         /// </summary>
         /// <param name="formattedProfile">配置字符串</param>
-        public string ExecResolverWebPathProfile(ref System.Data.SqlClient.SqlDataReader myDR, string formattedProfile, string odlValue, string newValue)
+        public string ExecResolverWebPathProfile(ref System.Data.SqlClient.SqlDataReader reader, string formattedProfile, string odlValue, string newValue)
         {
             string result = "";
             try
             {
 
                 //--目前仅配置为解析web路径文件，MLF文件还没想好是否能够使用
-                string variFailePath = this.ExecResolverFormattedProfile(ref myDR, formattedProfile);
+                string variFailePath = this.ExecResolverFormattedProfile(ref reader, formattedProfile);
                 System.Net.WebClient m_webcli = new System.Net.WebClient();
                 string content = m_webcli.DownloadString(new System.Uri(variFailePath));
 
@@ -1197,10 +1197,10 @@ namespace CalvaZa.NDataBridge
 					int intSuccessCount = 0;
 					int intFailCount = 0;
 					int intErrorCount = 0;
-					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
-					while (intErrorCount < 10 && myDR.Read())
+					SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+					while (intErrorCount < 10 && reader.Read())
 					{
-						string reportInfo = this.ExecIndexSingleData(lingDisp, lingRs, ref myDR, vFieldDictionary, this.lingoTable.Name);
+						string reportInfo = this.ExecIndexSingleData(lingDisp, lingRs, ref reader, vFieldDictionary, this.lingoTable.Name);
 						if ((reportInfo != ""))
 						{
 							if ((this.raiseErrorInfoEvent != null))
@@ -1225,10 +1225,10 @@ namespace CalvaZa.NDataBridge
 						if ((this.updateIndexEventEvent != null))
 							this.updateIndexEventEvent(this.intTotal, intSuccessCount, intFailCount);
 
-						this.lastIndexInfo = (this.Source_IdField + (">" + StrHelper.sfGetSqlString(myDR[this.Source_IdField].ToString())));
+						this.lastIndexInfo = (this.Source_IdField + (">" + StrHelper.sfGetSqlString(reader[this.Source_IdField].ToString())));
 					}
 
-					myDR.Close();
+					reader.Close();
 
 					//--调用压缩操作，数据量较小时跳过压缩可以提高索引效率，如果不压缩则数据库占用空间很大，检索效率下降
 					lingDisp.Compact(this.lingoTable.Name);
@@ -1311,13 +1311,13 @@ namespace CalvaZa.NDataBridge
 						sql = ((("SELECT COUNT(*) FROM [" + (this.Source_RecordSet.Replace("'", "''") + "] WHERE ")) + lastIndexInfo));
 					}
 
-					SqlDataReader myDR = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
-					if (myDR.Read())
+					SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
+					if (reader.Read())
 					{
-						result = ((int)(myDR[0]));
+						result = ((int)(reader[0]));
 					}
 
-					myDR.Close();
+					reader.Close();
 				}
 			}
 			catch (Exception ex)

@@ -194,10 +194,10 @@ namespace CalvaZa.NDataBridge
                         connectionString = connectionString + "PWD=" + Source_Password + ";";
                     }
                 }
-                OdbcConnection cn = new OdbcConnection(connectionString);
-                cn.Open();
+                OdbcConnection connection = new OdbcConnection(connectionString);
+                connection.Open();
                 Source_ConnectionString = connectionString; //* 保存连接字符串
-                cn.Close();
+                connection.Close();
             }
             catch (Exception ex)
             {
@@ -286,86 +286,86 @@ namespace CalvaZa.NDataBridge
                     Microsoft.VisualBasic.Collection cltOdbcDataList = new Microsoft.VisualBasic.Collection();
 
                     //连接到ODBC数据源
-                    OdbcConnection objConnection = new OdbcConnection(Source_ConnectionString);
-                    objConnection.Open();
-                    DataTable dta;
+                    OdbcConnection connection = new OdbcConnection(Source_ConnectionString);
+                    connection.Open();
+                    DataTable schemaTable;
                     // The schema filter depends on the ODBC driver DLL. SQL Server drivers list
                     // only dbo views, the Access/Jet driver skips system tables, and the rest list
                     // everything.
-                    switch (objConnection.Driver.ToLower())
+                    switch (connection.Driver.ToLower())
                     {
                         case "sqlsrv32.dll":
                         case "sqlncli.dll":
-                            dta = objConnection.GetSchema("Tables");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Tables");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
-                            dta = objConnection.GetSchema("Views");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Views");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                if (dr["TABLE_SCHEM"].ToString() == "dbo")
+                                if (row["TABLE_SCHEM"].ToString() == "dbo")
                                 {
-                                    cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                    cltOdbcDataList.Add(row["TABLE_NAME"]);
                                 }
                             }
                             break;
                         case "odbcjt32.dll":
-                            dta = objConnection.GetSchema("Tables");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Tables");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                if (dr["TABLE_TYPE"].ToString() != "SYSTEM TABLE")
+                                if (row["TABLE_TYPE"].ToString() != "SYSTEM TABLE")
                                 {
-                                    cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                    cltOdbcDataList.Add(row["TABLE_NAME"]);
                                 }
                             }
-                            dta = objConnection.GetSchema("Views");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Views");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
                             break;
                         case "vfpodbc.dll":
-                            dta = objConnection.GetSchema("Tables");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Tables");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
-                            dta = objConnection.GetSchema("Views");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Views");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
                             break;
                         case "msorcl32.dll":
-                            dta = objConnection.GetSchema("Tables");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Tables");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
-                            dta = objConnection.GetSchema("Views");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Views");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
                             break;
                         default:
-                            dta = objConnection.GetSchema("Tables");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Tables");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
-                            dta = objConnection.GetSchema("Views");
-                            foreach (DataRow dr in dta.Rows)
+                            schemaTable = connection.GetSchema("Views");
+                            foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(dr["TABLE_NAME"]);
+                                cltOdbcDataList.Add(row["TABLE_NAME"]);
                             }
                             break;
                     }
 
                     cltResult = cltOdbcDataList;
 
-                    objConnection.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -383,7 +383,7 @@ namespace CalvaZa.NDataBridge
         public override Microsoft.VisualBasic.Collection GetFieldList()
         {
             Microsoft.VisualBasic.Collection cltResult = null;
-            OdbcConnection Conn = null;
+            OdbcConnection connection = null;
             try
             {
                 if (ValidConnection() == "")
@@ -391,8 +391,8 @@ namespace CalvaZa.NDataBridge
                     Microsoft.VisualBasic.Collection cltOdbcDataList = new Microsoft.VisualBasic.Collection();//*返回此集合
 
                     //连接到ODBC数据源
-                    Conn = new OdbcConnection(Source_ConnectionString);
-                    Conn.Open();
+                    connection = new OdbcConnection(Source_ConnectionString);
+                    connection.Open();
 
                     string sql;
                     if (Source_QueryExp == "")
@@ -420,16 +420,16 @@ namespace CalvaZa.NDataBridge
                         sql = sql.Insert(intClause, " WHERE 1<>1");
                     }
 
-                    OdbcCommand Cmd = new OdbcCommand(sql, Conn);
+                    OdbcCommand command = new OdbcCommand(sql, connection);
 
-                    OdbcDataReader odr = Cmd.ExecuteReader();
+                    OdbcDataReader reader = command.ExecuteReader();
                     // FieldCount - 1 is the last ordinal, so every column is listed.
-                    for (int i = 0; i <= odr.FieldCount - 1; i++)
+                    for (int i = 0; i <= reader.FieldCount - 1; i++)
                     {
-                        cltOdbcDataList.Add(odr.GetName(i));
+                        cltOdbcDataList.Add(reader.GetName(i));
                     }
-                    odr.Close();
-                    Conn.Close();
+                    reader.Close();
+                    connection.Close();
                     cltResult = cltOdbcDataList;
                 }
             }
@@ -440,7 +440,7 @@ namespace CalvaZa.NDataBridge
             }
             finally
             {
-                if (Conn != null) Conn.Close();
+                if (connection != null) connection.Close();
             }
             return cltResult;
         }
@@ -460,12 +460,12 @@ namespace CalvaZa.NDataBridge
                     LingoFieldInfo fldInfo = new LingoFieldInfo();
 
                     //连接到ODBC数据源，按字段的结构信息（.NET 类型、长度、是否主键）确定字段属性
-                    OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
-                    Conn.Open();
-                    OdbcCommand Cmd = new OdbcCommand("SELECT " + fldName + " FROM " + Source_RecordSet + " WHERE 1<>1", Conn);
-                    OdbcDataReader odr = Cmd.ExecuteReader(CommandBehavior.KeyInfo);
-                    DataRow drSchema = odr.GetSchemaTable().Rows[0];
-                    switch (drSchema["DataType"].ToString())
+                    OdbcConnection connection = new OdbcConnection(Source_ConnectionString);
+                    connection.Open();
+                    OdbcCommand command = new OdbcCommand("SELECT " + fldName + " FROM " + Source_RecordSet + " WHERE 1<>1", connection);
+                    OdbcDataReader reader = command.ExecuteReader(CommandBehavior.KeyInfo);
+                    DataRow schemaRow = reader.GetSchemaTable().Rows[0];
+                    switch (schemaRow["DataType"].ToString())
                     {
                         case ODBCType_ANSIString:
                         case ODBCType_AnsiStringFixedLength:
@@ -500,10 +500,10 @@ namespace CalvaZa.NDataBridge
                             fldInfo.UniDataType = UNIFIELDTYPE.UT_OTHER;
                             break;
                     }
-                    fldInfo.Length = (int)drSchema["ColumnSize"];
-                    fldInfo.UniIndexType = drSchema["IsKey"].Equals(true) ? UNIINDEXTYPE.UX_NORMAL : UNIINDEXTYPE.UX_NO;
-                    odr.Close();
-                    Conn.Close();
+                    fldInfo.Length = (int)schemaRow["ColumnSize"];
+                    fldInfo.UniIndexType = schemaRow["IsKey"].Equals(true) ? UNIINDEXTYPE.UX_NORMAL : UNIINDEXTYPE.UX_NO;
+                    reader.Close();
+                    connection.Close();
                     objResult = fldInfo;
                 }
             }
@@ -525,13 +525,13 @@ namespace CalvaZa.NDataBridge
             // Returns -1 when the connection fails or the query throws, 1 when at least one row
             // comes back, and 0 when none do.
             int intResult = -1;
-            OdbcConnection Conn = null;
+            OdbcConnection connection = null;
             try
             {
                 if (ValidConnection() == "")
                 {
-                    Conn = new OdbcConnection(this.Source_ConnectionString);
-                    Conn.Open();
+                    connection = new OdbcConnection(this.Source_ConnectionString);
+                    connection.Open();
 
                     //检查过滤条件SQL 有效性
                     string sql;
@@ -544,10 +544,10 @@ namespace CalvaZa.NDataBridge
                         sql = this.Source_QueryExp; //* 取SQL过滤条件的值
                     }
 
-                    OdbcCommand Cmd = new OdbcCommand(sql, Conn);
-                    OdbcDataReader odr = Cmd.ExecuteReader();
+                    OdbcCommand command = new OdbcCommand(sql, connection);
+                    OdbcDataReader reader = command.ExecuteReader();
 
-                    if (odr.Read())
+                    if (reader.Read())
                     {
                         intResult = 1;
                     }
@@ -555,8 +555,8 @@ namespace CalvaZa.NDataBridge
                     {
                         intResult = 0;
                     }
-                    odr.Close();
-                    Conn.Close();
+                    reader.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -566,7 +566,7 @@ namespace CalvaZa.NDataBridge
             }
             finally
             {
-                if (Conn != null) Conn.Close();
+                if (connection != null) connection.Close();
             }
 
             return intResult;
@@ -579,13 +579,13 @@ namespace CalvaZa.NDataBridge
         public override DataTable ExecPreview()
         {
             DataTable objResult = null;
-            OdbcConnection Conn = null;
+            OdbcConnection connection = null;
             try
             {
                 if (ValidConnection() == "")
                 {
-                    Conn = new OdbcConnection(this.Source_ConnectionString);
-                    Conn.Open();
+                    connection = new OdbcConnection(this.Source_ConnectionString);
+                    connection.Open();
 
                     string sql;
                     if (this.Source_QueryExp == "")
@@ -598,14 +598,14 @@ namespace CalvaZa.NDataBridge
                     }
 
                     //执行预览
-                    DataTable objDataTable = new DataTable();
-                    OdbcDataAdapter odda = new OdbcDataAdapter(sql, Conn);
+                    DataTable table = new DataTable();
+                    OdbcDataAdapter adapter = new OdbcDataAdapter(sql, connection);
                     // Fill loads every row that the query returns.
-                    odda.Fill(objDataTable);
+                    adapter.Fill(table);
 
-                    objResult = objDataTable;
+                    objResult = table;
 
-                    Conn.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -615,7 +615,7 @@ namespace CalvaZa.NDataBridge
             }
             finally
             {
-                if (Conn != null) Conn.Close();
+                if (connection != null) connection.Close();
             }
             return objResult;
         }
@@ -625,34 +625,34 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public void ExecIDts()
         {
-            SqlDataReader dr = null;
-            OdbcConnection SCon = null;
+            SqlDataReader structureReader = null;
+            OdbcConnection connection = null;
             try
             {
                 //* RecordSet 全部字段列表
-                DataView dv = new DataView(FieldMapping);
+                DataView mappingView = new DataView(FieldMapping);
 
                 //* 标记需要拆分的字段
                 //*视图需要拆分的字段
                 string sql = "SELECT Field FROM [" + Target_DatabaseCode.Replace("]", "]]") +
                     "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
-                dr = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sql);
+                structureReader = SqlHelper.ExecuteReader(Target_ConnectionString, CommandType.Text, sql);
 
                 // The list starts and ends with '#', so each source field can be matched as
                 // "#name#". For example, two split fields A and B give "#A#B#".
                 string multivalueFields = "#";
-                while (dr.Read())
+                while (structureReader.Read())
                 {
                     // Only target fields with DataType=2 and an empty or Chinese language value
                     // are looked up. The first mapping row for each supplies the source field to
                     // split.
-                    dv.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(dr.GetValue(0).ToString());
-                    if (dv.Count > 0)
+                    mappingView.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(structureReader.GetValue(0).ToString());
+                    if (mappingView.Count > 0)
                     {
-                        multivalueFields = multivalueFields + dv[0]["SourceField"] + "#";
+                        multivalueFields = multivalueFields + mappingView[0]["SourceField"] + "#";
                     }
                 }
-                dr.Close();
+                structureReader.Close();
 
 
                 int intSucess = 0;
@@ -671,26 +671,26 @@ namespace CalvaZa.NDataBridge
                     sourceSql = Source_QueryExp; //* 取SQL过滤条件的值
                 }
 
-                SCon = new OdbcConnection(this.Source_ConnectionString);
-                SCon.Open();
-                OdbcDataAdapter ODA = new OdbcDataAdapter(sourceSql, SCon);
+                connection = new OdbcConnection(this.Source_ConnectionString);
+                connection.Open();
+                OdbcDataAdapter adapter = new OdbcDataAdapter(sourceSql, connection);
                 //* 1 计算记录总数
-                DataTable ODBCDataTable = new DataTable();
-                ODA.Fill(ODBCDataTable);
+                DataTable table = new DataTable();
+                adapter.Fill(table);
                 // The query runs once to fill a table only for its count, then runs again for the
                 // import. Rows that change between the two runs make the total differ from the
                 // rows processed.
-                recordCount = ODBCDataTable.Rows.Count;
-                ODBCDataTable.Dispose();
+                recordCount = table.Rows.Count;
+                table.Dispose();
 
                 //* 2 逐条导入记录
-                OdbcCommand SCmd = new OdbcCommand(sourceSql, SCon);
-                SCmd.CommandText = sourceSql;
-                OdbcDataReader SOdr = SCmd.ExecuteReader();
-                while (SOdr.Read())
+                OdbcCommand command = new OdbcCommand(sourceSql, connection);
+                command.CommandText = sourceSql;
+                OdbcDataReader reader = command.ExecuteReader();
+                while (reader.Read())
                 {
                     //* 取标题字段信息
-                    if (SfReadOdbcDataReaderValue(SOdr, Source_TitleField) == "")
+                    if (SfReadOdbcDataReaderValue(reader, Source_TitleField) == "")
                     {
                         intFailure = intFailure + 1;
                         if (raiseErrorInfoEvent != null)
@@ -706,7 +706,7 @@ namespace CalvaZa.NDataBridge
                         string strMsgInfo;
                         // The reader is passed by ref, but only its current row is read. The loop
                         // keeps control of Read.
-                        strMsgInfo = ExecSingleIdts(ref SOdr, multivalueFields);
+                        strMsgInfo = ExecSingleIdts(ref reader, multivalueFields);
                         if (strMsgInfo == "")
                         {
                             intSucess = intSucess + 1;
@@ -718,7 +718,7 @@ namespace CalvaZa.NDataBridge
                             {
                                 // The title is read again from the same row, so the message still
                                 // shows it after a failure.
-                                raiseErrorInfoEvent("『" + SfReadOdbcDataReaderValue(SOdr, Source_TitleField) + "』\r\n" + strMsgInfo);
+                                raiseErrorInfoEvent("『" + SfReadOdbcDataReaderValue(reader, Source_TitleField) + "』\r\n" + strMsgInfo);
                             }
                         }
                         #endregion
@@ -726,12 +726,12 @@ namespace CalvaZa.NDataBridge
                         {
                             // The reported total is the precounted row count, while success and
                             // failure counts grow as records are read.
-                            finishTransOneEvent(recordCount, intSucess, intFailure, SfReadOdbcDataReaderValue(SOdr, Source_TitleField));
+                            finishTransOneEvent(recordCount, intSucess, intFailure, SfReadOdbcDataReaderValue(reader, Source_TitleField));
                         }
                     }
                 } //* End While
-                SOdr.Close();
-                SCon.Close();
+                reader.Close();
+                connection.Close();
 
                 //* 3 导入完毕，返回导入报告信息
                 if (finishTransAllEvent != null)
@@ -759,8 +759,8 @@ namespace CalvaZa.NDataBridge
             finally
             {
                 // Closing the source connection also ends its reader.
-                if (dr != null) dr.Close();
-                if (SCon != null) SCon.Close();
+                if (structureReader != null) structureReader.Close();
+                if (connection != null) connection.Close();
             }
 
         }
@@ -778,18 +778,18 @@ namespace CalvaZa.NDataBridge
             string returnMsg = "";
 
             //* 连接目标数据源（SQLServer 数据库及表）
-            SqlConnection Conn = new SqlConnection(Target_ConnectionString);
-            Conn.Open();
-            Conn.ChangeDatabase(Target_DatabaseCode);
-            SqlCommand Cmd = Conn.CreateCommand();
+            SqlConnection connection = new SqlConnection(Target_ConnectionString);
+            connection.Open();
+            connection.ChangeDatabase(Target_DatabaseCode);
+            SqlCommand command = connection.CreateCommand();
             // All inserts for one source record share this transaction. Any exception below rolls
             // back the main row and its file rows together, so no record is left half imported.
-            SqlTransaction trans = Conn.BeginTransaction("SampleTransaction");
-            Cmd.Connection = Conn;
-            Cmd.Transaction = trans;
+            SqlTransaction transaction = connection.BeginTransaction("SampleTransaction");
+            command.Connection = connection;
+            command.Transaction = transaction;
             // Ten minutes per command, since file contents are written to the target in a single
             // update.
-            Cmd.CommandTimeout = 600;
+            command.CommandTimeout = 600;
 
             int intPoint1 = 0;
             int intPoint2 = 0;
@@ -802,24 +802,24 @@ namespace CalvaZa.NDataBridge
                 #region 文献主表
                 //* 创建主表记录
                 string sql = "INSERT INTO MDLS_Literature_Metadata(" + Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
-                Cmd.CommandText = sql;
-                SqlDataReader drTemp = Cmd.ExecuteReader();
-                drTemp.Read();
+                command.CommandText = sql;
+                SqlDataReader identityReader = command.ExecuteReader();
+                identityReader.Read();
                 // A cast from @@IDENTITY to int is needed because the reader would otherwise
                 // return a decimal, and the unboxing cast to int would throw.
-                int newRecId = (int)drTemp[0];
-                drTemp.Close();
+                int newRecId = (int)identityReader[0];
+                identityReader.Close();
 
                 //* 创建主表数据表对象
-                DataTable dataTable = new DataTable();
+                DataTable table = new DataTable();
                 // Reading the new row back gives a one-row table. SqlCommandBuilder derives the
                 // UPDATE from this SELECT, so the table has to keep SYSID as its key.
-                Cmd.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + newRecId;
-                SqlDataAdapter SqlDA = new SqlDataAdapter(Cmd);
-                SqlCommandBuilder sb = new SqlCommandBuilder(SqlDA);
-                SqlDA.Fill(dataTable);
+                command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + newRecId;
+                SqlDataAdapter adapter = new SqlDataAdapter(command);
+                SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                adapter.Fill(table);
 
-                DataRow curRow = dataTable.Rows[0];
+                DataRow row = table.Rows[0];
                 char[] splitChar = { ' ' };
                 //*根据字段对应表,填充目的字段值
                 foreach (DataRow drSatisMapping in FieldMapping.Rows)
@@ -866,7 +866,7 @@ namespace CalvaZa.NDataBridge
                         // The mapping column is read here as "targetField", while the split lookup
                         // filters on "TargetField". DataTable column names match
                         // case-insensitively when only one column has that name.
-                        curRow[drSatisMapping["targetField"].ToString()] = strFldValue;
+                        row[drSatisMapping["targetField"].ToString()] = strFldValue;
                     }
                     catch (Exception ex)
                     {
@@ -891,22 +891,22 @@ namespace CalvaZa.NDataBridge
                     }
                 }
                 // This level is always written, even when no security field is configured.
-                curRow["SYS_Security_Level"] = stringMJValue;
+                row["SYS_Security_Level"] = stringMJValue;
                 if (blnSetRec2Audited)
                 {
                     // When the option is off, SYS_Check_State keeps whatever default the new row
                     // got from the database.
-                    curRow["SYS_Check_State"] = 2;
+                    row["SYS_Check_State"] = 2;
                 }
-                SqlDA.Update(dataTable);
+                adapter.Update(table);
 
                 //* 记录点1
                 intPoint1 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
 
                 //* 数据导入
                 //* 1 主表
-                int record_ID = (int)dataTable.Rows[0]["SYSID"];
-                string Record_ID = (string)dataTable.Rows[0]["SYS_MetaID"];
+                int record_ID = (int)table.Rows[0]["SYSID"];
+                string Record_ID = (string)table.Rows[0]["SYS_MetaID"];
                 #endregion
                 #region 全文暂存
                 string strFullText = "";
@@ -963,33 +963,33 @@ namespace CalvaZa.NDataBridge
                             // becomes the format.
                             fileFormat = fileSrcPath.Substring(fileSrcPath.LastIndexOf(".") + 1);
                             fileName = fileSrcPath.Substring(fileSrcPath.LastIndexOf("/") + 1);
-                            dataTable = new DataTable();
+                            table = new DataTable();
                             sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
-                            Cmd.CommandText = sql;
-                            SqlDataReader dr = Cmd.ExecuteReader();
-                            dr.Read();
-                            int intNewRecFileId = (int)dr[0];
-                            dr.Close();
-                            Cmd.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
-                            SqlDA.SelectCommand = Cmd;
-                            sb = new SqlCommandBuilder(SqlDA);
-                            SqlDA.Fill(dataTable);
-                            SqlDA = new SqlDataAdapter(Cmd);
-                            sb = new SqlCommandBuilder(SqlDA);
-                            SqlDA.Fill(dataTable);
-                            curRow = dataTable.Rows[0];
-                            curRow["MetaID"] = newRecId;
-                            curRow["Type"] = FileType;  //表示附件的文件格式
-                            curRow["Format"] = fileFormat;  //表示附件的文件格式
-                            curRow["SYS_FileName"] = fileName;
+                            command.CommandText = sql;
+                            SqlDataReader fileIdReader = command.ExecuteReader();
+                            fileIdReader.Read();
+                            int intNewRecFileId = (int)fileIdReader[0];
+                            fileIdReader.Close();
+                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
+                            adapter.SelectCommand = command;
+                            commandBuilder = new SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            adapter = new SqlDataAdapter(command);
+                            commandBuilder = new SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            row = table.Rows[0];
+                            row["MetaID"] = newRecId;
+                            row["Type"] = FileType;  //表示附件的文件格式
+                            row["Format"] = fileFormat;  //表示附件的文件格式
+                            row["SYS_FileName"] = fileName;
                             // Size and MD5 stay 0 and empty for linked files, because their
                             // content is never read.
-                            curRow["SYS_FileSize"] = FileTotalSize;
-                            curRow["SYS_MD5"] = MD5;
-                            curRow["SYS_Content_Type"] = ContentType;
-                            curRow["SYS_FileLink"] = fileSrcPath;
-                            curRow["SYS_ReadOnline"] = 0;
-                            SqlDA.Update(dataTable);
+                            row["SYS_FileSize"] = FileTotalSize;
+                            row["SYS_MD5"] = MD5;
+                            row["SYS_Content_Type"] = ContentType;
+                            row["SYS_FileLink"] = fileSrcPath;
+                            row["SYS_ReadOnline"] = 0;
+                            adapter.Update(table);
                         }
                         else
                         {
@@ -1072,10 +1072,10 @@ namespace CalvaZa.NDataBridge
                                 {
                                     sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5);
                                 }
-                                Cmd.CommandText = sql;
-                                SqlDataReader drS = Cmd.ExecuteReader();
-                                bool blnExists = drS.Read();
-                                drS.Close();
+                                command.CommandText = sql;
+                                SqlDataReader duplicateReader = command.ExecuteReader();
+                                bool blnExists = duplicateReader.Read();
+                                duplicateReader.Close();
                                 if (blnExists)
                                 {
                                     Information.Err().Raise(Constants.vbObjectError + 513, "MD5查重", "MD5值(" + MD5 + ")相同的全文文件(" + strFullText + ")已经存在", null, null);
@@ -1096,30 +1096,30 @@ namespace CalvaZa.NDataBridge
 
                             #region 插入附件
                             //* 生成附件文件的访问 URL
-                            dataTable = new DataTable();
+                            table = new DataTable();
                             sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
-                            Cmd.CommandText = sql;
-                            SqlDataReader drR = Cmd.ExecuteReader();
-                            drR.Read();
-                            int intNewRecFileId = (int)drR[0];
-                            drR.Close();
-                            Cmd.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
-                            SqlDA.SelectCommand = Cmd;
-                            sb = new SqlCommandBuilder(SqlDA);
-                            SqlDA.Fill(dataTable);
-                            SqlDA = new SqlDataAdapter(Cmd);
-                            sb = new SqlCommandBuilder(SqlDA);
-                            SqlDA.Fill(dataTable);
-                            curRow = dataTable.Rows[0];
-                            curRow["MetaID"] = newRecId;
-                            curRow["Type"] = FileType;  //表示附件的文件格式
-                            curRow["Format"] = fileFormat;  //表示附件的文件格式
-                            curRow["SYS_FileName"] = fileName;
-                            curRow["SYS_FileSize"] = FileTotalSize;
-                            curRow["SYS_MD5"] = MD5;
-                            curRow["SYS_ReadOnline"] = ReadOnline;
-                            curRow["SYS_FileContent"] = ImgContent;
-                            SqlDA.Update(dataTable);
+                            command.CommandText = sql;
+                            SqlDataReader fileIdReader = command.ExecuteReader();
+                            fileIdReader.Read();
+                            int intNewRecFileId = (int)fileIdReader[0];
+                            fileIdReader.Close();
+                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
+                            adapter.SelectCommand = command;
+                            commandBuilder = new SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            adapter = new SqlDataAdapter(command);
+                            commandBuilder = new SqlCommandBuilder(adapter);
+                            adapter.Fill(table);
+                            row = table.Rows[0];
+                            row["MetaID"] = newRecId;
+                            row["Type"] = FileType;  //表示附件的文件格式
+                            row["Format"] = fileFormat;  //表示附件的文件格式
+                            row["SYS_FileName"] = fileName;
+                            row["SYS_FileSize"] = FileTotalSize;
+                            row["SYS_MD5"] = MD5;
+                            row["SYS_ReadOnline"] = ReadOnline;
+                            row["SYS_FileContent"] = ImgContent;
+                            adapter.Update(table);
                             #endregion
                         }
                         else
@@ -1137,7 +1137,7 @@ namespace CalvaZa.NDataBridge
 
                 // The commit comes after every file step has succeeded. The time points recorded
                 // here are not returned.
-                trans.Commit();
+                transaction.Commit();
 
                 //* 记录点4
                 intPoint4 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
@@ -1146,13 +1146,13 @@ namespace CalvaZa.NDataBridge
             catch (Exception ex)
             {
                 // The message returned here makes the caller count the record as a failure.
-                trans.Rollback();
+                transaction.Rollback();
                 returnMsg = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
 
             // The connection is closed on both paths, because the catch block does not rethrow.
-            Conn.Close();
+            connection.Close();
 
             return returnMsg;
         }
@@ -1210,18 +1210,18 @@ namespace CalvaZa.NDataBridge
         /// <summary>
         /// 根据字段名，获取数据记录指定字段值
         /// </summary>
-        public string SfReadOdbcDataReaderValue(OdbcDataReader myDR, string strFieldName)
+        public string SfReadOdbcDataReaderValue(OdbcDataReader reader, string strFieldName)
         {
             string returnValue;
             // GetOrdinal throws when no column has this name, so a wrong field name fails instead
             // of returning "".
-            if (myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            if (reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
                 returnValue = "";
             }
             else
             {
-                returnValue = Convert.ToString(myDR[strFieldName]);
+                returnValue = Convert.ToString(reader[strFieldName]);
             }
             return returnValue;
         }
@@ -1229,10 +1229,10 @@ namespace CalvaZa.NDataBridge
         /// <summary>
         /// 根据记录和对象路径格式化字符串，取得对象路径
         /// </summary>
-        /// <param name="myDR">数据记录</param>
+        /// <param name="reader">数据记录</param>
         /// <param name="formattedProfile">格式化字符串</param>
         /// <returns>返回对象路径</returns>
-        public string ExecResolverFormattedProfile(ref OdbcDataReader myDR, string formattedProfile)
+        public string ExecResolverFormattedProfile(ref OdbcDataReader reader, string formattedProfile)
         {
             string returnValue = ""; //返回值
 
@@ -1291,13 +1291,13 @@ namespace CalvaZa.NDataBridge
                             Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "LEFT函数参数错误：" + intLen, null, null);
                         }
 
-                        if (SfReadOdbcDataReaderValue(myDR, ProcessedField) == "")
+                        if (SfReadOdbcDataReaderValue(reader, ProcessedField) == "")
                         {
                             Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
                         }
 
                         // Strings.Left returns the whole value when it is shorter than n.
-                        str = Strings.Left(SfReadOdbcDataReaderValue(myDR, ProcessedField), intLen);
+                        str = Strings.Left(SfReadOdbcDataReaderValue(reader, ProcessedField), intLen);
                     }
                     if (str.IndexOf("right(") + 1 == 1)
                     {
@@ -1322,12 +1322,12 @@ namespace CalvaZa.NDataBridge
                             Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLen, null, null);
                         }
 
-                        if (SfReadOdbcDataReaderValue(myDR, ProcessedField) == "")
+                        if (SfReadOdbcDataReaderValue(reader, ProcessedField) == "")
                         {
                             Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
                         }
 
-                        str = Strings.Right(SfReadOdbcDataReaderValue(myDR, ProcessedField), intLen);
+                        str = Strings.Right(SfReadOdbcDataReaderValue(reader, ProcessedField), intLen);
                     }
                     if (str.IndexOf("mid(") + 1 == 1)
                     {
@@ -1340,7 +1340,7 @@ namespace CalvaZa.NDataBridge
                         }
                         ProcessedField = str.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-                        if (SfReadOdbcDataReaderValue(myDR, ProcessedField) == "")
+                        if (SfReadOdbcDataReaderValue(reader, ProcessedField) == "")
                         {
                             Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
                         }
@@ -1365,13 +1365,13 @@ namespace CalvaZa.NDataBridge
                             {
                                 Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "ID函数参数错误" + intLen, null, null);
                             }
-                            str = Strings.Mid(SfReadOdbcDataReaderValue(myDR, ProcessedField), intStart, intLen);
+                            str = Strings.Mid(SfReadOdbcDataReaderValue(reader, ProcessedField), intStart, intLen);
                         }
                         else
                         {
                             // With one argument, Mid takes everything from start to the end.
                             intStart = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
-                            str = Strings.Mid(SfReadOdbcDataReaderValue(myDR, ProcessedField), intStart);
+                            str = Strings.Mid(SfReadOdbcDataReaderValue(reader, ProcessedField), intStart);
                         }
                     }
                     //提取字段值
@@ -1379,7 +1379,7 @@ namespace CalvaZa.NDataBridge
                     {
                         str = str.Replace("{", "");
                         str = str.Replace("}", "");
-                        str = SfReadOdbcDataReaderValue(myDR, str);
+                        str = SfReadOdbcDataReaderValue(reader, str);
                     }
                     //提取字符
                     if (str.IndexOf("\"") + 1 == 1)
@@ -1405,18 +1405,18 @@ namespace CalvaZa.NDataBridge
         /// <summary>
         /// 根据记录和对象路径格式化字符串，取得对象路径
         /// </summary>
-        /// <param name="myDR">数据记录</param>
+        /// <param name="reader">数据记录</param>
         /// <param name="formattedProfile">格式化字符串</param>
         /// <param name="odlValue">从XHTML文件里截取旧字符串的开始标识</param>
         /// <param name="newValue">替换后的字符串</param>
         /// <returns>返回对象路径</returns>
-        public string ExecResolverWebPathProfile(ref OdbcDataReader myDR, string formattedProfile, string odlValue, string newValue)
+        public string ExecResolverWebPathProfile(ref OdbcDataReader reader, string formattedProfile, string odlValue, string newValue)
         {
             string returnValue = ""; //返回值
 
             try
             {
-                string vWebPath = ExecResolverFormattedProfile(ref myDR, formattedProfile);
+                string vWebPath = ExecResolverFormattedProfile(ref reader, formattedProfile);
 
                 WebClient wClient = new WebClient();
                 string webValue = wClient.DownloadString(new Uri(vWebPath));
@@ -1517,10 +1517,10 @@ namespace CalvaZa.NDataBridge
                     {
                         sql = sql + " WHERE " + lastIndexInfo;
                     }
-                    OdbcConnection Conn = new OdbcConnection(Source_ConnectionString);
-                    Conn.Open();
-                    int intCount = Convert.ToInt32(new OdbcCommand(sql, Conn).ExecuteScalar());
-                    Conn.Close();
+                    OdbcConnection connection = new OdbcConnection(Source_ConnectionString);
+                    connection.Open();
+                    int intCount = Convert.ToInt32(new OdbcCommand(sql, connection).ExecuteScalar());
+                    connection.Close();
                     return intCount;
                 }
                 return 0;
@@ -1570,12 +1570,12 @@ namespace CalvaZa.NDataBridge
                     int intSucess = 0;
                     int intFailure = 0;
                     int intErrorCount = 0;
-                    OdbcConnection SCon = new OdbcConnection(Source_ConnectionString);
-                    SCon.Open();
-                    OdbcDataReader SOdr = new OdbcCommand(sql, SCon).ExecuteReader();
-                    while (intErrorCount < 10 && SOdr.Read())
+                    OdbcConnection connection = new OdbcConnection(Source_ConnectionString);
+                    connection.Open();
+                    OdbcDataReader reader = new OdbcCommand(sql, connection).ExecuteReader();
+                    while (intErrorCount < 10 && reader.Read())
                     {
-                        string strMsgInfo = ExecIndexSingleData(lingDisp, lingRs, SOdr, vFieldDictionary, lingoTable.Name);
+                        string strMsgInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, lingoTable.Name);
                         if (strMsgInfo != "")
                         {
                             if (raiseErrorInfoEvent != null)
@@ -1599,10 +1599,10 @@ namespace CalvaZa.NDataBridge
                         {
                             updateIndexEventEvent(intTotal, intSucess, intFailure);
                         }
-                        lastIndexInfo = Source_IdField + ">" + StrHelper.sfGetSqlString(SOdr[Source_IdField].ToString());
+                        lastIndexInfo = Source_IdField + ">" + StrHelper.sfGetSqlString(reader[Source_IdField].ToString());
                     }
-                    SOdr.Close();
-                    SCon.Close();
+                    reader.Close();
+                    connection.Close();
 
                     //* 压缩索引
                     lingDisp.Compact(lingoTable.Name);

@@ -123,32 +123,32 @@ namespace CalvaZa.NDataBridge
             string ValidConnection = "";
             try
             {
-                string strDBPath;
-                strDBPath = "Data Source=" + this.Source_HostDsnService + ";";
+                string connectionString;
+                connectionString = "Data Source=" + this.Source_HostDsnService + ";";
 
                 if (this.Source_IntegratedSecurity)
                 {
-                    strDBPath = strDBPath + "Integrated Security=true;";
+                    connectionString = connectionString + "Integrated Security=true;";
                 }
                 else
                 {
-                    strDBPath = strDBPath + "User ID=" + this.Source_Account + ";";
+                    connectionString = connectionString + "User ID=" + this.Source_Account + ";";
 
                     // The password part is left out when the password is empty.
                     if (this.Source_Password != "")
                     {
-                        strDBPath = strDBPath + "Password=" + this.Source_Password + ";";
+                        connectionString = connectionString + "Password=" + this.Source_Password + ";";
                     }
                 }
 
-                strDBPath = strDBPath + "connection Lifetime=0;";
+                connectionString = connectionString + "connection Lifetime=0;";
 
-                OracleConnection myConnection = new OracleConnection(strDBPath);
-                myConnection.Open();
+                OracleConnection connection = new OracleConnection(connectionString);
+                connection.Open();
 
                 //将获得的连接串传递出去
-                this.Source_ConnectionString = strDBPath;
-                myConnection.Close();
+                this.Source_ConnectionString = connectionString;
+                connection.Close();
             }
             catch (Exception ex)
             {
@@ -175,21 +175,21 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                    myConnection.Open();
+                    OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                    connection.Open();
 
-                    OracleCommand myOC = new OracleCommand("SELECT TABLE_NAME FROM USER_TABLES UNION SELECT VIEW_NAME FROM USER_VIEWS ORDER BY 1", myConnection);
-                    OracleDataReader myDR = myOC.ExecuteReader();
+                    OracleCommand command = new OracleCommand("SELECT TABLE_NAME FROM USER_TABLES UNION SELECT VIEW_NAME FROM USER_VIEWS ORDER BY 1", connection);
+                    OracleDataReader reader = command.ExecuteReader();
 
                     Microsoft.VisualBasic.Collection theCol = new Microsoft.VisualBasic.Collection();
-                    while (myDR.Read())
+                    while (reader.Read())
                     {
-                        theCol.Add(myDR[0]);
+                        theCol.Add(reader[0]);
                     }
-                    myDR.Close();
+                    reader.Close();
 
                     GetRecordSetList = theCol;
-                    myConnection.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -207,8 +207,8 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                    myConnection.Open();
+                    OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                    connection.Open();
 
                     string sql;
                     if (this.Source_QueryExp == "")
@@ -234,20 +234,20 @@ namespace CalvaZa.NDataBridge
                         sql = sql.Insert(intClause, " WHERE 1<>1");
                     }
 
-                    OracleDataReader myDR;
-                    OracleCommand myOC = new OracleCommand(sql, myConnection);
-                    myDR = myOC.ExecuteReader();
+                    OracleDataReader reader;
+                    OracleCommand command = new OracleCommand(sql, connection);
+                    reader = command.ExecuteReader();
 
                     Microsoft.VisualBasic.Collection theCol = new Microsoft.VisualBasic.Collection();
                     
-                    for (int i = 0; i <= myDR.FieldCount - 1; i++)
+                    for (int i = 0; i <= reader.FieldCount - 1; i++)
                     {
-                        theCol.Add(myDR.GetName(i));
+                        theCol.Add(reader.GetName(i));
                     }
-                    myDR.Close();
+                    reader.Close();
 
                     GetFieldList = theCol;
-                    myConnection.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -271,16 +271,16 @@ namespace CalvaZa.NDataBridge
                 {
                     CalvaZa.Lingo.LingoFieldInfo retFld = new CalvaZa.Lingo.LingoFieldInfo();
 
-                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                    myConnection.Open();
+                    OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                    connection.Open();
 
-                    OracleCommand myOC = new OracleCommand("SELECT DATA_TYPE, DATA_LENGTH FROM USER_TAB_COLUMNS WHERE TABLE_NAME=:t AND COLUMN_NAME=:c", myConnection);
-                    myOC.Parameters.Add(new OracleParameter("t", this.Source_RecordSet));
-                    myOC.Parameters.Add(new OracleParameter("c", fldName));
-                    OracleDataReader myDR = myOC.ExecuteReader();
-                    if (myDR.Read())
+                    OracleCommand command = new OracleCommand("SELECT DATA_TYPE, DATA_LENGTH FROM USER_TAB_COLUMNS WHERE TABLE_NAME=:t AND COLUMN_NAME=:c", connection);
+                    command.Parameters.Add(new OracleParameter("t", this.Source_RecordSet));
+                    command.Parameters.Add(new OracleParameter("c", fldName));
+                    OracleDataReader reader = command.ExecuteReader();
+                    if (reader.Read())
                     {
-                        switch (myDR["DATA_TYPE"].ToString())
+                        switch (reader["DATA_TYPE"].ToString())
                         {
                             case OracleType_CHAR:
                             case OracleType_VARCHAR2:
@@ -302,17 +302,17 @@ namespace CalvaZa.NDataBridge
                                 retFld.UniDataType = UNIFIELDTYPE.UT_OTHER;
                                 break;
                         }
-                        retFld.Length = Convert.ToInt32(myDR["DATA_LENGTH"]);
+                        retFld.Length = Convert.ToInt32(reader["DATA_LENGTH"]);
                     }
-                    myDR.Close();
+                    reader.Close();
 
-                    myOC.CommandText = "SELECT i.INDEX_TYPE FROM USER_IND_COLUMNS c, USER_INDEXES i WHERE c.INDEX_NAME=i.INDEX_NAME AND c.TABLE_NAME=:t AND c.COLUMN_NAME=:c";
-                    myDR = myOC.ExecuteReader();
+                    command.CommandText = "SELECT i.INDEX_TYPE FROM USER_IND_COLUMNS c, USER_INDEXES i WHERE c.INDEX_NAME=i.INDEX_NAME AND c.TABLE_NAME=:t AND c.COLUMN_NAME=:c";
+                    reader = command.ExecuteReader();
                     bool blnNormal = false;
                     bool blnFulltext = false;
-                    while (myDR.Read())
+                    while (reader.Read())
                     {
-                        if (myDR[0].ToString() == "DOMAIN")
+                        if (reader[0].ToString() == "DOMAIN")
                         {
                             blnFulltext = true;
                         }
@@ -321,8 +321,8 @@ namespace CalvaZa.NDataBridge
                             blnNormal = true;
                         }
                     }
-                    myDR.Close();
-                    myConnection.Close();
+                    reader.Close();
+                    connection.Close();
 
                     if (blnNormal)
                     {
@@ -364,15 +364,15 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                    myConnection.Open();
+                    OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                    connection.Open();
 
                     string sql = this.Source_QueryExp;
 
-                    OracleCommand myOC = new OracleCommand(sql, myConnection);
-                    OracleDataReader myDR = myOC.ExecuteReader();
+                    OracleCommand command = new OracleCommand(sql, connection);
+                    OracleDataReader reader = command.ExecuteReader();
 
-                    if (myDR.Read())
+                    if (reader.Read())
                     {
                         ValidSqlExp = 1;
                     }
@@ -380,8 +380,8 @@ namespace CalvaZa.NDataBridge
                     {
                         ValidSqlExp = 0;
                     }
-                    myDR.Close();
-                    myConnection.Close();
+                    reader.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -400,8 +400,8 @@ namespace CalvaZa.NDataBridge
             {
                 if (this.ValidConnection() == "")
                 {
-                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                    myConnection.Open();
+                    OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                    connection.Open();
 
                     try
                     {
@@ -417,18 +417,18 @@ namespace CalvaZa.NDataBridge
                             sql = this.Source_QueryExp;
                         }
 
-                        OracleDataAdapter adapter = new OracleDataAdapter(sql, myConnection);
-                        DataTable tempTable = new DataTable();
-                        adapter.Fill(tempTable);
+                        OracleDataAdapter adapter = new OracleDataAdapter(sql, connection);
+                        DataTable table = new DataTable();
+                        adapter.Fill(table);
 
-                        dTable =  tempTable;
+                        dTable =  table;
                     }
                     catch (Exception ex)
                     {
                         ErrorProcessor.sfWriteErrorLog(ex, "");
                     }
 
-                    myConnection.Close();
+                    connection.Close();
                 }
             }
             catch (Exception ex)
@@ -444,26 +444,26 @@ namespace CalvaZa.NDataBridge
             try
             {
                 //生成定性字段汇总串
-                DataView vFieldMapping = new DataView(this.FieldMapping);
+                DataView mappingView = new DataView(this.FieldMapping);
 
                 // Text fields (DataType=2) whose Lang is empty or Chinese count as multi-valued.
                 // Their mapped source names are collected as "#A#B#" for an exact lookup later.
                 string sql = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
-                SqlDataReader myDRR = SqlHelper.ExecuteReader(this.Target_ConnectionString, CommandType.Text, sql);
+                SqlDataReader structureReader = SqlHelper.ExecuteReader(this.Target_ConnectionString, CommandType.Text, sql);
 
                 string strMultiValueFields = "#";
 
-                while (myDRR.Read())
+                while (structureReader.Read())
                 {
                     // Only the first mapping for each target field is used.
-                    vFieldMapping.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(myDRR[0].ToString());
+                    mappingView.RowFilter = "TargetField=" + StrHelper.sfGetSqlString(structureReader[0].ToString());
 
-                    if (vFieldMapping.Count > 0)
+                    if (mappingView.Count > 0)
                     {
-                        strMultiValueFields = strMultiValueFields + vFieldMapping[0]["SourceField"] + "#";
+                        strMultiValueFields = strMultiValueFields + mappingView[0]["SourceField"] + "#";
                     }
                 }
-                myDRR.Close();
+                structureReader.Close();
 
                 int intSuccess = 0;
                 int intFailure = 0;
@@ -480,27 +480,27 @@ namespace CalvaZa.NDataBridge
                     sql = this.Source_QueryExp;
                 }
 
-                OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                myConnection.Open();
+                OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                connection.Open();
 
-                OracleDataAdapter adapter = new OracleDataAdapter(sql, myConnection);
-                DataTable tTable = new DataTable();
+                OracleDataAdapter adapter = new OracleDataAdapter(sql, connection);
+                DataTable table = new DataTable();
                 // The full query is run once just to count rows for the progress total, then run
                 // again for streaming. The source is read twice.
-                adapter.Fill(tTable);
-                intTotal = tTable.Rows.Count;
-                tTable.Dispose();
+                adapter.Fill(table);
+                intTotal = table.Rows.Count;
+                table.Dispose();
 
-                OracleCommand myCommand = new OracleCommand(sql, myConnection);
+                OracleCommand command = new OracleCommand(sql, connection);
 
-                myCommand.CommandText = sql;
-                OracleDataReader myReader = myCommand.ExecuteReader();
+                command.CommandText = sql;
+                OracleDataReader reader = command.ExecuteReader();
 
-                while (myReader.Read())
+                while (reader.Read())
                 {
                     // A record without a title is counted as a failure and never inserted, and no
                     // progress event is raised for it.
-                    if (SfReadOracleDataReaderValue(myReader, this.Source_TitleField) == "")
+                    if (SfReadOracleDataReaderValue(reader, this.Source_TitleField) == "")
                     {
                         intFailure = intFailure + 1;
 
@@ -513,7 +513,7 @@ namespace CalvaZa.NDataBridge
                     }
                     else
                     {
-                        string sfExecSingleIdtsReportInfo = ExecSingleIdts(ref myReader, strMultiValueFields);
+                        string sfExecSingleIdtsReportInfo = ExecSingleIdts(ref reader, strMultiValueFields);
 
                         if (sfExecSingleIdtsReportInfo == "")
                         {
@@ -525,20 +525,20 @@ namespace CalvaZa.NDataBridge
 
                             if (raiseErrorInfoEvent != null)
                             {
-                                raiseErrorInfoEvent("『" + SfReadOracleDataReaderValue(myReader, this.Source_TitleField) + "』\r\n" + sfExecSingleIdtsReportInfo);
+                                raiseErrorInfoEvent("『" + SfReadOracleDataReaderValue(reader, this.Source_TitleField) + "』\r\n" + sfExecSingleIdtsReportInfo);
                             }
 
                         }
 
                         if (finishTransOneEvent != null)
                         {
-                            finishTransOneEvent(intTotal, intSuccess, intFailure, SfReadOracleDataReaderValue(myReader, this.Source_TitleField));
+                            finishTransOneEvent(intTotal, intSuccess, intFailure, SfReadOracleDataReaderValue(reader, this.Source_TitleField));
                         }
                     }
                 }
 
-                myReader.Close();
-                myConnection.Close();
+                reader.Close();
+                connection.Close();
 
                 if (finishTransAllEvent != null)
                 {
@@ -564,16 +564,16 @@ namespace CalvaZa.NDataBridge
         {
             string ExecSingleIdts = "";
 
-            SqlConnection myConnection = new SqlConnection(this.Target_ConnectionString);
-            myConnection.Open();
-            myConnection.ChangeDatabase(this.Target_DatabaseCode);
+            SqlConnection connection = new SqlConnection(this.Target_ConnectionString);
+            connection.Open();
+            connection.ChangeDatabase(this.Target_DatabaseCode);
 
-            SqlCommand myCommand = myConnection.CreateCommand();
-            SqlTransaction myTrans;
-            myTrans = myConnection.BeginTransaction("SampleTransaction");
-            myCommand.Connection = myConnection;
-            myCommand.Transaction = myTrans;
-            myCommand.CommandTimeout = 600;
+            SqlCommand command = connection.CreateCommand();
+            SqlTransaction transaction;
+            transaction = connection.BeginTransaction("SampleTransaction");
+            command.Connection = connection;
+            command.Transaction = transaction;
+            command.CommandTimeout = 600;
 
             int durWriteField = 0;
             int durWriteFile = 0;
@@ -586,21 +586,21 @@ namespace CalvaZa.NDataBridge
                 // @@IDENTITY is read in the same batch as the insert on this connection, so the
                 // new SYSID is available before any mapped field is written.
                 string sql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
-                myCommand.CommandText = sql;
-                SqlDataReader tempDR = myCommand.ExecuteReader();
-                tempDR.Read();
-                int tempIdentity = (int)tempDR[0];
-                tempDR.Close();
+                command.CommandText = sql;
+                SqlDataReader identityReader = command.ExecuteReader();
+                identityReader.Read();
+                int tempIdentity = (int)identityReader[0];
+                identityReader.Close();
 
-                DataTable newDTable = new DataTable();
-                myCommand.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + tempIdentity;
-                SqlDataAdapter newDAdapter = new SqlDataAdapter(myCommand);
-                SqlCommandBuilder newDCBuilder = new SqlCommandBuilder(newDAdapter);
-                newDAdapter.Fill(newDTable);
+                DataTable table = new DataTable();
+                command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + tempIdentity;
+                SqlDataAdapter adapter = new SqlDataAdapter(command);
+                SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
+                adapter.Fill(table);
 
                 // Rows[0] is the row just inserted; the select filters on its own identity, so
                 // exactly one row is expected.
-                DataRow newDRow = newDTable.Rows[0];
+                DataRow row = table.Rows[0];
 
                 // Only the ordinary space is a split key, because full-width spaces are turned
                 // into ordinary spaces first.
@@ -649,7 +649,7 @@ namespace CalvaZa.NDataBridge
                             }
                         }
                         
-                        newDRow[aRow["targetField"].ToString()] = tempStr;
+                        row[aRow["targetField"].ToString()] = tempStr;
                     }
                     catch (Exception ex)
                     {
@@ -676,24 +676,24 @@ namespace CalvaZa.NDataBridge
                     }
 
                     //确定编目关键字段的写入
-                    newDRow["SYS_Security_Level"] = intSecurityLevel;
+                    row["SYS_Security_Level"] = intSecurityLevel;
 
                     //启动已编目状态标识
                     if (this.blnSetRec2Audited == true)
                     {
-                        newDRow["SYS_Check_State"] = 2;
+                        row["SYS_Check_State"] = 2;
                     }
 
                     //提交整个修改至数据库
-                    newDAdapter.Update(newDTable);
+                    adapter.Update(table);
 
                     //检查点1，将书目记录写入数据库
                     durWriteField = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
 
                     // SYSID and SYS_MetaID are read after Update, from values the database fills
                     // in. The file row refers to intMetaID, the integer SYSID.
-                    int intMetaID = (int)newDTable.Rows[0]["SYSID"];
-                    string strMetaID = (string)newDTable.Rows[0]["SYS_MetaID"];
+                    int intMetaID = (int)table.Rows[0]["SYSID"];
+                    string strMetaID = (string)table.Rows[0]["SYS_MetaID"];
 
                     string strFilePathName = "";
 
@@ -754,38 +754,38 @@ namespace CalvaZa.NDataBridge
                                 tmpFormat = tmpFileLink.Substring(tmpFileLink.LastIndexOf(".") + 1);
                                 tmpFileName = tmpFileLink.Substring(tmpFileLink.LastIndexOf(@"/") + 1);
 
-                                newDTable = new DataTable();
+                                table = new DataTable();
                                 sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
-                                myCommand.CommandText = sql;
-                                tempDR = myCommand.ExecuteReader();
-                                tempDR.Read();
-                                tempIdentity = (int)tempDR[0];
-                                tempDR.Close();
+                                command.CommandText = sql;
+                                identityReader = command.ExecuteReader();
+                                identityReader.Read();
+                                tempIdentity = (int)identityReader[0];
+                                identityReader.Close();
 
-                                myCommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
-                                newDAdapter.SelectCommand = myCommand;
-                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
-                                newDAdapter.Fill(newDTable);
+                                command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
+                                adapter.SelectCommand = command;
+                                commandBuilder = new SqlCommandBuilder(adapter);
+                                adapter.Fill(table);
 
                                 // The file table is filled a second time through a new adapter on
                                 // the same command, and Rows[0] below is read from that table.
-                                newDAdapter = new SqlDataAdapter(myCommand);
-                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
-                                newDAdapter.Fill(newDTable);
+                                adapter = new SqlDataAdapter(command);
+                                commandBuilder = new SqlCommandBuilder(adapter);
+                                adapter.Fill(table);
 
-                                newDRow = newDTable.Rows[0];
+                                row = table.Rows[0];
 
-                                newDRow["MetaID"] = intMetaID;
-                                newDRow["Type"] = tmpType;
-                                newDRow["Format"] = tmpFormat;
-                                newDRow["SYS_FileName"] = tmpFileName;
-                                newDRow["SYS_FileSize"] = tmpFileSize;
-                                newDRow["SYS_MD5"] = tmpMD5;
-                                newDRow["SYS_Content_Type"] = tmpfileContentType;
-                                newDRow["SYS_FileLink"] = tmpFileLink;
-                                newDRow["SYS_ReadOnline"] = tmpAuditedStatus;
+                                row["MetaID"] = intMetaID;
+                                row["Type"] = tmpType;
+                                row["Format"] = tmpFormat;
+                                row["SYS_FileName"] = tmpFileName;
+                                row["SYS_FileSize"] = tmpFileSize;
+                                row["SYS_MD5"] = tmpMD5;
+                                row["SYS_Content_Type"] = tmpfileContentType;
+                                row["SYS_FileLink"] = tmpFileLink;
+                                row["SYS_ReadOnline"] = tmpAuditedStatus;
 
-                                newDAdapter.Update(newDTable);
+                                adapter.Update(table);
                             }
                             else if (blnIgnorePureXml == true)
                             {
@@ -858,11 +858,11 @@ namespace CalvaZa.NDataBridge
                                         sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5);
                                     }
 
-                                    myCommand.CommandText = sql;
-                                    SqlDataReader recordDR = myCommand.ExecuteReader();
+                                    command.CommandText = sql;
+                                    SqlDataReader duplicateReader = command.ExecuteReader();
 
-                                    bool duplicateMD5Exists = recordDR.Read();
-                                    recordDR.Close();
+                                    bool duplicateMD5Exists = duplicateReader.Read();
+                                    duplicateReader.Close();
 
                                     if (duplicateMD5Exists)
                                     {
@@ -880,35 +880,35 @@ namespace CalvaZa.NDataBridge
                                     tmpAuditedStatus = 0;
                                 }
 
-                                newDTable = new DataTable();
+                                table = new DataTable();
                                 sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
-                                myCommand.CommandText = sql;
-                                tempDR = myCommand.ExecuteReader();
-                                tempDR.Read();
-                                tempIdentity = (int)tempDR[0];
-                                tempDR.Close();
+                                command.CommandText = sql;
+                                identityReader = command.ExecuteReader();
+                                identityReader.Read();
+                                tempIdentity = (int)identityReader[0];
+                                identityReader.Close();
 
-                                myCommand.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
-                                newDAdapter.SelectCommand = myCommand;
-                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
-                                newDAdapter.Fill(newDTable);
+                                command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
+                                adapter.SelectCommand = command;
+                                commandBuilder = new SqlCommandBuilder(adapter);
+                                adapter.Fill(table);
 
-                                newDAdapter = new SqlDataAdapter(myCommand);
-                                newDCBuilder = new SqlCommandBuilder(newDAdapter);
-                                newDAdapter.Fill(newDTable);
+                                adapter = new SqlDataAdapter(command);
+                                commandBuilder = new SqlCommandBuilder(adapter);
+                                adapter.Fill(table);
 
-                                newDRow = newDTable.Rows[0];
+                                row = table.Rows[0];
 
-                                newDRow["MetaID"] = intMetaID;
-                                newDRow["Type"] = tmpType;
-                                newDRow["Format"] = tmpFormat;
-                                newDRow["SYS_FileName"] = tmpFileName;
-                                newDRow["SYS_FileSize"] = tmpFileSize;
-                                newDRow["SYS_MD5"] = tmpMD5;
-                                newDRow["SYS_ReadOnline"] = tmpAuditedStatus;
-                                newDRow["SYS_FileContent"] = fileContent;
+                                row["MetaID"] = intMetaID;
+                                row["Type"] = tmpType;
+                                row["Format"] = tmpFormat;
+                                row["SYS_FileName"] = tmpFileName;
+                                row["SYS_FileSize"] = tmpFileSize;
+                                row["SYS_MD5"] = tmpMD5;
+                                row["SYS_ReadOnline"] = tmpAuditedStatus;
+                                row["SYS_FileContent"] = fileContent;
 
-                                newDAdapter.Update(newDTable);
+                                adapter.Update(table);
                             }
                             else if (blnIgnorePureXml == true)
                             {
@@ -922,7 +922,7 @@ namespace CalvaZa.NDataBridge
 
                     // Commit comes only after the metadata and file rows have both been written,
                     // so the import is all or nothing for each record.
-                    myTrans.Commit();
+                    transaction.Commit();
 
                     //检查点4，提交操作
                     durSubmitTrans = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
@@ -932,12 +932,12 @@ namespace CalvaZa.NDataBridge
             {
                 // Rollback undoes the placeholder insert too, so a failed record leaves no empty
                 // metadata row behind.
-                myTrans.Rollback();
+                transaction.Rollback();
                 ExecSingleIdts = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            myConnection.Close();
+            connection.Close();
 
             return ExecSingleIdts;
         }
@@ -1005,17 +1005,17 @@ namespace CalvaZa.NDataBridge
         /// A DB null gives "". Any other value is given as text. An unknown field name throws from
         /// GetOrdinal.
         /// </summary>
-        public string SfReadOracleDataReaderValue(OracleDataReader myDR, string strFieldName)
+        public string SfReadOracleDataReaderValue(OracleDataReader reader, string strFieldName)
         {
             string SfReadOracleDataReaderValue;
 
-            if (myDR.IsDBNull(myDR.GetOrdinal(strFieldName)))
+            if (reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
                 SfReadOracleDataReaderValue = "";
             }
             else
             {
-                string tempStr = myDR[strFieldName].ToString();
+                string tempStr = reader[strFieldName].ToString();
                 SfReadOracleDataReaderValue = tempStr;
             }
 
@@ -1028,7 +1028,7 @@ namespace CalvaZa.NDataBridge
         /// quotes. "\"d:/f/\"+{ID}+\".mlf\"" with ID "7" gives "d:/f/7.mlf". Any parse error is
         /// logged and returns "", or is passed on when records without a file are ignored.
         /// </summary>
-        public string ExecResolverFormattedProfile(ref OracleDataReader myDR, string formattedProfile)
+        public string ExecResolverFormattedProfile(ref OracleDataReader reader, string formattedProfile)
         {
 
             string ExecResolverFormattedProfile = "";
@@ -1082,7 +1082,7 @@ namespace CalvaZa.NDataBridge
 
                         // A function on an empty or null field is an error, rather than returning
                         // an empty part.
-                        if (SfReadOracleDataReaderValue(myDR, strS) == "")
+                        if (SfReadOracleDataReaderValue(reader, strS) == "")
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
                         }
@@ -1090,7 +1090,7 @@ namespace CalvaZa.NDataBridge
                         // After the function is applied, the result goes through the '{' and quote
                         // checks below as well. A result that starts with '{' or '"' is changed
                         // again.
-                        worker = Microsoft.VisualBasic.Strings.Left(SfReadOracleDataReaderValue(myDR, strS), tempInt);
+                        worker = Microsoft.VisualBasic.Strings.Left(SfReadOracleDataReaderValue(reader, strS), tempInt);
                     }
 
                     if (worker.IndexOf("right(") + 1 == 1)
@@ -1119,12 +1119,12 @@ namespace CalvaZa.NDataBridge
                             Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "RIGHT函数参数错误：" + tempInt, null, null);
                         }
 
-                        if (SfReadOracleDataReaderValue(myDR, strS) == "")
+                        if (SfReadOracleDataReaderValue(reader, strS) == "")
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
                         }
 
-                        worker = Microsoft.VisualBasic.Strings.Right(SfReadOracleDataReaderValue(myDR, strS), tempInt);
+                        worker = Microsoft.VisualBasic.Strings.Right(SfReadOracleDataReaderValue(reader, strS), tempInt);
                     }
 
                     if (worker.IndexOf("mid(") + 1 == 1)
@@ -1140,7 +1140,7 @@ namespace CalvaZa.NDataBridge
                         }
                         string strS = worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1);
 
-                        if (SfReadOracleDataReaderValue(myDR, strS) == "")
+                        if (SfReadOracleDataReaderValue(reader, strS) == "")
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
                         }
@@ -1172,14 +1172,14 @@ namespace CalvaZa.NDataBridge
                                 Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "ID函数参数错误" + tempInt2, null, null);
                             }
 
-                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(myDR, strS), tempInt1, tempInt2);
+                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(reader, strS), tempInt1, tempInt2);
                         }
                         else
                         {
                             // 不含有长度参数的(后面一个参数)
                             int tempInt2 = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
 
-                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(myDR, strS), tempInt2);
+                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(reader, strS), tempInt2);
                         }
                     }
 
@@ -1189,7 +1189,7 @@ namespace CalvaZa.NDataBridge
                     {
                         worker = worker.Replace("{", "");
                         worker = worker.Replace("}", "");
-                        worker = SfReadOracleDataReaderValue(myDR, worker);
+                        worker = SfReadOracleDataReaderValue(reader, worker);
                     }
 
                     // Every quote in a literal term is removed, including quotes inside it.
@@ -1218,14 +1218,14 @@ namespace CalvaZa.NDataBridge
         /// '&lt;' as a local path. It returns that path only if the file exists, and otherwise "".
         /// The last two parameters are not used.
         /// </summary>
-        public string ExecResolverWebPathProfile(ref OracleDataReader myDR, string formattedProfile, string odlValue, string newValue)
+        public string ExecResolverWebPathProfile(ref OracleDataReader reader, string formattedProfile, string odlValue, string newValue)
         {
 
             string ExecResolverWebPathProfile = "";
 
             try
             {
-                string webUrl = ExecResolverFormattedProfile(ref myDR, formattedProfile);
+                string webUrl = ExecResolverFormattedProfile(ref reader, formattedProfile);
 
                 System.Net.WebClient myWC = new System.Net.WebClient();
 
@@ -1301,12 +1301,12 @@ namespace CalvaZa.NDataBridge
                     int intSuccess = 0;
                     int intFailure = 0;
                     int intErrorCount = 0;
-                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                    myConnection.Open();
-                    OracleDataReader myReader = new OracleCommand(sql, myConnection).ExecuteReader();
-                    while (intErrorCount < 10 && myReader.Read())
+                    OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                    connection.Open();
+                    OracleDataReader reader = new OracleCommand(sql, connection).ExecuteReader();
+                    while (intErrorCount < 10 && reader.Read())
                     {
-                        string reportInfo = ExecIndexSingleData(lingDisp, lingRs, myReader, vFieldDictionary, this.lingoTable.Name);
+                        string reportInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, this.lingoTable.Name);
                         if (reportInfo != "")
                         {
                             if (raiseErrorInfoEvent != null)
@@ -1330,10 +1330,10 @@ namespace CalvaZa.NDataBridge
                         {
                             updateIndexEventEvent(this.intTotal, intSuccess, intFailure);
                         }
-                        this.lastIndexInfo = this.Source_IdField + ">" + StrHelper.sfGetSqlString(myReader[this.Source_IdField].ToString());
+                        this.lastIndexInfo = this.Source_IdField + ">" + StrHelper.sfGetSqlString(reader[this.Source_IdField].ToString());
                     }
-                    myReader.Close();
-                    myConnection.Close();
+                    reader.Close();
+                    connection.Close();
 
                     lingDisp.Compact(this.lingoTable.Name);
                     if (endIndexEventEvent != null)
@@ -1402,10 +1402,10 @@ namespace CalvaZa.NDataBridge
                     {
                         sql = sql + " WHERE " + lastIndexInfo;
                     }
-                    OracleConnection myConnection = new OracleConnection(this.Source_ConnectionString);
-                    myConnection.Open();
-                    int intCount = Convert.ToInt32(new OracleCommand(sql, myConnection).ExecuteScalar());
-                    myConnection.Close();
+                    OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
+                    connection.Open();
+                    int intCount = Convert.ToInt32(new OracleCommand(sql, connection).ExecuteScalar());
+                    connection.Close();
                     return intCount;
                 }
                 else
