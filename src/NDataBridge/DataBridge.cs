@@ -392,9 +392,9 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public virtual int ValidSqlExp()
         {
-            int function_ret = 0;
-            function_ret = 1;
-            return function_ret;
+            int result = 0;
+            result = 1;
+            return result;
         }
 
     }

@@ -91,7 +91,7 @@ namespace CalvaZa.NDataBridge
 		// 推导连接成功状态
 		public override string ValidConnection()
 		{
-			string strErrorInfo = "";
+			string result = "";
 			
 			try
 			{
@@ -104,24 +104,24 @@ namespace CalvaZa.NDataBridge
 				}
 				else
 				{
-					strErrorInfo = kbase.GetErrorMsg(kbase.LastErrorCode);
+					result = kbase.GetErrorMsg(kbase.LastErrorCode);
 				}
 					
 			}
 			catch(Exception ex)
 			{
 				//把错误信息Log下来
-				strErrorInfo = ex.Message;
+				result = ex.Message;
 				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return strErrorInfo;
+			return result;
 		}
 		
 		//得到Kbase文档库列表
 		public override Collection GetRecordSetList()
 		{
-			Collection myColl = null;
+			Collection result = null;
 			
 			try
 			{
@@ -130,7 +130,7 @@ namespace CalvaZa.NDataBridge
 				
 				if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
 				{			
-					Collection tmpColl = new Collection();
+					Collection list = new Collection();
 					
 					//在源库里面执行Select语句
 					string sql = "select * from SYS_HOTSTAR_SYSTEM where";
@@ -150,7 +150,7 @@ namespace CalvaZa.NDataBridge
 							{
 								if(tmpStr.Trim() != "章节信息数据库")
 								{
-									tmpColl.Add(tmpStr, tmpStr, null, null);
+									list.Add(tmpStr, tmpStr, null, null);
 								}
 							}
 						}
@@ -160,7 +160,7 @@ namespace CalvaZa.NDataBridge
 					reader.Close();
 					kbase.Close();
 					
-					myColl = tmpColl;
+					result = list;
 				}
 			}
 			catch(Exception ex)
@@ -169,17 +169,17 @@ namespace CalvaZa.NDataBridge
 				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return myColl;
+			return result;
 		}
 		
 		//得到指定单号的记录集的字段列表
 		public override Collection GetFieldList()
 		{
-			Collection myColl = null;
+			Collection result = null;
 			
 			try
 			{
-				Collection tmpColl = new Collection();
+				Collection list = new Collection();
 				TPI.Client kbase = new TPI.Client();
 
 				if(kbase.Connect(this.Source_HostDsnService,4567,this.Source_Account,this.Source_Password))
@@ -213,7 +213,7 @@ namespace CalvaZa.NDataBridge
 					reader.MoveFirst();
 					while (!reader.IsEOF())
 					{
-						tmpColl.Add(reader.GetValue(1), i.ToString(), null, null);
+						list.Add(reader.GetValue(1), i.ToString(), null, null);
 						i = i + 1;
 						reader.MoveNext();
 					}
@@ -221,7 +221,7 @@ namespace CalvaZa.NDataBridge
 					reader.Close();
 					kbase.Close();
 
-					myColl = tmpColl;
+					result = list;
 				}
 			}
 			catch(Exception ex)
@@ -230,17 +230,17 @@ namespace CalvaZa.NDataBridge
 				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return myColl;
+			return result;
 		}
 		
 		//得到指定字段的信息
 		public override LingoFieldInfo GetFieldInfo(string fldName)
 		{
-			LingoFieldInfo tmpFieldInfo = null;
+			LingoFieldInfo result = null;
 			
 			try
 			{
-				LingoFieldInfo myFldInfo = new LingoFieldInfo();
+				LingoFieldInfo fieldInfo = new LingoFieldInfo();
 				
 				TPI.Client kbase = new TPI.Client();
 				
@@ -266,7 +266,7 @@ namespace CalvaZa.NDataBridge
 					reader.MoveFirst();
 					if(!(reader.IsEOF()))
 					{
-						myFldInfo.Length = int.Parse(reader.GetValue("COLUMN_SIZE"));
+						fieldInfo.Length = int.Parse(reader.GetValue("COLUMN_SIZE"));
 						
 						int KbaseFID = int.Parse(reader.GetValue("FIELD_TYPE"));
 						
@@ -277,21 +277,21 @@ namespace CalvaZa.NDataBridge
 							case KbaseDatatType.i_DATE :
 							case KbaseDatatType.i_TIME :
 							{
-								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtDate;
+								fieldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtDate;
 								break;
 							}
 							case KbaseDatatType.i_INTEGER :
 							case KbaseDatatType.i_NUM :
 							case KbaseDatatType.i_AUTO :
 							{
-								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtNumber;
+								fieldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtNumber;
 								break;
 							}
 							case KbaseDatatType.i_CHAR :
 							case KbaseDatatType.i_VCHAR :
 							case KbaseDatatType.i_MVCHAR :
 							{
-								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtString;
+								fieldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtString;
 								break;
 							}
 							case KbaseDatatType.i_STRING :
@@ -302,7 +302,7 @@ namespace CalvaZa.NDataBridge
 							case KbaseDatatType.i_MTEXT :
 							case KbaseDatatType.i_MTEXTCHAR :
 							{
-								myFldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtText;
+								fieldInfo.UniDataType = LingoFieldInfo.UNI_DATATYPE.dtText;
 								break;
 							}
 
@@ -312,7 +312,7 @@ namespace CalvaZa.NDataBridge
 					reader.Close();
 					kbase.Close();
 					
-					tmpFieldInfo = myFldInfo;
+					result = fieldInfo;
 				}
 					
 			}
@@ -322,14 +322,14 @@ namespace CalvaZa.NDataBridge
 				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return tmpFieldInfo;
+			return result;
 		}
 		
 		//通过检查生成的SQL语句是否能够得到记录
 		public override int ValidSqlExp()
 		{
 			//规定返回值为-1（连接失败），0（未发现记录），1（成功）
-			int retVal = -1;
+			int result = -1;
 			
 			try
 			{
@@ -354,11 +354,11 @@ namespace CalvaZa.NDataBridge
 						TPI.RecordSet reader = kbase.OpenRecordSet(sql);
 						if(reader.GetCount() == 0)
 						{
-							retVal = 0;
+							result = 0;
 						}
 						else
 						{
-							retVal = 1;
+							result = 1;
 						}
 						
 						reader.Close();
@@ -375,13 +375,13 @@ namespace CalvaZa.NDataBridge
 				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return retVal;
+			return result;
 		}
 		
 		//预览该单号记录集的记录
 		public override DataTable ExecPreview()
 		{
-			DataTable retDataTable = null;
+			DataTable result = null;
 			
 			try
 			{
@@ -416,14 +416,14 @@ namespace CalvaZa.NDataBridge
 						//把源数据的指定记录集插入到datatable0里
 						int i = 0;
 						
-						DataTable datatable0 = new DataTable();
+						DataTable table = new DataTable();
 						
 						int j;
 						// Collection indexes start at 1, but DataRow columns start at 0, so the
 						// two loops are offset by one.
 						for(j = 1; j <= columnInfo.Count; j++)
 						{
-							datatable0.Columns.Add(new DataColumn(columnInfo[j].ToString(), System.Type.GetType("System.String")));
+							table.Columns.Add(new DataColumn(columnInfo[j].ToString(), System.Type.GetType("System.String")));
 						}
 						
 						//表数据
@@ -432,7 +432,7 @@ namespace CalvaZa.NDataBridge
 						reader.MoveFirst();
 						while(!reader.IsEOF())
 						{
-							DataRow row = datatable0.NewRow();
+							DataRow row = table.NewRow();
 							
 							for(int myJ = 0; myJ <= columnInfo.Count - 1; myJ++)
 							{
@@ -455,7 +455,7 @@ namespace CalvaZa.NDataBridge
 								row[myJ] = fieldValue;
 							}
 							
-							datatable0.Rows.Add(row);
+							table.Rows.Add(row);
 							
 							i = i + 1;
 							
@@ -463,7 +463,7 @@ namespace CalvaZa.NDataBridge
 						}
 						reader.Close();
 						
-						retDataTable = datatable0;
+						result = table;
 					}
 					
 					kbase.Close();
@@ -477,7 +477,7 @@ namespace CalvaZa.NDataBridge
 				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return retDataTable;
+			return result;
 		}
 		
 		//开始导入数据
@@ -618,7 +618,7 @@ namespace CalvaZa.NDataBridge
 			// Runs one source record inside its own transaction. A metadata row and any file row
 			// are committed together, or both are rolled back. Returns "" on success, otherwise
 			// the exception message.
-			string retStr = "";
+			string result = "";
 			
 			SqlConnection connection = new SqlConnection(this.Target_ConnectionString);
 			connection.Open();
@@ -1021,7 +1021,7 @@ namespace CalvaZa.NDataBridge
 				//执行失败
 				transaction.Rollback();
 				
-				retStr = ex.Message;
+				result = ex.Message;
 				
 				//把错误信息Log下来
 				ErrorProcessor.sfWriteErrorLog(ex,"");
@@ -1029,7 +1029,7 @@ namespace CalvaZa.NDataBridge
 
 			connection.Close();
 			
-			return retStr;
+			return result;
 		}
 		
 		/// <summary>
@@ -1044,38 +1044,38 @@ namespace CalvaZa.NDataBridge
 		//根据密级字符串返回密级标示ID
 		private int sfExecGetSecurityLevel(string stringMJ)
 		{
-			int intRet = 0;
+			int result = 0;
 			
 			switch (stringMJ.ToLower())
 			{
 				case "":
 				case "公开":
 				case "gk":
-					intRet = 0;
+					result = 0;
 					break;
 				case "内部":
 				case "军内":
 				case "nb":
-					intRet = 1;
+					result = 1;
 					break;
 				case "秘密":
 				case "mm":
-					intRet = 2;
+					result = 2;
 					break;
 				case "机密":
 				case "jm":
-					intRet = 3;
+					result = 3;
 					break;
 				case "绝密":
 				case "juem":
-					intRet = 4;
+					result = 4;
 					break;
 				default :
-					intRet = 0;
+					result = 0;
 					break;
 			}
 			
-			return intRet;
+			return result;
 		}
 		
 		/// <summary>
@@ -1099,7 +1099,7 @@ namespace CalvaZa.NDataBridge
 		//解析Kbase格式化字符串
 		public string ExecResolverFormattedProfile(ref TPI.RecordSet reader, string formattedProfile)
 		{
-			string outStr = "";
+			string result = "";
 			
 			try
 			{
@@ -1323,7 +1323,7 @@ namespace CalvaZa.NDataBridge
 					outStrPart = outStrPart + curStrPart;
 				}
 				
-				outStr = outStrPart;
+				result = outStrPart;
 			}
 			catch(Exception ex)
 			{
@@ -1333,7 +1333,7 @@ namespace CalvaZa.NDataBridge
 				if(this.blnIgnorePureXml) throw;
 			}
 			
-			return outStr;
+			return result;
 		}
 
         /// <summary>
@@ -1484,7 +1484,7 @@ namespace CalvaZa.NDataBridge
 		//定位数据到待判索引数据
 		public int ExecCalcUnIndex(string lastIndexInfo)
 		{
-			int retVal = 0;
+			int result = 0;
 			
 			try
 			{
@@ -1495,7 +1495,7 @@ namespace CalvaZa.NDataBridge
 					if(kbase.Connect(this.Source_HostDsnService, 4567, this.Source_Account, this.Source_Password))
 					{
 						TPI.RecordSet reader = kbase.OpenRecordSet("SELECT * FROM " + this.Source_RecordSet + " WHERE " + lastIndexInfo);
-						retVal = reader.GetCount();
+						result = reader.GetCount();
 						reader.Close();
 						kbase.Close();
 					}
@@ -1507,13 +1507,13 @@ namespace CalvaZa.NDataBridge
 				ErrorProcessor.sfWriteErrorLog(ex,"");
 			}
 			
-			return retVal;
+			return result;
 		}
 		
 		//索引数据：虚拟字段相同的源字段值以空格连接
 		private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, TPI.RecordSet reader, Dictionary<string, int> vFieldDictionary, string vTableName)
 		{
-			string errStr = "";
+			string result = "";
 			
 			try
 			{
@@ -1535,10 +1535,10 @@ namespace CalvaZa.NDataBridge
 			}
 			catch(Exception ex)
 			{
-				errStr = ex.Message;
+				result = ex.Message;
 			}
 			
-			return errStr;
+			return result;
 		}
 	}
 

@@ -166,7 +166,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override Microsoft.VisualBasic.Collection GetDatabaseList()
         {
-            Microsoft.VisualBasic.Collection colList = null;
+            Microsoft.VisualBasic.Collection result = null;
             try
             {
                 if (this.ValidConnection() == "")
@@ -174,20 +174,20 @@ namespace CalvaZa.NDataBridge
                     string sql;
                     sql = "SELECT * FROM master.dbo.sysdatabases WHERE dbid>4";
                     System.Data.SqlClient.SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
-                    Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
+                    Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
                     while (reader.Read())
                     {
-                        retCol.Add(reader["name"]);
+                        list.Add(reader["name"]);
                     }
                     reader.Close();
-                    colList = retCol;
+                    result = list;
                 }
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            return colList;
+            return result;
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override Microsoft.VisualBasic.Collection GetRecordSetList()
         {
-            Microsoft.VisualBasic.Collection colList = null;
+            Microsoft.VisualBasic.Collection result = null;
             try
             {
                 if (this.ValidConnection() == "")
@@ -203,20 +203,20 @@ namespace CalvaZa.NDataBridge
                     string sql;
                     sql = "SELECT * FROM sysobjects where (xtype='U' OR xtype='V') ORDER BY [name]";
                     System.Data.SqlClient.SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
-                    Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
+                    Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
                     while (reader.Read())
                     {
-                        retCol.Add(reader["name"]);
+                        list.Add(reader["name"]);
                     }
                     reader.Close();
-                    colList = retCol;
+                    result = list;
                 }
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            return colList;
+            return result;
 
         }
 
@@ -225,7 +225,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override Microsoft.VisualBasic.Collection GetFieldList()
         {
-            Microsoft.VisualBasic.Collection colList = null;
+            Microsoft.VisualBasic.Collection result = null;
             try
             {
                 if (this.ValidConnection() == "")
@@ -250,20 +250,20 @@ namespace CalvaZa.NDataBridge
                         sql = sql.Insert(intClause, " WHERE 1<>1");
                     }
                     System.Data.SqlClient.SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
-                    Microsoft.VisualBasic.Collection retCol = new Microsoft.VisualBasic.Collection();
+                    Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
                     for (int i = 0; i <= reader.FieldCount - 1; i++)
                     {
-                        retCol.Add(reader.GetName(i));
+                        list.Add(reader.GetName(i));
                     }
                     reader.Close();
-                    colList = retCol;
+                    result = list;
                 }
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            return colList;
+            return result;
         }
 
 
@@ -272,12 +272,12 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override LingoFieldInfo GetFieldInfo(string fldName)
         {
-            LingoFieldInfo fldInfo = null;
+            LingoFieldInfo result = null;
             try
             {
                 string sql;
 
-                LingoFieldInfo retFld = new LingoFieldInfo();
+                LingoFieldInfo fieldInfo = new LingoFieldInfo();
 
                 if (this.ValidConnection() == "")
                 {
@@ -289,26 +289,26 @@ namespace CalvaZa.NDataBridge
                     {
                         if ((reader["xtype"].ToString() == "127") || (reader["xtype"].ToString() == "106") || (reader["xtype"].ToString() == "62") || (reader["xtype"].ToString() == "56") || (reader["xtype"].ToString() == "60") || (reader["xtype"].ToString() == "108") || (reader["xtype"].ToString() == "59") || (reader["xtype"].ToString() == "52") || (reader["xtype"].ToString() == "122") || (reader["xtype"].ToString() == "48") || (reader["xtype"].ToString() == "36"))
                         {
-                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_NUMERIC;
+                            fieldInfo.UniDataType = Lingo.UNIFIELDTYPE.UT_NUMERIC;
                         }
                         else if ((reader["xtype"].ToString() == "175") || (reader["xtype"].ToString() == "239") || (reader["xtype"].ToString() == "99") || (reader["xtype"].ToString() == "231") || (reader["xtype"].ToString() == "35") || (reader["xtype"].ToString() == "167"))
                         {
-                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_TEXT;
+                            fieldInfo.UniDataType = Lingo.UNIFIELDTYPE.UT_TEXT;
                         }
                         else if ((reader["xtype"].ToString() == "104"))
                         {
-                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_BOOLEAN;
+                            fieldInfo.UniDataType = Lingo.UNIFIELDTYPE.UT_BOOLEAN;
                         }
                         else if ((reader["xtype"].ToString() == "61") || (reader["xtype"].ToString() == "58"))
                         {
-                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_DATETIME;
+                            fieldInfo.UniDataType = Lingo.UNIFIELDTYPE.UT_DATETIME;
                         }
                         else
                         {
-                            retFld.UniDataType = Lingo.UNIFIELDTYPE.UT_OTHER;
+                            fieldInfo.UniDataType = Lingo.UNIFIELDTYPE.UT_OTHER;
                         }
 
-                        retFld.Length = (short)reader["length"];
+                        fieldInfo.Length = (short)reader["length"];
 
 
                     }
@@ -324,11 +324,11 @@ namespace CalvaZa.NDataBridge
 
                         if (reader.Read())
                         {
-                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
+                            fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
                         }
                         else
                         {
-                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
+                            fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
                         }
                         reader.Close();
 
@@ -337,13 +337,13 @@ namespace CalvaZa.NDataBridge
 
                         if (reader.Read())
                         {
-                            if (retFld.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
+                            if (fieldInfo.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
                             {
-                                retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMALFULLTEXT;
+                                fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMALFULLTEXT;
                             }
                             else
                             {
-                                retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
+                                fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
                             }
                         }
                         reader.Close();
@@ -356,11 +356,11 @@ namespace CalvaZa.NDataBridge
 
                         if (reader.Read())
                         {
-                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
+                            fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMAL;
                         }
                         else
                         {
-                            retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
+                            fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_NO;
                         }
                         reader.Close();
 
@@ -371,13 +371,13 @@ namespace CalvaZa.NDataBridge
 
                             if (reader.Read())
                             {
-                                if (retFld.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
+                                if (fieldInfo.UniIndexType == Lingo.UNIINDEXTYPE.UX_NORMAL)
                                 {
-                                    retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMALFULLTEXT;
+                                    fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_NORMALFULLTEXT;
                                 }
                                 else
                                 {
-                                    retFld.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
+                                    fieldInfo.UniIndexType = Lingo.UNIINDEXTYPE.UX_FULLTEXT;
                                 }
                             }
                             reader.Close();
@@ -386,14 +386,14 @@ namespace CalvaZa.NDataBridge
                         {
                         }
                     }
-                    fldInfo = retFld;
+                    result = fieldInfo;
                 }
             }
             catch (Exception ex)
             {
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            return fldInfo;
+            return result;
         }
 
 
@@ -881,36 +881,36 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         private int sfExecGetSecurityLevel(string stringMJ)
         {
-            int enSecurityLevel = 0;
+            int result = 0;
             switch (stringMJ.ToLower())
             {
                 case "":
                 case "公开":
                 case "gk":
-                    enSecurityLevel = 0;
+                    result = 0;
                     break;
                 case "内部":
                 case "军内":
                 case "nb":
-                    enSecurityLevel = 1;
+                    result = 1;
                     break;
                 case "秘密":
                 case "mm":
-                    enSecurityLevel = 2;
+                    result = 2;
                     break;
                 case "机密":
                 case "jm":
-                    enSecurityLevel = 3;
+                    result = 3;
                     break;
                 case "绝密":
                 case "juem":
-                    enSecurityLevel = 4;
+                    result = 4;
                     break;
                 default:
-                    enSecurityLevel = 0;
+                    result = 0;
                     break;
             }
-            return enSecurityLevel;
+            return result;
         }
 
 

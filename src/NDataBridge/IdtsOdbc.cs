@@ -169,7 +169,7 @@ namespace CalvaZa.NDataBridge
         /// <returns>错误信息，连接成功返回空字符串</returns>
         public override string ValidConnection()
         {
-            string strResult = "";
+            string result = "";
             try
             {
                 // The DSN form is rebuilt on every call. It is stored only after Open succeeds, so
@@ -202,12 +202,12 @@ namespace CalvaZa.NDataBridge
             catch (Exception ex)
             {
                 //写错误日志
-                strResult = ex.Message;
+                result = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
             // This returns "" on success. Callers test for "" before using
             // Source_ConnectionString.
-            return strResult;
+            return result;
         }
         #endregion
 
@@ -217,11 +217,11 @@ namespace CalvaZa.NDataBridge
         /// <returns>Collection类型变量</returns>
         public override Microsoft.VisualBasic.Collection GetDatabaseList()
         {
-            Microsoft.VisualBasic.Collection cltResult = null;
+            Microsoft.VisualBasic.Collection result = null;
             try
             {
                 //从注册表中读取数据源名称
-                Microsoft.VisualBasic.Collection cltDatabase = new Microsoft.VisualBasic.Collection();
+                Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
                 string str;
                 Microsoft.Win32.RegistryKey reg;
                 string strRegKey;
@@ -239,7 +239,7 @@ namespace CalvaZa.NDataBridge
                     foreach (string tempLoopVar_str in arrValue)
                     {
                         str = tempLoopVar_str;
-                        cltDatabase.Add(str);
+                        list.Add(str);
                     }
                     //关闭目前已经打开的 KeyValue
                     regodbcds.Close();
@@ -255,21 +255,21 @@ namespace CalvaZa.NDataBridge
                     foreach (string tempLoopVar_str in arrValue)
                     {
                         str = tempLoopVar_str;
-                        cltDatabase.Add(str);
+                        list.Add(str);
                     }
                     //关闭目前已经打开的 KeyValue
                     regodbcds1.Close();
                 }
                 reg.Close();
 
-                cltResult = cltDatabase;
+                result = list;
             }
             catch (Exception ex)
             {
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            return cltResult;
+            return result;
         }
 
         /// <summary>
@@ -278,12 +278,12 @@ namespace CalvaZa.NDataBridge
         /// <returns>Collection类型变量</returns>
         public override Microsoft.VisualBasic.Collection GetRecordSetList()
         {
-            Microsoft.VisualBasic.Collection cltResult = null;
+            Microsoft.VisualBasic.Collection result = null;
             try
             {
                 if (ValidConnection() == "")
                 {
-                    Microsoft.VisualBasic.Collection cltOdbcDataList = new Microsoft.VisualBasic.Collection();
+                    Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
 
                     //连接到ODBC数据源
                     OdbcConnection connection = new OdbcConnection(Source_ConnectionString);
@@ -299,14 +299,14 @@ namespace CalvaZa.NDataBridge
                             schemaTable = connection.GetSchema("Tables");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             schemaTable = connection.GetSchema("Views");
                             foreach (DataRow row in schemaTable.Rows)
                             {
                                 if (row["TABLE_SCHEM"].ToString() == "dbo")
                                 {
-                                    cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                    list.Add(row["TABLE_NAME"]);
                                 }
                             }
                             break;
@@ -316,54 +316,54 @@ namespace CalvaZa.NDataBridge
                             {
                                 if (row["TABLE_TYPE"].ToString() != "SYSTEM TABLE")
                                 {
-                                    cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                    list.Add(row["TABLE_NAME"]);
                                 }
                             }
                             schemaTable = connection.GetSchema("Views");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             break;
                         case "vfpodbc.dll":
                             schemaTable = connection.GetSchema("Tables");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             schemaTable = connection.GetSchema("Views");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             break;
                         case "msorcl32.dll":
                             schemaTable = connection.GetSchema("Tables");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             schemaTable = connection.GetSchema("Views");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             break;
                         default:
                             schemaTable = connection.GetSchema("Tables");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             schemaTable = connection.GetSchema("Views");
                             foreach (DataRow row in schemaTable.Rows)
                             {
-                                cltOdbcDataList.Add(row["TABLE_NAME"]);
+                                list.Add(row["TABLE_NAME"]);
                             }
                             break;
                     }
 
-                    cltResult = cltOdbcDataList;
+                    result = list;
 
                     connection.Close();
                 }
@@ -373,7 +373,7 @@ namespace CalvaZa.NDataBridge
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            return cltResult;
+            return result;
         }
 
         /// <summary>
@@ -382,13 +382,13 @@ namespace CalvaZa.NDataBridge
         /// <returns>Collection类型变量</returns>
         public override Microsoft.VisualBasic.Collection GetFieldList()
         {
-            Microsoft.VisualBasic.Collection cltResult = null;
+            Microsoft.VisualBasic.Collection result = null;
             OdbcConnection connection = null;
             try
             {
                 if (ValidConnection() == "")
                 {
-                    Microsoft.VisualBasic.Collection cltOdbcDataList = new Microsoft.VisualBasic.Collection();//*返回此集合
+                    Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();//*返回此集合
 
                     //连接到ODBC数据源
                     connection = new OdbcConnection(Source_ConnectionString);
@@ -426,11 +426,11 @@ namespace CalvaZa.NDataBridge
                     // FieldCount - 1 is the last ordinal, so every column is listed.
                     for (int i = 0; i <= reader.FieldCount - 1; i++)
                     {
-                        cltOdbcDataList.Add(reader.GetName(i));
+                        list.Add(reader.GetName(i));
                     }
                     reader.Close();
                     connection.Close();
-                    cltResult = cltOdbcDataList;
+                    result = list;
                 }
             }
             catch (Exception ex)
@@ -442,7 +442,7 @@ namespace CalvaZa.NDataBridge
             {
                 if (connection != null) connection.Close();
             }
-            return cltResult;
+            return result;
         }
 
         /// <summary>
@@ -452,12 +452,12 @@ namespace CalvaZa.NDataBridge
         /// <returns>LingoFieldInfo类型变量</returns>
         public override LingoFieldInfo GetFieldInfo(string fldName)
         {
-            LingoFieldInfo objResult = null;
+            LingoFieldInfo result = null;
             try
             {
                 if (ValidConnection() == "")
                 {
-                    LingoFieldInfo fldInfo = new LingoFieldInfo();
+                    LingoFieldInfo fieldInfo = new LingoFieldInfo();
 
                     //连接到ODBC数据源，按字段的结构信息（.NET 类型、长度、是否主键）确定字段属性
                     OdbcConnection connection = new OdbcConnection(Source_ConnectionString);
@@ -471,7 +471,7 @@ namespace CalvaZa.NDataBridge
                         case ODBCType_AnsiStringFixedLength:
                         case ODBCType_String:
                         case ODBCType_StringFixedLength:
-                            fldInfo.UniDataType = UNIFIELDTYPE.UT_TEXT;
+                            fieldInfo.UniDataType = UNIFIELDTYPE.UT_TEXT;
                             break;
                         case ODBCType_Byte:
                         case ODBCType_Currency:
@@ -486,25 +486,25 @@ namespace CalvaZa.NDataBridge
                         case ODBCType_UInt32:
                         case ODBCType_UInt64:
                         case ODBCType_VarNumeric:
-                            fldInfo.UniDataType = UNIFIELDTYPE.UT_NUMERIC;
+                            fieldInfo.UniDataType = UNIFIELDTYPE.UT_NUMERIC;
                             break;
                         case ODBCType_Boolean:
-                            fldInfo.UniDataType = UNIFIELDTYPE.UT_BOOLEAN;
+                            fieldInfo.UniDataType = UNIFIELDTYPE.UT_BOOLEAN;
                             break;
                         case ODBCType_Date:
                         case ODBCType_DateTime:
                         case ODBCType_Time:
-                            fldInfo.UniDataType = UNIFIELDTYPE.UT_DATETIME;
+                            fieldInfo.UniDataType = UNIFIELDTYPE.UT_DATETIME;
                             break;
                         default:
-                            fldInfo.UniDataType = UNIFIELDTYPE.UT_OTHER;
+                            fieldInfo.UniDataType = UNIFIELDTYPE.UT_OTHER;
                             break;
                     }
-                    fldInfo.Length = (int)schemaRow["ColumnSize"];
-                    fldInfo.UniIndexType = schemaRow["IsKey"].Equals(true) ? UNIINDEXTYPE.UX_NORMAL : UNIINDEXTYPE.UX_NO;
+                    fieldInfo.Length = (int)schemaRow["ColumnSize"];
+                    fieldInfo.UniIndexType = schemaRow["IsKey"].Equals(true) ? UNIINDEXTYPE.UX_NORMAL : UNIINDEXTYPE.UX_NO;
                     reader.Close();
                     connection.Close();
-                    objResult = fldInfo;
+                    result = fieldInfo;
                 }
             }
             catch (Exception ex)
@@ -512,7 +512,7 @@ namespace CalvaZa.NDataBridge
                 //写错误日志
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
-            return objResult;
+            return result;
         }
 
         /// <summary>
@@ -524,7 +524,7 @@ namespace CalvaZa.NDataBridge
         {
             // Returns -1 when the connection fails or the query throws, 1 when at least one row
             // comes back, and 0 when none do.
-            int intResult = -1;
+            int result = -1;
             OdbcConnection connection = null;
             try
             {
@@ -549,11 +549,11 @@ namespace CalvaZa.NDataBridge
 
                     if (reader.Read())
                     {
-                        intResult = 1;
+                        result = 1;
                     }
                     else
                     {
-                        intResult = 0;
+                        result = 0;
                     }
                     reader.Close();
                     connection.Close();
@@ -569,7 +569,7 @@ namespace CalvaZa.NDataBridge
                 if (connection != null) connection.Close();
             }
 
-            return intResult;
+            return result;
         }
 
         /// <summary>
@@ -578,7 +578,7 @@ namespace CalvaZa.NDataBridge
         /// <returns>取得数据源</returns>
         public override DataTable ExecPreview()
         {
-            DataTable objResult = null;
+            DataTable result = null;
             OdbcConnection connection = null;
             try
             {
@@ -603,7 +603,7 @@ namespace CalvaZa.NDataBridge
                     // Fill loads every row that the query returns.
                     adapter.Fill(table);
 
-                    objResult = table;
+                    result = table;
 
                     connection.Close();
                 }
@@ -617,7 +617,7 @@ namespace CalvaZa.NDataBridge
             {
                 if (connection != null) connection.Close();
             }
-            return objResult;
+            return result;
         }
 
         /// <summary>
@@ -775,7 +775,7 @@ namespace CalvaZa.NDataBridge
         {
             // This returns "" on success. Otherwise it returns the message of the exception that
             // rolled back the transaction.
-            string returnMsg = "";
+            string result = "";
 
             //* 连接目标数据源（SQLServer 数据库及表）
             SqlConnection connection = new SqlConnection(Target_ConnectionString);
@@ -1147,14 +1147,14 @@ namespace CalvaZa.NDataBridge
             {
                 // The message returned here makes the caller count the record as a failure.
                 transaction.Rollback();
-                returnMsg = ex.Message;
+                result = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
 
             // The connection is closed on both paths, because the catch block does not rethrow.
             connection.Close();
 
-            return returnMsg;
+            return result;
         }
 
         /// <summary>
@@ -1172,7 +1172,7 @@ namespace CalvaZa.NDataBridge
         /// <returns>返回密级值</returns>
         private int sfExecGetSecurityLevel(string stringMJ)
         {
-            int stringMJValue = 0;
+            int result = 0;
             // Matching ignores case for the pinyin codes. An empty or unknown value maps to 0, the
             // lowest level, and the highest level is 4.
             switch (stringMJ.ToLower())
@@ -1180,31 +1180,31 @@ namespace CalvaZa.NDataBridge
                 case "":
                 case "公开":
                 case "gk":
-                    stringMJValue = 0;
+                    result = 0;
                     break;
                 case "内部":
                 case "军内":
                 case "nb":
-                    stringMJValue = 1;
+                    result = 1;
                     break;
                 case "秘密":
                 case "mm":
-                    stringMJValue = 2;
+                    result = 2;
                     break;
                 case "机密":
                 case "jm":
-                    stringMJValue = 3;
+                    result = 3;
                     break;
                 case "绝密":
                 case "juem":
-                    stringMJValue = 4;
+                    result = 4;
                     break;
                 default:
-                    stringMJValue = 0;
+                    result = 0;
                     break;
             }
 
-            return stringMJValue;
+            return result;
         }
 
         /// <summary>
@@ -1212,18 +1212,18 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public string SfReadOdbcDataReaderValue(OdbcDataReader reader, string strFieldName)
         {
-            string returnValue;
+            string result;
             // GetOrdinal throws when no column has this name, so a wrong field name fails instead
             // of returning "".
             if (reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
-                returnValue = "";
+                result = "";
             }
             else
             {
-                returnValue = Convert.ToString(reader[strFieldName]);
+                result = Convert.ToString(reader[strFieldName]);
             }
-            return returnValue;
+            return result;
         }
 
         /// <summary>
@@ -1234,7 +1234,7 @@ namespace CalvaZa.NDataBridge
         /// <returns>返回对象路径</returns>
         public string ExecResolverFormattedProfile(ref OdbcDataReader reader, string formattedProfile)
         {
-            string returnValue = ""; //返回值
+            string result = ""; //返回值
 
             try
             {
@@ -1390,7 +1390,7 @@ namespace CalvaZa.NDataBridge
                     //拼装字符串
                     processValue = processValue + str;
                 }
-                returnValue = processValue;
+                result = processValue;
             }
             catch (Exception ex)
             {
@@ -1399,7 +1399,7 @@ namespace CalvaZa.NDataBridge
                 //* 忽略无对象文件的记录时，解析失败的记录不导入
                 if (blnIgnorePureXml) throw;
             }
-            return returnValue;
+            return result;
         }
 
         /// <summary>
@@ -1412,7 +1412,7 @@ namespace CalvaZa.NDataBridge
         /// <returns>返回对象路径</returns>
         public string ExecResolverWebPathProfile(ref OdbcDataReader reader, string formattedProfile, string odlValue, string newValue)
         {
-            string returnValue = ""; //返回值
+            string result = ""; //返回值
 
             try
             {
@@ -1425,7 +1425,7 @@ namespace CalvaZa.NDataBridge
                 webValue = Regex.Match(webValue, "(?<=\\>).*(?=\\<)").Value;
                 if (File.Exists(webValue))
                 {
-                    returnValue = webValue;
+                    result = webValue;
                 }
             }
             catch (Exception ex)
@@ -1433,7 +1433,7 @@ namespace CalvaZa.NDataBridge
                 ErrorProcessor.sfWriteErrorLog(ex);
             }
             // Returns "" when the path can't be resolved, downloaded or found.
-            return returnValue;
+            return result;
         }
         #region 文献增量索引服务
         public delegate void beginIndexEventEventHandler();
@@ -1634,7 +1634,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         private string ExecIndexSingleData(IComputeUnit dispatcher, Records lingRs, OdbcDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
         {
-            string returnValue = "";
+            string result = "";
             try
             {
                 for (int i = 1; i <= lingRs.Values[0].Length - 1; i++)
@@ -1655,9 +1655,9 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                returnValue = ex.Message;
+                result = ex.Message;
             }
-            return returnValue;
+            return result;
         }
         #endregion
     }

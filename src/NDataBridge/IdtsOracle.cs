@@ -120,7 +120,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override string ValidConnection()
         {
-            string ValidConnection = "";
+            string result = "";
             try
             {
                 string connectionString;
@@ -152,17 +152,17 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                ValidConnection = ex.Message;
+                result = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return ValidConnection;
+            return result;
         }
 
         public override Microsoft.VisualBasic.Collection GetDatabaseList()
         {
-            Microsoft.VisualBasic.Collection GetDatabaseList = null;
-            return GetDatabaseList;
+            Microsoft.VisualBasic.Collection result = null;
+            return result;
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override Microsoft.VisualBasic.Collection GetRecordSetList()
         {
-            Microsoft.VisualBasic.Collection GetRecordSetList = null;
+            Microsoft.VisualBasic.Collection result = null;
             try
             {
                 if (this.ValidConnection() == "")
@@ -181,14 +181,14 @@ namespace CalvaZa.NDataBridge
                     OracleCommand command = new OracleCommand("SELECT TABLE_NAME FROM USER_TABLES UNION SELECT VIEW_NAME FROM USER_VIEWS ORDER BY 1", connection);
                     OracleDataReader reader = command.ExecuteReader();
 
-                    Microsoft.VisualBasic.Collection theCol = new Microsoft.VisualBasic.Collection();
+                    Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
                     while (reader.Read())
                     {
-                        theCol.Add(reader[0]);
+                        list.Add(reader[0]);
                     }
                     reader.Close();
 
-                    GetRecordSetList = theCol;
+                    result = list;
                     connection.Close();
                 }
             }
@@ -197,12 +197,12 @@ namespace CalvaZa.NDataBridge
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return GetRecordSetList;
+            return result;
         }
 
         public override Microsoft.VisualBasic.Collection GetFieldList()
         {
-            Microsoft.VisualBasic.Collection GetFieldList = null;
+            Microsoft.VisualBasic.Collection result = null;
             try
             {
                 if (this.ValidConnection() == "")
@@ -238,15 +238,15 @@ namespace CalvaZa.NDataBridge
                     OracleCommand command = new OracleCommand(sql, connection);
                     reader = command.ExecuteReader();
 
-                    Microsoft.VisualBasic.Collection theCol = new Microsoft.VisualBasic.Collection();
+                    Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
                     
                     for (int i = 0; i <= reader.FieldCount - 1; i++)
                     {
-                        theCol.Add(reader.GetName(i));
+                        list.Add(reader.GetName(i));
                     }
                     reader.Close();
 
-                    GetFieldList = theCol;
+                    result = list;
                     connection.Close();
                 }
             }
@@ -255,7 +255,7 @@ namespace CalvaZa.NDataBridge
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return GetFieldList;
+            return result;
         }
 
         /// <summary>
@@ -264,12 +264,12 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override CalvaZa.Lingo.LingoFieldInfo GetFieldInfo(string fldName)
         {
-            CalvaZa.Lingo.LingoFieldInfo GetFieldInfo = null;
+            CalvaZa.Lingo.LingoFieldInfo result = null;
             try
             {
                 if (this.ValidConnection() == "")
                 {
-                    CalvaZa.Lingo.LingoFieldInfo retFld = new CalvaZa.Lingo.LingoFieldInfo();
+                    CalvaZa.Lingo.LingoFieldInfo fieldInfo = new CalvaZa.Lingo.LingoFieldInfo();
 
                     OracleConnection connection = new OracleConnection(this.Source_ConnectionString);
                     connection.Open();
@@ -289,20 +289,20 @@ namespace CalvaZa.NDataBridge
                             case OracleType_LONG:
                             case OracleType_CLOB:
                             case OracleType_NCLOB:
-                                retFld.UniDataType = UNIFIELDTYPE.UT_TEXT;
+                                fieldInfo.UniDataType = UNIFIELDTYPE.UT_TEXT;
                                 break;
                             case OracleType_NUMBER:
                             case OracleType_FLOAT:
-                                retFld.UniDataType = UNIFIELDTYPE.UT_NUMERIC;
+                                fieldInfo.UniDataType = UNIFIELDTYPE.UT_NUMERIC;
                                 break;
                             case OracleType_DATE:
-                                retFld.UniDataType = UNIFIELDTYPE.UT_DATETIME;
+                                fieldInfo.UniDataType = UNIFIELDTYPE.UT_DATETIME;
                                 break;
                             default:
-                                retFld.UniDataType = UNIFIELDTYPE.UT_OTHER;
+                                fieldInfo.UniDataType = UNIFIELDTYPE.UT_OTHER;
                                 break;
                         }
-                        retFld.Length = Convert.ToInt32(reader["DATA_LENGTH"]);
+                        fieldInfo.Length = Convert.ToInt32(reader["DATA_LENGTH"]);
                     }
                     reader.Close();
 
@@ -326,24 +326,24 @@ namespace CalvaZa.NDataBridge
 
                     if (blnNormal)
                     {
-                        retFld.UniIndexType = UNIINDEXTYPE.UX_NORMAL;
+                        fieldInfo.UniIndexType = UNIINDEXTYPE.UX_NORMAL;
                     }
                     else
                     {
-                        retFld.UniIndexType = UNIINDEXTYPE.UX_NO;
+                        fieldInfo.UniIndexType = UNIINDEXTYPE.UX_NO;
                     }
                     if (blnFulltext)
                     {
-                        if (retFld.UniIndexType == UNIINDEXTYPE.UX_NORMAL)
+                        if (fieldInfo.UniIndexType == UNIINDEXTYPE.UX_NORMAL)
                         {
-                            retFld.UniIndexType = UNIINDEXTYPE.UX_NORMALFULLTEXT;
+                            fieldInfo.UniIndexType = UNIINDEXTYPE.UX_NORMALFULLTEXT;
                         }
                         else
                         {
-                            retFld.UniIndexType = UNIINDEXTYPE.UX_FULLTEXT;
+                            fieldInfo.UniIndexType = UNIINDEXTYPE.UX_FULLTEXT;
                         }
                     }
-                    GetFieldInfo = retFld;
+                    result = fieldInfo;
                 }
             }
             catch (Exception ex)
@@ -351,7 +351,7 @@ namespace CalvaZa.NDataBridge
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return GetFieldInfo;
+            return result;
         }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public override int ValidSqlExp()
         {
-            int ValidSqlExp = -1;
+            int result = -1;
             try
             {
                 if (this.ValidConnection() == "")
@@ -374,11 +374,11 @@ namespace CalvaZa.NDataBridge
 
                     if (reader.Read())
                     {
-                        ValidSqlExp = 1;
+                        result = 1;
                     }
                     else
                     {
-                        ValidSqlExp = 0;
+                        result = 0;
                     }
                     reader.Close();
                     connection.Close();
@@ -389,12 +389,12 @@ namespace CalvaZa.NDataBridge
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return ValidSqlExp;
+            return result;
         }
 
         public override DataTable ExecPreview()
         {
-            DataTable dTable = null;
+            DataTable result = null;
 
             try
             {
@@ -421,7 +421,7 @@ namespace CalvaZa.NDataBridge
                         DataTable table = new DataTable();
                         adapter.Fill(table);
 
-                        dTable =  table;
+                        result =  table;
                     }
                     catch (Exception ex)
                     {
@@ -436,7 +436,7 @@ namespace CalvaZa.NDataBridge
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return dTable;
+            return result;
         }
 
         public void ExecIDts()
@@ -562,7 +562,7 @@ namespace CalvaZa.NDataBridge
 
         private string ExecSingleIdts(ref OracleDataReader reader, string multivalueFields)
         {
-            string ExecSingleIdts = "";
+            string result = "";
 
             SqlConnection connection = new SqlConnection(this.Target_ConnectionString);
             connection.Open();
@@ -933,13 +933,13 @@ namespace CalvaZa.NDataBridge
                 // Rollback undoes the placeholder insert too, so a failed record leaves no empty
                 // metadata row behind.
                 transaction.Rollback();
-                ExecSingleIdts = ex.Message;
+                result = ex.Message;
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
             connection.Close();
 
-            return ExecSingleIdts;
+            return result;
         }
 
         private string sfExecDownloadRemoteFile(string sfExecDownloadRemoteFile)
@@ -953,52 +953,52 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         private int sfExecGetSecurityLevel(string stringMJ)
         {
-            int sfExecGetSecurityLevel = 0;
+            int result = 0;
 
             switch (stringMJ.ToLower())
             {
                 case "":
-                    sfExecGetSecurityLevel = 0;
+                    result = 0;
                     break;
                 case "公开":
-                    sfExecGetSecurityLevel = 0;
+                    result = 0;
                     break;
                 case "gk":
-                    sfExecGetSecurityLevel = 0;
+                    result = 0;
                     break;
                 case "内部":
-                    sfExecGetSecurityLevel = 1;
+                    result = 1;
                     break;
                 case "军内":
-                    sfExecGetSecurityLevel = 1;
+                    result = 1;
                     break;
                 case "nb":
-                    sfExecGetSecurityLevel = 1;
+                    result = 1;
                     break;
                 case "秘密":
-                    sfExecGetSecurityLevel = 2;
+                    result = 2;
                     break;
                 case "mm":
-                    sfExecGetSecurityLevel = 2;
+                    result = 2;
                     break;
                 case "机密":
-                    sfExecGetSecurityLevel = 3;
+                    result = 3;
                     break;
                 case "jm":
-                    sfExecGetSecurityLevel = 3;
+                    result = 3;
                     break;
                 case "绝密":
-                    sfExecGetSecurityLevel = 4;
+                    result = 4;
                     break;
                 case "juem":
-                    sfExecGetSecurityLevel = 4;
+                    result = 4;
                     break;
                 default:
-                    sfExecGetSecurityLevel = 0;
+                    result = 0;
                     break;
             }
 
-            return sfExecGetSecurityLevel;
+            return result;
         }
 
         /// <summary>
@@ -1007,19 +1007,19 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public string SfReadOracleDataReaderValue(OracleDataReader reader, string strFieldName)
         {
-            string SfReadOracleDataReaderValue;
+            string result;
 
             if (reader.IsDBNull(reader.GetOrdinal(strFieldName)))
             {
-                SfReadOracleDataReaderValue = "";
+                result = "";
             }
             else
             {
                 string tempStr = reader[strFieldName].ToString();
-                SfReadOracleDataReaderValue = tempStr;
+                result = tempStr;
             }
 
-            return SfReadOracleDataReaderValue;
+            return result;
         }
 
         /// <summary>
@@ -1031,7 +1031,7 @@ namespace CalvaZa.NDataBridge
         public string ExecResolverFormattedProfile(ref OracleDataReader reader, string formattedProfile)
         {
 
-            string ExecResolverFormattedProfile = "";
+            string result = "";
 
             try
             {
@@ -1201,7 +1201,7 @@ namespace CalvaZa.NDataBridge
                     tempStr = tempStr + worker;
 
                 }
-                ExecResolverFormattedProfile = tempStr;
+                result = tempStr;
             }
             catch (Exception ex)
             {
@@ -1210,7 +1210,7 @@ namespace CalvaZa.NDataBridge
                 if (blnIgnorePureXml) throw;
             }
 
-            return ExecResolverFormattedProfile;
+            return result;
         }
 
         /// <summary>
@@ -1221,7 +1221,7 @@ namespace CalvaZa.NDataBridge
         public string ExecResolverWebPathProfile(ref OracleDataReader reader, string formattedProfile, string odlValue, string newValue)
         {
 
-            string ExecResolverWebPathProfile = "";
+            string result = "";
 
             try
             {
@@ -1237,7 +1237,7 @@ namespace CalvaZa.NDataBridge
 
                 if (File.Exists(webPath))
                 {
-                    ExecResolverWebPathProfile = webPath;
+                    result = webPath;
                 }
             }
             catch (Exception ex)
@@ -1245,7 +1245,7 @@ namespace CalvaZa.NDataBridge
                 ErrorProcessor.sfWriteErrorLog(ex, "");
             }
 
-            return ExecResolverWebPathProfile;
+            return result;
         }
 
         public event beginIndexEventEventHandler beginIndexEvent
@@ -1365,7 +1365,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         private string ExecIndexSingleData(DistributedFramework.IComputeUnit dispatcher, DistributedFramework.Records lingRs, OracleDataReader reader, Dictionary<string, int> vFieldDictionary, string vTableName)
         {
-            string ExecIndexSingleData = "";
+            string result = "";
             try
             {
                 for (int i = 1; i <= lingRs.Values[0].Length - 1; i++)
@@ -1386,9 +1386,9 @@ namespace CalvaZa.NDataBridge
             }
             catch (Exception ex)
             {
-                ExecIndexSingleData = ex.Message;
+                result = ex.Message;
             }
-            return ExecIndexSingleData;
+            return result;
         }
 
         public int ExecCalcUnIndex(string lastIndexInfo)
