@@ -137,20 +137,20 @@ namespace CalvaZa.NDataBridge
 
 					TPI.RecordSet reader = kbase.OpenRecordSet(sql);
 					
-					string tmpStr;
+					string tableName;
 					reader.MoveFirst();
 					while (!reader.IsEOF())
 					{
-						tmpStr = reader.GetValue(0);
+						tableName = reader.GetValue(0);
 						// Hides system tables: names starting with "SYS_", names containing "_CLS"
 						// or "_SYS_", and the one named table.
-						if(tmpStr is object && tmpStr.StartsWith("SYS_") == false)
+						if(tableName is object && tableName.StartsWith("SYS_") == false)
 						{
-							if(tmpStr.IndexOf("_CLS") == -1 && tmpStr.IndexOf("_SYS_") == -1)
+							if(tableName.IndexOf("_CLS") == -1 && tableName.IndexOf("_SYS_") == -1)
 							{
-								if(tmpStr.Trim() != "章节信息数据库")
+								if(tableName.Trim() != "章节信息数据库")
 								{
-									list.Add(tmpStr, tmpStr, null, null);
+									list.Add(tableName, tableName, null, null);
 								}
 							}
 						}
@@ -268,11 +268,11 @@ namespace CalvaZa.NDataBridge
 					{
 						fieldInfo.Length = int.Parse(reader.GetValue("COLUMN_SIZE"));
 						
-						int KbaseFID = int.Parse(reader.GetValue("FIELD_TYPE"));
+						int fieldType = int.Parse(reader.GetValue("FIELD_TYPE"));
 						
 						// The enum's order must match the server's FIELD_TYPE codes, because the
 						// cast depends on it.
-						switch ((KbaseDatatType)KbaseFID)
+						switch ((KbaseDatatType)fieldType)
 						{
 							case KbaseDatatType.i_DATE :
 							case KbaseDatatType.i_TIME :
@@ -411,7 +411,7 @@ namespace CalvaZa.NDataBridge
 						// reads that table's fields.
 						this.Source_RecordSet = reader.GetRecordTableName();
 						
-						Collection columnInfo = GetFieldList();
+						Collection columnNames = GetFieldList();
 						
 						//把源数据的指定记录集插入到datatable0里
 						int i = 0;
@@ -421,9 +421,9 @@ namespace CalvaZa.NDataBridge
 						int j;
 						// Collection indexes start at 1, but DataRow columns start at 0, so the
 						// two loops are offset by one.
-						for(j = 1; j <= columnInfo.Count; j++)
+						for(j = 1; j <= columnNames.Count; j++)
 						{
-							table.Columns.Add(new DataColumn(columnInfo[j].ToString(), System.Type.GetType("System.String")));
+							table.Columns.Add(new DataColumn(columnNames[j].ToString(), System.Type.GetType("System.String")));
 						}
 						
 						//表数据
@@ -434,9 +434,9 @@ namespace CalvaZa.NDataBridge
 						{
 							DataRow row = table.NewRow();
 							
-							for(int myJ = 0; myJ <= columnInfo.Count - 1; myJ++)
+							for(int columnIndex = 0; columnIndex <= columnNames.Count - 1; columnIndex++)
 							{
-								fieldValue = reader.GetValue(myJ);
+								fieldValue = reader.GetValue(columnIndex);
 								
 								if(fieldValue == null)
 								{
@@ -452,7 +452,7 @@ namespace CalvaZa.NDataBridge
 									}
 								}
 								
-								row[myJ] = fieldValue;
+								row[columnIndex] = fieldValue;
 							}
 							
 							table.Rows.Add(row);
@@ -512,7 +512,7 @@ namespace CalvaZa.NDataBridge
 				structureReader.Close();
 
 				//总数
-				int intTotal = 0;
+				int recordCount = 0;
 				//成功
 				int intSuccess = 0;
 				//失败
@@ -535,7 +535,7 @@ namespace CalvaZa.NDataBridge
 					}
 
 					reader = kbase.OpenRecordSet(sourceSql);
-					intTotal = reader.GetCount();
+					recordCount = reader.GetCount();
 					reader.MoveFirst();
 					while(!(reader.IsEOF()))
 					{
@@ -553,9 +553,9 @@ namespace CalvaZa.NDataBridge
 						}
 						else
 						{
-							string strErrInfo = ExecSingleIdts(ref reader, multivalueFields);
+							string reportInfo = ExecSingleIdts(ref reader, multivalueFields);
 
-							if(strErrInfo == "")
+							if(reportInfo == "")
 							{
 								intSuccess = intSuccess + 1;
 							}
@@ -565,13 +565,13 @@ namespace CalvaZa.NDataBridge
 
 								if(raiseErrorInfoEvent != null)
 								{
-									raiseErrorInfoEvent("『" + SfReadKbaseDataReaderValue(reader,this.Source_TitleField) + "』\r\n" + strErrInfo);
+									raiseErrorInfoEvent("『" + SfReadKbaseDataReaderValue(reader,this.Source_TitleField) + "』\r\n" + reportInfo);
 								}
 							}
 
 							if(finishTransOneEvent != null)
 							{
-								finishTransOneEvent(intTotal, intSuccess, intFailure, SfReadKbaseDataReaderValue(reader, this.Source_TitleField));
+								finishTransOneEvent(recordCount, intSuccess, intFailure, SfReadKbaseDataReaderValue(reader, this.Source_TitleField));
 							}
 
 						}
@@ -645,14 +645,14 @@ namespace CalvaZa.NDataBridge
 				
 				SqlDataReader identityReader = command.ExecuteReader();
 				identityReader.Read();
-				int p_SYSID = (int)identityReader[0];
+				int intMetaSysID = (int)identityReader[0];
 				
 				identityReader.Close();
 				
 				DataTable table = new DataTable();
 				// Reloads the placeholder row so SqlCommandBuilder can derive an UPDATE for the
 				// mapped columns.
-				command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + p_SYSID;
+				command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + intMetaSysID;
 				
 				//文档数据域集
 				SqlDataAdapter adapter = new SqlDataAdapter(command);
@@ -662,60 +662,60 @@ namespace CalvaZa.NDataBridge
 				adapter.Fill(table);
 				DataRow row = table.Rows[0];
 				
-				string sourceValue;
+				string fieldValue;
 				
 				//这个循环里用来将不需要存储过程处理的字段定位并插入到元数据表中
-				char[] space = {' '};
+				char[] separator = {' '};
 				
 				//for a matrix of metadata fields
-				foreach (DataRow rowX in FieldMapping.Rows)
+				foreach (DataRow mappingRow in FieldMapping.Rows)
 				{
 					try
 					{
 						// A source field that cannot be read comes back as "", so an unmapped or
 						// missing field blanks the target column instead of failing the record.
-						sourceValue = SfReadKbaseDataReaderValue(reader, rowX["SourceField"].ToString());
+						fieldValue = SfReadKbaseDataReaderValue(reader, mappingRow["SourceField"].ToString());
 						
-						sourceValue = sourceValue.Replace("#xD;", "\r");
-						sourceValue = sourceValue.Replace("#xA;", "\n");
+						fieldValue = fieldValue.Replace("#xD;", "\r");
+						fieldValue = fieldValue.Replace("#xA;", "\n");
 						
 						//剔除空字符
-						sourceValue = sourceValue.Replace("\0", "");
+						fieldValue = fieldValue.Replace("\0", "");
 
 						//特别处理关键词字段
-						if(multivalueFields.IndexOf("#" + rowX["SourceField"] + "#") >= 0)
+						if(multivalueFields.IndexOf("#" + mappingRow["SourceField"] + "#") >= 0)
 						{
 							//多值字段的源数据可能会包含一些特殊字符，解决这个问题
-							sourceValue = sourceValue.Replace("/", " ");
-							sourceValue = sourceValue.Replace("　", " ");
-							sourceValue = sourceValue.Replace("；", ";");
-							sourceValue = sourceValue.Replace("，", ";");
-							sourceValue = sourceValue.Replace(",", ";");
-							sourceValue = sourceValue.Replace("、", ";");
+							fieldValue = fieldValue.Replace("/", " ");
+							fieldValue = fieldValue.Replace("　", " ");
+							fieldValue = fieldValue.Replace("；", ";");
+							fieldValue = fieldValue.Replace("，", ";");
+							fieldValue = fieldValue.Replace(",", ";");
+							fieldValue = fieldValue.Replace("、", ";");
 							
 							// Space-only lists are split only when no ';' is present, so "a b  c"
 							// becomes "a;b;c" while "a b;c" keeps its inner space. A leading space
 							// alone does not count, because of the Trim and the "> 0" test.
-							if (sourceValue.Trim().IndexOf(" ") > 0 && sourceValue.IndexOf(";") < 0)
+							if (fieldValue.Trim().IndexOf(" ") > 0 && fieldValue.IndexOf(";") < 0)
 							{
-								string[] arrMutilItem = sourceValue.Split(space, StringSplitOptions.RemoveEmptyEntries);
-								sourceValue = "";
-								foreach (string itemPart in arrMutilItem)
+								string[] keywords = fieldValue.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+								fieldValue = "";
+								foreach (string word in keywords)
 								{
-									if (sourceValue == "")
+									if (fieldValue == "")
 									{
-										sourceValue = itemPart;
+										fieldValue = word;
 									}
 									else
 									{
-										sourceValue = sourceValue + ";" + itemPart;
+										fieldValue = fieldValue + ";" + word;
 									}
 								}
 							}
 						}
 						
 						//在这里才写相应的值远以解决关键词中存在半角的空格的问题
-						row[rowX["targetField"].ToString()] = sourceValue;
+						row[mappingRow["targetField"].ToString()] = fieldValue;
 						
 					}
 					catch(Exception ex)
@@ -726,7 +726,7 @@ namespace CalvaZa.NDataBridge
 				}
 				
 				//控制类字段也要强制写入
-				int lastSC = 0;
+				int intSecurityLevel = 0;
 				
 				// With no security field configured, or when reading it fails, the record is
 				// stored at level 0.
@@ -734,8 +734,8 @@ namespace CalvaZa.NDataBridge
 				{
 					try
 					{
-						string SecurityNumber = reader.GetValue(this.Source_SecurityField).ToString();
-						lastSC = sfExecGetSecurityLevel(SecurityNumber);
+						string strMJ = reader.GetValue(this.Source_SecurityField).ToString();
+						intSecurityLevel = sfExecGetSecurityLevel(strMJ);
 					}
 					catch(Exception ex)
 					{
@@ -744,7 +744,7 @@ namespace CalvaZa.NDataBridge
 					}
 				}
 				
-				row["SYS_Security_Level"] = lastSC;
+				row["SYS_Security_Level"] = intSecurityLevel;
 				
 				if(this.blnSetRec2Audited)
 				{
@@ -756,11 +756,11 @@ namespace CalvaZa.NDataBridge
 				
 				// After Update the row carries the server-side values, including SYS_MetaID. Those
 				// values are read back here.
-				int lastSysID = (int)(table.Rows[0]["SYSID"]);
-				string lastMetaID = (string)(table.Rows[0]["SYS_MetaID"]);
+				int intMetaID = (int)(table.Rows[0]["SYSID"]);
+				string strMetaGUID = (string)(table.Rows[0]["SYS_MetaID"]);
 				
 				//resolve the formatted profile
-				string formattedProfile = "";
+				string strFilePath = "";
 				if (this.Source_DataType != VarType.eum_SourceDataType.dtMSACCESS_97_MDB)
 				{
 					switch (this.Source_objFile_FetchMode)
@@ -771,7 +771,7 @@ namespace CalvaZa.NDataBridge
 						case 4:
 						{
 							//exec resolverFormattedProfile
-							formattedProfile = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
+							strFilePath = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
 							break;
 						}
 					}
@@ -779,17 +779,17 @@ namespace CalvaZa.NDataBridge
 				
 				//inserting the Full-Content-File to the attachment table
 				
-				string fileInfo, fileSize, fileName, fileExt, fileLink;
-				int iReadOnline, fileStateCode;
+				string fileType, md5Value, fileName, fileFormat, fileLink;
+				int readOnline, contentType;
 				
-				fileInfo = "T";
-				fileSize = "";
-				int fileSpaceSize = 0;
+				fileType = "T";
+				md5Value = "";
+				int fileSize = 0;
 				
-				iReadOnline = 0;
+				readOnline = 0;
 				fileName = "";
-				fileExt = "";
-				fileStateCode = 0;
+				fileFormat = "";
+				contentType = 0;
 				fileLink = "";
 				
 				// Modes 3 and 4 store only a link. Mode 3 also requires that the path exists on
@@ -797,43 +797,43 @@ namespace CalvaZa.NDataBridge
 				if(this.Source_objFile_FetchMode == 4 || this.Source_objFile_FetchMode == 3)
 				{
 					//外部链接方式：直接取得文件名（由 “种子” 功能拼接站点和文件夹信息形成）等同于保存到路径
-					if(formattedProfile != "")
+					if(strFilePath != "")
 					{
-						bool isExists = true;
+						bool blnFileExist = true;
 						
 						//当模式为文件链接的时候，进行文件存在性验证
 						if(this.Source_objFile_FetchMode == 3)
 						{
-							isExists = File.Exists(formattedProfile);
+							blnFileExist = File.Exists(strFilePath);
 						}
 						
-						if(isExists)
+						if(blnFileExist)
 						{
-							fileStateCode = 1;
-							iReadOnline = 0;
+							contentType = 1;
+							readOnline = 0;
 							
-							fileLink = formattedProfile.Replace("\\", "/");
+							fileLink = strFilePath.Replace("\\", "/");
 							
 							// With no '.' in the link, LastIndexOf gives -1, so the extension
 							// becomes the whole link.
-							fileExt = fileLink.Substring(fileLink.LastIndexOf(".") + 1);
+							fileFormat = fileLink.Substring(fileLink.LastIndexOf(".") + 1);
 							
 							fileName = fileLink.Substring((fileLink.LastIndexOf("/") + 1));
 							
 							table = new DataTable();
 							
-							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
+							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
 							
 							command.CommandText = sql;
 							
 							SqlDataReader fileIdReader = command.ExecuteReader();
 							
 							fileIdReader.Read();
-							int linkID = (int)fileIdReader[0];
+							int intFileSysID = (int)fileIdReader[0];
 							
 							fileIdReader.Close();
 							
-							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + linkID;
+							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
 							
 							//文档数据域集
 							adapter.SelectCommand = command;
@@ -849,15 +849,15 @@ namespace CalvaZa.NDataBridge
 							
 							row = table.Rows[0];
 							
-							row["MetaID"] = p_SYSID;
-							row["Type"] = fileInfo;
-							row["Format"] = fileExt;
+							row["MetaID"] = intMetaSysID;
+							row["Type"] = fileType;
+							row["Format"] = fileFormat;
 							row["SYS_FileName"] = fileName;
-							row["SYS_FileSize"] = fileSpaceSize;
-							row["SYS_MD5"] = fileSize;
-							row["SYS_Content_Type"] = fileStateCode;
+							row["SYS_FileSize"] = fileSize;
+							row["SYS_MD5"] = md5Value;
+							row["SYS_Content_Type"] = contentType;
 							row["SYS_FileLink"] = fileLink;
-							row["SYS_ReadOnline"] = iReadOnline;
+							row["SYS_ReadOnline"] = readOnline;
 							
 							//插入到全文数据表中
 							adapter.Update(table);
@@ -866,59 +866,59 @@ namespace CalvaZa.NDataBridge
 						{
 							// Err().Raise throws, so the catch below rolls back the metadata row
 							// as well. An ignored record therefore leaves nothing behind.
-							Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + formattedProfile + "]，按用户设置被忽略", null, null);
+							Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略", null, null);
 						}
 					}
 				}
 				else
 				{
-					if(formattedProfile != "")
+					if(strFilePath != "")
 					{
 						//* 文件下载方式：下载文件到本地 参考：保存文件到路径
 						//* 直接存储方式：直接读取文件列的二进制代码后，进行存储
 						if(this.Source_objFile_FetchMode == 4)
 						{
-							formattedProfile = sfExecDownloadRemoteFile(formattedProfile);
+							strFilePath = sfExecDownloadRemoteFile(strFilePath);
 						}
 						
-						if(File.Exists(formattedProfile))
+						if(File.Exists(strFilePath))
 						{
-							FileInfo fileInit = new FileInfo(formattedProfile);
-							fileSpaceSize = (int)fileInit.Length;
-							fileName = fileInit.Name;
-							fileExt = fileInit.Extension;
+							FileInfo fileInfo = new FileInfo(strFilePath);
+							fileSize = (int)fileInfo.Length;
+							fileName = fileInfo.Name;
+							fileFormat = fileInfo.Extension;
 							
-							if(fileExt == "")
+							if(fileFormat == "")
 							{
-								fileExt = "";
+								fileFormat = "";
 							}
 							else
 							{
-								fileExt = fileExt.Replace(".", "").ToUpper();
+								fileFormat = fileFormat.Replace(".", "").ToUpper();
 							}
 							
 							//获取文件内容并计算MD5
-							BinaryReader fileStrm = new BinaryReader(new StreamReader(formattedProfile).BaseStream);
+							BinaryReader fileReader = new BinaryReader(new StreamReader(strFilePath).BaseStream);
 							
-							byte[] myBuf = fileStrm.ReadBytes((int)fileInit.Length);
-							fileStrm.Close();
+							byte[] fileContent = fileReader.ReadBytes((int)fileInfo.Length);
+							fileReader.Close();
 							
-							MD5CryptoServiceProvider myMD5 = new MD5CryptoServiceProvider();
+							MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 							
-							byte[] strResultMD5 = myMD5.ComputeHash(myBuf);
+							byte[] hash = md5.ComputeHash(fileContent);
 							// Each byte becomes two lower-case hex digits, with a leading "0"
 							// added for single-digit values. This gives a 32-character digest; for
-							// example, byte 0x0A becomes "0a". The digest is kept in fileSize and
+							// example, byte 0x0A becomes "0a". The digest is kept in md5Value and
 							// stored in SYS_MD5.
-							foreach (byte tmpBuf in strResultMD5)
+							foreach (byte b in hash)
 							{
-								if(Conversion.Hex(tmpBuf).ToString().Length == 1)
+								if(Conversion.Hex(b).ToString().Length == 1)
 								{
-									fileSize = fileSize + "0" + Conversion.Hex(tmpBuf).ToString().ToLower();
+									md5Value = md5Value + "0" + Conversion.Hex(b).ToString().ToLower();
 								}
 								else
 								{
-									fileSize = fileSize + Conversion.Hex(tmpBuf).ToString().ToLower();
+									md5Value = md5Value + Conversion.Hex(b).ToString().ToLower();
 								}
 							}
 							
@@ -927,51 +927,51 @@ namespace CalvaZa.NDataBridge
 							{
 								if(blnCheckRepeatByFileName)
 								{
-									sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
+									sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
 								}
 								else
 								{
-									sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(fileSize);
+									sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value);
 								}
 								
 								command.CommandText = sql;
 								
 								SqlDataReader duplicateReader = command.ExecuteReader();
-								bool tmpBln = duplicateReader.Read();
+								bool blnDuplicate = duplicateReader.Read();
 								duplicateReader.Close();
 								
-								if(tmpBln)
+								if(blnDuplicate)
 								{
-									Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "MD5查重", "MD5值(" + fileSize + ")相同的全文文件(" + formattedProfile + ")已经存在", null, null);
+									Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "MD5查重", "MD5值(" + md5Value + ")相同的全文文件(" + strFilePath + ")已经存在", null, null);
 								}
 							}
 
 							// Only the .mlf and .nh extensions are flagged for online reading. The
 							// comparison ignores case.
-							if((fileExt.ToLower() == "mlf") || (fileExt.ToLower() == "nh"))
+							if((fileFormat.ToLower() == "mlf") || (fileFormat.ToLower() == "nh"))
 							{
-								iReadOnline = 1;
+								readOnline = 1;
 							}
 							else
 							{
-								iReadOnline = 0;
+								readOnline = 0;
 							}
 							
 							//插入到全文数据表中
 							table = new DataTable();
 							
-							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + p_SYSID + "); SELECT CAST(@@IDENTITY AS int)";
+							sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
 							
 							command.CommandText = sql;
 							
 							SqlDataReader fileIdReader = command.ExecuteReader();
 							
 							fileIdReader.Read();
-							int myID = (int)fileIdReader[0];
+							int intFileSysID = (int)fileIdReader[0];
 							
 							fileIdReader.Close();
 							
-							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + myID;
+							command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
 							
 							//文档数据域集
 							adapter.SelectCommand = command;
@@ -987,14 +987,14 @@ namespace CalvaZa.NDataBridge
 							
 							row = table.Rows[0];
 							
-							row["MetaID"] = p_SYSID;
-							row["Type"] = fileInfo;
-							row["Format"] = fileExt;
+							row["MetaID"] = intMetaSysID;
+							row["Type"] = fileType;
+							row["Format"] = fileFormat;
 							row["SYS_FileName"] = fileName;
-							row["SYS_FileSize"] = fileSpaceSize;
-							row["SYS_MD5"] = fileSize;
-							row["SYS_ReadOnline"] = iReadOnline;
-							row["SYS_FileContent"] = myBuf;
+							row["SYS_FileSize"] = fileSize;
+							row["SYS_MD5"] = md5Value;
+							row["SYS_ReadOnline"] = readOnline;
+							row["SYS_FileContent"] = fileContent;
 							
 							//插入到全文数据表中
 							adapter.Update(table);
@@ -1007,7 +1007,7 @@ namespace CalvaZa.NDataBridge
 							{
 								// A missing file is only an error when blnIgnorePureXml is set.
 								// Otherwise the metadata row is committed with no attachment.
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + formattedProfile + "]，按用户设置被忽略", null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220990, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略", null, null);
 							}
 						}
 					}
@@ -1035,7 +1035,7 @@ namespace CalvaZa.NDataBridge
 		/// <summary>
 		/// Returns "". With fetch mode 4, the File.Exists test that follows then fails.
 		/// </summary>
-		private string sfExecDownloadRemoteFile(string downloadFilePath)
+		private string sfExecDownloadRemoteFile(string remoteFileName)
 		{
 			return "";
 		}
@@ -1107,24 +1107,24 @@ namespace CalvaZa.NDataBridge
 				formattedProfile = formattedProfile.Replace("＋", "+");
 
 				//开始解析
-				string[] arrFormattedProfile = formattedProfile.Split('+');
+				string[] parts = formattedProfile.Split('+');
 				
-				string curField = "";
+				string fieldName = "";
 				
-				string curStrPart = "";
-				string outStrPart = "";
+				string part = "";
+				string resolvedPath = "";
 				
-				int intFirstA = -1, intFirstB = -1;
-				int locCetaX = -1;
+				int startIndex = -1, endIndex = -1;
+				int firstComma = -1;
 				
-				int intF01, myKm;
+				int i, intLength;
 				
-				for(intF01 = arrFormattedProfile.GetLowerBound(0); intF01 <= arrFormattedProfile.GetUpperBound(0); intF01++)
+				for(i = parts.GetLowerBound(0); i <= parts.GetUpperBound(0); i++)
 				{
-					curStrPart = (arrFormattedProfile[intF01]).Trim();
+					part = (parts[i]).Trim();
 					
 					// An empty part, such as one produced by "a++b", aborts the whole parse.
-					if(curStrPart == "")
+					if(part == "")
 					{
 						Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
 					}
@@ -1133,50 +1133,50 @@ namespace CalvaZa.NDataBridge
 					//示例：left({文档类型代},2)
 					{
 						//解析LEFT截取函数
-						if(curStrPart.IndexOf("left(") + 1 == 1)
+						if(part.IndexOf("left(") + 1 == 1)
 						{
 							//具体格式化字符串分析
 							
 							//得到指标KEY
-							intFirstA = curStrPart.IndexOf("{");
-							intFirstB = curStrPart.IndexOf("}");
+							startIndex = part.IndexOf("{");
+							endIndex = part.IndexOf("}");
 							
 							//括号括反了
-							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							if(startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part, null, null);
 							}
 
-							curField = curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1);
+							fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
 							//得到函数参数
-							intFirstA = curStrPart.IndexOf(",");
-							intFirstB = curStrPart.IndexOf(")");
+							startIndex = part.IndexOf(",");
+							endIndex = part.IndexOf(")");
 
 							//括号括反了
-							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							if(startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part, null, null);
 							}
 
 							//得到KEY
-							myKm = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+							intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 							// The count must be positive. Non-numeric text makes int.Parse throw,
 							// and that is caught below.
-							if(myKm <= 0)
+							if(intLength <= 0)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + myKm, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + intLength, null, null);
 							}
 
 							// An empty source value aborts the parse: the profile yields "", or the
 							// record fails when records without a file are ignored.
-							if(SfReadKbaseDataReaderValue(reader, curField) == "")
+							if(SfReadKbaseDataReaderValue(reader, fieldName) == "")
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
 							}
 							
 							
-							curStrPart = Strings.Left(SfReadKbaseDataReaderValue(reader, curField), myKm);
+							part = Strings.Left(SfReadKbaseDataReaderValue(reader, fieldName), intLength);
 						}
 					}
 					
@@ -1185,47 +1185,47 @@ namespace CalvaZa.NDataBridge
 					//示例：right({文档类型代},2)
 					{
 						//解析RIGHT截取函数
-						if(curStrPart.IndexOf("right(") + 1 == 1)
+						if(part.IndexOf("right(") + 1 == 1)
 						{
 							//具体格式化字符串分析
 							
 							//得到指标KEY
-							intFirstA = curStrPart.IndexOf("{");
-							intFirstB = curStrPart.IndexOf("}");
+							startIndex = part.IndexOf("{");
+							endIndex = part.IndexOf("}");
 							
 							//括号括反了
-							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							if(startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part, null, null);
 							}
 							
-							curField = curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1);
+							fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 							
 							//得到函数参数
-							intFirstA = curStrPart.IndexOf(",");
-							intFirstB = curStrPart.IndexOf(")");
+							startIndex = part.IndexOf(",");
+							endIndex = part.IndexOf(")");
 
 							//括号括反了
-							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							if(startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part, null, null);
 							}
 							
 
 							//得到KEY
-							myKm = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
-							if(myKm <= 0)
+							intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
+							if(intLength <= 0)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "RIGHT函数参数错误：" + myKm, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLength, null, null);
 							}
 							
-							if(SfReadKbaseDataReaderValue(reader, curField) == "")
+							if(SfReadKbaseDataReaderValue(reader, fieldName) == "")
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
 							}
 							
 							
-							curStrPart = Strings.Right(SfReadKbaseDataReaderValue(reader, curField), myKm);
+							part = Strings.Right(SfReadKbaseDataReaderValue(reader, fieldName), intLength);
 							
 						}
 					}
@@ -1234,67 +1234,67 @@ namespace CalvaZa.NDataBridge
 					//示例：mid({文档类型代},1,3)
 					{
 						//解析MID截取函数
-						if(curStrPart.IndexOf("mid(") + 1 == 1)
+						if(part.IndexOf("mid(") + 1 == 1)
 						{
 							//具体格式化字符串分析
 							
 							//得到指标KEY
-							intFirstA = curStrPart.IndexOf("{");
-							intFirstB = curStrPart.IndexOf("}");
+							startIndex = part.IndexOf("{");
+							endIndex = part.IndexOf("}");
 							
 							//括号括反了
-							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							if(startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part, null, null);
 							}
 							
-							curField = curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1);
+							fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-							if(SfReadKbaseDataReaderValue(reader, curField) == "")
+							if(SfReadKbaseDataReaderValue(reader, fieldName) == "")
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + curField, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
 							}
 
 							
 							//得到函数参数
-							intFirstA = curStrPart.LastIndexOf(",");
-							intFirstB = curStrPart.LastIndexOf(")");
+							startIndex = part.LastIndexOf(",");
+							endIndex = part.LastIndexOf(")");
 							
 							//括号括反了
-							if(intFirstA == -1 || intFirstB == -1 || intFirstB < intFirstA || intFirstB == intFirstA + 1)
+							if(startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
 							{
-								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + curStrPart, null, null);
+								Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part, null, null);
 							}
 							
 							//搜索第一个逗号
-							locCetaX = curStrPart.IndexOf(",");
-							if(intFirstA > locCetaX)
+							firstComma = part.IndexOf(",");
+							if(startIndex > firstComma)
 							{
 								//长度
-								myKm = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+								intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 								
 								//开始位置
-								intFirstA = curStrPart.IndexOf(",");
-								intFirstB = curStrPart.LastIndexOf(",");
+								startIndex = part.IndexOf(",");
+								endIndex = part.LastIndexOf(",");
 								
-								intFirstA = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+								startIndex = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
 								// Strings.Mid counts from 1, so a start of 0 or less is rejected.
-								if(intFirstA <= 0 || myKm < 0)
+								if(startIndex <= 0 || intLength < 0)
 								{
-									Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + myKm, null, null);
+									Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + intLength, null, null);
 								}
 								
-								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(reader, curField), intFirstA, myKm);
+								part = Strings.Mid(SfReadKbaseDataReaderValue(reader, fieldName), startIndex, intLength);
 							}
 							else
 							{
 								//开始位置
-								intFirstA = int.Parse(curStrPart.Substring(intFirstA + 1, intFirstB - intFirstA - 1));
+								startIndex = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 								
 								// With one argument, Mid returns everything from the start
 								// position to the end.
-								curStrPart = Strings.Mid(SfReadKbaseDataReaderValue(reader, curField), intFirstA);
+								part = Strings.Mid(SfReadKbaseDataReaderValue(reader, fieldName), startIndex);
 							}
 						}
 					}
@@ -1303,27 +1303,27 @@ namespace CalvaZa.NDataBridge
 					{
 						// A bare {F} is replaced by the field's value. Results from left, right
 						// and mid do not begin with '{', so they are left unchanged.
-						if(curStrPart.IndexOf("{") + 1 == 1)
+						if(part.IndexOf("{") + 1 == 1)
 						{
 							//去掉大括号
-							curStrPart = curStrPart.Replace("{", "");
-							curStrPart = curStrPart.Replace("}", "");
+							part = part.Replace("{", "");
+							part = part.Replace("}", "");
 							
-							curStrPart = SfReadKbaseDataReaderValue(reader, curStrPart);
+							part = SfReadKbaseDataReaderValue(reader, part);
 						}
 					}
 						
 					//去掉双引号
-					if(curStrPart.IndexOf("\"") + 1 == 1)
+					if(part.IndexOf("\"") + 1 == 1)
 					{
-						curStrPart = curStrPart.Replace("\"", "");
+						part = part.Replace("\"", "");
 					}
 					
 					//加进去
-					outStrPart = outStrPart + curStrPart;
+					resolvedPath = resolvedPath + part;
 				}
 				
-				result = outStrPart;
+				result = resolvedPath;
 			}
 			catch(Exception ex)
 			{
@@ -1403,14 +1403,14 @@ namespace CalvaZa.NDataBridge
 					
 					//每次索引一条记录，字段为索引表的全部字段
 					DistributedFramework.Records lingRs = new DistributedFramework.Records();
-					string[] Source_Fields = new string[this.lingoTable.Fields.Count];
+					string[] fieldNames = new string[this.lingoTable.Fields.Count];
 					Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
 					for(int i = 0; i <= this.lingoTable.Fields.Count - 1; i++)
 					{
-						Source_Fields[i] = this.lingoTable.Fields[i].Name;
+						fieldNames[i] = this.lingoTable.Fields[i].Name;
 						vFieldDictionary.Add(this.lingoTable.Fields[i].Name, i);
 					}
-					lingRs.FieldNames = Source_Fields;
+					lingRs.FieldNames = fieldNames;
 					lingRs.Values = new string[][] { new string[this.lingoTable.Fields.Count] };
 					
 					int intSuccess = 0;
@@ -1425,12 +1425,12 @@ namespace CalvaZa.NDataBridge
 						reader.MoveFirst();
 						while(intErrorCount < 10 && !(reader.IsEOF()))
 						{
-							string strErrInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, this.lingoTable.Name);
-							if(strErrInfo != "")
+							string reportInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, this.lingoTable.Name);
+							if(reportInfo != "")
 							{
 								if(raiseErrorInfoEvent != null)
 								{
-									raiseErrorInfoEvent(strErrInfo);
+									raiseErrorInfoEvent(reportInfo);
 								}
 								intFailure = intFailure + 1;
 								intErrorCount = intErrorCount + 1;

@@ -499,9 +499,9 @@ namespace CalvaZa.NDataBridge
                 }
                 structureReader.Close();
 
-                int intSuccessCount = 0;
-                int intFailCount = 0;
-                int intTotalCount = 0;
+                int intSuccess = 0;
+                int intFailure = 0;
+                int recordCount = 0;
 
                 this.ValidConnection();
                 if (Source_QueryExp == "")
@@ -519,7 +519,7 @@ namespace CalvaZa.NDataBridge
                 System.Data.SqlClient.SqlDataAdapter adapter = new System.Data.SqlClient.SqlDataAdapter(sql, connection);
                 System.Data.DataTable table = new System.Data.DataTable();
                 adapter.Fill(table);
-                intTotalCount = table.Rows.Count;
+                recordCount = table.Rows.Count;
                 table.Dispose();
 
                 System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(sql, connection);
@@ -529,32 +529,32 @@ namespace CalvaZa.NDataBridge
                 {
                     if (SfReadSqlDataReaderValue(reader, this.Source_TitleField) == "")
                     {
-                        intFailCount += 1;
+                        intFailure += 1;
                         if (raiseErrorInfoEvent != null)
-                            raiseErrorInfoEvent("第" + (intSuccessCount + intFailCount).ToString() + "条记录没有标题，程序拒绝导入！");
+                            raiseErrorInfoEvent("第" + (intSuccess + intFailure).ToString() + "条记录没有标题，程序拒绝导入！");
                     }
                     else
                     {
                         string reportInfo = this.ExecSingleIdts(ref reader, multivalueFields);
                         if (reportInfo == "")
                         {
-                            intSuccessCount += 1;
+                            intSuccess += 1;
                         }
                         else
                         {
-                            intFailCount += 1;
+                            intFailure += 1;
                             if (raiseErrorInfoEvent != null)
                                 raiseErrorInfoEvent("\u300e" + SfReadSqlDataReaderValue(reader, this.Source_TitleField) + "\u300f\r\n" + reportInfo);
                         }
                         if (this.finishTransOneEvent != null)
-                            finishTransOneEvent(intTotalCount, intSuccessCount, intFailCount, SfReadSqlDataReaderValue(reader, this.Source_TitleField));
+                            finishTransOneEvent(recordCount, intSuccess, intFailure, SfReadSqlDataReaderValue(reader, this.Source_TitleField));
 
                     }
                 }
                 reader.Close();
                 connection.Close();
                 if (this.finishTransAllEvent != null)
-                    finishTransAllEvent("本次操作共处理记录" + (intSuccessCount + intFailCount).ToString() + "条，其中成功" + intSuccessCount + "条，失败" + intFailCount + "条，详细错误信息请查看执行日志。");
+                    finishTransAllEvent("本次操作共处理记录" + (intSuccess + intFailure).ToString() + "条，其中成功" + intSuccess + "条，失败" + intFailure + "条，详细错误信息请查看执行日志。");
 
             }
             catch (Exception ex)
@@ -591,7 +591,7 @@ namespace CalvaZa.NDataBridge
             int intTime2CreateFileNode = 0;
             int intTime2Trans = 0;
 
-            DateTime dtmTime0 = DateTime.Now;
+            DateTime dtmStart = DateTime.Now;
             try
             {
                 string sql = "INSERT INTO MDLS_Literature_Metadata(" + this.Target_TitleField.Replace("'", "''") + ") VALUES(''); SELECT CAST(@@IDENTITY AS int)";
@@ -609,34 +609,34 @@ namespace CalvaZa.NDataBridge
                 System.Data.DataRow row = table.Rows[0];
 
                 char[] separator = { ' ' };
-                foreach (System.Data.DataRow rowMapping in this.FieldMapping.Rows)
+                foreach (System.Data.DataRow mappingRow in this.FieldMapping.Rows)
                 {
                     try
                     {
-                        string newValue = SfReadSqlDataReaderValue(reader, rowMapping["SourceField"].ToString());
-                        newValue = newValue.Replace("#xD;", "\r");
-                        newValue = newValue.Replace("#xA;", "\n");
-                        newValue = newValue.Replace("\0", "");
-                        if (multivalueFields.IndexOf("#" + rowMapping["SourceField"] + "#") >= 0)
+                        string fieldValue = SfReadSqlDataReaderValue(reader, mappingRow["SourceField"].ToString());
+                        fieldValue = fieldValue.Replace("#xD;", "\r");
+                        fieldValue = fieldValue.Replace("#xA;", "\n");
+                        fieldValue = fieldValue.Replace("\0", "");
+                        if (multivalueFields.IndexOf("#" + mappingRow["SourceField"] + "#") >= 0)
                         {
                             // 如果是多值字段，且空格作为分隔符，则替换为分号作为分隔符  
-                            newValue = newValue.Replace("/", " ");
-                            newValue = newValue.Replace("\u3000", " ");
-                            newValue = newValue.Replace("；", ";");
-                            newValue = newValue.Replace("，", ";");
-                            newValue = newValue.Replace(",", ";");
-                            newValue = newValue.Replace("、", ";");
-                            if (newValue.Trim().IndexOf(" ") > 0 && newValue.IndexOf(";") < 0)
+                            fieldValue = fieldValue.Replace("/", " ");
+                            fieldValue = fieldValue.Replace("\u3000", " ");
+                            fieldValue = fieldValue.Replace("；", ";");
+                            fieldValue = fieldValue.Replace("，", ";");
+                            fieldValue = fieldValue.Replace(",", ";");
+                            fieldValue = fieldValue.Replace("、", ";");
+                            if (fieldValue.Trim().IndexOf(" ") > 0 && fieldValue.IndexOf(";") < 0)
                             {
-                                string[] keywords = newValue.Split(separator, StringSplitOptions.RemoveEmptyEntries);
-                                newValue = "";
+                                string[] keywords = fieldValue.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                                fieldValue = "";
                                 foreach (string word in keywords)
                                 {
-                                    newValue = newValue == "" ? word : newValue + ";" + word;
+                                    fieldValue = fieldValue == "" ? word : fieldValue + ";" + word;
                                 }
                             }
                         }
-                        row[(string)rowMapping["targetField"]] = newValue;
+                        row[(string)mappingRow["targetField"]] = fieldValue;
                     }
                     catch (Exception ex)
                     {
@@ -644,20 +644,20 @@ namespace CalvaZa.NDataBridge
                     }
                 }
 
-                int enSecLevel = 0;
+                int intSecurityLevel = 0;
                 if (this.Source_SecurityField != "")
                 {
                     try
                     {
-                        string csecLevel = reader[this.Source_SecurityField].ToString();
-                        enSecLevel = this.sfExecGetSecurityLevel(csecLevel);
+                        string strMJ = reader[this.Source_SecurityField].ToString();
+                        intSecurityLevel = this.sfExecGetSecurityLevel(strMJ);
                     }
                     catch (Exception ex)
                     {
                         ErrorProcessor.sfWriteErrorLog(ex);
                     }
                 }
-                row["SYS_Security_Level"] = enSecLevel;
+                row["SYS_Security_Level"] = intSecurityLevel;
 
 
                 if (this.blnSetRec2Audited)
@@ -667,7 +667,7 @@ namespace CalvaZa.NDataBridge
                 }
                 //--写入属性表修改
                 adapter.Update(table);
-                intTime2CreateMetaNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+                intTime2CreateMetaNode = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
                 int intMetaID = (int)table.Rows[0]["SYSID"];
                 string strMetaGUID = (string)table.Rows[0]["SYS_MetaID"];
 
@@ -676,7 +676,7 @@ namespace CalvaZa.NDataBridge
                 {
                     strFilePath = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
                 }
-                intTime2UpdateMetaNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+                intTime2UpdateMetaNode = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
 
                 if (this.Source_objFile_FetchMode == 4 || Source_objFile_FetchMode == 3)
                 {
@@ -692,14 +692,14 @@ namespace CalvaZa.NDataBridge
                         {
                             //--新结构，将MetaData和MetaFile联合起来
                             //--直接操作在MDLS_Literature_File表插入标记后更新数据。
-                            int intContentType = 1;
-                            int intFileSize = 0;
-                            string strFileExtnd = "";
-                            string strFileName = strFilePath.Replace("\\", "/");
-                            strFileExtnd = strFileName.Substring(strFileName.LastIndexOf(".") + 1);
-                            strFileName = strFileName.Substring(strFileName.LastIndexOf("/") + 1);
+                            int contentType = 1;
+                            int fileSize = 0;
+                            string fileFormat = "";
+                            string fileName = strFilePath.Replace("\\", "/");
+                            fileFormat = fileName.Substring(fileName.LastIndexOf(".") + 1);
+                            fileName = fileName.Substring(fileName.LastIndexOf("/") + 1);
 
-                            byte isReadOnline = 0;
+                            byte readOnline = 0;
 
                             table = new System.Data.DataTable();
                             sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
@@ -720,13 +720,13 @@ namespace CalvaZa.NDataBridge
 
                             row["MetaID"] = intMetaSysID;
                             row["Type"] = "T";
-                            row["Format"] = strFileExtnd;
-                            row["SYS_FileName"] = strFileName;
-                            row["SYS_FileSize"] = intFileSize;
+                            row["Format"] = fileFormat;
+                            row["SYS_FileName"] = fileName;
+                            row["SYS_FileSize"] = fileSize;
                             row["SYS_MD5"] = "";
-                            row["SYS_Content_Type"] = intContentType;
+                            row["SYS_Content_Type"] = contentType;
                             row["SYS_FileLink"] = strFilePath.Replace("\\", "/");
-                            row["SYS_ReadOnline"] = isReadOnline;
+                            row["SYS_ReadOnline"] = readOnline;
                             adapter.Update(table);
 
                         }
@@ -750,37 +750,37 @@ namespace CalvaZa.NDataBridge
                         }
                         if (System.IO.File.Exists(strFilePath))
                         {
-                            System.IO.FileInfo fi = new System.IO.FileInfo(strFilePath);
-                            int intFileSize = (int)(fi.Length);
-                            string strFileName = fi.Name;
-                            string strFileExtnd = fi.Extension;
-                            string strFileExt1;
-                            if (strFileExtnd == "")
+                            System.IO.FileInfo fileInfo = new System.IO.FileInfo(strFilePath);
+                            int fileSize = (int)(fileInfo.Length);
+                            string fileName = fileInfo.Name;
+                            string fileExtension = fileInfo.Extension;
+                            string fileFormat;
+                            if (fileExtension == "")
                             {
-                                strFileExt1 = "";
+                                fileFormat = "";
                             }
                             else
                             {
-                                strFileExt1 = strFileExtnd.Replace(".", "").ToUpper();
+                                fileFormat = fileExtension.Replace(".", "").ToUpper();
                             }
 
-                            byte[] tmpContent;
+                            byte[] fileContent;
                             //--md5校验，加入重复性判断
-                            System.IO.BinaryReader br = new System.IO.BinaryReader(new System.IO.StreamReader(strFilePath).BaseStream);
-                            tmpContent = br.ReadBytes((int)fi.Length);
-                            br.Close();
+                            System.IO.BinaryReader fileReader = new System.IO.BinaryReader(new System.IO.StreamReader(strFilePath).BaseStream);
+                            fileContent = fileReader.ReadBytes((int)fileInfo.Length);
+                            fileReader.Close();
                             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                            Byte[] tmpHash = md5.ComputeHash(tmpContent);
-                            string md5Val = "";
-                            foreach (byte i in tmpHash)
+                            Byte[] hash = md5.ComputeHash(fileContent);
+                            string md5Value = "";
+                            foreach (byte b in hash)
                             {
-                                if (System.Convert.ToString(i, 16).Length == 1)
+                                if (System.Convert.ToString(b, 16).Length == 1)
                                 {
-                                    md5Val = md5Val + "0" + Convert.ToString(Convert.ToInt32(i), 16).ToLower();
+                                    md5Value = md5Value + "0" + Convert.ToString(Convert.ToInt32(b), 16).ToLower();
                                 }
                                 else
                                 {
-                                    md5Val += Convert.ToString(Convert.ToInt32(i), 16).ToLower();
+                                    md5Value += Convert.ToString(Convert.ToInt32(b), 16).ToLower();
                                 }
                             }
 
@@ -788,30 +788,30 @@ namespace CalvaZa.NDataBridge
                             {//--启用md5查重
                                 if (this.blnCheckRepeatByFileName)
                                 {//--同时增加检查文件名，可以允许md5相同但是文件名不同的记录入库（解决某些材料，译文里包含原文件）
-                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(strFileName);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
                                 }
                                 else
                                 {
-                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Val);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value);
                                 }
                                 command.CommandText = sql;
                                 System.Data.SqlClient.SqlDataReader duplicateReader = command.ExecuteReader();
-                                bool isFileExists = duplicateReader.Read();
+                                bool blnDuplicate = duplicateReader.Read();
                                 duplicateReader.Close();
-                                if (isFileExists)
+                                if (blnDuplicate)
                                 {
-                                    Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "MD5查重", "MD5值(" + md5Val + ")相同的全文文件(" + strFilePath + ")已经存在");
+                                    Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "MD5查重", "MD5值(" + md5Value + ")相同的全文文件(" + strFilePath + ")已经存在");
                                 }
                             }
                             //--设置是否在线阅读标记，目前MLF文件即为能够在线阅读
-                            byte isReadOnline = 0;
-                            if (strFileExt1.ToLower() == "mlf" || strFileExt1.ToLower() == "nh")
+                            byte readOnline = 0;
+                            if (fileFormat.ToLower() == "mlf" || fileFormat.ToLower() == "nh")
                             {
-                                isReadOnline = 1;
+                                readOnline = 1;
                             }
                             else
                             {
-                                isReadOnline = 0;
+                                readOnline = 0;
                             }
                             //--新结构，将MetaData和MetaFile联合起来
                             table = new System.Data.DataTable();
@@ -832,12 +832,12 @@ namespace CalvaZa.NDataBridge
 
                             row["MetaID"] = intMetaSysID;
                             row["Type"] = "T";
-                            row["Format"] = strFileExt1;
-                            row["SYS_FileName"] = strFileName;
-                            row["SYS_FileSize"] = intFileSize;
-                            row["SYS_MD5"] = md5Val;
-                            row["SYS_ReadOnline"] = isReadOnline;
-                            row["SYS_FileContent"] = tmpContent;
+                            row["Format"] = fileFormat;
+                            row["SYS_FileName"] = fileName;
+                            row["SYS_FileSize"] = fileSize;
+                            row["SYS_MD5"] = md5Value;
+                            row["SYS_ReadOnline"] = readOnline;
+                            row["SYS_FileContent"] = fileContent;
                             adapter.Update(table);
                         }
                         else
@@ -851,10 +851,10 @@ namespace CalvaZa.NDataBridge
                 }
 
 
-                intTime2CreateFileNode = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+                intTime2CreateFileNode = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
 
                 transaction.Commit();
-                intTime2Trans = (int)DateTime.Now.Subtract(dtmTime0).TotalSeconds;
+                intTime2Trans = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
             }
             catch (Exception ex)
             {
@@ -871,7 +871,7 @@ namespace CalvaZa.NDataBridge
         /// <summary>
         /// 执行流得下载
         /// </summary>
-        private string sfExecDownloadRemoteFile(string sfRemoteFileName)
+        private string sfExecDownloadRemoteFile(string remoteFileName)
         {
             return "";
         }
@@ -939,130 +939,130 @@ namespace CalvaZa.NDataBridge
                 formattedProfile = formattedProfile.Replace("＋", "+");
                 string src = formattedProfile;
 
-                string[] values = src.Split('+');
-                string tmpVal;
-                string newValue = "";
-                string tmpFld;
+                string[] parts = src.Split('+');
+                string part;
+                string resolvedPath = "";
+                string fieldName;
 
-                for (int j = values.GetLowerBound(0); j <= values.GetUpperBound(0); j++)
+                for (int i = parts.GetLowerBound(0); i <= parts.GetUpperBound(0); i++)
                 {
-                    tmpVal = values[j].Trim();
-                    if (tmpVal == "")
+                    part = parts[i].Trim();
+                    if (part == "")
                     {
                         Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + formattedProfile);
                     }
                     //--提取字符串左侧的N位字符
-                    if (tmpVal.IndexOf("left(") + 1 == 1)
+                    if (part.IndexOf("left(") + 1 == 1)
                     {
-                        int intStart = tmpVal.IndexOf("{");
-                        int intEnd = tmpVal.IndexOf("}");
-                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        int startIndex = part.IndexOf("{");
+                        int endIndex = part.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part);
                         }
-                        tmpFld = tmpVal.Substring(intStart + 1, intEnd - intStart - 1);
-                        intStart = tmpVal.IndexOf(",");
-                        intEnd = tmpVal.IndexOf(")");
-                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
+                        startIndex = part.IndexOf(",");
+                        endIndex = part.IndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part);
                         }
-                        int intLength = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+                        int intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
                         if (intLength <= 0)
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "LEFT函数参数错误：" + intLength);
                         }
-                        if (SfReadSqlDataReaderValue(reader, tmpFld) == "")
+                        if (SfReadSqlDataReaderValue(reader, fieldName) == "")
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName);
                         }
-                        tmpVal = Microsoft.VisualBasic.Strings.Left(SfReadSqlDataReaderValue(reader, tmpFld), (int)intLength);
+                        part = Microsoft.VisualBasic.Strings.Left(SfReadSqlDataReaderValue(reader, fieldName), (int)intLength);
 
                     }
                     //--提取字符串右侧的N位字符
-                    if (tmpVal.IndexOf("right(") + 1 == 1)
+                    if (part.IndexOf("right(") + 1 == 1)
                     {
-                        int intStart = tmpVal.IndexOf("{");
-                        int intEnd = tmpVal.IndexOf("}");
-                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        int startIndex = part.IndexOf("{");
+                        int endIndex = part.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part);
                         }
-                        tmpFld = tmpVal.Substring(intStart + 1, intEnd - intStart - 1);
-                        intStart = tmpVal.IndexOf(",");
-                        intEnd = tmpVal.IndexOf(")");
-                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
+                        startIndex = part.IndexOf(",");
+                        endIndex = part.IndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part);
                         }
-                        int intLength = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+                        int intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
                         if (intLength <= 0)
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLength);
                         }
-                        if (SfReadSqlDataReaderValue(reader, tmpFld) == "")
+                        if (SfReadSqlDataReaderValue(reader, fieldName) == "")
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName);
                         }
-                        tmpVal = Microsoft.VisualBasic.Strings.Right(SfReadSqlDataReaderValue(reader, tmpFld), (int)intLength);
+                        part = Microsoft.VisualBasic.Strings.Right(SfReadSqlDataReaderValue(reader, fieldName), (int)intLength);
 
                     }
                     //--提取字符串中间的N位字符
-                    if (tmpVal.IndexOf("mid(") + 1 == 1)
+                    if (part.IndexOf("mid(") + 1 == 1)
                     {
-                        int intStart = tmpVal.IndexOf("{");
-                        int intEnd = tmpVal.IndexOf("}");
-                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        int startIndex = part.IndexOf("{");
+                        int endIndex = part.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part);
                         }
-                        tmpFld = tmpVal.Substring(intStart + 1, intEnd - intStart - 1);
-                        if (SfReadSqlDataReaderValue(reader, tmpFld) == "")
+                        fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
+                        if (SfReadSqlDataReaderValue(reader, fieldName) == "")
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + tmpFld);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName);
                         }
 
-                        intStart = tmpVal.LastIndexOf(",");
-                        intEnd = tmpVal.LastIndexOf(")");
-                        if (intStart == -1 || intEnd == -1 || intEnd < intStart || intEnd == intStart + 1)
+                        startIndex = part.LastIndexOf(",");
+                        endIndex = part.LastIndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + tmpVal);
+                            Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "格式错误：" + part);
                         }
-                        if (intStart > tmpVal.IndexOf(","))
+                        if (startIndex > part.IndexOf(","))
                         {
-                            int intLength = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+                            int intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                            intStart = tmpVal.IndexOf(",");
-                            intEnd = tmpVal.LastIndexOf(",");
-                            int intStartIndex = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
+                            startIndex = part.IndexOf(",");
+                            endIndex = part.LastIndexOf(",");
+                            int intStart = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                            if (intStartIndex <= 0 || intLength < 0)
+                            if (intStart <= 0 || intLength < 0)
                             {
                                 Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + intLength);
                             }
-                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, tmpFld), (int)intStartIndex, (int)intLength);
+                            part = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, fieldName), (int)intStart, (int)intLength);
                         }
                         else
                         {
-                            int intStartIndex = int.Parse(tmpVal.Substring(intStart + 1, intEnd - intStart - 1));
-                            tmpVal = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, tmpFld), (int)intStartIndex);
+                            int intStart = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
+                            part = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, fieldName), (int)intStart);
 
                         }
                     }
 
-                    if (tmpVal.IndexOf("{") + 1 == 1)
+                    if (part.IndexOf("{") + 1 == 1)
                     {
-                        tmpVal = tmpVal.Replace("{", "");
-                        tmpVal = tmpVal.Replace("}", "");
-                        tmpVal = SfReadSqlDataReaderValue(reader, tmpVal);
+                        part = part.Replace("{", "");
+                        part = part.Replace("}", "");
+                        part = SfReadSqlDataReaderValue(reader, part);
                     }
-                    if (tmpVal.IndexOf("\"") + 1 == 1)
+                    if (part.IndexOf("\"") + 1 == 1)
                     {
-                        tmpVal = tmpVal.Replace("\"", "");
+                        part = part.Replace("\"", "");
                     }
-                    newValue += tmpVal;
+                    resolvedPath += part;
                 }
-                result = newValue;
+                result = resolvedPath;
             }
             catch (Exception ex)
             {
@@ -1084,9 +1084,9 @@ namespace CalvaZa.NDataBridge
             {
 
                 //--目前仅配置为解析web路径文件，MLF文件还没想好是否能够使用
-                string variFailePath = this.ExecResolverFormattedProfile(ref reader, formattedProfile);
-                System.Net.WebClient m_webcli = new System.Net.WebClient();
-                string content = m_webcli.DownloadString(new System.Uri(variFailePath));
+                string webUrl = this.ExecResolverFormattedProfile(ref reader, formattedProfile);
+                System.Net.WebClient webClient = new System.Net.WebClient();
+                string content = webClient.DownloadString(new System.Uri(webUrl));
 
                 content = System.Text.RegularExpressions.Regex.Match(content, "(?<=\\>).*(?=\\<)").Value;
                 if (System.IO.File.Exists(content))
@@ -1159,26 +1159,26 @@ namespace CalvaZa.NDataBridge
 				{
                     DistributedFramework.IComputeUnit lingDisp = this.lingoServer.GetDistributedServer();
                     DistributedFramework.Records lingRs = new DistributedFramework.Records();
-					string[] Source_Fields = new string[(this.lingoTable.Fields.Count)];
+					string[] fieldNames = new string[(this.lingoTable.Fields.Count)];
 
-					int tmpi;
-					for (tmpi = 0; (tmpi <= (this.lingoTable.Fields.Count - 1)); tmpi++)
+					int i;
+					for (i = 0; (i <= (this.lingoTable.Fields.Count - 1)); i++)
 					{
-						Source_Fields[tmpi] = this.lingoTable.Fields[tmpi].Name;
+						fieldNames[i] = this.lingoTable.Fields[i].Name;
 					}
 
-					lingRs.FieldNames = Source_Fields;
+					lingRs.FieldNames = fieldNames;
 					string[][] tmpt9 = new string[1][];
 					string[] tmpt10 = new string[(this.lingoTable.Fields.Count)];
 					lingRs.Values = tmpt9;
 					lingRs.Values[0] = tmpt10;
 
 					Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
-					int num = 0;
-					foreach (CoreEx.Entity.FieldInfo f in this.lingoTable.Fields)
+					int fieldIndex = 0;
+					foreach (CoreEx.Entity.FieldInfo field in this.lingoTable.Fields)
 					{
-						vFieldDictionary.Add(f.Name, num);
-						num++;
+						vFieldDictionary.Add(field.Name, fieldIndex);
+						fieldIndex++;
 					}
 
 					string sql;
@@ -1194,8 +1194,8 @@ namespace CalvaZa.NDataBridge
 					//--按ID顺序读取，最后读到的ID即为下次索引的起点
 					sql += " ORDER BY " + this.Source_IdField;
 
-					int intSuccessCount = 0;
-					int intFailCount = 0;
+					int intSuccess = 0;
+					int intFailure = 0;
 					int intErrorCount = 0;
 					SqlDataReader reader = SqlHelper.ExecuteReader(this.Source_ConnectionString, System.Data.CommandType.Text, sql);
 					while (intErrorCount < 10 && reader.Read())
@@ -1208,7 +1208,7 @@ namespace CalvaZa.NDataBridge
 								this.raiseErrorInfoEvent(reportInfo);
 							}
 
-							intFailCount++;
+							intFailure++;
 							intErrorCount++;
 							if ((intErrorCount == 10))
 							{
@@ -1218,12 +1218,12 @@ namespace CalvaZa.NDataBridge
 						}
 						else
 						{
-							intSuccessCount++;
+							intSuccess++;
 							intErrorCount = 0;
 						}
 
 						if ((this.updateIndexEventEvent != null))
-							this.updateIndexEventEvent(this.intTotal, intSuccessCount, intFailCount);
+							this.updateIndexEventEvent(this.intTotal, intSuccess, intFailure);
 
 						this.lastIndexInfo = (this.Source_IdField + (">" + StrHelper.sfGetSqlString(reader[this.Source_IdField].ToString())));
 					}
@@ -1233,7 +1233,7 @@ namespace CalvaZa.NDataBridge
 					//--调用压缩操作，数据量较小时跳过压缩可以提高索引效率，如果不压缩则数据库占用空间很大，检索效率下降
 					lingDisp.Compact(this.lingoTable.Name);
 					if ((this.endIndexEventEvent != null))
-						this.endIndexEventEvent((((((("共索引数据" + this.intTotal) + "条，成功") + intSuccessCount) + "条，失败") + intFailCount) + "条。"), this.lastIndexInfo);
+						this.endIndexEventEvent((((((("共索引数据" + this.intTotal) + "条，成功") + intSuccess) + "条，失败") + intFailure) + "条。"), this.lastIndexInfo);
 				}
 				else
 				{
@@ -1258,10 +1258,10 @@ namespace CalvaZa.NDataBridge
 			string result = "";
 			try
 			{
-				int numi;
-				for (numi = 1; (numi <= (lingRs.Values[0].Length - 1)); numi++)
+				int i;
+				for (i = 1; (i <= (lingRs.Values[0].Length - 1)); i++)
 				{
-					lingRs.Values[0][numi] = "";
+					lingRs.Values[0][i] = "";
 				}
 
 				lingRs.Values[0][0] = this.pID.ToString();

@@ -223,44 +223,44 @@ namespace CalvaZa.NDataBridge
                 //从注册表中读取数据源名称
                 Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
                 string str;
-                Microsoft.Win32.RegistryKey reg;
+                Microsoft.Win32.RegistryKey rootKey;
                 string strRegKey;
-                string[] arrValue;
+                string[] dsnNames;
 
-                reg = Microsoft.Win32.Registry.LocalMachine;
+                rootKey = Microsoft.Win32.Registry.LocalMachine;
                 // Machine and user DSNs are read in turn. The value names under this key are the
                 // DSN names. A name defined in both places is added twice.
                 strRegKey = "SOFTWARE\\\\ODBC\\\\ODBC.INI\\\\ODBC Data Sources";
-                Microsoft.Win32.RegistryKey regodbcds = reg.OpenSubKey(strRegKey);
+                Microsoft.Win32.RegistryKey machineKey = rootKey.OpenSubKey(strRegKey);
                 // When a key is missing, OpenSubKey returns null and that place adds no names.
-                if (regodbcds != null)
+                if (machineKey != null)
                 {
-                    arrValue = regodbcds.GetValueNames();
-                    foreach (string tempLoopVar_str in arrValue)
+                    dsnNames = machineKey.GetValueNames();
+                    foreach (string dsnName in dsnNames)
                     {
-                        str = tempLoopVar_str;
+                        str = dsnName;
                         list.Add(str);
                     }
                     //关闭目前已经打开的 KeyValue
-                    regodbcds.Close();
+                    machineKey.Close();
                 }
-                reg.Close();
+                rootKey.Close();
 
-                reg = Microsoft.Win32.Registry.CurrentUser;
+                rootKey = Microsoft.Win32.Registry.CurrentUser;
                 strRegKey = "SOFTWARE\\\\ODBC\\\\ODBC.INI\\\\ODBC Data Sources";
-                Microsoft.Win32.RegistryKey regodbcds1 = reg.OpenSubKey(strRegKey);
-                if (regodbcds1 != null)
+                Microsoft.Win32.RegistryKey userKey = rootKey.OpenSubKey(strRegKey);
+                if (userKey != null)
                 {
-                    arrValue = regodbcds1.GetValueNames();
-                    foreach (string tempLoopVar_str in arrValue)
+                    dsnNames = userKey.GetValueNames();
+                    foreach (string dsnName in dsnNames)
                     {
-                        str = tempLoopVar_str;
+                        str = dsnName;
                         list.Add(str);
                     }
                     //关闭目前已经打开的 KeyValue
-                    regodbcds1.Close();
+                    userKey.Close();
                 }
-                reg.Close();
+                rootKey.Close();
 
                 result = list;
             }
@@ -655,7 +655,7 @@ namespace CalvaZa.NDataBridge
                 structureReader.Close();
 
 
-                int intSucess = 0;
+                int intSuccess = 0;
                 int intFailure = 0;
                 int recordCount = 0;
 
@@ -697,19 +697,19 @@ namespace CalvaZa.NDataBridge
                         {
                             // The ordinal number counts the records read so far, including this
                             // one.
-                            raiseErrorInfoEvent("第" + (intSucess + intFailure).ToString() + "条记录没有标题，程序拒绝导入！");
+                            raiseErrorInfoEvent("第" + (intSuccess + intFailure).ToString() + "条记录没有标题，程序拒绝导入！");
                         }
                     }
                     else
                     {
                         #region /* 记录导入处理 */
-                        string strMsgInfo;
+                        string reportInfo;
                         // The reader is passed by ref, but only its current row is read. The loop
                         // keeps control of Read.
-                        strMsgInfo = ExecSingleIdts(ref reader, multivalueFields);
-                        if (strMsgInfo == "")
+                        reportInfo = ExecSingleIdts(ref reader, multivalueFields);
+                        if (reportInfo == "")
                         {
-                            intSucess = intSucess + 1;
+                            intSuccess = intSuccess + 1;
                         }
                         else
                         {
@@ -718,7 +718,7 @@ namespace CalvaZa.NDataBridge
                             {
                                 // The title is read again from the same row, so the message still
                                 // shows it after a failure.
-                                raiseErrorInfoEvent("『" + SfReadOdbcDataReaderValue(reader, Source_TitleField) + "』\r\n" + strMsgInfo);
+                                raiseErrorInfoEvent("『" + SfReadOdbcDataReaderValue(reader, Source_TitleField) + "』\r\n" + reportInfo);
                             }
                         }
                         #endregion
@@ -726,7 +726,7 @@ namespace CalvaZa.NDataBridge
                         {
                             // The reported total is the precounted row count, while success and
                             // failure counts grow as records are read.
-                            finishTransOneEvent(recordCount, intSucess, intFailure, SfReadOdbcDataReaderValue(reader, Source_TitleField));
+                            finishTransOneEvent(recordCount, intSuccess, intFailure, SfReadOdbcDataReaderValue(reader, Source_TitleField));
                         }
                     }
                 } //* End While
@@ -736,7 +736,7 @@ namespace CalvaZa.NDataBridge
                 //* 3 导入完毕，返回导入报告信息
                 if (finishTransAllEvent != null)
                 {
-                    finishTransAllEvent("本次操作共处理记录" + (intSucess + intFailure).ToString() + "条，其中成功" + intSucess +
+                    finishTransAllEvent("本次操作共处理记录" + (intSuccess + intFailure).ToString() + "条，其中成功" + intSuccess +
                         "条，失败" + intFailure + "条，详细错误信息请查看执行日志。");
                 }
             }
@@ -791,11 +791,11 @@ namespace CalvaZa.NDataBridge
             // update.
             command.CommandTimeout = 600;
 
-            int intPoint1 = 0;
-            int intPoint2 = 0;
-            int intPoint3 = 0;
-            int intPoint4 = 0;
-            DateTime dtStart = DateTime.Now;
+            int intTime2CreateMetaNode = 0;
+            int intTime2UpdateMetaNode = 0;
+            int intTime2CreateFileNode = 0;
+            int intTime2Trans = 0;
+            DateTime dtmStart = DateTime.Now;
 
             try
             {
@@ -807,66 +807,66 @@ namespace CalvaZa.NDataBridge
                 identityReader.Read();
                 // A cast from @@IDENTITY to int is needed because the reader would otherwise
                 // return a decimal, and the unboxing cast to int would throw.
-                int newRecId = (int)identityReader[0];
+                int intMetaSysID = (int)identityReader[0];
                 identityReader.Close();
 
                 //* 创建主表数据表对象
                 DataTable table = new DataTable();
                 // Reading the new row back gives a one-row table. SqlCommandBuilder derives the
                 // UPDATE from this SELECT, so the table has to keep SYSID as its key.
-                command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + newRecId;
+                command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + intMetaSysID;
                 SqlDataAdapter adapter = new SqlDataAdapter(command);
                 SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
                 adapter.Fill(table);
 
                 DataRow row = table.Rows[0];
-                char[] splitChar = { ' ' };
+                char[] separator = { ' ' };
                 //*根据字段对应表,填充目的字段值
-                foreach (DataRow drSatisMapping in FieldMapping.Rows)
+                foreach (DataRow mappingRow in FieldMapping.Rows)
                 {
                     // An error in one mapped field is only logged. The record is still imported,
                     // with that target column left empty.
                     try
                     {
-                        string strFldValue = SfReadOdbcDataReaderValue(reader, drSatisMapping["SourceField"].ToString());
+                        string fieldValue = SfReadOdbcDataReaderValue(reader, mappingRow["SourceField"].ToString());
 
                         //* 特殊字符替换
-                        strFldValue = strFldValue.Replace("#xD;", "\r");
-                        strFldValue = strFldValue.Replace("#xA;", "\n");
-                        strFldValue = strFldValue.Replace("\0", "");
+                        fieldValue = fieldValue.Replace("#xD;", "\r");
+                        fieldValue = fieldValue.Replace("#xA;", "\n");
+                        fieldValue = fieldValue.Replace("\0", "");
 
                         // A field is split only when its source name appears between two '#' marks
                         // in multivalueFields, so a name that is a substring of another name does
                         // not match by accident.
-                        if (multivalueFields.IndexOf("#" + drSatisMapping["SourceField"].ToString() + "#") >= 0)
+                        if (multivalueFields.IndexOf("#" + mappingRow["SourceField"].ToString() + "#") >= 0)
                         {
                             // The order matters: slashes and full-width spaces become plain
                             // spaces, and the full-width and ASCII commas, the full-width
                             // semicolon and the enumeration comma all become ';', before the space
                             // test below.
-                            strFldValue = strFldValue.Replace("/", " ");
-                            strFldValue = strFldValue.Replace("　", " ");
-                            strFldValue = strFldValue.Replace("；", ";");
-                            strFldValue = strFldValue.Replace("，", ";");
-                            strFldValue = strFldValue.Replace(",", ";");
-                            strFldValue = strFldValue.Replace("、", ";");
+                            fieldValue = fieldValue.Replace("/", " ");
+                            fieldValue = fieldValue.Replace("　", " ");
+                            fieldValue = fieldValue.Replace("；", ";");
+                            fieldValue = fieldValue.Replace("，", ";");
+                            fieldValue = fieldValue.Replace(",", ";");
+                            fieldValue = fieldValue.Replace("、", ";");
                             // Spaces become separators only when no ';' survives the replacements
                             // above and the trimmed value has an inner space. For example "a b c"
                             // becomes "a;b;c", while "a b;c" is left as it is.
-                            if (strFldValue.Trim().IndexOf(" ") > 0 && strFldValue.IndexOf(";") < 0)
+                            if (fieldValue.Trim().IndexOf(" ") > 0 && fieldValue.IndexOf(";") < 0)
                             {
-                                string[] keywordArr = strFldValue.Split(splitChar, StringSplitOptions.RemoveEmptyEntries);
-                                strFldValue = "";
-                                foreach (string s in keywordArr)
+                                string[] keywords = fieldValue.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                                fieldValue = "";
+                                foreach (string word in keywords)
                                 {
-                                    strFldValue = strFldValue == "" ? s : strFldValue + ";" + s;
+                                    fieldValue = fieldValue == "" ? word : fieldValue + ";" + word;
                                 }
                             }
                         }
                         // The mapping column is read here as "targetField", while the split lookup
                         // filters on "TargetField". DataTable column names match
                         // case-insensitively when only one column has that name.
-                        row[drSatisMapping["targetField"].ToString()] = strFldValue;
+                        row[mappingRow["targetField"].ToString()] = fieldValue;
                     }
                     catch (Exception ex)
                     {
@@ -875,7 +875,7 @@ namespace CalvaZa.NDataBridge
                 }
 
                 //设置密级字段
-                int stringMJValue = 0;
+                int intSecurityLevel = 0;
                 if (Source_SecurityField != "")
                 {
                     try
@@ -883,7 +883,7 @@ namespace CalvaZa.NDataBridge
                         string strMJ = reader[Source_SecurityField].ToString();
 
                         //*取得密级字串对应字段值
-                        stringMJValue = sfExecGetSecurityLevel(strMJ);
+                        intSecurityLevel = sfExecGetSecurityLevel(strMJ);
                     }
                     catch (Exception ex)
                     {
@@ -891,7 +891,7 @@ namespace CalvaZa.NDataBridge
                     }
                 }
                 // This level is always written, even when no security field is configured.
-                row["SYS_Security_Level"] = stringMJValue;
+                row["SYS_Security_Level"] = intSecurityLevel;
                 if (blnSetRec2Audited)
                 {
                     // When the option is off, SYS_Check_State keeps whatever default the new row
@@ -901,15 +901,15 @@ namespace CalvaZa.NDataBridge
                 adapter.Update(table);
 
                 //* 记录点1
-                intPoint1 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+                intTime2CreateMetaNode = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
 
                 //* 数据导入
                 //* 1 主表
-                int record_ID = (int)table.Rows[0]["SYSID"];
-                string Record_ID = (string)table.Rows[0]["SYS_MetaID"];
+                int intMetaID = (int)table.Rows[0]["SYSID"];
+                string strMetaGUID = (string)table.Rows[0]["SYS_MetaID"];
                 #endregion
                 #region 全文暂存
-                string strFullText = "";
+                string strFilePath = "";
                 // Fetch modes 1 to 4 resolve the object file path from the format profile. Any
                 // other mode leaves the path empty, so no file is attached.
                 if (Source_DataType != 4)
@@ -921,56 +921,56 @@ namespace CalvaZa.NDataBridge
                         case 3:
                         case 4:
                             //* 取得对象文件路径
-                            strFullText = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
+                            strFilePath = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
                             break;
                         default:
                             break;
                     }
                 }
                 //* 记录点2
-                intPoint2 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+                intTime2UpdateMetaNode = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
                 #endregion
                 #region 全文资料
                 //* 创建初始化变量
-                string FileType = "T";
+                string fileType = "T";
                 string fileFormat = "";
-                string MD5 = "";
-                int FileTotalSize = 0;
-                int ReadOnline = 0;
-                int ContentType = 0;
+                string md5Value = "";
+                int fileSize = 0;
+                int readOnline = 0;
+                int contentType = 0;
                 string fileName = "";
                 // Modes 3 and 4 store only a link to the file. The other modes read the file and
                 // store its bytes.
                 if (this.Source_objFile_FetchMode == 4 || this.Source_objFile_FetchMode == 3)
                 {
                     //*判断是否指定 URL 格式的对象文件路径
-                    if (strFullText != "")
+                    if (strFilePath != "")
                     {
                         // Mode 4 links to a URL without checking that it exists. Mode 3 links only
                         // if the local file is present.
-                        bool blnIgnoreCheck = true;
+                        bool blnFileExist = true;
                         if (this.Source_objFile_FetchMode == 3)
                         {
-                            blnIgnoreCheck = File.Exists(strFullText);
+                            blnFileExist = File.Exists(strFilePath);
                         }
 
-                        if (blnIgnoreCheck)
+                        if (blnFileExist)
                         {
-                            ContentType = 1;
+                            contentType = 1;
                             //* 生成附件文件的访问 URL
-                            string fileSrcPath = strFullText.Replace("\\", "/");  //替换下路径的，不然的话直接复制会被替换掉
+                            string fileLink = strFilePath.Replace("\\", "/");  //替换下路径的，不然的话直接复制会被替换掉
                             // With no '.' in the path, LastIndexOf returns -1 and the whole path
                             // becomes the format.
-                            fileFormat = fileSrcPath.Substring(fileSrcPath.LastIndexOf(".") + 1);
-                            fileName = fileSrcPath.Substring(fileSrcPath.LastIndexOf("/") + 1);
+                            fileFormat = fileLink.Substring(fileLink.LastIndexOf(".") + 1);
+                            fileName = fileLink.Substring(fileLink.LastIndexOf("/") + 1);
                             table = new DataTable();
-                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
+                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
                             command.CommandText = sql;
                             SqlDataReader fileIdReader = command.ExecuteReader();
                             fileIdReader.Read();
-                            int intNewRecFileId = (int)fileIdReader[0];
+                            int intFileSysID = (int)fileIdReader[0];
                             fileIdReader.Close();
-                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
+                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
                             adapter.SelectCommand = command;
                             commandBuilder = new SqlCommandBuilder(adapter);
                             adapter.Fill(table);
@@ -978,16 +978,16 @@ namespace CalvaZa.NDataBridge
                             commandBuilder = new SqlCommandBuilder(adapter);
                             adapter.Fill(table);
                             row = table.Rows[0];
-                            row["MetaID"] = newRecId;
-                            row["Type"] = FileType;  //表示附件的文件格式
+                            row["MetaID"] = intMetaSysID;
+                            row["Type"] = fileType;  //表示附件的文件格式
                             row["Format"] = fileFormat;  //表示附件的文件格式
                             row["SYS_FileName"] = fileName;
                             // Size and MD5 stay 0 and empty for linked files, because their
                             // content is never read.
-                            row["SYS_FileSize"] = FileTotalSize;
-                            row["SYS_MD5"] = MD5;
-                            row["SYS_Content_Type"] = ContentType;
-                            row["SYS_FileLink"] = fileSrcPath;
+                            row["SYS_FileSize"] = fileSize;
+                            row["SYS_MD5"] = md5Value;
+                            row["SYS_Content_Type"] = contentType;
+                            row["SYS_FileLink"] = fileLink;
                             row["SYS_ReadOnline"] = 0;
                             adapter.Update(table);
                         }
@@ -999,7 +999,7 @@ namespace CalvaZa.NDataBridge
                             {
                                 // Err().Raise throws, so control passes to the catch block, which
                                 // rolls back and returns this message as the failure.
-                                Information.Err().Raise(Constants.vbObjectError + 514, "忽略无对象文件的记录", "记录没有对象文件[" + strFullText + "]，按用户设置被忽略", null, null);
+                                Information.Err().Raise(Constants.vbObjectError + 514, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略", null, null);
                             }
                         }
                     }
@@ -1007,55 +1007,55 @@ namespace CalvaZa.NDataBridge
                 else
                 {
                     //* 处理附件
-                    if (strFullText != "")
+                    if (strFilePath != "")
                     {
                         if (this.Source_objFile_FetchMode == 4)
                         {
                             //* 下载远程文件
-                            strFullText = sfExecDownloadRemoteFile(strFullText);
+                            strFilePath = sfExecDownloadRemoteFile(strFilePath);
                         }
 
-                        if (File.Exists(strFullText))
+                        if (File.Exists(strFilePath))
                         {
                             //* 创建文件信息项
-                            FileInfo objFileInfo = new FileInfo(strFullText);
+                            FileInfo fileInfo = new FileInfo(strFilePath);
                             // The cast to int limits the stored size to files under 2 GB.
                             // ReadBytes uses the same length.
-                            FileTotalSize = (int)objFileInfo.Length;
-                            fileName = objFileInfo.Name;
-                            string fileExt = objFileInfo.Extension;
-                            if (fileExt == "")
+                            fileSize = (int)fileInfo.Length;
+                            fileName = fileInfo.Name;
+                            string fileExtension = fileInfo.Extension;
+                            if (fileExtension == "")
                             {
                                 fileFormat = "";
                             }
                             else
                             {
-                                fileFormat = fileExt.Replace(".", "").ToUpper();
+                                fileFormat = fileExtension.Replace(".", "").ToUpper();
                             }
 
                             //* 把附件读到一个字节变量中
-                            byte[] ImgContent;
+                            byte[] fileContent;
                             // The whole file is held in memory, because the same byte array feeds
                             // both the MD5 hash and the SYS_FileContent column.
-                            BinaryReader br = new BinaryReader(new StreamReader(strFullText).BaseStream);
-                            ImgContent = br.ReadBytes((int)(objFileInfo.Length));
-                            br.Close();
+                            BinaryReader fileReader = new BinaryReader(new StreamReader(strFilePath).BaseStream);
+                            fileContent = fileReader.ReadBytes((int)(fileInfo.Length));
+                            fileReader.Close();
 
                             //* 计算 MD5 值
-                            MD5CryptoServiceProvider MD5Provider = new MD5CryptoServiceProvider();
-                            byte[] buf = MD5Provider.ComputeHash(ImgContent);
-                            foreach (byte b in buf)
+                            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                            byte[] hash = md5.ComputeHash(fileContent);
+                            foreach (byte b in hash)
                             {
                                 // Conversion.Hex drops leading zeros, so a single-digit byte is
                                 // padded. For example 0x0A gives "a", which is written as "0a".
                                 // The result is a 32-character lowercase hex string.
                                 if ((Conversion.Hex(b)).ToString().Length == 1)
                                 {
-                                    MD5 = MD5 + "0" + Conversion.Hex(b).ToString().ToLower();
+                                    md5Value = md5Value + "0" + Conversion.Hex(b).ToString().ToLower();
                                 }
                                 else
                                 {
-                                    MD5 = MD5 + Conversion.Hex(b).ToString().ToLower();
+                                    md5Value = md5Value + Conversion.Hex(b).ToString().ToLower();
                                 }
                             }
 
@@ -1066,19 +1066,19 @@ namespace CalvaZa.NDataBridge
                                 // different name is accepted.
                                 if (blnCheckRepeatByFileName)
                                 {
-                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
                                 }
                                 else
                                 {
-                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(MD5);
+                                    sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value);
                                 }
                                 command.CommandText = sql;
                                 SqlDataReader duplicateReader = command.ExecuteReader();
-                                bool blnExists = duplicateReader.Read();
+                                bool blnDuplicate = duplicateReader.Read();
                                 duplicateReader.Close();
-                                if (blnExists)
+                                if (blnDuplicate)
                                 {
-                                    Information.Err().Raise(Constants.vbObjectError + 513, "MD5查重", "MD5值(" + MD5 + ")相同的全文文件(" + strFullText + ")已经存在", null, null);
+                                    Information.Err().Raise(Constants.vbObjectError + 513, "MD5查重", "MD5值(" + md5Value + ")相同的全文文件(" + strFilePath + ")已经存在", null, null);
                                 }
                             }
 
@@ -1086,24 +1086,24 @@ namespace CalvaZa.NDataBridge
                             //* A 判断是否在线
                             if (fileFormat.ToLower() == "mlf" || fileFormat.ToLower() == "nh")
                             {
-                                ReadOnline = 1;
+                                readOnline = 1;
                             }
                             else
                             {
-                                ReadOnline = 0;
+                                readOnline = 0;
                             }
                             #endregion
 
                             #region 插入附件
                             //* 生成附件文件的访问 URL
                             table = new DataTable();
-                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + newRecId + "); SELECT CAST(@@IDENTITY AS int)";
+                            sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaSysID + "); SELECT CAST(@@IDENTITY AS int)";
                             command.CommandText = sql;
                             SqlDataReader fileIdReader = command.ExecuteReader();
                             fileIdReader.Read();
-                            int intNewRecFileId = (int)fileIdReader[0];
+                            int intFileSysID = (int)fileIdReader[0];
                             fileIdReader.Close();
-                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intNewRecFileId;
+                            command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intFileSysID;
                             adapter.SelectCommand = command;
                             commandBuilder = new SqlCommandBuilder(adapter);
                             adapter.Fill(table);
@@ -1111,14 +1111,14 @@ namespace CalvaZa.NDataBridge
                             commandBuilder = new SqlCommandBuilder(adapter);
                             adapter.Fill(table);
                             row = table.Rows[0];
-                            row["MetaID"] = newRecId;
-                            row["Type"] = FileType;  //表示附件的文件格式
+                            row["MetaID"] = intMetaSysID;
+                            row["Type"] = fileType;  //表示附件的文件格式
                             row["Format"] = fileFormat;  //表示附件的文件格式
                             row["SYS_FileName"] = fileName;
-                            row["SYS_FileSize"] = FileTotalSize;
-                            row["SYS_MD5"] = MD5;
-                            row["SYS_ReadOnline"] = ReadOnline;
-                            row["SYS_FileContent"] = ImgContent;
+                            row["SYS_FileSize"] = fileSize;
+                            row["SYS_MD5"] = md5Value;
+                            row["SYS_ReadOnline"] = readOnline;
+                            row["SYS_FileContent"] = fileContent;
                             adapter.Update(table);
                             #endregion
                         }
@@ -1126,21 +1126,21 @@ namespace CalvaZa.NDataBridge
                         {
                             if (blnIgnorePureXml)
                             {
-                                Information.Err().Raise(Constants.vbObjectError + 514, "忽略无对象文件的记录", "记录没有对象文件[" + strFullText + "]，按用户设置被忽略", null, null);
+                                Information.Err().Raise(Constants.vbObjectError + 514, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略", null, null);
                             }
                         }
                     }
                 }
 
                 //* 记录点3
-                intPoint3 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+                intTime2CreateFileNode = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
 
                 // The commit comes after every file step has succeeded. The time points recorded
                 // here are not returned.
                 transaction.Commit();
 
                 //* 记录点4
-                intPoint4 = (int)DateTime.Now.Subtract(dtStart).TotalSeconds;
+                intTime2Trans = (int)DateTime.Now.Subtract(dtmStart).TotalSeconds;
                 #endregion
             }
             catch (Exception ex)
@@ -1160,7 +1160,7 @@ namespace CalvaZa.NDataBridge
         /// <summary>
         /// 功能：下载远程文件到本地
         /// </summary>
-        private string sfExecDownloadRemoteFile(string sfExecDownloadRemoteFile)
+        private string sfExecDownloadRemoteFile(string remoteFileName)
         {
             return "";
         }
@@ -1242,155 +1242,155 @@ namespace CalvaZa.NDataBridge
                 formattedProfile = formattedProfile.Replace("＋", "+");
 
                 //根据"＋"分割
-                string[] fomattedProfileValue = formattedProfile.Split('+');
+                string[] parts = formattedProfile.Split('+');
 
-                string ProcessedField;
-                string processValue = "";
-                string str;
+                string fieldName;
+                string resolvedPath = "";
+                string part;
                 int startIndex, endIndex;
-                int intStart, intLen;
+                int intStart, intLength;
 
                 //遍历“＋”分割的字符
-                foreach (string fomattedProfileItem in fomattedProfileValue)
+                foreach (string item in parts)
                 {
                     //处理对象文件定义字段中的值
-                    str = fomattedProfileItem.Trim();
+                    part = item.Trim();
                     // An empty part, such as one made by "++" or a trailing '+', raises a format
                     // error. The catch block logs it and returns "" for the whole profile, or fails
                     // the record when records without a file are ignored.
-                    if (str == "")
+                    if (part == "")
                     {
                         Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
                     }
 
                     //取子字符串函数
-                    if (str.IndexOf("left(") + 1 == 1)
+                    if (part.IndexOf("left(") + 1 == 1)
                     {
-                        startIndex = str.IndexOf("{");
-                        endIndex = str.IndexOf("}");
+                        startIndex = part.IndexOf("{");
+                        endIndex = part.IndexOf("}");
                         // The braces have to enclose at least one character. "{}" is rejected, and
                         // so are braces in reverse order.
                         if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        ProcessedField = str.Substring(startIndex + 1, endIndex - startIndex - 1);
+                        fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-                        startIndex = str.IndexOf(",");
-                        endIndex = str.IndexOf(")");
+                        startIndex = part.IndexOf(",");
+                        endIndex = part.IndexOf(")");
                         if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
                         // The length sits between the first ',' and the first ')'. A non-numeric
                         // length throws from int.Parse and ends the parse.
-                        intLen = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+                        intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                        if (intLen <= 0)
+                        if (intLength <= 0)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "LEFT函数参数错误：" + intLen, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "LEFT函数参数错误：" + intLength, null, null);
                         }
 
-                        if (SfReadOdbcDataReaderValue(reader, ProcessedField) == "")
+                        if (SfReadOdbcDataReaderValue(reader, fieldName) == "")
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
                         }
 
                         // Strings.Left returns the whole value when it is shorter than n.
-                        str = Strings.Left(SfReadOdbcDataReaderValue(reader, ProcessedField), intLen);
+                        part = Strings.Left(SfReadOdbcDataReaderValue(reader, fieldName), intLength);
                     }
-                    if (str.IndexOf("right(") + 1 == 1)
+                    if (part.IndexOf("right(") + 1 == 1)
                     {
-                        startIndex = str.IndexOf("{");
-                        endIndex = str.IndexOf("}");
+                        startIndex = part.IndexOf("{");
+                        endIndex = part.IndexOf("}");
                         if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        ProcessedField = str.Substring(startIndex + 1, endIndex - startIndex - 1);
+                        fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-                        startIndex = str.IndexOf(",");
-                        endIndex = str.IndexOf(")");
+                        startIndex = part.IndexOf(",");
+                        endIndex = part.IndexOf(")");
                         if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        intLen = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+                        intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                        if (intLen <= 0)
+                        if (intLength <= 0)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLen, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLength, null, null);
                         }
 
-                        if (SfReadOdbcDataReaderValue(reader, ProcessedField) == "")
+                        if (SfReadOdbcDataReaderValue(reader, fieldName) == "")
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
                         }
 
-                        str = Strings.Right(SfReadOdbcDataReaderValue(reader, ProcessedField), intLen);
+                        part = Strings.Right(SfReadOdbcDataReaderValue(reader, fieldName), intLength);
                     }
-                    if (str.IndexOf("mid(") + 1 == 1)
+                    if (part.IndexOf("mid(") + 1 == 1)
                     {
                         //提取子字符串
-                        startIndex = str.IndexOf("{");
-                        endIndex = str.IndexOf("}");
+                        startIndex = part.IndexOf("{");
+                        endIndex = part.IndexOf("}");
                         if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        ProcessedField = str.Substring(startIndex + 1, endIndex - startIndex - 1);
+                        fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-                        if (SfReadOdbcDataReaderValue(reader, ProcessedField) == "")
+                        if (SfReadOdbcDataReaderValue(reader, fieldName) == "")
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + ProcessedField, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
                         }
 
                         // LastIndexOf tells the forms apart. When the last comma comes after the
                         // first one, the part has both start and length.
-                        startIndex = str.LastIndexOf(",");
-                        endIndex = str.LastIndexOf(")");
+                        startIndex = part.LastIndexOf(",");
+                        endIndex = part.LastIndexOf(")");
                         if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + str, null, null);
+                            Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        if (startIndex > str.IndexOf(","))
+                        if (startIndex > part.IndexOf(","))
                         {
-                            intLen = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
-                            startIndex = str.IndexOf(",");
-                            endIndex = str.LastIndexOf(",");
-                            intStart = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
+                            intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
+                            startIndex = part.IndexOf(",");
+                            endIndex = part.LastIndexOf(",");
+                            intStart = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
                             // Start is 1-based, as for Strings.Mid. For example, mid({C},2,3) on
                             // "abcdef" gives "bcd".
-                            if (intStart <= 0 || intLen < 0)
+                            if (intStart <= 0 || intLength < 0)
                             {
-                                Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "ID函数参数错误" + intLen, null, null);
+                                Information.Err().Raise(Constants.vbObjectError + 513, "格式化字符串解析失败", "ID函数参数错误" + intLength, null, null);
                             }
-                            str = Strings.Mid(SfReadOdbcDataReaderValue(reader, ProcessedField), intStart, intLen);
+                            part = Strings.Mid(SfReadOdbcDataReaderValue(reader, fieldName), intStart, intLength);
                         }
                         else
                         {
                             // With one argument, Mid takes everything from start to the end.
-                            intStart = int.Parse(str.Substring(startIndex + 1, endIndex - startIndex - 1));
-                            str = Strings.Mid(SfReadOdbcDataReaderValue(reader, ProcessedField), intStart);
+                            intStart = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
+                            part = Strings.Mid(SfReadOdbcDataReaderValue(reader, fieldName), intStart);
                         }
                     }
                     //提取字段值
-                    if (str.IndexOf("{") + 1 == 1)
+                    if (part.IndexOf("{") + 1 == 1)
                     {
-                        str = str.Replace("{", "");
-                        str = str.Replace("}", "");
-                        str = SfReadOdbcDataReaderValue(reader, str);
+                        part = part.Replace("{", "");
+                        part = part.Replace("}", "");
+                        part = SfReadOdbcDataReaderValue(reader, part);
                     }
                     //提取字符
-                    if (str.IndexOf("\"") + 1 == 1)
+                    if (part.IndexOf("\"") + 1 == 1)
                     {
                         // Every double quote is removed, so a literal can't contain one.
-                        str = str.Replace("\"", "");
+                        part = part.Replace("\"", "");
                     }
                     //拼装字符串
-                    processValue = processValue + str;
+                    resolvedPath = resolvedPath + part;
                 }
-                result = processValue;
+                result = resolvedPath;
             }
             catch (Exception ex)
             {
@@ -1416,16 +1416,16 @@ namespace CalvaZa.NDataBridge
 
             try
             {
-                string vWebPath = ExecResolverFormattedProfile(ref reader, formattedProfile);
+                string webUrl = ExecResolverFormattedProfile(ref reader, formattedProfile);
 
-                WebClient wClient = new WebClient();
-                string webValue = wClient.DownloadString(new Uri(vWebPath));
+                WebClient webClient = new WebClient();
+                string content = webClient.DownloadString(new Uri(webUrl));
                 // The first text between '>' and '<' on a single line of the response is taken as
                 // the file path. It is used only if it exists locally.
-                webValue = Regex.Match(webValue, "(?<=\\>).*(?=\\<)").Value;
-                if (File.Exists(webValue))
+                content = Regex.Match(content, "(?<=\\>).*(?=\\<)").Value;
+                if (File.Exists(content))
                 {
-                    result = webValue;
+                    result = content;
                 }
             }
             catch (Exception ex)
@@ -1548,14 +1548,14 @@ namespace CalvaZa.NDataBridge
                     IComputeUnit lingDisp = lingoServer.GetDistributedServer();
                     //* 索引记录：字段为索引表的全部字段，每次只索引一条
                     Records lingRs = new Records();
-                    string[] Source_Fields = new string[lingoTable.Fields.Count];
+                    string[] fieldNames = new string[lingoTable.Fields.Count];
                     Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
                     for (int i = 0; i <= lingoTable.Fields.Count - 1; i++)
                     {
-                        Source_Fields[i] = lingoTable.Fields[i].Name;
+                        fieldNames[i] = lingoTable.Fields[i].Name;
                         vFieldDictionary.Add(lingoTable.Fields[i].Name, i);
                     }
-                    lingRs.FieldNames = Source_Fields;
+                    lingRs.FieldNames = fieldNames;
                     lingRs.Values = new string[][] { new string[lingoTable.Fields.Count] };
 
                     //* 从上次索引的位置开始
@@ -1567,7 +1567,7 @@ namespace CalvaZa.NDataBridge
                     //* 按ID顺序读取，最后读到的ID即为下次索引的起点
                     sql = sql + " ORDER BY " + Source_IdField;
 
-                    int intSucess = 0;
+                    int intSuccess = 0;
                     int intFailure = 0;
                     int intErrorCount = 0;
                     OdbcConnection connection = new OdbcConnection(Source_ConnectionString);
@@ -1575,12 +1575,12 @@ namespace CalvaZa.NDataBridge
                     OdbcDataReader reader = new OdbcCommand(sql, connection).ExecuteReader();
                     while (intErrorCount < 10 && reader.Read())
                     {
-                        string strMsgInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, lingoTable.Name);
-                        if (strMsgInfo != "")
+                        string reportInfo = ExecIndexSingleData(lingDisp, lingRs, reader, vFieldDictionary, lingoTable.Name);
+                        if (reportInfo != "")
                         {
                             if (raiseErrorInfoEvent != null)
                             {
-                                raiseErrorInfoEvent(strMsgInfo);
+                                raiseErrorInfoEvent(reportInfo);
                             }
                             intFailure = intFailure + 1;
                             intErrorCount = intErrorCount + 1;
@@ -1591,13 +1591,13 @@ namespace CalvaZa.NDataBridge
                         }
                         else
                         {
-                            intSucess = intSucess + 1;
+                            intSuccess = intSuccess + 1;
                             intErrorCount = 0;
                         }
 
                         if (updateIndexEventEvent != null)
                         {
-                            updateIndexEventEvent(intTotal, intSucess, intFailure);
+                            updateIndexEventEvent(intTotal, intSuccess, intFailure);
                         }
                         lastIndexInfo = Source_IdField + ">" + StrHelper.sfGetSqlString(reader[Source_IdField].ToString());
                     }
@@ -1608,7 +1608,7 @@ namespace CalvaZa.NDataBridge
                     lingDisp.Compact(lingoTable.Name);
                     if (endIndexEventEvent != null)
                     {
-                        endIndexEventEvent("共索引数据" + intTotal + "条，成功" + intSucess + "条，失败" + intFailure + "条。", lastIndexInfo);
+                        endIndexEventEvent("共索引数据" + intTotal + "条，成功" + intSuccess + "条，失败" + intFailure + "条。", lastIndexInfo);
                     }
                 }
                 else if (endIndexEventEvent != null)

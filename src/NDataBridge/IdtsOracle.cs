@@ -451,7 +451,7 @@ namespace CalvaZa.NDataBridge
                 string sql = "SELECT Field FROM [" + this.Target_DatabaseCode.Replace("'", "''") + "].[dbo].[MDLS_Database_Structure] WHERE DataType=2 AND (Lang='' OR Lang='汉语')";
                 SqlDataReader structureReader = SqlHelper.ExecuteReader(this.Target_ConnectionString, CommandType.Text, sql);
 
-                string strMultiValueFields = "#";
+                string multivalueFields = "#";
 
                 while (structureReader.Read())
                 {
@@ -460,14 +460,14 @@ namespace CalvaZa.NDataBridge
 
                     if (mappingView.Count > 0)
                     {
-                        strMultiValueFields = strMultiValueFields + mappingView[0]["SourceField"] + "#";
+                        multivalueFields = multivalueFields + mappingView[0]["SourceField"] + "#";
                     }
                 }
                 structureReader.Close();
 
                 int intSuccess = 0;
                 int intFailure = 0;
-                int intTotal = 0;
+                int recordCount = 0;
 
                 this.ValidConnection();
 
@@ -488,7 +488,7 @@ namespace CalvaZa.NDataBridge
                 // The full query is run once just to count rows for the progress total, then run
                 // again for streaming. The source is read twice.
                 adapter.Fill(table);
-                intTotal = table.Rows.Count;
+                recordCount = table.Rows.Count;
                 table.Dispose();
 
                 OracleCommand command = new OracleCommand(sql, connection);
@@ -513,9 +513,9 @@ namespace CalvaZa.NDataBridge
                     }
                     else
                     {
-                        string sfExecSingleIdtsReportInfo = ExecSingleIdts(ref reader, strMultiValueFields);
+                        string reportInfo = ExecSingleIdts(ref reader, multivalueFields);
 
-                        if (sfExecSingleIdtsReportInfo == "")
+                        if (reportInfo == "")
                         {
                             intSuccess = intSuccess + 1;
                         }
@@ -525,14 +525,14 @@ namespace CalvaZa.NDataBridge
 
                             if (raiseErrorInfoEvent != null)
                             {
-                                raiseErrorInfoEvent("『" + SfReadOracleDataReaderValue(reader, this.Source_TitleField) + "』\r\n" + sfExecSingleIdtsReportInfo);
+                                raiseErrorInfoEvent("『" + SfReadOracleDataReaderValue(reader, this.Source_TitleField) + "』\r\n" + reportInfo);
                             }
 
                         }
 
                         if (finishTransOneEvent != null)
                         {
-                            finishTransOneEvent(intTotal, intSuccess, intFailure, SfReadOracleDataReaderValue(reader, this.Source_TitleField));
+                            finishTransOneEvent(recordCount, intSuccess, intFailure, SfReadOracleDataReaderValue(reader, this.Source_TitleField));
                         }
                     }
                 }
@@ -575,11 +575,11 @@ namespace CalvaZa.NDataBridge
             command.Transaction = transaction;
             command.CommandTimeout = 600;
 
-            int durWriteField = 0;
-            int durWriteFile = 0;
-            int durSaveOnDisk = 0;
-            int durSubmitTrans = 0;
-            DateTime tmpStartTime = System.DateTime.Now;
+            int intTime2CreateMetaNode = 0;
+            int intTime2UpdateMetaNode = 0;
+            int intTime2CreateFileNode = 0;
+            int intTime2Trans = 0;
+            DateTime dtmStart = System.DateTime.Now;
 
             try
             {
@@ -589,11 +589,11 @@ namespace CalvaZa.NDataBridge
                 command.CommandText = sql;
                 SqlDataReader identityReader = command.ExecuteReader();
                 identityReader.Read();
-                int tempIdentity = (int)identityReader[0];
+                int intSysID = (int)identityReader[0];
                 identityReader.Close();
 
                 DataTable table = new DataTable();
-                command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + tempIdentity;
+                command.CommandText = "SELECT * FROM [MDLS_Literature_Metadata] WHERE SYSID=" + intSysID;
                 SqlDataAdapter adapter = new SqlDataAdapter(command);
                 SqlCommandBuilder commandBuilder = new SqlCommandBuilder(adapter);
                 adapter.Fill(table);
@@ -604,52 +604,52 @@ namespace CalvaZa.NDataBridge
 
                 // Only the ordinary space is a split key, because full-width spaces are turned
                 // into ordinary spaces first.
-                char[] splitKeys = { ' ' };
+                char[] separator = { ' ' };
 
                 //按必填字段检索到的记录，写入原数据值字段，应用数据类型转换方案
-                foreach (DataRow aRow in this.FieldMapping.Rows)
+                foreach (DataRow mappingRow in this.FieldMapping.Rows)
                 {
                     try
                     {
                         // Any failure for one mapping, such as an unknown source or target column,
                         // is logged and skipped, so the record is still imported without that
                         // field.
-                        string tempStr = SfReadOracleDataReaderValue(reader, aRow["SourceField"].ToString());
+                        string fieldValue = SfReadOracleDataReaderValue(reader, mappingRow["SourceField"].ToString());
                         
                         // Encoded line breaks are restored and NUL characters are removed before
                         // the value is written to the target.
-                        tempStr = tempStr.Replace("#xD;", "\r");
-                        tempStr = tempStr.Replace("#xA;", "\n");
-                        tempStr = tempStr.Replace("\0", ""); //除去结尾处的非法字符
+                        fieldValue = fieldValue.Replace("#xD;", "\r");
+                        fieldValue = fieldValue.Replace("#xA;", "\n");
+                        fieldValue = fieldValue.Replace("\0", ""); //除去结尾处的非法字符
 
                         // The '#' delimiters make this an exact name match. "#A#" finds "A" but
                         // not "AB" in "#AB#A#".
-                        if (multivalueFields.IndexOf("#" + aRow["SourceField"] + "#") >= 0)
+                        if (multivalueFields.IndexOf("#" + mappingRow["SourceField"] + "#") >= 0)
                         {
                             // Slashes and full-width spaces become spaces, and Chinese and ASCII
                             // commas and the enumeration mark become ';', so that every list uses
                             // one separator.
-                            tempStr = tempStr.Replace("/", " ");
-                            tempStr = tempStr.Replace("　", " ");
-                            tempStr = tempStr.Replace("；", ";");
-                            tempStr = tempStr.Replace("，", ";");
-                            tempStr = tempStr.Replace(",", ";");
-                            tempStr = tempStr.Replace("、", ";");
+                            fieldValue = fieldValue.Replace("/", " ");
+                            fieldValue = fieldValue.Replace("　", " ");
+                            fieldValue = fieldValue.Replace("；", ";");
+                            fieldValue = fieldValue.Replace("，", ";");
+                            fieldValue = fieldValue.Replace(",", ";");
+                            fieldValue = fieldValue.Replace("、", ";");
                             // A value with inner spaces and no ';' is treated as a space-separated
                             // list. "a  b c" becomes "a;b;c", because empty entries are dropped. A
                             // value that already contains ';' keeps its spaces.
-                            if (tempStr.Trim().IndexOf(" ") > 0 && tempStr.IndexOf(";") < 0)
+                            if (fieldValue.Trim().IndexOf(" ") > 0 && fieldValue.IndexOf(";") < 0)
                             {
-                                string[] tempArray = tempStr.Split(splitKeys, StringSplitOptions.RemoveEmptyEntries);
-                                tempStr = "";
-                                foreach (string temp in tempArray)
+                                string[] keywords = fieldValue.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                                fieldValue = "";
+                                foreach (string word in keywords)
                                 {
-                                    tempStr = tempStr == "" ? temp : tempStr + ";" + temp;
+                                    fieldValue = fieldValue == "" ? word : fieldValue + ";" + word;
                                 }
                             }
                         }
                         
-                        row[aRow["targetField"].ToString()] = tempStr;
+                        row[mappingRow["targetField"].ToString()] = fieldValue;
                     }
                     catch (Exception ex)
                     {
@@ -688,14 +688,14 @@ namespace CalvaZa.NDataBridge
                     adapter.Update(table);
 
                     //检查点1，将书目记录写入数据库
-                    durWriteField = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+                    intTime2CreateMetaNode = (int)System.DateTime.Now.Subtract(dtmStart).TotalSeconds;
 
                     // SYSID and SYS_MetaID are read after Update, from values the database fills
                     // in. The file row refers to intMetaID, the integer SYSID.
                     int intMetaID = (int)table.Rows[0]["SYSID"];
-                    string strMetaID = (string)table.Rows[0]["SYS_MetaID"];
+                    string strMetaGUID = (string)table.Rows[0]["SYS_MetaID"];
 
-                    string strFilePathName = "";
+                    string strFilePath = "";
 
                     if (this.Source_DataType == 4)
                     {
@@ -709,60 +709,60 @@ namespace CalvaZa.NDataBridge
                             case 2: //地址型，URL路径表达式
                             case 3: //全文型，MLF路径表达式
                             case 4: //全文型，NH路径表达式
-                                strFilePathName = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
+                                strFilePath = ExecResolverFormattedProfile(ref reader, this.Source_objFileProfile);
                                 break;
                         }
                     }
 
                     //检查点2，将被整理的路径表达式内容返回
-                    durWriteFile = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+                    intTime2UpdateMetaNode = (int)System.DateTime.Now.Subtract(dtmStart).TotalSeconds;
 
-                    string tmpType = "T";
-                    string tmpFormat = "";
-                    string tmpMD5 = "";
-                    int tmpAuditedStatus = 0;
-                    int tmpFileSize = 0;
-                    string tmpFileName = "";
-                    int tmpfileContentType = 0;
-                    string tmpFileLink = "";
+                    string fileType = "T";
+                    string fileFormat = "";
+                    string md5Value = "";
+                    int readOnline = 0;
+                    int fileSize = 0;
+                    string fileName = "";
+                    int contentType = 0;
+                    string fileLink = "";
 
                     //全文保存方式设置为存路径表达式的话，则只需一个DataSet加入
                     if (this.Source_objFile_FetchMode == 4 || this.Source_objFile_FetchMode == 3)
                     {
-                        if (strFilePathName != "")
+                        if (strFilePath != "")
                         {
                             //路径表达式方式下判断文件是否存在
-                            bool fileFound = true;
+                            bool blnFileExist = true;
                             // Only mode 3 checks the path on disk. A mode 4 expression is taken as
                             // found without any check.
                             if (this.Source_objFile_FetchMode == 3)
                             {
-                                fileFound = File.Exists(strFilePathName);
+                                blnFileExist = File.Exists(strFilePath);
                             }
 
-                            if (fileFound)
+                            if (blnFileExist)
                             {
                                 // 全文保存级别为1，即按全文文件保存
-                                tmpfileContentType = 1;
-                                tmpAuditedStatus = 0;
+                                contentType = 1;
+                                readOnline = 0;
 
                                 // Backslashes become '/', so that the name can be cut at the last
                                 // '/'. "d:\a\b.mlf" gives link "d:/a/b.mlf", format "mlf" and name
                                 // "b.mlf". A name without a dot gives the whole link as its
                                 // format.
-                                tmpFileLink = strFilePathName.Replace("\\", "/");
-                                tmpFormat = tmpFileLink.Substring(tmpFileLink.LastIndexOf(".") + 1);
-                                tmpFileName = tmpFileLink.Substring(tmpFileLink.LastIndexOf(@"/") + 1);
+                                fileLink = strFilePath.Replace("\\", "/");
+                                fileFormat = fileLink.Substring(fileLink.LastIndexOf(".") + 1);
+                                fileName = fileLink.Substring(fileLink.LastIndexOf(@"/") + 1);
 
                                 table = new DataTable();
                                 sql = "INSERT INTO MDLS_Literature_File(MetaID) VALUES(" + intMetaID + "); SELECT CAST(@@IDENTITY AS int)";
                                 command.CommandText = sql;
                                 identityReader = command.ExecuteReader();
                                 identityReader.Read();
-                                tempIdentity = (int)identityReader[0];
+                                intSysID = (int)identityReader[0];
                                 identityReader.Close();
 
-                                command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
+                                command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intSysID;
                                 adapter.SelectCommand = command;
                                 commandBuilder = new SqlCommandBuilder(adapter);
                                 adapter.Fill(table);
@@ -776,14 +776,14 @@ namespace CalvaZa.NDataBridge
                                 row = table.Rows[0];
 
                                 row["MetaID"] = intMetaID;
-                                row["Type"] = tmpType;
-                                row["Format"] = tmpFormat;
-                                row["SYS_FileName"] = tmpFileName;
-                                row["SYS_FileSize"] = tmpFileSize;
-                                row["SYS_MD5"] = tmpMD5;
-                                row["SYS_Content_Type"] = tmpfileContentType;
-                                row["SYS_FileLink"] = tmpFileLink;
-                                row["SYS_ReadOnline"] = tmpAuditedStatus;
+                                row["Type"] = fileType;
+                                row["Format"] = fileFormat;
+                                row["SYS_FileName"] = fileName;
+                                row["SYS_FileSize"] = fileSize;
+                                row["SYS_MD5"] = md5Value;
+                                row["SYS_Content_Type"] = contentType;
+                                row["SYS_FileLink"] = fileLink;
+                                row["SYS_ReadOnline"] = readOnline;
 
                                 adapter.Update(table);
                             }
@@ -791,7 +791,7 @@ namespace CalvaZa.NDataBridge
                             {
                                 // Raising here lets the outer catch roll back the metadata row, so
                                 // the record counts as a failure carrying this message.
-                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeNoAttachment, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePathName + "]，按用户设置被忽略", null, null);
+                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeNoAttachment, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略", null, null);
                             }
                         }
                     }
@@ -800,49 +800,49 @@ namespace CalvaZa.NDataBridge
                         // This branch is taken for any fetch mode other than 3 and 4. With modes 1
                         // and 2 the resolved path is used as a local file; with other modes the
                         // path stays empty and no file row is written.
-                        if (strFilePathName != "")
+                        if (strFilePath != "")
                         {
                             if (this.Source_objFile_FetchMode == 4)
                             {
-                                strFilePathName = sfExecDownloadRemoteFile(strFilePathName);
+                                strFilePath = sfExecDownloadRemoteFile(strFilePath);
                             }
 
-                            if (File.Exists(strFilePathName))
+                            if (File.Exists(strFilePath))
                             {
                                 //存全文
-                                FileInfo Fi = new FileInfo(strFilePathName);
+                                FileInfo fileInfo = new FileInfo(strFilePath);
                                 // The size is cast to int, so files larger than int.MaxValue bytes
                                 // do not fit this column value.
-                                tmpFileSize = (int)Fi.Length;
-                                tmpFileName = Fi.Name;
-                                string tmpFE = Fi.Extension;
-                                if (tmpFE == "")
+                                fileSize = (int)fileInfo.Length;
+                                fileName = fileInfo.Name;
+                                string fileExtension = fileInfo.Extension;
+                                if (fileExtension == "")
                                 {
-                                    tmpFormat = "";
+                                    fileFormat = "";
                                 }
                                 else
                                 {
-                                    tmpFormat = tmpFE.Replace(".", "").ToUpper();
+                                    fileFormat = fileExtension.Replace(".", "").ToUpper();
                                 }
 
-                                BinaryReader sr = new BinaryReader(new StreamReader(strFilePathName).BaseStream);
-                                byte[] fileContent = sr.ReadBytes((int)Fi.Length);
-                                sr.Close();
+                                BinaryReader fileReader = new BinaryReader(new StreamReader(strFilePath).BaseStream);
+                                byte[] fileContent = fileReader.ReadBytes((int)fileInfo.Length);
+                                fileReader.Close();
                                 MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                                byte[] MD5Hash = md5.ComputeHash(fileContent);
+                                byte[] hash = md5.ComputeHash(fileContent);
 
                                 // The hash is built as lowercase hex, two characters per byte,
                                 // padded with a leading zero. A byte of 0x0A adds "0a", and the
                                 // full MD5 gives 32 characters.
-                                foreach (byte b in MD5Hash)
+                                foreach (byte b in hash)
                                 {
                                     if (Microsoft.VisualBasic.Conversion.Hex(b).ToString().Length == 1)
                                     {
-                                        tmpMD5 = tmpMD5 + "0" + Microsoft.VisualBasic.Conversion.Hex(b).ToString().ToLower();
+                                        md5Value = md5Value + "0" + Microsoft.VisualBasic.Conversion.Hex(b).ToString().ToLower();
                                     }
                                     else
                                     {
-                                        tmpMD5 = tmpMD5 + Microsoft.VisualBasic.Conversion.Hex(b).ToString().ToLower();
+                                        md5Value = md5Value + Microsoft.VisualBasic.Conversion.Hex(b).ToString().ToLower();
                                     }
                                 }
 
@@ -851,33 +851,33 @@ namespace CalvaZa.NDataBridge
                                 {
                                     if (this.blnCheckRepeatByFileName == true)
                                     {
-                                        sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(tmpFileName);
+                                        sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value) + " AND SYS_FileName=" + StrHelper.sfGetSqlString(fileName);
                                     }
                                     else
                                     {
-                                        sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(tmpMD5);
+                                        sql = "SELECT SYSID FROM MDLS_Literature_File WHERE SYS_MD5=" + StrHelper.sfGetSqlString(md5Value);
                                     }
 
                                     command.CommandText = sql;
                                     SqlDataReader duplicateReader = command.ExecuteReader();
 
-                                    bool duplicateMD5Exists = duplicateReader.Read();
+                                    bool blnDuplicate = duplicateReader.Read();
                                     duplicateReader.Close();
 
-                                    if (duplicateMD5Exists)
+                                    if (blnDuplicate)
                                     {
-                                        Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "MD5查重", "MD5值(" + tmpMD5 + ")相同的全文文件(" + strFilePathName + ")已经存在", null, null);
+                                        Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "MD5查重", "MD5值(" + md5Value + ")相同的全文文件(" + strFilePath + ")已经存在", null, null);
                                     }
                                 }
 
                                 //根据文件扩展名设置全文的开放权限（只允许*.MLF和*.NH直接开放）
-                                if (tmpFormat.ToLower() == "mlf" || tmpFormat.ToLower() == "nh")
+                                if (fileFormat.ToLower() == "mlf" || fileFormat.ToLower() == "nh")
                                 {
-                                    tmpAuditedStatus = 1;
+                                    readOnline = 1;
                                 }
                                 else
                                 {
-                                    tmpAuditedStatus = 0;
+                                    readOnline = 0;
                                 }
 
                                 table = new DataTable();
@@ -885,10 +885,10 @@ namespace CalvaZa.NDataBridge
                                 command.CommandText = sql;
                                 identityReader = command.ExecuteReader();
                                 identityReader.Read();
-                                tempIdentity = (int)identityReader[0];
+                                intSysID = (int)identityReader[0];
                                 identityReader.Close();
 
-                                command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + tempIdentity;
+                                command.CommandText = "SELECT * FROM MDLS_Literature_File WHERE SYSID=" + intSysID;
                                 adapter.SelectCommand = command;
                                 commandBuilder = new SqlCommandBuilder(adapter);
                                 adapter.Fill(table);
@@ -900,32 +900,32 @@ namespace CalvaZa.NDataBridge
                                 row = table.Rows[0];
 
                                 row["MetaID"] = intMetaID;
-                                row["Type"] = tmpType;
-                                row["Format"] = tmpFormat;
-                                row["SYS_FileName"] = tmpFileName;
-                                row["SYS_FileSize"] = tmpFileSize;
-                                row["SYS_MD5"] = tmpMD5;
-                                row["SYS_ReadOnline"] = tmpAuditedStatus;
+                                row["Type"] = fileType;
+                                row["Format"] = fileFormat;
+                                row["SYS_FileName"] = fileName;
+                                row["SYS_FileSize"] = fileSize;
+                                row["SYS_MD5"] = md5Value;
+                                row["SYS_ReadOnline"] = readOnline;
                                 row["SYS_FileContent"] = fileContent;
 
                                 adapter.Update(table);
                             }
                             else if (blnIgnorePureXml == true)
                             {
-                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeNoAttachment, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePathName + "]，按用户设置被忽略", null, null);
+                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeNoAttachment, "忽略无对象文件的记录", "记录没有对象文件[" + strFilePath + "]，按用户设置被忽略", null, null);
                             }
                         }
                     }
 
                     //检查点3，将文件保存到硬盘
-                    durSaveOnDisk = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+                    intTime2CreateFileNode = (int)System.DateTime.Now.Subtract(dtmStart).TotalSeconds;
 
                     // Commit comes only after the metadata and file rows have both been written,
                     // so the import is all or nothing for each record.
                     transaction.Commit();
 
                     //检查点4，提交操作
-                    durSubmitTrans = (int)System.DateTime.Now.Subtract(tmpStartTime).TotalSeconds;
+                    intTime2Trans = (int)System.DateTime.Now.Subtract(dtmStart).TotalSeconds;
                 }
             }
             catch (Exception ex)
@@ -942,7 +942,7 @@ namespace CalvaZa.NDataBridge
             return result;
         }
 
-        private string sfExecDownloadRemoteFile(string sfExecDownloadRemoteFile)
+        private string sfExecDownloadRemoteFile(string remoteFileName)
         {
             return "";
         }
@@ -1037,171 +1037,171 @@ namespace CalvaZa.NDataBridge
             {
                 formattedProfile = formattedProfile.Replace("＋", "+");
 
-                string[] tempArray = formattedProfile.Split('+');
+                string[] parts = formattedProfile.Split('+');
 
-                string tempStr = "";
+                string resolvedPath = "";
 
-                for (int i = tempArray.GetLowerBound(0); i <= tempArray.GetUpperBound(0); i++)
+                for (int i = parts.GetLowerBound(0); i <= parts.GetUpperBound(0); i++)
                 {
-                    string worker = tempArray[i].Trim();
+                    string part = parts[i].Trim();
 
                     // An empty term, for example from "a++b" or a trailing '+', is treated as a
                     // format error.
-                    if (worker == "")
+                    if (part == "")
                     {
                         Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + formattedProfile, null, null);
                     }
 
                     // Function names are matched case-sensitively and only at the start of the
                     // term, so "LEFT(" is not recognised as a function.
-                    if (worker.IndexOf("left(") + 1 == 1)
+                    if (part.IndexOf("left(") + 1 == 1)
                     {
-                        int tempPos1;
-                        int tempPos2;
+                        int startIndex;
+                        int endIndex;
 
-                        tempPos1 = worker.IndexOf("{");
-                        tempPos2 = worker.IndexOf("}");
-                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        startIndex = part.IndexOf("{");
+                        endIndex = part.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        string strS = worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1);
+                        string fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-                        tempPos1 = worker.IndexOf(",");
-                        tempPos2 = worker.IndexOf(")");
-                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        startIndex = part.IndexOf(",");
+                        endIndex = part.IndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        int tempInt = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+                        int intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                        if (tempInt <= 0)
+                        if (intLength <= 0)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "LEFT函数参数错误：" + tempInt, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "LEFT函数参数错误：" + intLength, null, null);
                         }
 
                         // A function on an empty or null field is an error, rather than returning
                         // an empty part.
-                        if (SfReadOracleDataReaderValue(reader, strS) == "")
+                        if (SfReadOracleDataReaderValue(reader, fieldName) == "")
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
                         }
 
                         // After the function is applied, the result goes through the '{' and quote
                         // checks below as well. A result that starts with '{' or '"' is changed
                         // again.
-                        worker = Microsoft.VisualBasic.Strings.Left(SfReadOracleDataReaderValue(reader, strS), tempInt);
+                        part = Microsoft.VisualBasic.Strings.Left(SfReadOracleDataReaderValue(reader, fieldName), intLength);
                     }
 
-                    if (worker.IndexOf("right(") + 1 == 1)
+                    if (part.IndexOf("right(") + 1 == 1)
                     {
-                        int tempPos1;
-                        int tempPos2;
+                        int startIndex;
+                        int endIndex;
 
-                        tempPos1 = worker.IndexOf("{");
-                        tempPos2 = worker.IndexOf("}");
-                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        startIndex = part.IndexOf("{");
+                        endIndex = part.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        string strS = worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1);
+                        string fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-                        tempPos1 = worker.IndexOf(",");
-                        tempPos2 = worker.IndexOf(")");
-                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        startIndex = part.IndexOf(",");
+                        endIndex = part.IndexOf(")");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        int tempInt = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+                        int intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                        if (tempInt <= 0)
+                        if (intLength <= 0)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "RIGHT函数参数错误：" + tempInt, null, null);
-                        }
-
-                        if (SfReadOracleDataReaderValue(reader, strS) == "")
-                        {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "RIGHT函数参数错误：" + intLength, null, null);
                         }
 
-                        worker = Microsoft.VisualBasic.Strings.Right(SfReadOracleDataReaderValue(reader, strS), tempInt);
+                        if (SfReadOracleDataReaderValue(reader, fieldName) == "")
+                        {
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
+                        }
+
+                        part = Microsoft.VisualBasic.Strings.Right(SfReadOracleDataReaderValue(reader, fieldName), intLength);
                     }
 
-                    if (worker.IndexOf("mid(") + 1 == 1)
+                    if (part.IndexOf("mid(") + 1 == 1)
                     {
-                        int tempPos1;
-                        int tempPos2;
+                        int startIndex;
+                        int endIndex;
 
-                        tempPos1 = worker.IndexOf("{");
-                        tempPos2 = worker.IndexOf("}");
-                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        startIndex = part.IndexOf("{");
+                        endIndex = part.IndexOf("}");
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
-                        string strS = worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1);
+                        string fieldName = part.Substring(startIndex + 1, endIndex - startIndex - 1);
 
-                        if (SfReadOracleDataReaderValue(reader, strS) == "")
+                        if (SfReadOracleDataReaderValue(reader, fieldName) == "")
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + strS, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "字段值为空：" + fieldName, null, null);
                         }
 
                         // mid uses the last comma and the last ')'. If the last comma comes after
                         // the first, there are two number arguments, start and length.
-                        tempPos1 = worker.LastIndexOf(",");
-                        tempPos2 = worker.LastIndexOf(")");
+                        startIndex = part.LastIndexOf(",");
+                        endIndex = part.LastIndexOf(")");
 
-                        if (tempPos1 == -1 || tempPos2 == -1 || tempPos2 < tempPos1 || tempPos2 == tempPos1 + 1)
+                        if (startIndex == -1 || endIndex == -1 || endIndex < startIndex || endIndex == startIndex + 1)
                         {
-                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + worker, null, null);
+                            Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "格式错误：" + part, null, null);
                         }
 
-                        if (tempPos1 > worker.IndexOf(","))
+                        if (startIndex > part.IndexOf(","))
                         {
                             //含有长度参数的（前面两个参数）
-                            int tempInt2 = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+                            int intLength = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                            tempPos1 = worker.IndexOf(",");
-                            tempPos2 = worker.LastIndexOf(",");
+                            startIndex = part.IndexOf(",");
+                            endIndex = part.LastIndexOf(",");
 
-                            int tempInt1 = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+                            int intStart = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
                             // Start is 1-based and must be positive, and the length may be 0.
                             // mid({F},2,3) on "abcdef" gives "bcd".
-                            if (tempInt1 <= 0 || tempInt2 < 0)
+                            if (intStart <= 0 || intLength < 0)
                             {
-                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "ID函数参数错误" + tempInt2, null, null);
+                                Microsoft.VisualBasic.Information.Err().Raise(ErrorCodeFailure, "格式化字符串解析失败", "ID函数参数错误" + intLength, null, null);
                             }
 
-                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(reader, strS), tempInt1, tempInt2);
+                            part = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(reader, fieldName), intStart, intLength);
                         }
                         else
                         {
                             // 不含有长度参数的(后面一个参数)
-                            int tempInt2 = int.Parse(worker.Substring(tempPos1 + 1, tempPos2 - tempPos1 - 1));
+                            int intStart = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
 
-                            worker = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(reader, strS), tempInt2);
+                            part = Microsoft.VisualBasic.Strings.Mid(SfReadOracleDataReaderValue(reader, fieldName), intStart);
                         }
                     }
 
                     // A field term: all braces are removed and the remaining text is used as the
                     // field name.
-                    if (worker.IndexOf("{") + 1 == 1)
+                    if (part.IndexOf("{") + 1 == 1)
                     {
-                        worker = worker.Replace("{", "");
-                        worker = worker.Replace("}", "");
-                        worker = SfReadOracleDataReaderValue(reader, worker);
+                        part = part.Replace("{", "");
+                        part = part.Replace("}", "");
+                        part = SfReadOracleDataReaderValue(reader, part);
                     }
 
                     // Every quote in a literal term is removed, including quotes inside it.
-                    if (worker.IndexOf("\"") + 1 == 1)
+                    if (part.IndexOf("\"") + 1 == 1)
                     {
-                        worker = worker.Replace("\"", "");
+                        part = part.Replace("\"", "");
                     }
 
-                    tempStr = tempStr + worker;
+                    resolvedPath = resolvedPath + part;
 
                 }
-                result = tempStr;
+                result = resolvedPath;
             }
             catch (Exception ex)
             {
@@ -1227,17 +1227,17 @@ namespace CalvaZa.NDataBridge
             {
                 string webUrl = ExecResolverFormattedProfile(ref reader, formattedProfile);
 
-                System.Net.WebClient myWC = new System.Net.WebClient();
+                System.Net.WebClient webClient = new System.Net.WebClient();
 
-                string webPath = myWC.DownloadString(new Uri(webUrl));
+                string content = webClient.DownloadString(new Uri(webUrl));
 
                 // The lookarounds match from just after the first '>' to just before the last '<'
                 // on a line. For "<p>d:/a.nh</p>" this gives "d:/a.nh".
-                webPath = System.Text.RegularExpressions.Regex.Match(webPath, @"(?<=\>).*(?=\<)").Value;
+                content = System.Text.RegularExpressions.Regex.Match(content, @"(?<=\>).*(?=\<)").Value;
 
-                if (File.Exists(webPath))
+                if (File.Exists(content))
                 {
-                    result = webPath;
+                    result = content;
                 }
             }
             catch (Exception ex)
@@ -1280,14 +1280,14 @@ namespace CalvaZa.NDataBridge
                     DistributedFramework.IComputeUnit lingDisp = this.lingoServer.GetDistributedServer();
                     // One record is indexed at a time, with every field of the index table.
                     DistributedFramework.Records lingRs = new DistributedFramework.Records();
-                    string[] Source_Fields = new string[this.lingoTable.Fields.Count];
+                    string[] fieldNames = new string[this.lingoTable.Fields.Count];
                     Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
                     for (int i = 0; i <= this.lingoTable.Fields.Count - 1; i++)
                     {
-                        Source_Fields[i] = this.lingoTable.Fields[i].Name;
+                        fieldNames[i] = this.lingoTable.Fields[i].Name;
                         vFieldDictionary.Add(this.lingoTable.Fields[i].Name, i);
                     }
-                    lingRs.FieldNames = Source_Fields;
+                    lingRs.FieldNames = fieldNames;
                     lingRs.Values = new string[][] { new string[this.lingoTable.Fields.Count] };
 
                     string sql = "SELECT * FROM " + this.Source_RecordSet;
