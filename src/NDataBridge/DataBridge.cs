@@ -392,9 +392,7 @@ namespace CalvaZa.NDataBridge
         /// </summary>
         public virtual int ValidSqlExp()
         {
-            int result = 0;
-            result = 1;
-            return result;
+            return 1;
         }
 
     }

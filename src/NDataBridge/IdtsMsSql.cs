@@ -937,9 +937,7 @@ namespace CalvaZa.NDataBridge
             try
             {
                 formattedProfile = formattedProfile.Replace("＋", "+");
-                string src = formattedProfile;
-
-                string[] parts = src.Split('+');
+                string[] parts = formattedProfile.Split('+');
                 string part;
                 string resolvedPath = "";
                 string fieldName;
@@ -976,7 +974,7 @@ namespace CalvaZa.NDataBridge
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName);
                         }
-                        part = Microsoft.VisualBasic.Strings.Left(SfReadSqlDataReaderValue(reader, fieldName), (int)intLength);
+                        part = Microsoft.VisualBasic.Strings.Left(SfReadSqlDataReaderValue(reader, fieldName), intLength);
 
                     }
                     //--提取字符串右侧的N位字符
@@ -1004,7 +1002,7 @@ namespace CalvaZa.NDataBridge
                         {
                             Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "字段值为空：" + fieldName);
                         }
-                        part = Microsoft.VisualBasic.Strings.Right(SfReadSqlDataReaderValue(reader, fieldName), (int)intLength);
+                        part = Microsoft.VisualBasic.Strings.Right(SfReadSqlDataReaderValue(reader, fieldName), intLength);
 
                     }
                     //--提取字符串中间的N位字符
@@ -1040,12 +1038,12 @@ namespace CalvaZa.NDataBridge
                             {
                                 Microsoft.VisualBasic.Information.Err().Raise(-2147220991, "格式化字符串解析失败", "ID函数参数错误" + intLength);
                             }
-                            part = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, fieldName), (int)intStart, (int)intLength);
+                            part = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, fieldName), intStart, intLength);
                         }
                         else
                         {
                             int intStart = int.Parse(part.Substring(startIndex + 1, endIndex - startIndex - 1));
-                            part = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, fieldName), (int)intStart);
+                            part = Microsoft.VisualBasic.Strings.Mid(SfReadSqlDataReaderValue(reader, fieldName), intStart);
 
                         }
                     }
@@ -1168,10 +1166,8 @@ namespace CalvaZa.NDataBridge
 					}
 
 					lingRs.FieldNames = fieldNames;
-					string[][] tmpt9 = new string[1][];
-					string[] tmpt10 = new string[(this.lingoTable.Fields.Count)];
-					lingRs.Values = tmpt9;
-					lingRs.Values[0] = tmpt10;
+					lingRs.Values = new string[1][];
+					lingRs.Values[0] = new string[(this.lingoTable.Fields.Count)];
 
 					Dictionary<string, int> vFieldDictionary = new Dictionary<string, int>();
 					int fieldIndex = 0;
@@ -1283,7 +1279,6 @@ namespace CalvaZa.NDataBridge
 			}
 			catch (Exception ex)
 			{
-				result = ex.Message;
 				result = ex.Message;
 			}
 

@@ -222,7 +222,6 @@ namespace CalvaZa.NDataBridge
             {
                 //从注册表中读取数据源名称
                 Microsoft.VisualBasic.Collection list = new Microsoft.VisualBasic.Collection();
-                string str;
                 Microsoft.Win32.RegistryKey rootKey;
                 string strRegKey;
                 string[] dsnNames;
@@ -238,8 +237,7 @@ namespace CalvaZa.NDataBridge
                     dsnNames = machineKey.GetValueNames();
                     foreach (string dsnName in dsnNames)
                     {
-                        str = dsnName;
-                        list.Add(str);
+                        list.Add(dsnName);
                     }
                     //关闭目前已经打开的 KeyValue
                     machineKey.Close();
@@ -254,8 +252,7 @@ namespace CalvaZa.NDataBridge
                     dsnNames = userKey.GetValueNames();
                     foreach (string dsnName in dsnNames)
                     {
-                        str = dsnName;
-                        list.Add(str);
+                        list.Add(dsnName);
                     }
                     //关闭目前已经打开的 KeyValue
                     userKey.Close();

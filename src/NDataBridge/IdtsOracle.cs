@@ -161,8 +161,7 @@ namespace CalvaZa.NDataBridge
 
         public override Microsoft.VisualBasic.Collection GetDatabaseList()
         {
-            Microsoft.VisualBasic.Collection result = null;
-            return result;
+            return null;
         }
 
         /// <summary>
@@ -1015,8 +1014,7 @@ namespace CalvaZa.NDataBridge
             }
             else
             {
-                string tempStr = reader[strFieldName].ToString();
-                result = tempStr;
+                result = reader[strFieldName].ToString();
             }
 
             return result;
