@@ -82,7 +82,7 @@ namespace CalvaZa.NDataBridge
         {
             // Source type 2 marks this bridge as the Oracle source. Type 4 skips resolving the
             // file path during import.
-            this.Source_DataType = 2;
+            this.Source_DataType = (int)DataBaseType.OracleDb;
 
             this.Target_ConnectionString = objIdts.Target_ConnectionString;
             this.Target_DatabaseCode = objIdts.Target_DatabaseCode;
